@@ -1,0 +1,13 @@
+using System;
+using Unicorn.Gateway.Api.Dto;
+
+namespace Unicorn
+{
+    static class Platform
+    {
+        /// <summary>
+        /// Always reports iOS.
+        /// </summary>
+        public static PlatformType Type { get { return PlatformType.iOS; } }
+    }
+}
