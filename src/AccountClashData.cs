@@ -6,14 +6,11 @@ using UnityEngine;
 using Localisation;
 using CMS;
 using Unicorn;
-using UserProfile;
-using Unicorn.Scenes.SceneManagement.SceneParameters;
 
 using TMPro;
 
 using Unicorn.Gateway.Api.Dto;
 using Unicorn.UI;
-using Unicorn.BehaviourTreeStuff;
 
 // ===== AccountClashData.cs =====
 public class AccountClashData:MonoBehaviour

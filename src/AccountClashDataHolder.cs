@@ -3,12 +3,9 @@ using UnityEngine;
 using Localisation;
 using CMS;
 using Unicorn;
-using UserProfile;
-using Unicorn.Scenes.SceneManagement.SceneParameters;
 using Unicorn.Gateway.Api.Dto;
 using Unicorn.UI;
 using TMPro;
-using Unicorn.BehaviourTreeStuff;
 
 // ===== AccountClashDataHolder.cs =====
 public class AccountClashDataHolder:MonoBehaviour

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using GooglePlayGames;
-using GooglePlayGames.BasicApi;
 using UnityEngine;
 using UnityEngine.SocialPlatforms;
 using Localisation;

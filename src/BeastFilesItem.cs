@@ -1,5 +1,4 @@
 using UnityEngine;
-using tk2dUI;
 using CMS;
 using Localisation;
 using Rennelor;

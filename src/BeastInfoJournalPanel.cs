@@ -3,6 +3,7 @@ using System.Collections;
 using CMS;
 using Localisation;
 using Unicorn.UI;
+using Galsatix.UI;
 using UnityEngine;
 
 /// <summary>

@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using CMS;
 using UnityEngine;
 using Unicorn.UI;
+using Galsatix.UI;
+using Rennelor.Tools.Extensions;
 using Unicorn.Animation;
 
 using CaseDefinition = CMS.Case;

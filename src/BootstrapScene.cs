@@ -26,7 +26,7 @@ public class BootstrapScene : MonoBehaviour
             // by hand.
             if (achievements != null && (!achievements.HasManuallyLoggedOut && achievements.HasEverSuccessfullyAuthenticated))
             {
-                achievements.Authenticate(null);
+                achievements.Authenticate(null, null);
             }
         }
     }

@@ -2,9 +2,6 @@ using UnityEngine;
 using Rennelor;
 using Rennelor.Tools.Extensions;
 using Unicorn.UI;
-using Unicorn.Gateway.Messages.Codex;
-using Unicorn.Localisation;
-using uTools;
 
 /// <summary>
 /// One codex disc whose image sections each get a sprite and an alpha-mask material for their own

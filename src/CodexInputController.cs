@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Rennelor;
-using uTools;
 
 /// <summary>
 /// Turns circular drags over concentric rings into one swipe event per drag, giving the ring and

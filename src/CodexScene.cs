@@ -1,5 +1,4 @@
 using Rennelor;
-using Rennelor.Palantir;
 using System.Collections;
 using System.Collections.Generic;
 using Tutorial;

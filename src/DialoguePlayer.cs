@@ -114,7 +114,7 @@ public class DialoguePlayer : MonoBehaviour
         OnEntryShown(dialogueEntry);
         MonoBehaviourSingleton<AudioLib>.Instance.PlayOneShotSFX(_newDialogueLineAppears);
         CharacterPositionDefinition.Position position = DialogueDataUtils.GetPositionForCharacter(_characterPositionArray, dialogueEntry.Character);
-        if (dialogueEntry.ActionType == DialogueEntry.ActionTypes.Dialogue || dialogueEntry.ActionType == DialogueEntry.ActionTypes.Enter)
+        if (dialogueEntry.ActionType == DialogueEntry.ActionTypes.None || dialogueEntry.ActionType == DialogueEntry.ActionTypes.Enter)
         {
             SetCharacterInPosition(dialogueEntry.Character, dialogueEntry.OffScreenSpeaker, dialogueEntry.PortraitIndex, position);
             TweenInDialogueBox();
@@ -137,7 +137,7 @@ public class DialoguePlayer : MonoBehaviour
         CalculateFontSize(dialogueEntry.Text);
         DialogueText.text = string.Empty;
 
-        if (dialogueEntry.ActionType == DialogueEntry.ActionTypes.Dialogue)
+        if (dialogueEntry.ActionType == DialogueEntry.ActionTypes.None)
         {
             var user = MonoBehaviourSingleton<MainController>.Instance.User;
             string textToDisplay;

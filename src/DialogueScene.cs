@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using CMS;
 using Localisation;
 using Rennelor;
-using Rennelor.SceneController;
 using Rennelor.Tools;
 using Rennelor.Tools.Extensions;
 using TMPro;
 using Unicorn;
-using UnicornServer;
 using UnityEngine;
 using Extensions = Rennelor.Tools.Extensions.Extensions;
 
@@ -200,7 +198,7 @@ public class DialogueScene : SceneController
         };
 
         string message = "exit_to_case_files_query_msg";
-        if(SessionState.Instance.DialogueCostType == DialogueCostType.None) {
+        if(SessionState.Instance.DialogueCostType == DialogueCostType.Free) {
             message = "exit_to_case_files_query_free_msg";
         } else if(SessionState.Instance.DialogueCostType == DialogueCostType.Energy) {
             message = "exit_to_case_files_query_energy_msg";

@@ -14,7 +14,7 @@ public class FacebookFriend : IPartner
 	public Dictionary<string, int> SceneScores;
 	public bool Silhouette;
 	public int StoredHints;
-	public IdentityType IdentityType = IdentityType.NEUTRAL;
+	public IdentityType IdentityType = IdentityType.Unknown;
 	public List<string> BeastQuestsCompleted = null;
 	public int HighestScore;
 	public float LevelProgress = 0.0f;
@@ -138,11 +138,11 @@ public class FacebookFriend : IPartner
 		// non-silhouette friends get null here and use the web portrait.
 		if(Silhouette) {
 			switch (IdentityType) {
-				case IdentityType.NEUTRAL:
+				case IdentityType.Unknown:
 					return "neutral_png";
-				case IdentityType.WIZARD:
+				case IdentityType.Witch:
 					return "witch_png";
-				case IdentityType.WARLOCK:
+				case IdentityType.Wizard:
 					return "wizard_png";
 			}
 		}

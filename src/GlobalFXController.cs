@@ -75,7 +75,7 @@ public class GlobalFXController : MonoBehaviour
     }
 
     /*Interface*/
-    public void PlayTrailEffect(FXTrails trailType, Vector3 fromPosition, Vector3 toPosition, float trailDuration, System.Action onTrailFinished, int amountAdjusted = 0, TMPro.TextMeshPro fromText = null, TMPro.TextMeshPro toText = null, bool blockTutorialPause = false)
+    public void PlayTrailEffect(FXTrails trailType, Vector3 fromPosition, Vector3 toPosition, float trailDuration = 1f, System.Action onTrailFinished = null, int amountAdjusted = 0, TMPro.TextMeshPro fromText = null, TMPro.TextMeshPro toText = null, bool blockTutorialPause = false)
     {
         Transform effectToMove = null;
         ParticleSystem[] trailParticles = null;

@@ -1,7 +1,7 @@
 using System;
 
 using CMS;
-using CMS.Quest;
+using static CMS.Quest;
 
 /// <summary>
 /// Read-only partner data. Scene and case lookups take ids.

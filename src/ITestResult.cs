@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityTest;
-using UnityTest.IntegrationTests;
 
 /// <summary>
 /// Read-only view of one test's outcome, logs, timing and status.

@@ -2,7 +2,6 @@ using CMS;
 using Localisation;
 using TMPro;
 using Unicorn;
-using Unicorn.Profile;
 using UnityEngine;
 
 /// <summary>

@@ -156,7 +156,7 @@ public class LoadingScreen : MonoBehaviourSingleton<LoadingScreen>
 	{
 		// After the title scene, back quits the app. Elsewhere back re-registers this function, so
 		// presses are swallowed until WaitToKill clears it.
-		if (SceneManager.GetPreviousScene() == SceneId.Title)
+		if (SceneManager.GetPreviousScene() == SceneManager.SceneName.Intro)
 		{
 			MonoBehaviourSingleton<MainController>.Instance.AndroidBackButton.SetBackButton(OnAndroidBackButtonPressedQuit);
 		}

@@ -175,7 +175,7 @@ public class LogoSceneController : MonoBehaviour
 				}
 			);
 		}
-		, cancelCallback: null);
+		, onCancel: null);
     }
 
 	private static void AddLingeringObject(GameObject gameObj)

@@ -6,9 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using CMS;
 using Localisation;
-using Tools.Net;
 using MiniJSON;
-using Fabric.Answers;
 using Fabric.Crashlytics;
 using Rennelor.Tools.Diagnostics;
 using Rennelor.Tools.Gamefuel;
@@ -206,7 +204,7 @@ public class MainController : MonoBehaviourSingleton<MainController>
 	}
 
 	/// <summary>
-	/// On resume, a pause of at least AppPauseTimeOutMinutes past the StorageSpace scene restarts
+	/// On resume, a pause of at least AppPauseTimeOutMinutes past the Logo scene restarts
 	/// the game and skips the resume callbacks; the timeout needs content loaded, so it is ignored
 	/// while CMSData is null.
 	/// </summary>
@@ -223,7 +221,7 @@ public class MainController : MonoBehaviourSingleton<MainController>
 				// Before any pause has been recorded, _datePaused is DateTime's default, so this
 				// difference is very large.
 				TimeSpan difference = DateTime.UtcNow - _datePaused; 
-				if (SceneManager.DetermineCurrentScene() > SceneManager.SceneName.StorageSpace && difference.TotalMinutes >= CMSData.MiscSettings.AppPauseTimeOutMinutes)
+				if (SceneManager.DetermineCurrentScene() > SceneManager.SceneName.Logo && difference.TotalMinutes >= CMSData.MiscSettings.AppPauseTimeOutMinutes)
 				{
 					RestartGame();
 					return;

@@ -1,4 +1,3 @@
-using HiddenObjects;
 using UnityEngine;
 using Localisation;
 using Rennelor;

@@ -4,7 +4,6 @@ using System;
 using Rennelor;
 using Rennelor.Tools.Extensions;
 using CMS;
-using UnityEngine.UI;
 
 /// <summary>
 /// Overlay for a timed mini-game; Init must run before any other member, since it creates the pause

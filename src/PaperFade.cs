@@ -1,5 +1,4 @@
 using System;
-using DevDash.UI;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

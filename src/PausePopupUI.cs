@@ -2,8 +2,6 @@ using System;
 using Localisation;
 using Rennelor.Tools;
 using Rennelor.Tools.Extensions;
-using Rennelor.Tools.Extensions.Exp;
-using P31RestKit;
 using Unicorn.UI;
 using UnityEngine;
 

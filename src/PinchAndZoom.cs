@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Rennelor.Tools.Extensions;
-using Rennelor.Tools.Extensions.Exp;
 using UnityEngine;
 using System;
 

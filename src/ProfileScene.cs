@@ -57,12 +57,12 @@ public class ProfileScene : SceneController
 
     private void OnWitchPressed()
     {
-        _playerIdentity = IdentityType.WITCH;
+        _playerIdentity = IdentityType.Witch;
     }
 
     private void OnWizardPressed()
     {
-        _playerIdentity = IdentityType.WIZARD;
+        _playerIdentity = IdentityType.Wizard;
     }
 
     private void OnAcceptName()

@@ -4,8 +4,6 @@ using Rennelor;
 using Unicorn;
 using System.Collections.Generic;
 using CMS;
-using SwrveUnity.SwrveMessageFormat;
-using InviteCodeSimple;
 
 /// <summary>
 /// Decides once per session whether the rating prompt may show, using counters kept in PlayerPrefs:

@@ -42,7 +42,7 @@ public class RateAppPopup : MonoBehaviour
 	{
 		// Unlike the queue background, this one belongs to this popup alone and is destroyed along
 		// with it.
-		_abstractBackground =  MainController.Instance.BackgroundController.CreateInstanceOfAbstractBackground(alpha:0.0f);
+		_abstractBackground =  MainController.Instance.BackgroundController.CreateInstanceOfAbstractBackground();
 		_abstractBackground.transform.parent = MainController.Instance.BackgroundController.transform;
 
         // Set it's position to infront of the prompt.

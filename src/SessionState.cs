@@ -17,7 +17,7 @@ public class SessionState
     public JigsawSceneDefinition JigsawSceneDefinition;
     public RubSceneDefinition RubSceneDefinition;
     public CodexDefinition CodexDefinition;
-    public Spell MinigameSpell;
+    public CMS.Spell MinigameSpell;
     public GameOptions GameOptions;
     public bool ShowUpgradeNotifications;
     public bool ShowPotionNotifications;

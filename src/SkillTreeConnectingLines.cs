@@ -1,12 +1,7 @@
-using DevDash.UI;
-using SharedClassLibrary;
 using UnityEngine;
-using Dev.UI;
 using Rennelor;
-using RedBlueGames;
 using Action = System.Action;
 using Debug = UnityEngine.Debug;
-using Constants = SharedClassLibrary.Constants;
 
 /// <summary>
 /// This is the connecting bar between displayed skill tree nodes

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using CMS;
-using CMS.Cache;
 using Localisation;
 using Rennelor;
 using Rennelor.Tools.Extensions;
@@ -430,7 +429,7 @@ public class SkillTreeUI : MonoBehaviour
 
 			_skillNodePositions.Add(newSkillNode.transform.position);
 			_skillNodes.Add(newSkillNode.GetComponent<SkillTreeUIUpgradeNode>());
-			_skillNodes[i].Init(HighlightUpgrade);
+			_skillNodes[i].Init(HighlightUpgrade, null);
 		}
 		
 		_skillNodePositions.Add(TopLineConnector.position + Vector3.back * transform.position.z);

@@ -1,13 +1,10 @@
 using CMS;
-using IJobsIntegration;
 using Localisation;
-using Metrics;
 using System.Collections;
 using System.Collections.Generic;
 using Unicorn;
 using Unicorn.Gateway.Api;
 using Unicorn.Gateway.Api.Dto;
-using Unicorn.Scenes.SceneManagement.SceneParameters;
 using UnityEngine;
 using Rennelor.Tools;
 using Rennelor;

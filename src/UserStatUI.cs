@@ -7,8 +7,6 @@ using Rennelor.Tools.Gamefuel;
 using Rennelor.Tools.Net;
 using Unicorn;
 using UnityEngine;
-using MT_SharedLib.Leaderboard;
-using Rennelor.Tools.Notification;
 using Rennelor.Tools;
 using Facebook.Unity;
 using Unicorn.Store;
@@ -704,7 +702,7 @@ public class UserStatUI : MonoBehaviour
 				() => 
 				{
 					RequestExternalStoragePermissionsFlow.Log("LanguageButton permission DENIED");
-				});
+				}, true);
 		}
 		else
 		{

@@ -30,7 +30,7 @@ namespace CMS
             /// The numbers are set explicitly, so reordering or inserting members keeps each
             /// existing value and its meaning.
             /// </summary>
-            Skill = 0,
+            skill = 0,
             potion_recipe = 1,
             customisation_item = 2,
         };

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Rennelor;
 using Rennelor.Tools;
-using Rennelor.Tools.Interfaces;
 using Rennelor.Tools.Extensions;
 using Unicorn;
 

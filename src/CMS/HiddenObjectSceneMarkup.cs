@@ -4,7 +4,6 @@ using UnityEngine;
 
 using Newtonsoft.Json.Linq;
 using Rennelor.Tools;
-using Rennelor.Utils;
 
 namespace CMS
 {

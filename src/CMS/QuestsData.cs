@@ -22,7 +22,8 @@ namespace CMS
 			Bronze = 1,
 			Silver = 2,
 			Gold = 3,
-			Complete = 4
+			Complete = 4,
+			Entered = 5
 		}
 
 		[Rennelor.Tools.CMSField("description")]

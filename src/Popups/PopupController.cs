@@ -405,7 +405,7 @@ namespace Popups
 			/// Hides the prompt.
 			/// </summary>
 			/// <param name="callback">Callback.</param>
-			public void HidePrompt(Action callback)
+			public void HidePrompt(Action callback = null)
 			{
 				// Ignored when nothing is visible, so several close callbacks firing for one
 				// prompt start only one hide.
@@ -581,7 +581,7 @@ namespace Popups
 				GlobalAudio.Instance.PlayGlobalSound(GlobalAudio.SoundType.NotEnoughCurrency);
 			}
 			
-			public void ShowNotEnoughSoftCurrencyPopup(int coinsRequired, Action onConfirm)
+			public void ShowNotEnoughSoftCurrencyPopup(int coinsRequired, Action onConfirm = null)
 			{
 				ShowPrompt(Localiser.Localise("not_enough_sc_popup_title"), 
 				           String.Format(Localiser.Localise("not_enough_sc_popup_message"), coinsRequired), 

@@ -15,8 +15,8 @@ namespace Popups
         }
 
         public PromptData(string title, string text, string confirmLabel, string cancelLabel, Action onConfirm, Action onCancel,
-                          Action onBackButton, bool modal, tk2dSpriteCollectionData spriteCollection, string spriteId,
-                          string imageTitle, float targetAlpha = 1f, string popupAddress = "UI/GenericPopup/UI_1920x1080")
+                          Action onBackButton, bool modal, tk2dSpriteCollectionData spriteCollection = null, string spriteId = null,
+                          string imageTitle = null, float targetAlpha = 1f, string popupAddress = "UI/GenericPopup/UI_1920x1080")
         {
             Title = title;
             Text = text;

@@ -91,7 +91,7 @@ namespace Tutorial
             yield return new WaitForSeconds(1f);
             EndTutorial();
             MonoBehaviourSingleton<TutorialView>.Instance.UnBlockInput();
-            MonoBehaviourSingleton<Unicorn.MainController>.Instance.GetUserStatUI().FadeSettingsIcon(true);
+            MonoBehaviourSingleton<MainController>.Instance.GetUserStatUI().FadeSettingsIcon(true);
             SceneManager.LoadScene(SceneManager.SceneName.CaseSelect);
         }
 

@@ -2,8 +2,6 @@ using Rennelor;
 using CMS;
 using Scenes.CaseSelect;
 using UnityEngine;
-using Tools;
-using Tools.Extensions;
 
 namespace Tutorial
 {

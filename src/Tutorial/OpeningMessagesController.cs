@@ -22,7 +22,7 @@ namespace Tutorial
             ShowNextTutorialElement();
 
             // Allowed only while these messages run; reset when the last one is dismissed.
-            MonoBehaviourSingleton<MainController>.Instance.AndroidBackButton.SetCanExitFromTutorial(canExitFromTutorial: true);
+            MonoBehaviourSingleton<MainController>.Instance.AndroidBackButton.SetCanExitFromTutorial(canExit: true);
         }
 
 
@@ -38,7 +38,7 @@ namespace Tutorial
 
                 _caseSelectScene.EndTutorial1();
 
-                MonoBehaviourSingleton<MainController>.Instance.AndroidBackButton.SetCanExitFromTutorial(canExitFromTutorial: false);
+                MonoBehaviourSingleton<MainController>.Instance.AndroidBackButton.SetCanExitFromTutorial(canExit: false);
             }
 	    }
     }

@@ -6,8 +6,6 @@ using CMS;
 using Localisation;
 using Unicorn;
 using UnityEngine;
-using Tools;
-using Tools.Extensions;
 
 namespace Tutorial
 {

@@ -4,8 +4,6 @@ using CMS;
 using Localisation;
 using Newtonsoft.Json.Linq;
 using Scenes.CaseSelect;
-using Tools;
-using Tools.Extensions;
 using Unicorn;
 using UnityEngine;
 
@@ -113,7 +111,7 @@ namespace Tutorial
 
         public void ShowTutorialElement(TutorialElement tutorialElement, bool showGem = false)
         {
-            if (tutorialElement.messageType == TutorialElement.MessageType.Speech)
+            if (tutorialElement.messageType == TutorialElement.MessageType.Message)
             {
                 var messagePosition = new Vector2(tutorialElement.PositionX, tutorialElement.PositionY);
                 // TextRef, when set, wins over the inline text.

@@ -1,7 +1,7 @@
 namespace Unicorn
 {
     using System.Collections.Generic;
-    using Unicorn.CMS;
+    using CMS;
     using Rennelor;
     using Rennelor.Tools.Extensions;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Rennelor.Tools.Extensions;
-using Unicorn.CMS;
+using CMS;
 
 namespace Unicorn
 {

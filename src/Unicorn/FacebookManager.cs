@@ -7,10 +7,8 @@ using System.Globalization;
 using Facebook.Unity;
 using System.Linq;
 using Localisation;
-using P31;
 using Unicorn;
 using Unicorn.Gateway.Api.Dto;
-using Unicorn.Data;
 using Rennelor.Tools;
 
 namespace Unicorn
@@ -798,7 +796,7 @@ namespace Unicorn
 
 					friendsParsed++;
 
-					if(response.StatusCode != EnergyRequestResponseStatusCode.Success)
+					if(response.StatusCode != EnergyRequestResponseStatusCode.Succeeded)
 					{
 						friendsError++;
 					}

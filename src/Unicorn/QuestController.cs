@@ -133,7 +133,7 @@ public class QuestController
         bool isTimeManagement = false;
         // Bonus scenes in time mode lack multiplier and per-item timing rules, so those skill
         // conditions fail for them while FunTimeSlow requires them.
-        if (sceneCompleted.SceneType == Unicorn.Gateway.Api.Dto.SceneType.HiddenObjectSceneBonus) {
+        if (sceneCompleted.SceneType == Unicorn.Gateway.Api.Dto.SceneType.BonusScene) {
             isTimeManagement = MainController.Instance.CMSData.HiddenObjectSceneBonusDefinitionData[sceneCompleted.SceneId].BonusType 
                 == CMS.HiddenObjectSceneBonusDefinition.BonusSceneMode.Time;
         }
@@ -424,7 +424,7 @@ public class QuestController
                 var questState = MainController.Instance.User.GetQuestState(quest);
                 if (questState.HasValue)
                 {
-                    if (questState != Unicorn.Gateway.Api.Dto.BeastQuestState.Raceable || !questState.HasValue)
+                    if (questState != Unicorn.Gateway.Api.Dto.BeastQuestState.Incomplete || !questState.HasValue)
                     {
                         continue; // Already achieved or unachievable, next!
                     }
@@ -559,7 +559,7 @@ public class QuestController
             var questState = MainController.Instance.User.GetQuestState(pair.Value);
             if (questState.HasValue)
             {
-                if(questState != Unicorn.Gateway.Api.Dto.BeastQuestState.Raceable || !questState.HasValue)
+                if(questState != Unicorn.Gateway.Api.Dto.BeastQuestState.Incomplete || !questState.HasValue)
                 {
                     continue; // Already achieved or unachievable, next!
                 }
@@ -589,7 +589,7 @@ public class QuestController
             var questState = MainController.Instance.User.GetQuestState(quest);
             if (questState.HasValue)
             {
-                if (questState != Unicorn.Gateway.Api.Dto.BeastQuestState.Raceable || !questState.HasValue)
+                if (questState != Unicorn.Gateway.Api.Dto.BeastQuestState.Incomplete || !questState.HasValue)
                 {
                     continue; // Already achieved or unachievable, next!
                 }

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rennelor;
-using Rennelor.Tools.Events;
 using Unicorn.Gateway.Api;
 using Unicorn.Gateway.Api.Dto;
 using Unicorn.Gateway.Api.Events;
 using Unicorn.Gateway.Api.EventHandlers;
 using UnityEngine;
 using CMS;
-using Datalogix;
 using com.adjust.sdk;
 
 namespace Unicorn
@@ -172,28 +170,28 @@ namespace Unicorn
 
         public static void Handle(UserProfileAggregateSnapshot snapshot, BeastQuestConditionMet evnt)
         {
-            ValidateBeastQuest(snapshot, evnt.CaseId, evnt.QuestId, BeastQuestState.Active);
+            ValidateBeastQuest(snapshot, evnt.CaseId, evnt.QuestId, BeastQuestState.Incomplete);
 
             UserProfileAggregateEventHandlers.Handle(snapshot, evnt);
         }
 
         public static void Handle(UserProfileAggregateSnapshot snapshot, BeastQuestReset evnt)
         {
-            ValidateBeastQuest(snapshot, evnt.CaseId, evnt.QuestId, BeastQuestState.Active);
+            ValidateBeastQuest(snapshot, evnt.CaseId, evnt.QuestId, BeastQuestState.Incomplete);
 
             UserProfileAggregateEventHandlers.Handle(snapshot, evnt);
         }
 
         public static void Handle(UserProfileAggregateSnapshot snapshot, BeastQuestCompleted evnt)
         {
-            ValidateBeastQuest(snapshot, evnt.CaseId, evnt.QuestId, BeastQuestState.Active);
+            ValidateBeastQuest(snapshot, evnt.CaseId, evnt.QuestId, BeastQuestState.Incomplete);
 
             UserProfileAggregateEventHandlers.Handle(snapshot, evnt);
         }
 
         public static void Handle(UserProfileAggregateSnapshot snapshot, BeastQuestRewardAccepted evnt)
         {
-            ValidateBeastQuest(snapshot, evnt.CaseId, evnt.QuestId, BeastQuestState.Completed);
+            ValidateBeastQuest(snapshot, evnt.CaseId, evnt.QuestId, BeastQuestState.Complete);
 
             UserProfileAggregateEventHandlers.Handle(snapshot, evnt);
         }

@@ -31,7 +31,7 @@ namespace Unicorn
         /// Counts completed cases from the start of the configured sequence; stops at the first
         /// incomplete or missing case.
         /// </summary>
-        public static int CalculateCaseProgression(UserProfileAggregateSnapshot snapshot)
+        public static int CalculateCaseProgression(this UserProfileAggregateSnapshot snapshot)
         {
             int cnt = 0;
             CaseSettings cs = MainController.Instance.CMSData.CaseSettings;

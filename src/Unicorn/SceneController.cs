@@ -3,7 +3,6 @@ using System.Collections;
 using CMS;
 using Unicorn;
 using Rennelor;
-using ActionRoutines;
 using Localisation;
 using Rennelor.Tools.Net;
 using SceneNames = Unicorn.SceneManager.SceneName;

@@ -1,28 +1,13 @@
 using UnityEngine;
 using Unicorn.Gateway.Api.Dto;
-using Unicorn.Shared.Domain;
 using Unicorn.Gateway.Api.Events;
-using Unicorn.Content.Game;
 using Rennelor;
-using Unicorn.Model;
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
-using Unicorn.Shared;
-using Unicorn.Shared.Extensions;
-using Unicorn.DebugTools;
-using Unicorn.Content.Scene;
 using Unicorn.Scenes.HiddenObject;
 using Unicorn.Gateway.Api;
-using Unicorn.Content.Main;
-using Unicorn.Content.Game.Effects;
-using Unicorn.Content;
-using Unicorn.Content.Serialize;
-using Content;
-using Unicorn.Core.Services;
-using Unicorn.Content.Ads;
-using Unicorn.Content.Crafting;
 
 namespace Unicorn
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CMS;
+using CaseElement = CMS.CaseElement;
 using UnityEngine;
 using Newtonsoft.Json;
 using Rennelor;
@@ -380,7 +381,7 @@ namespace Unicorn
             // Read before the reward is added, so it is the star count from before this run. The
             // time limit below is looked up by this count.
             int initialStars = GetStarsEarned(caseDef.Id, sceneId);
-            sceneCompletedEvent.StarProgressBalance = this.GetStarProgress(caseDef.Id, sceneid: sceneId);
+            sceneCompletedEvent.StarProgressBalance = this.GetStarProgress(caseDef.Id, sceneId: sceneId);
 
             
             var cms = MainController.Instance.CMSData;
@@ -690,7 +691,7 @@ namespace Unicorn
                 SendPotionIngredientSpentEvent(potion.Ingredients[i].Id, 1, "brew");
             }
 
-            MainController.Instance.User.SendPotionAddedEvent(potion.Id, 1, "brew");
+            MainController.Instance.User.SendPotionAddedEvent(potion.Id, 1, "brew", false);
 
             AddEvent(brewPotionEvent);
         }
@@ -762,7 +763,7 @@ namespace Unicorn
 
                 switch (upgrade.TypeSettings.Type)
                 {
-                    case UpgradeDefinition.Types.Skill:
+                    case UpgradeDefinition.Types.skill:
                         swrveEventData.Add("upgrade_type", "skill");
                         break;
                     case UpgradeDefinition.Types.potion_recipe:
@@ -781,9 +782,9 @@ namespace Unicorn
 
             // The balance after the purchase is worked out from the current balance before the
             // event is added. The snapshot has not been updated yet at this point.
-            SendSwrveSoftCurrencyEvent(user.GetSoftCurrency(), user.GetSoftCurrency() - upgradePurchasedEvent.SoftCurrencyCost, "upgrade_purchase", false);
+            SendSwrveSoftCurrencyEvent(user.GetSoftCurrency(), user.GetSoftCurrency() - upgradePurchasedEvent.SoftCurrencyCost, "upgrade_purchase", false, null);
 
-            MainController.Instance.User.SoftCurrencyChanged(user.GetSoftCurrency(), user.GetSoftCurrency() - upgradePurchasedEvent.SoftCurrencyCost);
+            MainController.Instance.User.SoftCurrencyChanged(user.GetSoftCurrency(), user.GetSoftCurrency() - upgradePurchasedEvent.SoftCurrencyCost, null, false);
 
             AddEvent(upgradePurchasedEvent);
         }

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using Facebook.Unity;
 using Rennelor;
 using Rennelor.Tools.Net;
-using Rennelor.Utils;
 using Newtonsoft.Json;
-using Unicorn.DataServices.Client;
 using Unicorn.Gateway.Api;
 using Unicorn.Gateway.Api.Commands;
 using Unicorn.Gateway.Api.Dto;
@@ -93,7 +91,7 @@ namespace Unicorn
                 {
                     eventPayload.Add("avatar_first_name", identity.FirstNameId);
                     eventPayload.Add("avatar_second_name", identity.SecondNameId);
-                    if (IdentityType.IDENTITY_TYPE_MALE == identity.IdentityType)
+                    if (IdentityType.Wizard == identity.IdentityType)
                     {
                         eventPayload.Add("avatar_gender", "male");
                     }
@@ -173,7 +171,7 @@ namespace Unicorn
                 // event is still added with EnergyReward 0.
                 if(energyAward != 0)
 				{
-					user.SendSwrveEnergyEvent(user.CurrentEnergy, (user.CurrentEnergy + energyAward), "level_up");
+					user.SendSwrveEnergyEvent(user.CurrentEnergy, (user.CurrentEnergy + energyAward), "level_up", false, false, null);
 				}
 			}
 			
@@ -326,7 +324,7 @@ namespace Unicorn
                         CMS.MailboxTemplate messageTemplate = message.GetTemplate();
                         // The template is read from message before the null check on message, so
                         // that check cannot guard the GetTemplate call.
-                        if (MailboxMessageType.USER_TO_USER_GIFT == messageTemplate.Type && null != message && null != message.Gift && GiftType.GIFT_TYPE_ENERGY == message.Gift.Type)
+                        if (MailboxMessageType.Gift == messageTemplate.Type && null != message && null != message.Gift && GiftType.Energy == message.Gift.Type)
                         {
                             Dictionary<string, string> eventPayload = new Dictionary<string, string>();
                             
@@ -354,18 +352,18 @@ namespace Unicorn
             CMS.MailboxTemplate mailboxTemplate = message.GetTemplate();
             switch (mailboxTemplate.Type)
             {
-                case (MailboxMessageType.USER_TO_USER_GIFT):
-                case (MailboxMessageType.ADMIN_MESSAGE):
-                case (MailboxMessageType.BROADCAST_TO_ALL):
-                case (MailboxMessageType.HARD_CURRENCY_BONUS):
-                case (MailboxMessageType.DIRECT_MESSAGE):
+                case (MailboxMessageType.Gift):
+                case (MailboxMessageType.Reward):
+                case (MailboxMessageType.Community):
+                case (MailboxMessageType.DailyBonus):
+                case (MailboxMessageType.MonthlyBonus):
                     {
                         // A message with no gift is consumed with a reward of 0.
                         float reward = 0f;
                         if(null != message.Gift)
                         {
                             reward = message.Gift.Quantity;
-                            if(message.Gift.Type == GiftType.GIFT_TYPE_ENERGY)
+                            if(message.Gift.Type == GiftType.Energy)
                             {
                                 // Energy gifts are clamped to the hard cap; the float quantity is
                                 // truncated to int first, so 7.9 is treated as 7 before clamping.
@@ -378,30 +376,30 @@ namespace Unicorn
                         // "daily_bonus" label.
                         switch (mailboxTemplate.Type)
                         {
-                            case (MailboxMessageType.USER_TO_USER_GIFT):
+                            case (MailboxMessageType.Gift):
                                 {
                                     MainController.Instance.User.SetAnalyticsString("LastMailboxDescription", "gift_received");
                                 }
                                 break;
-                            case (MailboxMessageType.ADMIN_MESSAGE):
+                            case (MailboxMessageType.Reward):
                                 {
                                     MainController.Instance.User.SetAnalyticsString("LastMailboxDescription", "admin_gift");
                                 }
                                 break;
-                            case (MailboxMessageType.BROADCAST_TO_ALL):
+                            case (MailboxMessageType.Community):
                                 {
                                     MainController.Instance.User.SetAnalyticsString("LastMailboxDescription", "broadcast_message");
                                 }
                                 break;
-                            case (MailboxMessageType.HARD_CURRENCY_BONUS):
-                            case (MailboxMessageType.DIRECT_MESSAGE):
+                            case (MailboxMessageType.DailyBonus):
+                            case (MailboxMessageType.MonthlyBonus):
                                 {
                                     MainController.Instance.User.SetAnalyticsString("LastMailboxDescription", "daily_bonus");
                                 }
                                 break;
                         }
                         
-                        if (MailboxMessageType.HARD_CURRENCY_BONUS == mailboxTemplate.Type || MailboxMessageType.DIRECT_MESSAGE == mailboxTemplate.Type)
+                        if (MailboxMessageType.DailyBonus == mailboxTemplate.Type || MailboxMessageType.MonthlyBonus == mailboxTemplate.Type)
                         {
                             Dictionary<string, string> eventPayload;
                             eventPayload = new Dictionary<string, string>();
@@ -434,7 +432,7 @@ namespace Unicorn
                     break;
                 // An energy request is answered by gifting the configured amount back to the
                 // sender; the message is consumed only once that gift succeeds.
-                case (MailboxMessageType.ENERGY_REQUESTED):
+                case (MailboxMessageType.Request):
                     {
                         MainController.Instance.User.GiftEnergyToFriendRequest(message.SenderUserId, 
                             MainController.Instance.CMSData.EnergySettings.EnergyGiftedToFriend, 

@@ -7,17 +7,11 @@ using CMS;
 
 using ICSharpCode.SharpZipLib.Zip;
 using Rennelor;
-using P31.DataObjects;
-using P31.Api.Exception;
-using prime31;
 
-using Unicorn.DtoHelpers;
-using Unicorn.Events;
 using Unicorn.Gateway.Api.Dto;
 using Unicorn.Gateway.Api.Events;
 using Unicorn.Scenes;
 using Unicorn.Scenes.HiddenObject;
-using Unicorn.Scenes.StoneAlter;
 
 using UnityEngine;
 
@@ -77,12 +71,6 @@ namespace Unicorn
 	    private DomainEvent _syncHead;
 
         private SynchronisationRequest _syncInProgress;
-        private struct SynchronisationRequest
-        {
-            public int                         FromIndex;
-            public int                         ToIndex;
-            public IList<DomainEvent>    Head;
-        }
 
         /// <summary>
         /// When the sync succeeds, we will have local sync version of gateway version
@@ -93,8 +81,6 @@ namespace Unicorn
         private Queue<SynchronisationRequest> _syncQueue = new Queue<SynchronisationRequest>();
 
         private List<Scenes.HiddenObject.BonusItem> bonusItemsReceived = new List<Scenes.HiddenObject.BonusItem>();
-
-		public delegate void ValueChangedAction(int delta, int total);
 
 		public event User.ValueChangedAction OnEnergyChange;
 		public event Action<string, int> OnStarTotalChange;

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CMS;
+using CaseElement = CMS.CaseElement;
 using Rennelor;
-using P31Foundation;
 using Unicorn.Gateway.Api.Dto;
 using Unicorn.Gateway.Api.EventHandlers;
 using Unicorn.Gateway.Api.Events;
@@ -254,9 +254,9 @@ namespace Unicorn
 
         public void EnergyChanged(int oldValue, int newValue, string swrveDescription)
         {
-            if (afv != null)
+            if (OnEnergyChange != null)
             {
-                afv.Invoke(oldValue, newValue);
+                OnEnergyChange.Invoke(oldValue, newValue);
             }
 
             // Listeners are told of every call, but analytics is sent only when the value actually
@@ -279,9 +279,9 @@ namespace Unicorn
 
         public void StarTotalChanged(string caseId, int total)
         {
-            if (afw != null)
+            if (OnStarTotalChange != null)
             {
-                afw.Invoke(caseId, total);
+                OnStarTotalChange.Invoke(caseId, total);
             }
 
             if (SwrveComponent.Instance.SDK != null)
@@ -297,17 +297,17 @@ namespace Unicorn
 
         public void LevelProgressChanged(float oldValue, float newValue)
         {
-            if (afx != null)
+            if (OnLevelProgressChange != null)
             {
-                afx.Invoke(oldValue, newValue);
+                OnLevelProgressChange.Invoke(oldValue, newValue);
             }
         }
 
         public void SoftCurrencyChanged(int oldValue, int newValue, string swrveDescription, bool isRealMoneyPurchase)
         {
-            if (afy != null)
+            if (OnSoftCurrencyChange != null)
             {
-                afy.Invoke(oldValue, newValue);
+                OnSoftCurrencyChange.Invoke(oldValue, newValue);
             }
 
             var deltaCurrency = newValue - oldValue;
@@ -322,9 +322,9 @@ namespace Unicorn
 
         public void HardCurrencyChanged(int oldValue, int newValue, string swrveDescription, bool isRealMoneyPurchase)
         {
-            if (afz != null)
+            if (OnHardCurrencyChange != null)
             {
-                afz.Invoke(oldValue, newValue);
+                OnHardCurrencyChange.Invoke(oldValue, newValue);
             }
 
             var deltaCurrency = newValue - oldValue;
@@ -469,9 +469,9 @@ namespace Unicorn
             _persistentSnapshot.Stream.Version++;
             _persistentSnapshot.Stream.Timestamp = domainEvent.Timestamp;
 
-            if (aga != null)
+            if (OnDomainEventProcessed != null)
             {
-                aga(domainEvent);
+                OnDomainEventProcessed(domainEvent);
             }
 
             var domainEventType = domainEvent.GetType();

@@ -1,5 +1,5 @@
 using System;
-using Galsatix.Animation;
+using Unicorn.Animation;
 using Rennelor;
 using CMS;
 using Localisation;

@@ -354,7 +354,7 @@ namespace Rennelor.Tools
 				
 				// if it's a property, set that
 				else if (field is PropertyInfo) {
-					(field as PropertyInfo).SetValue(def, val, null);
+					field.DeclaringType.GetProperty(field.Name).SetValue(def, val, null);
 				} else {
 					throw new NotSupportedException("Unsupported MemberInfo Type");
 				}

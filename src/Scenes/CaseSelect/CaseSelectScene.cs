@@ -12,6 +12,7 @@ using Tutorial;
 using Localisation;
 using Unicorn.Gateway.Api.Dto;
 using Unicorn.UI;
+using Galsatix.UI;
 
 namespace Scenes.CaseSelect
 {
@@ -132,7 +133,7 @@ namespace Scenes.CaseSelect
                 // -7.5. Only the daily reward popup at -16.25 is closer to the camera.
                 _levelUpPopupGO.transform.SetPositionZ(kLevelUpPopup);
                 var levelUpPopup = _levelUpPopupGO.GetComponent<LevelUpPopupUi>();
-                levelUpPopup.Init();
+                levelUpPopup.Init(null);
                 MainController.Instance.User.LevelUserUp();
                 MainController.Instance.GetUserStatUI().ForceUpdateEnergy();
             }
@@ -163,7 +164,7 @@ namespace Scenes.CaseSelect
             // bar to -14 and ReturnStatsBarToOriginalZDepth puts it back to this value.
             _userStatOriginalZDepth = MainController.Instance.GetUserStatUI().transform.position.z;
 
-            var mapSections = new List<MapSection>(MainController.Instance.CMSData.MapSectionsData.Values);
+            var mapSections = new List<CMS.MapSection>(MainController.Instance.CMSData.MapSectionsData.Values);
             // Sections are ordered by ascending OrderIndex. The subtraction compares correctly
             // while indices stay small; values near int limits would overflow.
             mapSections.Sort((a, b) => a.OrderIndex - b.OrderIndex);
@@ -707,7 +708,7 @@ namespace Scenes.CaseSelect
             while (!CanShowBonusScreen())
                 yield return null;
 
-            MainController.Instance.MonthlyBonusController.CheckIfRequired();
+            MainController.Instance.MonthlyBonusController.CheckIfRequired(MonthlyBonusController.ForceShow.False);
         }
 
         bool CanShowBonusScreen()

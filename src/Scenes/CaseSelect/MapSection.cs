@@ -1,6 +1,5 @@
 using System;
 using Rennelor;
-using UiManager;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

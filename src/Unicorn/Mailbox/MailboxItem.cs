@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Assertions;
 using Unicorn.Gateway.Api.Dto;
 using TMPro;
 using System;
@@ -163,14 +162,14 @@ namespace Unicorn.Mailbox
 			{
 				switch (template.Type)
 				{
-					case MailboxMessageType.AcceptOrDecline:
+					case MailboxMessageType.Gift:
 					case MailboxMessageType.Community:
 						// These types call InitGiftButton without checking Message.Gift, so they
 						// rely on the message carrying a gift.
 						InitGiftButton();
 						break;
 
-					case MailboxMessageType.Send:
+					case MailboxMessageType.Request:
 						InitAcceptButton(Localisation.Localiser.Localise("send"));
 						break;
 
@@ -240,7 +239,7 @@ namespace Unicorn.Mailbox
 
 			switch (gift.Type)
 			{
-				case GiftType.EnergyPack:
+				case GiftType.Energy:
 					id = "energy";
 					break;
 
@@ -252,7 +251,7 @@ namespace Unicorn.Mailbox
 					id = "hardcurrency";
 					break;
 
-				case GiftType.XP:
+				case GiftType.LevelProgress:
 					id = "xp";
 					break;
 

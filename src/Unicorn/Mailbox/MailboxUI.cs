@@ -2,12 +2,10 @@ using UnityEngine;
 using CMS;
 using Localisation;
 using Rennelor;
-using Boomlagoon.JSON;
 using System.Collections;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Rewards;
 using TMPro;
 using Rennelor.Tools.Extensions;
 using Unicorn.Gateway.Api.Dto;
@@ -263,7 +261,7 @@ namespace Unicorn.Mailbox
 
         private void HandleFacebookButton(MailboxMessage message)
         {
-            FacebookManager.Instance.Login(OnFacebookLogin, screenBlockingContext: true);
+            FacebookManager.Instance.Login(OnFacebookLogin, showErrors: true);
         }
 
         private void HandleInviteButton(MailboxMessage message)
@@ -368,8 +366,8 @@ namespace Unicorn.Mailbox
                         popupUI.GetSingleConfirmButton().gameObject.SetActive(false);
 
                         MainController.Instance.User.ConsumeMailboxMessageQueue(energyRequestQueue, 
-                            onMessageComplete: (message) => OnMessageAccepted(message),
-                            onCompleteAll: (status) =>
+                            onConsumed: (message) => OnMessageAccepted(message),
+                            onComplete: (status) =>
                             {
                                 MainController.Instance.PopupController.Game.HidePrompt(() => {
                                     ShowMessageConsumptionCompletedPrompt(status, () => ShowMainScreen());
@@ -418,7 +416,7 @@ namespace Unicorn.Mailbox
                 MailboxItem.Callbacks callbacks = new MailboxItem.Callbacks();
                 callbacks._onView = OnMessageViewed;
                 callbacks._onAccept = HandleFacebookButton;
-                mailboxItem.Init(Localiser.Localise("mailbox_facebook_login"), Localiser.Localise("mailbox_facebook_login_button"), callbacks, hideView: true);
+                mailboxItem.Init(Localiser.Localise("mailbox_facebook_login"), Localiser.Localise("mailbox_facebook_login_button"), callbacks, showFacebookIcon: true);
 
                 _mailboxItems.Add(mailboxItem);
 
@@ -432,7 +430,7 @@ namespace Unicorn.Mailbox
                 MailboxItem mailboxItem = Instantiate(MessageItemPrefab, MailboxItemsHolder, worldPositionStays: true) as MailboxItem;
                 mailboxItem.gameObject.SetActive(true);
                 mailboxItem.transform.localPosition = new Vector3(0f, setter.CurrentY, 0f);
-                mailboxItem.Init(Localiser.Localise("mailbox_facebook_request"), Localiser.Localise("mailbox_facebook_request_button"), callbacks, hideView: true);
+                mailboxItem.Init(Localiser.Localise("mailbox_facebook_request"), Localiser.Localise("mailbox_facebook_request_button"), callbacks, showFacebookIcon: true);
 
                 _mailboxItems.Add(mailboxItem);
 
@@ -630,12 +628,12 @@ namespace Unicorn.Mailbox
                                 usui.ForceUpdateSoftCurrency();
                                 break;
                             }
-                        case GiftType.Experience:
+                        case GiftType.LevelProgress:
                             {
                                 usui.ForceUpdateXp();
                                 break;
                             }
-                        case GiftType.Unknown:
+                        case GiftType.None:
                         case GiftType.Item:
                         case GiftType.Message:
                             {

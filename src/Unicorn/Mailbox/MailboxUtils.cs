@@ -20,7 +20,7 @@ namespace Unicorn.Mailbox
         /// Returns null for a null message or a template id that is missing from the CMS data;
         /// callers treat null as a message that cannot be shown or accepted.
         /// </summary>
-        public static MailboxTemplate GetTemplate(MailboxMessage message)
+        public static MailboxTemplate GetTemplate(this MailboxMessage message)
         {
             if (message == null)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Net;
-using Analytics;
 using CMS;
 using Fabric.Crashlytics;
 using Localisation;

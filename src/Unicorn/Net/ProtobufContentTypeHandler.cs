@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Rennelor.Tools.Net;
-using Unicorn.CompiledProtocol;
+using Unicorn.Gateway.CompiledProtocol;
 
 namespace Unicorn.Net
 {

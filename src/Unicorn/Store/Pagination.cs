@@ -1,6 +1,5 @@
 using Rennelor;
 using Rennelor.Tools.Extensions;
-using k2;
 using Localisation;
 using System.Collections;
 using System.Collections.Generic;

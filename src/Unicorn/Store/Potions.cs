@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Rennelor;
-using k2;
 using Localisation;
 using Rennelor.Tools.Extensions;
 using TMPro;

@@ -124,7 +124,7 @@ namespace Unicorn.Store
       // destroyed with the screen.
       _abstractBackground = MainController.Instance.BackgroundController.CreateInstanceOfAbstractBackground(transform.position.z + 2f);
       _abstractBackground.transform.parent = transform;
-      _abstractBackground.FadeInAbstractBackground();
+      _abstractBackground.FadeInAbstractBackground(0.5f);
 
       _IAPController = MainController.Instance.StoreManager.IAPController;
       _offer = MainController.Instance.CMSData.ShopExternalOfferData[starterPackID];
@@ -378,7 +378,7 @@ namespace Unicorn.Store
           Close();
         };
         prompt.OnConfirm += closeAction;
-        MainController.Instance.PopupController.Game.ShowPrompt(prompt, screenBlocker: true);
+        MainController.Instance.PopupController.Game.ShowPrompt(prompt, modal: true);
 
         // Back closes the popup and screen, then restores the previous back handler.
         var curBack = MainController.Instance.AndroidBackButton.GetCurrentAndroidBackButton();

@@ -2,7 +2,6 @@ using UnityEngine;
 using Rennelor;
 using Rennelor.Tools.Extensions;
 using TMPro;
-using UnityEngine.UI;
 
 namespace Unicorn.Store
 {

@@ -232,7 +232,7 @@ namespace Unicorn.Store
 		
 		public void ShowErrorPrompt(string header, string errorMessage, string confirmLabel, Action onConfirm) 
 		{
-			MainController.Instance.PopupController.Error.ShowPrompt(header, errorMessage, confirmLabel, onConfirm, forceAction:onConfirm);
+			MainController.Instance.PopupController.Error.ShowPrompt(header, errorMessage, confirmLabel, onConfirm, onBackButton:onConfirm);
 		}
 
 		public void OpenSkillsPopup(string buttonId, Action<SkillTreeUI> onOpen, Action onClose) 
@@ -247,12 +247,12 @@ namespace Unicorn.Store
 			CMS.UpgradeTier[] skillTree = MainController.Instance.CMSData.SkillTreeData["skill_tree"].SkillTreeArray;
 
 			_skillsPopup.Init(skillTree, TrainingManager.OnUpgradeSelected,
-				() => TrainingManager.OnUpgradePurchaseSelected(_skillsPopup),
+				() => TrainingManager.OnUpgradePurchaseSelected(_skillsPopup, false),
 				() => {
 					HideSkillTree();
 					onClose();
 				}, 
-				onClosedOverrideCallback: () => {
+				updateUpgradesNotification: () => {
 						// Only on the case select scene are upgrade notifications cleared and the
 						// current unlockable count stored as the new baseline.
 						if (SceneManager.DetermineCurrentScene() == SceneManager.SceneName.CaseSelect)

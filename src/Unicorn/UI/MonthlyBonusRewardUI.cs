@@ -1,10 +1,10 @@
 using Rennelor.Tools.Extensions;
 using UnityEngine;
 using System.Collections;
-using UnityEngine.UI;
 
 using CMS;
 using Unicorn.Animation;
+using Galsatix.UI;
 
 using MailboxMessageType = Unicorn.Gateway.Api.Dto.MailboxMessageType;
 using GiftType = Unicorn.Gateway.Api.Dto.GiftType;
@@ -526,7 +526,7 @@ namespace Unicorn.UI
 									SetPotionSprite(potion.SpriteID);
 									break;
 									
-								case GiftType.Experience:
+								case GiftType.LevelProgress:
 									_rewardType = MonthlyBonusItemAction.Type.Experience;
 									
 									_name = Localisation.Localiser.Localise("reward_name_xp");
@@ -591,7 +591,7 @@ namespace Unicorn.UI
 				{
 					switch (result)
 					{
-					case User.MessageConsumptionStatus.Success:
+					case User.MessageConsumptionStatus.Ok:
 						if (onComplete != null)
 						{
 							onComplete();

@@ -1,6 +1,8 @@
 using Rennelor;
 using System;
+using System.Collections;
 using Unicorn.Animation;
+using Galsatix.UI;
 using UnityEngine;
 
 namespace Unicorn.UI

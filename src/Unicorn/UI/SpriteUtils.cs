@@ -13,7 +13,7 @@ namespace Unicorn.UI
 		/// then the size of the sprite in s, t coordinates;
 		/// </summary>
 		/// <param name="potionSpriteDef">Potion sprite def.</param>
-		public static Vector4 CalculateSpriteRegion( tk2dSpriteDefinition potionSpriteDef )
+		public static Vector4 CalculateSpriteRegion( this tk2dSpriteDefinition potionSpriteDef )
 		{
 			float minS = float.MaxValue;
 			float maxS = float.MinValue;

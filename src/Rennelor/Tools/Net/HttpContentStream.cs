@@ -1,8 +1,7 @@
-using P31.RestKit.ContentsTypeHandlers;
 using System;
 using System.Collections.Generic;
 using System.Net;
-using Unity.IO.Compression;
+using System.IO.Compression;
 
 namespace Rennelor.Tools.Net
 {

@@ -85,9 +85,9 @@ namespace Unicorn.Scenes.CaseHub
 			ProgressBar.Value = (float)questProgress * 1f / (float)countRequired;
 			Unicorn.Gateway.Api.Dto.BeastQuestState? questState = MonoBehaviourSingleton<MainController>.Instance.User.GetQuestState(quest);
 			// A quest with no stored state counts as unfulfilled.
-			UIIncomplete.SetActive(questState == Unicorn.Gateway.Api.Dto.BeastQuestState.Unfulfilled || !questState.HasValue);
-			UICollect.SetActive(questState.HasValue && questState == Unicorn.Gateway.Api.Dto.BeastQuestState.Uncollected);
-			UIComplete.SetActive(questState.HasValue && questState == Unicorn.Gateway.Api.Dto.BeastQuestState.Completed);
+			UIIncomplete.SetActive(questState == Unicorn.Gateway.Api.Dto.BeastQuestState.Incomplete || !questState.HasValue);
+			UICollect.SetActive(questState.HasValue && questState == Unicorn.Gateway.Api.Dto.BeastQuestState.Complete);
+			UIComplete.SetActive(questState.HasValue && questState == Unicorn.Gateway.Api.Dto.BeastQuestState.CompleteAndRewarded);
 			_onQuestCompleted = onQuestCompleted;
 			_onQuestGo = onQuestGo;
 			CheckIsFulfillable();

@@ -9,13 +9,13 @@ using UnityEngine;
 
 using Localisation;
 using Rennelor;
-using Rennelor.Sound;
 using Rennelor.Tools.Extensions;
 using Popups;
 using CMS;
 using Unicorn.Store;
 using Tutorial;
 using Debug = UnityEngine.Debug;
+using CaseElement = CMS.CaseElement;
 
 namespace Unicorn.Scenes.CaseHub
 {
@@ -714,12 +714,11 @@ namespace Unicorn.Scenes.CaseHub
                         null,
                         null,
                         null,
-                        isIconOnly: true,
+                        modal: true,
                         spriteCollection: _identifiersSpriteCollection,
-                        defaultSpriteName: identifier.SpriteId,
-						title: identifier.Name,
-                        spriteScaling: 0.8f,
-                        prefabPath: "UI/GenericPopup/UI_1920x1080"
+                        spriteId: identifier.SpriteId,
+						imageTitle: identifier.Name,
+                        popupAddress: "UI/GenericPopup/UI_1920x1080"
                     );
                     promptDataList.Add(prompt);
                 }
@@ -740,7 +739,7 @@ namespace Unicorn.Scenes.CaseHub
 
                     string defaultSpriteName = entry.Definition.ThumbnailSpriteId;     //better to use thumbnail, don't care if missing bonus
 
-                    Popups.PromptData prompt = new PromptData(Localiser.Localise("new_location_unlocked"), null, Localiser.Localise("add_to_case_files"), null, null, null, null, isIconOnly: true, spriteCollection: _thumbnailSpriteCollection, defaultSpriteName: defaultSpriteName, spriteScaling: 0.8f, prefabPath: "UI/GenericPopup/UI_1920x1080");
+                    Popups.PromptData prompt = new PromptData(Localiser.Localise("new_location_unlocked"), null, Localiser.Localise("add_to_case_files"), null, null, null, null, modal: true, spriteCollection: _thumbnailSpriteCollection, spriteId: defaultSpriteName, popupAddress: "UI/GenericPopup/UI_1920x1080");
                     promptDataList.Add(prompt);
 					newSceneCount++;
                 }
@@ -761,7 +760,7 @@ namespace Unicorn.Scenes.CaseHub
                         defaultSpriteName = entry.BonusScene.BonusSceneDefinition.SceneDefinition.ThumbnailSpriteId;
                     }
 
-                    Popups.PromptData prompt = new PromptData(Localiser.Localise("new_bonus_scene"), null, Localiser.Localise("add_to_case_files"), null, null, null, null, isIconOnly: true, spriteCollection: _thumbnailSpriteCollection, defaultSpriteName: defaultSpriteName, spriteScaling: 0.8f, prefabPath: "UI/GenericPopup/UI_1920x1080");
+                    Popups.PromptData prompt = new PromptData(Localiser.Localise("new_bonus_scene"), null, Localiser.Localise("add_to_case_files"), null, null, null, null, modal: true, spriteCollection: _thumbnailSpriteCollection, spriteId: defaultSpriteName, popupAddress: "UI/GenericPopup/UI_1920x1080");
                     promptDataList.Add(prompt);
 					newSceneCount++;
                 }
@@ -1354,7 +1353,7 @@ namespace Unicorn.Scenes.CaseHub
             var upgrades = MainController.Instance.CMSData.SkillTreeData["skill_tree"].SkillTreeArray;
             _trainingUIScript.Init(upgrades, 
                 TrainingManager.OnUpgradeSelected,
-                () => { TrainingManager.OnUpgradePurchaseSelected(_trainingUIScript); },
+                () => { TrainingManager.OnUpgradePurchaseSelected(_trainingUIScript, false); },
                 CloseSkillTree, true);
         }
 

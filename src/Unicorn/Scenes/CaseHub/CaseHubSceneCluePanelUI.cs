@@ -4,7 +4,6 @@ using Localisation;
 using Rennelor;
 using Rennelor.Tools.Extensions;
 using TMPro;
-using Unicorn.Helpers;
 using UnityEngine;
 
 namespace Unicorn.Scenes.CaseHub

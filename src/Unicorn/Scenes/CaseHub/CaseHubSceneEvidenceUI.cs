@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Rennelor;
 using Rennelor.Tools.Extensions;
 using TMPro;
-using Unicorn.Helpers;
 using UnityEngine;
 
 namespace Unicorn.Scenes.CaseHub
@@ -79,7 +78,7 @@ namespace Unicorn.Scenes.CaseHub
                         }
                     }
 
-                    if (completedTasks[t].CaseAction.ActionType == CMS.CaseAction.SceneType.Consultation) 
+                    if (completedTasks[t].CaseAction.ActionType == CMS.CaseAction.SceneType.Dialogue) 
                     {
                         // add identifiers to the list
                         CMS.Identifier[] identifiers = CMS.DialogueDataUtils.GetIdentifiersFromDialogue(completedTasks[t].CaseAction.DialogueData);
@@ -163,7 +162,7 @@ namespace Unicorn.Scenes.CaseHub
                         }
                     }
 
-                    if (completedTasks[t].CaseAction.ClueToResolve != null && completedTasks[t].CaseAction.ActionType == CMS.CaseAction.SceneType.Consultation)
+                    if (completedTasks[t].CaseAction.ClueToResolve != null && completedTasks[t].CaseAction.ActionType == CMS.CaseAction.SceneType.Dialogue)
                     {
                         CMS.Clue clueToResolve = completedTasks[t].CaseAction.ClueToResolve;
                         if (_obtainedClues.ContainsKey(clueToResolve))

@@ -1,7 +1,5 @@
 using Localisation;
 using Rennelor;
-using Rennelor.Popups;
-using Rennelor.Tools.AssetManagement;
 using Rennelor.Tools.Extensions;
 using System;
 using System.Collections;
@@ -10,7 +8,6 @@ using Tutorial;
 using TMPro;
 using Unicorn.UI;
 using UnityEngine;
-using Rennelor.Networking;
 
 namespace Unicorn.Scenes.CaseHub
 {
@@ -512,7 +509,7 @@ namespace Unicorn.Scenes.CaseHub
 				_questPanels.Add(Instantiate(QuestPanel as GameObject).GetComponent<CaseHubQuestUI>());
 				_questPanels[questCounter].transform.parent = QuestHolder;
 				_questPanels[questCounter].transform.position = posVec;
-				_questPanels[questCounter].Init(questKvp.Key, OnQuestCompleted, OnQuestGo);
+				_questPanels[questCounter].Init(questKvp.Value, OnQuestCompleted, OnQuestGo);
 
 
 
@@ -638,7 +635,7 @@ namespace Unicorn.Scenes.CaseHub
 					Localiser.Localise("beast_quests_bronze_completed"),
 				    Localiser.Localise("beast_quests_completed_bronze", 
 				    					MainController.Instance.HappyHourController.GetEnergyCostForCase(_caseDef).ToString()),
-				    imagePath:"UI/GenericPopup/UI_1920x1080"
+				    popupPrefab:"UI/GenericPopup/UI_1920x1080"
 					);
 			}
 
@@ -667,7 +664,7 @@ namespace Unicorn.Scenes.CaseHub
 					Localiser.Localise("beast_quests_silver_completed"),
 				    Localiser.Localise("beast_quests_completed_silver", 
 				    					MainController.Instance.HappyHourController.GetEnergyCostForCase(_caseDef).ToString()),
-				    imagePath:"UI/GenericPopup/UI_1920x1080"
+				    popupPrefab:"UI/GenericPopup/UI_1920x1080"
 					);
 			}
 
@@ -683,7 +680,7 @@ namespace Unicorn.Scenes.CaseHub
 					Localiser.Localise("beast_quests_all_completed"),
 				    Localiser.Localise("beast_quests_completed_gold", 
 				    					MainController.Instance.HappyHourController.GetEnergyCostForCase(_caseDef).ToString()),
-				    imagePath:"UI/GenericPopup/UI_1920x1080"
+				    popupPrefab:"UI/GenericPopup/UI_1920x1080"
 					);
 			}
 

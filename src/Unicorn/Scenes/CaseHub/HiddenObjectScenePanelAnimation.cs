@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using TMPro;
 using Unicorn.UI;
-using MarketingPlatform;
 
 namespace Unicorn.Scenes.CaseHub
 {

@@ -1,8 +1,6 @@
 using System;
 using CMS;
-using FacebookPlatform.PluginWrapper;
 using Rennelor;
-using MarketingPlatform;
 using TMPro;
 using UnityEngine;
 

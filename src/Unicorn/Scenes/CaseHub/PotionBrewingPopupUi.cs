@@ -1,14 +1,11 @@
 namespace Unicorn.Scenes.CaseHub
 {
     using CMS;
-    using Core;
     using Localisation;
-    using ModalBing.CaseModule;
     using Rennelor;
     using Store;
     using Rennelor.Tools.Extensions;
     using UnityEngine;
-    using UnityEngine.Scaling;     
     using System;
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.Collections;
 using UnityEngine;
 using Unicorn.UI;
 using Localisation;
-using tk2dUI;
 using Rennelor.Tools.Extensions;
 
 namespace Unicorn.Scenes.CaseHub

@@ -1,9 +1,7 @@
 using System;
 using Rennelor;
 using UnityEngine;
-using tk2dUI;
 using CMS;
-using CMS.Stats;
 
 namespace Unicorn.Scenes.CaseHub
 {

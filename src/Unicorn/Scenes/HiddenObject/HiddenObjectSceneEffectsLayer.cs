@@ -1,12 +1,7 @@
 using System;
-using Rennelor.Audio;
 using Rennelor.Tools.Extensions;
-using Rennelor.Utils;
 using Newtonsoft.Json;
-using Unicorn.Audio;
-using Unicorn.Effect;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Unicorn.Scenes.HiddenObject
 {

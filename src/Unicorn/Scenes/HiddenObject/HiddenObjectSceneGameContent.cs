@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Rennelor.Tools.Extensions;
-using Rennelor.Utils;
 using Newtonsoft.Json;
-using Unicorn.Effect;
 using UnityEngine;
 
 namespace Unicorn.Scenes.HiddenObject

@@ -1,8 +1,7 @@
 using System.Collections;
 using Rennelor;
 using Rennelor.Tools.Extensions;
-using Unicorn.Tutorial;
-using Unicorn.Utils;
+using Tutorial;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

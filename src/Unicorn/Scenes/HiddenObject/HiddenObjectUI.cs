@@ -141,7 +141,7 @@ namespace Unicorn.Scenes.HiddenObject
 			{
 				// Every allowed potion id must have both an icon and a VFX object whose GameObject
 				// name equals the potion Id. Otherwise Awake throws and the HUD fails to build.
-				var potion = Rennelor.MonoBehaviourSingleton<Unicorn.MainController>.Instance.CMSData.PotionData[CMS.Potion.kAllowedPotionIds[i]];
+				var potion = Rennelor.MonoBehaviourSingleton<MainController>.Instance.CMSData.PotionData[CMS.Potion.kAllowedPotionIds[i]];
 				tk2dBaseSprite sprite = null;
 				PotionVfx vfx = null;
 
@@ -283,7 +283,7 @@ namespace Unicorn.Scenes.HiddenObject
 			PauseButton.OnClick += pauseCallback;
 
 			_itemDisplayMode = itemDisplayMode;
-			if(_itemDisplayMode == HiddenObjectSceneGameOptions.ItemDisplayMode.JustText)
+			if(_itemDisplayMode == HiddenObjectSceneGameOptions.ItemDisplayMode.Image)
 			{
 				Debug.LogError("Item Display mode no longer supported");
 			}
@@ -314,7 +314,7 @@ namespace Unicorn.Scenes.HiddenObject
 			CountdownAnimator.enabled = false;
 
 			// The abstract background created here is faded out partway through the countdown.
-			_abstractBackground = Rennelor.MonoBehaviourSingleton<Unicorn.MainController>.Instance.BackgroundController.CreateInstanceOfAbstractBackground(0f);
+			_abstractBackground = Rennelor.MonoBehaviourSingleton<MainController>.Instance.BackgroundController.CreateInstanceOfAbstractBackground(0f);
 
 			_multiplierAnimParticleSystems = PulseAnimator.GetComponentsInChildren<ParticleSystem>(true);
 			_multiplierHighlightShrinkScale = new Vector3(0f, 0.1f, 1f);
@@ -697,7 +697,7 @@ namespace Unicorn.Scenes.HiddenObject
 		{
 			// The back button is unblocked during the countdown and blocked again after onComplete
 			// runs.
-			Rennelor.MonoBehaviourSingleton<Unicorn.MainController>.Instance.AndroidBackButton.SetBackButtonBlocked(false);
+			Rennelor.MonoBehaviourSingleton<MainController>.Instance.AndroidBackButton.SetBackButtonBlocked(false);
 			StartCoroutine(WaitForCountdownAnimation(onComplete));
 		}
 
@@ -720,7 +720,7 @@ namespace Unicorn.Scenes.HiddenObject
 			if(onComplete != null)
 				onComplete();
 
-			Rennelor.MonoBehaviourSingleton<Unicorn.MainController>.Instance.AndroidBackButton.SetBackButtonBlocked(true);
+			Rennelor.MonoBehaviourSingleton<MainController>.Instance.AndroidBackButton.SetBackButtonBlocked(true);
 		}
 
 		public void SetObjectiveText(string objective)

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Localisation;
 using Rennelor.Tools.Extensions;
-using Rennelor.Tools.Extensions.Exp;
 using Unicorn.UI;
 using UnityEngine;
 

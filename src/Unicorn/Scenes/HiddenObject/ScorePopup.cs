@@ -5,13 +5,11 @@ using System;
 
 using Unicorn.UI;
 using Unicorn.Net;
-using Unicorn.Audio;
 using Unicorn.Animation;
 using Unicorn.Gateway.Api.Dto;
 using Newtonsoft.Json;
 
 using Rennelor;
-using Bootstrap;
 using CMS;
 using Localisation;
 using Rennelor.Tools.Net;
@@ -19,7 +17,6 @@ using Rennelor.Tools.Extensions;
 
 using TMPro;
 using Unicorn;
-using Unicorn.Analytics;
 
 namespace Unicorn.Scenes.HiddenObject
 {
@@ -151,11 +148,11 @@ namespace Unicorn.Scenes.HiddenObject
 
                 if (sceneDef != null)
                 {
-                    Leaderboard.SetLeaderboards(caseDef, sceneDef);
+                    Leaderboard.SetLeaderboards(caseDef, sceneDef, null);
                 }
                 if (bonusSceneDef != null)
                 {
-                    Leaderboard.SetLeaderboards(caseDef, bonusSceneDef);
+                    Leaderboard.SetLeaderboards(caseDef, bonusSceneDef, null);
                 }
 
                 Leaderboard.SwitchLeaderboard();

@@ -58,7 +58,7 @@ namespace Unicorn.Scenes.HiddenObject
                         null,
                         null,
                         null,
-                        AllowPlayAgain? ScorePopup.ButtonSetup.Default : ScorePopup.ButtonSetup.ExitOnly);
+                        AllowPlayAgain? ScorePopup.ButtonSetup.ContineOrPlayAgain : ScorePopup.ButtonSetup.ContinueOnly, null, null, null);
                     popupObj.SetActive(true);
                 }
             }

@@ -1,0 +1,315 @@
+// Stand-in for the Unity engine's player loop: EngineHost does what the engine does between the
+// game's scripts (life-cycle messages, coroutines, destroys, scene loads, input), driven by the
+// host or a test one simulated frame at a time.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+
+namespace UnityEngine
+{
+    public static class EngineHost
+    {
+        public static float FrameTime = 1f / 30f;
+        public static string ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+        public static string StreamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+        public static string PersistentDataPath = Path.Combine(Path.GetTempPath(), "engine-host", "persistent");
+        public static string TemporaryCachePath = Path.Combine(Path.GetTempPath(), "engine-host", "cache");
+
+        /// <summary>Exceptions thrown by the game's callbacks and coroutines (logged, not rethrown, as the engine does).</summary>
+        public static readonly List<Exception> Exceptions = new List<Exception>();
+
+        public static event Action<Vector2> Tapped;
+        public static event Action<Vector2, Vector2> Dragged;
+
+        internal static readonly List<GameObject> objects = new List<GameObject>();
+        internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        internal static readonly List<KeyValuePair<Object, float>> pendingDestroys = new List<KeyValuePair<Object, float>>();
+        internal static readonly List<(MonoBehaviour mb, string method, float time)> invokes = new List<(MonoBehaviour, string, float)>();
+        internal static readonly List<Task> webTasks = new List<Task>();
+        internal static readonly Queue<Action> inputFrames = new Queue<Action>();
+        internal static bool endOfFrame;
+        static int wireDepth;
+
+        public static void Reset()
+        {
+            foreach (GameObject go in objects.ToArray()) if (go.transform.parent == null) Object.DestroyNow(go);
+            objects.Clear();
+            behaviours.Clear();
+            coroutines.Clear();
+            pendingDestroys.Clear();
+            invokes.Clear();
+            inputFrames.Clear();
+            Exceptions.Clear();
+            Input.Clear();
+            Time.Reset();
+            Resources.Reset();
+            SceneManagement.SceneManager.Reset();
+            PlayerPrefs.Reset();
+        }
+
+        public static void RunFrames(int n) { for (int i = 0; i < n; i++) Step(); }
+
+        public static bool RunUntil(Func<bool> done, int maxFrames = 100000)
+        {
+            for (int i = 0; i < maxFrames; i++)
+            {
+                if (done()) return true;
+                Step();
+            }
+            return done();
+        }
+
+        /// <summary>One frame: clock, input, Start, Update, coroutines, LateUpdate, end of frame, destroys.</summary>
+        public static void Step()
+        {
+            lock (webTasks)
+            {
+                webTasks.RemoveAll(t => t.IsCompleted);
+                if (webTasks.Count > 0) Task.WaitAny(webTasks.ToArray(), (int)(FrameTime * 1000));
+            }
+            Time.Advance(FrameTime);
+            Input.Clear();
+            if (inputFrames.Count > 0) inputFrames.Dequeue()();
+            SceneManagement.SceneManager.ApplyPending();
+
+            foreach (MonoBehaviour mb in behaviours.ToArray())
+                if (!mb.started && Runs(mb))
+                {
+                    mb.started = true;
+                    if (Send(mb, "Start") is IEnumerator e) StartCoroutine(mb, e, "Start");
+                }
+            foreach (MonoBehaviour mb in behaviours.ToArray()) if (mb.started && Runs(mb)) Send(mb, "Update");
+            foreach (var inv in invokes.ToArray())
+                if (Time.time >= inv.time)
+                {
+                    invokes.Remove(inv);
+                    if (inv.mb) Send(inv.mb, inv.method);
+                }
+            RunCoroutines();
+            foreach (MonoBehaviour mb in behaviours.ToArray()) if (mb.started && Runs(mb)) Send(mb, "LateUpdate");
+            endOfFrame = true;
+            RunCoroutines();
+            endOfFrame = false;
+
+            foreach (var d in pendingDestroys.ToArray())
+                if (Time.time >= d.Value)
+                {
+                    pendingDestroys.Remove(d);
+                    Object.DestroyNow(d.Key);
+                }
+            SceneManagement.SceneManager.ApplyPending();
+        }
+
+        static bool Runs(MonoBehaviour mb) { return !mb.destroyed && mb.enabledFlag && mb.go.live; }
+
+        public static void Tap(Vector2 screenPos)
+        {
+            inputFrames.Enqueue(() => Input.Press(screenPos, TouchPhase.Began));
+            inputFrames.Enqueue(() => Input.Release(screenPos));
+            Tapped?.Invoke(screenPos);
+        }
+
+        public static void Drag(Vector2 from, Vector2 to)
+        {
+            inputFrames.Enqueue(() => Input.Press(from, TouchPhase.Began));
+            inputFrames.Enqueue(() => Input.Press(to, TouchPhase.Moved));
+            inputFrames.Enqueue(() => Input.Release(to));
+            Dragged?.Invoke(from, to);
+        }
+
+        /// <summary>Clicks the tk2dUIItem on the active object of that name; false if there is none.</summary>
+        public static bool Click(string objectName)
+        {
+            tk2dUIItem item = objects.Where(go => go.name == objectName && go.activeInHierarchy).Select(go => go.GetComponent<tk2dUIItem>()).FirstOrDefault(i => i != null);
+            if (item == null) return false;
+            item.SimulateClick();
+            return true;
+        }
+
+        // Messages: called by name, private ones and inherited ones included, as the engine does.
+
+        static readonly Dictionary<(Type, string, int), MethodInfo> methods = new Dictionary<(Type, string, int), MethodInfo>();
+
+        internal static object Send(MonoBehaviour mb, string name, params object[] args)
+        {
+            Type type = mb.GetType();
+            if (!methods.TryGetValue((type, name, args.Length), out MethodInfo m))
+            {
+                for (Type t = type; m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                        .FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args.Length);
+                methods[(type, name, args.Length)] = m;
+            }
+            if (m == null) return null;
+            try
+            {
+                return m.Invoke(mb, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                Report(e.InnerException);
+                return null;
+            }
+        }
+
+        internal static void Report(Exception e)
+        {
+            Exceptions.Add(e);
+            Debug.LogException(e);
+        }
+
+        // Coroutines
+
+        internal static Coroutine StartCoroutine(MonoBehaviour mb, IEnumerator routine, string method)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (mb.go == null || !mb.go.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + mb.name + "' is inactive!");
+                return null;
+            }
+            var c = new Coroutine { owner = mb, method = method };
+            c.stack.Add(routine);
+            coroutines.Add(c);
+            Resume(c);
+            return c;
+        }
+
+        internal static void StopCoroutines(MonoBehaviour mb, Func<Coroutine, bool> match)
+        {
+            foreach (Coroutine c in coroutines) if (c.owner == mb && (match == null || match(c))) c.done = true;
+        }
+
+        static void RunCoroutines()
+        {
+            foreach (Coroutine c in coroutines.ToArray()) if (!c.done && Ready(c)) Resume(c);
+            coroutines.RemoveAll(c => c.done);
+        }
+
+        static bool Ready(Coroutine c)
+        {
+            if (c.wait is WaitForEndOfFrame) return endOfFrame && Time.frameCount >= c.endFrame;
+            if (endOfFrame) return false;
+            if (c.wait is Coroutine inner) return inner.done;
+            if (Time.frameCount <= c.yieldFrame) return false;
+            if (c.wait is WaitForSeconds) return Time.time >= c.resumeAt;
+            if (c.wait is AsyncOperation op) return op.isDone;
+            return true;
+        }
+
+        static void Resume(Coroutine c)
+        {
+            while (!c.done)
+            {
+                IEnumerator top = c.stack[c.stack.Count - 1];
+                bool more;
+                try
+                {
+                    more = top.MoveNext();
+                }
+                catch (Exception e)
+                {
+                    c.done = true;
+                    Report(e);
+                    return;
+                }
+                if (c.done) return;
+                if (!more)
+                {
+                    c.stack.RemoveAt(c.stack.Count - 1);
+                    if (c.stack.Count > 0) continue;
+                    c.done = true;
+                    if (!endOfFrame) foreach (Coroutine waiter in coroutines.ToArray()) if (!waiter.done && waiter.wait == c) Resume(waiter);
+                    return;
+                }
+                object y = top.Current;
+                if (y is IEnumerator nested)
+                {
+                    c.stack.Add(nested);
+                    continue;
+                }
+                c.wait = y;
+                c.yieldFrame = Time.frameCount;
+                c.endFrame = endOfFrame ? Time.frameCount + 1 : Time.frameCount;
+                if (y is WaitForSeconds w) c.resumeAt = Time.time + w.seconds;
+                return;
+            }
+        }
+
+        // Serialized fields: blank stand-ins for the references a scene or prefab file would hold.
+
+        internal static void Wire(Component c)
+        {
+            if (!(c is MonoBehaviour) || wireDepth >= 3) return;
+            wireDepth++;
+            try
+            {
+                foreach (FieldInfo f in Object.SerializedFields(c.GetType()))
+                {
+                    object v = f.GetValue(c);
+                    if (v != null && !(v is Object o && !o)) continue;
+                    object blank = Blank(f.FieldType, f.Name, c.transform);
+                    if (blank != null) f.SetValue(c, blank);
+                }
+            }
+            finally
+            {
+                wireDepth--;
+            }
+        }
+
+        static object Blank(Type t, string name, Transform parent)
+        {
+            if (t == typeof(string)) return "";
+            if (t.IsArray) return Array.CreateInstance(t.GetElementType(), 0);
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(t);
+            if (t.IsAbstract || t.IsInterface || t.ContainsGenericParameters) return null;
+            if (t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))
+            {
+                if (typeof(Transform).IsAssignableFrom(t) && t != typeof(Transform)) return null;
+                var go = new GameObject(name, true);
+                go.transform.AttachRaw(parent);
+                go.isAsset = false;
+                Object result = t == typeof(GameObject) ? go : t == typeof(Transform) ? go.transform : (Object)go.AddComponent(t);
+                go.RefreshActive();
+                return result;
+            }
+            if (t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null) return null;
+            if (typeof(Object).IsAssignableFrom(t) || (t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !t.FullName.StartsWith("System.")))
+            {
+                object blank = Activator.CreateInstance(t, true);
+                if (blank is Object u) u.name = name;
+                return blank;
+            }
+            return null;
+        }
+
+        // Types named in the manifest: full name first, then simple name, across loaded assemblies.
+
+        static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
+
+        internal static Type ResolveType(string name)
+        {
+            if (types.TryGetValue(name, out Type found)) return found;
+            try { Assembly.Load("Game"); } catch (Exception) { }
+            Assembly[] asms = AppDomain.CurrentDomain.GetAssemblies();
+            found = asms.Select(a => a.GetType(name)).FirstOrDefault(t => t != null)
+                ?? asms.SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+                    .FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
+            if (found == null) throw new TypeLoadException("Manifest names an unknown component type: " + name);
+            return types[name] = found;
+        }
+
+        internal static GameObject Build(string name, IEnumerable<string> components)
+        {
+            var go = new GameObject(name, true);
+            foreach (string c in components) if (go.GetComponent(ResolveType(c)) == null) go.AddComponent(ResolveType(c));
+            return go;
+        }
+    }
+}

@@ -1,0 +1,81 @@
+// Stand-in for the Unity engine (UnityEngine.GUI, GUILayout, GUIStyle, GUIStyleState, GUISkin, GUILayoutOption, Event, EventType):
+// immediate-mode GUI with no screen: nothing is drawn, no button or toggle is ever pressed, fields keep their text.
+namespace UnityEngine
+{
+    public class GUIStyleState
+    {
+        public Color textColor = Color.black;
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyleState normal = new GUIStyleState();
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { if (other != null) normal.textColor = other.normal.textColor; }
+        public static implicit operator GUIStyle(string styleName) { return new GUIStyle(); }
+    }
+
+    public class GUISkin : Object
+    {
+        public GUIStyle label = new GUIStyle(), button = new GUIStyle(), box = new GUIStyle();
+    }
+
+    public sealed class GUILayoutOption
+    {
+        internal GUILayoutOption() { }
+    }
+
+    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, keyDown = 4 }
+
+    // No input reaches the GUI: the current event is always a layout pass.
+    public class Event
+    {
+        public EventType type = EventType.Layout;
+        public KeyCode keyCode;
+        public char character;
+        public static Event current { get { return new Event(); } }
+    }
+
+    public static class GUI
+    {
+        private static string _focused = "";
+        public static GUISkin skin { get; set; } = new GUISkin();
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static void SetNextControlName(string name) { }
+        public static string GetNameOfFocusedControl() { return _focused; }
+        public static void FocusControl(string name) { _focused = name ?? ""; }
+        public static void Box(Rect position, string text) { }
+        public static bool Button(Rect position, string text) { return false; }
+        public static string TextField(Rect position, string text, int maxLength) { return text != null && text.Length > maxLength ? text.Substring(0, maxLength) : text; }
+        public static void BeginGroup(Rect position) { }
+        public static void EndGroup() { }
+    }
+
+    public static class GUILayout
+    {
+        private static readonly GUILayoutOption _option = new GUILayoutOption();
+        public static GUILayoutOption Width(float width) { return _option; }
+        public static GUILayoutOption Height(float height) { return _option; }
+        public static GUILayoutOption MaxHeight(float maxHeight) { return _option; }
+        public static void BeginArea(Rect screenRect) { }
+        public static void EndArea() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(params GUILayoutOption[] options) { }
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
+        public static void EndVertical() { }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) { return scrollPosition; }
+        public static void EndScrollView() { }
+        public static void Space(float pixels) { }
+        public static void Label(string text, params GUILayoutOption[] options) { }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static bool Button(string text, params GUILayoutOption[] options) { return false; }
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return value; }
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) { return value; }
+        public static string TextField(string text, params GUILayoutOption[] options) { return text; }
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) { return text; }
+        public static string TextArea(string text, params GUILayoutOption[] options) { return text; }
+    }
+}

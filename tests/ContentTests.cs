@@ -1,0 +1,167 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using CMS;
+using Rennelor.Tools;
+using Rennelor.Tools.Gamefuel;
+using UnityEngine;
+using Xunit;
+
+// The bundled game content (StreamingAssets) as the start loads it: GamefuelCMS reads it, the
+// parse of MainController.ParseCmsCoroutine turns it into CMSData, and config and bundle paths
+// decide where its asset bundles come from.
+[Collection("Engine")]
+public class ContentTests : IDisposable
+{
+	public class CoroutineRoot : MonoBehaviour {}
+
+	private readonly string _dir = Path.Combine(Path.GetTempPath(), "ContentTests-" + Guid.NewGuid().ToString("N"));
+
+	public ContentTests()
+	{
+		EngineHost.Reset();
+		EngineHost.PersistentDataPath = Directory.CreateDirectory(Path.Combine(_dir, "persistent")).FullName;
+		EngineHost.TemporaryCachePath = Directory.CreateDirectory(Path.Combine(_dir, "cache")).FullName;
+		PlayerPrefs.DeleteAll();
+	}
+
+	public void Dispose()
+	{
+		EngineHost.Reset();
+		try { Directory.Delete(_dir, true); } catch (IOException) {}
+	}
+
+	private static Dictionary<string, object> LoadBundledData()
+	{
+		var root = new GameObject("CmsRoot").AddComponent<CoroutineRoot>();
+		GamefuelCMS.LoadDataResult? result = null;
+		GamefuelCMS.LoadData(GamefuelCMS.Source.LocalBundled, null, Application.version, root, r => result = r);
+		var clock = Stopwatch.StartNew();
+		while (result == null && clock.Elapsed.TotalSeconds < 15)
+		{
+			EngineHost.Step();
+			Thread.Sleep(1);
+		}
+		Assert.True(result != null, "GamefuelCMS gave no result");
+		Assert.Equal(GamefuelCMS.Result.Success, result.Value.result);
+		Assert.NotNull(result.Value.version.contentVersion);
+		return MiniJSON.Json.Deserialize(result.Value.data) as Dictionary<string, object>;
+	}
+
+	// A reference array keeps a default entry for each id it could not resolve.
+	private static void AssertReferencesResolved(object obj, string path, HashSet<object> seen)
+	{
+		if (obj == null || !seen.Add(obj))
+			return;
+		foreach (MemberInfo member in obj.GetType().GetMembers().Where(m => m is FieldInfo || m is PropertyInfo))
+		{
+			if (member.GetCustomAttribute<CMSField>() == null)
+				continue;
+			object value = member is FieldInfo ? ((FieldInfo)member).GetValue(obj) : ((PropertyInfo)member).GetValue(obj);
+			bool isReference = member.GetCustomAttribute<CMSReference>() != null;
+			if (value is Array array && !array.GetType().GetElementType().IsValueType)
+			{
+				for (int i = 0; i < array.Length; i++)
+				{
+					Assert.True(array.GetValue(i) != null, path + "." + member.Name + "[" + i + "] is unresolved");
+					if (!isReference)
+						AssertReferencesResolved(array.GetValue(i), path + "." + member.Name + "[" + i + "]", seen);
+				}
+			}
+			else if (!isReference && value is CMSDataCollection)
+			{
+				AssertReferencesResolved(value, path + "." + member.Name, seen);
+			}
+		}
+	}
+
+	[Fact]
+	public void BundledContent_LoadsIntoCmsDataWithEveryTableSettingAndReferenceFilled()
+	{
+		var cms = new CMSData(LoadBundledData(), true);
+
+		foreach (FieldInfo table in typeof(CMSData).GetFields())
+		{
+			var rows = (IDictionary)table.GetValue(cms);
+			Assert.True(rows != null && rows.Count > 0, table.Name + " is empty");
+			foreach (DictionaryEntry row in rows)
+				AssertReferencesResolved(row.Value, table.Name + "[" + row.Key + "]", new HashSet<object>());
+		}
+		foreach (PropertyInfo settings in typeof(CMSData).GetProperties().Where(p => p.Name.EndsWith("Settings")))
+		{
+			Assert.True(settings.GetValue(cms) != null, settings.Name + " has no settings row");
+			AssertReferencesResolved(settings.GetValue(cms), settings.Name, new HashSet<object>());
+		}
+
+		// The tutorial case holds every kind of task, in order, and the ids the code names.
+		Case tutorialCase = cms.CasesData["hippogriff_01"];
+		Assert.Equal(new[] { CaseAction.SceneType.Dialogue, CaseAction.SceneType.HiddenObject, CaseAction.SceneType.Analysis, CaseAction.SceneType.Minigame,
+			CaseAction.SceneType.Minigame, CaseAction.SceneType.Minigame, CaseAction.SceneType.BeastIdentification, CaseAction.SceneType.CompleteCase },
+			tutorialCase.CaseFlow.Select(e => e.CaseAction.ActionType));
+		Assert.Same(cms.CaseElementsData["hippogriff01_act1_case_intro"], tutorialCase.CaseFlow[0]);
+		Assert.NotNull(cms.CaseElementsData["hippogriff01_act1_keeper_consult"].CaseAction.AnalysisDefinition.TimeToAnalyse);
+		Assert.Equal(new[] { MinigameDefinition.Types.Jigsaw, MinigameDefinition.Types.Rub, MinigameDefinition.Types.Codex },
+			tutorialCase.CaseFlow.Where(e => e.CaseAction.MinigameDefinition != null).Select(e => e.CaseAction.MinigameDefinition.TypeDefinitions.Type));
+		Assert.Same(cms.RubSceneDefinitionData["hippogriff01_act1_scourgify_nest"], tutorialCase.CaseFlow[4].CaseAction.MinigameDefinition.TypeDefinitions.RubSceneDefinition);
+		Assert.Equal(4, tutorialCase.CaseFlow[3].CaseAction.MinigameDefinition.TypeDefinitions.JigsawSceneDefinition.JigsawMask.MaskPieces.Length);
+		Assert.Same(cms.BeastData["hippogriff"], tutorialCase.CaseFlow[6].CaseAction.BeastIdentificationDefinition.CorrectBeast);
+		Assert.True(cms.CaseSettings.CaseSequence.Length >= 2);
+		Assert.NotNull(cms.CaseElementsData["system_beast_quests"]);
+		Assert.NotNull(cms.CaseElementsData["system_high_score"]);
+
+		foreach (string id in Potion.kAllowedPotionIds)
+			Assert.NotEmpty(cms.PotionData[id].Ingredients);
+		foreach (string id in new[] { "gems", "energy", "potions", "offers" })
+			Assert.NotNull(cms.ShopSectionData[id]);
+		Assert.Contains(cms.ShopInGameOfferData["potion_bundle"], cms.ShopSectionData["potions"].InGameOffers);
+		Assert.Contains(cms.ShopInGameOfferData["energy_s"], cms.ShopSectionData["offers"].InGameOffers);
+		Assert.Same(cms.CasesData["hippogriff_01"], cms.ShopExternalOfferData["starter_pack_01"].ShopOfferType.UnlockAfterCase);
+		Assert.Contains(cms.UpgradeDefinitionsData["score_multiplier_increase_01"], cms.SkillTreeData["skill_tree"].SkillTreeArray[0].UpgradesForTier);
+		foreach (string id in new[] { "energy_purchase", "hidden_object_scene", "case_hub_01", "upgrades", "potions", "case_select", "reparo", "codex" })
+			Assert.NotEmpty(cms.TutorialData[id].TutorialElements);
+		Assert.Same(cms.MailboxTemplateData["energy_request"], cms.MailboxSettings.EnergyRequestTemplate);
+		Assert.Same(cms.PartnersData["mathilda_grimblehawk"], cms.LeaderboardsSettings.FakeLeaders[0].Partner);
+		Assert.Equal("en", cms.LocaleSettings.Language);
+		Assert.Equal(Charset.JPN, cms.LocaleSettings.Languages.Single(l => l.Id == "ja").CharacterSet);
+	}
+
+	[Fact]
+	public void BundledConfig_PointsAtLoopbackAndServesEveryContentBundleFromStreamingAssets()
+	{
+		Rennelor.Config.Init(null);
+		Assert.True(Rennelor.Config.UseDataServices);
+		Assert.StartsWith("http://127.0.0.1:", Rennelor.Config.DataServicesURL);
+		Assert.True(int.TryParse(Rennelor.Config.SvnBuildVersion, out _));
+		Unicorn.AssetBundlePaths.Init(null);
+
+		var cms = new CMSData(LoadBundledData(), true);
+		var bundles = typeof(CMSData).GetFields().Select(f => (IDictionary)f.GetValue(cms))
+			.SelectMany(rows => rows.Values.OfType<AssetBundleDefinition>()).ToList();
+		Assert.NotEmpty(bundles);
+		foreach (AssetBundleDefinition bundle in bundles)
+		{
+			Assert.True(bundle.IsBundleInStreamingAssets(), bundle.Id + " is not shipped");
+			Assert.StartsWith(Application.streamingAssetsPath, bundle.GetAssetBundleUri());
+		}
+	}
+
+	[Fact]
+	public void Content_MissingATableOrASettingsRow_FailsToParse()
+	{
+		var data = LoadBundledData();
+		var withoutTable = new Dictionary<string, object>(data);
+		withoutTable.Remove("potions");
+		Assert.ThrowsAny<Exception>(() => new CMSData(withoutTable, true));
+
+		var withoutSettingsRow = new Dictionary<string, object>(data);
+		var row = new Dictionary<string, object>((Dictionary<string, object>)((List<object>)data["misc_settings"])[0]);
+		row["id"] = "other";
+		withoutSettingsRow["misc_settings"] = new List<object> { row };
+		Assert.Throws<KeyNotFoundException>(() => new CMSData(withoutSettingsRow, true));
+	}
+}
