@@ -10,6 +10,7 @@ using Rennelor;
 using MiniJSON;
 using Unicorn;
 using Unicorn.Gateway.Api.Dto;
+using CaseElement = CMS.CaseElement;
 using Unicorn.Gateway.Api.Events;
 using Unicorn.Gateway.Api.Events.Server;
 using Unicorn.Scenes.HiddenObject;

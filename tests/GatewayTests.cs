@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using CMS;
 using Rennelor.Tools.Gamefuel;
+using Rennelor.Tools.Net;
 using Unicorn;
 using Unicorn.Gateway.Api.Events;
 using Unicorn.Store;
@@ -51,6 +53,8 @@ public class GatewayTests : IDisposable
 	// DataServicesSetup (User.Load) and LoadCMS steps.
 	private static MainController Boot()
 	{
+		// A fresh process: MainController.Awake registers the content handlers once per run.
+		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
 		var go = new GameObject("MainController");
 		go.AddComponent<StoreManager>();
 		go.AddComponent<FacebookManager>();
@@ -62,6 +66,8 @@ public class GatewayTests : IDisposable
 		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
 		RunUntil(() => result != null);
 		Assert.Equal(GamefuelCMS.Result.Success, result.Value.result);
+		// The case the scenes below belong to, as entering it from the map sets it up.
+		main.CaseManager.InitChapterCache(main.CMSData.CasesData["hippogriff_01"]);
 		return main;
 	}
 

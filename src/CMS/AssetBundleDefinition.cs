@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using UnityEngine;
-using UnityEngine.Events;
 using Rennelor;
 using Rennelor.Tools;
 using Unicorn;

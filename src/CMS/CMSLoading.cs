@@ -119,7 +119,7 @@ namespace CMS
 
 		private void AnalyticOnComplete(string url, GamefuelCMS.LoadDataResult result)
 		{
-			var action = result.result == GamefuelCMS.Result.Success ? AnalyticsController.DownloadAction.Success : AnalyticsController.DownloadAction.Failure;
+			var action = result.result == GamefuelCMS.Result.Success ? AnalyticsController.DownloadAction.Complete : AnalyticsController.DownloadAction.Fail;
 			int downloadTime = (int)(DateTime.UtcNow - _requestStart).TotalMilliseconds;
 			// The attempt number is retries plus one: 1 on the first try, 4 after three retries.
 			// The time covers only this attempt.

@@ -61,7 +61,8 @@ namespace CMS
 		public enum MessageType
 		{
 			Message,
-			Popup
+			Popup,
+			GiveUpgradeCoins
 		}
 
 		[Rennelor.Tools.CMSField("message_type")]

@@ -38,6 +38,17 @@ namespace Unicorn
             return _onAndroidBackButton;
         }
 
+        /// <summary>
+        /// Removes the back button action only if it is still the given one.
+        /// </summary>
+        public void ClearBackbutton(System.Action onBackButton)
+        {
+            if (_onAndroidBackButton == onBackButton)
+            {
+                _onAndroidBackButton = null;
+            }
+        }
+
 
         private void OnAndroidBackButtonPressed()
         {
@@ -75,7 +86,7 @@ namespace Unicorn
             //or the Tutorial only and only is a screen can pop a confirmation (Desktop Screen)
 
 
-            bool previousSceneIsMainMenu = SceneManager.GetPreviousScene() < SceneDefinitions.SceneTypes.Desktop;
+            bool previousSceneIsMainMenu = SceneManager.GetPreviousScene() < SceneManager.SceneName.Options;
 
             bool anyConfirmationPopped = MainController.Instance.PopupController.IsAnyPromptShowing();
             bool userMenuVisible = MainController.Instance.IsUserStatUISetup() && MainController.Instance.GetUserStatUI().SettingsOrLanguageMenuVisible();

@@ -426,7 +426,7 @@ namespace Unicorn
                 if (!MainController.Instance.User.IsTutorialSequenceViewed("hidden_object_scene"))
                 {
                     var hoScene = MainController.Instance.CMSData.CaseSettings.CaseSequence[0].CaseFlow[1];
-                    MainController.Instance.User.HosStarted(GetCurrentCase(), hoScene.CaseAction.HiddenObjectSceneDefinition.Id, SceneType.HiddenObject, true);
+                    MainController.Instance.User.HosStarted(GetCurrentCase(), hoScene.CaseAction.HiddenObjectSceneDefinition.Id, SceneType.Scene, true);
                     MainController.Instance.CaseManager.BeginCaseElement(hoScene);
                 }
                 else

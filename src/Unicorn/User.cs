@@ -17,6 +17,7 @@ using UnityEngine;
 
 using Unicorn.Gateway.Api.Events.Server;
 using Unicorn.Gateway.Api;
+using Unicorn.Gateway.CompiledProtocol;
 
 namespace Unicorn
 {

@@ -578,7 +578,7 @@ namespace Unicorn.Mailbox
                     messageLoc = Localiser.Localise("energy_sending_error_connection");
                     break;
             }
-            MainController.Instance.PopupController.Error.ShowPrompt(headerLoc, messageLoc, Localiser.Localise("button_confirm"),onConfirmAction: onConfirm);
+            MainController.Instance.PopupController.Error.ShowPrompt(headerLoc, messageLoc, Localiser.Localise("button_confirm"),onConfirm: onConfirm);
         }
 
         /// <summary>

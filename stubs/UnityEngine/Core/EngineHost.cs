@@ -111,7 +111,7 @@ namespace UnityEngine
         {
             inputFrames.Enqueue(() => Input.Press(screenPos, TouchPhase.Began));
             inputFrames.Enqueue(() => Input.Release(screenPos));
-            Tapped?.Invoke(screenPos);
+            Guard(() => Tapped?.Invoke(screenPos));
         }
 
         public static void Drag(Vector2 from, Vector2 to)
@@ -119,7 +119,7 @@ namespace UnityEngine
             inputFrames.Enqueue(() => Input.Press(from, TouchPhase.Began));
             inputFrames.Enqueue(() => Input.Press(to, TouchPhase.Moved));
             inputFrames.Enqueue(() => Input.Release(to));
-            Dragged?.Invoke(from, to);
+            Guard(() => Dragged?.Invoke(from, to));
         }
 
         /// <summary>Clicks the tk2dUIItem on the active object of that name; false if there is none.</summary>
@@ -127,8 +127,21 @@ namespace UnityEngine
         {
             tk2dUIItem item = objects.Where(go => go.name == objectName && go.activeInHierarchy).Select(go => go.GetComponent<tk2dUIItem>()).FirstOrDefault(i => i != null);
             if (item == null) return false;
-            item.SimulateClick();
+            Guard(item.SimulateClick);
             return true;
+        }
+
+        // Input reaches the game from the engine's loop, where a handler's exception is logged, not thrown.
+        static void Guard(Action raise)
+        {
+            try
+            {
+                raise();
+            }
+            catch (Exception e)
+            {
+                Report(e);
+            }
         }
 
         // Messages: called by name, private ones and inherited ones included, as the engine does.

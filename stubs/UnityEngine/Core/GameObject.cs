@@ -58,7 +58,8 @@ namespace UnityEngine
                 live = now;
                 foreach (Component c in components.ToArray())
                 {
-                    if (c.destroyed || live != activeInHierarchy) continue;
+                    if (live != now) return;
+                    if (c.destroyed) continue;
                     if (c is MonoBehaviour mb) { if (now) mb.Activate(); else mb.Deactivate(); }
                 }
             }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Localisation;
+using TMPro;
 using UnityEngine;
 
 namespace Rennelor.Tools.Extensions
@@ -7,6 +9,7 @@ namespace Rennelor.Tools.Extensions
 	/// <summary>
 	/// Small helpers on engine values, transforms, collections and sprites. The With* methods
 	/// return a copy with one component replaced; the Set* methods change the transform in place.
+	/// The TextMeshPro helpers hand over to Localiser.
 	/// </summary>
 	public static class Extensions
 	{
@@ -73,6 +76,16 @@ namespace Rennelor.Tools.Extensions
 			}
 			float scale = Mathf.Min(target.x / size.x, target.y / size.y);
 			sprite.scale = new Vector3(scale, scale, 1f);
+		}
+
+		public static void ReassignMeshMaterial(this TextMeshPro text)
+		{
+			Localiser.ReassignMeshMaterial(text);
+		}
+
+		public static void LocaliseMesh(this TextMeshPro text, string stringId)
+		{
+			Localiser.LocaliseMesh(text, stringId);
 		}
 	}
 }

@@ -231,7 +231,6 @@ namespace Unicorn.Scenes.HiddenObject
             _ui.SetPartner(SessionState.Instance.ActivePartner);
             _ui.SetTime(Mathf.CeilToInt(_timeLeft));
             _ui.SetMultiplier(_multiplierLevel, false);
-            _ui.DisableHintButton();
             if (_gameMode == GameMode.SpotTheDifference)
             {
                 PinchAndZoom.SetAsSpotTheDifferenceMode();
@@ -873,9 +872,13 @@ namespace Unicorn.Scenes.HiddenObject
                 _user.TutorialSequenceViewed(_tutorial.Id);
             }
             StartCoroutine(ShowResultsRoutine());
+            StartCoroutine(ShowGameCompleteRoutine(allItemsFound));
+        }
 
+        private IEnumerator ShowGameCompleteRoutine(bool allItemsFound)
+        {
+            yield return null;
             _ui.StopHintVFX();
-            _ui.DisableHintButton();
             if (_timerPulsing)
             {
                 _ui.StopTimerPulse();

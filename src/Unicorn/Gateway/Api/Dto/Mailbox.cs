@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using ProtoBuf;
 
 namespace Unicorn.Gateway.Api.Dto
@@ -15,6 +16,7 @@ namespace Unicorn.Gateway.Api.Dto
         [ProtoMember(3)] public string SenderUserId;
         [ProtoMember(4)] public DateTime Timestamp;
         [ProtoMember(5)] public Gift Gift;
+        [ProtoMember(6)] public Dictionary<string, string> Parameters = new Dictionary<string, string>();
     }
 
     [ProtoContract]

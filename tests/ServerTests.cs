@@ -1,0 +1,224 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Threading;
+using CMS;
+using Rennelor.Tools.Gamefuel;
+using Rennelor.Tools.Net;
+using Unicorn;
+using Unicorn.Gateway.Api.Commands;
+using Unicorn.Gateway.Api.Dto;
+using Unicorn.Gateway.CompiledProtocol;
+using Unicorn.Store;
+using UnityEngine;
+using Xunit;
+
+// The game's own DataServicesClient against the server stand-in (stubs/GameServer), started here
+// on a free loopback port: the profile is loaded through login and the aggregate endpoint, the
+// events the game records are committed and applied by the server with the game's handlers, and
+// the server hands them back.
+[Collection("Engine")]
+public class ServerTests : IDisposable
+{
+	private readonly string _dir = Path.Combine(Path.GetTempPath(), "ServerTests-" + Guid.NewGuid().ToString("N"));
+	private readonly GameServer.Server _server;
+	private readonly bool _useDataServices = Rennelor.Config.UseDataServices;
+
+	public ServerTests()
+	{
+		EngineHost.Reset();
+		EngineHost.PersistentDataPath = Directory.CreateDirectory(Path.Combine(_dir, "persistent")).FullName;
+		EngineHost.TemporaryCachePath = Directory.CreateDirectory(Path.Combine(_dir, "cache")).FullName;
+		PlayerPrefs.DeleteAll();
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		_server = new GameServer.Server(port, Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
+		_server.Start();
+		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, true);
+	}
+
+	public void Dispose()
+	{
+		_server.Stop();
+		EngineHost.Reset();
+		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, _useDataServices);
+		try { Directory.Delete(_dir, true); } catch (IOException) {}
+	}
+
+	private static void RunUntil(Func<bool> done)
+	{
+		Assert.True(EngineHost.RunUntil(() => { Thread.Sleep(1); return done(); }, 15000), "timed out");
+	}
+
+	// MainController as the Bootstrap scene holds it, pointed at the server as CoreState does, then
+	// the startup's User.Load (profile file, else the server, then login) and bundled content.
+	private MainController Boot()
+	{
+		var go = new GameObject("MainController");
+		go.AddComponent<StoreManager>();
+		go.AddComponent<FacebookManager>();
+		MainController main = go.AddComponent<MainController>();
+		main.UnicornClient.ServerUrl = _server.Url;
+		bool loaded = false;
+		main.User.Load(() => loaded = true);
+		RunUntil(() => loaded);
+		GamefuelCMS.LoadDataResult? result = null;
+		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
+		RunUntil(() => result != null);
+		return main;
+	}
+
+	private static void Sync(User user)
+	{
+		User.SynchronisationResult? synced = null;
+		user.SynchroniseToServer(r => synced = r, e => Assert.Fail("sync failed: " + e.Type + " " + e.HttpStatusCode));
+		RunUntil(() => synced != null);
+		Assert.Equal(User.SynchronisationResult.Success, synced);
+	}
+
+	private static UserProfileAggregateSnapshot ServerSnapshot(MainController main)
+	{
+		UserProfileAggregateDto dto = null;
+		main.UnicornClient.GetUserProfile(d => dto = d, e => Assert.Fail("get failed: " + e.HttpStatusCode));
+		RunUntil(() => dto != null);
+		return dto.Snapshot;
+	}
+
+	private static void PlayScene(MainController main, int score)
+	{
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		HiddenObjectSceneDefinition scene = main.CMSData.HiddenObjectSceneDefinitionsData["hos_paddock"];
+		main.User.HosStarted(tutorialCase, scene);
+		main.User.HosCompleted(tutorialCase, scene, new User.HosStatistics
+		{
+			Score = score,
+			ItemsFound = new[] { new ItemFound { Id = "feather", TimeSeconds = 2f } },
+			LocalTime = DateTime.Now,
+			TimeRemainingSeconds = 30f,
+			PotionsUsed = new string[0],
+			MaxSecondsInMultiplier = new float[0]
+		});
+	}
+
+	[Fact]
+	public void CommittedEvents_AreAppliedByTheServerAndHandedBack()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Assert.True(user.NewUser);
+		Assert.False(string.IsNullOrEmpty(main.UnicornClient.UserId));
+		// A new player's server profile is empty until the first commit.
+		Assert.Equal(0, ServerSnapshot(main).Stream.Version);
+
+		PlayScene(main, 4000);
+		Sync(user);
+
+		UserProfileAggregateSnapshot server = ServerSnapshot(main);
+		Assert.Equal(user.GetTimeStamp(), server.Stream.Timestamp);
+		Assert.True(server.Stream.Version >= 3); // UserInitialised, SceneStarted, SceneCompleted
+		Assert.Equal(user.CurrentEnergy, server.Energy);
+		Assert.Equal(user.GetSoftCurrency(), server.SoftCurrency);
+		Assert.Equal(user.GetHardCurrency(), server.HardCurrency);
+		Assert.Equal(user.GetLevelProgress(), server.LevelProgress, 4);
+		Assert.Equal(4000, server.Cases["hippogriff_01"].Scenes["hos_paddock"].HighScore);
+
+		// A second run is committed after the first: the server's stream follows the client's.
+		int version = server.Stream.Version;
+		PlayScene(main, 5000);
+		Sync(user);
+		server = ServerSnapshot(main);
+		Assert.Equal(version + 2, server.Stream.Version);
+		Assert.Equal(5000, server.Cases["hippogriff_01"].Scenes["hos_paddock"].HighScore);
+		Assert.Equal(user.GetSoftCurrency(), server.SoftCurrency);
+	}
+
+	[Fact]
+	public void AFreshInstallOnTheSameDevice_LoadsTheProfileTheServerKept()
+	{
+		MainController main = Boot();
+		PlayScene(main, 4000);
+		Sync(main.User);
+		int coins = main.User.GetSoftCurrency();
+		int energy = main.User.CurrentEnergy;
+
+		EngineHost.Reset();
+		User.DeleteLocalSaveData();
+		main = Boot();
+
+		Assert.False(main.User.NewUser);
+		Assert.Equal(coins, main.User.GetSoftCurrency());
+		Assert.Equal(energy, main.User.CurrentEnergy);
+		Assert.Equal(4000, main.User.GetHiddenObjectHighScore("hippogriff_01", "hos_paddock"));
+	}
+
+	[Fact]
+	public void AReceiptRedemption_IsRefusedAsUnverified()
+	{
+		MainController main = Boot();
+		int gems = main.User.GetHardCurrency();
+		bool paid = false;
+		ErrorResult error = null;
+
+		main.User.RedeemExternalOfferPurchase("{\"PurchaseData\":\"{}\",\"Signature\":\"\"}", "", "USD", "0.99", () => paid = true, e => error = e);
+		RunUntil(() => paid || error != null);
+
+		Assert.False(paid);
+		Assert.Equal((HttpStatusCode)(int)RedeemExternalOfferPurchaseStatusCode.Failed_ReceiptVerificationFailed_453, error.HttpStatusCode);
+		Assert.Equal(gems, main.User.GetHardCurrency());
+	}
+
+	[Fact]
+	public void EnergyGiftedByAnotherPlayer_ReachesTheMailboxOnTheNextSync()
+	{
+		MainController main = Boot();
+		Sync(main.User);
+		var serializer = new GatewayProtocolSerializer();
+		using var http = new HttpClient { BaseAddress = new Uri(_server.Url) };
+		Func<string, object, Type, object> post = (path, body, type) =>
+		{
+			var stream = new MemoryStream();
+			serializer.Serialize(stream, body);
+			var content = new ByteArrayContent(stream.ToArray());
+			content.Headers.ContentType = new MediaTypeHeaderValue("application/x-protobuf");
+			HttpResponseMessage response = http.PostAsync(path, content).Result;
+			Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+			return serializer.Deserialize(response.Content.ReadAsStream(), null, type);
+		};
+		// The friend is another device, and gifting needs its own session.
+		Assert.Equal(HttpStatusCode.Unauthorized, http.PostAsync("/api/friend/giftenergy", new ByteArrayContent(new byte[0])).Result.StatusCode);
+		var friend = (LoginResult)post("/api/v2/login/device", new LoginWithDeviceId { DeviceId = "friend-device" }, typeof(LoginResult));
+		http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", friend.SessionToken);
+		var nobody = (GiveEnergyResponse)post("/api/friend/giftenergy", new GiveEnergyRequest { UserIdOfReceiver = Guid.NewGuid().ToString(), MailboxTemplateId = "energy_gift", Energy = 1 }, typeof(GiveEnergyResponse));
+		Assert.Equal(GiveEnergyResponseStatusCode.UserDoesNotExist, nobody.StatusCode);
+		var gift = new GiveEnergyRequest { UserIdOfReceiver = main.UnicornClient.UserId, MailboxTemplateId = "energy_gift", Energy = 3 };
+		Assert.Equal(GiveEnergyResponseStatusCode.Succeeded, ((GiveEnergyResponse)post("/api/friend/giftenergy", gift, typeof(GiveEnergyResponse))).StatusCode);
+
+		User.SynchronisationResult? synced = null;
+		main.User.SynchroniseFromServer(r => synced = r, e => Assert.Fail("sync failed: " + e.HttpStatusCode));
+		RunUntil(() => synced != null);
+
+		int count;
+		MailboxMessage message = main.User.GetLatestMessage(MailboxMessageType.Gift, out count);
+		Assert.Equal(1, count);
+		Assert.Equal(friend.UserId, message.SenderUserId);
+		Assert.Equal(GiftType.Energy, message.Gift.Type);
+		Assert.Equal(3f, message.Gift.Quantity);
+
+		// The client is in step again: its next commit is appended after the server's event.
+		int energy = main.User.CurrentEnergy;
+		bool consumed = false;
+		main.User.ConsumeMailboxMessage(message, r => consumed = r == User.MessageConsumptionStatus.Ok);
+		Assert.True(consumed);
+		Sync(main.User);
+		UserProfileAggregateSnapshot server = ServerSnapshot(main);
+		Assert.Empty(server.MailboxMessages);
+		Assert.Equal(main.User.CurrentEnergy, server.Energy);
+		Assert.True(main.User.CurrentEnergy > energy);
+	}
+}
