@@ -48,14 +48,15 @@ public class GameplayTests : IDisposable
 		Assert.True(done(), "timed out");
 	}
 
-	// MainController as the Bootstrap scene holds it, the profile loaded and the bundled content
-	// parsed; the scene manager that the case flow loads scenes through; countdown and tutorials
+	// MainController as the Bootstrap scene holds it, with the bundle loader and the scene manager
+	// the case flow loads content and scenes through, the profile loaded and the bundled content parsed; countdown and tutorials
 	// off through the cheats object the controller creates.
 	private MainController Boot()
 	{
 		var go = new GameObject("MainController");
 		go.AddComponent<StoreManager>();
 		go.AddComponent<FacebookManager>();
+		go.AddComponent<Rennelor.AssetBundleManager>();
 		MainController main = go.AddComponent<MainController>();
 		bool loaded = false;
 		main.User.Load(() => loaded = true);
@@ -65,7 +66,10 @@ public class GameplayTests : IDisposable
 		RunUntil(() => result != null);
 		Assert.Equal(GamefuelCMS.Result.Success, result.Value.result);
 		if (!Rennelor.MonoBehaviourSingleton<Unicorn.SceneManager>.InstanceExists)
-			new GameObject("SceneManager").AddComponent<Unicorn.SceneManager>();
+			go.AddComponent<Unicorn.SceneManager>();
+		// Between scenes, as when the hub has just handed over to the case flow.
+		UnityEngine.SceneManagement.SceneManager.LoadScene("LoadingScene");
+		EngineHost.Step();
 		Cheats cheats = Cheats.Instance ?? new GameObject("Cheats").AddComponent<Cheats>();
 		cheats.SkipCountdown = true;
 		cheats.DisableTutorial = true;

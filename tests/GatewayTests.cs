@@ -13,6 +13,7 @@ using Unicorn.Gateway.Api.Events;
 using Unicorn.Store;
 using UnityEngine;
 using Xunit;
+using BeastQuestState = Unicorn.Gateway.Api.Dto.BeastQuestState;
 
 // The player's profile as the program keeps it: MainController creates the User, loads it (no
 // server), loads the bundled content and initialises it; each job then adds events that the
@@ -230,6 +231,65 @@ public class GatewayTests : IDisposable
 		foreach (PotionIngredient ingredient in potion.Ingredients)
 			Assert.Equal(start.PotionIngredients - 1, user.GetNumPotionIngredients(ingredient));
 		Assert.Equal(start.PotionIngredients - 1, user.CountBrewablePotions(potion));
+	}
+
+	[Fact]
+	public void Analysis_RunsItsTimer_SkippingForGemsEndsItAndCompletingRecordsTheTask()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		CMSData cms = main.CMSData;
+		Case tutorialCase = cms.CasesData["hippogriff_01"];
+		CaseElement analysis = tutorialCase.CaseFlow.First(e => e.CaseAction.ActionType == CaseAction.SceneType.Analysis);
+		UserInitialSettings start = cms.UserInitialSettings;
+
+		Assert.Null(user.GetAnalysisTimeRemaining(tutorialCase, analysis));
+		user.StartCaseElement(tutorialCase, analysis);
+		Assert.True(user.IsAnalysisInProgress(tutorialCase, analysis));
+		Assert.InRange(user.GetAnalysisTimeRemaining(tutorialCase, analysis).Value, 1, Mathf.CeilToInt(60f * analysis.CaseAction.AnalysisDefinition.TimeToAnalyseMins));
+		int cost = user.CalculateSkipCost(tutorialCase, analysis);
+		Assert.True(cost > 0);
+
+		user.SkipCaseElement(tutorialCase, analysis, cost);
+		Assert.Equal(start.HardCurrency - cost, user.GetHardCurrency());
+		Assert.False(user.IsAnalysisInProgress(tutorialCase, analysis));
+		Assert.True(user.IsCaseElementAvailable(tutorialCase, analysis));
+		Assert.Equal(-1, user.CalculateSkipCost(tutorialCase, analysis));
+
+		user.CompleteCaseElement(tutorialCase, analysis);
+		Assert.True(user.HasCompletedCaseElement(tutorialCase, analysis));
+		Assert.False(user.IsCaseElementAvailable(tutorialCase, analysis));
+		Assert.Equal(start.SoftCurrency + user.GetSoftCurrencyForCaseElement(analysis), user.GetSoftCurrency());
+		Assert.False(user.AllCaseElementsComplete(tutorialCase));
+	}
+
+	[Fact]
+	public void BeastQuest_MetThenCollected_MovesThroughItsStatesAndPaysItsGems()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		CMSData cms = main.CMSData;
+		Quest quest = cms.QuestsData.Values.First(q => q.Case != null && q.Case.Id == "hippogriff_01");
+		Case questCase = quest.Case;
+		user.HosStarted(questCase, cms.HiddenObjectSceneDefinitionsData["hos_paddock"]);
+
+		Assert.Null(user.GetQuestState(quest));
+		user.StartBeastQuest(questCase, quest);
+		Assert.Equal(BeastQuestState.Incomplete, user.GetQuestState(quest));
+		user.MetBeastQuestCondition(questCase, quest, 1);
+		Assert.Equal(1, user.GetQuestProgress(quest));
+		user.ResetBeastQuestConditions(questCase, quest);
+		Assert.Equal(0, user.GetQuestProgress(quest));
+		user.MetBeastQuestCondition(questCase, quest, quest.Count);
+		user.AllQuestConditionsMet(questCase, quest);
+		Assert.Equal(BeastQuestState.Complete, user.GetQuestState(quest));
+		Assert.Equal(1, user.GetUnclaimedQuests(questCase, quest.Tier));
+
+		int gems = user.GetHardCurrency();
+		user.AcceptQuestReward(questCase, quest);
+		Assert.Equal(BeastQuestState.CompleteAndRewarded, user.GetQuestState(quest));
+		Assert.Equal(gems + quest.Reward, user.GetHardCurrency());
+		Assert.Equal(0, user.GetUnclaimedQuests(questCase, quest.Tier));
 	}
 
 	[Fact]

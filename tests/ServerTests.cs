@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using CMS;
 using Rennelor.Tools.Gamefuel;
@@ -12,6 +13,7 @@ using Rennelor.Tools.Net;
 using Unicorn;
 using Unicorn.Gateway.Api.Commands;
 using Unicorn.Gateway.Api.Dto;
+using Unicorn.Gateway.Api.Events;
 using Unicorn.Gateway.CompiledProtocol;
 using Unicorn.Store;
 using UnityEngine;
@@ -27,6 +29,7 @@ public class ServerTests : IDisposable
 	private readonly string _dir = Path.Combine(Path.GetTempPath(), "ServerTests-" + Guid.NewGuid().ToString("N"));
 	private readonly GameServer.Server _server;
 	private readonly bool _useDataServices = Rennelor.Config.UseDataServices;
+	private readonly int _loginVersion = Rennelor.Config.LoginEndpointVersion;
 
 	public ServerTests()
 	{
@@ -48,6 +51,7 @@ public class ServerTests : IDisposable
 		_server.Stop();
 		EngineHost.Reset();
 		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, _useDataServices);
+		typeof(Rennelor.Config).GetProperty("LoginEndpointVersion").SetValue(null, _loginVersion);
 		try { Directory.Delete(_dir, true); } catch (IOException) {}
 	}
 
@@ -60,6 +64,12 @@ public class ServerTests : IDisposable
 	// the startup's User.Load (profile file, else the server, then login) and bundled content.
 	private MainController Boot()
 	{
+		// The scene the player is in when these calls are made (its own objects are not needed).
+		object scene = new UnityEngine.SceneManagement.Scene();
+		typeof(UnityEngine.SceneManagement.Scene).GetProperty("name").SetValue(scene, "CaseSelectScene");
+		typeof(UnityEngine.SceneManagement.SceneManager).GetField("active", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, scene);
+		// Each MainController here stands for a new process, which registers the content handlers anew.
+		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
 		var go = new GameObject("MainController");
 		go.AddComponent<StoreManager>();
 		go.AddComponent<FacebookManager>();
@@ -90,20 +100,13 @@ public class ServerTests : IDisposable
 		return dto.Snapshot;
 	}
 
-	private static void PlayScene(MainController main, int score)
+	private static void Play(MainController main, string firstName, IdentityType identity, string upgrade)
 	{
-		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
-		HiddenObjectSceneDefinition scene = main.CMSData.HiddenObjectSceneDefinitionsData["hos_paddock"];
-		main.User.HosStarted(tutorialCase, scene);
-		main.User.HosCompleted(tutorialCase, scene, new User.HosStatistics
+		main.User.ChangeIdentity(new User.Identity { FirstNameId = firstName, SecondNameId = "ln_finch", IdentityType = identity });
+		if (upgrade != null)
 		{
-			Score = score,
-			ItemsFound = new[] { new ItemFound { Id = "feather", TimeSeconds = 2f } },
-			LocalTime = DateTime.Now,
-			TimeRemainingSeconds = 30f,
-			PotionsUsed = new string[0],
-			MaxSecondsInMultiplier = new float[0]
-		});
+			main.User.BuyUpgrade(main.CMSData.UpgradeDefinitionsData[upgrade]);
+		}
 	}
 
 	[Fact]
@@ -116,36 +119,36 @@ public class ServerTests : IDisposable
 		// A new player's server profile is empty until the first commit.
 		Assert.Equal(0, ServerSnapshot(main).Stream.Version);
 
-		PlayScene(main, 4000);
+		Play(main, "fn_ada", IdentityType.Witch, "score_multiplier_increase_01");
 		Sync(user);
 
 		UserProfileAggregateSnapshot server = ServerSnapshot(main);
+		Assert.True(server.Stream.Version >= 3); // UserInitialised, IdentityChanged, UpgradePurchasedV2...
 		Assert.Equal(user.GetTimeStamp(), server.Stream.Timestamp);
-		Assert.True(server.Stream.Version >= 3); // UserInitialised, SceneStarted, SceneCompleted
 		Assert.Equal(user.CurrentEnergy, server.Energy);
-		Assert.Equal(user.GetSoftCurrency(), server.SoftCurrency);
 		Assert.Equal(user.GetHardCurrency(), server.HardCurrency);
-		Assert.Equal(user.GetLevelProgress(), server.LevelProgress, 4);
-		Assert.Equal(4000, server.Cases["hippogriff_01"].Scenes["hos_paddock"].HighScore);
+		Assert.Equal(main.CMSData.UserInitialSettings.SoftCurrency - 100, server.SoftCurrency);
+		Assert.Equal(user.GetSoftCurrency(), server.SoftCurrency);
+		Assert.Equal(new[] { "score_multiplier_increase_01" }, server.Upgrades);
+		Assert.Equal("fn_ada", server.FirstNameId);
 
-		// A second run is committed after the first: the server's stream follows the client's.
+		// The next commit follows the first in the server's stream.
 		int version = server.Stream.Version;
-		PlayScene(main, 5000);
+		Play(main, "fn_bram", IdentityType.Wizard, null);
 		Sync(user);
 		server = ServerSnapshot(main);
-		Assert.Equal(version + 2, server.Stream.Version);
-		Assert.Equal(5000, server.Cases["hippogriff_01"].Scenes["hos_paddock"].HighScore);
-		Assert.Equal(user.GetSoftCurrency(), server.SoftCurrency);
+		Assert.Equal(version + 1, server.Stream.Version);
+		Assert.Equal("fn_bram", server.FirstNameId);
+		Assert.Equal(IdentityType.Wizard, server.IdentityType);
 	}
 
 	[Fact]
 	public void AFreshInstallOnTheSameDevice_LoadsTheProfileTheServerKept()
 	{
 		MainController main = Boot();
-		PlayScene(main, 4000);
+		Play(main, "fn_ada", IdentityType.Witch, "score_multiplier_increase_01");
 		Sync(main.User);
 		int coins = main.User.GetSoftCurrency();
-		int energy = main.User.CurrentEnergy;
 
 		EngineHost.Reset();
 		User.DeleteLocalSaveData();
@@ -153,8 +156,78 @@ public class ServerTests : IDisposable
 
 		Assert.False(main.User.NewUser);
 		Assert.Equal(coins, main.User.GetSoftCurrency());
-		Assert.Equal(energy, main.User.CurrentEnergy);
-		Assert.Equal(4000, main.User.GetHiddenObjectHighScore("hippogriff_01", "hos_paddock"));
+		Assert.True(main.User.IsUpgradePurchased(main.CMSData.UpgradeDefinitionsData["score_multiplier_increase_01"]));
+	}
+
+	[Fact]
+	public void RemoteContent_IsFetchedFromTheServersContentUrlThenNotModified()
+	{
+		MainController main = Boot();
+		Func<GamefuelCMS.LoadDataResult> load = () =>
+		{
+			GamefuelCMS.LoadDataResult? result = null;
+			main.LoadCMS(GamefuelCMS.Source.Remote, r => result = r);
+			RunUntil(() => result != null);
+			return result.Value;
+		};
+
+		GamefuelCMS.LoadDataResult first = load();
+		Assert.Equal(GamefuelCMS.Result.Success, first.result);
+		Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "LocalCMSData.json")), first.data);
+		Assert.Equal("1", first.version.contentVersion);
+		Assert.NotNull(first.version.eTag);
+
+		// The cached copy's ETag goes with the next request, and the server answers 304.
+		Assert.Equal(GamefuelCMS.Result.Aborted_CachedVersionMatches, load().result);
+	}
+
+	[Fact]
+	public void MonthlyLoginRewards_OpenABoardAtLoginAndGiveOneRewardPerCoolDown()
+	{
+		typeof(Rennelor.Config).GetProperty("LoginEndpointVersion").SetValue(null, 3);
+		MainController main = Boot();
+		User user = main.User;
+		Sync(user);
+		Assert.False(user.IsMonthlyLoginActive());
+		// The next login of a player with a history opens the first board of the content.
+		bool loggedIn = false;
+		main.UnicornClient.Login(() => loggedIn = true, e => Assert.Fail("login failed"));
+		RunUntil(() => loggedIn);
+		User.SynchronisationResult? synced = null;
+		user.SynchroniseFromServer(r => synced = r, e => Assert.Fail("sync failed"));
+		RunUntil(() => synced != null);
+		Assert.True(user.IsMonthlyLoginActive());
+		Assert.Equal("board_basic", user.GetBoardName());
+
+		Func<MonthlyLoginDeltas> deltas = () =>
+		{
+			MonthlyLoginDeltas d = null;
+			main.UnicornClient.GetMonthlyBonusDeltas(r => d = r, e => Assert.Fail("deltas failed"));
+			RunUntil(() => d != null);
+			return d;
+		};
+		MonthlyLoginDeltas fresh = deltas();
+		Assert.Equal(200, fresh.StatusCode);
+		Assert.Equal(0, fresh.NextAvailableGiftDelta);
+		Assert.Equal(-1, fresh.CurrentBoardExpiryDelta);
+
+		// The first item of board_basic is 100 coins, sent as a mailbox message.
+		bool collected = false;
+		user.CollectMonthlyBonus(() => collected = true, e => Assert.Fail("collect failed: " + e.HttpStatusCode));
+		RunUntil(() => collected);
+		Assert.Equal(1, user.GetCollectedRewards());
+		Gift gift = user.GetMailboxMessages().Single().Gift;
+		Assert.Equal(GiftType.SoftCurrency, gift.Type);
+		Assert.Equal(100f, gift.Quantity);
+
+		MonthlyLoginDeltas waiting = deltas();
+		Assert.Equal(200, waiting.StatusCode);
+		Assert.InRange(waiting.NextAvailableGiftDelta, 1440 * 60 - 60, 1440 * 60);
+		Assert.InRange(waiting.CurrentBoardExpiryDelta, 7 * 86400 - 60, 7 * 86400);
+		ErrorResult error = null;
+		user.CollectMonthlyBonus(() => Assert.Fail("collected twice"), e => error = e);
+		RunUntil(() => error != null);
+		Assert.Equal(HttpStatusCode.Conflict, error.HttpStatusCode);
 	}
 
 	[Fact]

@@ -387,6 +387,12 @@ namespace Unicorn
 
             Register<GatewayVersionUpdated>(UserProfileAggregateEventHandlers.Handle);
             Register<ExternalOfferPurchased>(UserProfileAggregateEventHandlers.Handle);
+            Register<CheatEnergyChanged>(EventHandlers.Handle);
+            Register<CheatLevelProgressChanged>(EventHandlers.Handle);
+            Register<CheatHardCurrencyChanged>(EventHandlers.Handle);
+            Register<CheatPotionCountChanged>(EventHandlers.Handle);
+            Register<CheatPotionIngredientCountChanged>(EventHandlers.Handle);
+            Register<CheatSoftCurrencyChanged>(EventHandlers.Handle);
             // These types need only the version bump and the timestamp, so their handlers leave
             // the snapshot unchanged.
             Register<TutorialSequenceStarted>((snapshot, e) => { });

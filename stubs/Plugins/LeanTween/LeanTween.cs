@@ -8,8 +8,8 @@ using UnityEngine;
 
 public enum LeanTweenType
 {
-	notUsed, linear, easeInQuad, easeOutQuad, easeInOutQuad, easeInCubic, easeOutCubic, easeInOutCubic,
-	easeOutQuart, easeInOutQuart, easeInOutSine, easeOutBack, once, clamp, pingPong
+	linear, easeInQuad, easeOutQuad, easeInOutQuad, easeInCubic, easeOutCubic, easeInOutCubic,
+	easeOutQuart, easeInOutQuart, easeInOutSine, easeOutBack, pingPong
 }
 
 public class LTBezierPath

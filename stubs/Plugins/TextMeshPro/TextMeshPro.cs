@@ -10,13 +10,12 @@ using UnityEngine;
 namespace TMPro
 {
 	[Flags]
-	public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256 }
+	public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16 }
 
-	public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Justified }
+	public enum TextAlignmentOptions { TopLeft, Top, Left, Center }
 
 	public class TMP_Glyph
 	{
-		public int id;
 	}
 
 	public class TMP_FontAsset : ScriptableObject
@@ -29,7 +28,6 @@ namespace TMPro
 	public class TextContainer : MonoBehaviour
 	{
 		public float width = 20f;
-		public float height = 5f;
 	}
 
 	public class FastAction<A>

@@ -4,7 +4,6 @@
 // and flips they are given. A collection with no definitions (the atlas it stands for is not here)
 // adds a one-unit definition for each sprite name asked of it, so ids stay stable per name.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 [Serializable]
@@ -20,7 +19,7 @@ public class tk2dSpriteCollectionData : MonoBehaviour
 	public string spriteCollectionName;
 	public tk2dSpriteDefinition[] spriteDefinitions = new tk2dSpriteDefinition[0];
 	public Material[] materials = new Material[0];
-	private bool _addsOnDemand;
+	[SerializeField] private bool _addsOnDemand;
 
 	public int GetSpriteIdByName(string name)
 	{
@@ -51,7 +50,7 @@ public class tk2dSpriteCollectionData : MonoBehaviour
 		return id < 0 ? null : spriteDefinitions[id];
 	}
 
-	public bool IsValidSpriteId(int id)
+	internal bool IsValidSpriteId(int id)
 	{
 		return id >= 0 && id < spriteDefinitions.Length;
 	}

@@ -292,30 +292,34 @@ namespace UnityEngine
                 go.RefreshActive();
                 return result;
             }
-            if (t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null) return null;
-            if (typeof(Object).IsAssignableFrom(t) || (t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !t.FullName.StartsWith("System.")))
-            {
-                object blank = Activator.CreateInstance(t, true);
-                if (blank is Object u) u.name = name;
-                return blank;
-            }
-            return null;
+            if (typeof(Object).IsAssignableFrom(t)) return Resources.Placeholder(t, name);
+            bool serializable = t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !t.FullName.StartsWith("System.");
+            return serializable && t.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(t) : null;
         }
 
         // Types named in the manifest: full name first, then simple name, across loaded assemblies.
 
-        static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
+        static Dictionary<string, Type> types;
 
         internal static Type ResolveType(string name)
         {
-            if (types.TryGetValue(name, out Type found)) return found;
-            try { Assembly.Load("Game"); } catch (Exception) { }
-            Assembly[] asms = AppDomain.CurrentDomain.GetAssemblies();
-            found = asms.Select(a => a.GetType(name)).FirstOrDefault(t => t != null)
-                ?? asms.SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-                    .FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
-            if (found == null) throw new TypeLoadException("Manifest names an unknown component type: " + name);
-            return types[name] = found;
+            if (types == null || !types.ContainsKey(name))
+            {
+                try { Assembly.Load("Game"); } catch (Exception) { }
+                types = new Dictionary<string, Type>();
+                foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    Type[] all;
+                    try { all = a.GetTypes(); } catch (ReflectionTypeLoadException e) { all = e.Types.Where(t => t != null).ToArray(); }
+                    foreach (Type t in all.Where(t => typeof(Object).IsAssignableFrom(t)))
+                    {
+                        types[t.FullName] = t;
+                        if (!types.ContainsKey(t.Name)) types[t.Name] = t;
+                    }
+                }
+            }
+            if (!types.TryGetValue(name, out Type found)) throw new TypeLoadException("Manifest names an unknown type: " + name);
+            return found;
         }
 
         internal static GameObject Build(string name, IEnumerable<string> components)

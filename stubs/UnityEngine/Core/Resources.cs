@@ -20,6 +20,7 @@ namespace UnityEngine
     public static class Resources
     {
         static readonly Dictionary<string, Object> cache = new Dictionary<string, Object>();
+        static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
         static JObject manifest;
         static string manifestPath;
 
@@ -56,7 +57,8 @@ namespace UnityEngine
             {
                 if (Manifest["prefabs"]?[path] is JArray comps)
                 {
-                    GameObject prefab = EngineHost.Build(name, comps.Select(c => (string)c));
+                    if (!prefabs.TryGetValue(path, out GameObject prefab) || !prefab)
+                        prefabs[path] = prefab = EngineHost.Build(name, comps.Select(c => (string)c));
                     return type == typeof(GameObject) || type == typeof(Object) ? prefab : prefab.GetComponent(type);
                 }
                 if (type != typeof(Object)) return null;
@@ -72,7 +74,7 @@ namespace UnityEngine
             {
                 string typeName = (string)Manifest["assets"]?[path];
                 if (typeName == null) return null;
-                type = typeof(Object).Assembly.GetType("UnityEngine." + typeName) ?? EngineHost.ResolveType(typeName);
+                type = EngineHost.ResolveType(typeName);
             }
             return Placeholder(type, name);
         }
@@ -82,9 +84,16 @@ namespace UnityEngine
             if (type.IsAbstract) return null;
             ConstructorInfo ctor = type.GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).OrderBy(c => c.GetParameters().Length).FirstOrDefault();
             if (ctor == null) return null;
-            var blank = (Object)ctor.Invoke(ctor.GetParameters().Select(p => p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray());
-            blank.name = name;
-            return blank;
+            try
+            {
+                var blank = (Object)ctor.Invoke(ctor.GetParameters().Select(p => p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray());
+                blank.name = name;
+                return blank;
+            }
+            catch (TargetInvocationException)
+            {
+                return null;
+            }
         }
 
         public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation { done = true }; }
@@ -93,7 +102,8 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            foreach (Object o in cache.Values) if (o is GameObject go) Object.DestroyNow(go);
+            foreach (GameObject go in prefabs.Values) Object.DestroyNow(go);
+            prefabs.Clear();
             cache.Clear();
             manifest = null;
         }
