@@ -64,10 +64,9 @@ public class ServerTests : IDisposable
 	// the startup's User.Load (profile file, else the server, then login) and bundled content.
 	private MainController Boot()
 	{
-		// The scene the player is in when these calls are made (its own objects are not needed).
-		object scene = new UnityEngine.SceneManagement.Scene();
-		typeof(UnityEngine.SceneManagement.Scene).GetProperty("name").SetValue(scene, "CaseSelectScene");
-		typeof(UnityEngine.SceneManagement.SceneManager).GetField("active", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, scene);
+		// The calls are made from within a scene, as in the game; the loading scene holds no game flow.
+		UnityEngine.SceneManagement.SceneManager.LoadScene("LoadingScene");
+		EngineHost.Step();
 		// Each MainController here stands for a new process, which registers the content handlers anew.
 		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
 		var go = new GameObject("MainController");

@@ -337,7 +337,7 @@ namespace GameServer
             MonthlyLoginBoard current = player.Snapshot.CurrentMonthlyLoginBoard;
             int index = current == null ? 0 : (boards.ToList().FindIndex(b => (string)b["name"] == current.BoardName) + 1) % boards.Count;
             CMS.MonthlyBoard.BoardType type;
-            Enum.TryParse((string)boards[index]["board_type"], true, out type);
+            Enum.TryParse(((string)boards[index]["board_type"] ?? "").Replace("_", ""), true, out type);
             Append(player, new List<DomainEvent> { Stamp(new MonthlyLoginBoardOpened { BoardName = (string)boards[index]["name"], BoardLevel = (int)type }) });
         }
 

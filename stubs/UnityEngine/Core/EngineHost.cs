@@ -289,6 +289,8 @@ namespace UnityEngine
                 go.transform.AttachRaw(parent);
                 go.isAsset = false;
                 Object result = t == typeof(GameObject) ? go : t == typeof(Transform) ? go.transform : (Object)go.AddComponent(t);
+                // Components a scene file keeps beside this type (manifest "with": type name -> component types).
+                if (Resources.Manifest["with"]?[t.Name] is Newtonsoft.Json.Linq.JArray with) foreach (var w in with) if (go.GetComponent(ResolveType((string)w)) == null) go.AddComponent(ResolveType((string)w));
                 go.RefreshActive();
                 return result;
             }

@@ -181,24 +181,6 @@ namespace UnityEngine
             foreach (Transform child in _transform.children) child.gameObject.Collect(list, includeInactive);
         }
 
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = _transform; t != null; t = t.parentTransform)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default(T);
-        }
-
-        public void SendMessage(string methodName) { SendMessage(methodName, null); }
-
-        public void SendMessage(string methodName, object value)
-        {
-            foreach (Component c in components.ToArray())
-                if (c is MonoBehaviour mb && !mb.destroyed) EngineHost.Send(mb, methodName, value);
-        }
-
         public static GameObject Find(string name)
         {
             if (name.Contains("/"))

@@ -10,51 +10,34 @@ namespace UnityEngine
 
     public struct Touch
     {
-        public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 deltaPosition { get; set; }
         public TouchPhase phase { get; set; }
-        public int tapCount { get; set; }
     }
 
     public static class Input
     {
         static readonly List<Touch> current = new List<Touch>();
-        static bool held, down, up;
-        static Vector2 last;
+        static bool down;
 
-        public static Vector3 mousePosition { get { return last; } }
         public static Touch[] touches { get { return current.ToArray(); } }
         public static int touchCount { get { return current.Count; } }
-        public static Touch GetTouch(int index) { return current[index]; }
-        public static bool GetMouseButton(int button) { return button == 0 && held; }
         public static bool GetMouseButtonDown(int button) { return button == 0 && down; }
-        public static bool GetMouseButtonUp(int button) { return button == 0 && up; }
-        public static bool GetKey(KeyCode key) { return false; }
         public static bool GetKeyDown(KeyCode key) { return false; }
         public static bool GetKeyUp(KeyCode key) { return false; }
         public static float GetAxis(string axisName) { return 0f; }
 
         internal static void Press(Vector2 pos, TouchPhase phase)
         {
-            current.Add(new Touch { position = pos, deltaPosition = phase == TouchPhase.Began ? Vector2.zero : pos - last, phase = phase, tapCount = 1 });
+            current.Add(new Touch { position = pos, phase = phase });
             down = phase == TouchPhase.Began;
-            held = true;
-            last = pos;
         }
 
-        internal static void Release(Vector2 pos)
-        {
-            current.Add(new Touch { position = pos, deltaPosition = pos - last, phase = TouchPhase.Ended, tapCount = 1 });
-            held = false;
-            up = true;
-            last = pos;
-        }
+        internal static void Release(Vector2 pos) { current.Add(new Touch { position = pos, phase = TouchPhase.Ended }); }
 
         internal static void Clear()
         {
             current.Clear();
-            down = up = false;
+            down = false;
         }
     }
 }

@@ -1,12 +1,10 @@
-// Stand-in for the Unity engine (UnityEngine.Transform, RectTransform): the object hierarchy, with
+// Stand-in for the Unity engine (UnityEngine.Transform): the object hierarchy, with
 // local values kept and world values computed through the parents.
 using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform parentTransform;
@@ -31,7 +29,6 @@ namespace UnityEngine
             set { _localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         }
 
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 lossyScale { get { return parentTransform == null ? _localScale : Vector3.Scale(parentTransform.lossyScale, _localScale); } }
         public Vector3 right
         {
@@ -42,8 +39,6 @@ namespace UnityEngine
                 rotation = Quaternion.AngleAxis(Vector3.Angle(Vector3.right, value), axis.sqrMagnitude < 1e-12f ? Vector3.up : axis.normalized);
             }
         }
-        public Vector3 up { get { return rotation * Vector3.up; } }
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -60,22 +55,11 @@ namespace UnityEngine
 
         static float Div(float a, float b) { return b == 0f ? 0f : a / b; }
 
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
+        public void Translate(Vector3 t) { position += rotation * t; }
 
-        public void Translate(Vector3 t) { Translate(t, Space.Self); }
+        public void Rotate(Vector3 euler) { _localRotation = _localRotation * Quaternion.Euler(euler); }
 
-        public void Translate(Vector3 t, Space relativeTo) { position += relativeTo == Space.Self ? TransformDirection(t) : t; }
-
-        public void Rotate(Vector3 euler) { Rotate(euler, Space.Self); }
-
-        public void Rotate(Vector3 euler, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(euler);
-            if (relativeTo == Space.Self) _localRotation = _localRotation * q;
-            else rotation = q * rotation;
-        }
-
-        public void Rotate(float x, float y, float z) { Rotate(new Vector3(x, y, z), Space.Self); }
+        public void Rotate(float x, float y, float z) { Rotate(new Vector3(x, y, z)); }
 
         // Hierarchy
 
@@ -137,9 +121,5 @@ namespace UnityEngine
         public Transform FindChild(string name) { return Find(name); }
 
         public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
-    }
-
-    public class RectTransform : Transform
-    {
     }
 }

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -17,7 +16,6 @@ namespace UnityEngine
         public long status;
         public byte[] data = new byte[0];
         public string error;
-        public Dictionary<string, string> headers = new Dictionary<string, string>();
 
         static readonly HttpClient client = new HttpClient();
 
@@ -54,7 +52,6 @@ namespace UnityEngine
                 {
                     r.status = (long)response.StatusCode;
                     r.data = await response.Content.ReadAsByteArrayAsync();
-                    foreach (var h in response.Headers.Concat(response.Content.Headers)) r.headers[h.Key.ToUpperInvariant()] = string.Join(", ", h.Value);
                     if (r.status >= 400) r.error = r.status + " " + response.ReasonPhrase;
                 }
             }
@@ -106,7 +103,6 @@ namespace UnityEngine
         public string error { get { return Result.error; } }
         public byte[] bytes { get { return Result.data; } }
         public string text { get { return Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF'); } }
-        public Dictionary<string, string> responseHeaders { get { return Result.headers; } }
         public Texture2D texture { get { return _texture ?? (_texture = (Texture2D)Resources.Placeholder(typeof(Texture2D), Path.GetFileNameWithoutExtension(url))); } }
         public AssetBundle assetBundle { get { return _assetBundle ?? (_assetBundle = new AssetBundle(Path.GetFileNameWithoutExtension(url), null)); } }
 
