@@ -6,26 +6,41 @@
 // (its events) and the player would do; nothing of the game's own is skipped.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
 
 public static class Program
 {
-    // What the host does in a scene, after the given simulated seconds in it.
-    static readonly Dictionary<string, (float after, Action act)[]> Scenes = new Dictionary<string, (float, Action)[]>
+    // What the host does in each scene of the start, in order: once the named object is shown
+    // (active) and has been for a second, the action is done.
+    static readonly Dictionary<string, (string shown, Action act)[]> Scenes = new Dictionary<string, (string, Action)[]>
     {
         // The intro animation calls LogoSceneController.EnableSkipping by an animation event; then
         // the player taps the screen to go on.
-        ["LogoScene"] = new (float, Action)[]
+        ["LogoScene"] = new (string, Action)[]
         {
-            (1f, () => AnimationEvent("LogoSceneController", "EnableSkipping")),
-            (1.5f, () => EngineHost.Tap(new Vector2(960f, 540f))),
+            ("LogoSceneController", () => AnimationEvent("LogoSceneController", "EnableSkipping")),
+            ("LogoSceneController", () => TapScreen()),
+        },
+        // First launch only: the age check (AgeCheckUI); the player keeps the age shown and taps Continue.
+        ["StartupScene"] = new (string, Action)[]
+        {
+            ("ContinueButton", () => Tap("ContinueButton")),
+        },
+        // The title screen: the player taps Play.
+        ["IntroScene"] = new (string, Action)[]
+        {
+            ("PlayGameButton", () => Tap("PlayGameButton")),
         },
     };
 
+    static readonly Stopwatch Clock = Stopwatch.StartNew();
+    static float _clockAt;
     static string _scene;
-    static float _enteredAt;
+    static float _since;
     static int _done;
 
     public static int Main(string[] args)
@@ -45,9 +60,15 @@ public static class Program
     /// <summary>Loads the Bootstrap scene and runs until the game reaches CaseSelect (or a minute's simulated time has passed).</summary>
     public static void Start()
     {
+        Clock.Restart();
+        _clockAt = Time.realtimeSinceStartup;
         UnityEngine.SceneManagement.SceneManager.LoadScene("BootstrapScene");
         for (int frame = 0; frame < 120f / EngineHost.FrameTime && _scene != "CaseSelectScene"; frame++) Step();
         Run(2f);
+        Console.WriteLine("DEBUG core state: " + MainController.Instance?.GetCoreState()); // DEBUG
+        foreach (var g in UnityEngine.Object.FindObjectsOfType<Transform>()) if (g.parent == null && g.gameObject.activeInHierarchy) Console.WriteLine("DEBUG root: " + g.name + " [" + string.Join(",", Array.ConvertAll(g.GetComponents<Component>(), c => c.GetType().Name)) + "]"); // DEBUG
+        Console.WriteLine("DEBUG loading: " + typeof(Unicorn.SceneManager).GetField("_isloadingScene", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) + " screen " + LoadingScreen.IsLoadingScreenActive() + " " + LoadingScreen.IsLoadingStarted()); // DEBUG
+        foreach (var p in UnityEngine.Object.FindObjectsOfType<PopupUI>()) Console.WriteLine("DEBUG popup: " + p.name + " " + string.Join(" | ", Array.ConvertAll(p.GetComponentsInChildren<TMPro.TextMeshPro>(true), t => t.name + "=" + t.text))); // DEBUG
     }
 
     /// <summary>Hands one typed line to the game; false on "quit".</summary>
@@ -58,7 +79,7 @@ public static class Program
         switch (words[0])
         {
             case "tap":
-                Console.WriteLine(words.Length > 1 && EngineHost.Click(words[1]) ? "tapped " + words[1] : "no button to tap: " + line);
+                if (words.Length > 1) Tap(words[1]);
                 Run(0.1f);
                 break;
             case "wait":
@@ -71,6 +92,17 @@ public static class Program
                 break;
         }
         return true;
+    }
+
+    static void Tap(string name)
+    {
+        Console.WriteLine(EngineHost.Click(name) ? "host: tap " + name : "host: no button to tap: " + name);
+    }
+
+    static void TapScreen()
+    {
+        Console.WriteLine("host: tap screen");
+        EngineHost.Tap(new Vector2(Screen.width / 2f, Screen.height / 2f));
     }
 
     // An animation event: the engine calls the named method (private ones too) on each script of the animated object.
@@ -90,17 +122,24 @@ public static class Program
     static void Step()
     {
         EngineHost.Step();
+        // As on a device, the game's clock keeps to real time (its server calls take real time).
+        int ahead = (int)((Time.realtimeSinceStartup - _clockAt - Clock.Elapsed.TotalSeconds) * 1000);
+        if (ahead > 0) Thread.Sleep(ahead);
         string scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
         if (scene != _scene)
         {
             _scene = scene;
-            _enteredAt = Time.time;
             _done = 0;
             Console.WriteLine("scene: " + scene);
         }
-        if (scene != null && Scenes.TryGetValue(scene, out var acts) && _done < acts.Length && Time.time - _enteredAt >= acts[_done].after)
+        if (scene != null && Scenes.TryGetValue(scene, out var acts) && _done < acts.Length)
         {
-            acts[_done++].act();
+            if (GameObject.Find(acts[_done].shown) == null) _since = Time.time;
+            else if (Time.time - _since >= 1f)
+            {
+                acts[_done++].act();
+                _since = Time.time;
+            }
         }
     }
 }

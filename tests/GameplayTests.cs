@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using CMS;
-using Rennelor.Tools.Gamefuel;
 using Unicorn;
 using Unicorn.Gateway.Api.Events;
 using Unicorn.Scenes.HiddenObject;
-using Unicorn.Store;
 using UnityEngine;
 using Xunit;
 
@@ -20,59 +15,39 @@ using Xunit;
 [Collection("Engine")]
 public class GameplayTests : IDisposable
 {
-	private readonly string _dir = Path.Combine(Path.GetTempPath(), "GameplayTests-" + Guid.NewGuid().ToString("N"));
+	private readonly string _dir = TestGame.NewProcess();
 	private readonly List<DomainEvent> _events = new List<DomainEvent>();
 
+	// Also new in a new process: the session, the scene load in progress and the bundle downloads.
 	public GameplayTests()
 	{
-		EngineHost.Reset();
-		EngineHost.PersistentDataPath = Directory.CreateDirectory(Path.Combine(_dir, "persistent")).FullName;
-		EngineHost.TemporaryCachePath = Directory.CreateDirectory(Path.Combine(_dir, "cache")).FullName;
-		PlayerPrefs.DeleteAll();
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, false);
+		const BindingFlags statics = BindingFlags.NonPublic | BindingFlags.Static;
+		typeof(SessionState).GetField("_instance", statics).SetValue(null, null);
+		typeof(Unicorn.SceneManager).GetField("_isloadingScene", statics).SetValue(null, null);
+		((System.Collections.IDictionary)typeof(Rennelor.AssetBundleManager).GetField("bundlesCurrentlyDownloading", statics).GetValue(null)).Clear();
 	}
 
 	public void Dispose()
 	{
-		EngineHost.Reset();
-		try { Directory.Delete(_dir, true); } catch (IOException) {}
+		TestGame.EndProcess(_dir);
 	}
 
-	private static void RunUntil(Func<bool> done, double seconds = 30)
+	private static void RunUntil(Func<bool> done, int seconds = 30)
 	{
-		var clock = Stopwatch.StartNew();
-		while (!done() && clock.Elapsed.TotalSeconds < seconds)
-		{
-			EngineHost.Step();
-		}
-		Assert.True(done(), "timed out");
+		TestGame.RunUntil(done, seconds);
 	}
 
-	// MainController as the Bootstrap scene holds it, with the bundle loader and the scene manager
-	// the case flow loads content and scenes through, the profile loaded and the bundled content parsed; countdown and tutorials
-	// off through the cheats object the controller creates.
+	// The game booted offline, with the bundle loader and the scene manager that the case flow
+	// loads content and scenes through on the persistent object; countdown and tutorials off
+	// through the cheats object the controller creates.
 	private MainController Boot()
 	{
-		var go = new GameObject("MainController");
-		go.AddComponent<StoreManager>();
-		go.AddComponent<FacebookManager>();
-		go.AddComponent<Rennelor.AssetBundleManager>();
-		MainController main = go.AddComponent<MainController>();
-		bool loaded = false;
-		main.User.Load(() => loaded = true);
-		RunUntil(() => loaded);
-		GamefuelCMS.LoadDataResult? result = null;
-		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
-		RunUntil(() => result != null);
-		Assert.Equal(GamefuelCMS.Result.Success, result.Value.result);
-		if (!Rennelor.MonoBehaviourSingleton<Unicorn.SceneManager>.InstanceExists)
-			go.AddComponent<Unicorn.SceneManager>();
-		// Between scenes, as when the hub has just handed over to the case flow.
-		UnityEngine.SceneManagement.SceneManager.LoadScene("LoadingScene");
-		EngineHost.Step();
-		Cheats cheats = Cheats.Instance ?? new GameObject("Cheats").AddComponent<Cheats>();
-		cheats.SkipCountdown = true;
-		cheats.DisableTutorial = true;
+		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, false);
+		MainController main = TestGame.Boot();
+		main.gameObject.AddComponent<Rennelor.AssetBundleManager>();
+		main.gameObject.AddComponent<Unicorn.SceneManager>();
+		Cheats.Instance.SkipCountdown = true;
+		Cheats.Instance.DisableTutorial = true;
 		main.User.OnDomainEventProcessed += _events.Add;
 		return main;
 	}
@@ -108,19 +83,6 @@ public class GameplayTests : IDisposable
 		return (tutorialCase, search, scene);
 	}
 
-	// A tap on an item. The found-item effect is built from the HUD prefab's effect objects, which
-	// the engine stand-in leaves blank, so only a failure inside that effect is let through.
-	private static void Tap(string name)
-	{
-		try
-		{
-			Assert.True(EngineHost.Click(name), name);
-		}
-		catch (NullReferenceException e) when (e.StackTrace.Contains(nameof(HiddenObjectSceneEffectsLayer)))
-		{
-		}
-	}
-
 	[Fact]
 	public void HiddenObjectScene_TapsFindTheItems_TheScoreIsRecordedAndContinueCompletesTheElement()
 	{
@@ -142,7 +104,7 @@ public class GameplayTests : IDisposable
 		{
 			if (Event<SceneCompleted>() != null)
 				break;
-			Tap(name);
+			Assert.True(EngineHost.Click(name), name);
 			EngineHost.Step();
 			if (!started.ItemsinScene.Contains(name))
 				misses++;
@@ -202,46 +164,65 @@ public class GameplayTests : IDisposable
 		done();
 	}
 
-	[Fact]
-	public void BeastIdentification_TheRightBeastCompletesTheElement_AWrongOnePlaysItsAnswerAndReturns()
+	// The identification task begun through the case manager, its book open in the loaded scene.
+	private (Case, CaseElement, BookOfBeasts) OpenBook(MainController main)
 	{
-		MainController main = Boot();
-		User user = main.User;
 		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
 		CaseElement identify = tutorialCase.CaseFlow.First(e => e.CaseAction.ActionType == CaseAction.SceneType.BeastIdentification);
-		BeastIdentificationSceneDefinition definition = identify.CaseAction.BeastIdentificationDefinition;
-		CompleteElementsBefore(user, tutorialCase, identify);
-		Action caseFlowDialogueDone = () => main.CaseManager.ProgressCaseElement();
-		SessionState.Instance.OnDialogueFinished = caseFlowDialogueDone;
+		CompleteElementsBefore(main.User, tutorialCase, identify);
 		main.CaseManager.Init(tutorialCase);
 		Assert.True(main.CaseManager.BeginCaseElement(identify));
-		Assert.Same(definition, SessionState.Instance.BeastIdentificationSceneDefinition);
-
+		Assert.Same(identify.CaseAction.BeastIdentificationDefinition, SessionState.Instance.BeastIdentificationSceneDefinition);
 		BookOfBeasts book = null;
 		RunUntil(() => (book = UnityEngine.Object.FindObjectOfType<BookOfBeasts>()) != null
 			&& typeof(BookOfBeasts).GetField("_beastGuessCallback", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(book) != null);
+		// The scene manager takes no new load until the one that opened the book has finished.
+		EngineHost.RunFrames(30);
+		return (tutorialCase, identify, book);
+	}
 
-		BeastEntry wrong = definition.Beasts.First(b => b.Beast != definition.CorrectBeast);
-		Pick(book, wrong);
-		EndAnswerAnimation(book, "_onIncorrectBeastAnimationFinished");
-		Assert.False(user.HasCompletedCaseElement(tutorialCase, identify));
-		Assert.Same(wrong.Dialogue, SessionState.Instance.DialogueDefinition);
-		// The answer's end reopens the book and gives the case flow its dialogue callback back.
-		RunUntil(() => UnityEngine.Object.FindObjectOfType<DialogueScene>() != null);
-		EngineHost.RunFrames(60);
-		SessionState.Instance.OnDialogueFinished();
-		Assert.Same(caseFlowDialogueDone, SessionState.Instance.OnDialogueFinished);
+	[Fact]
+	public void BeastIdentification_TheRightBeast_CompletesTheElementThroughTheCaseFlow()
+	{
+		MainController main = Boot();
+		var (tutorialCase, identify, book) = OpenBook(main);
+		BeastIdentificationSceneDefinition definition = identify.CaseAction.BeastIdentificationDefinition;
 
-		BookOfBeasts wrongBook = book;
-		RunUntil(() => (book = UnityEngine.Object.FindObjectOfType<BookOfBeasts>()) != null && book != wrongBook
-			&& typeof(BookOfBeasts).GetField("_beastGuessCallback", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(book) != null);
 		Pick(book, definition.Beasts.First(b => b.Beast == definition.CorrectBeast));
+		Assert.False(main.User.HasCompletedCaseElement(tutorialCase, identify));
 		EndAnswerAnimation(book, "_onCorrectBeastAnimationFinished");
 
-		Assert.True(user.HasCompletedCaseElement(tutorialCase, identify));
+		Assert.True(main.User.HasCompletedCaseElement(tutorialCase, identify));
 		CaseElementCompleted completed = Event<CaseElementCompleted>();
 		Assert.Equal(identify.Id, completed.ElementId);
 		Assert.True(completed.IsBeastIdentificationCaseElement);
 		Assert.True(CaseManagerUtils.CalculateIsBeastIdentified(tutorialCase));
+		// The case flow has moved on from the identification.
+		Assert.NotSame(identify, main.CaseManager.ActiveCaseElement);
+	}
+
+	[Fact]
+	public void BeastIdentification_AWrongBeast_PlaysItsAnswerAndGivesTheCaseFlowItsCallbacksBack()
+	{
+		MainController main = Boot();
+		Action caseFlowDialogueDone = () => main.CaseManager.ProgressCaseElement();
+		SessionState.Instance.OnDialogueFinished = caseFlowDialogueDone;
+		var (tutorialCase, identify, book) = OpenBook(main);
+		BeastIdentificationSceneDefinition definition = identify.CaseAction.BeastIdentificationDefinition;
+		BeastEntry wrong = definition.Beasts.First(b => b.Beast != definition.CorrectBeast);
+
+		Pick(book, wrong);
+		EndAnswerAnimation(book, "_onIncorrectBeastAnimationFinished");
+
+		Assert.Same(wrong.Dialogue, SessionState.Instance.DialogueDefinition);
+		Assert.NotSame(caseFlowDialogueDone, SessionState.Instance.OnDialogueFinished);
+		RunUntil(() => UnityEngine.Object.FindObjectOfType<DialogueScene>() != null);
+		EngineHost.RunFrames(30);
+		// The answer's end reopens the book, with the case flow's own dialogue callback restored.
+		SessionState.Instance.OnDialogueFinished();
+		Assert.Same(caseFlowDialogueDone, SessionState.Instance.OnDialogueFinished);
+		Assert.False(main.User.HasCompletedCaseElement(tutorialCase, identify));
+		Assert.Empty(_events.OfType<CaseElementCompleted>().Where(e => e.ElementId == identify.Id));
+		Assert.Same(identify, main.CaseManager.ActiveCaseElement);
 	}
 }

@@ -372,7 +372,7 @@ namespace Unicorn
                         }
 
                         // Records which kind of mailbox reward was taken last, for later
-                        // analytics; HARD_CURRENCY_BONUS and DIRECT_MESSAGE share the
+                        // analytics; DailyBonus and MonthlyBonus share the
                         // "daily_bonus" label.
                         switch (mailboxTemplate.Type)
                         {

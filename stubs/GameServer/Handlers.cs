@@ -197,6 +197,10 @@ namespace GameServer
             {
                 OpenBoard(player);
             }
+            else if (endpointVersion < 3 && player.Events.Count > 0)
+            {
+                DailyBonus(player);
+            }
             Save();
             string token = Guid.NewGuid().ToString("N");
             _sessions[token] = player;
@@ -312,6 +316,33 @@ namespace GameServer
             return true;
         }
 
+        // Without login rewards, a player with a history gets one daily bonus message a day, from
+        // daily_bonus_settings; its "day" counts the days in a row from 0 (a missed day starts again).
+        private void DailyBonus(Player player)
+        {
+            JObject settings = Content.Settings("daily_bonus_settings");
+            string template = TemplateId("dailybonus");
+            DateTime today = DateTime.UtcNow.Date;
+            MailboxMessage last = player.Events.OfType<MailboxMessageReceived>().Select(e => e.Message).LastOrDefault(m => m.TemplateId == template);
+            if (settings == null || template == null || (last != null && last.Timestamp.Date == today))
+            {
+                return;
+            }
+            int day = last != null && last.Timestamp.Date == today.AddDays(-1) ? int.Parse(last.Parameters["day"]) + 1 : 0;
+            JArray items = (JArray)settings["items"];
+            JToken item = items[Math.Min(day, items.Count - 1)];
+            GiftType type = (string)item["type"] == "energy" ? GiftType.Energy : (string)item["type"] == "hard" ? GiftType.HardCurrency : GiftType.SoftCurrency;
+            MailboxMessage message = new MailboxMessage { MessageGuid = Guid.NewGuid(), TemplateId = template, Timestamp = DateTime.UtcNow, Gift = new Gift { Type = type, Quantity = (int)item["amount"] } };
+            message.Parameters["day"] = day.ToString();
+            Append(player, new List<DomainEvent> { Stamp(new MailboxMessageReceived { Message = message }) });
+        }
+
+        private string TemplateId(string messageType)
+        {
+            JToken template = Content.Table("mailbox_templates").FirstOrDefault(t => ((string)t["message_type"] ?? "").Replace("_", "").Equals(messageType, StringComparison.OrdinalIgnoreCase));
+            return template != null ? (string)template["id"] : null;
+        }
+
         // ---- Monthly login rewards, from monthly_bonus_settings in the content ----
 
         private JArray Boards()
@@ -410,11 +441,11 @@ namespace GameServer
             {
                 actions = new List<JToken> { actions[_random.Next(actions.Count)] };
             }
-            JToken template = Content.Table("mailbox_templates").FirstOrDefault(t => ((string)t["message_type"] ?? "").Replace("_", "").Equals("monthlybonus", StringComparison.OrdinalIgnoreCase));
+            string template = TemplateId("monthlybonus");
             List<DomainEvent> events = new List<DomainEvent> { Stamp(new MonthlyLoginRewardCollected { RewardIndex = index, IsMysteryReward = mystery }) };
             foreach (JToken action in actions)
             {
-                MailboxMessage message = new MailboxMessage { MessageGuid = Guid.NewGuid(), TemplateId = template != null ? (string)template["id"] : null, Timestamp = DateTime.UtcNow, Gift = GiftOf(player, action) };
+                MailboxMessage message = new MailboxMessage { MessageGuid = Guid.NewGuid(), TemplateId = template, Timestamp = DateTime.UtcNow, Gift = GiftOf(player, action) };
                 events.Add(Stamp(new MailboxMessageReceived { Message = message }));
             }
             if (index + 1 == items.Count)

@@ -58,7 +58,7 @@ namespace Scenes.CaseSelect
             MainController.Instance.GetUserStatUI().RegisterForStoreOpen(OnStoreClick);
             GetNextBonusMessage();
             _monthlyBonus = new MonthlyBonusController();
-            _paperFade = ExitAnimation.GetComponentInChildren<PaperFade>();
+            _paperFade = ExitAnimation.GetComponentInChildren<PaperFade>(true);
         }
 
         protected void OnDestroy()

@@ -264,9 +264,11 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in Object.SerializedFields(c.GetType()))
                 {
+                    // Values a scene file sets (manifest "values": "Type.field" -> value, or the Resources path of an asset).
+                    if (Resources.Manifest["values"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JToken set) f.SetValue(c, set.Type == Newtonsoft.Json.Linq.JTokenType.String && typeof(Object).IsAssignableFrom(f.FieldType) ? Resources.Load((string)set, f.FieldType) : set.ToObject(f.FieldType));
                     object v = f.GetValue(c);
                     if (v != null && !(v is Object o && !o)) continue;
-                    object blank = Blank(f.FieldType, f.Name, c.transform);
+                    object blank = Blank(f.FieldType, f.Name, c.transform, f.DeclaringType.Name + "." + f.Name);
                     if (blank != null) f.SetValue(c, blank);
                 }
             }
@@ -276,10 +278,17 @@ namespace UnityEngine
             }
         }
 
-        static object Blank(Type t, string name, Transform parent)
+        static object Blank(Type t, string name, Transform parent, string field)
         {
             if (t == typeof(string)) return "";
-            if (t.IsArray) return Array.CreateInstance(t.GetElementType(), 0);
+            if (t.IsArray)
+            {
+                // Arrays a scene file fills (manifest "counts": "Type.field" -> number of blank elements); else empty.
+                int n = (int?)Resources.Manifest["counts"]?[field] ?? 0;
+                Array a = Array.CreateInstance(t.GetElementType(), n);
+                for (int i = 0; i < n; i++) a.SetValue(Blank(t.GetElementType(), name + i, parent, field + i), i);
+                return a;
+            }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(t);
             if (t.IsAbstract || t.IsInterface || t.ContainsGenericParameters) return null;
             if (t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))
@@ -289,14 +298,19 @@ namespace UnityEngine
                 go.transform.AttachRaw(parent);
                 go.isAsset = false;
                 Object result = t == typeof(GameObject) ? go : t == typeof(Transform) ? go.transform : (Object)go.AddComponent(t);
-                // Components a scene file keeps beside this type (manifest "with": type name -> component types).
-                if (Resources.Manifest["with"]?[t.Name] is Newtonsoft.Json.Linq.JArray with) foreach (var w in with) if (go.GetComponent(ResolveType((string)w)) == null) go.AddComponent(ResolveType((string)w));
+                // Components a scene file keeps beside this one (manifest "with": "Type.field" or type name -> component types).
+                if ((Resources.Manifest["with"]?[field] ?? Resources.Manifest["with"]?[t.Name]) is Newtonsoft.Json.Linq.JArray with) foreach (var w in with) if (go.GetComponent(ResolveType((string)w)) == null) go.AddComponent(ResolveType((string)w));
                 go.RefreshActive();
                 return result;
             }
             if (typeof(Object).IsAssignableFrom(t)) return Resources.Placeholder(t, name);
             bool serializable = t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !t.FullName.StartsWith("System.");
-            return serializable && t.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(t) : null;
+            if (!serializable || t.GetConstructor(Type.EmptyTypes) == null) return null;
+            // The serializer also fills a nested class's unset strings, arrays, lists and nested classes.
+            object inst = Activator.CreateInstance(t);
+            foreach (FieldInfo f in Object.SerializedFields(t))
+                if (f.GetValue(inst) == null && !typeof(Object).IsAssignableFrom(f.FieldType) && f.FieldType != t) f.SetValue(inst, Blank(f.FieldType, f.Name, parent, t.Name + "." + f.Name));
+            return inst;
         }
 
         // Types named in the manifest: full name first, then simple name, across loaded assemblies.
@@ -327,7 +341,39 @@ namespace UnityEngine
         internal static GameObject Build(string name, IEnumerable<string> components)
         {
             var go = new GameObject(name, true);
-            foreach (string c in components) if (go.GetComponent(ResolveType(c)) == null) go.AddComponent(ResolveType(c));
+            // A type listed n times gets n components (e.g. two AudioSources); one already added by RequireComponent counts.
+            var listed = new List<Type>();
+            foreach (string c in components)
+            {
+                Type t = ResolveType(c);
+                listed.Add(t);
+                if (go.GetComponents<Component>().Count(x => t.IsInstanceOfType(x)) < listed.Count(x => x == t)) go.AddComponent(t);
+            }
+            return go;
+        }
+
+        // A manifest object { "name", "components", "position": [x, y, z] (local), "children": [objects] }; in a
+        // bundle, { "name", "texture": [] } is a blank texture, or with [x, y, w, h] one clear outside that pixel rectangle.
+        internal static Object Build(Newtonsoft.Json.Linq.JToken item, string name = null)
+        {
+            name = (string)item["name"] ?? name;
+            if (item["texture"] is Newtonsoft.Json.Linq.JArray r)
+            {
+                var tex = (Texture2D)Resources.Placeholder(typeof(Texture2D), name);
+                Color32[] px = tex.GetPixels32();
+                for (int i = 0; i < px.Length && r.Count == 4; i++)
+                    if (i % tex.width < (int)r[0] || i % tex.width >= (int)r[0] + (int)r[2] || i / tex.width < (int)r[1] || i / tex.width >= (int)r[1] + (int)r[3]) px[i].a = 0;
+                tex.SetPixels32(px);
+                return tex;
+            }
+            GameObject go = Build(name, item["components"]?.Select(c => (string)c) ?? new string[0]);
+            if (item["position"] is Newtonsoft.Json.Linq.JArray p) go.transform.localPosition = new Vector3((float)p[0], (float)p[1], (float)p[2]);
+            foreach (var child in item["children"] ?? new Newtonsoft.Json.Linq.JArray())
+            {
+                var c = (GameObject)Build(child);
+                c.transform.AttachRaw(go.transform);
+                c.isAsset = false;
+            }
             return go;
         }
     }

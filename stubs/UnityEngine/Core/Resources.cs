@@ -24,7 +24,7 @@ namespace UnityEngine
         static JObject manifest;
         static string manifestPath;
 
-        /// <summary>The manifest (EngineHost.ResourcesPath/manifest.json): "prefabs", "scenes", and "assets" (path: placeholder type).</summary>
+        /// <summary>The manifest (EngineHost.ResourcesPath/manifest.json): "prefabs" (path: component list or object with children), "scenes", and "assets" (path: placeholder type).</summary>
         internal static JObject Manifest
         {
             get
@@ -55,10 +55,11 @@ namespace UnityEngine
             string name = Path.GetFileName(path);
             if (type.IsAssignableFrom(typeof(GameObject)) || typeof(Component).IsAssignableFrom(type))
             {
-                if (Manifest["prefabs"]?[path] is JArray comps)
+                JToken entry = Manifest["prefabs"]?[path];
+                if (entry is JArray || entry is JObject)
                 {
                     if (!prefabs.TryGetValue(path, out GameObject prefab) || !prefab)
-                        prefabs[path] = prefab = EngineHost.Build(name, comps.Select(c => (string)c));
+                        prefabs[path] = prefab = entry is JArray comps ? EngineHost.Build(name, comps.Select(c => (string)c)) : (GameObject)EngineHost.Build(entry, name);
                     return type == typeof(GameObject) || type == typeof(Object) ? prefab : prefab.GetComponent(type);
                 }
                 if (type != typeof(Object)) return null;
@@ -94,6 +95,12 @@ namespace UnityEngine
             {
                 return null;
             }
+        }
+
+        /// <summary>A bundle's objects, built as assets from the manifest: "bundles": bundle name -> [{ "name", "components" } or textures].</summary>
+        internal static IEnumerable<Object> BundleAssets(string bundle)
+        {
+            return Manifest["bundles"]?[bundle] is JArray items ? items.Select(i => EngineHost.Build(i)).ToList() : null;
         }
 
         public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation { done = true }; }
@@ -149,7 +156,7 @@ namespace UnityEngine.SceneManagement
                     if (!go.destroyed && go.transform.parent == null && !go.isAsset && !go.dontDestroyOnLoad) Object.DestroyNow(go);
                 active = new Scene { name = load.Key };
                 Time.levelLoadTime = Time.time;
-                List<GameObject> built = roots.Select(r => EngineHost.Build((string)r["name"], r["components"].Select(c => (string)c))).ToList();
+                List<GameObject> built = roots.Select(r => (GameObject)EngineHost.Build(r)).ToList();
                 foreach (GameObject go in built)
                 {
                     go.isAsset = false;

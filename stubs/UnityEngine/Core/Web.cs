@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine.WWW, WWWForm, UnityEngine.Networking.UnityWebRequest
 // and its handlers): requests really run, file paths read from disk and http(s) URLs through HttpClient,
-// on a task the player loop waits on; textures and asset bundles are blank placeholders.
+// on a task the player loop waits on; textures are blank placeholders, asset bundles hold the objects
+// the manifest lists for them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -89,7 +90,7 @@ namespace UnityEngine
             task = done;
         }
 
-        /// <summary>Asset bundles have no files here: the download completes at once with a blank bundle.</summary>
+        /// <summary>Asset bundles have no files here: the download completes at once with the bundle the manifest lists.</summary>
         public static WWW LoadFromCacheOrDownload(string url, int version)
         {
             return new WWW(url, Task.FromResult(new WebResult { status = 200 }));
@@ -104,7 +105,7 @@ namespace UnityEngine
         public byte[] bytes { get { return Result.data; } }
         public string text { get { return Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF'); } }
         public Texture2D texture { get { return _texture ?? (_texture = (Texture2D)Resources.Placeholder(typeof(Texture2D), Path.GetFileNameWithoutExtension(url))); } }
-        public AssetBundle assetBundle { get { return _assetBundle ?? (_assetBundle = new AssetBundle(Path.GetFileNameWithoutExtension(url), null)); } }
+        public AssetBundle assetBundle { get { return _assetBundle ?? (_assetBundle = new AssetBundle(Path.GetFileNameWithoutExtension(url), Resources.BundleAssets(Path.GetFileNameWithoutExtension(url)))); } }
 
         public void Dispose() { }
     }

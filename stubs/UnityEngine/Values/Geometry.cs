@@ -67,6 +67,13 @@ namespace UnityEngine
         public float distance { get; set; }
         public Vector2 textureCoord { get; set; }
         public Collider collider { get; set; }
-        public Transform transform { get { return collider != null ? collider.transform : null; } }
+        public Transform transform
+        {
+            get
+            {
+                for (Transform t = collider != null ? collider.transform : null; t != null; t = t.parent) if (t.GetComponent<Rigidbody>() != null) return t;
+                return collider != null ? collider.transform : null;
+            }
+        }
     }
 }

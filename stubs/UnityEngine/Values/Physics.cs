@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Collider, BoxCollider, Physics): no physics engine runs; rays are tested
+// Stand-in for the Unity engine (UnityEngine.Collider, BoxCollider, Rigidbody, Physics): no physics engine runs; rays are tested
 // for real against the axis-aligned world box of each enabled collider on an active object.
 using System;
 using System.Collections.Generic;
@@ -43,6 +43,9 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
         protected override Bounds LocalBounds { get { return new Bounds(center, size); } }
     }
+
+    // A collider's hits report the object of the nearest Rigidbody above it (a compound collider).
+    public class Rigidbody : Component { }
 
     public static class Physics
     {

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using CMS;
+using Unicorn;
+using Unicorn.Gateway.Api.Events;
+using UnityEngine;
+using Xunit;
+
+[Collection("Engine")]
+public class MinigameTests : IDisposable
+{
+	private readonly string _dir = TestGame.NewProcess();
+	private readonly List<DomainEvent> _events = new List<DomainEvent>();
+
+	public void Dispose()
+	{
+		TestGame.EndProcess(_dir);
+	}
+
+	private MainController Boot()
+	{
+		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, false);
+		MainController main = TestGame.Boot();
+		main.gameObject.AddComponent<Rennelor.AssetBundleManager>();
+		main.gameObject.AddComponent<Unicorn.SceneManager>();
+		main.User.OnDomainEventProcessed += _events.Add;
+		return main;
+	}
+
+	private (Case, CaseElement) Begin(MainController main, string elementId)
+	{
+		Case c = main.CMSData.CasesData["hippogriff_01"];
+		CaseElement element = c.CaseFlow.First(e => e.Id == elementId);
+		main.CaseManager.InitChapterCache(c);
+		foreach (CaseElement done in c.CaseFlow.TakeWhile(e => e != element))
+		{
+			main.User.StartCaseElement(c, done);
+			main.User.CompleteCaseElement(c, done);
+		}
+		// Playing the search before would have shown its tutorial.
+		main.User.TutorialSequenceViewed("hidden_object_scene");
+		main.CaseManager.Init(c);
+		Assert.True(main.CaseManager.BeginCaseElement(element));
+		return (c, element);
+	}
+
+	private static Vector2 Screen(Vector3 world)
+	{
+		return GUICamera.Instance.GetCamera().WorldToScreenPoint(world);
+	}
+
+	// The spell as the player traces it: one stroke from the start of its path to the end.
+	private static void TraceSpell()
+	{
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<SpellTemplate>() != null);
+		Vector3[] path = UnityEngine.Object.FindObjectOfType<SpellTemplate>().GetSplinePositions();
+		EngineHost.Drag(Screen(path[0]), Screen(path[path.Length - 1]));
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<SpellTemplate>() == null);
+	}
+
+	[Fact]
+	public void Jigsaw_TheSpellStartsIt_DraggingThePiecesTogetherWinsTheRankAndContinueMovesTheCaseOn()
+	{
+		MainController main = Boot();
+		var (tutorialCase, element) = Begin(main, "hippogriff01_act1_reparo");
+		TraceSpell();
+		// First play: the reparo tutorial popup stands in for the countdown.
+		Assert.True(EngineHost.Click("ContinueButton"));
+		EngineHost.RunFrames(5);
+		Assert.True(main.User.IsTutorialSequenceViewed("reparo"));
+
+		// Each time, the piece on top is picked up and its lifted picture laid on a neighbour's.
+		JigsawPieceHolder[] holders;
+		while ((holders = UnityEngine.Object.FindObjectsOfType<JigsawPieceHolder>()).Length > 1)
+		{
+			JigsawPieceHolder top = holders.OrderBy(h => h.transform.position.z).First();
+			JigsawPieceHolder next = holders.First(h => h != top && JigsawPieceUtils.AreHoldersConnected(top.GetJigsawPieceDefinitions(), h.GetJigsawPieceDefinitions()));
+			Vector3 grab = top.GetComponentInChildren<JigsawPiece>().GetWorldPositionOfColliderCenter();
+			Vector3 lift = top.transform.rotation * new Vector3(-0.05f, 0.05f);
+			EngineHost.Drag(Screen(grab), Screen(grab + next.transform.position - top.transform.position - lift));
+			EngineHost.RunFrames(3);
+			Assert.Equal(holders.Length - 1, UnityEngine.Object.FindObjectsOfType<JigsawPieceHolder>().Length);
+		}
+
+		MinigameCompleted completed = _events.OfType<MinigameCompleted>().Single();
+		Assert.Equal(element.Id, completed.CaseElementId);
+		Assert.Equal(main.CMSData.MinigamesRankData["rank_gold"].ScoreReward, completed.Reward.EnergyReward);
+		Assert.True(main.User.HasCompletedCaseElement(tutorialCase, element));
+		TestGame.RunUntil(() => EngineHost.Click("continueButton"));
+		Assert.Null(main.CaseManager.ActiveCaseElement);
+		TestGame.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "CaseHubScene");
+	}
+
+	[Fact]
+	public void Codex_SwipesTurnEachRingUntilItLightsUp_TheLastOneSolvesIt()
+	{
+		MainController main = Boot();
+		var (tutorialCase, element) = Begin(main, "hippogriff01_act1_codex");
+		TraceSpell();
+		Assert.True(EngineHost.Click("ContinueButton"));
+		TestGame.RunUntil(() => main.User.IsTutorialSequenceViewed("codex"));
+		EngineHost.RunFrames(90);
+
+		// A swipe a sixth of a turn anticlockwise along the middle of each ring (radii 1.3 to 3.96).
+		for (int ring = 0; ring < 3; ring++)
+		{
+			float r = 1.3f + (ring + 0.5f) * (3.96f - 1.3f) / 3f;
+			for (int i = 0; i < 6 && GameObject.Find("ImageHighlights" + ring) == null; i++)
+			{
+				EngineHost.Drag(Screen(new Vector3(r, 0f)), Screen(Quaternion.Euler(0f, 0f, 60f) * new Vector3(r, 0f)));
+				EngineHost.RunFrames(10);
+			}
+			Assert.NotNull(GameObject.Find("ImageHighlights" + ring));
+		}
+
+		MinigameCompleted completed = _events.OfType<MinigameCompleted>().Single();
+		Assert.Equal(element.Id, completed.CaseElementId);
+		Assert.True(main.User.HasCompletedCaseElement(tutorialCase, element));
+	}
+
+	[Fact]
+	public void Rub_RubbingTheSubstanceFillsTheBarUntilTheShareToUncoverIsReached()
+	{
+		MainController main = Boot();
+		var (tutorialCase, element) = Begin(main, "hippogriff01_act1_scourgify");
+		TraceSpell();
+		TestGame.RunUntil(() => EngineHost.Click("ContinueButton"));
+		Vector2 centre = Screen(Vector3.zero);
+		int strokes = 0;
+		while (!_events.OfType<MinigameCompleted>().Any() && strokes++ < 200)
+		{
+			EngineHost.Drag(centre, centre + new Vector2(20f, 0f));
+			EngineHost.RunFrames(2);
+		}
+		Console.WriteLine("STROKES " + strokes);
+		foreach (var e in EngineHost.Exceptions) Console.WriteLine("EXC " + e);
+		MinigameCompleted completed = _events.OfType<MinigameCompleted>().Single();
+		Assert.Equal(element.Id, completed.CaseElementId);
+		Assert.True(main.User.HasCompletedCaseElement(tutorialCase, element));
+	}
+}

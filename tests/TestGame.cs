@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using Rennelor.Tools.Gamefuel;
+using Rennelor.Tools.Net;
+using Unicorn;
+using Unicorn.Store;
+using UnityEngine;
+using Xunit;
+
+// What the tests share: each test is a fresh run of the game on the engine stand-in, booted as the
+// Bootstrap and Startup scenes do it, optionally against the game server stand-in on loopback.
+public static class TestGame
+{
+	// A new "process": the engine's objects, clock and preferences, and the game's once-per-run
+	// registrations, with its own data folders.
+	public static string NewProcess()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "GameTests-" + Guid.NewGuid().ToString("N"));
+		EngineHost.Reset();
+		EngineHost.PersistentDataPath = Directory.CreateDirectory(Path.Combine(dir, "persistent")).FullName;
+		EngineHost.TemporaryCachePath = Directory.CreateDirectory(Path.Combine(dir, "cache")).FullName;
+		PlayerPrefs.DeleteAll();
+		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+		return dir;
+	}
+
+	public static void EndProcess(string dir)
+	{
+		EngineHost.Reset();
+		try { Directory.Delete(dir, true); } catch (IOException) {}
+	}
+
+	// Runs the player loop until done, in real time at most the given seconds (requests to the
+	// server and files are answered on other threads).
+	public static void RunUntil(Func<bool> done, int seconds = 15)
+	{
+		var clock = System.Diagnostics.Stopwatch.StartNew();
+		while (!done() && clock.Elapsed.TotalSeconds < seconds)
+		{
+			EngineHost.Step();
+			Thread.Sleep(1);
+		}
+		Assert.True(done(), "timed out");
+	}
+
+	// The game server stand-in on a free loopback port, serving the bundled content.
+	public static GameServer.Server StartServer()
+	{
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		var server = new GameServer.Server(port, Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
+		server.Start();
+		return server;
+	}
+
+	// The persistent MainController object as the Bootstrap scene holds it, then the startup's
+	// User.Load (profile file, else the server and login; offline without a server) and the
+	// bundled content, as CoreState runs them.
+	public static MainController Boot(GameServer.Server server = null)
+	{
+		UnityEngine.SceneManagement.SceneManager.LoadScene("LoadingScene");
+		EngineHost.Step();
+		var go = new GameObject("MainController");
+		go.AddComponent<StoreManager>();
+		go.AddComponent<FacebookManager>();
+		MainController main = go.AddComponent<MainController>();
+		if (server != null)
+		{
+			main.UnicornClient.ServerUrl = server.Url;
+		}
+		bool loaded = false;
+		main.User.Load(() => loaded = true);
+		RunUntil(() => loaded);
+		GamefuelCMS.LoadDataResult? result = null;
+		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
+		RunUntil(() => result != null);
+		Assert.Equal(GamefuelCMS.Result.Success, result.Value.result);
+		return main;
+	}
+}
