@@ -14,34 +14,41 @@ using UnityEngine;
 
 public static class Program
 {
-    // What the host does in each scene of the start, in order: once the named object is shown
-    // (active) and has been for a second, the action is done.
-    static readonly Dictionary<string, (string shown, Action act)[]> Scenes = new Dictionary<string, (string, Action)[]>
+    // What the host does in each scene during the start, in order: once the named object is shown
+    // (active) and has been for a second, the action is done (again each second while shown, if
+    // so marked).
+    static readonly Dictionary<string, (string shown, Action act, bool again)[]> Scenes = new Dictionary<string, (string, Action, bool)[]>
     {
         // The intro animation calls LogoSceneController.EnableSkipping by an animation event; then
         // the player taps the screen to go on.
-        ["LogoScene"] = new (string, Action)[]
+        ["LogoScene"] = new (string, Action, bool)[]
         {
-            ("LogoSceneController", () => AnimationEvent("LogoSceneController", "EnableSkipping")),
-            ("LogoSceneController", () => TapScreen()),
+            ("LogoSceneController", () => AnimationEvent("LogoSceneController", "EnableSkipping"), false),
+            ("LogoSceneController", () => TapScreen(), false),
         },
         // First launch only: the age check (AgeCheckUI); the player keeps the age shown and taps Continue.
-        ["StartupScene"] = new (string, Action)[]
+        ["StartupScene"] = new (string, Action, bool)[]
         {
-            ("ContinueButton", () => Tap("ContinueButton")),
+            ("ContinueButton", () => Tap("ContinueButton"), false),
         },
         // The title screen: the player taps Play.
-        ["IntroScene"] = new (string, Action)[]
+        ["IntroScene"] = new (string, Action, bool)[]
         {
-            ("PlayGameButton", () => Tap("PlayGameButton")),
+            ("PlayGameButton", () => Tap("PlayGameButton"), false),
+        },
+        // A dialogue: the player taps the background for each next line, until the scene ends.
+        ["DialogueScene"] = new (string, Action, bool)[]
+        {
+            ("Background", () => Tap("Background"), true),
         },
     };
 
     static readonly Stopwatch Clock = Stopwatch.StartNew();
     static float _clockAt;
     static string _scene;
-    static float _since;
+    static float _since, _lastMove;
     static int _done;
+    static bool _starting;
 
     public static int Main(string[] args)
     {
@@ -57,18 +64,22 @@ public static class Program
         return 0;
     }
 
-    /// <summary>Loads the Bootstrap scene and runs until the game reaches CaseSelect (or a minute's simulated time has passed).</summary>
+    /// <summary>
+    /// Loads the Bootstrap scene and runs until the game reaches CaseSelect, or waits for the
+    /// player (ten seconds with no new scene, and nothing left for the host to do in this one), or
+    /// three minutes pass.
+    /// </summary>
     public static void Start()
     {
+        _scene = null;
         Clock.Restart();
         _clockAt = Time.realtimeSinceStartup;
         UnityEngine.SceneManagement.SceneManager.LoadScene("BootstrapScene");
-        for (int frame = 0; frame < 120f / EngineHost.FrameTime && _scene != "CaseSelectScene"; frame++) Step();
-        Run(2f);
-        Console.WriteLine("DEBUG core state: " + MainController.Instance?.GetCoreState()); // DEBUG
-        foreach (var g in UnityEngine.Object.FindObjectsOfType<Transform>()) if (g.parent == null && g.gameObject.activeInHierarchy) Console.WriteLine("DEBUG root: " + g.name + " [" + string.Join(",", Array.ConvertAll(g.GetComponents<Component>(), c => c.GetType().Name)) + "]"); // DEBUG
-        Console.WriteLine("DEBUG loading: " + typeof(Unicorn.SceneManager).GetField("_isloadingScene", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) + " screen " + LoadingScreen.IsLoadingScreenActive() + " " + LoadingScreen.IsLoadingStarted()); // DEBUG
-        foreach (var p in UnityEngine.Object.FindObjectsOfType<PopupUI>()) Console.WriteLine("DEBUG popup: " + p.name + " " + string.Join(" | ", Array.ConvertAll(p.GetComponentsInChildren<TMPro.TextMeshPro>(true), t => t.name + "=" + t.text))); // DEBUG
+        float end = Time.realtimeSinceStartup + 180f;
+        _starting = true;
+        while (_scene != "CaseSelectScene" && Time.realtimeSinceStartup < end && !(Pending() == 0 && Time.time - _lastMove >= 10f)) Step();
+        _starting = false;
+        Run(1f);
     }
 
     /// <summary>Hands one typed line to the game; false on "quit".</summary>
@@ -118,7 +129,13 @@ public static class Program
         for (int frame = 0; frame < seconds / EngineHost.FrameTime; frame++) Step();
     }
 
-    // One frame; prints each scene the game enters, and does the scene's table entries when due.
+    // The host's actions left in the current scene.
+    static int Pending()
+    {
+        return _scene != null && Scenes.TryGetValue(_scene, out var acts) ? acts.Length - _done : 0;
+    }
+
+    // One frame; prints each scene the game enters, and during the start does the scene's table entries when due.
     static void Step()
     {
         EngineHost.Step();
@@ -129,16 +146,18 @@ public static class Program
         if (scene != _scene)
         {
             _scene = scene;
+            _lastMove = Time.time;
             _done = 0;
             Console.WriteLine("scene: " + scene);
         }
-        if (scene != null && Scenes.TryGetValue(scene, out var acts) && _done < acts.Length)
+        if (_starting && Scenes.TryGetValue(scene ?? "", out var acts) && _done < acts.Length)
         {
             if (GameObject.Find(acts[_done].shown) == null) _since = Time.time;
             else if (Time.time - _since >= 1f)
             {
-                acts[_done++].act();
-                _since = Time.time;
+                acts[_done].act();
+                if (!acts[_done].again) _done++;
+                _since = _lastMove = Time.time;
             }
         }
     }

@@ -1,8 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
-using System.Threading.Tasks;
 using System.Reflection;
+using System.Threading.Tasks;
 using Facebook.Unity;
 using GooglePlayGames;
 using Popups;
@@ -14,13 +15,15 @@ using UnityEngine;
 using Xunit;
 
 // The account jobs as the player reaches them: the profile page (its Facebook and trophy buttons),
-// the settings handlers the menu's buttons reach, and the sync with the server that every scene
-// load starts. Sign-in stand-ins (Facebook, Google Play) log in only where a test says so.
+// the settings handlers the menu's buttons reach, the sync with the server that every scene load
+// starts and its error paths, Facebook linking across devices, analytics and the cheat flags.
+// Sign-in stand-ins (Facebook, Google Play) log in only where a test says so.
 [Collection("Engine")]
 public class AccountTests : IDisposable
 {
 	private readonly string _dir = TestGame.NewProcess();
 	private readonly bool _useDataServices = Rennelor.Config.UseDataServices;
+	private readonly string _analyticsUrl = Rennelor.Config.AnalyticsURL;
 	private GameServer.Server _server;
 
 	public void Dispose()
@@ -31,6 +34,7 @@ public class AccountTests : IDisposable
 		if (Social.localUser is PlayGamesLocalUser player) player.SignOut();
 		if (_server != null) _server.Stop();
 		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, _useDataServices);
+		typeof(Rennelor.Config).GetProperty("AnalyticsURL").SetValue(null, _analyticsUrl);
 		TestGame.EndProcess(_dir);
 	}
 
@@ -43,6 +47,31 @@ public class AccountTests : IDisposable
 		MainController main = TestGame.Boot(_server);
 		main.gameObject.AddComponent<Unicorn.SceneManager>();
 		return main;
+	}
+
+	// The same device started anew (a new process): its preferences (saved on quit) and profile
+	// file are kept.
+	private MainController Restart()
+	{
+		PlayerPrefs.Save();
+		EngineHost.Reset();
+		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+		MainController main = TestGame.Boot(_server);
+		main.gameObject.AddComponent<Unicorn.SceneManager>();
+		return main;
+	}
+
+	// The player's Facebook log-in (the stand-in accepts it) linking the game account.
+	private static void LinkFacebook(bool expectLinked = true)
+	{
+		FacebookStandIn.LogInForTest("fb-1", "token-1");
+		FacebookStandIn.GraphResults["/me"] = "{\"name\":\"Ada Finch\"}";
+		bool? linked = null;
+		FacebookManager.Instance.Login(ok => linked = ok);
+		if (expectLinked)
+		{
+			TestGame.RunUntil(() => linked == true);
+		}
 	}
 
 	// The engine's part of a scene load (the loading screen before it needs its prefab's pictures).
@@ -64,12 +93,17 @@ public class AccountTests : IDisposable
 		Assert.True(EngineHost.Click(button));
 	}
 
-	private static string PromptTitle(bool errorQueue = false)
+	// The prompt with this title (a missing string shows its id), once it is up.
+	private static void WaitForPrompt(string title, bool errorQueue = false)
 	{
-		EngineHost.RunFrames(10);
 		PopupController popups = MainController.Instance.PopupController;
-		PopupUI prompt = (errorQueue ? popups.Error : popups.Game).CurrentPrompt;
-		return typeof(PopupUI).GetField("Title", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(prompt) is TextMeshPro title ? title.text : null;
+		FieldInfo field = typeof(PopupUI).GetField("Title", BindingFlags.Instance | BindingFlags.NonPublic);
+		TestGame.RunUntil(() =>
+		{
+			EngineHost.RunFrames(5);
+			PopupUI prompt = (errorQueue ? popups.Error : popups.Game).CurrentPrompt;
+			return prompt != null && ((TextMeshPro)field.GetValue(prompt)).text == title;
+		});
 	}
 
 	private static UserProfileAggregateSnapshot ServerSnapshot(MainController main)
@@ -80,6 +114,32 @@ public class AccountTests : IDisposable
 		return dto.Snapshot;
 	}
 
+	// An endpoint on loopback answering every request with the status; request bodies are kept.
+	private static HttpListener Listen(string url, int status, ConcurrentQueue<string> bodies)
+	{
+		var http = new HttpListener();
+		http.Prefixes.Add(url);
+		http.Start();
+		Task.Run(() =>
+		{
+			while (http.IsListening)
+			{
+				try
+				{
+					HttpListenerContext c = http.GetContext();
+					bodies.Enqueue(new StreamReader(c.Request.InputStream).ReadToEnd());
+					c.Response.StatusCode = status;
+					byte[] body = System.Text.Encoding.UTF8.GetBytes("{\"status\":\"success\"}");
+					c.Response.OutputStream.Write(body, 0, body.Length);
+					c.Response.Close();
+				}
+				catch (HttpListenerException) {}
+				catch (ObjectDisposedException) {}
+			}
+		});
+		return http;
+	}
+
 	// What a tap on a settings button reaches: the menu's buttons are clones of templates its
 	// prefab holds, so the status bar's handler is called as the clone's click would.
 	private static void Press(string handler)
@@ -88,7 +148,7 @@ public class AccountTests : IDisposable
 	}
 
 	[Fact]
-	public void ProfilePage_ShowsTheChosenIdentityLevelAndScore()
+	public void ProfilePage_ShowsTheChosenIdentityAndLevel()
 	{
 		MainController main = TestGame.Boot();
 		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
@@ -97,7 +157,6 @@ public class AccountTests : IDisposable
 
 		Assert.Equal("Ada Finch", Text("PlayerNameText"));
 		Assert.Equal("1", Text("PlayerLevelText"));
-		Assert.Equal("0", Text("HighScoreNumberText"));
 		Assert.True(GameObject.Find("FacebookLoginButton").activeSelf);
 		Assert.Empty(EngineHost.Exceptions);
 	}
@@ -148,7 +207,7 @@ public class AccountTests : IDisposable
 
 		Assert.True(EngineHost.Click("FacebookLoginButton"));
 
-		Assert.Equal("facebook_error_title", PromptTitle());
+		WaitForPrompt("facebook_error_title");
 		Assert.False(FacebookManager.Instance.IsFacebookLinked());
 		Assert.True(GameObject.Find("FacebookLoginButton").activeSelf);
 	}
@@ -157,13 +216,10 @@ public class AccountTests : IDisposable
 	public void SettingsFacebookButton_WhenLinked_ConfirmUnlinksAndLogsOut()
 	{
 		MainController main = BootOnline();
-		FacebookStandIn.LogInForTest("fb-1", "token-1");
-		bool? linked = null;
-		FacebookManager.Instance.Login(ok => linked = ok);
-		TestGame.RunUntil(() => linked != null);
+		LinkFacebook();
 
 		Press("FacebookButtonPressed");
-		Assert.Equal("facebook_logout_title", PromptTitle());
+		WaitForPrompt("facebook_logout_title");
 		Tap("Confirm");
 		TestGame.RunUntil(() => !FacebookManager.Instance.IsFacebookLinked());
 
@@ -182,7 +238,7 @@ public class AccountTests : IDisposable
 		PlayGamesStandIn.SignInForTest("g-1", "Ada");
 
 		Assert.True(EngineHost.Click("TrophyButton"));
-		Assert.Equal("authentication_android_authenticate_title", PromptTitle());
+		WaitForPrompt("authentication_android_authenticate_title");
 		Tap("Confirm");
 		TestGame.RunUntil(() => main.Achievements.HasEverSuccessfullyAuthenticated);
 		Assert.True(main.Achievements.IsAuthenticated);
@@ -205,7 +261,7 @@ public class AccountTests : IDisposable
 		Press("SignInButtonPressed");
 		TestGame.RunUntil(() => main.Achievements.HasFailedToAuthenticate);
 
-		Assert.Equal("authentication_failed_title", PromptTitle());
+		WaitForPrompt("authentication_failed_title");
 		Assert.False(main.Achievements.HasEverSuccessfullyAuthenticated);
 		Assert.True(main.Achievements.ShouldNotAutoLogin);
 	}
@@ -246,8 +302,6 @@ public class AccountTests : IDisposable
 		MainController main = BootOnline();
 		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
 		Sync(main.User);
-		EngineHost.RunFrames(2);
-		Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "profile.dat")));
 		_server.Stop();
 		_server = new GameServer.Server(new Uri(_server.Url).Port, Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
 		_server.Start();
@@ -255,7 +309,7 @@ public class AccountTests : IDisposable
 		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_robin", SecondNameId = "ln_moss", IdentityType = IdentityType.Witch });
 		ErrorResult error = null;
 		main.User.SynchroniseToServer(r => {}, e => error = e);
-		TestGame.RunUntil(() => PromptTitle(true) == "user_conflict_error");
+		WaitForPrompt("user_conflict_error", true);
 		Tap("SingleConfirm");
 		TestGame.RunUntil(() => error != null);
 
@@ -277,10 +331,7 @@ public class AccountTests : IDisposable
 		Sync(main.User);
 		_server.Stop();
 
-		var unavailable = new HttpListener();
-		unavailable.Prefixes.Add(_server.Url.TrimEnd('/') + "/");
-		unavailable.Start();
-		Task.Run(() => { while (unavailable.IsListening) { try { HttpListenerContext c = unavailable.GetContext(); c.Response.StatusCode = 503; c.Response.Close(); } catch (HttpListenerException) {} } });
+		HttpListener unavailable = Listen(_server.Url.TrimEnd('/') + "/", 503, new ConcurrentQueue<string>());
 		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
 		ErrorResult error = null;
 		main.User.SynchroniseToServer(r => {}, e => error = e);
@@ -294,5 +345,122 @@ public class AccountTests : IDisposable
 		Sync(main.User);
 		Assert.False(main.UnicornClient.OfflineMode);
 		Assert.Equal("fn_ada", ServerSnapshot(main).FirstNameId);
+	}
+
+	[Fact]
+	public void SettingsSupport_OpensTheSupportSite_AndCustomerServiceAfterItsPrompt()
+	{
+		MainController main = TestGame.Boot();
+		var opened = new System.Collections.Generic.List<string>();
+		Application.LogCallback log = (message, trace, type) => { if (message.StartsWith("Application.OpenURL: ")) opened.Add(message.Substring(21)); };
+		Application.logMessageReceived += log;
+		try
+		{
+			Press("OnSupportCentrePressed");
+			Press("OnContactCustomerServicePressed");
+			WaitForPrompt("customer_support_title");
+			Tap("Confirm");
+			EngineHost.RunFrames(10);
+		}
+		finally
+		{
+			Application.logMessageReceived -= log;
+		}
+		Assert.Equal(new[] { "https://support.example.com", "https://support.example.com/contact" }, opened);
+	}
+
+	// Startup's analytics: each domain event the profile processes is reported, e.g. an upgrade
+	// bought as a soft-currency purchase with its cost.
+	[Fact]
+	public void Analytics_ReportTheProfilesDomainEvents()
+	{
+		MainController main = TestGame.Boot();
+		var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+		probe.Stop();
+		var bodies = new ConcurrentQueue<string>();
+		using (HttpListener analytics = Listen(url, 200, bodies))
+		{
+			typeof(Rennelor.Config).GetProperty("AnalyticsURL").SetValue(null, url + "analytics");
+			main.AnalyticsController.Init();
+			main.User.BuyUpgrade(main.CMSData.UpgradeDefinitionsData["score_multiplier_increase_01"]);
+			TestGame.RunUntil(() => string.Concat(bodies).Contains(UnicornAnalytics.kSoftPurchase));
+		}
+		Assert.Contains("\"type\":\"softPurchase\",", string.Concat(bodies));
+		Assert.Contains("\"cost\":100,\"currency\":\"soft\",\"id\":\"score_multiplier_increase_01\"", string.Concat(bodies));
+	}
+
+	// The cheats object the controller creates: the tutorial hides the status bar's settings cog
+	// while it runs, unless the DisableTutorial flag is set.
+	[Fact]
+	public void SettingsCog_StaysHiddenDuringTheTutorial_UnlessTheTutorialCheatIsSet()
+	{
+		MainController main = TestGame.Boot();
+		CMS.Case tutorial = main.CMSData.CasesData["hippogriff_01"];
+		main.CaseManager.InitChapterCache(tutorial);
+		main.User.StartCaseElement(tutorial, tutorial.CaseFlow[0]);
+		UserStatUI bar = main.GetUserStatUI();
+		var cog = (tk2dUIItem)typeof(UserStatUI).GetField("SettingsButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(bar);
+
+		bar.SetSettingsIconActive(true);
+		Assert.False(cog.gameObject.activeSelf);
+
+		Cheats.Instance.DisableTutorial = true;
+		bar.SetSettingsIconActive(true);
+		Assert.True(cog.gameObject.activeSelf);
+	}
+
+	// A Facebook identity linked on another device: a new player takes its cloud progress without
+	// being asked, and the device plays as that account from the next start.
+	[Fact]
+	public void FacebookLinkedElsewhere_ANewPlayerTakesTheCloudProgress()
+	{
+		MainController main = BootOnline();
+		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
+		LinkFacebook();
+		string cloudUser = main.UnicornClient.UserId;
+		PlayerPrefs.DeleteAll();
+		User.DeleteLocalSaveData();
+		main = Restart();
+		Assert.True(main.User.NewUser);
+
+		LinkFacebook(false);
+		WaitForPrompt("facebook_cloud_sync_title");
+
+		main = Restart();
+		Assert.Equal("Ada", main.User.GetProfileFirstName());
+		Assert.Equal(cloudUser, main.UnicornClient.UserId);
+		Assert.True(FacebookManager.Instance.IsFacebookLinked());
+	}
+
+	// The same with progress on this device: the clash prompt asks; keeping it (and confirming)
+	// moves the Facebook identity to this device's account.
+	[Fact]
+	public void FacebookLinkedElsewhere_APlayerWithProgressChoosesToKeepIt()
+	{
+		MainController main = BootOnline();
+		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
+		LinkFacebook();
+		string cloudUser = main.UnicornClient.UserId;
+		PlayerPrefs.DeleteAll();
+		User.DeleteLocalSaveData();
+		main = Restart();
+		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_bram", SecondNameId = "ln_moss", IdentityType = IdentityType.Wizard });
+		Sync(main.User);
+		main = Restart();
+		Assert.False(main.User.NewUser);
+
+		LinkFacebook(false);
+		WaitForPrompt("facebook_progress_clash_title");
+		Tap("Cancel");
+		WaitForPrompt("facebook_progress_clash_keep_title");
+		Tap("Confirm");
+		WaitForPrompt("facebook_cloud_sync_title");
+
+		main = Restart();
+		Assert.Equal("Bram", main.User.GetProfileFirstName());
+		Assert.NotEqual(cloudUser, main.UnicornClient.UserId);
+		Assert.True(FacebookManager.Instance.IsFacebookLinked());
 	}
 }

@@ -3,12 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using CMS;
+using Scenes.CaseSelect;
 using Unicorn;
 using Unicorn.Gateway.Api.Events;
+using Popups;
+using Unicorn.Scenes.CaseHub;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
 
+// The case flow as the player walks it: the map opens a case into the case hub, whose task log,
+// evidence screen and popups start the case's elements; the case manager steps each element through
+// its scenes and hands back to the hub.
 [Collection("Engine")]
 public class CaseFlowTests : IDisposable
 {
@@ -20,12 +26,14 @@ public class CaseFlowTests : IDisposable
 
 	public void Dispose()
 	{
+		foreach (var e in EngineHost.Exceptions.GroupBy(x => x.StackTrace).Select(g => g.First())) _out.WriteLine(e.ToString());
 		TestGame.EndProcess(_dir);
 	}
 
+	// The game booted offline with the startup's config and list of bundled asset bundles, the
+	// bundle loader and scene manager on the persistent object; countdowns and tutorials off.
 	private MainController Boot()
 	{
-		// The startup's config and bundled-bundle list (CoreState), then offline.
 		Rennelor.Config.Init(null);
 		AssetBundlePaths.Init(null);
 		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, false);
@@ -38,24 +46,234 @@ public class CaseFlowTests : IDisposable
 		return main;
 	}
 
+	private T Event<T>() where T : DomainEvent
+	{
+		return _events.OfType<T>().LastOrDefault();
+	}
+
+	private static object Get(object o, string field)
+	{
+		for (Type t = o.GetType(); t != null; t = t.BaseType)
+		{
+			FieldInfo f = t.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+			if (f != null)
+				return f.GetValue(o);
+			PropertyInfo p = t.GetProperty(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+			if (p != null)
+				return p.GetValue(o);
+		}
+		throw new MissingFieldException(field);
+	}
+
+	private static T Find<T>() where T : UnityEngine.Object
+	{
+		return UnityEngine.Object.FindObjectOfType<T>();
+	}
+
+	private static bool InScene(string name)
+	{
+		return UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == name;
+	}
+
+	// The hub as it stands once its bundles are in and its screens are built.
+	private static CaseHubScene WaitForHub()
+	{
+		CaseHubScene hub = null;
+		TestGame.RunUntil(() => InScene("CaseHubScene") && (hub = Find<CaseHubScene>()) != null && Get(hub, "_logUIScript") != null);
+		EngineHost.RunFrames(60);
+		return hub;
+	}
+
+	// The map, and a tap on the case's button there.
+	private static CaseHubScene OpenHub(int caseIndex = 0)
+	{
+		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectsOfType<CaseSelectButton>().Length == 4);
+		UnityEngine.Object.FindObjectsOfType<CaseSelectButtonSerializedFields>().First(b => b.name == "CaseButtons" + caseIndex).Button.SimulateClick();
+		return WaitForHub();
+	}
+
+	// The case's elements before `element` done, as playing them would have left the profile.
+	private static void CompleteElementsBefore(User user, Case caseDef, CaseElement element)
+	{
+		MainController.Instance.CaseManager.InitChapterCache(caseDef);
+		foreach (CaseElement done in caseDef.CaseFlow.TakeWhile(e => e != element))
+		{
+			user.StartCaseElement(caseDef, done);
+			user.CompleteCaseElement(caseDef, done);
+		}
+	}
+
+	// The row of the task log showing `task`, tapped.
+	private static void TapTask(CaseElement task)
+	{
+		TestGame.RunUntil(() => Settled(Find<CaseHubScene>()));
+		CaseHubSceneLogTaskUI row = UnityEngine.Object.FindObjectsOfType<CaseHubSceneLogTaskUI>().First(r => Get(r, "_representedTask") == task && Get(r, "_taskButtonCallback") != null);
+		((tk2dUIItem)Get(row, "ActivateTaskButton")).SimulateClick();
+	}
+
+	// A button of the evidence panel showing `element`'s clue, tapped.
+	private static void TapClue(CaseElement element, string button)
+	{
+		CaseHubSceneCluePanelUI panel = UnityEngine.Object.FindObjectsOfType<CaseHubSceneCluePanelUI>().First(p => Get(p, "_caseElement") == element);
+		((tk2dUIItem)Get(panel, button)).SimulateClick();
+	}
+
+	// No screen change running (a tap during the paper dissolve is dropped).
+	private static bool Settled(CaseHubScene hub)
+	{
+		return !((IPrimaryScreenControllerAccessors)Get(hub, "_primaryScreenController")).IsTransitioning();
+	}
+
+	// A game button's action, as its tap reaches it once its animator (which has no states here)
+	// has enabled it.
+	private static void Press(object button)
+	{
+		((Action)Get(button, "_onClicked"))();
+	}
+
+	// The prompt on screen, confirmed.
+	private static PopupUI Confirm(MainController main)
+	{
+		PopupController.PopupQueue queue = main.PopupController.Game;
+		TestGame.RunUntil(() => queue.IsPromptVisible() && queue.CurrentPrompt != null && queue.CurrentPrompt.gameObject.activeInHierarchy);
+		PopupUI prompt = queue.CurrentPrompt;
+		(prompt.GetSingleConfirmButton() != null && prompt.GetSingleConfirmButton().gameObject.activeInHierarchy ? prompt.GetSingleConfirmButton() : prompt.GetConfirmButton()).SimulateClick();
+		EngineHost.RunFrames(30);
+		return prompt;
+	}
+
 	[Fact]
-	public void Explore()
+	public void CaseMap_TappingTheFirstCase_OpensItInTheCaseHubWithItsFirstTaskListed()
 	{
 		MainController main = Boot();
-		EngineHost.Exceptions.Clear();
-		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
+		// The map's sections hold a button per case; the first is the tutorial case.
+		CaseHubScene hub = OpenHub();
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		Assert.Same(tutorialCase, main.CaseManager.GetCurrentCase());
+		Assert.Equal(new[] { tutorialCase.CaseFlow[0] }, (CaseElement[])Get(hub, "_availableTasks"));
+		// A case never played opens on its task log.
+		Assert.True(((CaseHubSceneLogUI)Get(hub, "_logUIScript")).gameObject.activeInHierarchy);
+	}
+
+	[Fact]
+	public void TaskLog_TheDialogueTask_PlaysTheDialogueTapByTapThenShowsItsRewardAndTheNextTask()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CaseElement intro = tutorialCase.CaseFlow[0];
+		OpenHub();
+
+		TapTask(intro);
+		DialogueScene scene = null;
+		TestGame.RunUntil(() => InScene("DialogueScene") && (scene = Find<DialogueScene>()) != null && Get(scene, "_assetBundlesLoaded").Equals(true));
+		EngineHost.RunFrames(2);
+		Assert.Equal(intro.Id, Event<CaseElementStarted>().ElementId);
+
+		// The keeper enters and her line is typed out; a tap shows it whole, the next ends the talk.
+		var text = (TMPro.TextMeshPro)Get(Find<DialoguePlayer>(), "DialogueText");
+		Assert.Equal(intro.CaseAction.DialogueData.DialogueArray[1].Text, text.text);
+		Assert.True(text.maxVisibleCharacters < text.text.Length);
+		Assert.True(EngineHost.Click("Background"));
+		Assert.Equal(text.text.Length, text.maxVisibleCharacters);
+		Assert.False(user.HasCompletedCaseElement(tutorialCase, intro));
+		Assert.True(EngineHost.Click("Background"));
+		Assert.True(user.HasCompletedCaseElement(tutorialCase, intro));
+
+		// Back in the hub the act's progress popup shows the experience the dialogue earned; its
+		// Continue shows the log, where the finished task gives way to the next one.
+		CaseHubScene hub = WaitForHub();
+		// First the search location the dialogue unlocked is announced.
+		Confirm(main);
+		ProgressPopupUi popup = (ProgressPopupUi)Get(hub, "_progressPopup");
+		TestGame.RunUntil(() => popup.Showing && !popup.Fading);
+		Assert.Equal(new[] { ProgressPopupUi.Reward.Type.Xp, ProgressPopupUi.Reward.Type.SoftCurrency }, popup.Rewards.Select(r => r.Type));
+		Assert.Equal(main.CMSData.PlayerXpSettings.GainPerDialogue, user.GetXpForCaseElement(intro));
+		Press(Get(popup, "ContinueButton"));
 		EngineHost.RunFrames(200);
-		foreach (var e in EngineHost.Exceptions.GroupBy(x => x.StackTrace).Select(g => g.First())) _out.WriteLine(e.ToString());
-		_out.WriteLine(string.Join(",", UnityEngine.Object.FindObjectsOfType<GameObject>().Select(g => g.name)));
-		EngineHost.Exceptions.Clear();
-		_out.WriteLine("cached " + main.CMSData.CasesData["hippogriff_01"].AllAssetsCached() + " " + string.Join(";", main.CMSData.CasesData["hippogriff_01"].DetermineCaseAssetBundleDependencies().Where(b => !b.IsBundleInStreamingAssets()).Select(b => b.GetAssetBundleUri())));
-		_out.WriteLine("buttons " + string.Join(",", UnityEngine.Object.FindObjectsOfType<tk2dUIItem>().Select(b => b.name + "/" + b.transform.parent?.name)));
-		var css = UnityEngine.Object.FindObjectOfType<Scenes.CaseSelect.CaseSelectScene>();
-		_out.WriteLine("pf " + (typeof(Scenes.CaseSelect.CaseSelectScene).GetField("_paperFade", BindingFlags.NonPublic|BindingFlags.Instance).GetValue(css) as UnityEngine.Object) + " ea " + typeof(Scenes.CaseSelect.CaseSelectScene).GetField("ExitAnimation", BindingFlags.NonPublic|BindingFlags.Instance).GetValue(css) + " " + string.Join(",", ((GameObject)typeof(Scenes.CaseSelect.CaseSelectScene).GetField("ExitAnimation", BindingFlags.NonPublic|BindingFlags.Instance).GetValue(css)).GetComponents<Component>().Select(c => c.GetType().Name)));
-		_out.WriteLine("click " + UnityEngine.Object.FindObjectsOfType<Scenes.CaseSelect.CaseSelectButtonSerializedFields>().Length);
-		UnityEngine.Object.FindObjectsOfType<Scenes.CaseSelect.CaseSelectButtonSerializedFields>()[0].Button.SimulateClick();
-		EngineHost.RunFrames(200);
-		foreach (var e in EngineHost.Exceptions.GroupBy(x => x.StackTrace).Select(g => g.First())) _out.WriteLine(e.ToString());
-		_out.WriteLine(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+		Assert.Null(SessionState.Instance.FinishedTask);
+		Assert.True(((CaseHubSceneLogUI)Get(hub, "_logUIScript")).gameObject.activeInHierarchy);
+		Assert.Equal(new[] { tutorialCase.CaseFlow[1] }, (CaseElement[])Get(hub, "_availableTasks"));
+	}
+
+	[Fact]
+	public void SceneSetup_TheSearchTasksLocation_SpendsEnergyPotionAndPartnerThenStartsTheSearch()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CaseElement search = tutorialCase.CaseFlow[1];
+		CompleteElementsBefore(user, tutorialCase, search);
+		// A potion brewed from the recipe training sells.
+		Potion wit = main.CMSData.PotionData["wit_sharpening"];
+		user.BuyUpgrade(main.CMSData.UpgradeDefinitionsData["recipe_wit_sharpening"]);
+		user.BrewPotion(wit);
+		int energy = user.CurrentEnergy;
+		CaseHubScene hub = OpenHub();
+
+		// The task opens the scene list; the location's panel opens its popup, whose Play pays.
+		TapTask(search);
+		var selection = ((GameObject)Get(hub, "_sceneSelectUIgameObject")).GetComponent<HiddenObjectSelectionUI>();
+		HiddenObjectSelectionPanelUI panel = ((HiddenObjectSelectionPanelUI[])Get(selection, "_scenePanels"))[0];
+		TestGame.RunUntil(() => ((tk2dUIItem)Get(panel, "HitArea")).enabled && Settled(hub));
+		((tk2dUIItem)Get(panel, "HitArea")).SimulateClick();
+		var popup = (HiddenObjectScenePopup)Get(hub, "_hiddenObjectScenePopup");
+		TestGame.RunUntil(() => popup.gameObject.activeInHierarchy && Settled(hub));
+		((tk2dUIItem)Get(popup, "PlayButton")).SimulateClick();
+		var setup = (HiddenObjectSceneSetup)Get(hub, "_hosSetupPopup");
+		TestGame.RunUntil(() => setup.gameObject.activeInHierarchy);
+		Assert.Equal(search.CaseAction.HiddenObjectSceneDefinition.Id, Event<SceneStarted>().SceneId);
+		Assert.Equal(main.HappyHourController.GetEnergyCostForCase(tutorialCase), Event<SceneStarted>().EnergySpent);
+		Assert.Equal(energy - Event<SceneStarted>().EnergySpent, user.CurrentEnergy);
+
+		// The setup lists the potions held; the first partner is chosen. Play starts the task.
+		object slot = ((Array)Get(setup, "_potions")).Cast<object>().Single(p => Get(p, "PotionDef") == wit);
+		((tk2dUIItem)Get(slot, "Button")).SimulateClick();
+		Assert.Equal(true, Get(slot, "IsSelected"));
+		IPartner partner = ((List<IPartner>)Get(setup, "_partners"))[(int)Get(setup, "_selectedPartner")];
+		((tk2dUIItem)Get(setup, "PlayButton")).SimulateClick();
+
+		Assert.Equal(0, user.GetNumPotions(wit));
+		Assert.Equal(new[] { wit }, SessionState.Instance.ActivePotions);
+		Assert.Same(partner, SessionState.Instance.ActivePartner);
+		Assert.Equal(partner.GetId(), Event<PartnerActivated>().PartnerId);
+		Assert.Equal(search.Id, Event<CaseElementStarted>().ElementId);
+		TestGame.RunUntil(() => InScene("HiddenObjectScene"));
+		Assert.Same(search.CaseAction.HiddenObjectSceneDefinition, SessionState.Instance.HiddenObjectSceneDefinition);
+	}
+
+	[Fact]
+	public void Evidence_AClueAnalysis_StartsItsTimer_IsSkippedForGems_AndCollectingItCompletesTheTask()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CaseElement consult = tutorialCase.CaseFlow[2];
+		CompleteElementsBefore(user, tutorialCase, consult);
+		CaseHubScene hub = OpenHub();
+
+		// The task opens the evidence page of its clue, where the analysis starts.
+		TapTask(consult);
+		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "EvidenceScreen" && Settled(hub));
+		TapClue(consult, "startAnalysisButton");
+		Assert.Equal(consult.Id, Event<CaseElementStarted>().ElementId);
+		Assert.True(user.IsAnalysisInProgress(tutorialCase, consult));
+		Assert.Equal((int)Math.Ceiling(60 * consult.CaseAction.AnalysisDefinition.TimeToAnalyseMins), user.GetAnalysisTimeRemaining(tutorialCase, consult));
+
+		// Skipping asks for the gems the time left costs; confirming pays them when the gems land.
+		int gems = user.GetHardCurrency();
+		int cost = user.CalculateSkipCost(tutorialCase, consult);
+		Assert.True(cost > 0);
+		TapClue(consult, "skipAnalysisButton");
+		Confirm(main);
+		TestGame.RunUntil(() => Event<CaseElementSkipped>() != null);
+		Assert.Equal(gems - cost, user.GetHardCurrency());
+		Assert.False(user.IsAnalysisInProgress(tutorialCase, consult) && user.GetAnalysisTimeRemaining(tutorialCase, consult) > 0);
+
+		// Collecting the finished analysis completes the task and the hub reloads.
+		TestGame.RunUntil(() => Settled(hub));
+		TapClue(consult, "finishAnalysisButton");
+		Assert.True(user.HasCompletedCaseElement(tutorialCase, consult));
 	}
 }

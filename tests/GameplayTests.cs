@@ -97,8 +97,8 @@ public class GameplayTests : IDisposable
 		Assert.Equal(HiddenObjectSceneDefinitionUtils.CalculateNumberOfItemsToFind(scene, 0), started.ItemsinScene.Length);
 		Assert.Contains("feather", started.ItemsinScene);
 
-		// Tap every item on screen; listed ones are found (their object is replaced by the effect),
-		// the others count as misses until the last listed item ends the search.
+		// Tap every item on screen: the listed ones are found, the others count as misses, until the
+		// last listed item ends the search.
 		int misses = 0;
 		foreach (string name in UnityEngine.Object.FindObjectsOfType<HiddenObjectItem>().Select(i => i.name).ToList())
 		{
@@ -121,7 +121,8 @@ public class GameplayTests : IDisposable
 		Assert.True(user.GetStarProgress(tutorialCase.Id, scene) > 0f);
 		Assert.False(user.HasCompletedCaseElement(tutorialCase, search));
 
-		// Continue on the results (the back button there) completes the task and the case moves on.
+		// Continue on the results (the back button there) completes the task and the case moves on,
+		// leaving no element active.
 		RunUntil(() => UnityEngine.Object.FindObjectOfType<ScorePopup>() != null);
 		main.AndroidBackButton.DoBackButtonAction();
 		Assert.True(user.HasCompletedCaseElement(tutorialCase, search));
@@ -164,6 +165,13 @@ public class GameplayTests : IDisposable
 		done();
 	}
 
+	// Until the loading screen has gone the player cannot tap, and the scene manager takes no new load.
+	private static void WaitForLoadingScreen()
+	{
+		RunUntil(() => !LoadingScreen.InstanceExists || !LoadingScreen.Instance.gameObject.activeInHierarchy);
+		EngineHost.RunFrames(2);
+	}
+
 	// The identification task begun through the case manager, its book open in the loaded scene.
 	private (Case, CaseElement, BookOfBeasts) OpenBook(MainController main)
 	{
@@ -176,8 +184,7 @@ public class GameplayTests : IDisposable
 		BookOfBeasts book = null;
 		RunUntil(() => (book = UnityEngine.Object.FindObjectOfType<BookOfBeasts>()) != null
 			&& typeof(BookOfBeasts).GetField("_beastGuessCallback", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(book) != null);
-		// The scene manager takes no new load until the one that opened the book has finished.
-		EngineHost.RunFrames(30);
+		WaitForLoadingScreen();
 		return (tutorialCase, identify, book);
 	}
 
@@ -216,11 +223,17 @@ public class GameplayTests : IDisposable
 
 		Assert.Same(wrong.Dialogue, SessionState.Instance.DialogueDefinition);
 		Assert.NotSame(caseFlowDialogueDone, SessionState.Instance.OnDialogueFinished);
-		RunUntil(() => UnityEngine.Object.FindObjectOfType<DialogueScene>() != null);
-		EngineHost.RunFrames(30);
-		// The answer's end reopens the book, with the case flow's own dialogue callback restored.
-		SessionState.Instance.OnDialogueFinished();
+		DialogueScene dialogue = null;
+		RunUntil(() => (dialogue = UnityEngine.Object.FindObjectOfType<DialogueScene>()) != null
+			&& (bool)typeof(DialogueScene).GetField("_assetBundlesLoaded", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialogue));
+		WaitForLoadingScreen();
+
+		// Tapped through, the answer ends: the case flow gets its dialogue callback back and the
+		// book opens again, the element still to do.
+		for (int taps = 0; taps < 10 && SessionState.Instance.OnDialogueFinished != caseFlowDialogueDone; taps++)
+			Assert.True(EngineHost.Click("Background"));
 		Assert.Same(caseFlowDialogueDone, SessionState.Instance.OnDialogueFinished);
+		RunUntil(() => UnityEngine.Object.FindObjectOfType<BeastIdentificationScene>() != null);
 		Assert.False(main.User.HasCompletedCaseElement(tutorialCase, identify));
 		Assert.Empty(_events.OfType<CaseElementCompleted>().Where(e => e.ElementId == identify.Id));
 		Assert.Same(identify, main.CaseManager.ActiveCaseElement);

@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using CMS;
 using Unicorn;
 using Unicorn.Gateway.Api.Events;
 using UnityEngine;
 using Xunit;
 
+// The minigames as the case flow starts them: the element's spell is traced, then the jigsaw, rub or
+// codex scene plays from the SessionState definitions; a win records the time, rank and energy on the
+// profile and completes the element; the pause menu resumes or leaves for the case hub.
 [Collection("Engine")]
 public class MinigameTests : IDisposable
 {
@@ -51,11 +53,25 @@ public class MinigameTests : IDisposable
 		return GUICamera.Instance.GetCamera().WorldToScreenPoint(world);
 	}
 
+	// The case hub loaded, and the load finished (the game takes no other load until then).
+	private static void ReachCaseHub()
+	{
+		TestGame.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "CaseHubScene");
+		EngineHost.RunFrames(5);
+	}
+
+	// The spell's path, once it is on screen.
+	private static Vector3[] SpellPath()
+	{
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<SpellTemplate>() != null);
+		EngineHost.Step();
+		return UnityEngine.Object.FindObjectOfType<SpellTemplate>().GetSplinePositions();
+	}
+
 	// The spell as the player traces it: one stroke from the start of its path to the end.
 	private static void TraceSpell()
 	{
-		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<SpellTemplate>() != null);
-		Vector3[] path = UnityEngine.Object.FindObjectOfType<SpellTemplate>().GetSplinePositions();
+		Vector3[] path = SpellPath();
 		EngineHost.Drag(Screen(path[0]), Screen(path[path.Length - 1]));
 		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<SpellTemplate>() == null);
 	}
@@ -90,7 +106,7 @@ public class MinigameTests : IDisposable
 		Assert.True(main.User.HasCompletedCaseElement(tutorialCase, element));
 		TestGame.RunUntil(() => EngineHost.Click("continueButton"));
 		Assert.Null(main.CaseManager.ActiveCaseElement);
-		TestGame.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "CaseHubScene");
+		ReachCaseHub();
 	}
 
 	[Fact]
@@ -101,7 +117,8 @@ public class MinigameTests : IDisposable
 		TraceSpell();
 		Assert.True(EngineHost.Click("ContinueButton"));
 		TestGame.RunUntil(() => main.User.IsTutorialSequenceViewed("codex"));
-		EngineHost.RunFrames(90);
+		// Slower than every rank allows.
+		EngineHost.RunFrames((int)(main.CMSData.MinigamesRankData["rank_bronze"].MaxSeconds / EngineHost.FrameTime) + 90);
 
 		// A swipe a sixth of a turn anticlockwise along the middle of each ring (radii 1.3 to 3.96).
 		for (int ring = 0; ring < 3; ring++)
@@ -117,27 +134,79 @@ public class MinigameTests : IDisposable
 
 		MinigameCompleted completed = _events.OfType<MinigameCompleted>().Single();
 		Assert.Equal(element.Id, completed.CaseElementId);
+		Assert.Equal(main.CMSData.EnergySettings.DefaultMinigameEnergy, completed.Reward.EnergyReward);
 		Assert.True(main.User.HasCompletedCaseElement(tutorialCase, element));
+		TestGame.RunUntil(() => GameObject.Find("rankLabel") != null);
+		Assert.Equal(Localisation.Localiser.Localise("default_minigame_rank").ToUpper(), GameObject.Find("rankLabel").GetComponent<TMPro.TextMeshPro>().text);
 	}
 
 	[Fact]
-	public void Rub_RubbingTheSubstanceFillsTheBarUntilTheShareToUncoverIsReached()
+	public void Spell_AfterThreeStrokesOffThePathTheSpellTracesItself()
+	{
+		MainController main = Boot();
+		Begin(main, "hippogriff01_act1_reparo");
+		Vector3 start = SpellPath()[0];
+		for (int i = 0; i < main.CMSData.MiscSettings.SpellTraceMistakes; i++)
+		{
+			EngineHost.Drag(Screen(start), Screen(start + new Vector3(0f, 4f)));
+			EngineHost.RunFrames(2);
+		}
+		// Two seconds' pause, the trace at its auto speed, then the spell's two-second finish; an idle
+		// player would wait SpellTraceWait longer.
+		float limit = Time.time + 4f + main.CMSData.MiscSettings.SpellTraceAutoSpeed + 0.5f;
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<SpellTemplate>() == null);
+		Assert.True(Time.time < limit);
+		// The jigsaw's first-play popup follows.
+		Assert.NotNull(GameObject.Find("ContinueButton"));
+	}
+
+	private void Rub()
+	{
+		Vector2 centre = Screen(Vector3.zero);
+		for (int strokes = 0; !_events.OfType<MinigameCompleted>().Any() && strokes < 100; strokes++)
+		{
+			EngineHost.Drag(centre, centre + new Vector2(20f, 0f));
+			EngineHost.RunFrames(2);
+		}
+	}
+
+	[Fact]
+	public void Rub_TimeInThePauseMenuDoesNotCount_AFinishAfterAMinuteGetsTheSecondRank()
 	{
 		MainController main = Boot();
 		var (tutorialCase, element) = Begin(main, "hippogriff01_act1_scourgify");
 		TraceSpell();
 		TestGame.RunUntil(() => EngineHost.Click("ContinueButton"));
-		Vector2 centre = Screen(Vector3.zero);
-		int strokes = 0;
-		while (!_events.OfType<MinigameCompleted>().Any() && strokes++ < 200)
-		{
-			EngineHost.Drag(centre, centre + new Vector2(20f, 0f));
-			EngineHost.RunFrames(2);
-		}
-		Console.WriteLine("STROKES " + strokes);
-		foreach (var e in EngineHost.Exceptions) Console.WriteLine("EXC " + e);
+		EngineHost.RunFrames(2);
+		Assert.True(EngineHost.Click("pauseButton"));
+		EngineHost.RunFrames((int)(100 / EngineHost.FrameTime));
+		Assert.True(EngineHost.Click("resumeButton"));
+		EngineHost.RunFrames((int)(65 / EngineHost.FrameTime));
+		Rub();
+
 		MinigameCompleted completed = _events.OfType<MinigameCompleted>().Single();
 		Assert.Equal(element.Id, completed.CaseElementId);
+		Assert.InRange(completed.TimeScoreMs, 65000, 70000);
+		MinigamesRank silver = main.CMSData.MinigamesRankData["rank_silver"];
+		Assert.Equal(silver.ScoreReward, completed.Reward.EnergyReward);
 		Assert.True(main.User.HasCompletedCaseElement(tutorialCase, element));
+		TestGame.RunUntil(() => GameObject.Find("rankLabel") != null);
+		Assert.Equal(silver.RankName.ToUpper(), GameObject.Find("rankLabel").GetComponent<TMPro.TextMeshPro>().text);
+	}
+
+	[Fact]
+	public void PauseMenu_BackToCaseFilesAndConfirm_LeavesForTheCaseHubWithTheElementUnfinished()
+	{
+		MainController main = Boot();
+		var (tutorialCase, element) = Begin(main, "hippogriff01_act1_scourgify");
+		TraceSpell();
+		TestGame.RunUntil(() => EngineHost.Click("ContinueButton"));
+		EngineHost.RunFrames(2);
+		Assert.True(EngineHost.Click("pauseButton"));
+		Assert.True(EngineHost.Click("backToCaseFilesButton"));
+		Assert.True(EngineHost.Click("confirmButton"));
+		ReachCaseHub();
+		Assert.False(main.User.HasCompletedCaseElement(tutorialCase, element));
+		Assert.Empty(_events.OfType<MinigameCompleted>());
 	}
 }

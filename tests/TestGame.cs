@@ -15,6 +15,8 @@ using Xunit;
 // Bootstrap and Startup scenes do it, optionally against the game server stand-in on loopback.
 public static class TestGame
 {
+	private static System.Collections.Generic.Dictionary<PropertyInfo, object> _config;
+
 	// A new "process": the engine's objects, clock and preferences, and the game's once-per-run
 	// registrations, with its own data folders.
 	public static string NewProcess()
@@ -24,6 +26,14 @@ public static class TestGame
 		EngineHost.PersistentDataPath = Directory.CreateDirectory(Path.Combine(dir, "persistent")).FullName;
 		EngineHost.TemporaryCachePath = Directory.CreateDirectory(Path.Combine(dir, "cache")).FullName;
 		PlayerPrefs.DeleteAll();
+		// Config's settings as this run found them (a test may change them).
+		var settings = typeof(Rennelor.Config).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+		if (_config == null)
+		{
+			_config = new System.Collections.Generic.Dictionary<PropertyInfo, object>();
+			foreach (PropertyInfo p in settings) if (p.CanWrite && p.GetIndexParameters().Length == 0) _config[p] = p.GetValue(null);
+		}
+		foreach (var setting in _config) setting.Key.SetValue(null, setting.Value);
 		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
 		return dir;
 	}

@@ -422,6 +422,7 @@ namespace Popups
 			{
 				// On the first time out of energy, the energy purchase tutorial starts before the
 				// prompt shows.
+				tutorialController = null;
 				if (!MainController.Instance.User.IsTutorialSequenceViewed("energy_purchase"))
 				{
 					CMS.Tutorial tutorial = MainController.Instance.CMSData.TutorialData["energy_purchase"];
@@ -434,8 +435,6 @@ namespace Popups
 					tutorialController.BeginTutorial();
 				}
 
-				// Once set, tutorialController stays on this queue, so later calls also count as
-				// tutorial.
 				bool isTutorial = tutorialController != null;
 
 				// The back handler is captured before the prompt replaces it, so the store can

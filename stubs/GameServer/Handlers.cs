@@ -28,6 +28,7 @@ namespace GameServer
         [ProtoMember(3)] public DateTime InstallDate;
         [ProtoMember(4)] public bool FacebookLinked;
         [ProtoMember(5)] public List<DomainEvent> Events = new List<DomainEvent>();
+        [ProtoMember(6)] public string FacebookToken;
         public UserProfileAggregateSnapshot Snapshot = new UserProfileAggregateSnapshot();
     }
 
@@ -154,10 +155,29 @@ namespace GameServer
                     // No store can confirm a payment here, so every receipt is refused: unpaid.
                     return new RedeemExternalOfferPurchaseResponse { StatusCode = RedeemExternalOfferPurchaseStatusCode.Failed_ReceiptVerificationFailed_453 };
                 case "POST /api/facebook/link":
-                    bool linked = Link(player, ((LinkWithFacebook)read(typeof(LinkWithFacebook))).FacebookAccessToken);
+                    string facebookToken = ((LinkWithFacebook)read(typeof(LinkWithFacebook))).FacebookAccessToken;
+                    Player owner = FacebookOwner(facebookToken);
+                    if (owner != null && owner != player)
+                    {
+                        return new FacebookLinkResult { FacebookLinkStatusCode = FacebookLinkStatusCode.IdentityConflict, ConflictedUserProfileAggregateSnapshot = owner.Snapshot };
+                    }
+                    bool linked = Link(player, facebookToken);
                     return new FacebookLinkResult { FacebookLinkStatusCode = linked ? FacebookLinkStatusCode.Success : FacebookLinkStatusCode.ErrorGeneric };
                 case "POST /api/facebook/forcelink":
-                    bool forced = Link(player, ((ForceLinkWithFacebook)read(typeof(ForceLinkWithFacebook))).FacebookAccessToken);
+                    ForceLinkWithFacebook forceLink = (ForceLinkWithFacebook)read(typeof(ForceLinkWithFacebook));
+                    Player previous = FacebookOwner(forceLink.FacebookAccessToken);
+                    if (previous != null && previous != player && forceLink.Target == ForceLinkTarget.Remote)
+                    {
+                        // The cloud progress wins: this device plays as the identity's player from now on.
+                        previous.DeviceId = player.DeviceId;
+                        player.DeviceId = null;
+                        _sessions[token] = player = previous;
+                    }
+                    else if (previous != null && previous != player)
+                    {
+                        previous.FacebookLinked = false;
+                    }
+                    bool forced = Link(player, forceLink.FacebookAccessToken);
                     return new ForceLinkWithFacebookResult { StatusCode = forced ? FacebookForceLinkStatusCode.Success : FacebookForceLinkStatusCode.ErrorGeneric };
                 case "POST /api/facebook/unlink":
                     player.FacebookLinked = false;
@@ -291,7 +311,13 @@ namespace GameServer
             }
         }
 
-        // No Facebook sign-in exists here: any token the client sends links the account.
+        private Player FacebookOwner(string accessToken)
+        {
+            return _players.List.Find(p => p.FacebookLinked && p.FacebookToken == accessToken);
+        }
+
+        // No Facebook sign-in exists here: any token the client sends links the account, and stands
+        // for the Facebook identity (a token linked to another player's progress is a conflict).
         private bool Link(Player player, string accessToken)
         {
             if (string.IsNullOrEmpty(accessToken))
@@ -299,6 +325,7 @@ namespace GameServer
                 return false;
             }
             player.FacebookLinked = true;
+            player.FacebookToken = accessToken;
             Save();
             return true;
         }

@@ -205,10 +205,10 @@ namespace Unicorn.Store
 				// after GoogleProducts is built.
 				var productId = GoogleProducts[purchase.productId].priceCurrencyCode;
 				MonoBehaviourSingleton<MainController>.Instance.User.RedeemExternalOfferPurchase(serializedData, string.Empty, productId, GoogleProducts[purchase.productId].price, () => { ConsumeProduct(purchase.productId); }, error => {
-					// 451 (already redeemed) and 452 (bad receipt) are final server answers, so
+					// 452 (already redeemed) and 453 (bad receipt) are final server answers, so
 					// the purchase is consumed to stop it returning as pending; any other error
 					// leaves it unconsumed so the next inventory query retries it.
-					if ((int)error.HttpStatusCode == 451 || (int) error.HttpStatusCode == 452)
+					if ((int)error.HttpStatusCode == 452 || (int) error.HttpStatusCode == 453)
 					{
 						ConsumeProduct(purchase.productId);
 					}
@@ -320,14 +320,14 @@ namespace Unicorn.Store
 					HideNativeSpinner();
 					// Already redeemed is not consumed here; the next inventory query consumes it
 					// via ProcessPendingTransactions.
-					if ((int)error.HttpStatusCode == 451)
+					if ((int)error.HttpStatusCode == 452)
 					{
 						if (_onPurchaseFailed != null)
 						{
 							_onPurchaseFailed(TransactionError.AlreadyRedeemed);
 						}
 					}
-					else if ((int)error.HttpStatusCode == 452)
+					else if ((int)error.HttpStatusCode == 453)
 					{
 						// Bad receipt
 						ConsumeProduct(productId);
@@ -483,7 +483,7 @@ namespace Unicorn.Store
 					Action retryAction = delegate { 
 						MonoBehaviourSingleton<MainController>.Instance.PopupController.Game.HidePrompt(null);
 						// Retry resends the same receipt; the purchase stays unconsumed until the
-						// server answers with success, 451 or 452.
+						// server answers with success, 452 or 453.
 						TryToValidatePurchase(jsonReceipt, productId);
 					};
 

@@ -323,7 +323,7 @@ namespace Unicorn.Store
       var unlockCase = offer.ShopOfferType.UnlockAfterCase;
       var unlockedAt = MainController.Instance.User.GetCaseStartTime(unlockCase.Id);
       // Only show offer for the configured number of days after the unlock case was started
-      return DateTime.Now > unlockedAt && DateTime.Now <= unlockedAt.AddDays(offer.ShopOfferType.ExpiresInDays);
+      return DateTime.UtcNow > unlockedAt && DateTime.UtcNow <= unlockedAt.AddDays(offer.ShopOfferType.ExpiresInDays);
     }
 
 
@@ -340,7 +340,7 @@ namespace Unicorn.Store
       var unlockedAt = MainController.Instance.User.GetCaseStartTime(starterPackOffer.ShopOfferType.UnlockAfterCase.Id);
       // Despite its name, this holds the expiry moment: the case start time plus ExpiresInDays.
       var unlockCase = unlockedAt.AddDays(starterPackOffer.ShopOfferType.ExpiresInDays);
-      var timeRemaining = unlockCase - DateTime.Now;
+      var timeRemaining = unlockCase - DateTime.UtcNow;
 
       // TimeSpan components are pads to two digits. Once the offer has passed expiry they are
       // negative, and only the seconds check below catches that.

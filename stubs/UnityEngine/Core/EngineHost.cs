@@ -212,6 +212,7 @@ namespace UnityEngine
             if (Time.frameCount <= c.yieldFrame) return false;
             if (c.wait is WaitForSeconds) return Time.time >= c.resumeAt;
             if (c.wait is AsyncOperation op) return op.isDone;
+            if (c.wait is CustomYieldInstruction custom) return !custom.keepWaiting;
             return true;
         }
 
@@ -241,7 +242,8 @@ namespace UnityEngine
                     return;
                 }
                 object y = top.Current;
-                if (y is IEnumerator nested)
+                // A custom yield instruction is waited on from the next frame, as the engine does.
+                if (y is IEnumerator nested && !(y is CustomYieldInstruction))
                 {
                     c.stack.Add(nested);
                     continue;
@@ -258,7 +260,7 @@ namespace UnityEngine
 
         internal static void Wire(Component c)
         {
-            if (!(c is MonoBehaviour) || wireDepth >= 3) return;
+            if (!(c is MonoBehaviour) || wireDepth >= 5) return;
             wireDepth++;
             try
             {

@@ -374,7 +374,9 @@ namespace Rennelor.Tools.Net
 
 				ErrorResult errorResult = new ErrorResult();
 				errorResult.Type = ErrorResult.ErrorType.WebException;
-				errorResult.WebExceptionStatus = ex.Status;
+				// On .NET a refused or unreachable connection is reported as UnknownError around an
+				// HttpRequestException; it is the connection failure the retry and offline rules expect.
+				errorResult.WebExceptionStatus = ex.Status == WebExceptionStatus.UnknownError && ex.InnerException is System.Net.Http.HttpRequestException ? WebExceptionStatus.ConnectFailure : ex.Status;
 				errorResult.Exception = ex;
 
 				responseContent = null;

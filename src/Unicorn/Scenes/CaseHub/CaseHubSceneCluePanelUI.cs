@@ -130,8 +130,8 @@ namespace Unicorn.Scenes.CaseHub
                 // "1:2:5", with no zero padding, because of the % single-field specifiers.
                 if(caseElement.CaseAction.ActionType == CMS.CaseAction.SceneType.Analysis) {
                     TimeSpan timeSpan = TimeSpan.FromSeconds(caseElement.CaseAction.AnalysisDefinition.TimeToAnalyseSecs);
-                    timeBanner.text = string.Format("{0:%h:%m:%s}", timeSpan);
-                    startAnalysisTime.text = string.Format("{0:%h:%m:%s}", timeSpan);
+                    timeBanner.text = string.Format(@"{0:%h\:%m\:%s}", timeSpan);
+                    startAnalysisTime.text = string.Format(@"{0:%h\:%m\:%s}", timeSpan);
                 } else {
                     timeBanner.text = string.Empty;
                 }
@@ -273,7 +273,7 @@ namespace Unicorn.Scenes.CaseHub
                 // StopTimer only freezes the banner text. The countdown and the skip cost keep
                 // updating.
                 if(!_timerStopped) {
-                    timeBanner.text = string.Format("{0:%h:%m:%s}", timeSpan);
+                    timeBanner.text = string.Format(@"{0:%h\:%m\:%s}", timeSpan);
                 }
                 skipAnalysisCost.text = skipCostValue.ToString();
                 yield return new WaitForSeconds(1f);

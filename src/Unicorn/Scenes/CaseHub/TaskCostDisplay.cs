@@ -37,7 +37,7 @@ namespace Unicorn.Scenes.CaseHub
         {
             // The %h, %m and %s specifiers are unpadded and hours wrap at a day, so 25 hours shows
             // as 1:0:0.
-            return string.Format("{0:%h:%m:%s}", timeSpan);
+            return string.Format(@"{0:%h\:%m\:%s}", timeSpan);
         }
     }
 }

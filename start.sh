@@ -1,0 +1,23 @@
+#!/bin/sh
+# Starts the game: builds the host and the game server stand-in, starts the server in the background
+# on loopback (port 5180, where src/StreamingAssets/Config.json points), runs the host from the
+# Bootstrap scene, and stops the server when the host ends. Typed lines go to the game:
+# "tap NAME", "wait SECONDS", "quit".
+# Usage: ./start.sh [DATA_FOLDER]   (the player's profile and the server's players are kept there)
+set -e
+cd "$(dirname "$0")"
+DATA="${1:-${TMPDIR:-/tmp}/game-start}"
+OUT="$DATA/build"
+mkdir -p "$DATA"
+dotnet build host/Host.csproj --artifacts-path "$OUT" -nologo -v q -clp:ErrorsOnly
+dotnet build stubs/GameServer/GameServer.csproj --artifacts-path "$OUT" -nologo -v q -clp:ErrorsOnly
+dotnet "$OUT/bin/GameServer/debug/GameServer.dll" --port 5180 --data "$DATA/server" > "$DATA/server.log" 2>&1 &
+SERVER=$!
+trap 'kill $SERVER 2>/dev/null' EXIT INT TERM
+i=0
+until grep -q listening "$DATA/server.log" 2>/dev/null; do
+	i=$((i + 1))
+	if [ $i -gt 300 ] || ! kill -0 $SERVER 2>/dev/null; then echo "the server did not start; see $DATA/server.log" >&2; exit 1; fi
+	sleep 0.1
+done
+dotnet "$OUT/bin/Host/debug/Host.dll" "$DATA"
