@@ -22,7 +22,15 @@ public class CaseFlowTests : IDisposable
 	private readonly List<DomainEvent> _events = new List<DomainEvent>();
 	private readonly ITestOutputHelper _out;
 
-	public CaseFlowTests(ITestOutputHelper output) { _out = output; }
+	// A new process also starts with the game's own statics blank: no scene load under way, no
+	// bundle download, a fresh session.
+	public CaseFlowTests(ITestOutputHelper output)
+	{
+		_out = output;
+		typeof(Unicorn.SceneManager).GetField("_isloadingScene", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+		typeof(SessionState).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+		Rennelor.AssetBundleManager.RemoveAllCallbacks();
+	}
 
 	public void Dispose()
 	{
@@ -104,6 +112,22 @@ public class CaseFlowTests : IDisposable
 		}
 	}
 
+	// A search of the case's location scoring `score`, as the scene records it.
+	private static void Search(User user, Case caseDef, int score)
+	{
+		HiddenObjectSceneDefinition scene = caseDef.CaseFlow[1].CaseAction.HiddenObjectSceneDefinition;
+		user.HosStarted(caseDef, scene);
+		user.HosCompleted(caseDef, scene, new User.HosStatistics
+		{
+			Score = score,
+			ItemsFound = new[] { new ItemFound { Id = "feather", TimeSeconds = 2f } },
+			LocalTime = DateTime.Now,
+			TimeRemainingSeconds = 30f,
+			PotionsUsed = new string[0],
+			MaxSecondsInMultiplier = new float[0]
+		});
+	}
+
 	// The row of the task log showing `task`, tapped.
 	private static void TapTask(CaseElement task)
 	{
@@ -136,7 +160,8 @@ public class CaseFlowTests : IDisposable
 	private static PopupUI Confirm(MainController main)
 	{
 		PopupController.PopupQueue queue = main.PopupController.Game;
-		TestGame.RunUntil(() => queue.IsPromptVisible() && queue.CurrentPrompt != null && queue.CurrentPrompt.gameObject.activeInHierarchy);
+		// Its buttons take taps once it has scaled in.
+		TestGame.RunUntil(() => queue.IsPromptVisible() && queue.CurrentPrompt != null && queue.CurrentPrompt.GetConfirmButton().enabled);
 		PopupUI prompt = queue.CurrentPrompt;
 		(prompt.GetSingleConfirmButton() != null && prompt.GetSingleConfirmButton().gameObject.activeInHierarchy ? prompt.GetSingleConfirmButton() : prompt.GetConfirmButton()).SimulateClick();
 		EngineHost.RunFrames(30);
@@ -271,9 +296,87 @@ public class CaseFlowTests : IDisposable
 		Assert.Equal(gems - cost, user.GetHardCurrency());
 		Assert.False(user.IsAnalysisInProgress(tutorialCase, consult) && user.GetAnalysisTimeRemaining(tutorialCase, consult) > 0);
 
-		// Collecting the finished analysis completes the task and the hub reloads.
+		// Collecting the finished analysis completes the task, then plays its outro dialogue, whose
+		// end returns to the hub.
 		TestGame.RunUntil(() => Settled(hub));
 		TapClue(consult, "finishAnalysisButton");
 		Assert.True(user.HasCompletedCaseElement(tutorialCase, consult));
+		Assert.Same(consult.OutroDialogue, SessionState.Instance.DialogueDefinition);
+		TestGame.RunUntil(() => InScene("DialogueScene") && Find<DialogueScene>() != null && Get(Find<DialogueScene>(), "_assetBundlesLoaded").Equals(true));
+		EngineHost.RunFrames(2);
+		TestGame.RunUntil(() => { EngineHost.Click("Background"); return InScene("CaseHubScene"); });
+		Assert.Same(consult, SessionState.Instance.FinishedTask);
+		WaitForHub();
+	}
+
+	[Fact]
+	public void TaskLog_ATaskCostingStars_IsRefusedWithoutThem_AndWithThemStartsItsMinigameFromTheEvidence()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CaseElement scourgify = tutorialCase.CaseFlow[4];
+		Assert.Equal(1, scourgify.StarsRequired);
+		CompleteElementsBefore(user, tutorialCase, scourgify);
+		_events.Clear();
+		CaseHubScene hub = OpenHub();
+
+		// No stars yet: the task says so and the prompt sends the player to the scenes to earn some.
+		Assert.Equal(0, user.GetStarsForCase(tutorialCase.Id));
+		// With nothing affordable the hub opens on its scenes; the bottom bar's Log shows the tasks.
+		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneScreen" && Settled(hub));
+		Assert.True(EngineHost.Click("MenuLogButton"));
+		TapTask(scourgify);
+		Confirm(main);
+		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneScreen" && Settled(hub));
+		Assert.Null(Event<CaseElementStarted>());
+
+		// With a star from a search, the task opens its clue on the evidence screen, whose start
+		// flies the star to the clue and begins the minigame.
+		Search(user, tutorialCase, 100000);
+		Assert.True(user.GetStarsForCase(tutorialCase.Id) >= 1);
+		hub = OpenHub();
+		TapTask(scourgify);
+		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "EvidenceScreen" && Settled(hub));
+		TapClue(scourgify, "startAnalysisButton");
+		TestGame.RunUntil(() => Event<CaseElementStarted>() != null);
+		Assert.Equal(scourgify.Id, Event<CaseElementStarted>().ElementId);
+		Assert.Same(scourgify.CaseAction.MinigameDefinition.TypeDefinitions.RubSceneDefinition, SessionState.Instance.RubSceneDefinition);
+		TestGame.RunUntil(() => InScene("RubScene"));
+	}
+
+	[Fact]
+	public void BeastQuests_AMetQuestIsCollectedForItsGems_AndGoOpensTheSceneAnotherAsksFor()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CompleteElementsBefore(user, tutorialCase, tutorialCase.CaseFlow.Last());
+		Quest bronze = main.CMSData.QuestsData["quest_hippogriff_bronze"], silver = main.CMSData.QuestsData["quest_hippogriff_silver"];
+		// The beast is identified, so its quests are on; a search scoring the bronze quest's points
+		// meets it.
+		Search(user, tutorialCase, 5000);
+		Assert.Equal(Unicorn.Gateway.Api.Dto.BeastQuestState.Complete, user.GetQuestState(bronze));
+		CaseHubScene hub = OpenHub();
+
+		// The quests task shows the quest cards; the met one offers its reward.
+		TapTask(main.CMSData.CaseElementsData["system_beast_quests"]);
+		TestGame.RunUntil(() => Settled(hub));
+		_out.WriteLine("same " + (((Quest)Get(UnityEngine.Object.FindObjectOfType<CaseHubQuestUI>(), "_quest")) == bronze));
+		CaseHubQuestUI bronzeCard = UnityEngine.Object.FindObjectsOfType<CaseHubQuestUI>().Single(q => ((Quest)Get(q, "_quest")).Id == bronze.Id);
+		Assert.True(((GameObject)Get(bronzeCard, "UICollect")).activeSelf);
+		int gems = user.GetHardCurrency();
+		((tk2dUIItem)Get(bronzeCard, "ButtonCollect")).SimulateClick();
+		TestGame.RunUntil(() => Event<BeastQuestRewardAccepted>() != null);
+		Assert.Equal(gems + bronze.Reward, user.GetHardCurrency());
+		Assert.Equal(Unicorn.Gateway.Api.Dto.BeastQuestState.CompleteAndRewarded, user.GetQuestState(bronze));
+		Assert.True(((GameObject)Get(bronzeCard, "UIComplete")).activeSelf);
+
+		// Go on an open quest opens the popup of the scene it asks for.
+		TestGame.RunUntil(() => Settled(hub));
+		CaseHubQuestUI silverCard = UnityEngine.Object.FindObjectsOfType<CaseHubQuestUI>().Single(q => Get(q, "_quest") == silver);
+		((tk2dUIItem)Get(silverCard, "ButtonGo")).SimulateClick();
+		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneSelectedScreen" && Settled(hub));
+		Assert.Same(silver.Scene, ((HiddenObjectSceneEntry)Get(Get(hub, "_hiddenObjectScenePopup"), "_entry")).Definition);
 	}
 }

@@ -359,6 +359,8 @@ namespace UnityEngine
         internal static Object Build(Newtonsoft.Json.Linq.JToken item, string name = null)
         {
             name = (string)item["name"] ?? name;
+            // A bundle's text asset, read from a file under Resources.
+            if (item["text"] != null) return new TextAsset { name = name, bytes = Resources.Load<TextAsset>((string)item["text"]).bytes };
             if (item["texture"] is Newtonsoft.Json.Linq.JArray r)
             {
                 var tex = (Texture2D)Resources.Placeholder(typeof(Texture2D), name);

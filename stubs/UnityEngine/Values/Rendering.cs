@@ -7,7 +7,8 @@ namespace UnityEngine
 {
     public class Renderer : Component
     {
-        private Material _shared, _own;
+        // A renderer carries a blank material, as one in a prefab would.
+        private Material _shared = new Material((Shader)null), _own;
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get { return _shared; } set { _shared = value; _own = null; } }
         // As in the engine, reading material gives this renderer its own copy of the shared one.
