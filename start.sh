@@ -9,8 +9,8 @@ cd "$(dirname "$0")"
 DATA="${1:-${TMPDIR:-/tmp}/game-start}"
 OUT="$DATA/build"
 mkdir -p "$DATA"
-dotnet build host/Host.csproj --artifacts-path "$OUT" -nologo -v q -clp:ErrorsOnly
-dotnet build stubs/GameServer/GameServer.csproj --artifacts-path "$OUT" -nologo -v q -clp:ErrorsOnly
+dotnet build host/Host.csproj --artifacts-path "$OUT" -nologo -v q -clp:NoSummary
+dotnet build stubs/GameServer/GameServer.csproj --artifacts-path "$OUT" -nologo -v q -clp:NoSummary
 dotnet "$OUT/bin/GameServer/debug/GameServer.dll" --port 5180 --data "$DATA/server" > "$DATA/server.log" 2>&1 &
 SERVER=$!
 trap 'kill $SERVER 2>/dev/null' EXIT INT TERM

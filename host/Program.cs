@@ -14,32 +14,38 @@ using UnityEngine;
 
 public static class Program
 {
-    // What the host does in each scene during the start, in order: once the named object is shown
-    // (active) and has been for a second, the action is done (again each second while shown, if
-    // so marked).
-    static readonly Dictionary<string, (string shown, Action act, bool again)[]> Scenes = new Dictionary<string, (string, Action, bool)[]>
+    // What the host does in each scene during the start, in order: once the thing it waits for is
+    // shown and has been for a second, the action is done (again each second while shown, if so
+    // marked).
+    static readonly Dictionary<string, (Func<bool> shown, Action act, bool again)[]> Scenes = new Dictionary<string, (Func<bool>, Action, bool)[]>
     {
         // The intro animation calls LogoSceneController.EnableSkipping by an animation event; then
         // the player taps the screen to go on.
-        ["LogoScene"] = new (string, Action, bool)[]
+        ["LogoScene"] = new (Func<bool>, Action, bool)[]
         {
-            ("LogoSceneController", () => AnimationEvent("LogoSceneController", "EnableSkipping"), false),
-            ("LogoSceneController", () => TapScreen(), false),
+            (Shown("LogoSceneController"), () => AnimationEvent("LogoSceneController", "EnableSkipping"), false),
+            (Shown("LogoSceneController"), () => TapScreen(), false),
         },
         // First launch only: the age check (AgeCheckUI); the player keeps the age shown and taps Continue.
-        ["StartupScene"] = new (string, Action, bool)[]
+        ["StartupScene"] = new (Func<bool>, Action, bool)[]
         {
-            ("ContinueButton", () => Tap("ContinueButton"), false),
+            (() => UnityEngine.Object.FindObjectOfType<AgeCheckUI>() != null, () => Tap("ContinueButton"), false),
         },
         // The title screen: the player taps Play.
-        ["IntroScene"] = new (string, Action, bool)[]
+        ["IntroScene"] = new (Func<bool>, Action, bool)[]
         {
-            ("PlayGameButton", () => Tap("PlayGameButton"), false),
+            (Shown("PlayGameButton"), () => Tap("PlayGameButton"), false),
         },
         // A dialogue: the player taps the background for each next line, until the scene ends.
-        ["DialogueScene"] = new (string, Action, bool)[]
+        ["DialogueScene"] = new (Func<bool>, Action, bool)[]
         {
-            ("Background", () => Tap("Background"), true),
+            (Shown("Background"), () => Tap("Background"), true),
+        },
+        // The first search (the tutorial's): once the search has begun (the tutorial gives input
+        // after its first message), the player taps each item in the scene once.
+        ["HiddenObjectScene"] = new (Func<bool>, Action, bool)[]
+        {
+            (() => Time.timeSinceLevelLoad > 5f && NextItem() != null, () => TapItem(), true),
         },
     };
 
@@ -49,6 +55,7 @@ public static class Program
     static float _since, _lastMove;
     static int _done;
     static bool _starting;
+    static readonly HashSet<string> _tapped = new HashSet<string>();
 
     public static int Main(string[] args)
     {
@@ -56,6 +63,7 @@ public static class Program
         EngineHost.PersistentDataPath = Path.Combine(data, "persistent");
         EngineHost.TemporaryCachePath = Path.Combine(data, "cache");
         Start();
+        Console.WriteLine("commands: tap NAME, wait SECONDS, quit");
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -105,9 +113,29 @@ public static class Program
         return true;
     }
 
+    static Func<bool> Shown(string name)
+    {
+        return () => GameObject.Find(name) != null;
+    }
+
     static void Tap(string name)
     {
         Console.WriteLine(EngineHost.Click(name) ? "host: tap " + name : "host: no button to tap: " + name);
+    }
+
+    // The next hidden-object item in the scene not tapped yet.
+    static string NextItem()
+    {
+        foreach (var item in UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.HiddenObject.HiddenObjectItem>())
+            if (!_tapped.Contains(item.name)) return item.name;
+        return null;
+    }
+
+    static void TapItem()
+    {
+        string item = NextItem();
+        _tapped.Add(item);
+        Tap(item);
     }
 
     static void TapScreen()
@@ -132,7 +160,9 @@ public static class Program
     // The host's actions left in the current scene.
     static int Pending()
     {
-        return _scene != null && Scenes.TryGetValue(_scene, out var acts) ? acts.Length - _done : 0;
+        if (!Scenes.TryGetValue(_scene ?? "", out var acts)) return 0;
+        // An action done again while its thing is shown is over once it is no longer shown.
+        return acts.Length - _done - (_done < acts.Length && acts[_done].again && !acts[_done].shown() ? 1 : 0);
     }
 
     // One frame; prints each scene the game enters, and during the start does the scene's table entries when due.
@@ -148,11 +178,12 @@ public static class Program
             _scene = scene;
             _lastMove = Time.time;
             _done = 0;
+            _tapped.Clear();
             Console.WriteLine("scene: " + scene);
         }
         if (_starting && Scenes.TryGetValue(scene ?? "", out var acts) && _done < acts.Length)
         {
-            if (GameObject.Find(acts[_done].shown) == null) _since = Time.time;
+            if (!acts[_done].shown()) _since = Time.time;
             else if (Time.time - _since >= 1f)
             {
                 acts[_done].act();

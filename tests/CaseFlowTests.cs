@@ -92,19 +92,31 @@ public class CaseFlowTests : IDisposable
 		return hub;
 	}
 
-	// The map, and a tap on the case's button there.
-	private static CaseHubScene OpenHub(int caseIndex = 0)
+	// The map, its sections built.
+	private static CaseSelectScene OpenMap()
 	{
 		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
 		TestGame.RunUntil(() => UnityEngine.Object.FindObjectsOfType<CaseSelectButton>().Length == 4);
+		return Find<CaseSelectScene>();
+	}
+
+	// The map, and a tap on the case's button there.
+	private static CaseHubScene OpenHub(int caseIndex = 0)
+	{
+		OpenMap();
 		UnityEngine.Object.FindObjectsOfType<CaseSelectButtonSerializedFields>().First(b => b.name == "CaseButtons" + caseIndex).Button.SimulateClick();
 		return WaitForHub();
 	}
 
-	// The case's elements before `element` done, as playing them would have left the profile.
+	// The case's elements before `element` done, as playing them would have left the profile (the
+	// stars they cost earned first).
 	private static void CompleteElementsBefore(User user, Case caseDef, CaseElement element)
 	{
 		MainController.Instance.CaseManager.InitChapterCache(caseDef);
+		int stars = caseDef.CaseFlow.TakeWhile(e => e != element).Sum(e => e.StarsRequired);
+		if (stars > 0)
+			Search(user, caseDef, 100000);
+		Assert.True(user.GetStarsForCase(caseDef.Id) >= stars);
 		foreach (CaseElement done in caseDef.CaseFlow.TakeWhile(e => e != element))
 		{
 			user.StartCaseElement(caseDef, done);
@@ -128,10 +140,17 @@ public class CaseFlowTests : IDisposable
 		});
 	}
 
-	// The row of the task log showing `task`, tapped.
+	// The row of the task log showing `task`, tapped (the bottom bar's Log first opens the log
+	// where the hub opened on another screen).
 	private static void TapTask(CaseElement task)
 	{
-		TestGame.RunUntil(() => Settled(Find<CaseHubScene>()));
+		CaseHubScene hub = Find<CaseHubScene>();
+		TestGame.RunUntil(() => Settled(hub));
+		if (Get(hub, "_currentScreen").ToString() != "LogScreen")
+		{
+			Assert.True(EngineHost.Click("MenuLogButton"));
+			TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "LogScreen" && Settled(hub));
+		}
 		CaseHubSceneLogTaskUI row = UnityEngine.Object.FindObjectsOfType<CaseHubSceneLogTaskUI>().First(r => Get(r, "_representedTask") == task && Get(r, "_taskButtonCallback") != null);
 		((tk2dUIItem)Get(row, "ActivateTaskButton")).SimulateClick();
 	}
@@ -156,14 +175,15 @@ public class CaseFlowTests : IDisposable
 		((Action)Get(button, "_onClicked"))();
 	}
 
-	// The prompt on screen, confirmed.
-	private static PopupUI Confirm(MainController main)
+	// The prompt on screen, confirmed (or answered with its other button).
+	private static PopupUI Confirm(MainController main, bool confirm = true)
 	{
 		PopupController.PopupQueue queue = main.PopupController.Game;
 		// Its buttons take taps once it has scaled in.
 		TestGame.RunUntil(() => queue.IsPromptVisible() && queue.CurrentPrompt != null && queue.CurrentPrompt.GetConfirmButton().enabled);
 		PopupUI prompt = queue.CurrentPrompt;
-		(prompt.GetSingleConfirmButton() != null && prompt.GetSingleConfirmButton().gameObject.activeInHierarchy ? prompt.GetSingleConfirmButton() : prompt.GetConfirmButton()).SimulateClick();
+		tk2dUIItem single = prompt.GetSingleConfirmButton();
+		(!confirm ? (tk2dUIItem)Get(prompt, "Cancel") : single != null && single.gameObject.activeInHierarchy ? single : prompt.GetConfirmButton()).SimulateClick();
 		EngineHost.RunFrames(30);
 		return prompt;
 	}
@@ -325,7 +345,6 @@ public class CaseFlowTests : IDisposable
 		Assert.Equal(0, user.GetStarsForCase(tutorialCase.Id));
 		// With nothing affordable the hub opens on its scenes; the bottom bar's Log shows the tasks.
 		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneScreen" && Settled(hub));
-		Assert.True(EngineHost.Click("MenuLogButton"));
 		TapTask(scourgify);
 		Confirm(main);
 		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneScreen" && Settled(hub));
@@ -362,8 +381,8 @@ public class CaseFlowTests : IDisposable
 		// The quests task shows the quest cards; the met one offers its reward.
 		TapTask(main.CMSData.CaseElementsData["system_beast_quests"]);
 		TestGame.RunUntil(() => Settled(hub));
-		_out.WriteLine("same " + (((Quest)Get(UnityEngine.Object.FindObjectOfType<CaseHubQuestUI>(), "_quest")) == bronze));
-		CaseHubQuestUI bronzeCard = UnityEngine.Object.FindObjectsOfType<CaseHubQuestUI>().Single(q => ((Quest)Get(q, "_quest")).Id == bronze.Id);
+		CaseHubQuestUI bronzeCard = UnityEngine.Object.FindObjectsOfType<CaseHubQuestUI>().Single();
+		Assert.Same(bronze, Get(bronzeCard, "_quest"));
 		Assert.True(((GameObject)Get(bronzeCard, "UICollect")).activeSelf);
 		int gems = user.GetHardCurrency();
 		((tk2dUIItem)Get(bronzeCard, "ButtonCollect")).SimulateClick();
@@ -372,11 +391,184 @@ public class CaseFlowTests : IDisposable
 		Assert.Equal(Unicorn.Gateway.Api.Dto.BeastQuestState.CompleteAndRewarded, user.GetQuestState(bronze));
 		Assert.True(((GameObject)Get(bronzeCard, "UIComplete")).activeSelf);
 
-		// Go on an open quest opens the popup of the scene it asks for.
-		TestGame.RunUntil(() => Settled(hub));
-		CaseHubQuestUI silverCard = UnityEngine.Object.FindObjectsOfType<CaseHubQuestUI>().Single(q => Get(q, "_quest") == silver);
+		// The tier's last reward announces the next tier, whose quests replace the card; Go on one
+		// opens the popup of the scene it asks for.
+		Confirm(main);
+		CaseHubQuestUI silverCard = null;
+		TestGame.RunUntil(() => (silverCard = UnityEngine.Object.FindObjectsOfType<CaseHubQuestUI>().SingleOrDefault(q => ((Quest)Get(q, "_quest")).Id == silver.Id)) != null && Settled(hub));
 		((tk2dUIItem)Get(silverCard, "ButtonGo")).SimulateClick();
 		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneSelectedScreen" && Settled(hub));
 		Assert.Same(silver.Scene, ((HiddenObjectSceneEntry)Get(Get(hub, "_hiddenObjectScenePopup"), "_entry")).Definition);
+	}
+
+	[Fact]
+	public void Potions_TheMapsPotionsScreen_BrewsAKnownRecipeFromOneOfEachIngredient()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Potion wit = main.CMSData.PotionData["wit_sharpening"];
+		user.BuyUpgrade(main.CMSData.UpgradeDefinitionsData["recipe_wit_sharpening"]);
+		int[] ingredients = wit.Ingredients.Select(user.GetNumPotionIngredients).ToArray();
+		OpenMap();
+
+		Assert.True(EngineHost.Click("MapPotionsButton"));
+		var popup = Find<PotionBrewingPopupUi>();
+		object row = ((Array)Get(popup, "_potionUis")).Cast<object>().Single(r => Get(r, "PotionDef") == wit);
+		((tk2dUIItem)Get(row, "BrewButton")).SimulateClick();
+		TestGame.RunUntil(() => Event<PotionBrewed>() != null);
+
+		Assert.Equal(1, user.GetNumPotions(wit));
+		Assert.Equal(ingredients.Select(n => n - 1), wit.Ingredients.Select(user.GetNumPotionIngredients));
+		Assert.True(tk2dUIManager.Instance.enabled);
+	}
+
+	[Fact]
+	public void Training_ANodeOfTheLevelsTierIsBoughtForCoins_AHigherTiersNodeOffersNoBuy()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		UpgradeDefinition skill = main.CMSData.UpgradeDefinitionsData["score_multiplier_increase_01"];
+		int coins = user.GetSoftCurrency();
+		OpenMap();
+		Assert.True(EngineHost.Click("MapTrainingButton"));
+		SkillTreeUI tree = null;
+		TestGame.RunUntil(() => (tree = Find<SkillTreeUI>()) != null);
+		var buy = (tk2dUIItem)Get(tree, "BuyButton");
+		Func<string, SkillTreeUIUpgradeNode> node = id => UnityEngine.Object.FindObjectsOfType<SkillTreeUIUpgradeNode>().First(n => n.RepresentedUpgradeId == id);
+
+		// The second tier needs level 2: its node tells so and offers no Buy.
+		Assert.Equal(1, user.GetLevel());
+		((tk2dUIItem)Get(node("energy_cap_increase_01"), "UpgradeButton")).SimulateClick();
+		Assert.False(buy.gameObject.activeSelf);
+
+		// The first tier's node is bought: Buy asks to confirm the price, the coins fly and the
+		// skill is the player's.
+		((tk2dUIItem)Get(node(skill.Id), "UpgradeButton")).SimulateClick();
+		Assert.True(buy.gameObject.activeSelf);
+		buy.SimulateClick();
+		Confirm(main);
+		Assert.Equal(skill.Id, Event<UpgradePurchasedV2>().UpgradeId);
+		Assert.Equal(coins - skill.Cost, user.GetSoftCurrency());
+		Assert.True(user.IsUpgradePurchased(skill));
+		TestGame.RunUntil(() => !main.PopupController.Game.IsPromptVisible());
+		Assert.Equal(SkillTreeUIUpgradeNode.NodeStatus.Purchased, node(skill.Id).CurrentNodeStatus);
+	}
+
+	[Fact]
+	public void LevelUp_XpPastTheThreshold_IsCelebratedOnTheMapWithItsEnergy()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		main.CaseManager.InitChapterCache(tutorialCase);
+		Search(user, tutorialCase, 20000);
+		Assert.True(user.HasPlayerLevelUp());
+		int energy = user.CurrentEnergy;
+		OpenMap();
+
+		UserLevelledUp levelled = Event<UserLevelledUp>();
+		Assert.Equal(1, levelled.PreviousLevel);
+		Assert.Equal(user.GetLevel(), levelled.NewLevel);
+		Assert.Equal(Math.Min(main.CMSData.EnergySettings.EnergyRewardedPerLevelUp, main.CMSData.EnergySettings.HardCap - energy), levelled.EnergyReward);
+		Assert.Equal(energy + levelled.EnergyReward, user.CurrentEnergy);
+		Assert.False(user.HasPlayerLevelUp());
+		Assert.True(EngineHost.Click("ContinueButton"));
+	}
+
+	[Fact]
+	public void CloseCase_TheLastTask_ClosesTheCaseAndTheMapMovesOnToTheNext()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CaseElement close = tutorialCase.CaseFlow.Last();
+		CompleteElementsBefore(user, tutorialCase, close);
+		Assert.Same(tutorialCase, user.GetCurrentOpenCase());
+		OpenHub();
+
+		TapTask(close);
+		Assert.Equal(close.Id, Event<CaseElementCompleted>().ElementId);
+		Assert.True(Event<CaseElementCompleted>().CompletesCase);
+		Assert.True(user.AllCaseElementsComplete(tutorialCase));
+		TestGame.RunUntil(() => InScene("CaseSelectScene") && UnityEngine.Object.FindObjectsOfType<CaseSelectButton>().Length == 4);
+		Assert.Same(main.CMSData.CasesData["case_002"], user.GetCurrentOpenCase());
+	}
+
+	[Fact]
+	public void BeastFiles_AnIdentifiedBeastsPage_JumpsStraightToItsCasesQuests()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CompleteElementsBefore(user, tutorialCase, tutorialCase.CaseFlow.Last());
+		OpenMap();
+
+		// The journal lists each case whose beast is identified; a row opens the beast's page.
+		Assert.True(EngineHost.Click("MapBeastsButton"));
+		BeastFilesItem row = null;
+		TestGame.RunUntil(() => (row = Find<BeastFilesItem>()) != null && Get(row, "_caseDef") != null);
+		Assert.Same(tutorialCase, Get(row, "_caseDef"));
+		((tk2dUIItem)Get(row, "Button")).SimulateClick();
+		BeastInfoJournalPanel page = null;
+		TestGame.RunUntil(() => (page = Find<BeastInfoJournalPanel>()) != null && Get(page, "_case") != null);
+		Assert.Equal(CaseManagerUtils.FindBeast(tutorialCase).Name, ((TMPro.TextMeshPro)Get(page, "BeastName")).text);
+
+		// Its quests button opens the case's hub on the beast quests.
+		((tk2dUIItem)Get(page, "ButtonBeastQuests")).SimulateClick();
+		CaseHubScene hub = WaitForHub();
+		Assert.Same(tutorialCase, main.CaseManager.GetCurrentCase());
+		Assert.True(((Transform)Get(Get(hub, "_logUIScript"), "QuestHolder")).gameObject.activeInHierarchy);
+	}
+
+	[Fact]
+	public void Dialogue_LeftByTheBackButton_WarnsItIsFreeAndReturnsToTheHubWithTheTaskOpen()
+	{
+		MainController main = Boot();
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CaseElement intro = tutorialCase.CaseFlow[0];
+		OpenHub();
+		TapTask(intro);
+		TestGame.RunUntil(() => InScene("DialogueScene") && Find<DialogueScene>() != null && Get(Find<DialogueScene>(), "_assetBundlesLoaded").Equals(true));
+		EngineHost.RunFrames(2);
+
+		// Back pauses; leaving asks first, telling a free dialogue costs nothing.
+		main.AndroidBackButton.DoBackButtonAction();
+		Confirm(main, false);
+		PopupUI exit = main.PopupController.Game.CurrentPrompt;
+		TestGame.RunUntil(() => (exit = main.PopupController.Game.CurrentPrompt) != null && ((TMPro.TextMeshPro)Get(exit, "Message")).text != string.Empty);
+		Assert.Equal(Localisation.Localiser.Localise("exit_to_case_files_query_free_msg"), ((TMPro.TextMeshPro)Get(exit, "Message")).text);
+		Confirm(main, false);
+		WaitForHub();
+		Assert.False(main.User.HasCompletedCaseElement(tutorialCase, intro));
+	}
+
+	[Fact]
+	public void CaseMap_TheSecondCaseAsksForAnIdentityFirst()
+	{
+		MainController main = Boot();
+		CompleteElementsBefore(main.User, main.CMSData.CasesData["hippogriff_01"], null);
+		OpenMap();
+		UnityEngine.Object.FindObjectsOfType<CaseSelectButtonSerializedFields>().First(b => b.name == "CaseButtons1").Button.SimulateClick();
+		TestGame.RunUntil(() => InScene("ProfileScene"));
+		Assert.False(SessionState.Instance.WasProfileSetupFromProfileButton);
+	}
+
+	[Fact]
+	public void CaseHub_AClosedCaseWithoutQuests_OpensOnTheTaskToBeatAHighScore()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case second = main.CMSData.CasesData["case_002"];
+		CompleteElementsBefore(user, main.CMSData.CasesData["hippogriff_01"], null);
+		user.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = Unicorn.Gateway.Api.Dto.IdentityType.Witch });
+		CompleteElementsBefore(user, second, null);
+
+		CaseHubScene hub = OpenHub(1);
+		Assert.Same(second, main.CaseManager.GetCurrentCase());
+		CaseElement highScore = main.CMSData.CaseElementsData["system_high_score"];
+		Assert.Equal(new[] { highScore }, (CaseElement[])Get(hub, "_availableTasks"));
+		// Its row costs a search's energy and opens the scenes.
+		TapTask(highScore);
+		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneScreen" && Settled(hub));
 	}
 }

@@ -285,13 +285,17 @@ namespace UnityEngine
             if (t == typeof(string)) return "";
             if (t.IsArray)
             {
-                // Arrays a scene file fills (manifest "counts": "Type.field" -> number of blank elements); else empty.
-                int n = (int?)Resources.Manifest["counts"]?[field] ?? 0;
+                // Arrays a scene file fills (manifest "counts": "Type.field" -> number of blank elements, or
+                // "names": "Type.field" -> the elements' object names, which the code looks them up by); else empty.
+                var names = Resources.Manifest["names"]?[field] as Newtonsoft.Json.Linq.JArray;
+                int n = names?.Count ?? (int?)Resources.Manifest["counts"]?[field] ?? 0;
                 Array a = Array.CreateInstance(t.GetElementType(), n);
-                for (int i = 0; i < n; i++) a.SetValue(Blank(t.GetElementType(), name + i, parent, field + i), i);
+                for (int i = 0; i < n; i++) a.SetValue(Blank(t.GetElementType(), names != null ? (string)names[i] : name + i, parent, field + i), i);
                 return a;
             }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(t);
+            // An abstract field holds the concrete type the scene file names first in "with".
+            if (t.IsAbstract && Resources.Manifest["with"]?[field] is Newtonsoft.Json.Linq.JArray concrete) t = ResolveType((string)concrete[0]);
             if (t.IsAbstract || t.IsInterface || t.ContainsGenericParameters) return null;
             if (t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))
             {
