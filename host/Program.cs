@@ -15,37 +15,41 @@ using UnityEngine;
 public static class Program
 {
     // What the host does in each scene during the start, in order: once the thing it waits for is
-    // shown and has been for a second, the action is done (again each second while shown, if so
-    // marked).
-    static readonly Dictionary<string, (Func<bool> shown, Action act, bool again)[]> Scenes = new Dictionary<string, (Func<bool>, Action, bool)[]>
+    // shown and has been for the given seconds (a look, or an animation's length), the action is
+    // done (again each second while shown, if so marked).
+    static readonly Dictionary<string, (Func<bool> shown, float look, Action act, bool again)[]> Scenes = new Dictionary<string, (Func<bool>, float, Action, bool)[]>
     {
         // The intro animation calls LogoSceneController.EnableSkipping by an animation event; then
         // the player taps the screen to go on.
-        ["LogoScene"] = new (Func<bool>, Action, bool)[]
+        ["LogoScene"] = new (Func<bool>, float, Action, bool)[]
         {
-            (Shown("LogoSceneController"), () => AnimationEvent("LogoSceneController", "EnableSkipping"), false),
-            (Shown("LogoSceneController"), () => TapScreen(), false),
+            (Shown("LogoSceneController"), 1f, () => AnimationEvent("LogoSceneController", "EnableSkipping"), false),
+            (Shown("LogoSceneController"), 1f, () => TapScreen(), false),
         },
         // First launch only: the age check (AgeCheckUI); the player keeps the age shown and taps Continue.
-        ["StartupScene"] = new (Func<bool>, Action, bool)[]
+        ["StartupScene"] = new (Func<bool>, float, Action, bool)[]
         {
-            (() => UnityEngine.Object.FindObjectOfType<AgeCheckUI>() != null, () => Tap("ContinueButton"), false),
+            (() => UnityEngine.Object.FindObjectOfType<AgeCheckUI>() != null, 1f, () => Tap("ContinueButton"), false),
         },
         // The title screen: the player taps Play.
-        ["IntroScene"] = new (Func<bool>, Action, bool)[]
+        ["IntroScene"] = new (Func<bool>, float, Action, bool)[]
         {
-            (Shown("PlayGameButton"), () => Tap("PlayGameButton"), false),
+            (Shown("PlayGameButton"), 1f, () => Tap("PlayGameButton"), false),
         },
         // A dialogue: the player taps the background for each next line, until the scene ends.
-        ["DialogueScene"] = new (Func<bool>, Action, bool)[]
+        ["DialogueScene"] = new (Func<bool>, float, Action, bool)[]
         {
-            (Shown("Background"), () => Tap("Background"), true),
+            (Shown("Background"), 1f, () => Tap("Background"), true),
         },
         // The first search (the tutorial's): once the search has begun (the tutorial gives input
-        // after its first message), the player taps each item in the scene once.
-        ["HiddenObjectScene"] = new (Func<bool>, Action, bool)[]
+        // two seconds after its first message), the player taps each item in the scene once. On
+        // the results, the continue button's Animator enters its Active state once the score has
+        // been counted (a state-machine behaviour calls Button.HandleStateEnter), and the player
+        // taps it.
+        ["HiddenObjectScene"] = new (Func<bool>, float, Action, bool)[]
         {
-            (() => Time.timeSinceLevelLoad > 5f && NextItem() != null, () => TapItem(), true),
+            (() => NextItem() != null, 5f, () => TapItem(), true),
+            (() => UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.HiddenObject.ScorePopup>() != null, 6f, () => TapResultsContinue(), false),
         },
     };
 
@@ -54,7 +58,7 @@ public static class Program
     static string _scene;
     static float _since, _lastMove;
     static int _done;
-    static bool _starting;
+    static bool _starting, _acted;
     static readonly HashSet<string> _tapped = new HashSet<string>();
 
     public static int Main(string[] args)
@@ -138,6 +142,15 @@ public static class Program
         Tap(item);
     }
 
+    static void TapResultsContinue()
+    {
+        var button = (Component)typeof(Unicorn.Scenes.HiddenObject.ScorePopup).GetField("_continueButton", BindingFlags.Instance | BindingFlags.NonPublic)
+            .GetValue(UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.HiddenObject.ScorePopup>());
+        button.GetType().GetMethod("HandleStateEnter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(button, new object[] { Animator.StringToHash("Active") });
+        Console.WriteLine("host: tap continue");
+        button.GetComponentInChildren<tk2dUIItem>().SimulateClick();
+    }
+
     static void TapScreen()
     {
         Console.WriteLine("host: tap screen");
@@ -160,9 +173,7 @@ public static class Program
     // The host's actions left in the current scene.
     static int Pending()
     {
-        if (!Scenes.TryGetValue(_scene ?? "", out var acts)) return 0;
-        // An action done again while its thing is shown is over once it is no longer shown.
-        return acts.Length - _done - (_done < acts.Length && acts[_done].again && !acts[_done].shown() ? 1 : 0);
+        return Scenes.TryGetValue(_scene ?? "", out var acts) ? acts.Length - _done : 0;
     }
 
     // One frame; prints each scene the game enters, and during the start does the scene's table entries when due.
@@ -178,16 +189,24 @@ public static class Program
             _scene = scene;
             _lastMove = Time.time;
             _done = 0;
+            _acted = false;
             _tapped.Clear();
             Console.WriteLine("scene: " + scene);
         }
         if (_starting && Scenes.TryGetValue(scene ?? "", out var acts) && _done < acts.Length)
         {
-            if (!acts[_done].shown()) _since = Time.time;
-            else if (Time.time - _since >= 1f)
+            if (!acts[_done].shown())
+            {
+                // An action done again while its thing is shown is over once that is gone.
+                if (acts[_done].again && _acted) _done++;
+                _acted = false;
+                _since = Time.time;
+            }
+            else if (Time.time - _since >= (_acted ? 1f : acts[_done].look))
             {
                 acts[_done].act();
-                if (!acts[_done].again) _done++;
+                _acted = acts[_done].again;
+                if (!_acted) _done++;
                 _since = _lastMove = Time.time;
             }
         }

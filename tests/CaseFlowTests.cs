@@ -93,11 +93,10 @@ public class CaseFlowTests : IDisposable
 	}
 
 	// The map, its sections built.
-	private static CaseSelectScene OpenMap()
+	private static void OpenMap()
 	{
 		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
 		TestGame.RunUntil(() => UnityEngine.Object.FindObjectsOfType<CaseSelectButton>().Length == 4);
-		return Find<CaseSelectScene>();
 	}
 
 	// The map, and a tap on the case's button there.
@@ -176,7 +175,7 @@ public class CaseFlowTests : IDisposable
 	}
 
 	// The prompt on screen, confirmed (or answered with its other button).
-	private static PopupUI Confirm(MainController main, bool confirm = true)
+	private static void Confirm(MainController main, bool confirm = true)
 	{
 		PopupController.PopupQueue queue = main.PopupController.Game;
 		// Its buttons take taps once it has scaled in.
@@ -185,7 +184,6 @@ public class CaseFlowTests : IDisposable
 		tk2dUIItem single = prompt.GetSingleConfirmButton();
 		(!confirm ? (tk2dUIItem)Get(prompt, "Cancel") : single != null && single.gameObject.activeInHierarchy ? single : prompt.GetConfirmButton()).SimulateClick();
 		EngineHost.RunFrames(30);
-		return prompt;
 	}
 
 	[Fact]
@@ -226,11 +224,17 @@ public class CaseFlowTests : IDisposable
 		Assert.True(EngineHost.Click("Background"));
 		Assert.True(user.HasCompletedCaseElement(tutorialCase, intro));
 
-		// Back in the hub the act's progress popup shows the experience the dialogue earned; its
-		// Continue shows the log, where the finished task gives way to the next one.
+		// Back in the hub the identifier the keeper named and the search location the dialogue
+		// unlocked are announced, and the evidence lists the identifier as new; then the act's
+		// progress popup shows what the dialogue earned. Its Continue shows the log, where the
+		// finished task gives way to the next one.
 		CaseHubScene hub = WaitForHub();
-		// First the search location the dialogue unlocked is announced.
+		TestGame.RunUntil(() => main.PopupController.Game.CurrentPrompt != null);
+		Assert.Equal(Localisation.Localiser.Localise("new_identifier_found"), ((TMPro.TextMeshPro)Get(main.PopupController.Game.CurrentPrompt, "Title")).text);
 		Confirm(main);
+		Assert.Equal(Localisation.Localiser.Localise("new_location_unlocked"), ((TMPro.TextMeshPro)Get(main.PopupController.Game.CurrentPrompt, "Title")).text);
+		Confirm(main);
+		Assert.Equal(1, ((CaseHubSceneEvidenceUI)Get(hub, "_evidenceUI")).GetNumberOfNewIdentifiers());
 		ProgressPopupUi popup = (ProgressPopupUi)Get(hub, "_progressPopup");
 		TestGame.RunUntil(() => popup.Showing && !popup.Fading);
 		Assert.Equal(new[] { ProgressPopupUi.Reward.Type.Xp, ProgressPopupUi.Reward.Type.SoftCurrency }, popup.Rewards.Select(r => r.Type));

@@ -89,14 +89,6 @@ public class tk2dBaseSprite : MonoBehaviour
 	public bool FlipY { get { return _flipY; } set { _flipY = value; } }
 	public tk2dSpriteDefinition CurrentSprite { get { return GetCurrentSpriteDef(); } }
 
-	// As in the plugin, the sprite's renderer draws with its collection's material.
-	private void Awake()
-	{
-		Renderer r = GetComponent<Renderer>();
-		if (r.sharedMaterial == null)
-			r.sharedMaterial = CurrentSprite != null ? CurrentSprite.material : new Material(Shader.Find("tk2d/BlendVertexColor"));
-	}
-
 	public tk2dSpriteDefinition GetCurrentSpriteDef()
 	{
 		if (collection == null)
