@@ -22,8 +22,6 @@ using Xunit;
 public class AccountTests : IDisposable
 {
 	private readonly string _dir = TestGame.NewProcess();
-	private readonly bool _useDataServices = Rennelor.Config.UseDataServices;
-	private readonly string _analyticsUrl = Rennelor.Config.AnalyticsURL;
 	private GameServer.Server _server;
 
 	public void Dispose()
@@ -33,20 +31,14 @@ public class AccountTests : IDisposable
 		PlayGamesStandIn.SignInForTest(null, null);
 		if (Social.localUser is PlayGamesLocalUser player) player.SignOut();
 		if (_server != null) _server.Stop();
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, _useDataServices);
-		typeof(Rennelor.Config).GetProperty("AnalyticsURL").SetValue(null, _analyticsUrl);
 		TestGame.EndProcess(_dir);
 	}
 
-	// The game against the server stand-in, with the scene loader on the persistent object as the
-	// Bootstrap scene holds it.
+	// The game against the server stand-in.
 	private MainController BootOnline()
 	{
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, true);
 		_server = TestGame.StartServer();
-		MainController main = TestGame.Boot(_server);
-		main.gameObject.AddComponent<Unicorn.SceneManager>();
-		return main;
+		return TestGame.Boot(_server);
 	}
 
 	// The same device started anew (a new process): its preferences (saved on quit) and profile
@@ -54,11 +46,8 @@ public class AccountTests : IDisposable
 	private MainController Restart()
 	{
 		PlayerPrefs.Save();
-		EngineHost.Reset();
-		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-		MainController main = TestGame.Boot(_server);
-		main.gameObject.AddComponent<Unicorn.SceneManager>();
-		return main;
+		TestGame.NewProcess(_dir);
+		return TestGame.Boot(_server);
 	}
 
 	// The player's Facebook log-in (the stand-in accepts it) linking the game account.

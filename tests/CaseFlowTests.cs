@@ -22,14 +22,9 @@ public class CaseFlowTests : IDisposable
 	private readonly List<DomainEvent> _events = new List<DomainEvent>();
 	private readonly ITestOutputHelper _out;
 
-	// A new process also starts with the game's own statics blank: no scene load under way, no
-	// bundle download, a fresh session.
 	public CaseFlowTests(ITestOutputHelper output)
 	{
 		_out = output;
-		typeof(Unicorn.SceneManager).GetField("_isloadingScene", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-		typeof(SessionState).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-		Rennelor.AssetBundleManager.RemoveAllCallbacks();
 	}
 
 	public void Dispose()
@@ -38,16 +33,10 @@ public class CaseFlowTests : IDisposable
 		TestGame.EndProcess(_dir);
 	}
 
-	// The game booted offline with the startup's config and list of bundled asset bundles, the
-	// bundle loader and scene manager on the persistent object; countdowns and tutorials off.
+	// The game booted offline; countdowns and tutorials off.
 	private MainController Boot()
 	{
-		Rennelor.Config.Init(null);
-		AssetBundlePaths.Init(null);
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, false);
 		MainController main = TestGame.Boot();
-		main.gameObject.AddComponent<Rennelor.AssetBundleManager>();
-		main.gameObject.AddComponent<Unicorn.SceneManager>();
 		Cheats.Instance.SkipCountdown = true;
 		Cheats.Instance.DisableTutorial = true;
 		main.User.OnDomainEventProcessed += _events.Add;

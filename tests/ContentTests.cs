@@ -1,11 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using CMS;
 using Rennelor.Tools;
 using Rennelor.Tools.Gamefuel;
@@ -20,20 +18,11 @@ public class ContentTests : IDisposable
 {
 	public class CoroutineRoot : MonoBehaviour {}
 
-	private readonly string _dir = Path.Combine(Path.GetTempPath(), "ContentTests-" + Guid.NewGuid().ToString("N"));
-
-	public ContentTests()
-	{
-		EngineHost.Reset();
-		EngineHost.PersistentDataPath = Directory.CreateDirectory(Path.Combine(_dir, "persistent")).FullName;
-		EngineHost.TemporaryCachePath = Directory.CreateDirectory(Path.Combine(_dir, "cache")).FullName;
-		PlayerPrefs.DeleteAll();
-	}
+	private readonly string _dir = TestGame.NewProcess();
 
 	public void Dispose()
 	{
-		EngineHost.Reset();
-		try { Directory.Delete(_dir, true); } catch (IOException) {}
+		TestGame.EndProcess(_dir);
 	}
 
 	private static Dictionary<string, object> LoadBundledData()
@@ -41,13 +30,7 @@ public class ContentTests : IDisposable
 		var root = new GameObject("CmsRoot").AddComponent<CoroutineRoot>();
 		GamefuelCMS.LoadDataResult? result = null;
 		GamefuelCMS.LoadData(GamefuelCMS.Source.LocalBundled, null, Application.version, root, r => result = r);
-		var clock = Stopwatch.StartNew();
-		while (result == null && clock.Elapsed.TotalSeconds < 15)
-		{
-			EngineHost.Step();
-			Thread.Sleep(1);
-		}
-		Assert.True(result != null, "GamefuelCMS gave no result");
+		TestGame.RunUntil(() => result != null);
 		Assert.Equal(GamefuelCMS.Result.Success, result.Value.result);
 		Assert.NotNull(result.Value.version.contentVersion);
 		return MiniJSON.Json.Deserialize(result.Value.data) as Dictionary<string, object>;

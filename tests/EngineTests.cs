@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using Rennelor;
 using UnityEngine;
@@ -21,14 +20,11 @@ public class EngineTests : IDisposable
 	{
 	}
 
-	public EngineTests()
-	{
-		EngineHost.Reset();
-	}
+	private readonly string _dir = TestGame.NewProcess();
 
 	public void Dispose()
 	{
-		EngineHost.Reset();
+		TestGame.EndProcess(_dir);
 	}
 
 	[Fact]
@@ -42,7 +38,7 @@ public class EngineTests : IDisposable
 
 		Assert.False(loaded);
 		// The file is parsed on a worker thread (ThreadedAction), so frames run in real time.
-		Assert.True(EngineHost.RunUntil(() => { Thread.Sleep(1); return loaded; }, 5000));
+		TestGame.RunUntil(() => loaded);
 		Assert.True(Config.Initialised);
 		Assert.Equal((int)file["BuildNumber"], Config.BuildNumber);
 		Assert.Equal((string)file["VersionNumber"], Config.VersionNumber);

@@ -18,34 +18,16 @@ public class GameplayTests : IDisposable
 	private readonly string _dir = TestGame.NewProcess();
 	private readonly List<DomainEvent> _events = new List<DomainEvent>();
 
-	// Also new in a new process: the session, the scene load in progress and the bundle downloads.
-	public GameplayTests()
-	{
-		const BindingFlags statics = BindingFlags.NonPublic | BindingFlags.Static;
-		typeof(SessionState).GetField("_instance", statics).SetValue(null, null);
-		typeof(Unicorn.SceneManager).GetField("_isloadingScene", statics).SetValue(null, null);
-		((System.Collections.IDictionary)typeof(Rennelor.AssetBundleManager).GetField("bundlesCurrentlyDownloading", statics).GetValue(null)).Clear();
-	}
-
 	public void Dispose()
 	{
 		TestGame.EndProcess(_dir);
 	}
 
-	private static void RunUntil(Func<bool> done, int seconds = 30)
-	{
-		TestGame.RunUntil(done, seconds);
-	}
-
-	// The game booted offline, with the bundle loader and the scene manager that the case flow
-	// loads content and scenes through on the persistent object; countdown and tutorials off
-	// through the cheats object the controller creates.
+	// The game booted offline; countdown and tutorials off through the cheats object the
+	// controller creates.
 	private MainController Boot()
 	{
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, false);
 		MainController main = TestGame.Boot();
-		main.gameObject.AddComponent<Rennelor.AssetBundleManager>();
-		main.gameObject.AddComponent<Unicorn.SceneManager>();
 		Cheats.Instance.SkipCountdown = true;
 		Cheats.Instance.DisableTutorial = true;
 		main.User.OnDomainEventProcessed += _events.Add;
@@ -79,7 +61,7 @@ public class GameplayTests : IDisposable
 		Assert.False(main.CaseManager.Init(tutorialCase));
 		main.User.HosStarted(tutorialCase, scene);
 		Assert.True(main.CaseManager.BeginCaseElement(search));
-		RunUntil(() => Event<HiddenObjectSceneStarted>() != null);
+		TestGame.RunUntil(() => Event<HiddenObjectSceneStarted>() != null);
 		return (tutorialCase, search, scene);
 	}
 
@@ -123,7 +105,7 @@ public class GameplayTests : IDisposable
 
 		// Continue on the results (the back button there) completes the task and the case moves on,
 		// leaving no element active.
-		RunUntil(() => UnityEngine.Object.FindObjectOfType<ScorePopup>() != null);
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<ScorePopup>() != null);
 		main.AndroidBackButton.DoBackButtonAction();
 		Assert.True(user.HasCompletedCaseElement(tutorialCase, search));
 		Assert.Equal(search.Id, Event<CaseElementCompleted>().ElementId);
@@ -138,7 +120,7 @@ public class GameplayTests : IDisposable
 		var (tutorialCase, search, scene) = StartSearch(main);
 		int timeLimit = HiddenObjectSceneDefinitionUtils.GetProgressionDefinitionFromStarsEarned(scene, 0).TimeLimit;
 
-		RunUntil(() => Event<SceneCompleted>() != null, 120);
+		TestGame.RunUntil(() => Event<SceneCompleted>() != null, 120);
 
 		SceneCompleted completed = Event<SceneCompleted>();
 		Assert.Empty(completed.ItemsFound);
@@ -168,7 +150,7 @@ public class GameplayTests : IDisposable
 	// Until the loading screen has gone the player cannot tap, and the scene manager takes no new load.
 	private static void WaitForLoadingScreen()
 	{
-		RunUntil(() => !LoadingScreen.InstanceExists || !LoadingScreen.Instance.gameObject.activeInHierarchy);
+		TestGame.RunUntil(() => !LoadingScreen.InstanceExists || !LoadingScreen.Instance.gameObject.activeInHierarchy);
 		EngineHost.RunFrames(2);
 	}
 
@@ -182,7 +164,7 @@ public class GameplayTests : IDisposable
 		Assert.True(main.CaseManager.BeginCaseElement(identify));
 		Assert.Same(identify.CaseAction.BeastIdentificationDefinition, SessionState.Instance.BeastIdentificationSceneDefinition);
 		BookOfBeasts book = null;
-		RunUntil(() => (book = UnityEngine.Object.FindObjectOfType<BookOfBeasts>()) != null
+		TestGame.RunUntil(() => (book = UnityEngine.Object.FindObjectOfType<BookOfBeasts>()) != null
 			&& typeof(BookOfBeasts).GetField("_beastGuessCallback", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(book) != null);
 		WaitForLoadingScreen();
 		return (tutorialCase, identify, book);
@@ -224,7 +206,7 @@ public class GameplayTests : IDisposable
 		Assert.Same(wrong.Dialogue, SessionState.Instance.DialogueDefinition);
 		Assert.NotSame(caseFlowDialogueDone, SessionState.Instance.OnDialogueFinished);
 		DialogueScene dialogue = null;
-		RunUntil(() => (dialogue = UnityEngine.Object.FindObjectOfType<DialogueScene>()) != null
+		TestGame.RunUntil(() => (dialogue = UnityEngine.Object.FindObjectOfType<DialogueScene>()) != null
 			&& (bool)typeof(DialogueScene).GetField("_assetBundlesLoaded", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialogue));
 		WaitForLoadingScreen();
 
@@ -233,7 +215,7 @@ public class GameplayTests : IDisposable
 		for (int taps = 0; taps < 10 && SessionState.Instance.OnDialogueFinished != caseFlowDialogueDone; taps++)
 			Assert.True(EngineHost.Click("Background"));
 		Assert.Same(caseFlowDialogueDone, SessionState.Instance.OnDialogueFinished);
-		RunUntil(() => UnityEngine.Object.FindObjectOfType<BeastIdentificationScene>() != null);
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<BeastIdentificationScene>() != null);
 		Assert.False(main.User.HasCompletedCaseElement(tutorialCase, identify));
 		Assert.Empty(_events.OfType<CaseElementCompleted>().Where(e => e.ElementId == identify.Id));
 		Assert.Same(identify, main.CaseManager.ActiveCaseElement);

@@ -21,53 +21,18 @@ using BeastQuestState = Unicorn.Gateway.Api.Dto.BeastQuestState;
 [Collection("Engine")]
 public class GatewayTests : IDisposable
 {
-	private readonly string _dir = Path.Combine(Path.GetTempPath(), "GatewayTests-" + Guid.NewGuid().ToString("N"));
-
-	public GatewayTests()
-	{
-		EngineHost.Reset();
-		EngineHost.PersistentDataPath = Directory.CreateDirectory(Path.Combine(_dir, "persistent")).FullName;
-		EngineHost.TemporaryCachePath = Directory.CreateDirectory(Path.Combine(_dir, "cache")).FullName;
-		PlayerPrefs.DeleteAll();
-		// Offline: the profile comes from profile.dat or is created new, as with data services off.
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, false);
-	}
+	private readonly string _dir = TestGame.NewProcess();
 
 	public void Dispose()
 	{
-		EngineHost.Reset();
-		try { Directory.Delete(_dir, true); } catch (IOException) {}
+		TestGame.EndProcess(_dir);
 	}
 
-	private static void RunUntil(Func<bool> done)
-	{
-		var clock = Stopwatch.StartNew();
-		while (!done() && clock.Elapsed.TotalSeconds < 15)
-		{
-			EngineHost.Step();
-			Thread.Sleep(1);
-		}
-		Assert.True(done(), "timed out");
-	}
-
-	// The persistent MainController object as the Bootstrap scene holds it, then the startup's
-	// DataServicesSetup (User.Load) and LoadCMS steps.
+	// Offline (the profile comes from profile.dat or is created new), in the case the scenes below
+	// belong to, as entering it from the map sets it up.
 	private static MainController Boot()
 	{
-		// A fresh process: MainController.Awake registers the content handlers once per run.
-		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-		var go = new GameObject("MainController");
-		go.AddComponent<StoreManager>();
-		go.AddComponent<FacebookManager>();
-		MainController main = go.AddComponent<MainController>();
-		bool loaded = false;
-		main.User.Load(() => loaded = true);
-		RunUntil(() => loaded);
-		GamefuelCMS.LoadDataResult? result = null;
-		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
-		RunUntil(() => result != null);
-		Assert.Equal(GamefuelCMS.Result.Success, result.Value.result);
-		// The case the scenes below belong to, as entering it from the map sets it up.
+		MainController main = TestGame.Boot();
 		main.CaseManager.InitChapterCache(main.CMSData.CasesData["hippogriff_01"]);
 		return main;
 	}
@@ -315,7 +280,7 @@ public class GatewayTests : IDisposable
 		reloaded.Init(main);
 		bool loaded = false;
 		reloaded.Load(() => loaded = true);
-		RunUntil(() => loaded);
+		TestGame.RunUntil(() => loaded);
 		reloaded.SettingsProvider = cms;
 
 		Assert.False(reloaded.NewUser);

@@ -23,10 +23,7 @@ public class MinigameTests : IDisposable
 
 	private MainController Boot()
 	{
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, false);
 		MainController main = TestGame.Boot();
-		main.gameObject.AddComponent<Rennelor.AssetBundleManager>();
-		main.gameObject.AddComponent<Unicorn.SceneManager>();
 		main.User.OnDomainEventProcessed += _events.Add;
 		return main;
 	}

@@ -59,20 +59,11 @@ public class RennelorTests : IDisposable
 		public void Dispose() { _http.Close(); }
 	}
 
-	private readonly string _dir = Path.Combine(Path.GetTempPath(), "RennelorTests-" + Guid.NewGuid().ToString("N"));
-
-	public RennelorTests()
-	{
-		EngineHost.Reset();
-		EngineHost.PersistentDataPath = Directory.CreateDirectory(Path.Combine(_dir, "persistent")).FullName;
-		EngineHost.TemporaryCachePath = Directory.CreateDirectory(Path.Combine(_dir, "cache")).FullName;
-		PlayerPrefs.DeleteAll();
-	}
+	private readonly string _dir = TestGame.NewProcess();
 
 	public void Dispose()
 	{
-		EngineHost.Reset();
-		try { Directory.Delete(_dir, true); } catch (IOException) {}
+		TestGame.EndProcess(_dir);
 	}
 
 	// Runs frames in real time, since requests complete on other threads; HttpUtils hands its

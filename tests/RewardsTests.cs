@@ -22,15 +22,11 @@ using Xunit;
 public class RewardsTests : IDisposable
 {
 	private readonly string _dir = TestGame.NewProcess();
-	private readonly int _loginVersion = Rennelor.Config.LoginEndpointVersion;
-	private readonly bool _useDataServices = Rennelor.Config.UseDataServices;
 	private GameServer.Server _server;
 
 	public void Dispose()
 	{
 		_server?.Stop();
-		typeof(Rennelor.Config).GetProperty("LoginEndpointVersion").SetValue(null, _loginVersion);
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, _useDataServices);
 		TestGame.EndProcess(_dir);
 	}
 
@@ -38,10 +34,9 @@ public class RewardsTests : IDisposable
 	// the server's login rewards (version 3) or daily bonus (below 3) arrive with the download.
 	private MainController BootAndLogInAgain(int loginVersion)
 	{
-		typeof(Rennelor.Config).GetProperty("LoginEndpointVersion").SetValue(null, loginVersion);
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, true);
 		_server = TestGame.StartServer();
 		MainController main = TestGame.Boot(_server);
+		typeof(Rennelor.Config).GetProperty("LoginEndpointVersion").SetValue(null, loginVersion);
 		Sync(main.User);
 		bool loggedIn = false;
 		main.UnicornClient.Login(() => loggedIn = true, e => Assert.Fail("login failed"));
@@ -51,10 +46,8 @@ public class RewardsTests : IDisposable
 	}
 
 	// The profile display scene, where the mailbox and daily bonus buttons are.
-	private static void LoadProfileDisplay(MainController main)
+	private static void LoadProfileDisplay()
 	{
-		main.gameObject.AddComponent<Rennelor.AssetBundleManager>();
-		main.gameObject.AddComponent<Unicorn.SceneManager>();
 		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.ProfileDisplay);
 		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<ProfileDisplayUI>() != null);
 		EngineHost.RunFrames(5);
@@ -127,7 +120,7 @@ public class RewardsTests : IDisposable
 		Func<PopupUI> prompt = () => UnityEngine.Object.FindObjectsOfType<PopupUI>().FirstOrDefault(p => p.isActiveAndEnabled);
 
 		// The profile's daily bonus button; it asks the server only after the daily bonus tutorial.
-		LoadProfileDisplay(main);
+		LoadProfileDisplay();
 		Assert.True(EngineHost.Click("DailyBonusButton"));
 		EngineHost.RunFrames(30);
 		Assert.Null(prompt());
@@ -163,7 +156,7 @@ public class RewardsTests : IDisposable
 		User user = main.User;
 		int coins = user.GetSoftCurrency();
 
-		LoadProfileDisplay(main);
+		LoadProfileDisplay();
 		GameObject badge = GameObject.Find("MessageCountGO");
 		Assert.Equal("1", GameObject.Find("MessageCountText").GetComponent<TMPro.TextMeshPro>().text);
 		Assert.True(EngineHost.Click("MailBoxButton"));
@@ -269,7 +262,6 @@ public class RewardsTests : IDisposable
 	[Fact]
 	public void EnergyReminder_SpendingEnergyReschedulesTheEnergyFullNotification()
 	{
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, false);
 		MainController main = TestGame.Boot();
 		var scheduled = AndroidNativePlugin.SA.Pattern.Singleton<AndroidNativePlugin.AndroidNotificationManager>.Instance.ScheduledNotifications;
 		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
@@ -287,9 +279,7 @@ public class RewardsTests : IDisposable
 	[Fact]
 	public void RateApp_ASessionAfterTheWaitPromptsAPlayerPastTheTutorialAndRateStopsIt()
 	{
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, false);
 		MainController main = TestGame.Boot();
-		main.gameObject.AddComponent<Rennelor.AssetBundleManager>();
 		User user = main.User;
 		foreach (Case caseDef in main.CMSData.CaseSettings.CaseSequence)
 		{

@@ -26,68 +26,20 @@ using Xunit;
 [Collection("Engine")]
 public class ServerTests : IDisposable
 {
-	private readonly string _dir = Path.Combine(Path.GetTempPath(), "ServerTests-" + Guid.NewGuid().ToString("N"));
-	private readonly GameServer.Server _server;
-	private readonly bool _useDataServices = Rennelor.Config.UseDataServices;
-	private readonly int _loginVersion = Rennelor.Config.LoginEndpointVersion;
-
-	public ServerTests()
-	{
-		EngineHost.Reset();
-		EngineHost.PersistentDataPath = Directory.CreateDirectory(Path.Combine(_dir, "persistent")).FullName;
-		EngineHost.TemporaryCachePath = Directory.CreateDirectory(Path.Combine(_dir, "cache")).FullName;
-		PlayerPrefs.DeleteAll();
-		var probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
-		_server = new GameServer.Server(port, Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
-		_server.Start();
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, true);
-	}
+	private readonly string _dir = TestGame.NewProcess();
+	private readonly GameServer.Server _server = TestGame.StartServer();
 
 	public void Dispose()
 	{
 		_server.Stop();
-		EngineHost.Reset();
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, _useDataServices);
-		typeof(Rennelor.Config).GetProperty("LoginEndpointVersion").SetValue(null, _loginVersion);
-		try { Directory.Delete(_dir, true); } catch (IOException) {}
-	}
-
-	private static void RunUntil(Func<bool> done)
-	{
-		Assert.True(EngineHost.RunUntil(() => { Thread.Sleep(1); return done(); }, 15000), "timed out");
-	}
-
-	// MainController as the Bootstrap scene holds it, pointed at the server as CoreState does, then
-	// the startup's User.Load (profile file, else the server, then login) and bundled content.
-	private MainController Boot()
-	{
-		// The calls are made from within a scene, as in the game; the loading scene holds no game flow.
-		UnityEngine.SceneManagement.SceneManager.LoadScene("LoadingScene");
-		EngineHost.Step();
-		// Each MainController here stands for a new process, which registers the content handlers anew.
-		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-		var go = new GameObject("MainController");
-		go.AddComponent<StoreManager>();
-		go.AddComponent<FacebookManager>();
-		MainController main = go.AddComponent<MainController>();
-		main.UnicornClient.ServerUrl = _server.Url;
-		bool loaded = false;
-		main.User.Load(() => loaded = true);
-		RunUntil(() => loaded);
-		GamefuelCMS.LoadDataResult? result = null;
-		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
-		RunUntil(() => result != null);
-		return main;
+		TestGame.EndProcess(_dir);
 	}
 
 	private static void Sync(User user)
 	{
 		User.SynchronisationResult? synced = null;
 		user.SynchroniseToServer(r => synced = r, e => Assert.Fail("sync failed: " + e.Type + " " + e.HttpStatusCode));
-		RunUntil(() => synced != null);
+		TestGame.RunUntil(() => synced != null);
 		Assert.Equal(User.SynchronisationResult.Success, synced);
 	}
 
@@ -95,7 +47,7 @@ public class ServerTests : IDisposable
 	{
 		UserProfileAggregateDto dto = null;
 		main.UnicornClient.GetUserProfile(d => dto = d, e => Assert.Fail("get failed: " + e.HttpStatusCode));
-		RunUntil(() => dto != null);
+		TestGame.RunUntil(() => dto != null);
 		return dto.Snapshot;
 	}
 
@@ -111,7 +63,7 @@ public class ServerTests : IDisposable
 	[Fact]
 	public void CommittedEvents_AreAppliedByTheServerAndHandedBack()
 	{
-		MainController main = Boot();
+		MainController main = TestGame.Boot(_server);
 		User user = main.User;
 		Assert.True(user.NewUser);
 		Assert.False(string.IsNullOrEmpty(main.UnicornClient.UserId));
@@ -144,14 +96,14 @@ public class ServerTests : IDisposable
 	[Fact]
 	public void AFreshInstallOnTheSameDevice_LoadsTheProfileTheServerKept()
 	{
-		MainController main = Boot();
+		MainController main = TestGame.Boot(_server);
 		Play(main, "fn_ada", IdentityType.Witch, "score_multiplier_increase_01");
 		Sync(main.User);
 		int coins = main.User.GetSoftCurrency();
 
-		EngineHost.Reset();
+		TestGame.NewProcess(_dir);
 		User.DeleteLocalSaveData();
-		main = Boot();
+		main = TestGame.Boot(_server);
 
 		Assert.False(main.User.NewUser);
 		Assert.Equal(coins, main.User.GetSoftCurrency());
@@ -161,12 +113,12 @@ public class ServerTests : IDisposable
 	[Fact]
 	public void RemoteContent_IsFetchedFromTheServersContentUrlThenNotModified()
 	{
-		MainController main = Boot();
+		MainController main = TestGame.Boot(_server);
 		Func<GamefuelCMS.LoadDataResult> load = () =>
 		{
 			GamefuelCMS.LoadDataResult? result = null;
 			main.LoadCMS(GamefuelCMS.Source.Remote, r => result = r);
-			RunUntil(() => result != null);
+			TestGame.RunUntil(() => result != null);
 			return result.Value;
 		};
 
@@ -183,18 +135,18 @@ public class ServerTests : IDisposable
 	[Fact]
 	public void MonthlyLoginRewards_OpenABoardAtLoginAndGiveOneRewardPerCoolDown()
 	{
+		MainController main = TestGame.Boot(_server);
 		typeof(Rennelor.Config).GetProperty("LoginEndpointVersion").SetValue(null, 3);
-		MainController main = Boot();
 		User user = main.User;
 		Sync(user);
 		Assert.False(user.IsMonthlyLoginActive());
 		// The next login of a player with a history opens the first board of the content.
 		bool loggedIn = false;
 		main.UnicornClient.Login(() => loggedIn = true, e => Assert.Fail("login failed"));
-		RunUntil(() => loggedIn);
+		TestGame.RunUntil(() => loggedIn);
 		User.SynchronisationResult? synced = null;
 		user.SynchroniseFromServer(r => synced = r, e => Assert.Fail("sync failed"));
-		RunUntil(() => synced != null);
+		TestGame.RunUntil(() => synced != null);
 		Assert.True(user.IsMonthlyLoginActive());
 		Assert.Equal("board_basic", user.GetBoardName());
 
@@ -202,7 +154,7 @@ public class ServerTests : IDisposable
 		{
 			MonthlyLoginDeltas d = null;
 			main.UnicornClient.GetMonthlyBonusDeltas(r => d = r, e => Assert.Fail("deltas failed"));
-			RunUntil(() => d != null);
+			TestGame.RunUntil(() => d != null);
 			return d;
 		};
 		MonthlyLoginDeltas fresh = deltas();
@@ -213,7 +165,7 @@ public class ServerTests : IDisposable
 		// The first item of board_basic is 100 coins, sent as a mailbox message.
 		bool collected = false;
 		user.CollectMonthlyBonus(() => collected = true, e => Assert.Fail("collect failed: " + e.HttpStatusCode));
-		RunUntil(() => collected);
+		TestGame.RunUntil(() => collected);
 		Assert.Equal(1, user.GetCollectedRewards());
 		Gift gift = user.GetMailboxMessages().Single().Gift;
 		Assert.Equal(GiftType.SoftCurrency, gift.Type);
@@ -225,20 +177,20 @@ public class ServerTests : IDisposable
 		Assert.InRange(waiting.CurrentBoardExpiryDelta, 7 * 86400 - 60, 7 * 86400);
 		ErrorResult error = null;
 		user.CollectMonthlyBonus(() => Assert.Fail("collected twice"), e => error = e);
-		RunUntil(() => error != null);
+		TestGame.RunUntil(() => error != null);
 		Assert.Equal(HttpStatusCode.Conflict, error.HttpStatusCode);
 	}
 
 	[Fact]
 	public void AReceiptRedemption_IsRefusedAsUnverified()
 	{
-		MainController main = Boot();
+		MainController main = TestGame.Boot(_server);
 		int gems = main.User.GetHardCurrency();
 		bool paid = false;
 		ErrorResult error = null;
 
 		main.User.RedeemExternalOfferPurchase("{\"PurchaseData\":\"{}\",\"Signature\":\"\"}", "", "USD", "0.99", () => paid = true, e => error = e);
-		RunUntil(() => paid || error != null);
+		TestGame.RunUntil(() => paid || error != null);
 
 		Assert.False(paid);
 		Assert.Equal((HttpStatusCode)(int)RedeemExternalOfferPurchaseStatusCode.Failed_ReceiptVerificationFailed_453, error.HttpStatusCode);
@@ -248,7 +200,7 @@ public class ServerTests : IDisposable
 	[Fact]
 	public void EnergyGiftedByAnotherPlayer_ReachesTheMailboxOnTheNextSync()
 	{
-		MainController main = Boot();
+		MainController main = TestGame.Boot(_server);
 		Sync(main.User);
 		var serializer = new GatewayProtocolSerializer();
 		using var http = new HttpClient { BaseAddress = new Uri(_server.Url) };
@@ -273,7 +225,7 @@ public class ServerTests : IDisposable
 
 		User.SynchronisationResult? synced = null;
 		main.User.SynchroniseFromServer(r => synced = r, e => Assert.Fail("sync failed: " + e.HttpStatusCode));
-		RunUntil(() => synced != null);
+		TestGame.RunUntil(() => synced != null);
 
 		int count;
 		MailboxMessage message = main.User.GetLatestMessage(MailboxMessageType.Gift, out count);

@@ -22,7 +22,6 @@ using Xunit;
 public class StoreTests : IDisposable
 {
 	private readonly string _dir = TestGame.NewProcess();
-	private readonly bool _useDataServices = Rennelor.Config.UseDataServices;
 	private readonly List<DomainEvent> _events = new List<DomainEvent>();
 	private GameServer.Server _server;
 
@@ -31,7 +30,6 @@ public class StoreTests : IDisposable
 		GoogleIABStandIn.PurchasesSucceedForTest = false;
 		GoogleIAB.consumeProduct("com.local.game.gems_m");
 		if (_server != null) _server.Stop();
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, _useDataServices);
 		TestGame.EndProcess(_dir);
 	}
 
@@ -39,7 +37,6 @@ public class StoreTests : IDisposable
 	// with the store manager started as the startup does once the content is loaded.
 	private MainController Boot(bool online = false)
 	{
-		typeof(Rennelor.Config).GetProperty("UseDataServices").SetValue(null, online);
 		_server = online ? TestGame.StartServer() : null;
 		MainController main = TestGame.Boot(_server);
 		main.StoreManager.Init();

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using Rennelor;
 using Rennelor.Tools.Gamefuel;
 using Rennelor.Tools.Net;
 using Unicorn;
@@ -18,30 +19,48 @@ public static class TestGame
 	private static System.Collections.Generic.Dictionary<PropertyInfo, object> _config;
 
 	// A new "process": the engine's objects, clock and preferences, and the game's once-per-run
-	// registrations, with its own data folders.
-	public static string NewProcess()
+	// statics, with its own data folders; given the folders of an earlier run, the same device
+	// started anew (its files and saved preferences kept).
+	public static string NewProcess(string dir = null)
 	{
-		string dir = Path.Combine(Path.GetTempPath(), "GameTests-" + Guid.NewGuid().ToString("N"));
 		EngineHost.Reset();
+		ResetStatics();
+		if (dir != null)
+		{
+			return dir;
+		}
+		dir = Path.Combine(Path.GetTempPath(), "GameTests-" + Guid.NewGuid().ToString("N"));
 		EngineHost.PersistentDataPath = Directory.CreateDirectory(Path.Combine(dir, "persistent")).FullName;
 		EngineHost.TemporaryCachePath = Directory.CreateDirectory(Path.Combine(dir, "cache")).FullName;
 		PlayerPrefs.DeleteAll();
-		// Config's settings as this run found them (a test may change them).
-		var settings = typeof(Rennelor.Config).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-		if (_config == null)
-		{
-			_config = new System.Collections.Generic.Dictionary<PropertyInfo, object>();
-			foreach (PropertyInfo p in settings) if (p.CanWrite && p.GetIndexParameters().Length == 0) _config[p] = p.GetValue(null);
-		}
-		foreach (var setting in _config) setting.Key.SetValue(null, setting.Value);
-		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
 		return dir;
 	}
 
 	public static void EndProcess(string dir)
 	{
 		EngineHost.Reset();
+		ResetStatics();
 		try { Directory.Delete(dir, true); } catch (IOException) {}
+	}
+
+	// Config's settings as this run found them (a test may change them), the content handlers
+	// MainController registers, no session, no scene load under way, no bundle download.
+	private static void ResetStatics()
+	{
+		const BindingFlags statics = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+		if (_config == null)
+		{
+			_config = new System.Collections.Generic.Dictionary<PropertyInfo, object>();
+			foreach (PropertyInfo p in typeof(Config).GetProperties(statics)) if (p.CanWrite && p.GetIndexParameters().Length == 0) _config[p] = p.GetValue(null);
+		}
+		foreach (var setting in _config) setting.Key.SetValue(null, setting.Value);
+		Config.Initialised = false;
+		AssetBundlePaths.Initialised = false;
+		AssetBundlePaths.PresentPaths.Clear();
+		((System.Collections.IDictionary)typeof(HttpContentStream).GetField("ms_contentTypeHandlers", statics).GetValue(null)).Clear();
+		typeof(SessionState).GetField("_instance", statics).SetValue(null, null);
+		typeof(Unicorn.SceneManager).GetField("_isloadingScene", statics).SetValue(null, null);
+		AssetBundleManager.RemoveAllCallbacks();
 	}
 
 	// Runs the player loop until done, in real time at most the given seconds (requests to the
@@ -69,17 +88,25 @@ public static class TestGame
 		return server;
 	}
 
-	// The persistent MainController object as the Bootstrap scene holds it, then the startup's
-	// User.Load (profile file, else the server and login; offline without a server) and the
-	// bundled content, as CoreState runs them.
+	// The persistent MainController object as the Bootstrap scene holds it (manifest.json: its
+	// components all added before any wakes), then what CoreState runs before content is used:
+	// LoadConfig, InitAssetBundlePaths, DataServicesSetup's User.Load (profile file, else the
+	// server and login; offline without a server) and the bundled content.
 	public static MainController Boot(GameServer.Server server = null)
 	{
 		UnityEngine.SceneManagement.SceneManager.LoadScene("LoadingScene");
 		EngineHost.Step();
 		var go = new GameObject("MainController");
-		go.AddComponent<StoreManager>();
-		go.AddComponent<FacebookManager>();
+		go.SetActive(false);
 		MainController main = go.AddComponent<MainController>();
+		go.AddComponent<StoreManager>();
+		go.AddComponent<Unicorn.SceneManager>();
+		go.AddComponent<FacebookManager>();
+		go.AddComponent<AssetBundleManager>();
+		go.SetActive(true);
+		Config.Init(null);
+		AssetBundlePaths.Init(null);
+		typeof(Config).GetProperty("UseDataServices").SetValue(null, server != null);
 		if (server != null)
 		{
 			main.UnicornClient.ServerUrl = server.Url;

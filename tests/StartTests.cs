@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using UnityEngine;
+using Xunit;
+
+// The start (host/Program.cs) in-process, with the game server stand-in on loopback: a new player
+// goes from the Bootstrap scene through Logo, Startup (config, content, login, profile load and
+// sync, age check) and Intro; Play takes them into the tutorial case, as the game's rules send a
+// new player (IntroScene.StartGame): its intro dialogue, then the first search, played to its end,
+// then the case hub (the map button there, like Intro's way to CaseSelect, waits for the whole
+// tutorial case to be complete).
+[Collection("Engine")]
+public class StartTests : IDisposable
+{
+	private readonly string _dir = TestGame.NewProcess();
+	private GameServer.Server _server;
+
+	public void Dispose()
+	{
+		_server?.Stop();
+		EngineHost.StreamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+		TestGame.EndProcess(_dir);
+	}
+
+	[Fact]
+	public void NewPlayerStartsFromBootstrapIntoTheTutorialCase()
+	{
+		// Config.json names the server's address: a copy of the game's files points at a free port,
+		// where the server stand-in is started.
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		string assets = Directory.CreateDirectory(Path.Combine(_dir, "StreamingAssets")).FullName;
+		foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "StreamingAssets")))
+			File.WriteAllText(Path.Combine(assets, Path.GetFileName(file)), File.ReadAllText(file).Replace("127.0.0.1:5180", "127.0.0.1:" + port));
+		EngineHost.StreamingAssetsPath = assets;
+		_server = new GameServer.Server(port, assets, Path.Combine(_dir, "server"));
+		_server.Start();
+
+		TextWriter console = Console.Out;
+		var output = new StringWriter();
+		Console.SetOut(output);
+		try
+		{
+			// The host's Program (host/Host.csproj, which this project references), called by name.
+			Type.GetType("Program, Host", true).GetMethod("Start").Invoke(null, null);
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+
+		string[] scenes = output.ToString().Split('\n').Where(l => l.StartsWith("scene: ")).Select(l => l.Substring(7).Trim()).ToArray();
+		Assert.Equal(new[] { "BootstrapScene", "LogoScene", "StartupScene", "IntroScene", "LoadingScene", "DialogueScene", "LoadingScene", "HiddenObjectScene", "CaseHubScene" }, scenes);
+		Assert.NotNull(MainController.Instance.CMSData);
+		Assert.NotNull(MainController.Instance.UnicornClient.UserId);
+		Assert.True(MainController.Instance.User.IsTutorialInProgressButNotComplete());
+		Assert.True(MainController.Instance.User.IsTutorialSequenceViewed("hidden_object_scene"));
+		Assert.Empty(EngineHost.Exceptions);
+	}
+}
