@@ -51,12 +51,35 @@ public static class Program
             (() => NextItem() != null, 5f, () => TapItem(), true),
             (() => UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.HiddenObject.ScorePopup>() != null, 6f, () => TapResultsContinue(), false),
         },
+        // The case hub: the player answers any prompt, then opens the task log and taps the task
+        // in hand; its clue on the evidence screen starts the analysis or minigame (the analysis
+        // is skipped for gems and then collected), until the hub is left for the task's scene.
+        ["CaseHubScene"] = new (Func<bool>, float, Action, bool)[]
+        {
+            (() => UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.CaseHubScene>() != null, 2f, () => PlayHub(), true),
+        },
+        // Each minigame: the player traces its spell along the path shown, closes the first-play
+        // popup, plays, and taps continue on the results.
+        ["JigsawScene"] = Minigame(() => UnityEngine.Object.FindObjectsOfType<JigsawPieceHolder>().Length > 1, () => JoinPiece()),
+        ["RubScene"] = Minigame(() => GameObject.Find("rankLabel") == null, () => Rub()),
+        ["CodexScene"] = Minigame(() => GameObject.Find("rankLabel") == null, () => TurnRing()),
     };
+
+    static (Func<bool>, float, Action, bool)[] Minigame(Func<bool> playing, Action play)
+    {
+        return new (Func<bool>, float, Action, bool)[]
+        {
+            (() => UnityEngine.Object.FindObjectOfType<SpellTemplate>() != null, 1f, () => TraceSpell(), false),
+            (Shown("ContinueButton"), 1f, () => Tap("ContinueButton"), false),
+            (playing, 1f, play, true),
+            (Shown("continueButton"), 2f, () => Tap("continueButton"), true),
+        };
+    }
 
     static readonly Stopwatch Clock = Stopwatch.StartNew();
     static float _clockAt;
     static string _scene;
-    static float _since, _lastMove;
+    static float _since, _lastMove, _confirmed;
     static int _done;
     static bool _starting, _acted;
     static readonly HashSet<string> _tapped = new HashSet<string>();
@@ -110,6 +133,11 @@ public static class Program
                 break;
             case "quit":
                 return false;
+            case "clue": TapPanel<Unicorn.Scenes.CaseHub.CaseHubSceneCluePanelUI>("_caseElement", words[1]); Run(0.1f); break;
+            case "task": TapPanel<Unicorn.Scenes.CaseHub.CaseHubSceneLogTaskUI>("_representedTask", "ActivateTaskButton"); Run(0.1f); break;
+            case "list": // TEMP exploration
+                foreach (var it in UnityEngine.Object.FindObjectsOfType<tk2dUIItem>()) if (it.gameObject.activeInHierarchy) Console.WriteLine("  item " + it.name + " < " + (it.transform.parent ? it.transform.parent.name : "") + " < " + (it.transform.parent && it.transform.parent.parent ? it.transform.parent.parent.name : "") + (it.enabled ? "" : " (disabled)"));
+                break;
             default:
                 Console.WriteLine("commands: tap NAME, wait SECONDS, quit");
                 break;
@@ -149,6 +177,115 @@ public static class Program
         button.GetType().GetMethod("HandleStateEnter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(button, new object[] { Animator.StringToHash("Active") });
         Console.WriteLine("host: tap continue");
         button.GetComponentInChildren<tk2dUIItem>().SimulateClick();
+    }
+
+    // The case's task in hand: the first of the current case's sequence not yet completed.
+    static CMS.CaseElement Task()
+    {
+        CMS.Case current = MainController.Instance.CaseManager.GetCurrentCase();
+        foreach (CMS.CaseElement element in current.CaseFlow)
+            if (!MainController.Instance.User.HasCompletedCaseElement(current, element)) return element;
+        return null;
+    }
+
+    // Taps the named button of the panel (a task row, a clue) that shows the task in hand.
+    static void TapPanel<T>(string field, string button) where T : Component
+    {
+        foreach (T panel in UnityEngine.Object.FindObjectsOfType<T>())
+            if (panel.gameObject.activeInHierarchy && Field(panel, field) == Task())
+            {
+                Console.WriteLine("host: tap " + button);
+                ((tk2dUIItem)Field(panel, button)).SimulateClick();
+                return;
+            }
+        Console.WriteLine("host: no button to tap: " + button);
+    }
+
+    static object Field(object o, string name)
+    {
+        return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(o);
+    }
+
+    // One move of the player in the case hub.
+    static void PlayHub()
+    {
+        // A prompt's answer plays out (a gem trail) before the prompt goes.
+        if (Time.time - _confirmed < 3f) return;
+        if (EngineHost.Click("SingleConfirm") || EngineHost.Click("Confirm"))
+        {
+            Console.WriteLine("host: tap confirm");
+            _confirmed = Time.time;
+            return;
+        }
+        string screen = Field(UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.CaseHubScene>(), "_currentScreen").ToString();
+        if (screen == "LogScreen")
+        {
+            TapPanel<Unicorn.Scenes.CaseHub.CaseHubSceneLogTaskUI>("_representedTask", "ActivateTaskButton");
+        }
+        else if (screen == "EvidenceScreen")
+        {
+            foreach (string button in new[] { "finish", "skip", "start" })
+                foreach (var panel in UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.CaseHubSceneCluePanelUI>())
+                    if (Field(panel, "_caseElement") == Task() && ((GameObject)Field(panel, button + "AnalysisButtonHolder")).activeInHierarchy)
+                    {
+                        TapPanel<Unicorn.Scenes.CaseHub.CaseHubSceneCluePanelUI>("_caseElement", button + "AnalysisButton");
+                        return;
+                    }
+        }
+        else
+        {
+            Tap("MenuLogButton");
+        }
+    }
+
+    static Vector2 ScreenPoint(Vector3 world)
+    {
+        return GUICamera.Instance.GetCamera().WorldToScreenPoint(world);
+    }
+
+    // The spell traced in one stroke from the start of its path to its end.
+    static void TraceSpell()
+    {
+        Vector3[] path = UnityEngine.Object.FindObjectOfType<SpellTemplate>().GetSplinePositions();
+        Console.WriteLine("host: trace the spell");
+        EngineHost.Drag(ScreenPoint(path[0]), ScreenPoint(path[path.Length - 1]));
+    }
+
+    // The jigsaw piece on top, dragged so that its picture (lifted while held) lands on a neighbour's.
+    static void JoinPiece()
+    {
+        JigsawPieceHolder[] holders = UnityEngine.Object.FindObjectsOfType<JigsawPieceHolder>();
+        JigsawPieceHolder top = holders[0], next = null;
+        foreach (JigsawPieceHolder h in holders) if (h.transform.position.z < top.transform.position.z) top = h;
+        foreach (JigsawPieceHolder h in holders) if (h != top && JigsawPieceUtils.AreHoldersConnected(top.GetJigsawPieceDefinitions(), h.GetJigsawPieceDefinitions())) next = h;
+        Vector3 grab = top.GetComponentInChildren<JigsawPiece>().GetWorldPositionOfColliderCenter();
+        Console.WriteLine("host: drag a piece");
+        EngineHost.Drag(ScreenPoint(grab), ScreenPoint(grab + next.transform.position - top.transform.position - top.transform.rotation * new Vector3(-0.05f, 0.05f)));
+    }
+
+    // Strokes across the middle of the rub.
+    static void Rub()
+    {
+        Vector2 centre = ScreenPoint(Vector3.zero);
+        Console.WriteLine("host: rub");
+        for (int i = 0; i < 10; i++)
+        {
+            EngineHost.Drag(centre, centre + new Vector2(20f, 0f));
+            EngineHost.RunFrames(3);
+        }
+    }
+
+    // A swipe a sixth of a turn anticlockwise along the middle of the first ring not lit (radii 1.3 to 3.96).
+    static void TurnRing()
+    {
+        for (int ring = 0; ring < 3; ring++)
+            if (GameObject.Find("ImageHighlights" + ring) == null)
+            {
+                float r = 1.3f + (ring + 0.5f) * (3.96f - 1.3f) / 3f;
+                Console.WriteLine("host: swipe ring " + ring);
+                EngineHost.Drag(ScreenPoint(new Vector3(r, 0f)), ScreenPoint(Quaternion.Euler(0f, 0f, 60f) * new Vector3(r, 0f)));
+                return;
+            }
     }
 
     static void TapScreen()

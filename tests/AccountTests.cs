@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Reflection;
-using System.Threading.Tasks;
 using Facebook.Unity;
 using GooglePlayGames;
 using Popups;
@@ -95,40 +93,6 @@ public class AccountTests : IDisposable
 		});
 	}
 
-	private static UserProfileAggregateSnapshot ServerSnapshot(MainController main)
-	{
-		UserProfileAggregateDto dto = null;
-		main.UnicornClient.GetUserProfile(d => dto = d, e => Assert.Fail("get failed: " + e.HttpStatusCode));
-		TestGame.RunUntil(() => dto != null);
-		return dto.Snapshot;
-	}
-
-	// An endpoint on loopback answering every request with the status; request bodies are kept.
-	private static HttpListener Listen(string url, int status, ConcurrentQueue<string> bodies)
-	{
-		var http = new HttpListener();
-		http.Prefixes.Add(url);
-		http.Start();
-		Task.Run(() =>
-		{
-			while (http.IsListening)
-			{
-				try
-				{
-					HttpListenerContext c = http.GetContext();
-					bodies.Enqueue(new StreamReader(c.Request.InputStream).ReadToEnd());
-					c.Response.StatusCode = status;
-					byte[] body = System.Text.Encoding.UTF8.GetBytes("{\"status\":\"success\"}");
-					c.Response.OutputStream.Write(body, 0, body.Length);
-					c.Response.Close();
-				}
-				catch (HttpListenerException) {}
-				catch (ObjectDisposedException) {}
-			}
-		});
-		return http;
-	}
-
 	// What a tap on a settings button reaches: the menu's buttons are clones of templates its
 	// prefab holds, so the status bar's handler is called as the clone's click would.
 	private static void Press(string handler)
@@ -159,7 +123,7 @@ public class AccountTests : IDisposable
 		Load("ProfileDisplayScene");
 		EngineHost.RunFrames(30);
 
-		UserProfileAggregateSnapshot server = ServerSnapshot(main);
+		UserProfileAggregateSnapshot server = TestGame.ServerSnapshot(main);
 		Assert.Equal("fn_bram", server.FirstNameId);
 		Assert.Equal(IdentityType.Wizard, server.IdentityType);
 		Assert.Equal(main.User.GetTimeStamp(), server.Stream.Timestamp);
@@ -181,9 +145,7 @@ public class AccountTests : IDisposable
 		Assert.Equal("Ada Finch", PlayerPrefs.GetString("FacebookName"));
 		Assert.Equal("token-1", PlayerPrefs.GetString("AccessToken"));
 		// The server keeps the link: a new session reports it.
-		bool loggedIn = false;
-		main.UnicornClient.Login(() => loggedIn = true, e => Assert.Fail("login failed"));
-		TestGame.RunUntil(() => loggedIn);
+		TestGame.LogIn(main);
 		Assert.Equal(FacebookLinkStatus.Linked, main.UnicornClient.FacebookStatus);
 		Assert.Empty(EngineHost.Exceptions);
 	}
@@ -213,9 +175,7 @@ public class AccountTests : IDisposable
 		TestGame.RunUntil(() => !FacebookManager.Instance.IsFacebookLinked());
 
 		Assert.Null(AccessToken.CurrentAccessToken);
-		bool loggedIn = false;
-		main.UnicornClient.Login(() => loggedIn = true, e => Assert.Fail("login failed"));
-		TestGame.RunUntil(() => loggedIn);
+		TestGame.LogIn(main);
 		Assert.Equal(FacebookLinkStatus.Unlinked, main.UnicornClient.FacebookStatus);
 	}
 
@@ -276,13 +236,6 @@ public class AccountTests : IDisposable
 		Assert.False(main.GetSFXStatus());
 	}
 
-	private static void Sync(User user)
-	{
-		User.SynchronisationResult? synced = null;
-		user.SynchroniseToServer(r => synced = r, e => Assert.Fail("sync failed: " + e.Type));
-		TestGame.RunUntil(() => synced != null);
-	}
-
 	// A server with no record of this player's history (its data lost): the next commit is refused
 	// as invalid history; the player's OK drops the local save and reloads the profile.
 	[Fact]
@@ -290,7 +243,7 @@ public class AccountTests : IDisposable
 	{
 		MainController main = BootOnline();
 		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
-		Sync(main.User);
+		TestGame.Sync(main.User);
 		_server.Stop();
 		_server = new GameServer.Server(new Uri(_server.Url).Port, Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
 		_server.Start();
@@ -317,23 +270,23 @@ public class AccountTests : IDisposable
 		_server.Stop();
 		_server = new GameServer.Server(port, content, data);
 		_server.Start();
-		Sync(main.User);
+		TestGame.Sync(main.User);
 		_server.Stop();
 
-		HttpListener unavailable = Listen(_server.Url.TrimEnd('/') + "/", 503, new ConcurrentQueue<string>());
+		var unavailable = new TestGame.Endpoint(r => { r.StatusCode = 503; return "{\"status\":\"success\"}"; }, _server.Url.TrimEnd('/') + "/");
 		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
 		ErrorResult error = null;
 		main.User.SynchroniseToServer(r => {}, e => error = e);
 		TestGame.RunUntil(() => error != null);
-		unavailable.Close();
+		unavailable.Dispose();
 		Assert.Equal(HttpStatusCode.ServiceUnavailable, error.HttpStatusCode);
 		Assert.True(main.UnicornClient.OfflineMode);
 
 		_server = new GameServer.Server(port, content, data);
 		_server.Start();
-		Sync(main.User);
+		TestGame.Sync(main.User);
 		Assert.False(main.UnicornClient.OfflineMode);
-		Assert.Equal("fn_ada", ServerSnapshot(main).FirstNameId);
+		Assert.Equal("fn_ada", TestGame.ServerSnapshot(main).FirstNameId);
 	}
 
 	[Fact]
@@ -364,20 +317,16 @@ public class AccountTests : IDisposable
 	public void Analytics_ReportTheProfilesDomainEvents()
 	{
 		MainController main = TestGame.Boot();
-		var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-		probe.Stop();
-		var bodies = new ConcurrentQueue<string>();
-		using (HttpListener analytics = Listen(url, 200, bodies))
+		var analytics = new TestGame.Endpoint(r => "{\"status\":\"success\"}");
+		using (analytics)
 		{
-			typeof(Rennelor.Config).GetProperty("AnalyticsURL").SetValue(null, url + "analytics");
+			typeof(Rennelor.Config).GetProperty("AnalyticsURL").SetValue(null, analytics.Url + "analytics");
 			main.AnalyticsController.Init();
 			main.User.BuyUpgrade(main.CMSData.UpgradeDefinitionsData["score_multiplier_increase_01"]);
-			TestGame.RunUntil(() => string.Concat(bodies).Contains(UnicornAnalytics.kSoftPurchase));
+			TestGame.RunUntil(() => string.Concat(analytics.Bodies).Contains(UnicornAnalytics.kSoftPurchase));
 		}
-		Assert.Contains("\"type\":\"softPurchase\",", string.Concat(bodies));
-		Assert.Contains("\"cost\":100,\"currency\":\"soft\",\"id\":\"score_multiplier_increase_01\"", string.Concat(bodies));
+		Assert.Contains("\"type\":\"softPurchase\",", string.Concat(analytics.Bodies));
+		Assert.Contains("\"cost\":100,\"currency\":\"soft\",\"id\":\"score_multiplier_increase_01\"", string.Concat(analytics.Bodies));
 	}
 
 	// The cheats object the controller creates: the tutorial hides the status bar's settings cog
@@ -400,18 +349,24 @@ public class AccountTests : IDisposable
 		Assert.True(cog.gameObject.activeSelf);
 	}
 
+	// Ada's account linked to Facebook, then the device wiped and started anew.
+	private MainController LinkThenWipe(out string cloudUser)
+	{
+		MainController main = BootOnline();
+		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
+		LinkFacebook();
+		cloudUser = main.UnicornClient.UserId;
+		PlayerPrefs.DeleteAll();
+		User.DeleteLocalSaveData();
+		return Restart();
+	}
+
 	// A Facebook identity linked on another device: a new player takes its cloud progress without
 	// being asked, and the device plays as that account from the next start.
 	[Fact]
 	public void FacebookLinkedElsewhere_ANewPlayerTakesTheCloudProgress()
 	{
-		MainController main = BootOnline();
-		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
-		LinkFacebook();
-		string cloudUser = main.UnicornClient.UserId;
-		PlayerPrefs.DeleteAll();
-		User.DeleteLocalSaveData();
-		main = Restart();
+		MainController main = LinkThenWipe(out string cloudUser);
 		Assert.True(main.User.NewUser);
 
 		LinkFacebook(false);
@@ -428,15 +383,9 @@ public class AccountTests : IDisposable
 	[Fact]
 	public void FacebookLinkedElsewhere_APlayerWithProgressChoosesToKeepIt()
 	{
-		MainController main = BootOnline();
-		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
-		LinkFacebook();
-		string cloudUser = main.UnicornClient.UserId;
-		PlayerPrefs.DeleteAll();
-		User.DeleteLocalSaveData();
-		main = Restart();
+		MainController main = LinkThenWipe(out string cloudUser);
 		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_bram", SecondNameId = "ln_moss", IdentityType = IdentityType.Wizard });
-		Sync(main.User);
+		TestGame.Sync(main.User);
 		main = Restart();
 		Assert.False(main.User.NewUser);
 

@@ -36,10 +36,9 @@ public class CaseFlowTests : IDisposable
 	// The game booted offline; countdowns and tutorials off.
 	private MainController Boot()
 	{
-		MainController main = TestGame.Boot();
+		MainController main = TestGame.Boot(events: _events);
 		Cheats.Instance.SkipCountdown = true;
 		Cheats.Instance.DisableTutorial = true;
-		main.User.OnDomainEventProcessed += _events.Add;
 		return main;
 	}
 
@@ -89,11 +88,30 @@ public class CaseFlowTests : IDisposable
 	}
 
 	// The map, and a tap on the case's button there.
-	private static CaseHubScene OpenHub(int caseIndex = 0)
+	private static void TapCase(int caseIndex)
 	{
 		OpenMap();
 		UnityEngine.Object.FindObjectsOfType<CaseSelectButtonSerializedFields>().First(b => b.name == "CaseButtons" + caseIndex).Button.SimulateClick();
+	}
+
+	// The case's hub, opened from the map.
+	private static CaseHubScene OpenHub(int caseIndex = 0)
+	{
+		TapCase(caseIndex);
 		return WaitForHub();
+	}
+
+	// The hub on that screen, its screen change done.
+	private static void WaitForScreen(CaseHubScene hub, string screen)
+	{
+		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == screen && Settled(hub));
+	}
+
+	// The dialogue scene, once its bundles are in and its first line is up.
+	private static void WaitForDialogue()
+	{
+		TestGame.RunUntil(() => InScene("DialogueScene") && Find<DialogueScene>() != null && Get(Find<DialogueScene>(), "_assetBundlesLoaded").Equals(true));
+		EngineHost.RunFrames(2);
 	}
 
 	// The case's elements before `element` done, as playing them would have left the profile (the
@@ -137,7 +155,7 @@ public class CaseFlowTests : IDisposable
 		if (Get(hub, "_currentScreen").ToString() != "LogScreen")
 		{
 			Assert.True(EngineHost.Click("MenuLogButton"));
-			TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "LogScreen" && Settled(hub));
+			WaitForScreen(hub, "LogScreen");
 		}
 		CaseHubSceneLogTaskUI row = UnityEngine.Object.FindObjectsOfType<CaseHubSceneLogTaskUI>().First(r => Get(r, "_representedTask") == task && Get(r, "_taskButtonCallback") != null);
 		((tk2dUIItem)Get(row, "ActivateTaskButton")).SimulateClick();
@@ -179,12 +197,22 @@ public class CaseFlowTests : IDisposable
 	public void CaseMap_TappingTheFirstCase_OpensItInTheCaseHubWithItsFirstTaskListed()
 	{
 		MainController main = Boot();
-		// The map's sections hold a button per case; the first is the tutorial case.
-		CaseHubScene hub = OpenHub();
 		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		// The map's sections hold a button per case; the first is the tutorial case, whose intro
+		// dialogue starts by itself.
+		TapCase(0);
+		WaitForDialogue();
 		Assert.Same(tutorialCase, main.CaseManager.GetCurrentCase());
-		Assert.Equal(new[] { tutorialCase.CaseFlow[0] }, (CaseElement[])Get(hub, "_availableTasks"));
-		// A case never played opens on its task log.
+		Assert.Equal(tutorialCase.CaseFlow[0].Id, Event<CaseElementStarted>().ElementId);
+		// Its end opens the hub, which announces the search location the intro unlocked; then the
+		// task log lists the first task.
+		TestGame.RunUntil(() => { EngineHost.Click("Background"); return InScene("CaseHubScene"); });
+		CaseHubScene hub = WaitForHub();
+		Assert.True(main.User.HasCompletedCaseElement(tutorialCase, tutorialCase.CaseFlow[0]));
+		Assert.Equal(Localisation.Localiser.Localise("new_location_unlocked"), ((TMPro.TextMeshPro)Get(main.PopupController.Game.CurrentPrompt, "Title")).text);
+		Confirm(main);
+		WaitForScreen(hub, "LogScreen");
+		Assert.Equal(new[] { tutorialCase.CaseFlow[1] }, (CaseElement[])Get(hub, "_availableTasks"));
 		Assert.True(((CaseHubSceneLogUI)Get(hub, "_logUIScript")).gameObject.activeInHierarchy);
 	}
 
@@ -193,35 +221,34 @@ public class CaseFlowTests : IDisposable
 	{
 		MainController main = Boot();
 		User user = main.User;
-		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
-		CaseElement intro = tutorialCase.CaseFlow[0];
-		OpenHub();
+		// The second case, whose intro dialogue waits in the task log (the tutorial case's starts
+		// by itself).
+		Case secondCase = main.CMSData.CasesData["case_002"];
+		CaseElement intro = secondCase.CaseFlow[0];
+		CompleteElementsBefore(user, main.CMSData.CasesData["hippogriff_01"], null);
+		user.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = Unicorn.Gateway.Api.Dto.IdentityType.Witch });
+		OpenHub(1);
 
 		TapTask(intro);
-		DialogueScene scene = null;
-		TestGame.RunUntil(() => InScene("DialogueScene") && (scene = Find<DialogueScene>()) != null && Get(scene, "_assetBundlesLoaded").Equals(true));
-		EngineHost.RunFrames(2);
+		WaitForDialogue();
 		Assert.Equal(intro.Id, Event<CaseElementStarted>().ElementId);
 
-		// The keeper enters and her line is typed out; a tap shows it whole, the next ends the talk.
+		// The keeper's line is typed out; a tap shows it whole, the next ends the talk.
 		var text = (TMPro.TextMeshPro)Get(Find<DialoguePlayer>(), "DialogueText");
-		Assert.Equal(intro.CaseAction.DialogueData.DialogueArray[1].Text, text.text);
+		Assert.Equal(intro.CaseAction.DialogueData.DialogueArray[0].WitchText, text.text);
 		Assert.True(text.maxVisibleCharacters < text.text.Length);
 		Assert.True(EngineHost.Click("Background"));
 		Assert.Equal(text.text.Length, text.maxVisibleCharacters);
-		Assert.False(user.HasCompletedCaseElement(tutorialCase, intro));
+		Assert.False(user.HasCompletedCaseElement(secondCase, intro));
 		Assert.True(EngineHost.Click("Background"));
-		Assert.True(user.HasCompletedCaseElement(tutorialCase, intro));
+		Assert.True(user.HasCompletedCaseElement(secondCase, intro));
 
-		// Back in the hub the identifier the keeper named and the search location the dialogue
-		// unlocked are announced, and the evidence lists the identifier as new; then the act's
-		// progress popup shows what the dialogue earned. Its Continue shows the log, where the
-		// finished task gives way to the next one.
+		// Back in the hub the identifier the keeper named is announced and the evidence lists it
+		// as new; then the act's progress popup shows what the dialogue earned. Its Continue shows
+		// the log, where the finished task gives way to the next one.
 		CaseHubScene hub = WaitForHub();
 		TestGame.RunUntil(() => main.PopupController.Game.CurrentPrompt != null);
 		Assert.Equal(Localisation.Localiser.Localise("new_identifier_found"), ((TMPro.TextMeshPro)Get(main.PopupController.Game.CurrentPrompt, "Title")).text);
-		Confirm(main);
-		Assert.Equal(Localisation.Localiser.Localise("new_location_unlocked"), ((TMPro.TextMeshPro)Get(main.PopupController.Game.CurrentPrompt, "Title")).text);
 		Confirm(main);
 		Assert.Equal(1, ((CaseHubSceneEvidenceUI)Get(hub, "_evidenceUI")).GetNumberOfNewIdentifiers());
 		ProgressPopupUi popup = (ProgressPopupUi)Get(hub, "_progressPopup");
@@ -232,7 +259,7 @@ public class CaseFlowTests : IDisposable
 		EngineHost.RunFrames(200);
 		Assert.Null(SessionState.Instance.FinishedTask);
 		Assert.True(((CaseHubSceneLogUI)Get(hub, "_logUIScript")).gameObject.activeInHierarchy);
-		Assert.Equal(new[] { tutorialCase.CaseFlow[1] }, (CaseElement[])Get(hub, "_availableTasks"));
+		Assert.Equal(new[] { secondCase.CaseFlow[1] }, (CaseElement[])Get(hub, "_availableTasks"));
 	}
 
 	[Fact]
@@ -293,7 +320,7 @@ public class CaseFlowTests : IDisposable
 
 		// The task opens the evidence page of its clue, where the analysis starts.
 		TapTask(consult);
-		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "EvidenceScreen" && Settled(hub));
+		WaitForScreen(hub, "EvidenceScreen");
 		TapClue(consult, "startAnalysisButton");
 		Assert.Equal(consult.Id, Event<CaseElementStarted>().ElementId);
 		Assert.True(user.IsAnalysisInProgress(tutorialCase, consult));
@@ -315,8 +342,7 @@ public class CaseFlowTests : IDisposable
 		TapClue(consult, "finishAnalysisButton");
 		Assert.True(user.HasCompletedCaseElement(tutorialCase, consult));
 		Assert.Same(consult.OutroDialogue, SessionState.Instance.DialogueDefinition);
-		TestGame.RunUntil(() => InScene("DialogueScene") && Find<DialogueScene>() != null && Get(Find<DialogueScene>(), "_assetBundlesLoaded").Equals(true));
-		EngineHost.RunFrames(2);
+		WaitForDialogue();
 		TestGame.RunUntil(() => { EngineHost.Click("Background"); return InScene("CaseHubScene"); });
 		Assert.Same(consult, SessionState.Instance.FinishedTask);
 		WaitForHub();
@@ -337,10 +363,10 @@ public class CaseFlowTests : IDisposable
 		// No stars yet: the task says so and the prompt sends the player to the scenes to earn some.
 		Assert.Equal(0, user.GetStarsForCase(tutorialCase.Id));
 		// With nothing affordable the hub opens on its scenes; the bottom bar's Log shows the tasks.
-		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneScreen" && Settled(hub));
+		WaitForScreen(hub, "SceneScreen");
 		TapTask(scourgify);
 		Confirm(main);
-		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneScreen" && Settled(hub));
+		WaitForScreen(hub, "SceneScreen");
 		Assert.Null(Event<CaseElementStarted>());
 
 		// With a star from a search, the task opens its clue on the evidence screen, whose start
@@ -349,7 +375,7 @@ public class CaseFlowTests : IDisposable
 		Assert.True(user.GetStarsForCase(tutorialCase.Id) >= 1);
 		hub = OpenHub();
 		TapTask(scourgify);
-		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "EvidenceScreen" && Settled(hub));
+		WaitForScreen(hub, "EvidenceScreen");
 		TapClue(scourgify, "startAnalysisButton");
 		TestGame.RunUntil(() => Event<CaseElementStarted>() != null);
 		Assert.Equal(scourgify.Id, Event<CaseElementStarted>().ElementId);
@@ -390,7 +416,7 @@ public class CaseFlowTests : IDisposable
 		CaseHubQuestUI silverCard = null;
 		TestGame.RunUntil(() => (silverCard = UnityEngine.Object.FindObjectsOfType<CaseHubQuestUI>().SingleOrDefault(q => ((Quest)Get(q, "_quest")).Id == silver.Id)) != null && Settled(hub));
 		((tk2dUIItem)Get(silverCard, "ButtonGo")).SimulateClick();
-		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneSelectedScreen" && Settled(hub));
+		WaitForScreen(hub, "SceneSelectedScreen");
 		Assert.Same(silver.Scene, ((HiddenObjectSceneEntry)Get(Get(hub, "_hiddenObjectScenePopup"), "_entry")).Definition);
 	}
 
@@ -514,24 +540,24 @@ public class CaseFlowTests : IDisposable
 	}
 
 	[Fact]
-	public void Dialogue_LeftByTheBackButton_WarnsItIsFreeAndReturnsToTheHubWithTheTaskOpen()
+	public void Dialogue_LeftByTheBackButton_WarnsItIsFreeAndReturnsToTheMapWithTheIntroUnfinished()
 	{
 		MainController main = Boot();
 		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
 		CaseElement intro = tutorialCase.CaseFlow[0];
-		OpenHub();
-		TapTask(intro);
-		TestGame.RunUntil(() => InScene("DialogueScene") && Find<DialogueScene>() != null && Get(Find<DialogueScene>(), "_assetBundlesLoaded").Equals(true));
-		EngineHost.RunFrames(2);
+		TapCase(0);
+		WaitForDialogue();
 
-		// Back pauses; leaving asks first, telling a free dialogue costs nothing.
+		// Back pauses; leaving asks first, telling a free dialogue costs nothing, and goes back to
+		// the map that started it, the intro left unfinished.
 		main.AndroidBackButton.DoBackButtonAction();
 		Confirm(main, false);
 		PopupUI exit = main.PopupController.Game.CurrentPrompt;
 		TestGame.RunUntil(() => (exit = main.PopupController.Game.CurrentPrompt) != null && ((TMPro.TextMeshPro)Get(exit, "Message")).text != string.Empty);
 		Assert.Equal(Localisation.Localiser.Localise("exit_to_case_files_query_free_msg"), ((TMPro.TextMeshPro)Get(exit, "Message")).text);
 		Confirm(main, false);
-		WaitForHub();
+		TestGame.RunUntil(() => InScene("CaseSelectScene"));
+		Assert.True(main.User.IsCaseElementInProgress(tutorialCase, intro));
 		Assert.False(main.User.HasCompletedCaseElement(tutorialCase, intro));
 	}
 
@@ -540,8 +566,7 @@ public class CaseFlowTests : IDisposable
 	{
 		MainController main = Boot();
 		CompleteElementsBefore(main.User, main.CMSData.CasesData["hippogriff_01"], null);
-		OpenMap();
-		UnityEngine.Object.FindObjectsOfType<CaseSelectButtonSerializedFields>().First(b => b.name == "CaseButtons1").Button.SimulateClick();
+		TapCase(1);
 		TestGame.RunUntil(() => InScene("ProfileScene"));
 		Assert.False(SessionState.Instance.WasProfileSetupFromProfileButton);
 	}
@@ -562,6 +587,6 @@ public class CaseFlowTests : IDisposable
 		Assert.Equal(new[] { highScore }, (CaseElement[])Get(hub, "_availableTasks"));
 		// Its row costs a search's energy and opens the scenes.
 		TapTask(highScore);
-		TestGame.RunUntil(() => Get(hub, "_currentScreen").ToString() == "SceneScreen" && Settled(hub));
+		WaitForScreen(hub, "SceneScreen");
 	}
 }

@@ -27,10 +27,9 @@ public class GameplayTests : IDisposable
 	// controller creates.
 	private MainController Boot()
 	{
-		MainController main = TestGame.Boot();
+		MainController main = TestGame.Boot(events: _events);
 		Cheats.Instance.SkipCountdown = true;
 		Cheats.Instance.DisableTutorial = true;
-		main.User.OnDomainEventProcessed += _events.Add;
 		return main;
 	}
 

@@ -1,16 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using CMS;
-using Rennelor.Tools.Gamefuel;
-using Rennelor.Tools.Net;
 using Unicorn;
 using Unicorn.Gateway.Api.Events;
-using Unicorn.Store;
 using UnityEngine;
 using Xunit;
 using BeastQuestState = Unicorn.Gateway.Api.Dto.BeastQuestState;
@@ -48,6 +42,12 @@ public class GatewayTests : IDisposable
 			PotionsUsed = new string[0],
 			MaxSecondsInMultiplier = new float[0]
 		};
+	}
+
+	// A potion recipe the starting coins pay for.
+	private static UpgradeDefinition AffordableRecipe(CMSData cms)
+	{
+		return cms.UpgradeDefinitionsData.Values.First(u => u.TypeSettings.Type == UpgradeDefinition.Types.potion_recipe && u.Cost <= cms.UserInitialSettings.SoftCurrency);
 	}
 
 	[Fact]
@@ -154,7 +154,7 @@ public class GatewayTests : IDisposable
 		User user = main.User;
 		CMSData cms = main.CMSData;
 		UserInitialSettings start = cms.UserInitialSettings;
-		UpgradeDefinition recipe = cms.UpgradeDefinitionsData.Values.First(u => u.TypeSettings.Type == UpgradeDefinition.Types.potion_recipe && u.Cost <= start.SoftCurrency);
+		UpgradeDefinition recipe = AffordableRecipe(cms);
 		Potion potion = recipe.TypeSettings.PotionToUnlock;
 		var coins = new List<(int, int)>();
 		user.OnSoftCurrencyChange += (o, n) => coins.Add((o, n));
@@ -184,7 +184,7 @@ public class GatewayTests : IDisposable
 		User user = main.User;
 		CMSData cms = main.CMSData;
 		UserInitialSettings start = cms.UserInitialSettings;
-		UpgradeDefinition recipe = cms.UpgradeDefinitionsData.Values.First(u => u.TypeSettings.Type == UpgradeDefinition.Types.potion_recipe && u.Cost <= start.SoftCurrency);
+		UpgradeDefinition recipe = AffordableRecipe(cms);
 		Potion potion = recipe.TypeSettings.PotionToUnlock;
 		user.BuyUpgrade(recipe);
 		Assert.True(start.PotionIngredients > 0, "the content gives no ingredients with a recipe, so nothing can be brewed");

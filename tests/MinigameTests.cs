@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CMS;
-using Unicorn;
 using Unicorn.Gateway.Api.Events;
 using UnityEngine;
 using Xunit;
@@ -19,13 +18,6 @@ public class MinigameTests : IDisposable
 	public void Dispose()
 	{
 		TestGame.EndProcess(_dir);
-	}
-
-	private MainController Boot()
-	{
-		MainController main = TestGame.Boot();
-		main.User.OnDomainEventProcessed += _events.Add;
-		return main;
 	}
 
 	private (Case, CaseElement) Begin(MainController main, string elementId)
@@ -76,7 +68,7 @@ public class MinigameTests : IDisposable
 	[Fact]
 	public void Jigsaw_TheSpellStartsIt_DraggingThePiecesTogetherWinsTheRankAndContinueMovesTheCaseOn()
 	{
-		MainController main = Boot();
+		MainController main = TestGame.Boot(events: _events);
 		var (tutorialCase, element) = Begin(main, "hippogriff01_act1_reparo");
 		TraceSpell();
 		// First play: the reparo tutorial popup stands in for the countdown.
@@ -109,7 +101,7 @@ public class MinigameTests : IDisposable
 	[Fact]
 	public void Codex_SwipesTurnEachRingUntilItLightsUp_TheLastOneSolvesIt()
 	{
-		MainController main = Boot();
+		MainController main = TestGame.Boot(events: _events);
 		var (tutorialCase, element) = Begin(main, "hippogriff01_act1_codex");
 		TraceSpell();
 		Assert.True(EngineHost.Click("ContinueButton"));
@@ -140,7 +132,7 @@ public class MinigameTests : IDisposable
 	[Fact]
 	public void Spell_AfterThreeStrokesOffThePathTheSpellTracesItself()
 	{
-		MainController main = Boot();
+		MainController main = TestGame.Boot(events: _events);
 		Begin(main, "hippogriff01_act1_reparo");
 		Vector3 start = SpellPath()[0];
 		for (int i = 0; i < main.CMSData.MiscSettings.SpellTraceMistakes; i++)
@@ -167,15 +159,22 @@ public class MinigameTests : IDisposable
 		}
 	}
 
-	[Fact]
-	public void Rub_TimeInThePauseMenuDoesNotCount_AFinishAfterAMinuteGetsTheSecondRank()
+	// The rub begun, its spell traced and its first-play popup closed, then paused.
+	private (Case, CaseElement) PauseRub(MainController main)
 	{
-		MainController main = Boot();
-		var (tutorialCase, element) = Begin(main, "hippogriff01_act1_scourgify");
+		var begun = Begin(main, "hippogriff01_act1_scourgify");
 		TraceSpell();
 		TestGame.RunUntil(() => EngineHost.Click("ContinueButton"));
 		EngineHost.RunFrames(2);
 		Assert.True(EngineHost.Click("pauseButton"));
+		return begun;
+	}
+
+	[Fact]
+	public void Rub_TimeInThePauseMenuDoesNotCount_AFinishAfterAMinuteGetsTheSecondRank()
+	{
+		MainController main = TestGame.Boot(events: _events);
+		var (tutorialCase, element) = PauseRub(main);
 		EngineHost.RunFrames((int)(100 / EngineHost.FrameTime));
 		Assert.True(EngineHost.Click("resumeButton"));
 		EngineHost.RunFrames((int)(65 / EngineHost.FrameTime));
@@ -194,12 +193,8 @@ public class MinigameTests : IDisposable
 	[Fact]
 	public void PauseMenu_BackToCaseFilesAndConfirm_LeavesForTheCaseHubWithTheElementUnfinished()
 	{
-		MainController main = Boot();
-		var (tutorialCase, element) = Begin(main, "hippogriff01_act1_scourgify");
-		TraceSpell();
-		TestGame.RunUntil(() => EngineHost.Click("ContinueButton"));
-		EngineHost.RunFrames(2);
-		Assert.True(EngineHost.Click("pauseButton"));
+		MainController main = TestGame.Boot(events: _events);
+		var (tutorialCase, element) = PauseRub(main);
 		Assert.True(EngineHost.Click("backToCaseFilesButton"));
 		Assert.True(EngineHost.Click("confirmButton"));
 		ReachCaseHub();

@@ -1,12 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Rennelor.DocUtils;
@@ -21,43 +16,6 @@ using Xunit;
 public class RennelorTests : IDisposable
 {
 	public class CoroutineRoot : MonoBehaviour {}
-
-	// An HTTP listener on loopback; answer() fills each response and returns its body.
-	private sealed class Listener : IDisposable
-	{
-		private readonly HttpListener _http = new HttpListener();
-		public readonly string Url;
-		public readonly ConcurrentQueue<string> Bodies = new ConcurrentQueue<string>();
-
-		public Listener(Func<HttpListenerResponse, string> answer)
-		{
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			Url = "http://127.0.0.1:" + port + "/";
-			_http.Prefixes.Add(Url);
-			_http.Start();
-			new Thread(() =>
-			{
-				while (_http.IsListening)
-				{
-					HttpListenerContext context;
-					try { context = _http.GetContext(); } catch { return; }
-					using (var reader = new StreamReader(context.Request.InputStream))
-					{
-						Bodies.Enqueue(reader.ReadToEnd());
-					}
-					byte[] body = Encoding.UTF8.GetBytes(answer(context.Response));
-					context.Response.ContentLength64 = body.Length;
-					context.Response.OutputStream.Write(body, 0, body.Length);
-					context.Response.Close();
-				}
-			}) { IsBackground = true }.Start();
-		}
-
-		public void Dispose() { _http.Close(); }
-	}
 
 	private readonly string _dir = TestGame.NewProcess();
 
@@ -109,7 +67,7 @@ public class RennelorTests : IDisposable
 	public void GamefuelCMS_CachesDownloadAndLoadsItUntilTheBuildChanges()
 	{
 		string content = BundledData;
-		using (var server = new Listener(response =>
+		using (var server = new TestGame.Endpoint(response =>
 		{
 			response.Headers["ETAG"] = "\"v7\"";
 			response.Headers["CONTENT-VERSION"] = "7";
@@ -151,7 +109,7 @@ public class RennelorTests : IDisposable
 	[Fact]
 	public void GamefuelAnalytics_PostsTrackedAndStoredEvents()
 	{
-		using (var server = new Listener(response => "{\"status\":\"success\"}"))
+		using (var server = new TestGame.Endpoint(response => "{\"status\":\"success\"}"))
 		{
 			var analytics = NewAnalytics(server.Url + "analytics");
 			analytics.Track(AnalyticsController.kBoot, new Dictionary<string, object> { { "id", "logo" } });
@@ -177,7 +135,7 @@ public class RennelorTests : IDisposable
 	public void GamefuelAnalytics_KeepsRefusedEventsAndSendsThemAfterRestart()
 	{
 		bool accept = false;
-		using (var server = new Listener(response => accept ? "{\"status\":\"success\"}" : "{\"status\":\"error\"}"))
+		using (var server = new TestGame.Endpoint(response => accept ? "{\"status\":\"success\"}" : "{\"status\":\"error\"}"))
 		{
 			var analytics = NewAnalytics(server.Url + "analytics");
 			analytics.Track(AnalyticsController.kInit, null);

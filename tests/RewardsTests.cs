@@ -37,11 +37,9 @@ public class RewardsTests : IDisposable
 		_server = TestGame.StartServer();
 		MainController main = TestGame.Boot(_server);
 		typeof(Rennelor.Config).GetProperty("LoginEndpointVersion").SetValue(null, loginVersion);
-		Sync(main.User);
-		bool loggedIn = false;
-		main.UnicornClient.Login(() => loggedIn = true, e => Assert.Fail("login failed"));
-		TestGame.RunUntil(() => loggedIn);
-		Download(main.User);
+		TestGame.Sync(main.User);
+		TestGame.LogIn(main);
+		TestGame.Download(main.User);
 		return main;
 	}
 
@@ -53,27 +51,11 @@ public class RewardsTests : IDisposable
 		EngineHost.RunFrames(5);
 	}
 
-	private static void Download(User user)
-	{
-		User.SynchronisationResult? synced = null;
-		user.SynchroniseFromServer(r => synced = r, e => Assert.Fail("download failed"));
-		TestGame.RunUntil(() => synced != null);
-	}
-
-	private static void Sync(User user)
-	{
-		User.SynchronisationResult? synced = null;
-		user.SynchroniseToServer(r => synced = r, e => Assert.Fail("sync failed"));
-		TestGame.RunUntil(() => synced != null);
-	}
-
+	// The profile as the server keeps it once the client's new events are committed.
 	private static UserProfileAggregateSnapshot ServerSnapshot(MainController main)
 	{
-		Sync(main.User);
-		UserProfileAggregateDto dto = null;
-		main.UnicornClient.GetUserProfile(d => dto = d, e => Assert.Fail("get failed"));
-		TestGame.RunUntil(() => dto != null);
-		return dto.Snapshot;
+		TestGame.Sync(main.User);
+		return TestGame.ServerSnapshot(main);
 	}
 
 	// The handler a button's tap reaches, where the button only turns on when its animation
@@ -225,7 +207,7 @@ public class RewardsTests : IDisposable
 		{
 			Assert.Equal(EnergyRequestResponseStatusCode.Succeeded, friend.Post<AskForEnergyResponse>("/api/friend/requestenergy", new AskForEnergyRequest { RequestedFromUserId = main.UnicornClient.UserId, MailboxTemplateId = "energy_request" }).StatusCode);
 		}
-		Download(user);
+		TestGame.Download(user);
 		MailboxMessage newest = user.GetMailboxMessages().Last();
 		MailboxUtils.HandleMailboxExpiration();
 		int count;
@@ -251,7 +233,7 @@ public class RewardsTests : IDisposable
 		MainController main = BootAndLogInAgain(3);
 		var friend = new OtherPlayer(_server.Url);
 		friend.Post<GiveEnergyResponse>("/api/friend/giftenergy", new GiveEnergyRequest { UserIdOfReceiver = main.UnicornClient.UserId, MailboxTemplateId = "energy_gift", Energy = 500 });
-		Download(main.User);
+		TestGame.Download(main.User);
 
 		main.User.ConsumeMailboxMessage(main.User.GetNextMessage(MailboxMessageType.Gift), null);
 

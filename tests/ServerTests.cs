@@ -4,19 +4,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Threading;
-using CMS;
 using Rennelor.Tools.Gamefuel;
 using Rennelor.Tools.Net;
 using Unicorn;
 using Unicorn.Gateway.Api.Commands;
 using Unicorn.Gateway.Api.Dto;
-using Unicorn.Gateway.Api.Events;
 using Unicorn.Gateway.CompiledProtocol;
-using Unicorn.Store;
-using UnityEngine;
 using Xunit;
 
 // The game's own DataServicesClient against the server stand-in (stubs/GameServer), started here
@@ -33,22 +26,6 @@ public class ServerTests : IDisposable
 	{
 		_server.Stop();
 		TestGame.EndProcess(_dir);
-	}
-
-	private static void Sync(User user)
-	{
-		User.SynchronisationResult? synced = null;
-		user.SynchroniseToServer(r => synced = r, e => Assert.Fail("sync failed: " + e.Type + " " + e.HttpStatusCode));
-		TestGame.RunUntil(() => synced != null);
-		Assert.Equal(User.SynchronisationResult.Success, synced);
-	}
-
-	private static UserProfileAggregateSnapshot ServerSnapshot(MainController main)
-	{
-		UserProfileAggregateDto dto = null;
-		main.UnicornClient.GetUserProfile(d => dto = d, e => Assert.Fail("get failed: " + e.HttpStatusCode));
-		TestGame.RunUntil(() => dto != null);
-		return dto.Snapshot;
 	}
 
 	private static void Play(MainController main, string firstName, IdentityType identity, string upgrade)
@@ -68,12 +45,12 @@ public class ServerTests : IDisposable
 		Assert.True(user.NewUser);
 		Assert.False(string.IsNullOrEmpty(main.UnicornClient.UserId));
 		// A new player's server profile is empty until the first commit.
-		Assert.Equal(0, ServerSnapshot(main).Stream.Version);
+		Assert.Equal(0, TestGame.ServerSnapshot(main).Stream.Version);
 
 		Play(main, "fn_ada", IdentityType.Witch, "score_multiplier_increase_01");
-		Sync(user);
+		TestGame.Sync(user);
 
-		UserProfileAggregateSnapshot server = ServerSnapshot(main);
+		UserProfileAggregateSnapshot server = TestGame.ServerSnapshot(main);
 		Assert.True(server.Stream.Version >= 3); // UserInitialised, IdentityChanged, UpgradePurchasedV2...
 		Assert.Equal(user.GetTimeStamp(), server.Stream.Timestamp);
 		Assert.Equal(user.CurrentEnergy, server.Energy);
@@ -86,8 +63,8 @@ public class ServerTests : IDisposable
 		// The next commit follows the first in the server's stream.
 		int version = server.Stream.Version;
 		Play(main, "fn_bram", IdentityType.Wizard, null);
-		Sync(user);
-		server = ServerSnapshot(main);
+		TestGame.Sync(user);
+		server = TestGame.ServerSnapshot(main);
 		Assert.Equal(version + 1, server.Stream.Version);
 		Assert.Equal("fn_bram", server.FirstNameId);
 		Assert.Equal(IdentityType.Wizard, server.IdentityType);
@@ -98,7 +75,7 @@ public class ServerTests : IDisposable
 	{
 		MainController main = TestGame.Boot(_server);
 		Play(main, "fn_ada", IdentityType.Witch, "score_multiplier_increase_01");
-		Sync(main.User);
+		TestGame.Sync(main.User);
 		int coins = main.User.GetSoftCurrency();
 
 		TestGame.NewProcess(_dir);
@@ -138,15 +115,11 @@ public class ServerTests : IDisposable
 		MainController main = TestGame.Boot(_server);
 		typeof(Rennelor.Config).GetProperty("LoginEndpointVersion").SetValue(null, 3);
 		User user = main.User;
-		Sync(user);
+		TestGame.Sync(user);
 		Assert.False(user.IsMonthlyLoginActive());
 		// The next login of a player with a history opens the first board of the content.
-		bool loggedIn = false;
-		main.UnicornClient.Login(() => loggedIn = true, e => Assert.Fail("login failed"));
-		TestGame.RunUntil(() => loggedIn);
-		User.SynchronisationResult? synced = null;
-		user.SynchroniseFromServer(r => synced = r, e => Assert.Fail("sync failed"));
-		TestGame.RunUntil(() => synced != null);
+		TestGame.LogIn(main);
+		TestGame.Download(user);
 		Assert.True(user.IsMonthlyLoginActive());
 		Assert.Equal("board_basic", user.GetBoardName());
 
@@ -201,7 +174,7 @@ public class ServerTests : IDisposable
 	public void EnergyGiftedByAnotherPlayer_ReachesTheMailboxOnTheNextSync()
 	{
 		MainController main = TestGame.Boot(_server);
-		Sync(main.User);
+		TestGame.Sync(main.User);
 		var serializer = new GatewayProtocolSerializer();
 		using var http = new HttpClient { BaseAddress = new Uri(_server.Url) };
 		Func<string, object, Type, object> post = (path, body, type) =>
@@ -223,9 +196,7 @@ public class ServerTests : IDisposable
 		var gift = new GiveEnergyRequest { UserIdOfReceiver = main.UnicornClient.UserId, MailboxTemplateId = "energy_gift", Energy = 3 };
 		Assert.Equal(GiveEnergyResponseStatusCode.Succeeded, ((GiveEnergyResponse)post("/api/friend/giftenergy", gift, typeof(GiveEnergyResponse))).StatusCode);
 
-		User.SynchronisationResult? synced = null;
-		main.User.SynchroniseFromServer(r => synced = r, e => Assert.Fail("sync failed: " + e.HttpStatusCode));
-		TestGame.RunUntil(() => synced != null);
+		TestGame.Download(main.User);
 
 		int count;
 		MailboxMessage message = main.User.GetLatestMessage(MailboxMessageType.Gift, out count);
@@ -239,8 +210,8 @@ public class ServerTests : IDisposable
 		bool consumed = false;
 		main.User.ConsumeMailboxMessage(message, r => consumed = r == User.MessageConsumptionStatus.Ok);
 		Assert.True(consumed);
-		Sync(main.User);
-		UserProfileAggregateSnapshot server = ServerSnapshot(main);
+		TestGame.Sync(main.User);
+		UserProfileAggregateSnapshot server = TestGame.ServerSnapshot(main);
 		Assert.Empty(server.MailboxMessages);
 		Assert.Equal(main.User.CurrentEnergy, server.Energy);
 		Assert.True(main.User.CurrentEnergy > energy);

@@ -38,10 +38,9 @@ public class StoreTests : IDisposable
 	private MainController Boot(bool online = false)
 	{
 		_server = online ? TestGame.StartServer() : null;
-		MainController main = TestGame.Boot(_server);
+		MainController main = TestGame.Boot(_server, _events);
 		main.StoreManager.Init();
 		main.GetUserStatUI().SetActive(true);
-		main.User.OnDomainEventProcessed += _events.Add;
 		EngineHost.RunFrames(5);
 		return main;
 	}

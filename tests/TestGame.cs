@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using Rennelor;
 using Rennelor.Tools.Gamefuel;
@@ -76,23 +78,96 @@ public static class TestGame
 		Assert.True(done(), "timed out");
 	}
 
-	// The game server stand-in on a free loopback port, serving the bundled content.
-	public static GameServer.Server StartServer()
+	public static int FreePort()
 	{
 		var probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();
 		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 		probe.Stop();
-		var server = new GameServer.Server(port, Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
+		return port;
+	}
+
+	// The game server stand-in on a free loopback port, serving the bundled content.
+	public static GameServer.Server StartServer()
+	{
+		var server = new GameServer.Server(FreePort(), Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
 		server.Start();
 		return server;
+	}
+
+	// The game client's own calls to the server, run to their answer: a login, a commit of the
+	// profile's new events, a download of the server's events, and the profile the server keeps.
+	public static void LogIn(MainController main)
+	{
+		bool loggedIn = false;
+		main.UnicornClient.Login(() => loggedIn = true, e => Assert.Fail("login failed: " + e.HttpStatusCode));
+		RunUntil(() => loggedIn);
+	}
+
+	public static void Sync(User user)
+	{
+		User.SynchronisationResult? synced = null;
+		user.SynchroniseToServer(r => synced = r, e => Assert.Fail("sync failed: " + e.Type + " " + e.HttpStatusCode));
+		RunUntil(() => synced != null);
+		Assert.Equal(User.SynchronisationResult.Success, synced);
+	}
+
+	public static void Download(User user)
+	{
+		User.SynchronisationResult? synced = null;
+		user.SynchroniseFromServer(r => synced = r, e => Assert.Fail("download failed: " + e.HttpStatusCode));
+		RunUntil(() => synced != null);
+	}
+
+	public static Unicorn.Gateway.Api.Dto.UserProfileAggregateSnapshot ServerSnapshot(MainController main)
+	{
+		Unicorn.Gateway.Api.Dto.UserProfileAggregateDto dto = null;
+		main.UnicornClient.GetUserProfile(d => dto = d, e => Assert.Fail("get failed: " + e.HttpStatusCode));
+		RunUntil(() => dto != null);
+		return dto.Snapshot;
+	}
+
+	// An HTTP endpoint on loopback (at url, else on a free port): answer fills each response and
+	// returns its body; the request bodies are kept.
+	public sealed class Endpoint : IDisposable
+	{
+		private readonly HttpListener _http = new HttpListener();
+		public readonly string Url;
+		public readonly ConcurrentQueue<string> Bodies = new ConcurrentQueue<string>();
+
+		public Endpoint(Func<HttpListenerResponse, string> answer, string url = null)
+		{
+			Url = url ?? "http://127.0.0.1:" + FreePort() + "/";
+			_http.Prefixes.Add(Url);
+			_http.Start();
+			new Thread(() =>
+			{
+				while (_http.IsListening)
+				{
+					try
+					{
+						HttpListenerContext context = _http.GetContext();
+						Bodies.Enqueue(new StreamReader(context.Request.InputStream).ReadToEnd());
+						byte[] body = Encoding.UTF8.GetBytes(answer(context.Response));
+						context.Response.ContentLength64 = body.Length;
+						context.Response.OutputStream.Write(body, 0, body.Length);
+						context.Response.Close();
+					}
+					catch (Exception) when (_http.IsListening) {}
+					catch (Exception) { return; }
+				}
+			}) { IsBackground = true }.Start();
+		}
+
+		public void Dispose() { _http.Close(); }
 	}
 
 	// The persistent MainController object as the Bootstrap scene holds it (manifest.json: its
 	// components all added before any wakes), then what CoreState runs before content is used:
 	// LoadConfig, InitAssetBundlePaths, DataServicesSetup's User.Load (profile file, else the
-	// server and login; offline without a server) and the bundled content.
-	public static MainController Boot(GameServer.Server server = null)
+	// server and login; offline without a server) and the bundled content. The domain events the
+	// profile processes from then on are added to events.
+	public static MainController Boot(GameServer.Server server = null, System.Collections.Generic.List<Unicorn.Gateway.Api.Events.DomainEvent> events = null)
 	{
 		UnityEngine.SceneManagement.SceneManager.LoadScene("LoadingScene");
 		EngineHost.Step();
@@ -118,6 +193,10 @@ public static class TestGame
 		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
 		RunUntil(() => result != null);
 		Assert.Equal(GamefuelCMS.Result.Success, result.Value.result);
+		if (events != null)
+		{
+			main.User.OnDomainEventProcessed += events.Add;
+		}
 		return main;
 	}
 }
