@@ -63,6 +63,15 @@ public static class Program
         ["JigsawScene"] = Minigame(() => UnityEngine.Object.FindObjectsOfType<JigsawPieceHolder>().Length > 1, () => JoinPiece()),
         ["RubScene"] = Minigame(() => GameObject.Find("rankLabel") == null, () => Rub()),
         ["CodexScene"] = Minigame(() => GameObject.Find("rankLabel") == null, () => TurnRing()),
+        // The beast identification: the player taps the right beast in the book (its card opens as
+        // the animator enters its selected state), then its match button; the animator's
+        // right-answer state starts the book's wait for the animation's end.
+        ["BeastIdentificationScene"] = new (Func<bool>, float, Action, bool)[]
+        {
+            (() => UnityEngine.Object.FindObjectOfType<BookOfBeasts>() is BookOfBeasts book && Field(book, "_beastGuessCallback") != null, 2f, () => TapBeast(), false),
+            (Shown("BeastInfoPanel"), 1f, () => Tap("MatchButton"), false),
+            (() => Field(UnityEngine.Object.FindObjectOfType<BookOfBeasts>(), "_onCorrectBeastAnimationFinished") != null, 1f, () => BookState("_correctBeastSelectedHash"), false),
+        },
     };
 
     static (Func<bool>, float, Action, bool)[] Minigame(Func<bool> playing, Action play)
@@ -102,7 +111,7 @@ public static class Program
     /// <summary>
     /// Loads the Bootstrap scene and runs until the game reaches CaseSelect, or waits for the
     /// player (ten seconds with no new scene, and nothing left for the host to do in this one), or
-    /// three minutes pass.
+    /// ten minutes pass.
     /// </summary>
     public static void Start()
     {
@@ -110,7 +119,7 @@ public static class Program
         Clock.Restart();
         _clockAt = Time.realtimeSinceStartup;
         UnityEngine.SceneManagement.SceneManager.LoadScene("BootstrapScene");
-        float end = Time.realtimeSinceStartup + 180f;
+        float end = Time.realtimeSinceStartup + 600f;
         _starting = true;
         while (_scene != "CaseSelectScene" && Time.realtimeSinceStartup < end && !(Pending() == 0 && Time.time - _lastMove >= 10f)) Step();
         _starting = false;
@@ -210,7 +219,7 @@ public static class Program
     static void PlayHub()
     {
         // A prompt's answer plays out (a gem trail) before the prompt goes.
-        if (Time.time - _confirmed < 3f) return;
+        if (Time.time - _confirmed < 3f || typeof(Unicorn.SceneManager).GetField("_isloadingScene", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null) != null) return;
         if (EngineHost.Click("SingleConfirm") || EngineHost.Click("Confirm"))
         {
             Console.WriteLine("host: tap confirm");
@@ -220,6 +229,8 @@ public static class Program
         string screen = Field(UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.CaseHubScene>(), "_currentScreen").ToString();
         if (screen == "LogScreen")
         {
+            // Once begun, the task opens its scene (after the chapter's transition, for some).
+            if (MainController.Instance.CaseManager.ActiveCaseElement == Task()) return;
             TapPanel<Unicorn.Scenes.CaseHub.CaseHubSceneLogTaskUI>("_representedTask", "ActivateTaskButton");
         }
         else if (screen == "EvidenceScreen")
@@ -236,6 +247,27 @@ public static class Program
         {
             Tap("MenuLogButton");
         }
+    }
+
+    // The right beast's button in the book, tapped, and the animator entering its selected state.
+    static void TapBeast()
+    {
+        var definition = SessionState.Instance.BeastIdentificationSceneDefinition;
+        int right = Array.FindIndex(definition.Beasts, b => b.Beast == definition.CorrectBeast);
+        foreach (BeastUI beast in (BeastUI[])Field(UnityEngine.Object.FindObjectOfType<BookOfBeasts>(), "BeastUIArray"))
+            if (beast.gameObject.activeInHierarchy && beast.GetButtonIndex() == right)
+            {
+                Console.WriteLine("host: tap " + beast.name);
+                beast.GetComponent<tk2dUIItem>().SimulateClick();
+            }
+        BookState("_beastSelectedHash");
+    }
+
+    // The book's animator entering a state (its state-machine behaviour tells the book).
+    static void BookState(string hashField)
+    {
+        BookOfBeasts book = UnityEngine.Object.FindObjectOfType<BookOfBeasts>();
+        book.GetType().GetMethod("OnAnimationStateEntered", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(book, new[] { Field(book, hashField) });
     }
 
     static Vector2 ScreenPoint(Vector3 world)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -10,6 +11,8 @@ using Rennelor;
 using Rennelor.Tools.Gamefuel;
 using Rennelor.Tools.Net;
 using Unicorn;
+using Unicorn.Gateway.Api.Dto;
+using Unicorn.Gateway.Api.Events;
 using Unicorn.Store;
 using UnityEngine;
 using Xunit;
@@ -18,7 +21,7 @@ using Xunit;
 // Bootstrap and Startup scenes do it, optionally against the game server stand-in on loopback.
 public static class TestGame
 {
-	private static System.Collections.Generic.Dictionary<PropertyInfo, object> _config;
+	private static Dictionary<PropertyInfo, object> _config;
 
 	// A new "process": the engine's objects, clock and preferences, and the game's once-per-run
 	// statics, with its own data folders; given the folders of an earlier run, the same device
@@ -52,7 +55,7 @@ public static class TestGame
 		const BindingFlags statics = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
 		if (_config == null)
 		{
-			_config = new System.Collections.Generic.Dictionary<PropertyInfo, object>();
+			_config = new Dictionary<PropertyInfo, object>();
 			foreach (PropertyInfo p in typeof(Config).GetProperties(statics)) if (p.CanWrite && p.GetIndexParameters().Length == 0) _config[p] = p.GetValue(null);
 		}
 		foreach (var setting in _config) setting.Key.SetValue(null, setting.Value);
@@ -78,6 +81,7 @@ public static class TestGame
 		Assert.True(done(), "timed out");
 	}
 
+	// A port nothing listens on, on loopback.
 	public static int FreePort()
 	{
 		var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -119,9 +123,9 @@ public static class TestGame
 		RunUntil(() => synced != null);
 	}
 
-	public static Unicorn.Gateway.Api.Dto.UserProfileAggregateSnapshot ServerSnapshot(MainController main)
+	public static UserProfileAggregateSnapshot ServerSnapshot(MainController main)
 	{
-		Unicorn.Gateway.Api.Dto.UserProfileAggregateDto dto = null;
+		UserProfileAggregateDto dto = null;
 		main.UnicornClient.GetUserProfile(d => dto = d, e => Assert.Fail("get failed: " + e.HttpStatusCode));
 		RunUntil(() => dto != null);
 		return dto.Snapshot;
@@ -167,7 +171,7 @@ public static class TestGame
 	// LoadConfig, InitAssetBundlePaths, DataServicesSetup's User.Load (profile file, else the
 	// server and login; offline without a server) and the bundled content. The domain events the
 	// profile processes from then on are added to events.
-	public static MainController Boot(GameServer.Server server = null, System.Collections.Generic.List<Unicorn.Gateway.Api.Events.DomainEvent> events = null)
+	public static MainController Boot(GameServer.Server server = null, List<DomainEvent> events = null)
 	{
 		UnityEngine.SceneManagement.SceneManager.LoadScene("LoadingScene");
 		EngineHost.Step();
