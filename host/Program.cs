@@ -2,8 +2,9 @@
 // player loop on the Bootstrap scene, prints each scene the game enters, and hands typed lines to
 // the game as input ("tap NAME" clicks the button of that name, "wait SECONDS" lets time pass,
 // "quit" ends). The stand-in has no animation clips and no touch screen: where a scene of the start
-// waits for the end of an animation or for a tap, the table below does what the real animation
-// (its events) and the player would do; nothing of the game's own is skipped.
+// waits for the end of an animation or for a tap, drag or swipe, the table below does what the real
+// animation (its events, its animator's states) and the player would do; nothing of the game's own
+// is skipped.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -88,7 +89,7 @@ public static class Program
     static readonly Stopwatch Clock = Stopwatch.StartNew();
     static float _clockAt;
     static string _scene;
-    static float _since, _lastMove, _confirmed;
+    static float _since, _lastMove, _tappedAt;
     static int _done;
     static bool _starting, _acted;
     static readonly HashSet<string> _tapped = new HashSet<string>();
@@ -109,9 +110,9 @@ public static class Program
     }
 
     /// <summary>
-    /// Loads the Bootstrap scene and runs until the game reaches CaseSelect, or waits for the
-    /// player (ten seconds with no new scene, and nothing left for the host to do in this one), or
-    /// ten minutes pass.
+    /// Loads the Bootstrap scene and runs until the game reaches CaseSelect (a new player plays the
+    /// tutorial case through to its close first), or waits for the player (ten seconds with no new
+    /// scene, and nothing left for the host to do in this one), or ten minutes pass.
     /// </summary>
     public static void Start()
     {
@@ -142,11 +143,6 @@ public static class Program
                 break;
             case "quit":
                 return false;
-            case "clue": TapPanel<Unicorn.Scenes.CaseHub.CaseHubSceneCluePanelUI>("_caseElement", words[1]); Run(0.1f); break;
-            case "task": TapPanel<Unicorn.Scenes.CaseHub.CaseHubSceneLogTaskUI>("_representedTask", "ActivateTaskButton"); Run(0.1f); break;
-            case "list": // TEMP exploration
-                foreach (var it in UnityEngine.Object.FindObjectsOfType<tk2dUIItem>()) if (it.gameObject.activeInHierarchy) Console.WriteLine("  item " + it.name + " < " + (it.transform.parent ? it.transform.parent.name : "") + " < " + (it.transform.parent && it.transform.parent.parent ? it.transform.parent.parent.name : "") + (it.enabled ? "" : " (disabled)"));
-                break;
             default:
                 Console.WriteLine("commands: tap NAME, wait SECONDS, quit");
                 break;
@@ -218,12 +214,12 @@ public static class Program
     // One move of the player in the case hub.
     static void PlayHub()
     {
-        // A prompt's answer plays out (a gem trail) before the prompt goes.
-        if (Time.time - _confirmed < 3f || typeof(Unicorn.SceneManager).GetField("_isloadingScene", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null) != null) return;
+        // What a tap starts plays out (a gem trail, a chapter's transition) before the next.
+        if (Time.time - _tappedAt < 3f || typeof(Unicorn.SceneManager).GetField("_isloadingScene", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null) != null) return;
+        _tappedAt = Time.time;
         if (EngineHost.Click("SingleConfirm") || EngineHost.Click("Confirm"))
         {
             Console.WriteLine("host: tap confirm");
-            _confirmed = Time.time;
             return;
         }
         string screen = Field(UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.CaseHubScene>(), "_currentScreen").ToString();
