@@ -334,7 +334,7 @@ public class CaseFlowTests : IDisposable
 		Confirm(main);
 		TestGame.RunUntil(() => Event<CaseElementSkipped>() != null);
 		Assert.Equal(gems - cost, user.GetHardCurrency());
-		Assert.False(user.IsAnalysisInProgress(tutorialCase, consult) && user.GetAnalysisTimeRemaining(tutorialCase, consult) > 0);
+		Assert.True(user.GetAnalysisTimeRemaining(tutorialCase, consult) <= 0);
 
 		// Collecting the finished analysis completes the task, then plays its outro dialogue, whose
 		// end returns to the hub.

@@ -78,7 +78,11 @@ namespace Unicorn.Gateway.Api.EventHandlers
         public static void Handle(UserProfileAggregateSnapshot snapshot, CaseElementSkipped evnt)
         {
             snapshot.HardCurrency -= evnt.HardCurrencySpent ?? 0;
-            GetElement(GetCase(snapshot, evnt.CaseId, evnt.Timestamp), evnt.ElementId, evnt.Timestamp).State = CaseElementState.WompAnalysisComplete;
+            CaseElement element = GetElement(GetCase(snapshot, evnt.CaseId, evnt.Timestamp), evnt.ElementId, evnt.Timestamp);
+            element.State = CaseElementState.WompAnalysisComplete;
+            // A skipped analysis is finished now: its start moves back past any analysis length,
+            // so the time the clue panel reads is up.
+            element.TimeStarted = evnt.Timestamp.AddYears(-1);
         }
 
         public static void Handle(UserProfileAggregateSnapshot snapshot, CaseElementReset evnt)
