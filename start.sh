@@ -1,8 +1,10 @@
 #!/bin/sh
 # Starts the game: builds the host and the game server stand-in, starts the server in the background
 # on loopback (port 5180, where src/StreamingAssets/Config.json points), runs the host from the
-# Bootstrap scene, and stops the server when the host ends. Typed lines go to the game:
-# "tap NAME", "wait SECONDS", "quit".
+# Bootstrap scene, and stops the server when the host ends. Typed lines go to the game: "look" (the
+# buttons a tap reaches, with their index among those of their name, and the texts shown),
+# "tap NAME N" (the N-th button of that name, from 0), "drag NAME DX DY" (from that object's place by
+# DX, DY screen pixels), "wait SECONDS", "quit".
 # Usage: ./start.sh [DATA_FOLDER]   (the player's profile and the server's players are kept there)
 set -e
 cd "$(dirname "$0")"

@@ -1,14 +1,16 @@
 // The host: does the engine's part for the game on this machine. It runs the engine stand-in's
 // player loop on the Bootstrap scene, prints each scene the game enters, and hands typed lines to
-// the game as input ("tap NAME" clicks the button of that name, "wait SECONDS" lets time pass,
-// "quit" ends). The stand-in has no animation clips and no touch screen: where a scene of the start
-// waits for the end of an animation or for a tap, drag or swipe, the table below does what the real
-// animation (its events, its animator's states) and the player would do; nothing of the game's own
-// is skipped.
+// the game as input, as the device's screen and touch would ("look" prints the buttons a tap reaches
+// and the texts shown, "tap NAME N" clicks the N-th button of that name, "drag NAME DX DY" drags from
+// that object's place, "wait SECONDS" lets time pass, "quit" ends). The stand-in has no animation
+// clips and no touch screen: where a scene of the start waits for the end of an animation or for a
+// tap, drag or swipe, the table below does what the real animation (its events, its animator's
+// states) and the player would do; nothing of the game's own is skipped.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using UnityEngine;
@@ -100,7 +102,7 @@ public static class Program
         EngineHost.PersistentDataPath = Path.Combine(data, "persistent");
         EngineHost.TemporaryCachePath = Path.Combine(data, "cache");
         Start();
-        Console.WriteLine("commands: tap NAME, wait SECONDS, quit");
+        Console.WriteLine(Commands);
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -134,8 +136,15 @@ public static class Program
         if (words.Length == 0) return true;
         switch (words[0])
         {
+            case "look":
+                Look();
+                break;
             case "tap":
-                if (words.Length > 1) Tap(words[1]);
+                if (words.Length > 1) TapNth(Named(words[1], 1, out float[] n), (int)n[0]);
+                Run(0.1f);
+                break;
+            case "drag":
+                if (words.Length > 1) DragFrom(Named(words[1], 2, out float[] d), d[0], d[1]);
                 Run(0.1f);
                 break;
             case "wait":
@@ -144,10 +153,78 @@ public static class Program
             case "quit":
                 return false;
             default:
-                Console.WriteLine("commands: tap NAME, wait SECONDS, quit");
+                Console.WriteLine(Commands);
                 break;
         }
         return true;
+    }
+
+    const string Commands = "commands: look, tap NAME [N], drag NAME DX DY, wait SECONDS, quit";
+
+    // An object's name (it may hold spaces) and the count numbers after it (0 where left out).
+    static string Named(string words, int count, out float[] numbers)
+    {
+        numbers = new float[count];
+        for (int i = count - 1; i >= 0; i--)
+        {
+            int space = words.LastIndexOf(' ');
+            if (space < 0 || !float.TryParse(words.Substring(space + 1), out numbers[i])) break;
+            words = words.Substring(0, space).TrimEnd();
+        }
+        return words;
+    }
+
+    // What the screen shows: the buttons a tap reaches (name, index among those of that name, the
+    // first text on it or its children), then each text shown (its object's name and the text).
+    static void Look()
+    {
+        var count = new Dictionary<string, int>();
+        foreach (tk2dUIItem item in EngineHost.Items())
+        {
+            count.TryGetValue(item.name, out int n);
+            count[item.name] = n + 1;
+            TMPro.TextMeshPro text = Array.Find(item.GetComponentsInChildren<TMPro.TextMeshPro>(), t => Visible(t) && (t.transform == item.transform || t.transform.parent == item.transform));
+            Console.WriteLine("button: " + item.name + " " + n + (text != null ? " \"" + OneLine(text.text) + "\"" : ""));
+        }
+        foreach (TMPro.TextMeshPro text in UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshPro>())
+            if (Visible(text)) Console.WriteLine("text: " + text.name + " \"" + OneLine(text.text) + "\"");
+    }
+
+    static bool Visible(TMPro.TextMeshPro text)
+    {
+        return text.isActiveAndEnabled && text.color.a > 0f && text.text.Trim().Length > 0;
+    }
+
+    static string OneLine(string text)
+    {
+        return text.Trim().Replace("\n", " / ");
+    }
+
+    // The N-th (from 0) of the buttons of that name that a tap reaches, in the order "look" prints.
+    static void TapNth(string name, int n)
+    {
+        tk2dUIItem item = Array.FindAll(EngineHost.Items(), i => i.name == name).ElementAtOrDefault(n);
+        if (item == null)
+        {
+            Console.WriteLine("host: no button to tap: " + name + " " + n);
+            return;
+        }
+        Console.WriteLine("host: tap " + name + " " + n);
+        EngineHost.Click(item);
+    }
+
+    // A drag by (dx, dy) screen pixels from the place of the first active object of that name.
+    static void DragFrom(string name, float dx, float dy)
+    {
+        GameObject go = GameObject.Find(name);
+        if (go == null)
+        {
+            Console.WriteLine("host: nothing to drag: " + name);
+            return;
+        }
+        Vector2 from = ScreenPoint(go.transform.position);
+        Console.WriteLine("host: drag " + name);
+        EngineHost.Drag(from, from + new Vector2(dx, dy));
     }
 
     static Func<bool> Shown(string name)

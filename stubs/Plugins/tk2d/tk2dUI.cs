@@ -1,7 +1,7 @@
 // Stand-in for the 2D Toolkit plugin (tk2d) UI and camera: tk2dUIItem, tk2dUIManager,
 // tk2dUIBaseItemControl, tk2dUITweenItem, tk2dUIUpDownHoverButton, tk2dUIScrollableArea,
 // tk2dUIProgressBar, tk2dUIMask, tk2dCamera and tk2dCameraAnchor. There is no touch screen: a tap on
-// an item is raised by SimulateClick (EngineHost.Click finds the item by name and calls it).
+// an item is raised by SimulateClick (EngineHost.Click finds the item by name, or is given it, and calls it).
 using System;
 using UnityEngine;
 
@@ -15,6 +15,16 @@ public class tk2dUIItem : MonoBehaviour
 
 	public bool IsPressed { get; private set; }
 
+	// Whether a tap reaches the item now (see SimulateClick).
+	internal bool TakesTap
+	{
+		get
+		{
+			Collider itemCollider = GetComponent<Collider>();
+			return isActiveAndEnabled && (itemCollider == null || itemCollider.enabled) && tk2dUIManager.InputEnabled;
+		}
+	}
+
 	/// <summary>
 	/// Fires the events of a tap that goes down and comes up on this item: OnDown, then OnUp,
 	/// OnClick (with OnClickUIItem) and OnRelease. An item that is disabled, inactive, whose collider
@@ -22,8 +32,7 @@ public class tk2dUIItem : MonoBehaviour
 	/// </summary>
 	public void SimulateClick()
 	{
-		Collider itemCollider = GetComponent<Collider>();
-		if (!isActiveAndEnabled || (itemCollider != null && !itemCollider.enabled) || !tk2dUIManager.InputEnabled)
+		if (!TakesTap)
 			return;
 		IsPressed = true;
 		if (OnDown != null) OnDown();

@@ -131,6 +131,18 @@ namespace UnityEngine
             return true;
         }
 
+        /// <summary>The tk2dUIItems a tap reaches now, in the order of their objects (as FindObjectsOfType).</summary>
+        public static tk2dUIItem[] Items()
+        {
+            return Object.FindObjectsOfType<tk2dUIItem>().Where(i => i.TakesTap).ToArray();
+        }
+
+        /// <summary>Clicks the given tk2dUIItem, as Click does the first of a name.</summary>
+        public static void Click(tk2dUIItem item)
+        {
+            Guard(item.SimulateClick);
+        }
+
         // Input reaches the game from the engine's loop, where a handler's exception is logged, not thrown.
         static void Guard(Action raise)
         {

@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using CMS;
+using UnityEngine;
+using Xunit;
+
+// The host's typed input (host/Program.cs, called by name as the start's test does) on a screen the
+// game opened: "look" lists the buttons a tap reaches, each with its index among those of its name,
+// and "tap NAME N" taps the N-th of them.
+[Collection("Engine")]
+public class HostTests : IDisposable
+{
+	private readonly string _dir = TestGame.NewProcess();
+
+	public void Dispose()
+	{
+		TestGame.EndProcess(_dir);
+	}
+
+	// A typed line handed to the host; what it printed.
+	private static string Send(string line)
+	{
+		TextWriter console = Console.Out;
+		var output = new StringWriter();
+		Console.SetOut(output);
+		try
+		{
+			Type.GetType("Program, Host", true).GetMethod("Send").Invoke(null, new object[] { line });
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+		return output.ToString();
+	}
+
+	[Fact]
+	public void LookListsTheStoreOffersByIndex_TapPicksTheOneAtThatIndex()
+	{
+		// The game booted to where a scene shows the stats bar (as StoreTests), energy spent on searches.
+		MainController main = TestGame.Boot();
+		main.StoreManager.Init();
+		main.GetUserStatUI().SetActive(true);
+		EngineHost.RunFrames(5);
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		while (main.User.CurrentEnergy > 10)
+			main.User.HosStarted(tutorialCase, tutorialCase.CaseFlow[1].CaseAction.HiddenObjectSceneDefinition);
+
+		Send("tap ReplenishEnergyButton");
+		Send("wait 1");
+		string seen = Send("look");
+		Assert.Contains("text: EnergyBarText \"10/30\"", seen);
+		// The energy offers are buttons of one name among others of it; 30 energy is not the first.
+		Match offer = Regex.Match(seen, @"button: BluePrintButton\(Clone\) (\d+) ""30 ENERGY""");
+		Assert.True(offer.Success, seen);
+		Assert.NotEqual("0", offer.Groups[1].Value);
+		Send("tap BluePrintButton(Clone) " + offer.Groups[1].Value);
+		Send("wait 1");
+		Send("tap Confirm");
+		Send("wait 1");
+		Send("tap SingleConfirm");
+		Send("wait 1");
+		Assert.Equal(40, main.User.CurrentEnergy);
+		Assert.Equal(25, main.User.GetHardCurrency());
+	}
+}
