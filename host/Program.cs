@@ -175,7 +175,7 @@ public static class Program
     }
 
     // What the screen shows: the buttons a tap reaches (name, index among those of that name, the
-    // first text on it or its children), then each text shown (its object's name and the text).
+    // first text shown on it or its children), then each text shown (its object's name and the text).
     static void Look()
     {
         var count = new Dictionary<string, int>();
@@ -190,9 +190,18 @@ public static class Program
             if (Visible(text)) Console.WriteLine("text: " + text.name + " \"" + OneLine(text.text) + "\"");
     }
 
+    // A text shown: active, not clear, not empty, and on the screen.
     static bool Visible(TMPro.TextMeshPro text)
     {
-        return text.isActiveAndEnabled && text.color.a > 0f && text.text.Trim().Length > 0;
+        return text.isActiveAndEnabled && text.color.a > 0f && text.text.Trim().Length > 0 && OnScreen(text.gameObject);
+    }
+
+    // Whether the object's place is within the screen (in the GUI camera's view).
+    static bool OnScreen(GameObject go)
+    {
+        if (GUICamera.Instance == null) return true;
+        Vector2 p = ScreenPoint(go.transform.position);
+        return p.x >= 0f && p.x <= Screen.width && p.y >= 0f && p.y <= Screen.height;
     }
 
     static string OneLine(string text)
@@ -213,10 +222,10 @@ public static class Program
         EngineHost.Click(item);
     }
 
-    // A drag by (dx, dy) screen pixels from the place of the first active object of that name.
+    // A drag by (dx, dy) screen pixels from the place of the first active object of that name on the screen.
     static void DragFrom(string name, float dx, float dy)
     {
-        GameObject go = GameObject.Find(name);
+        GameObject go = Array.Find(UnityEngine.Object.FindObjectsOfType<GameObject>(), o => o.name == name && OnScreen(o));
         if (go == null)
         {
             Console.WriteLine("host: nothing to drag: " + name);
