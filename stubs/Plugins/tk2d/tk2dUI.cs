@@ -1,7 +1,7 @@
 // Stand-in for the 2D Toolkit plugin (tk2d) UI and camera: tk2dUIItem, tk2dUIManager,
 // tk2dUIBaseItemControl, tk2dUITweenItem, tk2dUIUpDownHoverButton, tk2dUIScrollableArea,
 // tk2dUIProgressBar, tk2dUIMask, tk2dCamera and tk2dCameraAnchor. There is no touch screen: a tap on
-// an item is raised by SimulateClick (EngineHost.Click finds the item by name, or is given it, and calls it).
+// an item is raised by SimulateClick (EngineHost.Click, given the item or its name, calls it).
 using System;
 using UnityEngine;
 
