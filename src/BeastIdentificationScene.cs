@@ -4,6 +4,7 @@ using CMS;
 using Rennelor;
 using Tutorial;
 using Unicorn;
+using Unicorn.Scenes.CaseHub;
 using SceneManager = Unicorn.SceneManager;
 using UnityEngine;
 
@@ -60,6 +61,8 @@ public class BeastIdentificationScene : SceneController
 
             base.Init();
             SetUpTutorialController();
+            // The book copies its paper from the case hub background, which went with the hub's scene.
+            main.BackgroundController.CreateCaseHubBackgroundAtDepth(CaseHubScene.kZBackground);
             BookOfBeasts.Init(_case, _definition.Identifiers, _definition.Beasts, identifierSprites, beastSprites, OnBeastGuessed, _onFirstBeastSelected);
             MainController.Instance.AndroidBackButton.SetBackButton(() => SceneManager.LoadScene(SceneManager.SceneName.CaseHub));
 

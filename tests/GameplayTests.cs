@@ -153,10 +153,13 @@ public class GameplayTests : IDisposable
 		EngineHost.RunFrames(2);
 	}
 
-	// The identification task begun through the case manager, its book open in the loaded scene.
-	private (Case, CaseElement, BookOfBeasts) OpenBook(MainController main)
+	// The identification task begun through the case manager, its book open in the loaded scene
+	// with no exception on the way (the book copies its paper from the case hub background).
+	private (Case, CaseElement, BookOfBeasts) OpenBook(MainController main, string caseId = "hippogriff_01")
 	{
-		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		if (caseId != "hippogriff_01")
+			CompleteElementsBefore(main.User, main.CMSData.CasesData["hippogriff_01"], null);
+		Case tutorialCase = main.CMSData.CasesData[caseId];
 		CaseElement identify = tutorialCase.CaseFlow.First(e => e.CaseAction.ActionType == CaseAction.SceneType.BeastIdentification);
 		CompleteElementsBefore(main.User, tutorialCase, identify);
 		main.CaseManager.Init(tutorialCase);
@@ -166,7 +169,29 @@ public class GameplayTests : IDisposable
 		TestGame.RunUntil(() => (book = UnityEngine.Object.FindObjectOfType<BookOfBeasts>()) != null
 			&& typeof(BookOfBeasts).GetField("_beastGuessCallback", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(book) != null);
 		WaitForLoadingScreen();
+		Assert.Empty(EngineHost.Exceptions);
 		return (tutorialCase, identify, book);
+	}
+
+	[Fact]
+	public void BeastIdentification_TheSecondCasesBook_ItsArrowsPageTheOpenCardThroughTheBeasts()
+	{
+		MainController main = Boot();
+		var (_, identify, book) = OpenBook(main, "case_002");
+		BeastEntry[] beasts = identify.CaseAction.BeastIdentificationDefinition.Beasts;
+		var card = (BeastInfoPanel)typeof(BookOfBeasts).GetField("BeastInfoPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(book);
+		var name = (TMPro.TextMeshPro)typeof(BeastInfoGenericPanel).GetField("BeastName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(card);
+
+		// With two candidates the book's first button stays hidden: the first beast is the second button.
+		Assert.True(EngineHost.Click("BeastUIArray1"));
+		Assert.Equal(beasts[0].Beast.Name, name.text);
+		Assert.True(EngineHost.Click("RightArrowButton"));
+		EngineHost.RunFrames(30);
+		Assert.Equal(beasts[1].Beast.Name, name.text);
+		Assert.True(EngineHost.Click("LeftArrowButton"));
+		EngineHost.RunFrames(30);
+		Assert.Equal(beasts[0].Beast.Name, name.text);
+		Assert.Empty(EngineHost.Exceptions);
 	}
 
 	[Fact]

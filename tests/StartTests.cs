@@ -61,8 +61,6 @@ public class StartTests : IDisposable
 		Assert.NotNull(MainController.Instance.CMSData);
 		Assert.NotNull(MainController.Instance.UnicornClient.UserId);
 		Assert.True(MainController.Instance.User.IsTutorialCaseComplete());
-		// BookOfBeasts.Init (BookOfBeasts.cs:158) still throws on the case hub's paper, which the
-		// stand-in's hub background does not keep past the scene load.
-		Assert.Empty(EngineHost.Exceptions.Where(e => !e.StackTrace.Contains("BookOfBeasts.Init")));
+		Assert.Empty(EngineHost.Exceptions);
 	}
 }
