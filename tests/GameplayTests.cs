@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using CMS;
 using Unicorn;
+using Newtonsoft.Json.Linq;
+using Rennelor.Tools.Gamefuel;
 using Unicorn.Gateway.Api.Events;
 using Unicorn.Scenes.HiddenObject;
 using UnityEngine;
@@ -109,6 +112,55 @@ public class GameplayTests : IDisposable
 		Assert.True(user.HasCompletedCaseElement(tutorialCase, search));
 		Assert.Equal(search.Id, Event<CaseElementCompleted>().ElementId);
 		Assert.Null(main.CaseManager.ActiveCaseElement);
+	}
+
+	[Fact]
+	public void HappyHour_RunningInTheServersContent_MakesTheSearchFree_AndTheNextOneIsAnnounced()
+	{
+		// The server hands out content with a free-energy happy hour running now and a stars one
+		// from an hour on to six hours on.
+		DateTime now = DateTime.UtcNow;
+		Func<DateTime, string> at = t => t.ToString("yyyy-MM-dd HH:mm:ss");
+		string assets = Directory.CreateDirectory(Path.Combine(_dir, "content")).FullName;
+		string bundled = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+		File.Copy(Path.Combine(bundled, "LocalCMSVersion.json"), Path.Combine(assets, "LocalCMSVersion.json"));
+		JObject content = JObject.Parse(File.ReadAllText(Path.Combine(bundled, "LocalCMSData.json")));
+		content["happy_hours"] = JArray.FromObject(new[]
+		{
+			new { id = "hh_free", start_time = at(now.AddHours(-1)), end_time = at(now.AddHours(1)), type = (object)new { type = "energy", cost_override = 0 } },
+			new { id = "hh_stars", start_time = at(now.AddHours(1)), end_time = at(now.AddHours(6)), type = (object)new { type = "stars", percent_increase = 50 } },
+		});
+		File.WriteAllText(Path.Combine(assets, "LocalCMSData.json"), content.ToString());
+		var server = new GameServer.Server(TestGame.FreePort(), assets);
+		server.Start();
+		try
+		{
+			MainController main = TestGame.Boot(server, _events);
+			Cheats.Instance.SkipCountdown = true;
+			Cheats.Instance.DisableTutorial = true;
+			GamefuelCMS.LoadDataResult? loaded = null;
+			main.LoadCMS(GamefuelCMS.Source.Remote, r => loaded = r);
+			TestGame.RunUntil(() => loaded != null && main.CMSData.HappyHourData.ContainsKey("hh_free"));
+			TestGame.LogIn(main);
+
+			Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+			int energy = main.User.CurrentEnergy;
+			Assert.True(main.User.GetEnergyCostForCase(tutorialCase) > 0);
+			StartSearch(main);
+			Assert.Equal(0, Event<SceneStarted>().EnergySpent);
+			Assert.Equal(energy, main.User.CurrentEnergy);
+
+			// The stars happy hour is announced as it starts and at 60 % of its time (three hours in).
+			var scheduled = AndroidNativePlugin.SA.Pattern.Singleton<AndroidNativePlugin.AndroidNotificationManager>.Instance.ScheduledNotifications;
+			int starting = scheduled.Single(n => n.Id == "happy_hour_starting_hh_stars".GetHashCode()).Time;
+			int finishing = scheduled.Single(n => n.Id == "happy_hour_finishing_hh_stars".GetHashCode()).Time;
+			Assert.InRange(starting, 3500, 3600);
+			Assert.InRange(finishing, 4 * 3600 - 100, 4 * 3600);
+		}
+		finally
+		{
+			server.Stop();
+		}
 	}
 
 	[Fact]

@@ -62,12 +62,25 @@ public class HappyHourController
 
     public HappyHour ActiveHappyHour
     {
-        get { return null; }
+        get { return _activeHappyHour; }
         private set { _activeHappyHour = value; }
     }
 
+    /// <summary>
+    /// The happy hour running at the server's time becomes the active one, and the coming ones'
+    /// notifications are scheduled. The first login comes before the content, whose load calls
+    /// this again.
+    /// </summary>
     public void UpdateActiveHappyHour()
     {
+        if (MainController.Instance.CMSData == null)
+        {
+            return;
+        }
+        DateTime serverTimeUtc = MainController.Instance.UnicornClient.ProjectedServerTime;
+        List<HappyHour> happyHours = GetOrderedUnexpiredHappyHours(serverTimeUtc);
+        ActiveHappyHour = GetHappyHourForTime(happyHours, serverTimeUtc);
+        ScheduleHappyHourNotifications(happyHours, serverTimeUtc);
     }
 
     public int GetEnergyCostForCase(Case caseDef)
