@@ -165,5 +165,7 @@ public class RennelorTests : IDisposable
 		Assert.Contains("\nMarkdownGenerator.cs\n", doc);
 		Assert.Contains("* `CreateMarkdown(settings)` \n\t* *Rennelor.DocUtils.MarkdownGenerator.CreateMarkdown(settings)*\n\t* parameter **DocSettings** `settings`\n\t* returns `Void`\n", doc);
 		Assert.Contains("\n*parameters* \n\t`Dictionary`2`\n", doc);
+		// The compiler's generated classes (the query's lambdas, iterators) have no section.
+		Assert.DoesNotContain("\n<", doc);
 	}
 }

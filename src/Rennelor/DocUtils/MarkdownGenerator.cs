@@ -35,8 +35,9 @@ namespace Rennelor.DocUtils
 			foreach (var i in classLists) 
 			{
 				// Types whose full name has any of these markers are left out, e.g. a nested
-				// delegate such as CustomWWW.PostLoadCallback.
-				if (!i.FullName.Contains("c__Iterator") && !i.FullName.Contains("LoadCoroutine") && !i.FullName.Contains("PostLoadCallback") && !i.FullName.Contains("c__Anon") ) 
+				// delegate such as CustomWWW.PostLoadCallback, and so are the compiler's generated
+				// classes (iterators, lambdas' closures).
+				if (!i.FullName.Contains("c__Iterator") && !i.FullName.Contains("LoadCoroutine") && !i.FullName.Contains("PostLoadCallback") && !i.FullName.Contains("c__Anon") && !i.IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute), false) ) 
 				{
 					ClassDescription classDescription = new ClassDescription();
 					classDescription.name =  i.Name + ".cs";
