@@ -1,12 +1,16 @@
 using System;
+using System.Reflection;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using Newtonsoft.Json.Linq;
 using Rennelor.Tools.Gamefuel;
 using Rennelor.Tools.Net;
+using TMPro;
 using Unicorn;
+using UnityEngine;
 using Unicorn.Gateway.Api.Commands;
 using Unicorn.Gateway.Api.Dto;
 using Unicorn.Gateway.CompiledProtocol;
@@ -107,6 +111,98 @@ public class ServerTests : IDisposable
 
 		// The cached copy's ETag goes with the next request, and the server answers 304.
 		Assert.Equal(GamefuelCMS.Result.Aborted_CachedVersionMatches, load().result);
+	}
+
+	// The bundled-content rebuild (an editor tool) from the server's content URL: the content, its
+	// version, and the prelocalised strings of the locale segments the server lists (languages with
+	// their own character set left out).
+	[Fact]
+	public void UpdateBundledCms_WritesTheContentItsVersionAndThePrelocalisedStrings()
+	{
+		string assets = Directory.CreateDirectory(Path.Combine(_dir, "StreamingAssets")).FullName;
+		EngineHost.StreamingAssetsPath = assets;
+		string strings = Directory.CreateDirectory(Path.Combine(Application.dataPath, "Common", "Resources", "PrelocalisedStrings")).FullName;
+		try
+		{
+			CMS.CMSLoadingUtils.UpdateBundledCms(_server.Url + "/content");
+
+			string bundled = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+			Assert.Equal(File.ReadAllText(Path.Combine(bundled, "LocalCMSData.json")), File.ReadAllText(Path.Combine(assets, "LocalCMSData.json")));
+			Assert.Equal("1", (string)JObject.Parse(File.ReadAllText(Path.Combine(assets, "LocalCMSVersion.json")))["contentVersion"]);
+			JObject prelocalised = JObject.Parse(File.ReadAllText(Path.Combine(strings, "PrelocalisedStrings.json")));
+			Assert.Equal(new[] { "en" }, prelocalised["Segments"].Select(segment => (string)segment["Id"]));
+			Assert.NotNull(prelocalised["DefaultSegment"]["Strings"]);
+		}
+		finally
+		{
+			EngineHost.StreamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+			Directory.Delete(Path.Combine(Application.dataPath, "Common"), true);
+		}
+	}
+
+	// The error prompt with this title, once it is up, and its OK tapped.
+	private static void ConfirmPrompt(string titleId)
+	{
+		FieldInfo title = typeof(PopupUI).GetField("Title", BindingFlags.Instance | BindingFlags.NonPublic);
+		TestGame.RunUntil(() =>
+		{
+			EngineHost.RunFrames(5);
+			PopupUI prompt = MainController.Instance.PopupController.Error.CurrentPrompt;
+			return prompt != null && ((TextMeshPro)title.GetValue(prompt)).text == Localisation.Localiser.Localise(titleId);
+		});
+		EngineHost.RunFrames(10);
+		Assert.True(EngineHost.Click("SingleConfirm"));
+	}
+
+	// The game booted on version 1 of the content, then the server restarted on its port with
+	// other settings: the game's next commit meets them.
+	private GameServer.Server RestartServer(MainController main, string content, string minAppVersion)
+	{
+		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
+		Assert.Equal("1", main.UnicornClient.ContentVersion);
+		_server.Stop();
+		var server = new GameServer.Server(new Uri(_server.Url).Port, content, null, minAppVersion);
+		server.Start();
+		main.User.SynchroniseToServer(r => {}, e => {});
+		return server;
+	}
+
+	// A minimum app version above the client's: the call is answered 470, and the game asks for
+	// an app update.
+	[Fact]
+	public void UpdateRequired_AnAppBelowTheServersMinimum_BringsUpTheAppUpdatePrompt()
+	{
+		MainController main = TestGame.Boot(_server);
+		GameServer.Server server = RestartServer(main, Path.Combine(AppContext.BaseDirectory, "StreamingAssets"), "1.1");
+		try
+		{
+			ConfirmPrompt("client_update");
+		}
+		finally
+		{
+			server.Stop();
+		}
+	}
+
+	// Newer content (version 2 beside it): the commit of a client on version 1 is answered 471,
+	// and the game's prompt fetches the new content.
+	[Fact]
+	public void UpdateRequired_NewerContentOnTheServer_BringsUpTheContentUpdateThatFetchesIt()
+	{
+		MainController main = TestGame.Boot(_server);
+		string newer = Directory.CreateDirectory(Path.Combine(_dir, "newer")).FullName;
+		File.Copy(Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "LocalCMSData.json"), Path.Combine(newer, "LocalCMSData.json"));
+		File.WriteAllText(Path.Combine(newer, "LocalCMSVersion.json"), "{\"contentVersion\":\"2\"}");
+		GameServer.Server server = RestartServer(main, newer, null);
+		try
+		{
+			ConfirmPrompt("cms_update_required");
+			TestGame.RunUntil(() => main.UnicornClient.ContentVersion == "2");
+		}
+		finally
+		{
+			server.Stop();
+		}
 	}
 
 	[Fact]

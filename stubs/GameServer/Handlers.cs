@@ -77,6 +77,47 @@ namespace GameServer
         {
             return (JObject)Table(name).FirstOrDefault(row => (string)row["id"] == "settings");
         }
+
+        /// <summary>
+        /// True when a client's content version (User-Content-Version, a number) is older than
+        /// this content's.
+        /// </summary>
+        public bool IsNewerThan(string clientVersion)
+        {
+            long client, served;
+            return long.TryParse(clientVersion, out client) && long.TryParse(Version, out served) && client < served;
+        }
+
+        /// <summary>
+        /// The content's groups (tables) by name, as the content host answers ?groups=a,b.
+        /// </summary>
+        public JObject Groups(IEnumerable<string> names)
+        {
+            JObject content = JObject.Parse(File.ReadAllText(Path));
+            JObject groups = new JObject();
+            foreach (string name in names)
+            {
+                groups[name] = content[name] ?? new JArray();
+            }
+            return groups;
+        }
+
+        /// <summary>
+        /// The content's segments, as the content host lists them: a locale segment for each of
+        /// locale_settings' languages, matched by its language code, in their order.
+        /// </summary>
+        public JObject Segments()
+        {
+            JObject segments = new JObject();
+            JObject settings = Settings("locale_settings");
+            int order = 0;
+            foreach (JToken language in settings != null ? (JArray)settings["languages"] : new JArray())
+            {
+                JObject rule = new JObject { ["targetParameter"] = "lang", ["value"] = new JArray((string)language["language_id"]) };
+                segments[(string)language["id"]] = new JObject { ["is_locale"] = true, ["order"] = order++, ["rulesets"] = new JArray(new JObject { ["rules"] = new JArray(rule) }) };
+            }
+            return segments;
+        }
     }
 
     public class Handlers

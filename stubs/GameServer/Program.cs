@@ -1,7 +1,8 @@
-// Stand-in for the game's server (the data services gateway and the content host), which is not
-// rebuilt: a plain HttpListener on loopback that answers every endpoint DataServicesClient,
-// GamefuelCMS and FacebookManager call, in the content type asked for, and keeps what each player
-// commits. The endpoint rules are in Handlers.cs.
+// Stand-in for the game's server (the data services gateway, the content host and the analytics
+// collector), which is not rebuilt: a plain HttpListener on loopback that answers every endpoint
+// DataServicesClient, GamefuelCMS, PrelocalisedStrings, GamefuelAnalytics and FacebookManager call,
+// in the content type asked for, and keeps what each player commits. The endpoint rules are in
+// Handlers.cs.
 using System;
 using System.Globalization;
 using System.IO;
@@ -11,6 +12,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Unicorn.Gateway.CompiledProtocol;
 
 namespace GameServer
@@ -20,17 +22,18 @@ namespace GameServer
         public static int Main(string[] args)
         {
             int port = 5180;
-            string content = null, data = null;
+            string content = null, data = null, minAppVersion = null;
             for (int i = 0; i < args.Length; i += 2)
             {
                 string value = i + 1 < args.Length ? args[i + 1] : null;
                 if (args[i] == "--port" && int.TryParse(value, out port)) continue;
                 if (args[i] == "--content" && value != null) { content = value; continue; }
                 if (args[i] == "--data" && value != null) { data = value; continue; }
-                Console.Error.WriteLine("usage: GameServer [--port N] [--content LocalCMSData.json] [--data FOLDER]");
+                if (args[i] == "--min-app-version" && Version.TryParse(value, out _)) { minAppVersion = value; continue; }
+                Console.Error.WriteLine("usage: GameServer [--port N] [--content LocalCMSData.json] [--data FOLDER] [--min-app-version VERSION]");
                 return 2;
             }
-            Server server = new Server(port, content, data);
+            Server server = new Server(port, content, data, minAppVersion);
             server.Start();
             Console.WriteLine("GameServer listening on " + server.Url + "/");
             Thread.Sleep(Timeout.Infinite);
@@ -43,16 +46,19 @@ namespace GameServer
         private readonly HttpListener _listener = new HttpListener();
         private readonly GatewayProtocolSerializer _serializer = new GatewayProtocolSerializer();
         private readonly Handlers _handlers;
+        private readonly Version _minAppVersion;
 
         public string Url { get; private set; }
 
         /// <summary>
         /// contentPath: the bundled LocalCMSData.json (or its folder); by default the copy in the
         /// StreamingAssets folder beside this program. dataFolder: where players are kept between
-        /// runs (none: in memory only).
+        /// runs (none: in memory only). minAppVersion: the lowest app version (User-App-Version)
+        /// served; older apps are told to update (none: every version is served).
         /// </summary>
-        public Server(int port, string contentPath = null, string dataFolder = null)
+        public Server(int port, string contentPath = null, string dataFolder = null, string minAppVersion = null)
         {
+            _minAppVersion = minAppVersion != null ? Version.Parse(minAppVersion) : null;
             Url = "http://127.0.0.1:" + port;
             _listener.Prefixes.Add(Url + "/");
             contentPath = contentPath ?? Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
@@ -110,9 +116,45 @@ namespace GameServer
         private void Answer(HttpListenerRequest request, HttpListenerResponse response)
         {
             string path = request.Url.AbsolutePath.TrimEnd('/').ToLowerInvariant();
+            if (path == "/analytics")
+            {
+                Analytics(request, response);
+                return;
+            }
+            if (path == "/segments")
+            {
+                WriteJson(response, _handlers.Content.Segments());
+                return;
+            }
             if (path == "/content")
             {
+                // 410 Gone: the content host's word that the app must be updated.
+                if (AppOutdated(request))
+                {
+                    response.StatusCode = 410;
+                    return;
+                }
+                // One content file for every segment: a segment's groups are the content's own.
+                string groups = request.QueryString["groups"];
+                if (groups != null)
+                {
+                    WriteJson(response, _handlers.Content.Groups(groups.Split(',')));
+                    return;
+                }
                 ServeContent(request, response);
+                return;
+            }
+            // 470: the app must be updated; 471: the client's content is older than the content
+            // served (a login, and the question where the content is, still answered).
+            if (AppOutdated(request))
+            {
+                response.StatusCode = 470;
+                return;
+            }
+            bool contentCall = path == "/api/userprofileaggregate/contentversion" || System.Text.RegularExpressions.Regex.IsMatch(path, @"^/api/v\d+/login/device$");
+            if (!contentCall && _handlers.Content.IsNewerThan(request.Headers["User-Content-Version"]))
+            {
+                response.StatusCode = 471;
                 return;
             }
             string auth = request.Headers["Authorization"];
@@ -138,6 +180,34 @@ namespace GameServer
                 response.ContentType = json ? "application/json" : "application/x-protobuf";
                 response.OutputStream.Write(bytes, 0, bytes.Length);
             }
+        }
+
+        private bool AppOutdated(HttpListenerRequest request)
+        {
+            Version app;
+            return _minAppVersion != null && Version.TryParse(request.Headers["User-App-Version"], out app) && app < _minAppVersion;
+        }
+
+        // The analytics batches GamefuelAnalytics posts: each event is written to the log, and the
+        // batch taken.
+        private void Analytics(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            using (StreamReader reader = new StreamReader(request.InputStream))
+            {
+                JToken batch = JToken.Parse(reader.ReadToEnd());
+                foreach (JToken e in batch is JArray ? (JArray)batch : new JArray(batch))
+                {
+                    Console.WriteLine("GameServer analytics: " + e.ToString(Formatting.None));
+                }
+            }
+            WriteJson(response, new JObject { ["status"] = "success" });
+        }
+
+        private static void WriteJson(HttpListenerResponse response, JToken body)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
+            response.ContentType = "application/json";
+            response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
         // Bodies come as the client sends them: protobuf unless marked JSON.
