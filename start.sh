@@ -3,15 +3,17 @@
 # on loopback (port 5180, where src/StreamingAssets/Config.json points), runs the host from the
 # Bootstrap scene, and stops the server when the host ends. Typed lines go to the game:
 # "tap NAME", "wait SECONDS", "quit".
-# Usage: ./start.sh [DATA_FOLDER]   (the player's profile and the server's players are kept there)
+# Usage: ./start.sh [DATA_FOLDER [SERVER_OPTIONS...]]   (the player's profile and the server's players
+# are kept in DATA_FOLDER; the options go to the server: --content FILE, --min-app-version VERSION)
 set -e
 cd "$(dirname "$0")"
 DATA="${1:-${TMPDIR:-/tmp}/game-start}"
 OUT="$DATA/build"
+[ $# -gt 0 ] && shift
 mkdir -p "$DATA"
 dotnet build host/Host.csproj --artifacts-path "$OUT" -nologo -v q -clp:NoSummary
 dotnet build stubs/GameServer/GameServer.csproj --artifacts-path "$OUT" -nologo -v q -clp:NoSummary
-dotnet "$OUT/bin/GameServer/debug/GameServer.dll" --port 5180 --data "$DATA/server" > "$DATA/server.log" 2>&1 &
+dotnet "$OUT/bin/GameServer/debug/GameServer.dll" --port 5180 --data "$DATA/server" "$@" > "$DATA/server.log" 2>&1 &
 SERVER=$!
 trap 'kill $SERVER 2>/dev/null' EXIT INT TERM
 i=0
