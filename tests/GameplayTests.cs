@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using CMS;
 using Unicorn;
+using Newtonsoft.Json.Linq;
+using Rennelor.Tools.Gamefuel;
 using Unicorn.Gateway.Api.Events;
 using Unicorn.Scenes.HiddenObject;
 using UnityEngine;
@@ -112,6 +115,55 @@ public class GameplayTests : IDisposable
 	}
 
 	[Fact]
+	public void HappyHour_RunningInTheServersContent_MakesTheSearchFree_AndTheNextOneIsAnnounced()
+	{
+		// The server hands out content with a free-energy happy hour running now and a stars one
+		// from an hour on to six hours on.
+		DateTime now = DateTime.UtcNow;
+		Func<DateTime, string> at = t => t.ToString("yyyy-MM-dd HH:mm:ss");
+		string assets = Directory.CreateDirectory(Path.Combine(_dir, "content")).FullName;
+		string bundled = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+		File.Copy(Path.Combine(bundled, "LocalCMSVersion.json"), Path.Combine(assets, "LocalCMSVersion.json"));
+		JObject content = JObject.Parse(File.ReadAllText(Path.Combine(bundled, "LocalCMSData.json")));
+		content["happy_hours"] = JArray.FromObject(new[]
+		{
+			new { id = "hh_free", start_time = at(now.AddHours(-1)), end_time = at(now.AddHours(1)), type = (object)new { type = "energy", cost_override = 0 } },
+			new { id = "hh_stars", start_time = at(now.AddHours(1)), end_time = at(now.AddHours(6)), type = (object)new { type = "stars", percent_increase = 50 } },
+		});
+		File.WriteAllText(Path.Combine(assets, "LocalCMSData.json"), content.ToString());
+		var server = new GameServer.Server(TestGame.FreePort(), assets);
+		server.Start();
+		try
+		{
+			MainController main = TestGame.Boot(server, _events);
+			Cheats.Instance.SkipCountdown = true;
+			Cheats.Instance.DisableTutorial = true;
+			GamefuelCMS.LoadDataResult? loaded = null;
+			main.LoadCMS(GamefuelCMS.Source.Remote, r => loaded = r);
+			TestGame.RunUntil(() => loaded != null && main.CMSData.HappyHourData.ContainsKey("hh_free"));
+			TestGame.LogIn(main);
+
+			Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+			int energy = main.User.CurrentEnergy;
+			Assert.True(main.User.GetEnergyCostForCase(tutorialCase) > 0);
+			StartSearch(main);
+			Assert.Equal(0, Event<SceneStarted>().EnergySpent);
+			Assert.Equal(energy, main.User.CurrentEnergy);
+
+			// The stars happy hour is announced as it starts and at 60 % of its time (three hours in).
+			var scheduled = AndroidNativePlugin.SA.Pattern.Singleton<AndroidNativePlugin.AndroidNotificationManager>.Instance.ScheduledNotifications;
+			int starting = scheduled.Single(n => n.Id == "happy_hour_starting_hh_stars".GetHashCode()).Time;
+			int finishing = scheduled.Single(n => n.Id == "happy_hour_finishing_hh_stars".GetHashCode()).Time;
+			Assert.InRange(starting, 3500, 3600);
+			Assert.InRange(finishing, 4 * 3600 - 100, 4 * 3600);
+		}
+		finally
+		{
+			server.Stop();
+		}
+	}
+
+	[Fact]
 	public void HiddenObjectScene_WhenTheClockRunsOut_EndsWithNothingFoundAndOnlyTheHintBonus()
 	{
 		MainController main = Boot();
@@ -153,10 +205,13 @@ public class GameplayTests : IDisposable
 		EngineHost.RunFrames(2);
 	}
 
-	// The identification task begun through the case manager, its book open in the loaded scene.
-	private (Case, CaseElement, BookOfBeasts) OpenBook(MainController main)
+	// The identification task begun through the case manager, its book open in the loaded scene
+	// with no exception on the way (the book copies its paper from the case hub background).
+	private (Case, CaseElement, BookOfBeasts) OpenBook(MainController main, string caseId = "hippogriff_01")
 	{
-		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		if (caseId != "hippogriff_01")
+			CompleteElementsBefore(main.User, main.CMSData.CasesData["hippogriff_01"], null);
+		Case tutorialCase = main.CMSData.CasesData[caseId];
 		CaseElement identify = tutorialCase.CaseFlow.First(e => e.CaseAction.ActionType == CaseAction.SceneType.BeastIdentification);
 		CompleteElementsBefore(main.User, tutorialCase, identify);
 		main.CaseManager.Init(tutorialCase);
@@ -166,7 +221,29 @@ public class GameplayTests : IDisposable
 		TestGame.RunUntil(() => (book = UnityEngine.Object.FindObjectOfType<BookOfBeasts>()) != null
 			&& typeof(BookOfBeasts).GetField("_beastGuessCallback", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(book) != null);
 		WaitForLoadingScreen();
+		Assert.Empty(EngineHost.Exceptions);
 		return (tutorialCase, identify, book);
+	}
+
+	[Fact]
+	public void BeastIdentification_TheSecondCasesBook_ItsArrowsPageTheOpenCardThroughTheBeasts()
+	{
+		MainController main = Boot();
+		var (_, identify, book) = OpenBook(main, "case_002");
+		BeastEntry[] beasts = identify.CaseAction.BeastIdentificationDefinition.Beasts;
+		var card = (BeastInfoPanel)typeof(BookOfBeasts).GetField("BeastInfoPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(book);
+		var name = (TMPro.TextMeshPro)typeof(BeastInfoGenericPanel).GetField("BeastName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(card);
+
+		// With two candidates the book's first button stays hidden: the first beast is the second button.
+		Assert.True(EngineHost.Click("BeastUIArray1"));
+		Assert.Equal(beasts[0].Beast.Name, name.text);
+		Assert.True(EngineHost.Click("RightArrowButton"));
+		EngineHost.RunFrames(30);
+		Assert.Equal(beasts[1].Beast.Name, name.text);
+		Assert.True(EngineHost.Click("LeftArrowButton"));
+		EngineHost.RunFrames(30);
+		Assert.Equal(beasts[0].Beast.Name, name.text);
+		Assert.Empty(EngineHost.Exceptions);
 	}
 
 	[Fact]
