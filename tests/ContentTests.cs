@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using CMS;
 using Rennelor.Tools;
 using Rennelor.Tools.Gamefuel;
@@ -110,6 +112,30 @@ public class ContentTests : IDisposable
 		Assert.Same(cms.PartnersData["mathilda_grimblehawk"], cms.LeaderboardsSettings.FakeLeaders[0].Partner);
 		Assert.Equal("en", cms.LocaleSettings.Language);
 		Assert.Equal(Charset.JPN, cms.LocaleSettings.Languages.Single(l => l.Id == "ja").CharacterSet);
+	}
+
+	// Once content has loaded, the Localiser reads only its game strings: each id the code looks up
+	// by name (a literal in a Localise call, a LocString constant, and the ids built from a prefix
+	// and the day, quest tier or support question type) is in the bundled content.
+	[Fact]
+	public void BundledGameStrings_HoldEveryIdTheCodeLooksUp()
+	{
+		var cms = new CMSData(LoadBundledData(), true);
+		string src = AppContext.BaseDirectory;
+		while (!File.Exists(Path.Combine(src, "src", "Game.csproj")))
+			src = Path.GetDirectoryName(src);
+		var ids = new SortedSet<string>(typeof(Localisation.LocString).GetFields().Select(f => (string)f.GetRawConstantValue()));
+		foreach (string file in Directory.GetFiles(Path.Combine(src, "src"), "*.cs", SearchOption.AllDirectories))
+			foreach (Match call in Regex.Matches(File.ReadAllText(file), @"Localise\w*\(([^;{}]*)"))
+				foreach (Match id in Regex.Matches(call.Groups[1].Value, @"""([a-z][a-z0-9_]*)""(?!\s*\+)"))
+					ids.Add(id.Groups[1].Value);
+		for (int day = 1; day <= cms.DailyBonusSettings.RewardsSettingArray.Length; day++)
+			ids.Add("day_" + day);
+		ids.UnionWith(Enum.GetNames(typeof(Quest.QuestTier)).Select(tier => "tier_" + tier.ToLower()));
+		ids.UnionWith(Enum.GetNames(typeof(ParatureConnector.QuestionType)).Select(type => "parature_" + type.ToLower()));
+
+		Assert.True(ids.Count > 250, ids.Count + " ids found in the code");
+		Assert.Empty(ids.Where(id => !cms.GameStringData.ContainsKey(id)));
 	}
 
 	[Fact]
