@@ -106,7 +106,8 @@ public class ContentTests : IDisposable
 		Assert.Contains(cms.ShopInGameOfferData["energy_s"], cms.ShopSectionData["offers"].InGameOffers);
 		Assert.Same(cms.CasesData["hippogriff_01"], cms.ShopExternalOfferData["starter_pack_01"].ShopOfferType.UnlockAfterCase);
 		Assert.Contains(cms.UpgradeDefinitionsData["score_multiplier_increase_01"], cms.SkillTreeData["skill_tree"].SkillTreeArray[0].UpgradesForTier);
-		foreach (string id in new[] { "energy_purchase", "hidden_object_scene", "case_hub_01", "upgrades", "potions", "case_select", "reparo", "codex" })
+		foreach (string id in new[] { "energy_purchase", "hidden_object_scene", "case_hub_01", "upgrades", "potions", "case_select", "reparo", "codex",
+			"case_hub_02", "case_hub_03", "case_hub_04", "case_hub_05", "case_hub_06", "in_app_privacy_messages", "beast_quest", "beast_identification" })
 			Assert.NotEmpty(cms.TutorialData[id].TutorialElements);
 		Assert.Same(cms.MailboxTemplateData["energy_request"], cms.MailboxSettings.EnergyRequestTemplate);
 		Assert.Same(cms.PartnersData["mathilda_grimblehawk"], cms.LeaderboardsSettings.FakeLeaders[0].Partner);
