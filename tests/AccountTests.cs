@@ -80,7 +80,7 @@ public class AccountTests : IDisposable
 		Assert.True(EngineHost.Click(button));
 	}
 
-	// The prompt with this title (a missing string shows its id), once it is up.
+	// The prompt with the text of this title string, once it is up.
 	private static void WaitForPrompt(string title, bool errorQueue = false)
 	{
 		PopupController popups = MainController.Instance.PopupController;
@@ -89,7 +89,7 @@ public class AccountTests : IDisposable
 		{
 			EngineHost.RunFrames(5);
 			PopupUI prompt = (errorQueue ? popups.Error : popups.Game).CurrentPrompt;
-			return prompt != null && ((TextMeshPro)field.GetValue(prompt)).text == title;
+			return prompt != null && ((TextMeshPro)field.GetValue(prompt)).text == Localisation.Localiser.Localise(title);
 		});
 	}
 
