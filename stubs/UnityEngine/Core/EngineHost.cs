@@ -268,6 +268,9 @@ namespace UnityEngine
                 {
                     // Values a scene file sets (manifest "values": "Type.field" -> value, or the Resources path of an asset).
                     if (Resources.Manifest["values"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JToken set) f.SetValue(c, set.Type == Newtonsoft.Json.Linq.JTokenType.String && typeof(Object).IsAssignableFrom(f.FieldType) ? Resources.Load((string)set, f.FieldType) : set.ToObject(f.FieldType));
+                    // References a scene file holds to other objects of the same prefab (manifest "refs": "Type.field" -> a
+                    // path from the component's object, or a list of them for an array: "" the object itself, "../X" a sibling).
+                    if (Resources.Manifest["refs"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JToken path) f.SetValue(c, Refer(c.transform, path, f.FieldType));
                     object v = f.GetValue(c);
                     if (v != null && !(v is Object o && !o)) continue;
                     object blank = Blank(f.FieldType, f.Name, c.transform, f.DeclaringType.Name + "." + f.Name);
@@ -278,6 +281,22 @@ namespace UnityEngine
             {
                 wireDepth--;
             }
+        }
+
+        static object Refer(Transform from, Newtonsoft.Json.Linq.JToken path, Type t)
+        {
+            if (path is Newtonsoft.Json.Linq.JArray list)
+            {
+                Array a = Array.CreateInstance(t.GetElementType(), list.Count);
+                for (int i = 0; i < list.Count; i++) a.SetValue(Refer(from, list[i], t.GetElementType()), i);
+                return a;
+            }
+            Transform target = from;
+            foreach (string part in ((string)path).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)) target = target == null ? null : part == ".." ? target.parent : target.Find(part);
+            if (target == null) throw new InvalidOperationException("Manifest refs name no object: " + path);
+            if (t == typeof(GameObject)) return target.gameObject;
+            // The component the scene file places on that object.
+            return target.GetComponent(t) ?? target.gameObject.AddComponent(t);
         }
 
         static object Blank(Type t, string name, Transform parent, string field)
@@ -291,6 +310,13 @@ namespace UnityEngine
                 int n = names?.Count ?? (int?)Resources.Manifest["counts"]?[field] ?? 0;
                 Array a = Array.CreateInstance(t.GetElementType(), n);
                 for (int i = 0; i < n; i++) a.SetValue(Blank(t.GetElementType(), names != null ? (string)names[i] : name + i, parent, field + i), i);
+                // Where the scene file places the elements (manifest "positions": "Type.field" -> local [x, y, z] of each).
+                if (Resources.Manifest["positions"]?[field] is Newtonsoft.Json.Linq.JArray places)
+                    for (int i = 0; i < n && i < places.Count; i++)
+                    {
+                        Transform e = a.GetValue(i) is GameObject g ? g.transform : ((Component)a.GetValue(i)).transform;
+                        e.localPosition = new Vector3((float)places[i][0], (float)places[i][1], (float)places[i][2]);
+                    }
                 return a;
             }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(t);
@@ -301,8 +327,12 @@ namespace UnityEngine
             {
                 if (typeof(Transform).IsAssignableFrom(t) && t != typeof(Transform)) return null;
                 var go = new GameObject(name, true);
-                go.transform.AttachRaw(parent);
-                go.isAsset = false;
+                // A field that holds a prefab (manifest "prefab fields") gets a blank asset, kept out of the scene.
+                if (!(Resources.Manifest["prefab fields"] is Newtonsoft.Json.Linq.JArray prefabFields && prefabFields.Any(p => (string)p == field)))
+                {
+                    go.transform.AttachRaw(parent);
+                    go.isAsset = false;
+                }
                 Object result = t == typeof(GameObject) ? go : t == typeof(Transform) ? go.transform : (Object)go.AddComponent(t);
                 // Components a scene file keeps beside this one (manifest "with": "Type.field" or type name -> component types).
                 if ((Resources.Manifest["with"]?[field] ?? Resources.Manifest["with"]?[t.Name]) is Newtonsoft.Json.Linq.JArray with) foreach (var w in with) if (go.GetComponent(ResolveType((string)w)) == null) go.AddComponent(ResolveType((string)w));

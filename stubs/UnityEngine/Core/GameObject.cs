@@ -108,9 +108,17 @@ namespace UnityEngine
             DestroyTree();
         }
 
+        // The whole hierarchy's scripts hear OnDisable and OnDestroy while it still stands (a parent's
+        // OnDestroy may reach its children's components); then every object of it is gone.
         void DestroyTree()
         {
-            foreach (Transform child in _transform.children.ToArray()) child.gameObject.DestroyTree();
+            CloseTree();
+            RemoveTree();
+        }
+
+        void CloseTree()
+        {
+            foreach (Transform child in _transform.children.ToArray()) child.gameObject.CloseTree();
             if (live)
             {
                 live = false;
@@ -120,8 +128,13 @@ namespace UnityEngine
             {
                 if (c is MonoBehaviour mb && mb.awoken) EngineHost.Send(mb, "OnDestroy");
                 if (c is MonoBehaviour b) EngineHost.behaviours.Remove(b);
-                c.destroyed = true;
             }
+        }
+
+        void RemoveTree()
+        {
+            foreach (Transform child in _transform.children.ToArray()) child.gameObject.RemoveTree();
+            foreach (Component c in components) c.destroyed = true;
             destroyed = true;
             EngineHost.objects.Remove(this);
         }
@@ -161,7 +174,8 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
 
-        public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
+        // The object's own components are found even while it is inactive, as the engine does.
+        public T GetComponentInChildren<T>(bool includeInactive) { T own = GetComponent<T>(); return own != null ? own : GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
 
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 

@@ -24,7 +24,7 @@ namespace UnityEngine
         static JObject manifest;
         static string manifestPath;
 
-        /// <summary>The manifest (EngineHost.ResourcesPath/manifest.json): "prefabs" (path: component list or object with children), "scenes", and "assets" (path: placeholder type).</summary>
+        /// <summary>The manifest (EngineHost.ResourcesPath/manifest.json): "prefabs" (path: component list or object with children), "scenes", and "assets" (path: placeholder type); the wiring of serialized fields ("with", "counts", "names", "values", "refs", "positions", "prefab fields") is read by EngineHost.Wire.</summary>
         internal static JObject Manifest
         {
             get
