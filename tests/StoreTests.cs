@@ -69,10 +69,12 @@ public class StoreTests : IDisposable
 		Assert.Equal(titleId == null ? null : Localisation.Localiser.Localise(titleId), title);
 	}
 
+	// The store's one panel on show, as its page index (gems, energy, potions, offers).
 	private static int Page()
 	{
 		EngineHost.RunFrames(2);
-		return Enumerable.Range(0, 4).Single(i => GameObject.Find("Pages" + i) != null);
+		string[] panels = { "GemsPanel", "EnergyPanel", "PotionsPanel", "OffersPanel" };
+		return Enumerable.Range(0, 4).Single(i => GameObject.Find(panels[i]) != null);
 	}
 
 	// Energy spent as starting searches of the first case spends it.
@@ -113,6 +115,13 @@ public class StoreTests : IDisposable
 		Tap("CloseButton");
 		TestGame.RunUntil(() => !main.StoreManager.IsOpen());
 		Tap("StoreButton");
+		Assert.Equal((int)StoreManager.Sections.Offers, Page());
+		// The arrows page through the panels, wrapping round.
+		Tap("RightArrow");
+		EngineHost.RunFrames(40);
+		Assert.Equal((int)StoreManager.Sections.Gems, Page());
+		Tap("LeftArrow");
+		EngineHost.RunFrames(40);
 		Assert.Equal((int)StoreManager.Sections.Offers, Page());
 		Assert.Empty(EngineHost.Exceptions);
 	}
@@ -238,14 +247,15 @@ public class StoreTests : IDisposable
 	}
 
 	[Fact]
-	public void StarterPack_OpensOnceItsCaseIsStarted_UnpaidPurchaseClosesItAndItStaysOnOffer()
+	public void StarterPack_OpensFromItsButtonOnceItsCaseIsStarted_UnpaidPurchaseClosesItAndItStaysOnOffer()
 	{
-		MainController main = Boot();
+		MainController main = TestGame.Boot(null, _events);
 		SpendEnergy(main.User, 29);
 		Assert.True(StarterPack.IsStarterPackAvailable());
+		main.StoreManager.Init();
+		main.GetUserStatUI().SetActive(true);
 
-		StarterPack.Open();
-		EngineHost.RunFrames(5);
+		Tap("StarterPackStoreButton");
 		Tap("StarterPackButton");
 		AssertPrompt("are_you_sure");
 		Tap("Confirm");
