@@ -272,7 +272,7 @@ public class CaseFlowTests : IDisposable
 		CompleteElementsBefore(user, tutorialCase, search);
 		// A potion brewed from the recipe training sells.
 		Potion wit = main.CMSData.PotionData["wit_sharpening"];
-		user.BuyUpgrade(main.CMSData.UpgradeDefinitionsData["recipe_wit_sharpening"]);
+		user.BuyUpgrade(main.CMSData.UpgradeDefinitionsData["potion_recipe_01"]);
 		user.BrewPotion(wit);
 		int energy = user.CurrentEnergy;
 		CaseHubScene hub = OpenHub();
@@ -404,7 +404,7 @@ public class CaseFlowTests : IDisposable
 		Assert.Same(bronze, Get(bronzeCard, "_quest"));
 		Assert.True(((GameObject)Get(bronzeCard, "UICollect")).activeSelf);
 		int gems = user.GetHardCurrency();
-		((tk2dUIItem)Get(bronzeCard, "ButtonCollect")).SimulateClick();
+		Assert.True(EngineHost.Click("ButtonCollect"));
 		TestGame.RunUntil(() => Event<BeastQuestRewardAccepted>() != null);
 		Assert.Equal(gems + bronze.Reward, user.GetHardCurrency());
 		Assert.Equal(Unicorn.Gateway.Api.Dto.BeastQuestState.CompleteAndRewarded, user.GetQuestState(bronze));
@@ -420,15 +420,47 @@ public class CaseFlowTests : IDisposable
 		Assert.Same(silver.Scene, ((HiddenObjectSceneEntry)Get(Get(hub, "_hiddenObjectScenePopup"), "_entry")).Definition);
 	}
 
+	// The training screen the map opens, with its skill tree's nodes.
+	private static SkillTreeUI OpenTraining()
+	{
+		Assert.True(EngineHost.Click("MapTrainingButton"));
+		SkillTreeUI tree = null;
+		TestGame.RunUntil(() => (tree = Find<SkillTreeUI>()) != null);
+		return tree;
+	}
+
+	private static tk2dUIItem Node(string upgradeId)
+	{
+		return (tk2dUIItem)Get(UnityEngine.Object.FindObjectsOfType<SkillTreeUIUpgradeNode>().First(n => n.RepresentedUpgradeId == upgradeId), "UpgradeButton");
+	}
+
 	[Fact]
-	public void Potions_TheMapsPotionsScreen_BrewsAKnownRecipeFromOneOfEachIngredient()
+	public void Potions_ARecipeBoughtInTraining_ItsPotionIsBrewedOnTheMapsPotionsScreenFromOneOfEachIngredient()
 	{
 		MainController main = Boot();
 		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
 		Potion wit = main.CMSData.PotionData["wit_sharpening"];
-		user.BuyUpgrade(main.CMSData.UpgradeDefinitionsData["recipe_wit_sharpening"]);
-		int[] ingredients = wit.Ingredients.Select(user.GetNumPotionIngredients).ToArray();
+		UpgradeDefinition recipe = main.CMSData.UpgradeDefinitionsData["potion_recipe_01"];
+		// The first tier's skill is the player's and a search has brought level 2, which the
+		// recipe's tier asks for.
+		user.BuyUpgrade(main.CMSData.UpgradeDefinitionsData["score_multiplier_increase_01"]);
+		main.CaseManager.InitChapterCache(tutorialCase);
+		Search(user, tutorialCase, 20000);
 		OpenMap();
+		Assert.True(EngineHost.Click("ContinueButton"));
+		int coins = user.GetSoftCurrency();
+
+		// The recipe's node, Buy, and the price confirmed: the first recipe takes the player back
+		// to the map.
+		SkillTreeUI tree = OpenTraining();
+		Node(recipe.Id).SimulateClick();
+		((tk2dUIItem)Get(tree, "BuyButton")).SimulateClick();
+		Confirm(main);
+		Assert.Equal(recipe.Id, Event<UpgradePurchasedV2>().UpgradeId);
+		Assert.Equal(coins - recipe.Cost, user.GetSoftCurrency());
+		TestGame.RunUntil(() => InScene("CaseSelectScene") && Find<SkillTreeUI>() == null && UnityEngine.Object.FindObjectsOfType<CaseSelectButton>().Length == 4);
+		int[] ingredients = wit.Ingredients.Select(user.GetNumPotionIngredients).ToArray();
 
 		Assert.True(EngineHost.Click("MapPotionsButton"));
 		var popup = Find<PotionBrewingPopupUi>();
@@ -449,20 +481,17 @@ public class CaseFlowTests : IDisposable
 		UpgradeDefinition skill = main.CMSData.UpgradeDefinitionsData["score_multiplier_increase_01"];
 		int coins = user.GetSoftCurrency();
 		OpenMap();
-		Assert.True(EngineHost.Click("MapTrainingButton"));
-		SkillTreeUI tree = null;
-		TestGame.RunUntil(() => (tree = Find<SkillTreeUI>()) != null);
+		SkillTreeUI tree = OpenTraining();
 		var buy = (tk2dUIItem)Get(tree, "BuyButton");
-		Func<string, SkillTreeUIUpgradeNode> node = id => UnityEngine.Object.FindObjectsOfType<SkillTreeUIUpgradeNode>().First(n => n.RepresentedUpgradeId == id);
 
 		// The second tier needs level 2: its node tells so and offers no Buy.
 		Assert.Equal(1, user.GetLevel());
-		((tk2dUIItem)Get(node("energy_cap_increase_01"), "UpgradeButton")).SimulateClick();
+		Node("potion_recipe_01").SimulateClick();
 		Assert.False(buy.gameObject.activeSelf);
 
 		// The first tier's node is bought: Buy asks to confirm the price, the coins fly and the
 		// skill is the player's.
-		((tk2dUIItem)Get(node(skill.Id), "UpgradeButton")).SimulateClick();
+		Node(skill.Id).SimulateClick();
 		Assert.True(buy.gameObject.activeSelf);
 		buy.SimulateClick();
 		Confirm(main);
@@ -470,7 +499,7 @@ public class CaseFlowTests : IDisposable
 		Assert.Equal(coins - skill.Cost, user.GetSoftCurrency());
 		Assert.True(user.IsUpgradePurchased(skill));
 		TestGame.RunUntil(() => !main.PopupController.Game.IsPromptVisible());
-		Assert.Equal(SkillTreeUIUpgradeNode.NodeStatus.Purchased, node(skill.Id).CurrentNodeStatus);
+		Assert.Equal(SkillTreeUIUpgradeNode.NodeStatus.Purchased, UnityEngine.Object.FindObjectsOfType<SkillTreeUIUpgradeNode>().First(n => n.RepresentedUpgradeId == skill.Id).CurrentNodeStatus);
 	}
 
 	[Fact]

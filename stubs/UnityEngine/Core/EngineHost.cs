@@ -269,8 +269,9 @@ namespace UnityEngine
                     // Values a scene file sets (manifest "values": "Type.field" -> value, or the Resources path of an asset).
                     if (Resources.Manifest["values"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JToken set) f.SetValue(c, set.Type == Newtonsoft.Json.Linq.JTokenType.String && typeof(Object).IsAssignableFrom(f.FieldType) ? Resources.Load((string)set, f.FieldType) : set.ToObject(f.FieldType));
                     // References a scene file holds to other objects of the same prefab (manifest "refs": "Type.field" -> a
-                    // path from the component's object, or a list of them for an array: "" the object itself, "../X" a sibling).
-                    if (Resources.Manifest["refs"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JToken path) f.SetValue(c, Refer(c.transform, path, f.FieldType));
+                    // path from the component's object, or a list of them for an array: "" the object itself, "../X" a sibling,
+                    // "X/Y" the blank object Y made inside X).
+                    if (Resources.Manifest["refs"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JToken path) f.SetValue(c, Refer(c.transform, path, f.FieldType, f.DeclaringType.Name + "." + f.Name));
                     object v = f.GetValue(c);
                     if (v != null && !(v is Object o && !o)) continue;
                     object blank = Blank(f.FieldType, f.Name, c.transform, f.DeclaringType.Name + "." + f.Name);
@@ -283,16 +284,22 @@ namespace UnityEngine
             }
         }
 
-        static object Refer(Transform from, Newtonsoft.Json.Linq.JToken path, Type t)
+        static object Refer(Transform from, Newtonsoft.Json.Linq.JToken path, Type t, string field)
         {
             if (path is Newtonsoft.Json.Linq.JArray list)
             {
                 Array a = Array.CreateInstance(t.GetElementType(), list.Count);
-                for (int i = 0; i < list.Count; i++) a.SetValue(Refer(from, list[i], t.GetElementType()), i);
+                for (int i = 0; i < list.Count; i++) a.SetValue(Refer(from, list[i], t.GetElementType(), field + i), i);
                 return a;
             }
             Transform target = from;
-            foreach (string part in ((string)path).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)) target = target == null ? null : part == ".." ? target.parent : target.Find(part);
+            string[] parts = ((string)path).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < parts.Length && target != null; i++)
+            {
+                Transform next = parts[i] == ".." ? target.parent : target.Find(parts[i]);
+                if (next == null && i == parts.Length - 1) return Blank(t, parts[i], target, field);
+                target = next;
+            }
             if (target == null) throw new InvalidOperationException("Manifest refs name no object: " + path);
             if (t == typeof(GameObject)) return target.gameObject;
             // The component the scene file places on that object.
