@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using Facebook.Unity;
@@ -93,22 +94,52 @@ public class AccountTests : IDisposable
 		});
 	}
 
-	// What a tap on a settings button reaches: the menu's buttons are clones of templates its
-	// prefab holds, so the status bar's handler is called as the clone's click would.
-	private static void Press(string handler)
+	// A button of the settings menu, tapped as the player does: the stats bar's cog opens the
+	// menu (its buttons are clones of its templates) unless it is open.
+	private static void Press(string button)
 	{
-		typeof(UserStatUI).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(MainController.Instance.GetUserStatUI(), null);
+		if (GameObject.Find("SettingsMenu") == null)
+		{
+			MainController.Instance.GetUserStatUI().SetActive(true);
+			Tap("SettingsButton");
+		}
+		Tap(button);
+	}
+
+	// The case map, as the game opens it with the tutorials done.
+	private static void OpenMap()
+	{
+		Cheats.Instance.DisableTutorial = true;
+		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
+		TestGame.RunUntil(() => GameObject.Find("profileButton") != null);
+	}
+
+	// A new player's identity as the map's profile button starts it: witch or wizard, the names
+	// the two lists stop at, accepted and confirmed; the profile page opens.
+	private static void ChooseIdentity(string identityButton)
+	{
+		OpenMap();
+		foreach (string button in new[] { "profileButton", identityButton, "ContinueButton", "AcceptButton", "AcceptButton" })
+		{
+			TestGame.RunUntil(() => GameObject.Find(button) != null);
+			EngineHost.RunFrames(30);
+			Assert.True(EngineHost.Click(button), button);
+		}
+		TestGame.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "ProfileDisplayScene" && GameObject.Find("PlayerNameText") != null);
+		EngineHost.RunFrames(5);
 	}
 
 	[Fact]
-	public void ProfilePage_ShowsTheChosenIdentityAndLevel()
+	public void Identity_ANewPlayerChoosesWitchAndAName_ThenSeesTheProfilePage()
 	{
 		MainController main = TestGame.Boot();
-		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_ada", SecondNameId = "ln_finch", IdentityType = IdentityType.Witch });
+		Assert.False(main.User.IsIdentitySet());
 
-		Load("ProfileDisplayScene");
+		ChooseIdentity("WitchButton");
 
-		Assert.Equal("Ada Finch", Text("PlayerNameText"));
+		User.Identity identity = main.User.GetIdentity();
+		Assert.Equal(IdentityType.Witch, identity.IdentityType);
+		Assert.Equal(main.CMSData.ProfileFirstNameData[identity.FirstNameId].FirstName + " " + main.CMSData.ProfileLastNameData[identity.SecondNameId].LastName, Text("PlayerNameText"));
 		Assert.Equal("1", Text("PlayerLevelText"));
 		Assert.True(GameObject.Find("FacebookLoginButton").activeSelf);
 		Assert.Empty(EngineHost.Exceptions);
@@ -118,13 +149,12 @@ public class AccountTests : IDisposable
 	public void SceneLoad_CommitsTheProfilesNewEventsToTheServer()
 	{
 		MainController main = BootOnline();
-		main.User.ChangeIdentity(new User.Identity { FirstNameId = "fn_bram", SecondNameId = "ln_moss", IdentityType = IdentityType.Wizard });
 
-		Load("ProfileDisplayScene");
+		ChooseIdentity("WizardButton");
 		EngineHost.RunFrames(30);
 
 		UserProfileAggregateSnapshot server = TestGame.ServerSnapshot(main);
-		Assert.Equal("fn_bram", server.FirstNameId);
+		Assert.Equal(main.User.GetIdentity().FirstNameId, server.FirstNameId);
 		Assert.Equal(IdentityType.Wizard, server.IdentityType);
 		Assert.Equal(main.User.GetTimeStamp(), server.Stream.Timestamp);
 	}
@@ -169,7 +199,7 @@ public class AccountTests : IDisposable
 		MainController main = BootOnline();
 		LinkFacebook();
 
-		Press("FacebookButtonPressed");
+		Press("FacebookButton");
 		WaitForPrompt("facebook_logout_title");
 		Tap("Confirm");
 		TestGame.RunUntil(() => !FacebookManager.Instance.IsFacebookLinked());
@@ -194,7 +224,7 @@ public class AccountTests : IDisposable
 		Assert.True(main.User.GetAnalyticsFlag(User.Analytics.Flag.FirstGooglePlaySignin));
 
 		TestGame.RunUntil(() => !main.PopupController.Game.IsPromptVisible());
-		Press("SignOutButtonPressed");
+		Press("SignOutButton");
 		Tap("Confirm");
 		EngineHost.RunFrames(10);
 		Assert.False(main.Achievements.IsAuthenticated);
@@ -207,7 +237,7 @@ public class AccountTests : IDisposable
 	{
 		MainController main = TestGame.Boot();
 
-		Press("SignInButtonPressed");
+		Press("SignOutButton");
 		TestGame.RunUntil(() => main.Achievements.HasFailedToAuthenticate);
 
 		WaitForPrompt("authentication_failed_title");
@@ -216,24 +246,42 @@ public class AccountTests : IDisposable
 	}
 
 	[Fact]
-	public void SettingsMusicAndSfx_FlipTheirPreferenceAndMuteTheirPlayers()
+	public void SettingsMenu_FlipsMusicAndSfx_ShowsCreditsAndThePlayerId_Closes_AndSwitchesTheLanguage()
 	{
-		MainController main = TestGame.Boot();
+		MainController main = BootOnline();
 		Assert.Equal(1, PlayerPrefs.GetInt("BMG", -1));
 		Assert.Equal(1, PlayerPrefs.GetInt("SFX", -1));
 
-		Press("MusicButtonPressed");
+		// The cog opens the menu with the player's id; Music and SFX flip their preference and
+		// mute their players.
+		Press("MusicButton");
+		Assert.Equal(main.UnicornClient.UserId, Text("UserIDNumberText"));
 		Assert.Equal(0, PlayerPrefs.GetInt("BMG"));
 		Assert.False(main.GetMusicStatus());
 		Assert.All(MusicPlayer.Instance.GetComponents<AudioSource>(), s => Assert.True(s.mute));
 		Assert.True(main.GetSFXStatus());
-
-		Press("SFXButtonPressed");
+		Press("SFXButton");
 		Assert.Equal(0, PlayerPrefs.GetInt("SFX"));
-		Press("MusicButtonPressed");
+		Press("MusicButton");
 		Assert.Equal(1, PlayerPrefs.GetInt("BMG"));
 		Assert.All(MusicPlayer.Instance.GetComponents<AudioSource>(), s => Assert.False(s.mute));
 		Assert.False(main.GetSFXStatus());
+
+		// Credits replace the buttons until Back; Back again closes the menu.
+		Press("CreditsButton");
+		Assert.Null(GameObject.Find("MusicButton"));
+		Tap("BackButton");
+		Assert.NotNull(GameObject.Find("MusicButton"));
+		Tap("BackButton");
+		TestGame.RunUntil(() => GameObject.Find("SettingsMenu") == null);
+
+		// Language lists a button per language the content offers; the second switches to it.
+		Press("LanguageButton");
+		TestGame.RunUntil(() => GameObject.Find("LanguageRight") != null);
+		Assert.Equal(main.CMSData.LocaleSettings.Languages.Length, new[] { "LanguageLeft", "LanguageRight" }.Count(b => GameObject.Find(b) != null));
+		Tap("LanguageRight");
+		TestGame.RunUntil(() => Localisation.Locale.LanguageCode == "ja");
+		Assert.Empty(EngineHost.Exceptions);
 	}
 
 	// A server with no record of this player's history (its data lost): the next commit is refused
@@ -298,8 +346,8 @@ public class AccountTests : IDisposable
 		Application.logMessageReceived += log;
 		try
 		{
-			Press("OnSupportCentrePressed");
-			Press("OnContactCustomerServicePressed");
+			Press("SupportCentreButton");
+			Press("ContactCustomerServiceButton");
 			WaitForPrompt("customer_support_title");
 			Tap("Confirm");
 			EngineHost.RunFrames(10);
