@@ -228,7 +228,14 @@ public class StoreTests : IDisposable
 	public void PotionsPage_UnlockedPotionIsBoughtWithGems_LockedOneTakesNoTap()
 	{
 		MainController main = Boot();
-		foreach (UpgradeDefinition upgrade in main.CMSData.SkillTreeData["skill_tree"].SkillTreeArray[0].UpgradesForTier)
+		// A search scoring level 2, the first recipe's tier.
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		HiddenObjectSceneDefinition scene = tutorialCase.CaseFlow[1].CaseAction.HiddenObjectSceneDefinition;
+		main.CaseManager.InitChapterCache(tutorialCase);
+		main.User.HosStarted(tutorialCase, scene);
+		main.User.HosCompleted(tutorialCase, scene, new User.HosStatistics { Score = 20000, ItemsFound = new ItemFound[0], LocalTime = DateTime.Now, PotionsUsed = new string[0], MaxSecondsInMultiplier = new float[0] });
+		Assert.Equal(2, main.User.GetLevel());
+		foreach (UpgradeDefinition upgrade in main.CMSData.SkillTreeData["skill_tree"].SkillTreeArray.Take(2).SelectMany(t => t.UpgradesForTier))
 		{
 			main.User.BuyUpgrade(upgrade, true);
 		}
