@@ -591,13 +591,24 @@ public class CaseFlowTests : IDisposable
 	}
 
 	[Fact]
-	public void CaseMap_TheSecondCaseAsksForAnIdentityFirst()
+	public void CaseMap_TheSecondCaseAsksForAnIdentityFirst_ThenOpensInItsHub()
 	{
 		MainController main = Boot();
 		CompleteElementsBefore(main.User, main.CMSData.CasesData["hippogriff_01"], null);
 		TapCase(1);
 		TestGame.RunUntil(() => InScene("ProfileScene"));
 		Assert.False(SessionState.Instance.WasProfileSetupFromProfileButton);
+
+		// Wizard, the names the lists show, accepted and confirmed.
+		foreach (string button in new[] { "WizardButton", "ContinueButton", "AcceptButton", "AcceptButton" })
+		{
+			TestGame.RunUntil(() => GameObject.Find(button) != null);
+			EngineHost.RunFrames(30);
+			Assert.True(EngineHost.Click(button), button);
+		}
+		WaitForHub();
+		Assert.Equal(Unicorn.Gateway.Api.Dto.IdentityType.Wizard, main.User.GetIdentity().IdentityType);
+		Assert.Same(main.CMSData.CasesData["case_002"], main.CaseManager.GetCurrentCase());
 	}
 
 	[Fact]
