@@ -69,10 +69,12 @@ public class StoreTests : IDisposable
 		Assert.Equal(titleId == null ? null : Localisation.Localiser.Localise(titleId), title);
 	}
 
+	// The store's one panel on show, as its page index (gems, energy, potions, offers).
 	private static int Page()
 	{
 		EngineHost.RunFrames(2);
-		return Enumerable.Range(0, 4).Single(i => GameObject.Find("Pages" + i) != null);
+		string[] panels = { "GemsPanel", "EnergyPanel", "PotionsPanel", "OffersPanel" };
+		return Enumerable.Range(0, 4).Single(i => GameObject.Find(panels[i]) != null);
 	}
 
 	// Energy spent as starting searches of the first case spends it.
@@ -113,6 +115,13 @@ public class StoreTests : IDisposable
 		Tap("CloseButton");
 		TestGame.RunUntil(() => !main.StoreManager.IsOpen());
 		Tap("StoreButton");
+		Assert.Equal((int)StoreManager.Sections.Offers, Page());
+		// The arrows page through the panels, wrapping round.
+		Tap("RightArrow");
+		EngineHost.RunFrames(40);
+		Assert.Equal((int)StoreManager.Sections.Gems, Page());
+		Tap("LeftArrow");
+		EngineHost.RunFrames(40);
 		Assert.Equal((int)StoreManager.Sections.Offers, Page());
 		Assert.Empty(EngineHost.Exceptions);
 	}
@@ -219,7 +228,14 @@ public class StoreTests : IDisposable
 	public void PotionsPage_UnlockedPotionIsBoughtWithGems_LockedOneTakesNoTap()
 	{
 		MainController main = Boot();
-		foreach (UpgradeDefinition upgrade in main.CMSData.SkillTreeData["skill_tree"].SkillTreeArray[0].UpgradesForTier)
+		// A search scoring level 2, the first recipe's tier.
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		HiddenObjectSceneDefinition scene = tutorialCase.CaseFlow[1].CaseAction.HiddenObjectSceneDefinition;
+		main.CaseManager.InitChapterCache(tutorialCase);
+		main.User.HosStarted(tutorialCase, scene);
+		main.User.HosCompleted(tutorialCase, scene, new User.HosStatistics { Score = 20000, ItemsFound = new ItemFound[0], LocalTime = DateTime.Now, PotionsUsed = new string[0], MaxSecondsInMultiplier = new float[0] });
+		Assert.Equal(2, main.User.GetLevel());
+		foreach (UpgradeDefinition upgrade in main.CMSData.SkillTreeData["skill_tree"].SkillTreeArray.Take(2).SelectMany(t => t.UpgradesForTier))
 		{
 			main.User.BuyUpgrade(upgrade, true);
 		}
@@ -238,14 +254,15 @@ public class StoreTests : IDisposable
 	}
 
 	[Fact]
-	public void StarterPack_OpensOnceItsCaseIsStarted_UnpaidPurchaseClosesItAndItStaysOnOffer()
+	public void StarterPack_OpensFromItsButtonOnceItsCaseIsStarted_UnpaidPurchaseClosesItAndItStaysOnOffer()
 	{
-		MainController main = Boot();
+		MainController main = TestGame.Boot(null, _events);
 		SpendEnergy(main.User, 29);
 		Assert.True(StarterPack.IsStarterPackAvailable());
+		main.StoreManager.Init();
+		main.GetUserStatUI().SetActive(true);
 
-		StarterPack.Open();
-		EngineHost.RunFrames(5);
+		Tap("StarterPackStoreButton");
 		Tap("StarterPackButton");
 		AssertPrompt("are_you_sure");
 		Tap("Confirm");
