@@ -1,15 +1,15 @@
 // The host: does the engine's part for the game on this machine. It runs the engine stand-in's
 // player loop on the Bootstrap scene, prints each scene the game enters, and hands typed lines to
-// the game as input ("tap NAME" clicks the button of that name, "wait SECONDS" lets time pass,
-// "quit" ends). The stand-in has no animation clips and no touch screen: where a scene of the start
-// waits for the end of an animation or for a tap, drag or swipe, the table below does what the real
-// animation (its events, its animator's states) and the player would do; nothing of the game's own
-// is skipped.
+// the game as input ("tap NAME" clicks the button, or the immediate-mode GUI button, of that name,
+// "back" presses Android's back button, "pause SECONDS" puts the game in the background for that
+// long, "wait SECONDS" lets time pass, "quit" ends). The stand-in has no touch screen: where a scene
+// of the start waits for a tap, drag or swipe, the table below does what the player would do, with
+// what the screen shows and the game's public state; nothing of the game's own is skipped.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 
@@ -20,13 +20,6 @@ public static class Program
     // done (again each second while shown, if so marked).
     static readonly Dictionary<string, (Func<bool> shown, float look, Action act, bool again)[]> Scenes = new Dictionary<string, (Func<bool>, float, Action, bool)[]>
     {
-        // The intro animation calls LogoSceneController.EnableSkipping by an animation event; then
-        // the player taps the screen to go on.
-        ["LogoScene"] = new (Func<bool>, float, Action, bool)[]
-        {
-            (Shown("LogoSceneController"), 1f, () => AnimationEvent("LogoSceneController", "EnableSkipping"), false),
-            (Shown("LogoSceneController"), 1f, () => TapScreen(), false),
-        },
         // First launch only: the age check (AgeCheckUI); the player keeps the age shown and taps Continue.
         ["StartupScene"] = new (Func<bool>, float, Action, bool)[]
         {
@@ -44,20 +37,19 @@ public static class Program
         },
         // The first search (the tutorial's): once the search has begun (the tutorial gives input
         // two seconds after its first message), the player taps each item in the scene once. On
-        // the results, the continue button's Animator enters its Active state once the score has
-        // been counted (a state-machine behaviour calls Button.HandleStateEnter), and the player
-        // taps it.
+        // the results, the player taps continue (it takes input once the score has been counted
+        // and its animator has reached its Active state) until the scene is left.
         ["HiddenObjectScene"] = new (Func<bool>, float, Action, bool)[]
         {
             (() => NextItem() != null, 5f, () => TapItem(), true),
-            (() => UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.HiddenObject.ScorePopup>() != null, 6f, () => TapResultsContinue(), false),
+            (Shown("ContinueButtonPrefab(Clone)"), 6f, () => Tap("ContinueButtonPrefab(Clone)"), true),
         },
-        // The case hub: the player answers any prompt, then opens the task log and taps the task
-        // in hand; its clue on the evidence screen starts the analysis or minigame (the analysis
+        // The case hub: once it has been up a few seconds (its sprites loaded), the player answers
+        // any prompt, then opens the task log and taps the task in hand; its clue on the evidence screen starts the analysis or minigame (the analysis
         // is skipped for gems and then collected), until the hub is left for the task's scene.
         ["CaseHubScene"] = new (Func<bool>, float, Action, bool)[]
         {
-            (() => UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.CaseHubScene>() != null, 2f, () => PlayHub(), true),
+            (() => UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.CaseHubScene>() != null, 5f, () => PlayHub(), true),
         },
         // Each minigame: the player traces its spell along the path shown, closes the first-play
         // popup, plays, and taps continue on the results.
@@ -65,13 +57,11 @@ public static class Program
         ["RubScene"] = Minigame(() => GameObject.Find("rankLabel") == null, () => Rub()),
         ["CodexScene"] = Minigame(() => GameObject.Find("rankLabel") == null, () => TurnRing()),
         // The beast identification: the player taps the right beast in the book (its card opens as
-        // the animator enters its selected state), then its match button; the animator's
-        // right-answer state starts the book's wait for the animation's end.
+        // the book's animator enters its selected state), then its match button.
         ["BeastIdentificationScene"] = new (Func<bool>, float, Action, bool)[]
         {
-            (() => UnityEngine.Object.FindObjectOfType<BookOfBeasts>() is BookOfBeasts book && Field(book, "_beastGuessCallback") != null, 2f, () => TapBeast(), false),
+            (() => UnityEngine.Object.FindObjectsOfType<BeastUI>().Any(b => b.gameObject.activeInHierarchy), 2f, () => TapBeast(), false),
             (Shown("BeastInfoPanel"), 1f, () => Tap("MatchButton"), false),
-            (() => Field(UnityEngine.Object.FindObjectOfType<BookOfBeasts>(), "_onCorrectBeastAnimationFinished") != null, 1f, () => BookState("_correctBeastSelectedHash"), false),
         },
     };
 
@@ -100,7 +90,7 @@ public static class Program
         EngineHost.PersistentDataPath = Path.Combine(data, "persistent");
         EngineHost.TemporaryCachePath = Path.Combine(data, "cache");
         Start();
-        Console.WriteLine("commands: tap NAME, wait SECONDS, quit");
+        Console.WriteLine(Commands);
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -141,13 +131,35 @@ public static class Program
             case "wait":
                 Run(words.Length > 1 && float.TryParse(words[1], out float s) ? s : 1f);
                 break;
+            case "back":
+                EngineHost.PressKey(KeyCode.Escape);
+                Run(0.1f);
+                break;
+            case "pause":
+                Pause(words.Length > 1 && float.TryParse(words[1], out float p) ? p : 1f);
+                break;
             case "quit":
                 return false;
             default:
-                Console.WriteLine("commands: tap NAME, wait SECONDS, quit");
+                Console.WriteLine(Commands);
                 break;
         }
         return true;
+    }
+
+    const string Commands = "commands: tap NAME, back, pause SECONDS, wait SECONDS, quit";
+
+    // The device puts the game in the background: the game is paused, the given seconds pass on
+    // the device's clock (in real time: the game reads the device's clock), and it is resumed.
+    static void Pause(float seconds)
+    {
+        Console.WriteLine("host: pause " + seconds + " s");
+        EngineHost.ApplicationPause(true);
+        Thread.Sleep((int)(seconds * 1000));
+        // No frame runs while paused: the game's clock takes up from here.
+        _clockAt = Time.realtimeSinceStartup - (float)Clock.Elapsed.TotalSeconds;
+        EngineHost.ApplicationPause(false);
+        Run(0.1f);
     }
 
     static Func<bool> Shown(string name)
@@ -175,15 +187,6 @@ public static class Program
         Tap(item);
     }
 
-    static void TapResultsContinue()
-    {
-        var button = (Component)typeof(Unicorn.Scenes.HiddenObject.ScorePopup).GetField("_continueButton", BindingFlags.Instance | BindingFlags.NonPublic)
-            .GetValue(UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.HiddenObject.ScorePopup>());
-        button.GetType().GetMethod("HandleStateEnter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(button, new object[] { Animator.StringToHash("Active") });
-        Console.WriteLine("host: tap continue");
-        button.GetComponentInChildren<tk2dUIItem>().SimulateClick();
-    }
-
     // The case's task in hand: the first of the current case's sequence not yet completed.
     static CMS.CaseElement Task()
     {
@@ -193,49 +196,51 @@ public static class Program
         return null;
     }
 
-    // Taps the named button of the panel (a task row, a clue) that shows the task in hand.
-    static void TapPanel<T>(string field, string button) where T : Component
+    // The named button (a blank child named after its field) of a panel.
+    static void TapChild(Component panel, string button)
     {
-        foreach (T panel in UnityEngine.Object.FindObjectsOfType<T>())
-            if (panel.gameObject.activeInHierarchy && Field(panel, field) == Task())
-            {
-                Console.WriteLine("host: tap " + button);
-                ((tk2dUIItem)Field(panel, button)).SimulateClick();
-                return;
-            }
-        Console.WriteLine("host: no button to tap: " + button);
-    }
-
-    static object Field(object o, string name)
-    {
-        return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(o);
+        Console.WriteLine("host: tap " + button);
+        panel.transform.Find(button).GetComponent<tk2dUIItem>().SimulateClick();
     }
 
     // One move of the player in the case hub.
     static void PlayHub()
     {
-        // What a tap starts plays out (a gem trail, a chapter's transition) before the next.
-        if (Time.time - _tappedAt < 3f || typeof(Unicorn.SceneManager).GetField("_isloadingScene", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null) != null) return;
+        // What a tap starts plays out (a gem trail, a chapter's transition, a scene load) before the next.
+        if (Time.time - _tappedAt < 3f || LoadingScreen.IsLoadingStarted()) return;
         _tappedAt = Time.time;
         if (EngineHost.Click("SingleConfirm") || EngineHost.Click("Confirm"))
         {
             Console.WriteLine("host: tap confirm");
             return;
         }
-        string screen = Field(UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.CaseHubScene>(), "_currentScreen").ToString();
-        if (screen == "LogScreen")
+        CMS.CaseElement task = Task();
+        var rows = UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.CaseHubSceneLogTaskUI>().Where(r => r.gameObject.activeInHierarchy).ToArray();
+        var clues = UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.CaseHubSceneCluePanelUI>().Where(p => p.gameObject.activeInHierarchy).ToArray();
+        if (rows.Length > 0)
         {
             // Once begun, the task opens its scene (after the chapter's transition, for some).
-            if (MainController.Instance.CaseManager.ActiveCaseElement == Task()) return;
-            TapPanel<Unicorn.Scenes.CaseHub.CaseHubSceneLogTaskUI>("_representedTask", "ActivateTaskButton");
+            if (MainController.Instance.CaseManager.ActiveCaseElement == task) return;
+            // The row that reads as the task in hand (an analysis's row names its clue).
+            string clue = task.CaseAction.AnalysisDefinition?.ClueToAnalyse?.Name;
+            foreach (var row in rows)
+            {
+                string text = row.transform.Find("TaskDescription").GetComponent<TMPro.TextMeshPro>().text;
+                if (text == task.Description || clue != null && text.Contains(clue))
+                {
+                    TapChild(row, "ActivateTaskButton");
+                    return;
+                }
+            }
+            Console.WriteLine("host: no task row to tap");
         }
-        else if (screen == "EvidenceScreen")
+        else if (clues.Length > 0)
         {
             foreach (string button in new[] { "finish", "skip", "start" })
-                foreach (var panel in UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.CaseHubSceneCluePanelUI>())
-                    if (Field(panel, "_caseElement") == Task() && ((GameObject)Field(panel, button + "AnalysisButtonHolder")).activeInHierarchy)
+                foreach (var panel in clues)
+                    if (panel.IsForThisCaseElement(task) && panel.transform.Find(button + "AnalysisButtonHolder").gameObject.activeInHierarchy)
                     {
-                        TapPanel<Unicorn.Scenes.CaseHub.CaseHubSceneCluePanelUI>("_caseElement", button + "AnalysisButton");
+                        TapChild(panel, button + "AnalysisButton");
                         return;
                     }
         }
@@ -250,20 +255,12 @@ public static class Program
     {
         var definition = SessionState.Instance.BeastIdentificationSceneDefinition;
         int right = Array.FindIndex(definition.Beasts, b => b.Beast == definition.CorrectBeast);
-        foreach (BeastUI beast in (BeastUI[])Field(UnityEngine.Object.FindObjectOfType<BookOfBeasts>(), "BeastUIArray"))
+        foreach (BeastUI beast in UnityEngine.Object.FindObjectsOfType<BeastUI>())
             if (beast.gameObject.activeInHierarchy && beast.GetButtonIndex() == right)
             {
                 Console.WriteLine("host: tap " + beast.name);
                 beast.GetComponent<tk2dUIItem>().SimulateClick();
             }
-        BookState("_beastSelectedHash");
-    }
-
-    // The book's animator entering a state (its state-machine behaviour tells the book).
-    static void BookState(string hashField)
-    {
-        BookOfBeasts book = UnityEngine.Object.FindObjectOfType<BookOfBeasts>();
-        book.GetType().GetMethod("OnAnimationStateEntered", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(book, new[] { Field(book, hashField) });
     }
 
     static Vector2 ScreenPoint(Vector3 world)
@@ -314,19 +311,6 @@ public static class Program
                 EngineHost.Drag(ScreenPoint(new Vector3(r, 0f)), ScreenPoint(Quaternion.Euler(0f, 0f, 60f) * new Vector3(r, 0f)));
                 return;
             }
-    }
-
-    static void TapScreen()
-    {
-        Console.WriteLine("host: tap screen");
-        EngineHost.Tap(new Vector2(Screen.width / 2f, Screen.height / 2f));
-    }
-
-    // An animation event: the engine calls the named method (private ones too) on each script of the animated object.
-    static void AnimationEvent(string objectName, string method)
-    {
-        foreach (MonoBehaviour script in GameObject.Find(objectName).GetComponents<MonoBehaviour>())
-            script.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(script, null);
     }
 
     // Runs the player loop for the given simulated seconds.

@@ -62,6 +62,7 @@ public class IntroScene : SceneController
         // Setup buttons and link them to the relevant functions //
         PlayGameButton.OnClick += PressStartGame;
         FacebookButton.OnClick += LoginFacebook;
+        OptionsButton.OnClick += ShowOptions;
 
         // Dialogue finishing on this scene advances the case; any interrupt handler left from a
         // previous scene is cleared.
@@ -237,6 +238,11 @@ public class IntroScene : SceneController
                 delegate { },
                 delegate { MainController.Instance.AndroidBackButton.SetBackButton(OnAndroidBackButtonPressed); });
         }
+    }
+
+    private void ShowOptions()
+    {
+        global::Unicorn.SceneManager.LoadScene(global::Unicorn.SceneManager.SceneName.Options);
     }
 
     private void LoginFacebook()

@@ -2,12 +2,14 @@ using System;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using Rennelor;
+using Rennelor.Tools.Gamefuel;
 using UnityEngine;
 using Xunit;
 
 // Jobs resting on the engine stand-in: the runtime configuration read from StreamingAssets through
-// WWW on the player loop, and the singleton rule the game's managers use (a duplicate destroys
-// itself at the end of the frame and then compares equal to null).
+// WWW on the player loop, the singleton rule the game's managers use (a duplicate destroys itself
+// at the end of the frame and then compares equal to null), the application pause the host sends,
+// and the debug options screen drawn with the immediate-mode GUI.
 [Collection("Engine")]
 public class EngineTests : IDisposable
 {
@@ -23,7 +25,68 @@ public class EngineTests : IDisposable
 
 	public void Dispose()
 	{
+		EngineHost.StreamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
 		TestGame.EndProcess(_dir);
+	}
+
+	private static bool InScene(string name)
+	{
+		return UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == name;
+	}
+
+	// The title screen, as the game loads it after the start.
+	private static void LoadIntro()
+	{
+		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.Intro);
+		TestGame.RunUntil(() => InScene("IntroScene") && GameObject.Find("OptionsButton") != null);
+	}
+
+	// A typed line handed to the host (host/Program.cs, which this project references).
+	private static void Send(string line)
+	{
+		Type.GetType("Program, Host", true).GetMethod("Send").Invoke(null, new object[] { line });
+	}
+
+	[Fact]
+	public void Pause_AsLongAsTheContentsTimeoutRestartsTheGame_AShorterOneDoesNot()
+	{
+		MainController main = TestGame.Boot();
+		LoadIntro();
+		Assert.Equal(30, main.CMSData.MiscSettings.AppPauseTimeOutMinutes);
+		Send("pause 0.2");
+		EngineHost.RunFrames(60);
+		Assert.True(InScene("IntroScene"));
+		Assert.False(LoadingScreen.IsLoadingStarted());
+
+		// Content whose timeout is no minutes: any pause reaches it, and the game starts again.
+		string assets = Directory.CreateDirectory(Path.Combine(_dir, "StreamingAssets")).FullName;
+		foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "StreamingAssets")))
+			File.WriteAllText(Path.Combine(assets, Path.GetFileName(file)), File.ReadAllText(file).Replace("\"app_pause_timeout_minutes\":30", "\"app_pause_timeout_minutes\":0"));
+		EngineHost.StreamingAssetsPath = assets;
+		GamefuelCMS.LoadDataResult? result = null;
+		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
+		TestGame.RunUntil(() => result != null);
+		Assert.Equal(0, main.CMSData.MiscSettings.AppPauseTimeOutMinutes);
+		Send("pause 0.2");
+		TestGame.RunUntil(() => InScene("StartupScene"));
+	}
+
+	[Fact]
+	public void Options_TheTitleScreensOptionsButtonOpensTheDebugOptions_AChoiceSticksAndOkReturns()
+	{
+		TestGame.Boot();
+		LoadIntro();
+		HiddenObjectSceneGameOptions options = SessionState.Instance.GameOptions.HiddenObjectSceneGameOptions;
+		Assert.Equal(HiddenObjectSceneGameOptions.ItemDisplayMode.Text, options.ItemDisplayOption);
+
+		Assert.True(EngineHost.Click("OptionsButton"));
+		TestGame.RunUntil(() => InScene("OptionsScene") && EngineHost.Click("Image"));
+		EngineHost.Step();
+		Assert.Equal(HiddenObjectSceneGameOptions.ItemDisplayMode.Image, options.ItemDisplayOption);
+		Assert.True(EngineHost.Click("OK"));
+		TestGame.RunUntil(() => InScene("IntroScene"));
+		Assert.Same(options, SessionState.Instance.GameOptions.HiddenObjectSceneGameOptions);
+		Assert.Equal(HiddenObjectSceneGameOptions.ItemDisplayMode.Image, options.ItemDisplayOption);
 	}
 
 	[Fact]

@@ -58,8 +58,8 @@ public class RewardsTests : IDisposable
 		return TestGame.ServerSnapshot(main);
 	}
 
-	// The handler a button's tap reaches, where the button only turns on when its animation
-	// reaches a state (the stand-in's animators have no states).
+	// The handler a monthly board cell's tap reaches: the board lays its cells out on reward
+	// transforms that no manifest entry gives yet.
 	private static void Tap(object target, string handler)
 	{
 		target.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, null);
@@ -70,24 +70,32 @@ public class RewardsTests : IDisposable
 		return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 	}
 
+	// A button that takes a tap once its animator has reached its Active state.
+	private static void TapWhenActive(string button)
+	{
+		tk2dUIItem item = null;
+		TestGame.RunUntil(() => (item = GameObject.Find(button)?.GetComponentInChildren<tk2dUIItem>()) != null && item.enabled);
+		Assert.True(EngineHost.Click(button));
+	}
+
 	[Fact]
-	public void DailyBonus_CollectConsumesTheDaysMessageAndPaysItsReward()
+	public void DailyBonus_TheMapShowsTheDaysBonusAndItsCollectButtonPaysIt()
 	{
 		MainController main = BootAndLogInAgain(2);
 		User user = main.User;
 		Assert.False(user.IsMonthlyLoginActive());
-		MailboxMessage message = user.GetNextMessage(MailboxMessageType.DailyBonus);
-		Assert.Equal("0", message.Parameters["day"]);
+		Assert.Equal("0", user.GetNextMessage(MailboxMessageType.DailyBonus).Parameters["day"]);
 		int coins = user.GetSoftCurrency();
 
-		// As CaseSelectScene.CreateDailyBonusUI opens it.
-		var popup = ((GameObject)UnityEngine.Object.Instantiate(Resources.Load("UI/DailyBonus/UI_1920x1080"))).GetComponent<DailyBonusUI>();
-		popup.Show(() => {}, message);
-		Assert.Same(Field<DailyRewardUI[]>(popup, "_dailyRewards")[0], Field<DailyRewardUI>(popup, "_toBeClaimedReward"));
-		Tap(popup, "HandleButtonClicked");
+		// The map opens the popup; Collect shows once the day's slot has played into its active state.
+		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<DailyBonusUI>() != null);
+		TapWhenActive("CollectButton");
+		TestGame.RunUntil(() => user.GetNextMessage(MailboxMessageType.DailyBonus) == null);
 
 		Assert.Equal(coins + 50, user.GetSoftCurrency());
-		Assert.Null(user.GetNextMessage(MailboxMessageType.DailyBonus));
+		// The slot's collected state fades the popup out and the map takes it down.
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<DailyBonusUI>() == null);
 		UserProfileAggregateSnapshot server = ServerSnapshot(main);
 		Assert.Empty(server.MailboxMessages);
 		Assert.Equal(coins + 50, server.SoftCurrency);
@@ -132,10 +140,18 @@ public class RewardsTests : IDisposable
 	}
 
 	[Fact]
-	public void Mailbox_AcceptingAGiftFromTheListPaysItAndRemovesTheRow()
+	public void Mailbox_AcceptAllPaysTheGiftAndTheBackKeyClosesTheMailbox()
 	{
 		MainController main = BootAndLogInAgain(2);
 		User user = main.User;
+		// Past the tutorial case, where the back key acts.
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		main.CaseManager.InitChapterCache(tutorialCase);
+		foreach (CMS.CaseElement element in tutorialCase.CaseFlow)
+		{
+			user.StartCaseElement(tutorialCase, element);
+			user.CompleteCaseElement(tutorialCase, element);
+		}
 		int coins = user.GetSoftCurrency();
 
 		LoadProfileDisplay();
@@ -143,15 +159,14 @@ public class RewardsTests : IDisposable
 		Assert.Equal("1", GameObject.Find("MessageCountText").GetComponent<TMPro.TextMeshPro>().text);
 		Assert.True(EngineHost.Click("MailBoxButton"));
 		MailboxUI mailbox = UnityEngine.Object.FindObjectOfType<MailboxUI>();
-		MailboxItem row = mailbox.GetComponentsInChildren<MailboxItem>().Single(i => i.Message != null);
-		Assert.Equal("50", Field<TMPro.TextMeshPro>(row, "ButtonLabel").text);
-		Field<tk2dUIItem>(row, "Button").SimulateClick();
+		TapWhenActive("SingleAccept");
+		TestGame.RunUntil(() => user.GetMailboxMessages().Count == 0);
 		EngineHost.Step();
 
 		Assert.Equal(coins + 50, user.GetSoftCurrency());
 		Assert.DoesNotContain(mailbox.GetComponentsInChildren<MailboxItem>(), i => i.Message != null);
-		Assert.Empty(user.GetMailboxMessages());
-		Field<tk2dUIItem>(mailbox, "BackButton").SimulateClick();
+		EngineHost.PressKey(KeyCode.Escape);
+		EngineHost.RunFrames(2);
 		Assert.False(mailbox.gameObject.activeSelf);
 		Assert.False(badge.activeSelf);
 	}

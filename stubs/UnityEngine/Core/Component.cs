@@ -13,7 +13,7 @@ namespace UnityEngine
         public GameObject gameObject { get { return go; } }
         public Transform transform { get { return go?.transform; } }
 
-        internal Component CloneRaw() { return (Component)MemberwiseClone(); }
+        internal virtual Component CloneRaw() { return (Component)MemberwiseClone(); }
 
         public T GetComponent<T>() { return go.GetComponent<T>(); }
         public Component GetComponent(Type type) { return go.GetComponent(type); }

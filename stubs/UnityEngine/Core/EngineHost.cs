@@ -46,6 +46,7 @@ namespace UnityEngine
             inputFrames.Clear();
             Exceptions.Clear();
             Input.Clear();
+            GUI.Reset();
             Time.Reset();
             Resources.Reset();
             SceneManagement.SceneManager.Reset();
@@ -64,7 +65,7 @@ namespace UnityEngine
             return done();
         }
 
-        /// <summary>One frame: clock, input, Start, Update, coroutines, LateUpdate, end of frame, destroys.</summary>
+        /// <summary>One frame: clock, input, Start, Update, coroutines, animators, LateUpdate, OnGUI, end of frame, destroys.</summary>
         public static void Step()
         {
             lock (webTasks)
@@ -91,7 +92,11 @@ namespace UnityEngine
                     if (inv.mb) Send(inv.mb, inv.method);
                 }
             RunCoroutines();
+            Animator.StepAll();
             foreach (MonoBehaviour mb in behaviours.ToArray()) if (mb.started && Runs(mb)) Send(mb, "LateUpdate");
+            GUI.BeginPass();
+            foreach (MonoBehaviour mb in behaviours.ToArray()) if (mb.started && Runs(mb)) Send(mb, "OnGUI");
+            GUI.EndPass();
             endOfFrame = true;
             RunCoroutines();
             endOfFrame = false;
@@ -122,17 +127,30 @@ namespace UnityEngine
             Guard(() => Dragged?.Invoke(from, to));
         }
 
-        /// <summary>Clicks the tk2dUIItem on the active object of that name; false if there is none.</summary>
+        /// <summary>A key pressed in one frame and released in the next (Android's back button is KeyCode.Escape).</summary>
+        public static void PressKey(KeyCode key)
+        {
+            inputFrames.Enqueue(() => Input.Key(key, true));
+            inputFrames.Enqueue(() => Input.Key(key, false));
+        }
+
+        /// <summary>The application paused (true) or resumed (false): OnApplicationPause on every running script.</summary>
+        public static void ApplicationPause(bool paused)
+        {
+            foreach (MonoBehaviour mb in behaviours.ToArray()) if (Runs(mb)) Send(mb, "OnApplicationPause", paused);
+        }
+
+        /// <summary>Clicks the tk2dUIItem on the active object of that name (or, where it has none, the first under it: a tap on an object lands on its children's colliders), else taps the immediate-mode GUI button of that label; false if there is none.</summary>
         public static bool Click(string objectName)
         {
-            tk2dUIItem item = objects.Where(go => go.name == objectName && go.activeInHierarchy).Select(go => go.GetComponent<tk2dUIItem>()).FirstOrDefault(i => i != null);
-            if (item == null) return false;
+            tk2dUIItem item = objects.Where(go => go.name == objectName && go.activeInHierarchy).Select(go => go.GetComponent<tk2dUIItem>() ?? go.GetComponentInChildren<tk2dUIItem>()).FirstOrDefault(i => i != null);
+            if (item == null) return GUI.Tap(objectName);
             Guard(item.SimulateClick);
             return true;
         }
 
         // Input reaches the game from the engine's loop, where a handler's exception is logged, not thrown.
-        static void Guard(Action raise)
+        internal static void Guard(Action raise)
         {
             try
             {
@@ -306,6 +324,8 @@ namespace UnityEngine
                 Object result = t == typeof(GameObject) ? go : t == typeof(Transform) ? go.transform : (Object)go.AddComponent(t);
                 // Components a scene file keeps beside this one (manifest "with": "Type.field" or type name -> component types).
                 if ((Resources.Manifest["with"]?[field] ?? Resources.Manifest["with"]?[t.Name]) is Newtonsoft.Json.Linq.JArray with) foreach (var w in with) if (go.GetComponent(ResolveType((string)w)) == null) go.AddComponent(ResolveType((string)w));
+                // An animator runs the controller the manifest gives for this field ("animators").
+                foreach (Animator animator in go.GetComponents<Animator>()) animator.controller = field;
                 go.RefreshActive();
                 return result;
             }

@@ -165,10 +165,12 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 
+        // As the engine documents: the object itself is always searched, even when inactive; its
+        // children only when active in the hierarchy, unless includeInactive.
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
-            var list = new List<T>();
-            if (includeInactive || ActiveChain()) Collect(list, includeInactive);
+            var list = new List<T>(GetComponents<T>());
+            foreach (Transform child in _transform.children) child.gameObject.Collect(list, includeInactive);
             return list.ToArray();
         }
 
@@ -176,7 +178,7 @@ namespace UnityEngine
 
         void Collect<T>(List<T> list, bool includeInactive)
         {
-            if (!includeInactive && !activeFlag) return;
+            if (!includeInactive && !ActiveChain()) return;
             list.AddRange(GetComponents<T>());
             foreach (Transform child in _transform.children) child.gameObject.Collect(list, includeInactive);
         }

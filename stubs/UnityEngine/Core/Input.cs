@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.Input, Touch, TouchPhase, KeyCode): there is no device;
-// the touches and mouse presses are the ones EngineHost.Tap/Drag queue, one step per frame.
+// the touches, mouse presses and key presses are the ones EngineHost.Tap/Drag/PressKey queue, one
+// step per frame (Android's back button is KeyCode.Escape).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -18,12 +19,13 @@ namespace UnityEngine
     {
         static readonly List<Touch> current = new List<Touch>();
         static bool down;
+        static KeyCode keyDown, keyUp;
 
         public static Touch[] touches { get { return current.ToArray(); } }
         public static int touchCount { get { return current.Count; } }
         public static bool GetMouseButtonDown(int button) { return button == 0 && down; }
-        public static bool GetKeyDown(KeyCode key) { return false; }
-        public static bool GetKeyUp(KeyCode key) { return false; }
+        public static bool GetKeyDown(KeyCode key) { return key != KeyCode.None && key == keyDown; }
+        public static bool GetKeyUp(KeyCode key) { return key != KeyCode.None && key == keyUp; }
         public static float GetAxis(string axisName) { return 0f; }
 
         internal static void Press(Vector2 pos, TouchPhase phase)
@@ -34,10 +36,16 @@ namespace UnityEngine
 
         internal static void Release(Vector2 pos) { current.Add(new Touch { position = pos, phase = TouchPhase.Ended }); }
 
+        internal static void Key(KeyCode key, bool pressed)
+        {
+            if (pressed) keyDown = key; else keyUp = key;
+        }
+
         internal static void Clear()
         {
             current.Clear();
             down = false;
+            keyDown = keyUp = KeyCode.None;
         }
     }
 }

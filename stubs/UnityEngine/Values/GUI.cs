@@ -1,5 +1,9 @@
 // Stand-in for the Unity engine (UnityEngine.GUI, GUILayout, GUIStyle, GUIStyleState, GUISkin, GUILayoutOption, Event, EventType):
-// immediate-mode GUI with no screen: nothing is drawn, no button or toggle is ever pressed, fields keep their text.
+// immediate-mode GUI with no screen: the engine calls OnGUI on running scripts once a frame; nothing is
+// drawn; a button answers true in the frame after the host taps its label (EngineHost.Click), toggles
+// keep their value, fields keep their text.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public class GUIStyleState
@@ -39,13 +43,44 @@ namespace UnityEngine
     public static class GUI
     {
         private static string _focused = "";
+        private static HashSet<string> _shown = new HashSet<string>(), _drawing = new HashSet<string>();
+        private static string _tapped;
+
+        // A button drawn last frame with this label: it answers true in the next frame's OnGUI.
+        internal static bool Tap(string label)
+        {
+            if (!_shown.Contains(label)) return false;
+            _tapped = label;
+            return true;
+        }
+
+        internal static void BeginPass() { _drawing = new HashSet<string>(); }
+
+        internal static void EndPass()
+        {
+            _shown = _drawing;
+            _tapped = null;
+        }
+
+        internal static void Reset()
+        {
+            _shown = new HashSet<string>();
+            _tapped = null;
+        }
+
+        internal static bool Pressed(string label)
+        {
+            _drawing.Add(label);
+            return label == _tapped;
+        }
+
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void SetNextControlName(string name) { }
         public static string GetNameOfFocusedControl() { return _focused; }
         public static void FocusControl(string name) { _focused = name ?? ""; }
         public static void Box(Rect position, string text) { }
-        public static bool Button(Rect position, string text) { return false; }
+        public static bool Button(Rect position, string text) { return Pressed(text); }
         public static string TextField(Rect position, string text, int maxLength) { return text != null && text.Length > maxLength ? text.Substring(0, maxLength) : text; }
         public static void BeginGroup(Rect position) { }
         public static void EndGroup() { }
@@ -71,7 +106,7 @@ namespace UnityEngine
         public static void Space(float pixels) { }
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) { return false; }
+        public static bool Button(string text, params GUILayoutOption[] options) { return GUI.Pressed(text); }
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return value; }
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) { return value; }
         public static string TextField(string text, params GUILayoutOption[] options) { return text; }
