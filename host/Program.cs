@@ -44,12 +44,12 @@ public static class Program
             (() => NextItem() != null, 5f, () => TapItem(), true),
             (Shown("ContinueButtonPrefab(Clone)"), 6f, () => Tap("ContinueButtonPrefab(Clone)"), true),
         },
-        // The case hub: once it has been up a few seconds (its sprites loaded), the player answers
-        // any prompt, then opens the task log and taps the task in hand; its clue on the evidence screen starts the analysis or minigame (the analysis
+        // The case hub: once its case's sprites have loaded (their thumbnails are shown), the player
+        // answers any prompt, then opens the task log and taps the task in hand; its clue on the evidence screen starts the analysis or minigame (the analysis
         // is skipped for gems and then collected), until the hub is left for the task's scene.
         ["CaseHubScene"] = new (Func<bool>, float, Action, bool)[]
         {
-            (() => UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.CaseHubScene>() != null, 5f, () => PlayHub(), true),
+            (() => UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.CaseHubScene>() != null, 2f, () => PlayHub(), true),
         },
         // Each minigame: the player traces its spell along the path shown, closes the first-play
         // popup, plays, and taps continue on the results.
@@ -207,7 +207,7 @@ public static class Program
     static void PlayHub()
     {
         // What a tap starts plays out (a gem trail, a chapter's transition, a scene load) before the next.
-        if (Time.time - _tappedAt < 3f || LoadingScreen.IsLoadingStarted()) return;
+        if (Time.time - _tappedAt < 3f || LoadingScreen.IsLoadingStarted() || !Shown("Thumbnails(Clone)")()) return;
         _tappedAt = Time.time;
         if (EngineHost.Click("SingleConfirm") || EngineHost.Click("Confirm"))
         {
