@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Reflection;
 using CMS;
 using Galsatix.UI;
 using Unicorn;
@@ -56,18 +55,6 @@ public class RewardsTests : IDisposable
 	{
 		TestGame.Sync(main.User);
 		return TestGame.ServerSnapshot(main);
-	}
-
-	// The handler a monthly board cell's tap reaches: the board lays its cells out on reward
-	// transforms that no manifest entry gives yet.
-	private static void Tap(object target, string handler)
-	{
-		target.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, null);
-	}
-
-	private static T Field<T>(object target, string name)
-	{
-		return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 	}
 
 	// A button that takes a tap once its animator has reached its Active state.
@@ -122,18 +109,16 @@ public class RewardsTests : IDisposable
 		var board = UnityEngine.Object.FindObjectOfType<Unicorn.UI.MonthlyBonusUI>();
 		Assert.NotNull(board);
 
-		// The board's cells stand at the layout's reward transforms, which no file holds here: the
-		// first cell's collect handler is reached with the board it belongs to.
-		var cell = Field<Unicorn.UI.MonthlyBonusRewardUI>(board, "MonthlyBonusReward");
-		cell.GetType().GetField("_parentUI", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(cell, board);
-		Tap(cell, "HandleButtonClicked");
+		// The day's cell takes a tap once its button's animator is active.
+		TapWhenActive("CollectButton");
 		TestGame.RunUntil(() => user.GetMessageCount(MailboxMessageType.MonthlyBonus) == 0 && user.GetCollectedRewards() == 1);
 
 		Assert.Equal(coins + 100, user.GetSoftCurrency());
 		Assert.Equal(coins + 100, ServerSnapshot(main).SoftCurrency);
 
-		// The next cell before the cool-down: the server refuses, the error prompt shows.
-		Tap(cell, "HandleButtonClicked");
+		// Tapped again once its press has played, before the cool-down: the server refuses, the
+		// error prompt shows.
+		TapWhenActive("CollectButton");
 		TestGame.RunUntil(() => prompt() != null);
 		Assert.Equal(1, user.GetCollectedRewards());
 		Assert.Equal(coins + 100, user.GetSoftCurrency());
