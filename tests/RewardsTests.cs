@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Reflection;
 using CMS;
 using Galsatix.UI;
 using Unicorn;
@@ -58,36 +57,32 @@ public class RewardsTests : IDisposable
 		return TestGame.ServerSnapshot(main);
 	}
 
-	// The handler a button's tap reaches, where the button only turns on when its animation
-	// reaches a state (the stand-in's animators have no states).
-	private static void Tap(object target, string handler)
+	// A button that takes a tap once its animator has reached its Active state.
+	private static void TapWhenActive(string button)
 	{
-		target.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, null);
-	}
-
-	private static T Field<T>(object target, string name)
-	{
-		return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+		tk2dUIItem item = null;
+		TestGame.RunUntil(() => (item = GameObject.Find(button)?.GetComponentInChildren<tk2dUIItem>()) != null && item.enabled);
+		Assert.True(EngineHost.Click(button));
 	}
 
 	[Fact]
-	public void DailyBonus_CollectConsumesTheDaysMessageAndPaysItsReward()
+	public void DailyBonus_TheMapShowsTheDaysBonusAndItsCollectButtonPaysIt()
 	{
 		MainController main = BootAndLogInAgain(2);
 		User user = main.User;
 		Assert.False(user.IsMonthlyLoginActive());
-		MailboxMessage message = user.GetNextMessage(MailboxMessageType.DailyBonus);
-		Assert.Equal("0", message.Parameters["day"]);
+		Assert.Equal("0", user.GetNextMessage(MailboxMessageType.DailyBonus).Parameters["day"]);
 		int coins = user.GetSoftCurrency();
 
-		// As CaseSelectScene.CreateDailyBonusUI opens it.
-		var popup = ((GameObject)UnityEngine.Object.Instantiate(Resources.Load("UI/DailyBonus/UI_1920x1080"))).GetComponent<DailyBonusUI>();
-		popup.Show(() => {}, message);
-		Assert.Same(Field<DailyRewardUI[]>(popup, "_dailyRewards")[0], Field<DailyRewardUI>(popup, "_toBeClaimedReward"));
-		Tap(popup, "HandleButtonClicked");
+		// The map opens the popup; Collect shows once the day's slot has played into its active state.
+		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<DailyBonusUI>() != null);
+		TapWhenActive("CollectButton");
+		TestGame.RunUntil(() => user.GetNextMessage(MailboxMessageType.DailyBonus) == null);
 
 		Assert.Equal(coins + 50, user.GetSoftCurrency());
-		Assert.Null(user.GetNextMessage(MailboxMessageType.DailyBonus));
+		// The slot's collected state fades the popup out and the map takes it down.
+		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<DailyBonusUI>() == null);
 		UserProfileAggregateSnapshot server = ServerSnapshot(main);
 		Assert.Empty(server.MailboxMessages);
 		Assert.Equal(coins + 50, server.SoftCurrency);
@@ -114,28 +109,34 @@ public class RewardsTests : IDisposable
 		var board = UnityEngine.Object.FindObjectOfType<Unicorn.UI.MonthlyBonusUI>();
 		Assert.NotNull(board);
 
-		// The board's cells stand at the layout's reward transforms, which no file holds here: the
-		// first cell's collect handler is reached with the board it belongs to.
-		var cell = Field<Unicorn.UI.MonthlyBonusRewardUI>(board, "MonthlyBonusReward");
-		cell.GetType().GetField("_parentUI", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(cell, board);
-		Tap(cell, "HandleButtonClicked");
+		// The day's cell takes a tap once its button's animator is active.
+		TapWhenActive("CollectButton");
 		TestGame.RunUntil(() => user.GetMessageCount(MailboxMessageType.MonthlyBonus) == 0 && user.GetCollectedRewards() == 1);
 
 		Assert.Equal(coins + 100, user.GetSoftCurrency());
 		Assert.Equal(coins + 100, ServerSnapshot(main).SoftCurrency);
 
-		// The next cell before the cool-down: the server refuses, the error prompt shows.
-		Tap(cell, "HandleButtonClicked");
+		// Tapped again once its press has played, before the cool-down: the server refuses, the
+		// error prompt shows.
+		TapWhenActive("CollectButton");
 		TestGame.RunUntil(() => prompt() != null);
 		Assert.Equal(1, user.GetCollectedRewards());
 		Assert.Equal(coins + 100, user.GetSoftCurrency());
 	}
 
 	[Fact]
-	public void Mailbox_AcceptingAGiftFromTheListPaysItAndRemovesTheRow()
+	public void Mailbox_AcceptAllPaysTheGiftAndTheBackKeyClosesTheMailbox()
 	{
 		MainController main = BootAndLogInAgain(2);
 		User user = main.User;
+		// Past the tutorial case, where the back key acts.
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		main.CaseManager.InitChapterCache(tutorialCase);
+		foreach (CMS.CaseElement element in tutorialCase.CaseFlow)
+		{
+			user.StartCaseElement(tutorialCase, element);
+			user.CompleteCaseElement(tutorialCase, element);
+		}
 		int coins = user.GetSoftCurrency();
 
 		LoadProfileDisplay();
@@ -143,15 +144,14 @@ public class RewardsTests : IDisposable
 		Assert.Equal("1", GameObject.Find("MessageCountText").GetComponent<TMPro.TextMeshPro>().text);
 		Assert.True(EngineHost.Click("MailBoxButton"));
 		MailboxUI mailbox = UnityEngine.Object.FindObjectOfType<MailboxUI>();
-		MailboxItem row = mailbox.GetComponentsInChildren<MailboxItem>().Single(i => i.Message != null);
-		Assert.Equal("50", Field<TMPro.TextMeshPro>(row, "ButtonLabel").text);
-		Field<tk2dUIItem>(row, "Button").SimulateClick();
+		TapWhenActive("SingleAccept");
+		TestGame.RunUntil(() => user.GetMailboxMessages().Count == 0);
 		EngineHost.Step();
 
 		Assert.Equal(coins + 50, user.GetSoftCurrency());
 		Assert.DoesNotContain(mailbox.GetComponentsInChildren<MailboxItem>(), i => i.Message != null);
-		Assert.Empty(user.GetMailboxMessages());
-		Field<tk2dUIItem>(mailbox, "BackButton").SimulateClick();
+		EngineHost.PressKey(KeyCode.Escape);
+		EngineHost.RunFrames(2);
 		Assert.False(mailbox.gameObject.activeSelf);
 		Assert.False(badge.activeSelf);
 	}

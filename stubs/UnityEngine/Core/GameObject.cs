@@ -174,15 +174,16 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
 
-        // The object's own components are found even while it is inactive, as the engine does.
-        public T GetComponentInChildren<T>(bool includeInactive) { T own = GetComponent<T>(); return own != null ? own : GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
+        public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
 
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 
+        // As the engine documents: the object itself is always searched, even when inactive; its
+        // children only when active in the hierarchy, unless includeInactive.
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
-            var list = new List<T>();
-            if (includeInactive || ActiveChain()) Collect(list, includeInactive);
+            var list = new List<T>(GetComponents<T>());
+            foreach (Transform child in _transform.children) child.gameObject.Collect(list, includeInactive);
             return list.ToArray();
         }
 
@@ -190,7 +191,7 @@ namespace UnityEngine
 
         void Collect<T>(List<T> list, bool includeInactive)
         {
-            if (!includeInactive && !activeFlag) return;
+            if (!includeInactive && !ActiveChain()) return;
             list.AddRange(GetComponents<T>());
             foreach (Transform child in _transform.children) child.gameObject.Collect(list, includeInactive);
         }
