@@ -306,7 +306,7 @@ namespace UnityEngine
                     if (Resources.Manifest["values"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JToken set) f.SetValue(c, set.Type == Newtonsoft.Json.Linq.JTokenType.String && typeof(Object).IsAssignableFrom(f.FieldType) ? Resources.Load((string)set, f.FieldType) : set.ToObject(f.FieldType));
                     // References a scene file holds to other objects of the same prefab (manifest "refs": "Type.field" -> a
                     // path from the component's object, or a list of them for an array: "" the object itself, "../X" a sibling,
-                    // "X/Y" the blank object Y made inside X).
+                    // "X/Y" the blank object Y made inside X, X made first if no field has made it yet).
                     if (Resources.Manifest["refs"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JToken path) f.SetValue(c, Refer(c.transform, path, f.FieldType, f.DeclaringType.Name + "." + f.Name));
                     object v = f.GetValue(c);
                     if (v != null && !(v is Object o && !o)) continue;
@@ -334,6 +334,8 @@ namespace UnityEngine
             {
                 Transform next = parts[i] == ".." ? target.parent : target.Find(parts[i]);
                 if (next == null && i == parts.Length - 1) return Blank(t, parts[i], target, field);
+                // A blank object on the way is made too, for a field wired later that names it.
+                if (next == null && parts[i] != "..") next = ((GameObject)Blank(typeof(GameObject), parts[i], target, field)).transform;
                 target = next;
             }
             if (target == null) throw new InvalidOperationException("Manifest refs name no object: " + path);
