@@ -2,7 +2,7 @@
 // player loop on the Bootstrap scene, prints each scene the game enters, and hands typed lines to
 // the game as input, as the device's screen and touch would ("look" prints the buttons a tap reaches
 // and the texts shown, "tap NAME N" clicks the N-th button of that name, or the immediate-mode GUI
-// button of that label, "drag NAME DX DY" drags from that object's place, "back" presses Android's
+// button of that label, "drag NAME DX DY" drags from that object's place, or a shown text's, "back" presses Android's
 // back button, "pause SECONDS" puts the game in the background for that long, "wait SECONDS" lets
 // time pass, "quit" ends). The stand-in has no touch screen: where a scene of the start waits for a
 // tap, drag or swipe, the table below does what the player would do, with what the screen shows and
@@ -222,10 +222,12 @@ public static class Program
         EngineHost.Click(item);
     }
 
-    // A drag by (dx, dy) screen pixels from the place of the first active object of that name on the screen.
+    // A drag by (dx, dy) screen pixels from the place of the first active object of that name on
+    // the screen, or else of the first text shown that reads so (as a finger starts on a name in a list).
     static void DragFrom(string name, float dx, float dy)
     {
-        GameObject go = Array.Find(UnityEngine.Object.FindObjectsOfType<GameObject>(), o => o.name == name && OnScreen(o));
+        GameObject go = Array.Find(UnityEngine.Object.FindObjectsOfType<GameObject>(), o => o.name == name && OnScreen(o))
+            ?? Array.Find(UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshPro>(), t => Visible(t) && OneLine(t.text) == name)?.gameObject;
         if (go == null)
         {
             Console.WriteLine("host: nothing to drag: " + name);

@@ -2,12 +2,14 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using CMS;
+using Newtonsoft.Json.Linq;
+using Rennelor.Tools.Gamefuel;
 using UnityEngine;
 using Xunit;
 
 // The host's typed input (host/Program.cs, called by name as the start's test does) on a screen the
 // game opened: "look" lists the buttons a tap reaches, each with its index among those of its name,
-// and "tap NAME N" taps the N-th of them.
+// and "tap NAME N" taps the N-th of them; "drag NAME DX DY" from a name shown scrolls a list.
 [Collection("Engine")]
 public class HostTests : IDisposable
 {
@@ -63,5 +65,55 @@ public class HostTests : IDisposable
 		Send("wait 1");
 		Assert.Equal(40, main.User.CurrentEnergy);
 		Assert.Equal(25, main.User.GetHardCurrency());
+	}
+
+	[Fact]
+	public void DragFromANameShown_ScrollsTheIdentityNames_TheNameAcceptedIsAnother()
+	{
+		// The bundled content, with a third first and last name (the list fades the three names
+		// each side of the chosen one: the content's two a list leave it a name short).
+		MainController main = TestGame.Boot();
+		string assets = Directory.CreateDirectory(Path.Combine(_dir, "StreamingAssets")).FullName;
+		foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "StreamingAssets")))
+			File.Copy(file, Path.Combine(assets, Path.GetFileName(file)));
+		string content = Path.Combine(assets, "LocalCMSData.json");
+		JObject cms = JObject.Parse(File.ReadAllText(content));
+		((JArray)cms["profile_first_names"]).Add(JObject.Parse(@"{ ""id"": ""fn_wren"", ""first_name"": ""Wren"", ""gender"": ""neutral"" }"));
+		((JArray)cms["profile_last_names"]).Add(JObject.Parse(@"{ ""id"": ""ln_thorn"", ""last_name"": ""Thorn"" }"));
+		File.WriteAllText(content, cms.ToString());
+		EngineHost.StreamingAssetsPath = assets;
+		GamefuelCMS.LoadDataResult? result = null;
+		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
+		TestGame.RunUntil(() => result != null);
+
+		// The map's profile button opens the identity screens of a new player; the witch, then the names.
+		Cheats.Instance.DisableTutorial = true;
+		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
+		TestGame.RunUntil(() => GameObject.Find("profileButton") != null);
+		foreach (string button in new[] { "profileButton", "WitchButton", "ContinueButton" })
+		{
+			TestGame.RunUntil(() => GameObject.Find(button) != null);
+			Send("wait 1");
+			Send("tap " + button);
+		}
+		Send("wait 1");
+		Send("tap AcceptButton");
+		Send("wait 1");
+		string before = Regex.Match(Send("look"), @"text: ConfirmationText ""(.*)""").Groups[1].Value;
+		Send("tap BackButton");
+		Send("wait 1");
+
+		// A finger on a name shown in the list flicks it up; once the lists have come to rest, they stop at other names.
+		string seen = Send("look");
+		Match name = Regex.Match(seen, @"text: EntryText\(Clone\) ""(.*)""");
+		Assert.True(name.Success, seen);
+		Assert.Contains("host: drag", Send("drag " + name.Groups[1].Value + " 0 60"));
+		Send("wait 10");
+		Send("tap AcceptButton");
+		Send("wait 1");
+		string after = Regex.Match(Send("look"), @"text: ConfirmationText ""(.*)""").Groups[1].Value;
+		Assert.NotEqual("", before);
+		Assert.NotEqual("", after);
+		Assert.NotEqual(before, after);
 	}
 }

@@ -302,16 +302,26 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in Object.SerializedFields(c.GetType()))
                 {
-                    // Values a scene file sets (manifest "values": "Type.field" -> value, or the Resources path of an asset).
-                    if (Resources.Manifest["values"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JToken set) f.SetValue(c, set.Type == Newtonsoft.Json.Linq.JTokenType.String && typeof(Object).IsAssignableFrom(f.FieldType) ? Resources.Load((string)set, f.FieldType) : set.ToObject(f.FieldType));
+                    // Values a scene file sets (manifest "values": "Type.field" -> value, or the Resources path of an asset;
+                    // for a component, {"property": value} sets those of the component the field holds).
+                    Newtonsoft.Json.Linq.JToken set = Resources.Manifest["values"]?[f.DeclaringType.Name + "." + f.Name];
+                    if (set != null && !(set is Newtonsoft.Json.Linq.JObject)) f.SetValue(c, set.Type == Newtonsoft.Json.Linq.JTokenType.String && typeof(Object).IsAssignableFrom(f.FieldType) ? Resources.Load((string)set, f.FieldType) : set.ToObject(f.FieldType));
                     // References a scene file holds to other objects of the same prefab (manifest "refs": "Type.field" -> a
                     // path from the component's object, or a list of them for an array: "" the object itself, "../X" a sibling,
-                    // "X/Y" the blank object Y made inside X).
+                    // "X/Y" the blank object Y made inside X, X made blank where no field has made it yet).
                     if (Resources.Manifest["refs"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JToken path) f.SetValue(c, Refer(c.transform, path, f.FieldType, f.DeclaringType.Name + "." + f.Name));
                     object v = f.GetValue(c);
-                    if (v != null && !(v is Object o && !o)) continue;
-                    object blank = Blank(f.FieldType, f.Name, c.transform, f.DeclaringType.Name + "." + f.Name);
-                    if (blank != null) f.SetValue(c, blank);
+                    if (v == null || v is Object o && !o)
+                    {
+                        object blank = Blank(f.FieldType, f.Name, c.transform, f.DeclaringType.Name + "." + f.Name);
+                        if (blank != null) f.SetValue(c, blank);
+                    }
+                    if (set is Newtonsoft.Json.Linq.JObject props && f.GetValue(c) is Component held)
+                        foreach (Newtonsoft.Json.Linq.JProperty p in props.Properties())
+                        {
+                            PropertyInfo pi = held.GetType().GetProperty(p.Name);
+                            pi.SetValue(held, p.Value.ToObject(pi.PropertyType));
+                        }
                 }
             }
             finally
@@ -334,6 +344,8 @@ namespace UnityEngine
             {
                 Transform next = parts[i] == ".." ? target.parent : target.Find(parts[i]);
                 if (next == null && i == parts.Length - 1) return Blank(t, parts[i], target, field);
+                // An object the path passes through that no field has made yet: the scene file holds it.
+                if (next == null && parts[i] != "..") next = ((GameObject)Blank(typeof(GameObject), parts[i], target, field)).transform;
                 target = next;
             }
             if (target == null) throw new InvalidOperationException("Manifest refs name no object: " + path);
@@ -363,8 +375,8 @@ namespace UnityEngine
                 return a;
             }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(t);
-            // An abstract field holds the concrete type the scene file names first in "with".
-            if (t.IsAbstract && Resources.Manifest["with"]?[field] is Newtonsoft.Json.Linq.JArray concrete) t = ResolveType((string)concrete[0]);
+            // An abstract field (or a base class one) holds the concrete type the scene file names first in "with" (e.g. a Collider field, a BoxCollider).
+            if (Resources.Manifest["with"]?[field] is Newtonsoft.Json.Linq.JArray concrete && (t.IsAbstract || t.IsAssignableFrom(ResolveType((string)concrete[0])))) t = ResolveType((string)concrete[0]);
             if (t.IsAbstract || t.IsInterface || t.ContainsGenericParameters) return null;
             if (t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))
             {
