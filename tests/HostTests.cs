@@ -81,10 +81,12 @@ public class HostTests : IDisposable
 		((JArray)cms["profile_first_names"]).Add(JObject.Parse(@"{ ""id"": ""fn_wren"", ""first_name"": ""Wren"", ""gender"": ""neutral"" }"));
 		((JArray)cms["profile_last_names"]).Add(JObject.Parse(@"{ ""id"": ""ln_thorn"", ""last_name"": ""Thorn"" }"));
 		File.WriteAllText(content, cms.ToString());
+		string bundled = EngineHost.StreamingAssetsPath;
 		EngineHost.StreamingAssetsPath = assets;
 		GamefuelCMS.LoadDataResult? result = null;
 		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
 		TestGame.RunUntil(() => result != null);
+		EngineHost.StreamingAssetsPath = bundled;
 
 		// The map's profile button opens the identity screens of a new player; the witch, then the names.
 		Cheats.Instance.DisableTutorial = true;
