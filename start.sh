@@ -3,8 +3,9 @@
 # on loopback (port 5180, where src/StreamingAssets/Config.json points), runs the host from the
 # Bootstrap scene, and stops the server when the host ends. Typed lines go to the game: "look" (the
 # buttons a tap reaches, with their index among those of their name, and the texts shown),
-# "tap NAME N" (the N-th button of that name, from 0), "drag NAME DX DY" (from that object's place by
-# DX, DY screen pixels), "back", "pause SECONDS", "wait SECONDS", "quit".
+# "tap NAME N" (the N-th button of that name, from 0), "drag NAME DX DY" (from that object's place, or
+# a text shown that reads NAME, by DX, DY screen pixels), "back", "pause SECONDS", "wait SECONDS",
+# "quit".
 # Usage: ./start.sh [DATA_FOLDER [SERVER_OPTIONS...]]   (the player's profile and the server's players
 # are kept in DATA_FOLDER; the options go to the server: --content FILE, --min-app-version VERSION)
 set -e

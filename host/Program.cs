@@ -104,7 +104,8 @@ public static class Program
     /// <summary>
     /// Loads the Bootstrap scene and runs until the game reaches CaseSelect (a new player plays the
     /// tutorial case through to its close first), or waits for the player (ten seconds with no new
-    /// scene, and nothing left for the host to do in this one), or ten minutes pass.
+    /// scene, and nothing shown that the host does something with in this one, e.g. a prompt the
+    /// start does not answer), or ten minutes pass.
     /// </summary>
     public static void Start()
     {
@@ -114,7 +115,7 @@ public static class Program
         UnityEngine.SceneManagement.SceneManager.LoadScene("BootstrapScene");
         float end = Time.realtimeSinceStartup + 600f;
         _starting = true;
-        while (_scene != "CaseSelectScene" && Time.realtimeSinceStartup < end && !(Pending() == 0 && Time.time - _lastMove >= 10f)) Step();
+        while (_scene != "CaseSelectScene" && Time.realtimeSinceStartup < end && !(!Due() && Time.time - _lastMove >= 10f)) Step();
         _starting = false;
         Run(1f);
     }
@@ -408,10 +409,10 @@ public static class Program
         for (int frame = 0; frame < seconds / EngineHost.FrameTime; frame++) Step();
     }
 
-    // The host's actions left in the current scene.
-    static int Pending()
+    // Whether the thing the host's next action in the current scene waits for is shown.
+    static bool Due()
     {
-        return Scenes.TryGetValue(_scene ?? "", out var acts) ? acts.Length - _done : 0;
+        return Scenes.TryGetValue(_scene ?? "", out var acts) && _done < acts.Length && acts[_done].shown();
     }
 
     // One frame; prints each scene the game enters, and during the start does the scene's table entries when due.

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using CMS;
-using Newtonsoft.Json.Linq;
-using Rennelor.Tools.Gamefuel;
 using UnityEngine;
 using Xunit;
 
@@ -70,23 +68,7 @@ public class HostTests : IDisposable
 	[Fact]
 	public void DragFromANameShown_ScrollsTheIdentityNames_TheNameAcceptedIsAnother()
 	{
-		// The bundled content, with a third first and last name (the list fades the three names
-		// each side of the chosen one: the content's two a list leave it a name short).
 		MainController main = TestGame.Boot();
-		string assets = Directory.CreateDirectory(Path.Combine(_dir, "StreamingAssets")).FullName;
-		foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "StreamingAssets")))
-			File.Copy(file, Path.Combine(assets, Path.GetFileName(file)));
-		string content = Path.Combine(assets, "LocalCMSData.json");
-		JObject cms = JObject.Parse(File.ReadAllText(content));
-		((JArray)cms["profile_first_names"]).Add(JObject.Parse(@"{ ""id"": ""fn_wren"", ""first_name"": ""Wren"", ""gender"": ""neutral"" }"));
-		((JArray)cms["profile_last_names"]).Add(JObject.Parse(@"{ ""id"": ""ln_thorn"", ""last_name"": ""Thorn"" }"));
-		File.WriteAllText(content, cms.ToString());
-		string bundled = EngineHost.StreamingAssetsPath;
-		EngineHost.StreamingAssetsPath = assets;
-		GamefuelCMS.LoadDataResult? result = null;
-		main.LoadCMS(GamefuelCMS.Source.LocalBundled, r => result = r);
-		TestGame.RunUntil(() => result != null);
-		EngineHost.StreamingAssetsPath = bundled;
 
 		// The map's profile button opens the identity screens of a new player; the witch, then the names.
 		Cheats.Instance.DisableTutorial = true;
