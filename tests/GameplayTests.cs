@@ -67,6 +67,28 @@ public class GameplayTests : IDisposable
 		return (tutorialCase, search, scene);
 	}
 
+	// A search's hint as the player uses it: the hint button's sparkle flies to an item still to be
+	// found, which then pulses until it is found.
+	[Fact]
+	public void HintButton_PulsesAnItemStillToBeFound()
+	{
+		StartSearch(Boot());
+		string[] listed = Event<HiddenObjectSceneStarted>().ItemsinScene;
+
+		// The hint button takes a tap once its activation time is up; the sparkle's flight ends on
+		// the item.
+		FieldInfo looping = typeof(HiddenObjectItem).GetField("_isLooping", BindingFlags.Instance | BindingFlags.NonPublic);
+		HiddenObjectItem pulsing = null;
+		TestGame.RunUntil(() =>
+		{
+			EngineHost.Click("UseHintButton");
+			EngineHost.RunFrames(10);
+			return (pulsing = UnityEngine.Object.FindObjectsOfType<HiddenObjectItem>().FirstOrDefault(i => (bool)looping.GetValue(i))) != null;
+		});
+		Assert.Contains(pulsing.name, listed);
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
 	[Fact]
 	public void HiddenObjectScene_TapsFindTheItems_TheScoreIsRecordedAndContinueCompletesTheElement()
 	{
