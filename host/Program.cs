@@ -290,7 +290,7 @@ public static class Program
     static void TapChild(Component panel, string button)
     {
         Console.WriteLine("host: tap " + button);
-        panel.transform.Find(button).GetComponent<tk2dUIItem>().SimulateClick();
+        EngineHost.Click(panel.transform.Find(button).GetComponent<tk2dUIItem>());
     }
 
     // One move of the player in the case hub.
@@ -349,7 +349,7 @@ public static class Program
             if (beast.gameObject.activeInHierarchy && beast.GetButtonIndex() == right)
             {
                 Console.WriteLine("host: tap " + beast.name);
-                beast.GetComponent<tk2dUIItem>().SimulateClick();
+                EngineHost.Click(beast.GetComponent<tk2dUIItem>());
             }
     }
 

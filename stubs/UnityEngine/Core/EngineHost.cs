@@ -145,7 +145,7 @@ namespace UnityEngine
         {
             tk2dUIItem item = objects.Where(go => go.name == objectName && go.activeInHierarchy).Select(go => go.GetComponent<tk2dUIItem>() ?? go.GetComponentInChildren<tk2dUIItem>()).FirstOrDefault(i => i != null);
             if (item == null) return GUI.Tap(objectName);
-            Guard(item.SimulateClick);
+            Click(item);
             return true;
         }
 
