@@ -88,6 +88,7 @@ public static class Program
 
     public static int Main(string[] args)
     {
+        if (args.Length > 0 && args[0] == "--editor") return EditorMenu.Run(args[1..]);
         string data = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "game-host");
         EngineHost.PersistentDataPath = Path.Combine(data, "persistent");
         EngineHost.TemporaryCachePath = Path.Combine(data, "cache");

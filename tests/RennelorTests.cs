@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using Rennelor.DocUtils;
 using Rennelor.Tools.Gamefuel;
 using Rennelor.Tools.Net;
 using UnityEngine;
@@ -156,8 +155,8 @@ public class RennelorTests : IDisposable
 	[Fact]
 	public void MarkdownGenerator_WritesTheDocsOfANamespace()
 	{
-		string file = Path.Combine(_dir, "DocUtils.md");
-		MarkdownGenerator.CreateMarkdown(new DocSettings { nameSpace = "Rennelor.DocUtils", fileName = file });
+		Assert.Equal(0, EditorMenu.Run("docs", "Rennelor.DocUtils", _dir));
+		string file = Path.Combine(_dir, "Rennelor.DocUtils.md");
 
 		string doc = File.ReadAllText(file);
 		Assert.StartsWith("\nRennelor.DocUtils\n=================\n", doc);

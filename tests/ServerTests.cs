@@ -113,30 +113,36 @@ public class ServerTests : IDisposable
 		Assert.Equal(GamefuelCMS.Result.Aborted_CachedVersionMatches, load().result);
 	}
 
-	// The bundled-content rebuild (an editor tool) from the server's content URL: the content, its
-	// version, and the prelocalised strings of the locale segments the server lists (languages with
-	// their own character set left out).
+	// The bundled-content rebuild (an editor tool), started as the editor does, from the server's
+	// content URL into a project's assets folder: the content, its version, and the prelocalised
+	// strings (the content's strings flagged prelocalised) of the default segment and of the locale
+	// segments the server lists (languages with their own character set left out).
 	[Fact]
 	public void UpdateBundledCms_WritesTheContentItsVersionAndThePrelocalisedStrings()
 	{
-		string assets = Directory.CreateDirectory(Path.Combine(_dir, "StreamingAssets")).FullName;
-		EngineHost.StreamingAssetsPath = assets;
-		string strings = Directory.CreateDirectory(Path.Combine(Application.dataPath, "Common", "Resources", "PrelocalisedStrings")).FullName;
+		string assets = Path.Combine(_dir, "Assets");
+		string strings = Directory.CreateDirectory(Path.Combine(assets, "Common", "Resources", "PrelocalisedStrings")).FullName;
+		Directory.CreateDirectory(Path.Combine(assets, "StreamingAssets"));
 		try
 		{
-			CMS.CMSLoadingUtils.UpdateBundledCms(_server.Url + "/content");
+			Assert.Equal(0, EditorMenu.Run("content", _server.Url + "/content", assets));
 
-			string bundled = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-			Assert.Equal(File.ReadAllText(Path.Combine(bundled, "LocalCMSData.json")), File.ReadAllText(Path.Combine(assets, "LocalCMSData.json")));
-			Assert.Equal("1", (string)JObject.Parse(File.ReadAllText(Path.Combine(assets, "LocalCMSVersion.json")))["contentVersion"]);
+			string content = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "LocalCMSData.json"));
+			Assert.Equal(content, File.ReadAllText(Path.Combine(assets, "StreamingAssets", "LocalCMSData.json")));
+			Assert.Equal("1", (string)JObject.Parse(File.ReadAllText(Path.Combine(assets, "StreamingAssets", "LocalCMSVersion.json")))["contentVersion"]);
+			var flagged = JObject.Parse(content)["game_strings"].Where(s => (bool?)s["prelocalised"] == true).ToDictionary(s => (string)s["id"], s => (string)s["text"]);
+			Assert.NotEmpty(flagged);
 			JObject prelocalised = JObject.Parse(File.ReadAllText(Path.Combine(strings, "PrelocalisedStrings.json")));
 			Assert.Equal(new[] { "en" }, prelocalised["Segments"].Select(segment => (string)segment["Id"]));
-			Assert.NotNull(prelocalised["DefaultSegment"]["Strings"]);
+			Assert.Equal(flagged, prelocalised["Segments"][0]["Strings"].ToObject<System.Collections.Generic.Dictionary<string, string>>());
+			Assert.Equal(flagged, prelocalised["DefaultSegment"]["Strings"].ToObject<System.Collections.Generic.Dictionary<string, string>>());
+			// The game's bundled table is the rebuilt one.
+			Assert.Equal(flagged, CMS.CMSLoadingUtils.LoadPrelocalisedStrings().DefaultSegment.Strings);
 		}
 		finally
 		{
+			EngineHost.DataPath = AppContext.BaseDirectory.TrimEnd('/', '\\');
 			EngineHost.StreamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-			Directory.Delete(Path.Combine(Application.dataPath, "Common"), true);
 		}
 	}
 

@@ -26,7 +26,7 @@ namespace UnityEngine
         public static string version { get { return "1.0"; } }
         public static int targetFrameRate { get; set; } = -1;
         public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
-        public static string dataPath { get { return AppContext.BaseDirectory.TrimEnd('/', '\\'); } }
+        public static string dataPath { get { return EngineHost.DataPath; } }
         public static string streamingAssetsPath { get { return EngineHost.StreamingAssetsPath; } }
         public static string persistentDataPath { get { return Folder(EngineHost.PersistentDataPath); } }
         public static string temporaryCachePath { get { return Folder(EngineHost.TemporaryCachePath); } }

@@ -15,6 +15,8 @@ namespace UnityEngine
     {
         public static float FrameTime = 1f / 30f;
         public static string ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+        /// <summary>Application.dataPath: the build's folder, or the project's assets folder where the host does the editor's part.</summary>
+        public static string DataPath = AppContext.BaseDirectory.TrimEnd('/', '\\');
         public static string StreamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string PersistentDataPath = Path.Combine(Path.GetTempPath(), "engine-host", "persistent");
         public static string TemporaryCachePath = Path.Combine(Path.GetTempPath(), "engine-host", "cache");
