@@ -125,6 +125,7 @@ public class LoadingScreen : MonoBehaviourSingleton<LoadingScreen>
 		}
 		_loadingScreenActive = true;
 		_loadingContentGameObject.SetActive(value: true);
+		ShowRandomHint(SceneManager.GetRandomTip());
 		_loadingContent.FadeIn(callback);
 		BlockerFunction();
 	}

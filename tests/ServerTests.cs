@@ -185,10 +185,16 @@ public class ServerTests : IDisposable
 	}
 
 	// Newer content (version 2 beside it): the commit of a client on version 1 is answered 471,
-	// and the game's prompt fetches the new content.
+	// and the game's prompt fetches the new content and restarts through Startup (its sync run) to
+	// Intro. The game's files name this server, for a player past the age check.
 	[Fact]
 	public void UpdateRequired_NewerContentOnTheServer_BringsUpTheContentUpdateThatFetchesIt()
 	{
+		string assets = Directory.CreateDirectory(Path.Combine(_dir, "StreamingAssets")).FullName;
+		foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "StreamingAssets")))
+			File.WriteAllText(Path.Combine(assets, Path.GetFileName(file)), File.ReadAllText(file).Replace("127.0.0.1:5180", _server.Url.Substring(7)));
+		EngineHost.StreamingAssetsPath = assets;
+		PlayerPrefs.SetInt("AgeCheck", 1);
 		MainController main = TestGame.Boot(_server);
 		string newer = Directory.CreateDirectory(Path.Combine(_dir, "newer")).FullName;
 		File.Copy(Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "LocalCMSData.json"), Path.Combine(newer, "LocalCMSData.json"));
@@ -198,10 +204,12 @@ public class ServerTests : IDisposable
 		{
 			ConfirmPrompt("cms_update_required");
 			TestGame.RunUntil(() => main.UnicornClient.ContentVersion == "2");
+			TestGame.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "IntroScene");
 		}
 		finally
 		{
 			server.Stop();
+			EngineHost.StreamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
 		}
 	}
 

@@ -1154,7 +1154,8 @@ namespace Unicorn.Net
                     break;
 
                 // 470 means the app must be updated, and 471 means the CMS content must be
-                // updated. Both are handled, with no retry.
+                // updated. Both are handled, with no retry; a 471 fails the request, so the user's
+                // sync is not left in flight across the update's restart.
                 case (HttpStatusCode)470:
                     handled = true;
                     CMSLoadingUtils.ShowAppUpdateRequired();
@@ -1163,6 +1164,10 @@ namespace Unicorn.Net
                 case (HttpStatusCode)471:
                     handled = true;
                     CMSLoadingUtils.ShowCmsUpdateRequired();
+                    if (request.ErrorCallback != null)
+                    {
+                        request.ErrorCallback(errorResult);
+                    }
                     break;
 
                 // 429 and 461 are treated as throttling. The request is not retried, and the

@@ -977,7 +977,8 @@ namespace Unicorn.Scenes.CaseHub
 
                             SessionState.Instance.ActivePotions = selectedPotions.ToArray();
                             SessionState.Instance.ActivePartner = chosenPartner;
-                            user.ActivatePartner(chosenPartner);
+                            if (chosenPartner != null)
+                                user.ActivatePartner(chosenPartner);
 
                             LoadHiddenObjectScene(selectedSceneDefinition);
                             _hosSetupPopup.gameObject.SetActive(false);
@@ -1054,7 +1055,8 @@ namespace Unicorn.Scenes.CaseHub
                             SessionState.Instance.ActivePotions = chosenPotions;
                             user.ConsumePotions(chosenPotions);
                             SessionState.Instance.ActivePartner = chosenPartner;
-                            user.ActivatePartner(chosenPartner);
+                            if (chosenPartner != null)
+                                user.ActivatePartner(chosenPartner);
 
                             LoadBonusScene(bonusScene);
                             _hosSetupPopup.gameObject.SetActive(false);

@@ -228,7 +228,7 @@ namespace Unicorn.Scenes.CaseHub
         {
             // 5 is the hint cap. A partner holding 5 or more hints leaves nothing for the
             // max-out-hints potion to add.
-            return (potion).TypeSettings.Type == Potion.Types.MaxOutHints && _partners[_selectedPartner].GetStoredHints() < 5;
+            return (potion).TypeSettings.Type == Potion.Types.MaxOutHints && (_selectedPartner == -1 || _partners[_selectedPartner].GetStoredHints() < 5);
         }
 
         private void HandlePlayButtonClicked()
@@ -246,7 +246,7 @@ namespace Unicorn.Scenes.CaseHub
                         selectedPotions.Add(_potions[i].PotionDef);
                     }
                 }
-                _onContinue(selectedPotions.ToArray(), _partners[_selectedPartner]);
+                _onContinue(selectedPotions.ToArray(), _selectedPartner == -1 ? null : _partners[_selectedPartner]);
             }
 
             GlobalAudio.Instance.PlayGlobalSound(GlobalAudio.SoundType.Click);
@@ -370,8 +370,8 @@ namespace Unicorn.Scenes.CaseHub
 
             var xPos = PartnerSelectPrefab.transform.position.x;
 
-            // -1 means nothing is selected yet. If every partner is on cooldown it stays -1, and
-            // the indexing below then throws.
+            // -1 means nothing is selected yet. If every partner is on cooldown it stays -1: none is
+            // selected and the search starts without a partner.
             _selectedPartner = -1;
 
             // The prefabs are activated so the clones start active, then hidden again after
@@ -434,7 +434,12 @@ namespace Unicorn.Scenes.CaseHub
             }
 
             // The selected entry's button is disabled, so it can't be re-picked.
-            _partnerSelections[_selectedPartner].SetEnabled(false);
+            if (_selectedPartner != -1)
+            {
+                _partnerSelections[_selectedPartner].SetEnabled(false);
+                PartnerSelected.Init(_partners[_selectedPartner].GetBakedPortrait(), _partners[_selectedPartner].GetWebPortrait(), _partners[_selectedPartner].GetShortName(), _partners[_selectedPartner].GetStoredHints());
+            }
+            PartnerSelected.gameObject.SetActive(_selectedPartner != -1);
 
             // The extra slot covers the social button, which is counted even when it isn't shown.
             // The negative padding trims the trailing space.
@@ -442,8 +447,6 @@ namespace Unicorn.Scenes.CaseHub
 
             PartnerSelectPrefab.gameObject.SetActive(false);
             FacebookButtonPrefab.gameObject.SetActive(false);
-
-            PartnerSelected.Init(_partners[_selectedPartner].GetBakedPortrait(), _partners[_selectedPartner].GetWebPortrait(), _partners[_selectedPartner].GetShortName(), _partners[_selectedPartner].GetStoredHints());
         }
 
         private void OnFacebookLogin(bool success)
@@ -466,6 +469,7 @@ namespace Unicorn.Scenes.CaseHub
         private void HandlePartnerClick(int index)
         {
             _selectedPartner = index;
+            PartnerSelected.gameObject.SetActive(true);
 
             PartnerSelected.Init(_partners[index].GetBakedPortrait(), _partners[index].GetWebPortrait(), _partners[index].GetShortName(), _partners[index].GetStoredHints()); ;
 
