@@ -308,6 +308,40 @@ public class CaseFlowTests : IDisposable
 		Assert.Same(search.CaseAction.HiddenObjectSceneDefinition, SessionState.Instance.HiddenObjectSceneDefinition);
 	}
 
+	// Every partner of the content resting after earlier searches: the setup selects none, and Play
+	// starts the search without one.
+	[Fact]
+	public void SceneSetup_EveryPartnerResting_SelectsNoneAndStartsTheSearchWithoutAPartner()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CaseElement search = tutorialCase.CaseFlow[1];
+		CompleteElementsBefore(user, tutorialCase, search);
+		foreach (IPartner partner in main.CMSData.PartnersData.Values)
+			user.ActivatePartner(partner);
+		CaseHubScene hub = OpenHub();
+
+		TapTask(search);
+		var selection = ((GameObject)Get(hub, "_sceneSelectUIgameObject")).GetComponent<HiddenObjectSelectionUI>();
+		HiddenObjectSelectionPanelUI panel = ((HiddenObjectSelectionPanelUI[])Get(selection, "_scenePanels"))[0];
+		TestGame.RunUntil(() => ((tk2dUIItem)Get(panel, "HitArea")).enabled && Settled(hub));
+		((tk2dUIItem)Get(panel, "HitArea")).SimulateClick();
+		var popup = (HiddenObjectScenePopup)Get(hub, "_hiddenObjectScenePopup");
+		TestGame.RunUntil(() => popup.gameObject.activeInHierarchy && Settled(hub));
+		((tk2dUIItem)Get(popup, "PlayButton")).SimulateClick();
+		var setup = (HiddenObjectSceneSetup)Get(hub, "_hosSetupPopup");
+		TestGame.RunUntil(() => setup.gameObject.activeInHierarchy);
+		Assert.Equal(-1, Get(setup, "_selectedPartner"));
+		Assert.False(((Component)Get(setup, "PartnerSelected")).gameObject.activeSelf);
+		int activations = _events.OfType<PartnerActivated>().Count();
+		((tk2dUIItem)Get(setup, "PlayButton")).SimulateClick();
+
+		Assert.Null(SessionState.Instance.ActivePartner);
+		Assert.Equal(activations, _events.OfType<PartnerActivated>().Count());
+		TestGame.RunUntil(() => InScene("HiddenObjectScene"));
+	}
+
 	[Fact]
 	public void Evidence_AClueAnalysis_StartsItsTimer_IsSkippedForGems_AndCollectingItCompletesTheTask()
 	{
@@ -596,6 +630,9 @@ public class CaseFlowTests : IDisposable
 		MainController main = Boot();
 		CompleteElementsBefore(main.User, main.CMSData.CasesData["hippogriff_01"], null);
 		TapCase(1);
+		// The loading screen on the way shows the content's tip.
+		TestGame.RunUntil(() => LoadingScreen.IsLoadingScreenActive());
+		Assert.Equal(main.CMSData.TipData.GetTips().Single(), ((TMPro.TextMeshPro)Get(Get(LoadingScreen.Instance, "_loadingContent"), "LoadingTipText")).text);
 		TestGame.RunUntil(() => InScene("ProfileScene"));
 		Assert.False(SessionState.Instance.WasProfileSetupFromProfileButton);
 
