@@ -94,10 +94,13 @@ public static class Program
         Start();
         Console.WriteLine(Commands);
         string line;
-        while ((line = Console.ReadLine()) != null)
+        while (!EngineHost.QuitRequested && (line = Console.ReadLine()) != null)
         {
-            if (!Send(line)) return 0;
+            if (!Send(line)) break;
         }
+        // The game's Application.Quit ends the program as on a device.
+        if (EngineHost.QuitRequested) Console.WriteLine("host: the game quit");
+        EngineHost.Quit();
         return 0;
     }
 
@@ -115,7 +118,7 @@ public static class Program
         UnityEngine.SceneManagement.SceneManager.LoadScene("BootstrapScene");
         float end = Time.realtimeSinceStartup + 600f;
         _starting = true;
-        while (_scene != "CaseSelectScene" && Time.realtimeSinceStartup < end && !(!Due() && Time.time - _lastMove >= 10f)) Step();
+        while (_scene != "CaseSelectScene" && !EngineHost.QuitRequested && Time.realtimeSinceStartup < end && !(!Due() && Time.time - _lastMove >= 10f)) Step();
         _starting = false;
         Run(1f);
     }
@@ -184,9 +187,10 @@ public static class Program
             TMPro.TextMeshPro text = Array.Find(item.GetComponentsInChildren<TMPro.TextMeshPro>(), t => Visible(t) && (t.transform == item.transform || t.transform.parent == item.transform));
             Console.WriteLine("button: " + item.name + " " + n + (text != null ? " \"" + OneLine(text.text) + "\"" : ""));
         }
-        foreach (string label in EngineHost.GuiButtons()) Console.WriteLine("button: " + label + " 0");
+        foreach (var button in EngineHost.GuiButtons()) Console.WriteLine("button: " + button.label + " 0" + (button.text != null ? " \"" + button.text + "\"" : ""));
         foreach (TMPro.TextMeshPro text in UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshPro>())
             if (Visible(text)) Console.WriteLine("text: " + text.name + " \"" + OneLine(text.text) + "\"");
+        foreach (var text in EngineHost.GuiTexts()) Console.WriteLine("text: " + text.name + " \"" + OneLine(text.text) + "\"");
     }
 
     // A text shown: active, not clear, not empty, and on the screen.
@@ -406,7 +410,7 @@ public static class Program
     // Runs the player loop for the given simulated seconds.
     static void Run(float seconds)
     {
-        for (int frame = 0; frame < seconds / EngineHost.FrameTime; frame++) Step();
+        for (int frame = 0; frame < seconds / EngineHost.FrameTime && !EngineHost.QuitRequested; frame++) Step();
     }
 
     // Whether the thing the host's next action in the current scene waits for is shown.

@@ -1,7 +1,8 @@
 // Stand-in for the Android Native plugin (AndroidNativePlugin: SA.Pattern.Singleton<T>,
 // AndroidNotificationManager, AndroidNotificationBuilder, AndroidNativeUtility), beside AMMSettings in
-// src/AndroidNativePlugin. Scheduled notifications are kept in a list (cancelling removes them); the
-// app is never launched from a notification; storage paths come from Application.
+// src/AndroidNativePlugin. Scheduled notifications are kept in a list (cancelling removes them), and
+// each one scheduled or cancelled is logged as the device would show it (id, when due, title, text);
+// the app is never launched from a notification; storage paths come from Application.
 using System;
 using System.Collections.Generic;
 using ServiceStandIns;
@@ -58,20 +59,39 @@ namespace AndroidNativePlugin
 
 		public readonly List<AndroidNotificationBuilder> ScheduledNotifications = new List<AndroidNotificationBuilder>();
 
+		// When it is due: at the given seconds from now, on the device's clock.
+		private readonly Dictionary<AndroidNotificationBuilder, DateTime> _due = new Dictionary<AndroidNotificationBuilder, DateTime>();
+
+		// A notification of the same id is replaced.
 		public void ScheduleLocalNotification(AndroidNotificationBuilder builder)
 		{
-			CancelLocalNotification(builder.Id);
+			ScheduledNotifications.RemoveAll(n => n.Id == builder.Id);
 			ScheduledNotifications.Add(builder);
+			_due[builder] = DateTime.Now.AddSeconds(builder.Time);
+			Show("scheduled in " + builder.Time + " s", builder);
 		}
 
 		public void CancelLocalNotification(int id, bool clearFromPrefs = true)
 		{
-			ScheduledNotifications.RemoveAll(n => n.Id == id);
+			foreach (AndroidNotificationBuilder n in ScheduledNotifications.FindAll(n => n.Id == id)) Cancel(n);
 		}
 
 		public void CancelAllLocalNotifications()
 		{
-			ScheduledNotifications.Clear();
+			foreach (AndroidNotificationBuilder n in ScheduledNotifications.ToArray()) Cancel(n);
+		}
+
+		private void Cancel(AndroidNotificationBuilder builder)
+		{
+			ScheduledNotifications.Remove(builder);
+			Show("cancelled", builder);
+			_due.Remove(builder);
+		}
+
+		// What the device would show of it: its id, when it is due, its title and text.
+		private void Show(string what, AndroidNotificationBuilder n)
+		{
+			Debug.Log("Notification " + n.Id + " " + what + ", due " + _due[n].ToString("yyyy-MM-dd HH:mm:ss") + ": \"" + n.Title + "\" \"" + n.Message + "\"");
 		}
 	}
 

@@ -39,7 +39,12 @@ namespace UnityEngine
 
         public static void OpenURL(string url) { Debug.Log("Application.OpenURL: " + url); }
 
-        public static void Quit() { Debug.Log("Application.Quit"); }
+        // On a device the app ends here: the host ends the program after this frame (EngineHost.QuitRequested).
+        public static void Quit()
+        {
+            Debug.Log("Application.Quit");
+            EngineHost.QuitRequested = true;
+        }
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type) { logMessageReceived?.Invoke(condition, stackTrace, type); }
     }
@@ -95,7 +100,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Kept in PlayerPrefs.json under persistentDataPath; read on first use, written by Save.</summary>
+    /// <summary>Kept in PlayerPrefs.json under persistentDataPath; read on first use, written by Save and at the program's end (EngineHost.Quit).</summary>
     public static class PlayerPrefs
     {
         static Dictionary<string, object> prefs;

@@ -22,6 +22,9 @@ namespace UnityEngine
         /// <summary>Exceptions thrown by the game's callbacks and coroutines (logged, not rethrown, as the engine does).</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
+        /// <summary>Set once the game calls Application.Quit: on a device the app ends, so the host ends the program.</summary>
+        public static bool QuitRequested { get; internal set; }
+
         public static event Action<Vector2> Tapped;
         public static event Action<Vector2, Vector2> Dragged;
 
@@ -51,6 +54,14 @@ namespace UnityEngine
             Resources.Reset();
             SceneManagement.SceneManager.Reset();
             PlayerPrefs.Reset();
+            Caching.Reset();
+            QuitRequested = false;
+        }
+
+        /// <summary>The program's end (the host's quit, or after Application.Quit): the engine writes PlayerPrefs to disk, as it does when the app ends.</summary>
+        public static void Quit()
+        {
+            PlayerPrefs.Save();
         }
 
         public static void RunFrames(int n) { for (int i = 0; i < n; i++) Step(); }
@@ -95,7 +106,12 @@ namespace UnityEngine
             Animator.StepAll();
             foreach (MonoBehaviour mb in behaviours.ToArray()) if (mb.started && Runs(mb)) Send(mb, "LateUpdate");
             GUI.BeginPass();
-            foreach (MonoBehaviour mb in behaviours.ToArray()) if (mb.started && Runs(mb)) Send(mb, "OnGUI");
+            foreach (MonoBehaviour mb in behaviours.ToArray())
+                if (mb.started && Runs(mb))
+                {
+                    GUI.drawer = mb.name;
+                    Send(mb, "OnGUI");
+                }
             GUI.EndPass();
             endOfFrame = true;
             RunCoroutines();
@@ -155,10 +171,16 @@ namespace UnityEngine
             return Object.FindObjectsOfType<tk2dUIItem>().Where(i => i.TakesTap).ToArray();
         }
 
-        /// <summary>The labels of the immediate-mode GUI buttons a tap reaches now.</summary>
-        public static string[] GuiButtons()
+        /// <summary>The labels of the immediate-mode GUI buttons and toggles a tap reaches now, with what a toggle shows ("[x] LABEL" when on, "[ ] LABEL" when off; null for a button).</summary>
+        public static (string label, string text)[] GuiButtons()
         {
             return GUI.Buttons();
+        }
+
+        /// <summary>The immediate-mode GUI labels drawn last frame, with the name of the object that drew each.</summary>
+        public static (string name, string text)[] GuiTexts()
+        {
+            return GUI.Texts();
         }
 
         /// <summary>Clicks the given tk2dUIItem, as Click does the first of a name.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine.WWW, WWWForm, UnityEngine.Networking.UnityWebRequest
 // and its handlers): requests really run, file paths read from disk and http(s) URLs through HttpClient,
 // on a task the player loop waits on; textures are blank placeholders, asset bundles hold the objects
-// the manifest lists for them.
+// the manifest lists for them and are kept in the engine's bundle cache.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -90,9 +90,14 @@ namespace UnityEngine
             task = done;
         }
 
-        /// <summary>Asset bundles have no files here: the download completes at once with the bundle the manifest lists.</summary>
+        /// <summary>Asset bundles have no files here: the download completes at once with the bundle the manifest lists, and its version is kept in the engine's cache (Caching), from which a later load takes it without a fetch.</summary>
         public static WWW LoadFromCacheOrDownload(string url, int version)
         {
+            if (!Caching.IsVersionCached(url, version))
+            {
+                Debug.Log("WWW: fetched " + url + " (version " + version + ") into the cache");
+                Caching.Add(url, version);
+            }
             return new WWW(url, Task.FromResult(new WebResult { status = 200 }));
         }
 

@@ -1,6 +1,9 @@
 // Stand-in for the Unity engine (UnityEngine.Screen, SystemInfo, Caching, LayerMask, Profiler, Rendering.CompareFunction):
-// a plain device with a fixed 1920x1080 screen; it reports what the host machine is.
+// a plain device with a fixed 1920x1080 screen; it reports what the host machine is; the bundle cache is kept in a file.
 using System;
+using System.Collections.Generic;
+using System.IO;
+using Newtonsoft.Json;
 
 namespace UnityEngine
 {
@@ -34,12 +37,42 @@ namespace UnityEngine
         public static int maxTextureSize { get { return 4096; } }
     }
 
-    // Downloaded asset bundles are not kept between runs: nothing is ever cached.
+    // The engine's cache of downloaded asset bundles: each bundle (by the file name of its url) and
+    // version that WWW.LoadFromCacheOrDownload fetched, kept in UnityCache/Shared/cache.json under
+    // persistentDataPath across runs.
     public static class Caching
     {
+        static Dictionary<string, List<int>> cached;
+
+        static string FilePath { get { return Path.Combine(Application.persistentDataPath, "UnityCache", "Shared", "cache.json"); } }
+
+        static Dictionary<string, List<int>> Cached
+        {
+            get
+            {
+                if (cached == null)
+                    cached = File.Exists(FilePath) ? JsonConvert.DeserializeObject<Dictionary<string, List<int>>>(File.ReadAllText(FilePath)) : new Dictionary<string, List<int>>();
+                return cached;
+            }
+        }
+
+        // The engine names a cached bundle after its url's file name, whatever folder or host it came from.
+        static string Name(string url) { return Path.GetFileName(url.Split('?')[0]); }
+
         public static bool ready { get { return true; } }
-        public static bool IsVersionCached(string url, int version) { return false; }
-        public static bool MarkAsUsed(string url, int version) { return false; }
+        public static bool IsVersionCached(string url, int version) { return Cached.TryGetValue(Name(url), out List<int> versions) && versions.Contains(version); }
+        public static bool MarkAsUsed(string url, int version) { return IsVersionCached(url, version); }
+
+        // A bundle's version fetched: kept in the cache.
+        internal static void Add(string url, int version)
+        {
+            if (!Cached.TryGetValue(Name(url), out List<int> versions)) Cached[Name(url)] = versions = new List<int>();
+            versions.Add(version);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            File.WriteAllText(FilePath, JsonConvert.SerializeObject(Cached));
+        }
+
+        internal static void Reset() { cached = null; }
     }
 
     public struct LayerMask

@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine.GUI, GUILayout, GUIStyle, GUIStyleState, GUISkin, GUILayoutOption, Event, EventType):
 // immediate-mode GUI with no screen: the engine calls OnGUI on running scripts once a frame; nothing is
-// drawn; a button answers true in the frame after the host taps its label (EngineHost.Click), toggles
-// keep their value, fields keep their text.
+// drawn, but the labels drawn last frame are kept for the host to read (EngineHost.GuiTexts); a button
+// answers true, and a toggle its value flipped, in the frame after the host taps its label
+// (EngineHost.Click); fields keep their text.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -44,7 +45,12 @@ namespace UnityEngine
     {
         private static string _focused = "";
         private static HashSet<string> _shown = new HashSet<string>(), _drawing = new HashSet<string>();
+        private static Dictionary<string, bool> _toggles = new Dictionary<string, bool>(), _toggling = new Dictionary<string, bool>();
+        private static List<(string, string)> _texts = new List<(string, string)>(), _writing = new List<(string, string)>();
         private static string _tapped;
+
+        // The name of the object whose OnGUI is drawing (set by the engine's loop).
+        internal static string drawer;
 
         // A button drawn last frame with this label: it answers true in the next frame's OnGUI.
         internal static bool Tap(string label)
@@ -54,21 +60,48 @@ namespace UnityEngine
             return true;
         }
 
-        // The labels of the buttons drawn last frame, which a tap reaches.
-        internal static string[] Buttons() { return new List<string>(_shown).ToArray(); }
+        // The labels of the buttons and toggles drawn last frame, which a tap reaches, with what a toggle shows.
+        internal static (string, string)[] Buttons()
+        {
+            var buttons = new List<(string, string)>();
+            foreach (string label in _shown) buttons.Add((label, _toggles.TryGetValue(label, out bool on) ? (on ? "[x] " : "[ ] ") + label : null));
+            return buttons.ToArray();
+        }
 
-        internal static void BeginPass() { _drawing = new HashSet<string>(); }
+        // The labels drawn last frame, with the name of the object that drew each.
+        internal static (string, string)[] Texts() { return _texts.ToArray(); }
+
+        internal static void BeginPass()
+        {
+            _drawing = new HashSet<string>();
+            _toggling = new Dictionary<string, bool>();
+            _writing = new List<(string, string)>();
+        }
 
         internal static void EndPass()
         {
             _shown = _drawing;
+            _toggles = _toggling;
+            _texts = _writing;
             _tapped = null;
         }
 
         internal static void Reset()
         {
             _shown = new HashSet<string>();
+            _toggles = new Dictionary<string, bool>();
+            _texts = new List<(string, string)>();
             _tapped = null;
+        }
+
+        internal static void Write(string text) { _writing.Add((drawer, text)); }
+
+        // A toggle: its value, flipped in the frame after a tap on its label.
+        internal static bool Toggled(bool value, string label)
+        {
+            if (Pressed(label)) value = !value;
+            _toggling[label] = value;
+            return value;
         }
 
         internal static bool Pressed(string label)
@@ -107,11 +140,11 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) { return scrollPosition; }
         public static void EndScrollView() { }
         public static void Space(float pixels) { }
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Label(string text, params GUILayoutOption[] options) { GUI.Write(text); }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.Write(text); }
         public static bool Button(string text, params GUILayoutOption[] options) { return GUI.Pressed(text); }
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return value; }
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) { return value; }
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return GUI.Toggled(value, text); }
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) { return GUI.Toggled(value, text); }
         public static string TextField(string text, params GUILayoutOption[] options) { return text; }
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) { return text; }
         public static string TextArea(string text, params GUILayoutOption[] options) { return text; }
