@@ -44,7 +44,7 @@ public class AccountTests : IDisposable
 	// file are kept.
 	private MainController Restart()
 	{
-		PlayerPrefs.Save();
+		EngineHost.Quit();
 		TestGame.NewProcess(_dir);
 		return TestGame.Boot(_server);
 	}
@@ -282,6 +282,47 @@ public class AccountTests : IDisposable
 		Tap("LanguageRight");
 		TestGame.RunUntil(() => Localisation.Locale.LanguageCode == "ja");
 		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	// Android's back button on the title screen quits the game (a player past the tutorial); the
+	// music switched off before is still off at the next start.
+	[Fact]
+	public void BackOnTheTitleScreen_QuitsTheGame_TheMusicSwitchedOffStaysOffAtTheNextStart()
+	{
+		BootOnline();
+		Cheats.Instance.DisableTutorial = true;
+		Press("MusicButton");
+		Tap("BackButton");
+		TestGame.RunUntil(() => GameObject.Find("SettingsMenu") == null);
+		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.Intro);
+		TestGame.RunUntil(() => GameObject.Find("OptionsButton") != null);
+
+		EngineHost.PressKey(KeyCode.Escape);
+		TestGame.RunUntil(() => EngineHost.QuitRequested);
+		Assert.False(Restart().GetMusicStatus());
+	}
+
+	// Japanese, chosen in the settings, fetches its font bundle with the content for that language;
+	// a later start of the game in Japanese finds the bundle cached and shows no download.
+	[Fact]
+	public void Language_JapaneseFetchesItsFontOnce_ALaterStartFindsItCached()
+	{
+		MainController main = BootOnline();
+		Press("LanguageButton");
+		TestGame.RunUntil(() => GameObject.Find("LanguageRight") != null);
+		Tap("LanguageRight");
+		TestGame.RunUntil(() => Localisation.Localiser.GetCurrentLanguage().Id == "ja" && Localisation.Localiser.MaterialsLoaded);
+		Assert.True(main.CMSData.LocaleFontData["jpn"].IsBundleCached());
+
+		main = Restart();
+		Rennelor.Tools.Gamefuel.GamefuelCMS.LoadDataResult? cached = null;
+		main.LoadCMS(Rennelor.Tools.Gamefuel.GamefuelCMS.Source.LocalCached, r => cached = r);
+		TestGame.RunUntil(() => cached != null);
+		bool? languageLoaded = null;
+		Localisation.Localiser.InitWithLoad(main.gameObject, ok => languageLoaded = ok);
+		Assert.True(languageLoaded);
+		Assert.Null(main.GetComponent<FontAssetDownload>());
+		Assert.True(main.CMSData.LocaleFontData["jpn"].IsBundleCached());
 	}
 
 	// A server with no record of this player's history (its data lost): the next commit is refused

@@ -72,7 +72,7 @@ public class EngineTests : IDisposable
 	}
 
 	[Fact]
-	public void Options_TheTitleScreensOptionsButtonOpensTheDebugOptions_AChoiceSticksAndOkReturns()
+	public void Options_TheTitleScreensOptionsButtonOpensTheDebugOptions_AChoiceAndTheCapToggleStickAndOkReturns()
 	{
 		TestGame.Boot();
 		LoadIntro();
@@ -83,6 +83,11 @@ public class EngineTests : IDisposable
 		TestGame.RunUntil(() => InScene("OptionsScene") && EngineHost.Click("Image"));
 		EngineHost.Step();
 		Assert.Equal(HiddenObjectSceneGameOptions.ItemDisplayMode.Image, options.ItemDisplayOption);
+		Assert.Contains(EngineHost.GuiTexts(), t => t.text == "Item display mode: Image");
+		bool capped = options.IsMultiplierCapped;
+		Assert.True(EngineHost.Click("Cap multiplier"));
+		EngineHost.Step();
+		Assert.Equal(!capped, options.IsMultiplierCapped);
 		Assert.True(EngineHost.Click("OK"));
 		TestGame.RunUntil(() => InScene("IntroScene"));
 		Assert.Same(options, SessionState.Instance.GameOptions.HiddenObjectSceneGameOptions);

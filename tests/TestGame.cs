@@ -49,7 +49,8 @@ public static class TestGame
 	}
 
 	// Config's settings as this run found them (a test may change them), the content handlers
-	// MainController registers, no session, no scene load under way, no bundle download.
+	// MainController registers, no session, no scene load under way, no bundle download, no font
+	// bundle asked for.
 	private static void ResetStatics()
 	{
 		const BindingFlags statics = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
@@ -66,6 +67,7 @@ public static class TestGame
 		typeof(SessionState).GetField("_instance", statics).SetValue(null, null);
 		typeof(Unicorn.SceneManager).GetField("_isloadingScene", statics).SetValue(null, null);
 		AssetBundleManager.RemoveAllCallbacks();
+		typeof(Localisation.Localiser).GetField("_hashBundleIds", statics).SetValue(null, null);
 	}
 
 	// Runs the player loop until done, in real time at most the given seconds (requests to the

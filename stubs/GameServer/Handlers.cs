@@ -63,6 +63,20 @@ namespace GameServer
             }
         }
 
+        /// <summary>
+        /// The content file as the content host serves it to a player of that language (a segment's
+        /// "lang"): for another of locale_settings' languages, the content with that language set.
+        /// </summary>
+        public byte[] Bytes(string lang)
+        {
+            JObject content = JObject.Parse(File.ReadAllText(Path));
+            JObject settings = (JObject)((JArray)content["locale_settings"])?.FirstOrDefault(row => (string)row["id"] == "settings");
+            JToken language = settings?["languages"]?.FirstOrDefault(l => ((string)l["language_id"] ?? "").Split(' ').Contains(lang));
+            if (language == null || (string)language["id"] == (string)settings["language"]) return File.ReadAllBytes(Path);
+            settings["language"] = language["id"];
+            return System.Text.Encoding.UTF8.GetBytes(content.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
         public string ETag(byte[] bytes)
         {
             return "\"" + Convert.ToHexString(SHA1.HashData(bytes)).Substring(0, 16) + "\"";

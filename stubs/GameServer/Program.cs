@@ -161,6 +161,8 @@ namespace GameServer
             string token = auth != null && auth.StartsWith("Bearer ") ? auth.Substring(7) : null;
             int status;
             object body = _handlers.Handle(request.HttpMethod, path, request.QueryString["fromVersion"], token, type => Read(request, type), out status);
+            // The content's address is resolved for the player's language (User-Lang), the rule of its locale segments.
+            if (body is Unicorn.Gateway.Api.Dto.GameContentInfo info && request.Headers["User-Lang"] != null) info.ResolvedGamefuelUrl += "?lang=" + Uri.EscapeDataString(request.Headers["User-Lang"]);
             response.StatusCode = status;
             response.Headers["User-Content-Version"] = _handlers.Content.Version;
             if (body != null)
@@ -235,7 +237,7 @@ namespace GameServer
         private void ServeContent(HttpListenerRequest request, HttpListenerResponse response)
         {
             Content content = _handlers.Content;
-            byte[] bytes = File.ReadAllBytes(content.Path);
+            byte[] bytes = content.Bytes(request.QueryString["lang"]);
             string eTag = content.ETag(bytes);
             DateTime modified = File.GetLastWriteTimeUtc(content.Path);
             modified = modified.AddTicks(-(modified.Ticks % TimeSpan.TicksPerSecond));
