@@ -4,7 +4,7 @@
 // and the texts shown, "tap NAME N" clicks the N-th button of that name, or the immediate-mode GUI
 // button of that label, "drag NAME DX DY" drags from that object's place, or a shown text's, "back" presses Android's
 // back button, "pause SECONDS" puts the game in the background for that long, "wait SECONDS" lets
-// time pass, "quit" ends). The stand-in has no touch screen: where a scene of the start waits for a
+// time pass, "quit" ends, as the game's Application.Quit does). The stand-in has no touch screen: where a scene of the start waits for a
 // tap, drag or swipe, the table below does what the player would do, with what the screen shows and
 // the game's public state; nothing of the game's own is skipped.
 using System;
