@@ -174,11 +174,10 @@ public class CaseFlowTests : IDisposable
 		return !((IPrimaryScreenControllerAccessors)Get(hub, "_primaryScreenController")).IsTransitioning();
 	}
 
-	// A game button's action, as its tap reaches it once its animator (which has no states here)
-	// has enabled it.
+	// A game button, tapped where it shows: it takes the tap once its animator is in Active.
 	private static void Press(object button)
 	{
-		((Action)Get(button, "_onClicked"))();
+		EngineHost.Click((tk2dUIItem)Get(button, "UiItem"));
 	}
 
 	// The prompt on screen, confirmed (or answered with its other button).
@@ -255,8 +254,10 @@ public class CaseFlowTests : IDisposable
 		TestGame.RunUntil(() => popup.Showing && !popup.Fading);
 		Assert.Equal(new[] { ProgressPopupUi.Reward.Type.Xp, ProgressPopupUi.Reward.Type.SoftCurrency }, popup.Rewards.Select(r => r.Type));
 		Assert.Equal(main.CMSData.PlayerXpSettings.GainPerDialogue, user.GetXpForCaseElement(intro));
-		Press(Get(popup, "ContinueButton"));
+		// Its rewards fly to the stat bar first, with the screen's input off; then Continue takes the tap.
+		TestGame.RunUntil(() => { Press(Get(popup, "ContinueButton")); return popup.Fading; });
 		EngineHost.RunFrames(200);
+		Assert.False(popup.Showing);
 		Assert.Null(SessionState.Instance.FinishedTask);
 		Assert.True(((CaseHubSceneLogUI)Get(hub, "_logUIScript")).gameObject.activeInHierarchy);
 		Assert.Equal(new[] { secondCase.CaseFlow[1] }, (CaseElement[])Get(hub, "_availableTasks"));

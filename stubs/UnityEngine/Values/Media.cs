@@ -138,14 +138,23 @@ namespace UnityEngine
 
         void Set(int id, object value)
         {
-            bool changed = !_parameters.TryGetValue(id, out object old) || !old.Equals(value);
+            object old = Value(id);
+            bool changed = old == null || !old.Equals(value);
             _parameters[id] = value;
             if (changed && Entry != null && Running) Changed(id, false);
         }
 
         IEnumerable<JProperty> Keys()
         {
-            return Entry?.Properties().Where(k => k.Name != "behaviours" && k.Name != "enable") ?? Enumerable.Empty<JProperty>();
+            return Entry?.Properties().Where(k => k.Name != "behaviours" && k.Name != "enable" && k.Name != "parameters") ?? Enumerable.Empty<JProperty>();
+        }
+
+        // A parameter's value: the one set, else the controller's default ("parameters": name -> bool or integer), else none.
+        object Value(int id)
+        {
+            if (_parameters.TryGetValue(id, out object value)) return value;
+            JToken preset = (Entry?["parameters"] as JObject)?.Properties().FirstOrDefault(p => StringToHash(p.Name) == id)?.Value;
+            return preset == null ? null : preset.Type == JTokenType.Boolean ? (object)(bool)preset : (int)preset;
         }
 
         // Whether every condition of the key holds; names: one of them is the changed parameter (or the played state) id.
@@ -157,7 +166,7 @@ namespace UnityEngine
             {
                 string[] parts = condition.TrimStart('!').Split('=');
                 int hash = StringToHash(parts[0]);
-                _parameters.TryGetValue(hash, out object value);
+                object value = Value(hash);
                 names |= hash == id;
                 trigger |= _triggers.Contains(hash);
                 if (parts.Length > 1) holds &= value is int i && i == int.Parse(parts[1]);
