@@ -261,6 +261,7 @@ public class CaseFlowTests : IDisposable
 		Assert.Null(SessionState.Instance.FinishedTask);
 		Assert.True(((CaseHubSceneLogUI)Get(hub, "_logUIScript")).gameObject.activeInHierarchy);
 		Assert.Equal(new[] { secondCase.CaseFlow[1] }, (CaseElement[])Get(hub, "_availableTasks"));
+		Assert.Contains(UnityEngine.Object.FindObjectsOfType<CaseHubSceneLogTaskUI>(), r => Get(r, "_representedTask") == secondCase.CaseFlow[1]);
 	}
 
 	[Fact]

@@ -1413,7 +1413,9 @@ namespace Unicorn.Scenes.CaseHub
             var caseManager = MainController.Instance.CaseManager;
 
             CaseElement finishedTask = SessionState.Instance.FinishedTask;
-            if (_isTutorial)
+            // As in ShowProgressPopupIfRelevant, a hub tutorial set up once the tutorial case is
+            // complete leaves the finished task's popup and animations to run as usual.
+            if (_isTutorial && !MainController.Instance.User.IsTutorialCaseComplete())
             {
                 // The log still gets the normal completion stats. Only the finished-task overlay
                 // is suppressed.
