@@ -137,6 +137,70 @@ public class ContentTests : IDisposable
 
 		Assert.True(ids.Count > 250, ids.Count + " ids found in the code");
 		Assert.Empty(ids.Where(id => !cms.GameStringData.ContainsKey(id)));
+
+		// Each string the code fills with values (Localise(id, values), string.Format over a looked-up
+		// string, directly or through a variable, Replace("{n}", ...)) holds a placeholder for each
+		// value, and no other. The request popup's text is also a title shown as it is (User.5.cs).
+		var filled = new Dictionary<string, int>();
+		foreach (string file in Directory.GetFiles(Path.Combine(src, "src"), "*.cs", SearchOption.AllDirectories))
+		{
+			string code = File.ReadAllText(file);
+			foreach (Match call in Regex.Matches(code, @"\b(Localise|LocaliseQuantity|Format)\s*\("))
+			{
+				List<string> args = Arguments(code, call.Index + call.Length - 1);
+				if (call.Groups[1].Value == "LocaliseQuantity")
+					Fill(filled, LookedUp("Localise(" + args[0] + "Localise(" + args[1]), 1);
+				else if (call.Groups[1].Value == "Localise" && args.Count > 1)
+					Fill(filled, LookedUp("Localise(" + args[0]), args[1].StartsWith("new") && args[1].Contains("{") ? Arguments(args[1], args[1].IndexOf('{')).Count : args.Count - 1);
+				else if (call.Groups[1].Value == "Format" && args.Count > 1)
+				{
+					Match variable = Regex.Matches(code.Substring(0, call.Index), @"\b" + Regex.Escape(args[0]) + @"\s*=\s*([^;]*);").LastOrDefault();
+					Fill(filled, LookedUp(Regex.IsMatch(args[0], @"^\w+$") && variable != null ? variable.Groups[1].Value : args[0]), args.Count - 1);
+				}
+			}
+			foreach (Match replace in Regex.Matches(code, @"(Localise\(""[a-z][a-z0-9_]*""\))\.Replace\(""\{(\d+)\}"""))
+				Fill(filled, LookedUp(replace.Groups[1].Value), int.Parse(replace.Groups[2].Value) + 1);
+		}
+		Assert.Contains("shop_free_energy", filled.Keys);
+		Assert.Empty(filled.Where(f => f.Key != "energy_requesting_in_progress" && cms.GameStringData.ContainsKey(f.Key)
+			&& !Regex.Matches(cms.GameStringData[f.Key].Text, @"\{(\d+)[^}]*\}").Select(p => int.Parse(p.Groups[1].Value)).Distinct().OrderBy(i => i).SequenceEqual(Enumerable.Range(0, f.Value)))
+			.Select(f => f.Key + " (" + f.Value + " values): " + cms.GameStringData[f.Key].Text));
+	}
+
+	// The top-level arguments of the call (or list) whose bracket is at `open`.
+	private static List<string> Arguments(string code, int open)
+	{
+		var args = new List<string>();
+		for (int i = open, depth = 0, start = open + 1; i < code.Length; i++)
+		{
+			char c = code[i];
+			if (c == '"' || c == '\'')
+				for (i++; i < code.Length && code[i] != c; i++)
+					i += code[i] == '\\' ? 1 : 0;
+			else if ("([{".IndexOf(c) >= 0)
+				depth++;
+			else if (c == ',' && depth == 1 || ")]}".IndexOf(c) >= 0 && --depth == 0)
+			{
+				args.Add(code.Substring(start, i - start).Trim());
+				start = i + 1;
+				if (depth == 0)
+					break;
+			}
+		}
+		return args;
+	}
+
+	// The string ids looked up in an expression: Localise("id") or Localise(LocString.Name).
+	private static IEnumerable<string> LookedUp(string expression)
+	{
+		return Regex.Matches(expression, @"Localise\(\s*(?:""([a-z][a-z0-9_]*)""|[\w.]*LocString\.(\w+))").Select(m => m.Groups[1].Success
+			? m.Groups[1].Value : (string)typeof(Localisation.LocString).GetField(m.Groups[2].Value).GetRawConstantValue());
+	}
+
+	private static void Fill(Dictionary<string, int> filled, IEnumerable<string> ids, int values)
+	{
+		foreach (string id in ids)
+			filled[id] = Math.Max(values, filled.TryGetValue(id, out int before) ? before : 0);
 	}
 
 	[Fact]
