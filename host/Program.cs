@@ -39,8 +39,8 @@ public static class Program
         },
         // The first search (the tutorial's): once the search has begun (the tutorial gives input
         // two seconds after its first message), the player taps each item in the scene once. On
-        // the results, the player taps continue (it takes input once the score has been counted
-        // and its animator has reached its Active state) until the scene is left.
+        // the results, the player taps continue (it takes input once its animator has reached its
+        // Active state) until the scene is left.
         ["HiddenObjectScene"] = new (Func<bool>, float, Action, bool)[]
         {
             (() => NextItem() != null, 5f, () => TapItem(), true),
