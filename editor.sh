@@ -19,17 +19,8 @@ docs)
 	dotnet "$OUT/bin/Host/debug/Host.dll" --editor docs "$@" ;;
 content)
 	shift
-	dotnet build stubs/GameServer/GameServer.csproj --artifacts-path "$OUT" -nologo -v q -clp:NoSummary
-	rm -f "$WORK/server.log"
-	dotnet "$OUT/bin/GameServer/debug/GameServer.dll" --port 5180 "$@" > "$WORK/server.log" 2>&1 &
-	SERVER=$!
-	trap 'kill $SERVER 2>/dev/null' EXIT INT TERM
-	i=0
-	until grep -q listening "$WORK/server.log" 2>/dev/null; do
-		i=$((i + 1))
-		if [ $i -gt 300 ] || ! kill -0 $SERVER 2>/dev/null; then echo "the server did not start; see $WORK/server.log" >&2; exit 1; fi
-		sleep 0.1
-	done
+	. stubs/GameServer/serve.sh
+	serve "$WORK/server.log" "$@"
 	dotnet "$OUT/bin/Host/debug/Host.dll" --editor content http://127.0.0.1:5180/content src ;;
 *)
 	echo "usage: ./editor.sh docs NAMESPACE FOLDER | ./editor.sh content [SERVER_OPTIONS...]" >&2; exit 2 ;;

@@ -15,14 +15,6 @@ OUT="$DATA/build"
 [ $# -gt 0 ] && shift
 mkdir -p "$DATA"
 dotnet build host/Host.csproj --artifacts-path "$OUT" -nologo -v q -clp:NoSummary
-dotnet build stubs/GameServer/GameServer.csproj --artifacts-path "$OUT" -nologo -v q -clp:NoSummary
-dotnet "$OUT/bin/GameServer/debug/GameServer.dll" --port 5180 --data "$DATA/server" "$@" > "$DATA/server.log" 2>&1 &
-SERVER=$!
-trap 'kill $SERVER 2>/dev/null' EXIT INT TERM
-i=0
-until grep -q listening "$DATA/server.log" 2>/dev/null; do
-	i=$((i + 1))
-	if [ $i -gt 300 ] || ! kill -0 $SERVER 2>/dev/null; then echo "the server did not start; see $DATA/server.log" >&2; exit 1; fi
-	sleep 0.1
-done
+. stubs/GameServer/serve.sh
+serve "$DATA/server.log" --data "$DATA/server" "$@"
 dotnet "$OUT/bin/Host/debug/Host.dll" "$DATA"
