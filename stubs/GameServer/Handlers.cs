@@ -69,10 +69,11 @@ namespace GameServer
         /// </summary>
         public byte[] Bytes(string lang)
         {
-            JObject content = JObject.Parse(File.ReadAllText(Path));
+            byte[] bytes = File.ReadAllBytes(Path);
+            JObject content = JObject.Parse(System.Text.Encoding.UTF8.GetString(bytes));
             JObject settings = (JObject)((JArray)content["locale_settings"])?.FirstOrDefault(row => (string)row["id"] == "settings");
             JToken language = settings?["languages"]?.FirstOrDefault(l => ((string)l["language_id"] ?? "").Split(' ').Contains(lang));
-            if (language == null || (string)language["id"] == (string)settings["language"]) return File.ReadAllBytes(Path);
+            if (language == null || (string)language["id"] == (string)settings["language"]) return bytes;
             settings["language"] = language["id"];
             return System.Text.Encoding.UTF8.GetBytes(content.ToString(Newtonsoft.Json.Formatting.None));
         }
