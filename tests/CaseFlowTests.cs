@@ -280,16 +280,7 @@ public class CaseFlowTests : IDisposable
 		CaseHubScene hub = OpenHub();
 
 		// The task opens the scene list; the location's panel opens its popup, whose Play pays.
-		TapTask(search);
-		var selection = ((GameObject)Get(hub, "_sceneSelectUIgameObject")).GetComponent<HiddenObjectSelectionUI>();
-		HiddenObjectSelectionPanelUI panel = ((HiddenObjectSelectionPanelUI[])Get(selection, "_scenePanels"))[0];
-		TestGame.RunUntil(() => ((tk2dUIItem)Get(panel, "HitArea")).enabled && Settled(hub));
-		((tk2dUIItem)Get(panel, "HitArea")).SimulateClick();
-		var popup = (HiddenObjectScenePopup)Get(hub, "_hiddenObjectScenePopup");
-		TestGame.RunUntil(() => popup.gameObject.activeInHierarchy && Settled(hub));
-		((tk2dUIItem)Get(popup, "PlayButton")).SimulateClick();
-		var setup = (HiddenObjectSceneSetup)Get(hub, "_hosSetupPopup");
-		TestGame.RunUntil(() => setup.gameObject.activeInHierarchy);
+		HiddenObjectSceneSetup setup = OpenSetup(hub, search);
 		Assert.Equal(search.CaseAction.HiddenObjectSceneDefinition.Id, Event<SceneStarted>().SceneId);
 		Assert.Equal(main.HappyHourController.GetEnergyCostForCase(tutorialCase), Event<SceneStarted>().EnergySpent);
 		Assert.Equal(energy - Event<SceneStarted>().EnergySpent, user.CurrentEnergy);
@@ -310,6 +301,22 @@ public class CaseFlowTests : IDisposable
 		Assert.Same(search.CaseAction.HiddenObjectSceneDefinition, SessionState.Instance.HiddenObjectSceneDefinition);
 	}
 
+	// The search task tapped, its location's panel, then its popup's Play: the setup popup shown.
+	private static HiddenObjectSceneSetup OpenSetup(CaseHubScene hub, CaseElement search)
+	{
+		TapTask(search);
+		var selection = ((GameObject)Get(hub, "_sceneSelectUIgameObject")).GetComponent<HiddenObjectSelectionUI>();
+		HiddenObjectSelectionPanelUI panel = ((HiddenObjectSelectionPanelUI[])Get(selection, "_scenePanels"))[0];
+		TestGame.RunUntil(() => ((tk2dUIItem)Get(panel, "HitArea")).enabled && Settled(hub));
+		((tk2dUIItem)Get(panel, "HitArea")).SimulateClick();
+		var popup = (HiddenObjectScenePopup)Get(hub, "_hiddenObjectScenePopup");
+		TestGame.RunUntil(() => popup.gameObject.activeInHierarchy && Settled(hub));
+		((tk2dUIItem)Get(popup, "PlayButton")).SimulateClick();
+		var setup = (HiddenObjectSceneSetup)Get(hub, "_hosSetupPopup");
+		TestGame.RunUntil(() => setup.gameObject.activeInHierarchy);
+		return setup;
+	}
+
 	// Every partner of the content resting after earlier searches: the setup selects none, and Play
 	// starts the search without one.
 	[Fact]
@@ -324,16 +331,7 @@ public class CaseFlowTests : IDisposable
 			user.ActivatePartner(partner);
 		CaseHubScene hub = OpenHub();
 
-		TapTask(search);
-		var selection = ((GameObject)Get(hub, "_sceneSelectUIgameObject")).GetComponent<HiddenObjectSelectionUI>();
-		HiddenObjectSelectionPanelUI panel = ((HiddenObjectSelectionPanelUI[])Get(selection, "_scenePanels"))[0];
-		TestGame.RunUntil(() => ((tk2dUIItem)Get(panel, "HitArea")).enabled && Settled(hub));
-		((tk2dUIItem)Get(panel, "HitArea")).SimulateClick();
-		var popup = (HiddenObjectScenePopup)Get(hub, "_hiddenObjectScenePopup");
-		TestGame.RunUntil(() => popup.gameObject.activeInHierarchy && Settled(hub));
-		((tk2dUIItem)Get(popup, "PlayButton")).SimulateClick();
-		var setup = (HiddenObjectSceneSetup)Get(hub, "_hosSetupPopup");
-		TestGame.RunUntil(() => setup.gameObject.activeInHierarchy);
+		HiddenObjectSceneSetup setup = OpenSetup(hub, search);
 		Assert.Equal(-1, Get(setup, "_selectedPartner"));
 		Assert.False(((Component)Get(setup, "PartnerSelected")).gameObject.activeSelf);
 		int activations = _events.OfType<PartnerActivated>().Count();

@@ -126,25 +126,13 @@ public class ContentTests : IDisposable
 		while (!File.Exists(Path.Combine(src, "src", "Game.csproj")))
 			src = Path.GetDirectoryName(src);
 		var ids = new SortedSet<string>(typeof(Localisation.LocString).GetFields().Select(f => (string)f.GetRawConstantValue()));
-		foreach (string file in Directory.GetFiles(Path.Combine(src, "src"), "*.cs", SearchOption.AllDirectories))
-			foreach (Match call in Regex.Matches(File.ReadAllText(file), @"Localise\w*\(([^;{}]*)"))
-				foreach (Match id in Regex.Matches(call.Groups[1].Value, @"""([a-z][a-z0-9_]*)""(?!\s*\+)"))
-					ids.Add(id.Groups[1].Value);
-		for (int day = 1; day <= cms.DailyBonusSettings.RewardsSettingArray.Length; day++)
-			ids.Add("day_" + day);
-		ids.UnionWith(Enum.GetNames(typeof(Quest.QuestTier)).Select(tier => "tier_" + tier.ToLower()));
-		ids.UnionWith(Enum.GetNames(typeof(ParatureConnector.QuestionType)).Select(type => "parature_" + type.ToLower()));
-
-		Assert.True(ids.Count > 250, ids.Count + " ids found in the code");
-		Assert.Empty(ids.Where(id => !cms.GameStringData.ContainsKey(id)));
-
-		// Each string the code fills with values (Localise(id, values), string.Format over a looked-up
-		// string, directly or through a variable, Replace("{n}", ...)) holds a placeholder for each
-		// value, and no other. The request popup's text is also a title shown as it is (User.5.cs).
 		var filled = new Dictionary<string, int>();
 		foreach (string file in Directory.GetFiles(Path.Combine(src, "src"), "*.cs", SearchOption.AllDirectories))
 		{
 			string code = File.ReadAllText(file);
+			foreach (Match call in Regex.Matches(code, @"Localise\w*\(([^;{}]*)"))
+				foreach (Match id in Regex.Matches(call.Groups[1].Value, @"""([a-z][a-z0-9_]*)""(?!\s*\+)"))
+					ids.Add(id.Groups[1].Value);
 			foreach (Match call in Regex.Matches(code, @"\b(Localise|LocaliseQuantity|Format)\s*\("))
 			{
 				List<string> args = Arguments(code, call.Index + call.Length - 1);
@@ -161,6 +149,17 @@ public class ContentTests : IDisposable
 			foreach (Match replace in Regex.Matches(code, @"(Localise\(""[a-z][a-z0-9_]*""\))\.Replace\(""\{(\d+)\}"""))
 				Fill(filled, LookedUp(replace.Groups[1].Value), int.Parse(replace.Groups[2].Value) + 1);
 		}
+		for (int day = 1; day <= cms.DailyBonusSettings.RewardsSettingArray.Length; day++)
+			ids.Add("day_" + day);
+		ids.UnionWith(Enum.GetNames(typeof(Quest.QuestTier)).Select(tier => "tier_" + tier.ToLower()));
+		ids.UnionWith(Enum.GetNames(typeof(ParatureConnector.QuestionType)).Select(type => "parature_" + type.ToLower()));
+
+		Assert.True(ids.Count > 250, ids.Count + " ids found in the code");
+		Assert.Empty(ids.Where(id => !cms.GameStringData.ContainsKey(id)));
+
+		// Each string the code fills with values (Localise(id, values), string.Format over a looked-up
+		// string, directly or through a variable, Replace("{n}", ...)) holds a placeholder for each
+		// value, and no other. The request popup's text is also a title shown as it is (User.5.cs).
 		Assert.Contains("shop_free_energy", filled.Keys);
 		Assert.Empty(filled.Where(f => f.Key != "energy_requesting_in_progress" && cms.GameStringData.ContainsKey(f.Key)
 			&& !Regex.Matches(cms.GameStringData[f.Key].Text, @"\{(\d+)[^}]*\}").Select(p => int.Parse(p.Groups[1].Value)).Distinct().OrderBy(i => i).SequenceEqual(Enumerable.Range(0, f.Value)))
