@@ -101,7 +101,14 @@ namespace GameServer
                 catch (Exception e)
                 {
                     Console.Error.WriteLine("GameServer: " + context.Request.Url + ": " + e);
-                    context.Response.StatusCode = 500;
+                    try
+                    {
+                        context.Response.StatusCode = 500;
+                    }
+                    catch (Exception)
+                    {
+                        // The answer had begun, or the server was stopped while answering.
+                    }
                 }
                 try
                 {
