@@ -60,6 +60,12 @@ public class StoreTests : IDisposable
 		UnityEngine.Object.FindObjectOfType<TPanel>().GetComponentsInChildren<ShopItemButton>().Single(b => b.Id == offerId).GetComponent<tk2dUIItem>().SimulateClick();
 	}
 
+	// A private field of a game object's component, as a scene file wires it.
+	private static T Field<T>(object component, string name)
+	{
+		return (T)component.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(component);
+	}
+
 	// The game prompt on screen, by the string id of its title (null: none).
 	private static void AssertPrompt(string titleId)
 	{
@@ -85,6 +91,35 @@ public class StoreTests : IDisposable
 		{
 			user.HosStarted(tutorialCase, tutorialCase.CaseFlow[1].CaseAction.HiddenObjectSceneDefinition);
 		}
+	}
+
+	// A search of the first case with that score, which brings its experience (20000: level 2).
+	private static void Search(MainController main, int score)
+	{
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		HiddenObjectSceneDefinition scene = tutorialCase.CaseFlow[1].CaseAction.HiddenObjectSceneDefinition;
+		main.CaseManager.InitChapterCache(tutorialCase);
+		main.User.HosStarted(tutorialCase, scene);
+		main.User.HosCompleted(tutorialCase, scene, new User.HosStatistics { Score = score, ItemsFound = new ItemFound[0], LocalTime = DateTime.Now, PotionsUsed = new string[0], MaxSecondsInMultiplier = new float[0] });
+	}
+
+	// The upgrades of the skill tree's tiers from..to - 1 (0-based) learnt, free as the tree's
+	// tutorial buys them.
+	private static void Learn(MainController main, int from, int to)
+	{
+		foreach (UpgradeDefinition upgrade in main.CMSData.SkillTreeData["skill_tree"].SkillTreeArray.Take(to).Skip(from).SelectMany(t => t.UpgradesForTier))
+		{
+			main.User.BuyUpgrade(upgrade, true);
+		}
+	}
+
+	// The store paged by its arrows to the next page and back.
+	private static void PageAwayAndBack()
+	{
+		Tap("RightArrow");
+		EngineHost.RunFrames(40);
+		Tap("LeftArrow");
+		EngineHost.RunFrames(40);
 	}
 
 	private static void BuyEnergy(string offerId)
@@ -200,13 +235,27 @@ public class StoreTests : IDisposable
 		Assert.Equal(50, main.User.GetHardCurrency());
 	}
 
+	// The bundle sells only in the state the Potions page shows for it: below the tier of its last
+	// recipe (level 6) it is locked and takes no tap, also when its page comes back; at that level
+	// with its recipes learnt it is bought with gems, as the energy is.
 	[Fact]
-	public void OffersPage_PotionBundleAndEnergyAreBoughtWithGems()
+	public void OffersPage_PotionBundleTakesNoTapUntilItsRecipesAreLearnt_ThenItAndEnergyAreBoughtWithGems()
 	{
 		MainController main = Boot();
-		SpendEnergy(main.User, 20);
+		Search(main, 20000);
+		main.User.TutorialSequenceViewed("upgrades");
 		Tap("StoreButton");
+		Tap("BundleButton");
+		AssertPrompt(null);
+		PageAwayAndBack();
+		Tap("BundleButton");
+		AssertPrompt(null);
 
+		Search(main, 130000);
+		Assert.Equal(6, main.User.GetLevel());
+		Learn(main, 0, 6);
+		SpendEnergy(main.User, 20);
+		PageAwayAndBack();
 		Tap("BundleButton");
 		Tap("Confirm");
 		Tap("SingleConfirm");
@@ -222,23 +271,39 @@ public class StoreTests : IDisposable
 		Assert.Empty(EngineHost.Exceptions);
 	}
 
+	// At level 6 with a bundle recipe still to learn, the bundle opens the upgrade tree at the
+	// first recipe not learnt; the other recipes learnt while it is open, closing it sets the
+	// bundle's state again and the bundle goes to the buy prompt.
+	[Fact]
+	public void OffersPage_BundleReadyToUnlockOpensTheTreeAtItsFirstRecipeNotLearnt_ClosingItSetsItsStateAgain()
+	{
+		MainController main = Boot();
+		Search(main, 150000);
+		Learn(main, 0, 2);
+		main.User.TutorialSequenceViewed("upgrades");
+		Tap("StoreButton");
+
+		Tap("BundleButton");
+		SkillTreeUI tree = null;
+		TestGame.RunUntil(() => (tree = UnityEngine.Object.FindObjectOfType<SkillTreeUI>()) != null && UnityEngine.Object.FindObjectOfType<StoreUI>() == null);
+		Assert.Equal(main.CMSData.UpgradeDefinitionsData["potion_recipe_02"].Name, Field<TextMeshPro>(tree, "SelectedUpgradeNameLabel").text);
+		Learn(main, 2, 6);
+		Field<tk2dUIItem>(tree, "CloseButton").SimulateClick();
+		Tap("BundleButton");
+		AssertPrompt("are_you_sure");
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
 	// Potions whose recipe tier is bought can be bought with gems; potions above the player's
 	// level take no taps.
 	[Fact]
 	public void PotionsPage_UnlockedPotionIsBoughtWithGems_LockedOneTakesNoTap()
 	{
 		MainController main = Boot();
-		// A search scoring level 2, the first recipe's tier.
-		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
-		HiddenObjectSceneDefinition scene = tutorialCase.CaseFlow[1].CaseAction.HiddenObjectSceneDefinition;
-		main.CaseManager.InitChapterCache(tutorialCase);
-		main.User.HosStarted(tutorialCase, scene);
-		main.User.HosCompleted(tutorialCase, scene, new User.HosStatistics { Score = 20000, ItemsFound = new ItemFound[0], LocalTime = DateTime.Now, PotionsUsed = new string[0], MaxSecondsInMultiplier = new float[0] });
+		// Level 2, the first recipe's tier, and that tier learnt.
+		Search(main, 20000);
 		Assert.Equal(2, main.User.GetLevel());
-		foreach (UpgradeDefinition upgrade in main.CMSData.SkillTreeData["skill_tree"].SkillTreeArray.Take(2).SelectMany(t => t.UpgradesForTier))
-		{
-			main.User.BuyUpgrade(upgrade, true);
-		}
+		Learn(main, 0, 2);
 		main.User.TutorialSequenceViewed("upgrades");
 		main.StoreManager.Open(StoreManager.Sections.Potions);
 		EngineHost.RunFrames(5);

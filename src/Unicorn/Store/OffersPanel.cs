@@ -26,6 +26,7 @@ namespace Unicorn.Store {
         private ShopExternalOffer[]                     _cmsExternalOffers;
         private Dictionary<string, GemButton>           _gemButtons;
         private GemButton                               _currentButton;
+        private bool                                    _started;
 
         /// <summary>
         /// Must run before any click handler, since every handler reads fields set here. Pairs
@@ -139,6 +140,14 @@ namespace Unicorn.Store {
             }
             EnergyForHCButton.Init(energyOffer.Id, -1, null, offerName.ToUpper(), offerDesc.ToUpper(), energyOffer.ShortDescription, string.Empty, energyOffer.HardCurrencyPrice.ToString("N0", Localisation.Locale.Culture), ItemButtonClicked);
             _buttonColliders[3] = EnergyForHCButton.GetComponent<Collider>();
+        }
+
+        // The bundle's state is first set here, not in Init: the bundle button, a child of this
+        // page, wakes after Init and after this page's first OnEnable.
+        private void Start()
+        {
+            _started = true;
+            SetPotionButtonState();
         }
 
         private void OnExternalOfferButtonClicked(string buttonId)
@@ -286,6 +295,9 @@ namespace Unicorn.Store {
             {
                 _buttonColliders[i].enabled = !clicksBlocked;
             }
+            // The loop enables the bundle's collider whatever its state, so the state is set again
+            // when clicks resume, once Start has set it.
+            if (!clicksBlocked && _started)  SetPotionButtonState();
         }
 
         private void ItemButtonClicked(string buttonId)
@@ -344,7 +356,11 @@ namespace Unicorn.Store {
             if (ButtonsBlockedBySwiping())  return;
 
             ShopInGameOffer offer = MainController.Instance.CMSData.ShopInGameOfferData[buttonId];
-            if (offer.HardCurrencyPrice > MainController.Instance.User.GetHardCurrency())
+            if (BundleButton.CurrentState == PotionButton.State.readyToUnlock)
+            {
+                _storeUI.OpenSkillsPopup(buttonId, (skillsPopup) => UpdateSkillsPopup(skillsPopup, buttonId), SetPotionButtonState);
+            }
+            else if (offer.HardCurrencyPrice > MainController.Instance.User.GetHardCurrency())
             {
                 _storeUI.ShowNotEnoughGemsPopup();
             }
@@ -362,7 +378,7 @@ namespace Unicorn.Store {
                     },
                     false);
             }
-            // Plays the click sound on both branches, unlike ItemButtonClicked, which stays silent
+            // Plays the click sound on every branch, unlike ItemButtonClicked, which stays silent
             // when gems are short.
             MonoBehaviourSingleton<GlobalAudio>.Instance.PlayGlobalSound(GlobalAudio.SoundType.Click);
             return;
