@@ -2,10 +2,11 @@
 # Starts the game: builds the host and the game server stand-in, starts the server in the background
 # on loopback (port 5180, where src/StreamingAssets/Config.json points), runs the host from the
 # Bootstrap scene, and stops the server when the host ends. Typed lines go to the game: "look" (the
-# buttons a tap reaches, with their index among those of their name, and the texts shown),
-# "tap NAME N" (the N-th button of that name, from 0), "drag NAME DX DY" (from that object's place, or
-# a text shown that reads NAME, by DX, DY screen pixels), "back", "pause SECONDS", "wait SECONDS",
-# "quit".
+# buttons a tap reaches, with their index among those of their name, the other things a touch
+# reaches, the images the game chose and the texts shown, each with its place "@X,Y"),
+# "tap NAME N" (the N-th button of that name, from 0), "tap @X,Y" (a screen point),
+# "drag NAME DX DY" (from that object's place, or a text shown that reads NAME, by DX, DY screen
+# pixels), "drag @X,Y DX DY", "back", "pause SECONDS", "wait SECONDS", "quit".
 # Usage: ./start.sh [DATA_FOLDER [SERVER_OPTIONS...]]   (the player's profile and the server's players
 # are kept in DATA_FOLDER; the options go to the server: --content FILE, --min-app-version VERSION)
 set -e

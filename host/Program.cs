@@ -1,10 +1,12 @@
 // The host: does the engine's part for the game on this machine. It runs the engine stand-in's
 // player loop on the Bootstrap scene, prints each scene the game enters, and hands typed lines to
-// the game as input, as the device's screen and touch would ("look" prints the buttons a tap reaches
+// the game as input, as the device's screen and touch would ("look" prints, each with its place on
+// the screen, the buttons a tap reaches, the other things a touch reaches, the images the game chose
 // and the texts shown, "tap NAME N" clicks the N-th button of that name, or the immediate-mode GUI
-// button of that label, "drag NAME DX DY" drags from that object's place, or a shown text's, "back" presses Android's
+// button of that label, "tap @X,Y" touches that screen point, "drag NAME DX DY" drags from that
+// object's place, or a shown text's, "drag @X,Y DX DY" from that point, "back" presses Android's
 // back button, "pause SECONDS" puts the game in the background for that long, "wait SECONDS" lets
-// time pass, "quit" ends, as the game's Application.Quit does). The stand-in has no touch screen: where a scene of the start waits for a
+// time pass, counted from when the line is read, "quit" ends, as the game's Application.Quit does). The stand-in has no touch screen: where a scene of the start waits for a
 // tap, drag or swipe, the table below does what the player would do, with what the screen shows and
 // the game's public state; nothing of the game's own is skipped.
 using System;
@@ -129,13 +131,21 @@ public static class Program
     {
         string[] words = line.Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return true;
+        // The line's time counts from when it is read: the time spent before it passed on the
+        // device's clock with no frame run, so the game's clock takes up from here.
+        _clockAt = Time.realtimeSinceStartup - (float)Clock.Elapsed.TotalSeconds;
         switch (words[0])
         {
             case "look":
                 Look();
                 break;
             case "tap":
-                if (words.Length > 1) TapNth(Named(words[1], 1, out float[] n), (int)n[0]);
+                if (words.Length > 1 && At(words[1], out Vector2 point))
+                {
+                    Console.WriteLine("host: tap " + words[1]);
+                    EngineHost.Tap(point);
+                }
+                else if (words.Length > 1) TapNth(Named(words[1], 1, out float[] n), (int)n[0]);
                 Run(0.1f);
                 break;
             case "drag":
@@ -161,7 +171,25 @@ public static class Program
         return true;
     }
 
-    const string Commands = "commands: look, tap NAME [N], drag NAME DX DY, back, pause SECONDS, wait SECONDS, quit";
+    const string Commands = "commands: look, tap NAME [N], tap @X,Y, drag NAME DX DY, drag @X,Y DX DY, back, pause SECONDS, wait SECONDS, quit";
+
+    // A screen point typed as "@X,Y" (pixels from the bottom left, as look prints places).
+    static bool At(string word, out Vector2 point)
+    {
+        point = default;
+        string[] xy = word.StartsWith("@") ? word.Substring(1).Split(',') : new string[0];
+        if (xy.Length != 2 || !float.TryParse(xy[0], out float x) || !float.TryParse(xy[1], out float y)) return false;
+        point = new Vector2(x, y);
+        return true;
+    }
+
+    // An object's place on the screen, as look prints it.
+    static string Place(GameObject go)
+    {
+        if (GUICamera.Instance == null) return "";
+        Vector2 p = ScreenPoint(go.transform.position);
+        return " @" + Mathf.RoundToInt(p.x) + "," + Mathf.RoundToInt(p.y);
+    }
 
     // An object's name (it may hold spaces) and the count numbers after it (0 where left out).
     static string Named(string words, int count, out float[] numbers)
@@ -186,11 +214,28 @@ public static class Program
             count.TryGetValue(item.name, out int n);
             count[item.name] = n + 1;
             TMPro.TextMeshPro text = Array.Find(item.GetComponentsInChildren<TMPro.TextMeshPro>(), t => Visible(t) && (t.transform == item.transform || t.transform.parent == item.transform));
-            Console.WriteLine("button: " + item.name + " " + n + (text != null ? " \"" + OneLine(text.text) + "\"" : ""));
+            Console.WriteLine("button: " + item.name + " " + n + (text != null ? " \"" + OneLine(text.text) + "\"" : "") + Place(item.gameObject));
         }
+        // Then the other things a touch reaches (an object with a collider and no button, such as a
+        // piece to drag): its name, its index among those of its name, its place, and the area its
+        // collider covers on the screen, the nearest first (a touch where areas overlap takes it).
+        count.Clear();
+        foreach (Collider box in UnityEngine.Object.FindObjectsOfType<Collider>().OrderBy(c => c.transform.position.z))
+            if (box.enabled && box.gameObject.activeInHierarchy && box.GetComponent<tk2dUIItem>() == null && OnScreen(box.gameObject))
+            {
+                count.TryGetValue(box.name, out int n);
+                count[box.name] = n + 1;
+                Vector2 min = ScreenPoint(box.bounds.min), max = ScreenPoint(box.bounds.max);
+                Console.WriteLine("object: " + box.name + " " + n + Place(box.gameObject) + " area " + Mathf.RoundToInt(min.x) + "," + Mathf.RoundToInt(min.y) + "-" + Mathf.RoundToInt(max.x) + "," + Mathf.RoundToInt(max.y));
+            }
+        // Then each image shown that the game chose (a sprite set by name, not the blank one its
+        // object was made with): its object's name, the image's name and its place.
+        foreach (tk2dBaseSprite sprite in UnityEngine.Object.FindObjectsOfType<tk2dBaseSprite>())
+            if (sprite.isActiveAndEnabled && sprite.color.a > 0f && sprite.CurrentSprite != null && sprite.CurrentSprite.name != sprite.name && OnScreen(sprite.gameObject))
+                Console.WriteLine("sprite: " + sprite.name + " \"" + sprite.CurrentSprite.name + "\"" + Place(sprite.gameObject));
         foreach (var button in EngineHost.GuiButtons()) Console.WriteLine("button: " + button.label + " 0" + (button.text != null ? " \"" + button.text + "\"" : ""));
         foreach (TMPro.TextMeshPro text in UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshPro>())
-            if (Visible(text)) Console.WriteLine("text: " + text.name + " \"" + OneLine(text.text) + "\"");
+            if (Visible(text)) Console.WriteLine("text: " + text.name + " \"" + OneLine(text.text) + "\"" + Place(text.gameObject));
         foreach (var text in EngineHost.GuiTexts()) Console.WriteLine("text: " + text.name + " \"" + OneLine(text.text) + "\"");
     }
 
@@ -228,10 +273,17 @@ public static class Program
         EngineHost.Click(item);
     }
 
-    // A drag by (dx, dy) screen pixels from the place of the first active object of that name on
-    // the screen, or else of the first text shown that reads so (as a finger starts on a name in a list).
+    // A drag by (dx, dy) screen pixels from a typed point ("@X,Y"), or from the place of the first
+    // active object of that name on the screen, or else of the first text shown that reads so (as a
+    // finger starts on a name in a list).
     static void DragFrom(string name, float dx, float dy)
     {
+        if (At(name, out Vector2 point))
+        {
+            Console.WriteLine("host: drag " + name);
+            EngineHost.Drag(point, point + new Vector2(dx, dy));
+            return;
+        }
         GameObject go = Array.Find(UnityEngine.Object.FindObjectsOfType<GameObject>(), o => o.name == name && OnScreen(o))
             ?? Array.Find(UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshPro>(), t => Visible(t) && OneLine(t.text) == name)?.gameObject;
         if (go == null)
@@ -291,7 +343,7 @@ public static class Program
         return null;
     }
 
-    // The named button (a blank child named after its field) of a panel.
+    // The named button (a blank object named after its field, at that path) of a panel.
     static void TapChild(Component panel, string button)
     {
         Console.WriteLine("host: tap " + button);
@@ -335,7 +387,7 @@ public static class Program
                 foreach (var panel in clues)
                     if (panel.IsForThisCaseElement(task) && panel.transform.Find(button + "AnalysisButtonHolder").gameObject.activeInHierarchy)
                     {
-                        TapChild(panel, button + "AnalysisButton");
+                        TapChild(panel, button + "AnalysisButtonHolder/" + button + "AnalysisButton");
                         return;
                     }
         }

@@ -266,12 +266,12 @@ public class ContainerScroll : MonoBehaviour
     {
         // At most one entry wraps at each end per call, so a frame that moves more than one entry
         // height leaves gaps until later frames.
-        if (NeedsToBeMovedDown(ContentContainer.GetChild(_indexFirstEntry)) && ContentContainer.childCount > 0)
+        if (ContentContainer.childCount > 0 && NeedsToBeMovedDown(ContentContainer.GetChild(_indexFirstEntry)))
         {
             MoveFirstEntryDown();
         }
 
-        if (NeedsToBeMovedUp(ContentContainer.GetChild(_indexLastEntry)) && ContentContainer.childCount > 0)
+        if (ContentContainer.childCount > 0 && NeedsToBeMovedUp(ContentContainer.GetChild(_indexLastEntry)))
         {
             MoveLastEntryUp();
         }

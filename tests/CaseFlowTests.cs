@@ -352,9 +352,11 @@ public class CaseFlowTests : IDisposable
 		CompleteElementsBefore(user, tutorialCase, consult);
 		CaseHubScene hub = OpenHub();
 
-		// The task opens the evidence page of its clue, where the analysis starts.
+		// The task opens the evidence page of its clue, where the analysis starts: its panel's is the
+		// one start button shown.
 		TapTask(consult);
 		WaitForScreen(hub, "EvidenceScreen");
+		Assert.Single(EngineHost.Items(), item => item.name == "startAnalysisButton");
 		TapClue(consult, "startAnalysisButton");
 		Assert.Equal(consult.Id, Event<CaseElementStarted>().ElementId);
 		Assert.True(user.IsAnalysisInProgress(tutorialCase, consult));
@@ -372,7 +374,7 @@ public class CaseFlowTests : IDisposable
 
 		// Collecting the finished analysis completes the task, then plays its outro dialogue, whose
 		// end returns to the hub.
-		TestGame.RunUntil(() => Settled(hub));
+		TestGame.RunUntil(() => Settled(hub) && EngineHost.Items().Any(item => item.name == "finishAnalysisButton"));
 		TapClue(consult, "finishAnalysisButton");
 		Assert.True(user.HasCompletedCaseElement(tutorialCase, consult));
 		Assert.Same(consult.OutroDialogue, SessionState.Instance.DialogueDefinition);

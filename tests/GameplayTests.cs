@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using CMS;
 using Unicorn;
 using Newtonsoft.Json.Linq;
@@ -89,8 +90,12 @@ public class GameplayTests : IDisposable
 		Assert.Empty(EngineHost.Exceptions);
 	}
 
+	// The search as the player plays it from typed lines: a tap where no item is counts as a miss,
+	// each item is tapped at the place look gives it; on the results Continue takes no tap while
+	// the score counts, Skip ends the count, and then Continue completes the task with the stats
+	// bar showing the coins won.
 	[Fact]
-	public void HiddenObjectScene_TapsFindTheItems_TheScoreIsRecordedAndContinueCompletesTheElement()
+	public void HiddenObjectScene_TapsAtTheItemsPlacesFindThem_ContinueOnTheResultsOnceSkippedCompletesTheElement()
 	{
 		MainController main = Boot();
 		User user = main.User;
@@ -103,16 +108,17 @@ public class GameplayTests : IDisposable
 		Assert.Equal(HiddenObjectSceneDefinitionUtils.CalculateNumberOfItemsToFind(scene, 0), started.ItemsinScene.Length);
 		Assert.Contains("feather", started.ItemsinScene);
 
-		// Tap every item on screen: the listed ones are found, the others count as misses, until the
-		// last listed item ends the search.
-		int misses = 0;
-		foreach (string name in UnityEngine.Object.FindObjectsOfType<HiddenObjectItem>().Select(i => i.name).ToList())
+		// Every item on screen tapped at its place: the listed ones are found, the others count as
+		// misses, as does a tap on nothing, until the last listed item ends the search.
+		TestGame.Send("tap @5,5");
+		int misses = 1;
+		string[] items = UnityEngine.Object.FindObjectsOfType<HiddenObjectItem>().Select(i => i.name).ToArray();
+		foreach (Match item in Regex.Matches(TestGame.Send("look"), @"button: (\S+) 0 @(\S+)"))
 		{
-			if (Event<SceneCompleted>() != null)
-				break;
-			Assert.True(EngineHost.Click(name), name);
-			EngineHost.Step();
-			if (!started.ItemsinScene.Contains(name))
+			if (Event<SceneCompleted>() != null || !items.Contains(item.Groups[1].Value))
+				continue;
+			TestGame.Send("tap @" + item.Groups[2].Value);
+			if (!started.ItemsinScene.Contains(item.Groups[1].Value))
 				misses++;
 		}
 
@@ -127,10 +133,20 @@ public class GameplayTests : IDisposable
 		Assert.True(user.GetStarProgress(tutorialCase.Id, scene) > 0f);
 		Assert.False(user.HasCompletedCaseElement(tutorialCase, search));
 
-		// Continue on the results (the back button there) completes the task and the case moves on,
-		// leaving no element active.
-		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<ScorePopup>() != null);
-		main.AndroidBackButton.DoBackButtonAction();
+		// The results' Continue (the first of its two buttons) takes no tap while the score counts.
+		TestGame.RunUntil(() => TestGame.Send("look").Contains("button: SkipButton"));
+		TestGame.Send("tap UiItem 0");
+		Assert.False(user.HasCompletedCaseElement(tutorialCase, search));
+		float skipped = Time.time;
+		TestGame.Send("tap SkipButton");
+		TestGame.RunUntil(() => TestGame.Send("look").Contains("button: UiItem 0"));
+		Assert.True(Time.time - skipped < 5f, (Time.time - skipped).ToString());
+		Assert.DoesNotContain("button: SkipButton", TestGame.Send("look"));
+		// The coins won fly to the stats bar, which then shows the wallet.
+		TestGame.RunUntil(() => TestGame.Send("look").Contains("text: SoftCurrencyText \"" + user.GetSoftCurrency() + "\""));
+
+		// Continue completes the task and the case moves on, leaving no element active.
+		TestGame.Send("tap UiItem 0");
 		Assert.True(user.HasCompletedCaseElement(tutorialCase, search));
 		Assert.Equal(search.Id, Event<CaseElementCompleted>().ElementId);
 		Assert.Null(main.CaseManager.ActiveCaseElement);
@@ -286,6 +302,50 @@ public class GameplayTests : IDisposable
 		Assert.True(CaseManagerUtils.CalculateIsBeastIdentified(tutorialCase));
 		// The case flow has moved on from the identification.
 		Assert.NotSame(identify, main.CaseManager.ActiveCaseElement);
+	}
+
+	// Served content may make the identification a task of the log rather than a chapter's
+	// transition: back in the hub after the right beast, the log reveals it and the hub goes on, so
+	// the next task, the case's close, leaves for the map.
+	[Fact]
+	public void BeastIdentification_AsATaskOfTheLog_TheHubRevealsTheBeastAndGoesOnToTheNextTask()
+	{
+		string bundled = EngineHost.StreamingAssetsPath;
+		try
+		{
+			EngineHost.StreamingAssetsPath = Directory.CreateDirectory(Path.Combine(_dir, "StreamingAssets")).FullName;
+			foreach (string file in Directory.GetFiles(bundled))
+				File.Copy(file, Path.Combine(EngineHost.StreamingAssetsPath, Path.GetFileName(file)));
+			JObject content = JObject.Parse(File.ReadAllText(Path.Combine(bundled, "LocalCMSData.json")));
+			((JObject)content["case_elements"].First(e => (string)e["id"] == "case002_identify")["case_action"]).Remove("is_chapter_transition");
+			File.WriteAllText(Path.Combine(EngineHost.StreamingAssetsPath, "LocalCMSData.json"), content.ToString());
+
+			MainController main = Boot();
+			OpenBook(main, "case_002");
+			TestGame.Send("tap BeastUIArray1");
+			TestGame.Send("wait 2");
+			TestGame.Send("tap MatchButton");
+			// The beast's reward, then the case's progress, each closed (a game button takes the tap
+			// once its animator has made it active).
+			foreach (string button in new[] { "ContinueButton", "UiItem" })
+			{
+				TestGame.RunUntil(() => TestGame.Send("look").Contains("button: " + button + " 0"));
+				TestGame.RunUntil(() =>
+				{
+					TestGame.Send("tap " + button);
+					TestGame.Send("wait 1");
+					return !TestGame.Send("look").Contains("button: " + button + " 0");
+				}, 30);
+			}
+			TestGame.RunUntil(() => TestGame.Send("look").Contains("button: ActivateTaskButton"));
+			Assert.Contains("text: TaskDescription \"" + main.CMSData.CasesData["case_002"].CaseFlow.Last().Description + "\"", TestGame.Send("look"));
+			TestGame.Send("tap ActivateTaskButton");
+			TestGame.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "CaseSelectScene");
+		}
+		finally
+		{
+			EngineHost.StreamingAssetsPath = bundled;
+		}
 	}
 
 	[Fact]

@@ -1,6 +1,7 @@
 using System;
-using System.IO;
+using System.Diagnostics;
 using System.Text.RegularExpressions;
+using System.Threading;
 using CMS;
 using UnityEngine;
 using Xunit;
@@ -18,21 +19,9 @@ public class HostTests : IDisposable
 		TestGame.EndProcess(_dir);
 	}
 
-	// A typed line handed to the host; what it printed.
 	private static string Send(string line)
 	{
-		TextWriter console = Console.Out;
-		var output = new StringWriter();
-		Console.SetOut(output);
-		try
-		{
-			Type.GetType("Program, Host", true).GetMethod("Send").Invoke(null, new object[] { line });
-		}
-		finally
-		{
-			Console.SetOut(console);
-		}
-		return output.ToString();
+		return TestGame.Send(line);
 	}
 
 	[Fact]
@@ -65,12 +54,10 @@ public class HostTests : IDisposable
 		Assert.Equal(25, main.User.GetHardCurrency());
 	}
 
-	[Fact]
-	public void DragFromANameShown_ScrollsTheIdentityNames_TheNameAcceptedIsAnother()
+	// The map's profile button opens the identity screens of a new player; the witch, then the names.
+	private static void OpenNames()
 	{
-		MainController main = TestGame.Boot();
-
-		// The map's profile button opens the identity screens of a new player; the witch, then the names.
+		TestGame.Boot();
 		Cheats.Instance.DisableTutorial = true;
 		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
 		TestGame.RunUntil(() => GameObject.Find("profileButton") != null);
@@ -81,6 +68,12 @@ public class HostTests : IDisposable
 			Send("tap " + button);
 		}
 		Send("wait 1");
+	}
+
+	[Fact]
+	public void DragFromANameShown_ScrollsTheIdentityNames_TheNameAcceptedIsAnother()
+	{
+		OpenNames();
 		Send("tap AcceptButton");
 		Send("wait 1");
 		string before = Regex.Match(Send("look"), @"text: ConfirmationText ""(.*)""").Groups[1].Value;
@@ -99,5 +92,33 @@ public class HostTests : IDisposable
 		Assert.NotEqual("", before);
 		Assert.NotEqual("", after);
 		Assert.NotEqual(before, after);
+	}
+
+	// The Back button while the names still scroll empties the lists under them: the scroll goes
+	// on with none.
+	[Fact]
+	public void BackWhileTheNamesScroll_LeavesTheListsWithoutAnError()
+	{
+		OpenNames();
+		string name = Regex.Match(Send("look"), @"text: EntryText\(Clone\) ""(.*?)""").Groups[1].Value;
+		Send("drag " + name + " 0 60");
+		Send("wait 2");
+		Send("tap BackButton");
+		Send("wait 1");
+		Assert.Contains("button: ContinueButton", Send("look"));
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	// Time spent before a typed line passes on the device's clock too: a wait typed after it still
+	// lasts its seconds in real time, as the game's real-clock timers need.
+	[Fact]
+	public void AWaitTypedAfterAnIdleSpell_LastsItsSecondsInRealTime()
+	{
+		TestGame.Boot();
+		Send("wait 1");
+		Thread.Sleep(1000);
+		var clock = Stopwatch.StartNew();
+		Send("wait 1");
+		Assert.True(clock.Elapsed.TotalSeconds >= 0.9, clock.Elapsed.ToString());
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using CMS;
 using Unicorn.Gateway.Api.Events;
 using UnityEngine;
@@ -76,17 +77,18 @@ public class MinigameTests : IDisposable
 		EngineHost.RunFrames(5);
 		Assert.True(main.User.IsTutorialSequenceViewed("reparo"));
 
-		// Each time, the piece on top is picked up and its lifted picture laid on a neighbour's.
-		JigsawPieceHolder[] holders;
-		while ((holders = UnityEngine.Object.FindObjectsOfType<JigsawPieceHolder>()).Length > 1)
+		// As typed: the piece on top (the first look lists) is dragged from the middle of its area
+		// so that its place lands on another piece's place; one that is no neighbour stays where it
+		// is dropped, and the next try takes it to another.
+		for (int tries = 0; UnityEngine.Object.FindObjectsOfType<JigsawPieceHolder>().Length > 1 && tries < 12; tries++)
 		{
-			JigsawPieceHolder top = holders.OrderBy(h => h.transform.position.z).First();
-			JigsawPieceHolder next = holders.First(h => h != top && JigsawPieceUtils.AreHoldersConnected(top.GetJigsawPieceDefinitions(), h.GetJigsawPieceDefinitions()));
-			Vector3 grab = top.GetComponentInChildren<JigsawPiece>().GetWorldPositionOfColliderCenter();
-			Vector3 lift = top.transform.rotation * new Vector3(-0.05f, 0.05f);
-			EngineHost.Drag(Screen(grab), Screen(grab + next.transform.position - top.transform.position - lift));
-			EngineHost.RunFrames(3);
-			Assert.Equal(holders.Length - 1, UnityEngine.Object.FindObjectsOfType<JigsawPieceHolder>().Length);
+			int holders = UnityEngine.Object.FindObjectsOfType<JigsawPieceHolder>().Length;
+			var pieces = Regex.Matches(TestGame.Send("look"), @"object: JigsawPiece \d+ @(-?\d+),(-?\d+) area (-?\d+),(-?\d+)-(-?\d+),(-?\d+)").Select(m => m.Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray()).ToList();
+			int[] top = pieces[0];
+			var others = pieces.Where(p => p[0] != top[0] || p[1] != top[1]).ToList();
+			int[] to = others[tries % others.Count];
+			TestGame.Send("drag @" + (top[2] + top[4]) / 2 + "," + (top[3] + top[5]) / 2 + " " + (to[0] - top[0]) + " " + (to[1] - top[1]));
+			Assert.InRange(UnityEngine.Object.FindObjectsOfType<JigsawPieceHolder>().Length, holders - 1, holders);
 		}
 
 		MinigameCompleted completed = _events.OfType<MinigameCompleted>().Single();
@@ -109,14 +111,22 @@ public class MinigameTests : IDisposable
 		// Slower than every rank allows.
 		EngineHost.RunFrames((int)(main.CMSData.MinigamesRankData["rank_bronze"].MaxSeconds / EngineHost.FrameTime) + 90);
 
-		// A swipe a sixth of a turn anticlockwise along the middle of each ring (radii 1.3 to 3.96).
+		// As typed: each ring is swiped a sixth of a turn anticlockwise, from a point on it, until its
+		// section showing the centre's image stands below the centre, which lights the ring up.
 		for (int ring = 0; ring < 3; ring++)
 		{
-			float r = 1.3f + (ring + 0.5f) * (3.96f - 1.3f) / 3f;
-			for (int i = 0; i < 6 && GameObject.Find("ImageHighlights" + ring) == null; i++)
+			for (int i = 0; i < 6; i++)
 			{
-				EngineHost.Drag(Screen(new Vector3(r, 0f)), Screen(Quaternion.Euler(0f, 0f, 60f) * new Vector3(r, 0f)));
-				EngineHost.RunFrames(10);
+				string seen = TestGame.Send("look");
+				Match centre = Regex.Match(seen, @"sprite: CentralSprite (""\S+"") @(\d+),(\d+)");
+				Match section = Regex.Match(seen, "sprite: ImageSections" + ring + " " + centre.Groups[1].Value + @" @(\d+),(\d+)");
+				Vector2 middle = new Vector2(int.Parse(centre.Groups[2].Value), int.Parse(centre.Groups[3].Value));
+				Vector2 at = new Vector2(int.Parse(section.Groups[1].Value), int.Parse(section.Groups[2].Value)) - middle;
+				if (Mathf.Abs(at.x) < 5f && at.y < 0f)
+					break;
+				float r = at.magnitude;
+				TestGame.Send("drag @" + (middle.x + r) + "," + middle.y + " " + r * (Mathf.Cos(Mathf.PI / 3f) - 1f) + " " + r * Mathf.Sin(Mathf.PI / 3f));
+				TestGame.Send("wait 0.5");
 			}
 			Assert.NotNull(GameObject.Find("ImageHighlights" + ring));
 		}
@@ -190,13 +200,29 @@ public class MinigameTests : IDisposable
 		Assert.Equal(silver.RankName.ToUpper(), GameObject.Find("rankLabel").GetComponent<TMPro.TextMeshPro>().text);
 	}
 
+	// The pause menu shows resume and back; back asks to confirm, where cancel resumes the game and
+	// confirm leaves for the case hub with the element unfinished.
 	[Fact]
-	public void PauseMenu_BackToCaseFilesAndConfirm_LeavesForTheCaseHubWithTheElementUnfinished()
+	public void PauseMenu_BackAsksToConfirm_CancelResumes_ConfirmLeavesForTheCaseHubWithTheElementUnfinished()
 	{
 		MainController main = TestGame.Boot(events: _events);
 		var (tutorialCase, element) = PauseRub(main);
-		Assert.True(EngineHost.Click("backToCaseFilesButton"));
-		Assert.True(EngineHost.Click("confirmButton"));
+		TestGame.Send("wait 1");
+		string paused = TestGame.Send("look");
+		Assert.Contains("button: resumeButton", paused);
+		Assert.DoesNotContain("button: confirmButton", paused);
+		TestGame.Send("tap backToCaseFilesButton");
+		string asked = TestGame.Send("look");
+		Assert.DoesNotContain("button: resumeButton", asked);
+		Assert.Contains("button: cancelButton", asked);
+		TestGame.Send("tap cancelButton");
+		TestGame.Send("wait 1");
+		Assert.Contains("button: pauseButton", TestGame.Send("look"));
+
+		TestGame.Send("tap pauseButton");
+		TestGame.Send("wait 1");
+		TestGame.Send("tap backToCaseFilesButton");
+		TestGame.Send("tap confirmButton");
 		ReachCaseHub();
 		Assert.False(main.User.HasCompletedCaseElement(tutorialCase, element));
 		Assert.Empty(_events.OfType<MinigameCompleted>());

@@ -83,6 +83,24 @@ public static class TestGame
 		Assert.True(done(), "timed out");
 	}
 
+	// A typed line handed to the host (host/Program.cs, called by name as the start's test does), as
+	// the player types it on a screen the game opened; what it printed.
+	public static string Send(string line)
+	{
+		TextWriter console = Console.Out;
+		var output = new StringWriter();
+		Console.SetOut(output);
+		try
+		{
+			Type.GetType("Program, Host", true).GetMethod("Send").Invoke(null, new object[] { line });
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+		return output.ToString();
+	}
+
 	// A port nothing listens on, on loopback.
 	public static int FreePort()
 	{

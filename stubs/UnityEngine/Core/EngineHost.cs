@@ -39,6 +39,8 @@ namespace UnityEngine
         internal static readonly Queue<Action> inputFrames = new Queue<Action>();
         internal static bool endOfFrame;
         static int wireDepth;
+        // The fields whose blank objects are being made, innermost last.
+        static readonly Stack<string> making = new Stack<string>();
 
         public static void Reset()
         {
@@ -130,8 +132,11 @@ namespace UnityEngine
 
         static bool Runs(MonoBehaviour mb) { return !mb.destroyed && mb.enabledFlag && mb.go.live; }
 
+        /// <summary>A finger's tap at a screen point: the UI plugin's item hit there takes the click (see ItemAt), and the touch reaches the game's input.</summary>
         public static void Tap(Vector2 screenPos)
         {
+            tk2dUIItem item = ItemAt(screenPos);
+            if (item != null) Click(item);
             inputFrames.Enqueue(() => Input.Press(screenPos, TouchPhase.Began));
             inputFrames.Enqueue(() => Input.Release(screenPos));
             Guard(() => Tapped?.Invoke(screenPos));
@@ -165,6 +170,30 @@ namespace UnityEngine
             if (item == null) return GUI.Tap(objectName);
             Click(item);
             return true;
+        }
+
+        /// <summary>
+        /// The item a tap at that screen point reaches, as the UI plugin casts a ray from the camera:
+        /// the nearest of those whose collider it hits (an item with none, whose blank object has no
+        /// art, stands as the default collider's unit box at its place); null where none is hit.
+        /// </summary>
+        public static tk2dUIItem ItemAt(Vector2 screenPos)
+        {
+            Camera camera = Camera.main;
+            if (camera == null) return null;
+            Ray ray = camera.ScreenPointToRay(screenPos);
+            tk2dUIItem nearest = null;
+            float distance = float.MaxValue;
+            foreach (tk2dUIItem item in Items())
+            {
+                Collider box = item.GetComponent<Collider>() ?? new Collider { go = item.gameObject };
+                if (box.Raycast(ray, out RaycastHit hit, float.MaxValue) && hit.distance < distance)
+                {
+                    nearest = item;
+                    distance = hit.distance;
+                }
+            }
+            return nearest;
         }
 
         /// <summary>The tk2dUIItems a tap reaches now, in the order of their objects (as FindObjectsOfType).</summary>
@@ -374,8 +403,10 @@ namespace UnityEngine
             }
             if (target == null) throw new InvalidOperationException("Manifest refs name no object: " + path);
             if (t == typeof(GameObject)) return target.gameObject;
-            // The component the scene file places on that object.
-            return target.GetComponent(t) ?? target.gameObject.AddComponent(t);
+            // The component the scene file places on that object (an animator added there runs this field's controller).
+            Component held = target.GetComponent(t) ?? target.gameObject.AddComponent(t);
+            if (held is Animator animator && animator.controller == null) animator.controller = field;
+            return held;
         }
 
         static object Blank(Type t, string name, Transform parent, string field)
@@ -412,11 +443,22 @@ namespace UnityEngine
                     go.transform.AttachRaw(parent);
                     go.isAsset = false;
                 }
-                Object result = t == typeof(GameObject) ? go : t == typeof(Transform) ? go.transform : (Object)go.AddComponent(t);
-                // Components a scene file keeps beside this one (manifest "with": "Type.field" or type name -> component types).
-                if ((Resources.Manifest["with"]?[field] ?? Resources.Manifest["with"]?[t.Name]) is Newtonsoft.Json.Linq.JArray with) foreach (var w in with) if (go.GetComponent(ResolveType((string)w)) == null) go.AddComponent(ResolveType((string)w));
-                // An animator runs the controller the manifest gives for this field ("animators").
-                foreach (Animator animator in go.GetComponents<Animator>()) animator.controller = field;
+                Object result;
+                making.Push(field);
+                try
+                {
+                    result = t == typeof(GameObject) ? go : t == typeof(Transform) ? go.transform : (Object)go.AddComponent(t);
+                    // Components a scene file keeps beside this one (manifest "with": "Type.field" or type name -> component types).
+                    if ((Resources.Manifest["with"]?[field] ?? Resources.Manifest["with"]?[t.Name]) is Newtonsoft.Json.Linq.JArray with) foreach (var w in with) if (go.GetComponent(ResolveType((string)w)) == null) go.AddComponent(ResolveType((string)w));
+                }
+                finally
+                {
+                    making.Pop();
+                }
+                // An animator runs the controller the manifest gives for this field ("animators"); inside an object made
+                // for another field, the one given for "Outer.field/Type.field" where there is one (that object's own controller).
+                string nested = making.Count > 0 ? making.Peek() + "/" + field : null;
+                foreach (Animator animator in go.GetComponents<Animator>()) animator.controller = nested != null && Resources.Manifest["animators"]?[nested] != null ? nested : field;
                 go.RefreshActive();
                 return result;
             }

@@ -12,7 +12,7 @@ namespace UnityEngine
         protected virtual Bounds LocalBounds { get { return new Bounds(Vector3.zero, Vector3.one); } }
 
         // World box of the local box, ignoring rotation.
-        private Bounds WorldBounds
+        public Bounds bounds
         {
             get
             {
@@ -24,7 +24,7 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = new RaycastHit();
-            Bounds b = WorldBounds;
+            Bounds b = bounds;
             float d;
             if (!enabled || !gameObject.activeInHierarchy || !b.IntersectRay(ray, out d) || d > maxDistance) return false;
             Vector3 p = ray.origin + ray.direction * d, size = b.size;
