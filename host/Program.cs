@@ -346,8 +346,9 @@ public static class Program
     // The named button (a blank object named after its field, at that path) of a panel.
     static void TapChild(Component panel, string button)
     {
-        Console.WriteLine("host: tap " + button);
-        EngineHost.Click(panel.transform.Find(button).GetComponent<tk2dUIItem>());
+        Transform item = panel.transform.Find(button);
+        Console.WriteLine("host: tap " + item.name);
+        EngineHost.Click(item.GetComponent<tk2dUIItem>());
     }
 
     // One move of the player in the case hub.
