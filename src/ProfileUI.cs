@@ -530,9 +530,6 @@ public class ProfileUI : MonoBehaviour
 		// Back does nothing.
 		if (FirstNameContainerScroll.IsNameChosen() && LastNameContainerScroll.IsNameChosen())
 		{
-			// As on Android's back: the lists' entries go with the name screen, so their scrolling stops.
-			FirstNameContainerScroll.StopAnyScrolling();
-			LastNameContainerScroll.StopAnyScrolling();
 			_identityChosen = false;
 			// Continue is unhooked and greyed out so that it stays disabled until an identity is
 			// picked again. OnIdentityChosen adds the handler back only once, guarded by
@@ -550,6 +547,9 @@ public class ProfileUI : MonoBehaviour
 
     private void emptyContentContainers()
     {
+	    // The lists' scrolling stops with their entries, as Android's back stops it on the name screen.
+	    FirstNameContainerScroll.StopAnyScrolling();
+	    LastNameContainerScroll.StopAnyScrolling();
 	    foreach (Transform child in FirstNameContentContainer) {
 		    Destroy(child.gameObject);
 	    }
