@@ -3,7 +3,7 @@
 # on loopback (port 5180, where src/StreamingAssets/Config.json points), runs the host from the
 # Bootstrap scene, and stops the server when the host ends. Typed lines go to the game: "look" (the
 # buttons a tap reaches, with their index among those of their name, the other things a touch
-# reaches, the images the game chose and the texts shown, each with its place "@X,Y"),
+# reaches, a spell's path, the images the game chose and the texts shown, each with its place "@X,Y"),
 # "tap NAME N" (the N-th button of that name, from 0), "tap @X,Y" (a screen point),
 # "drag NAME DX DY" (from that object's place, or a text shown that reads NAME, by DX, DY screen
 # pixels), "drag @X,Y DX DY", "back", "pause SECONDS", "wait SECONDS", "quit".

@@ -1,8 +1,8 @@
 // The host: does the engine's part for the game on this machine. It runs the engine stand-in's
 // player loop on the Bootstrap scene, prints each scene the game enters, and hands typed lines to
 // the game as input, as the device's screen and touch would ("look" prints, each with its place on
-// the screen, the buttons a tap reaches, the other things a touch reaches, the images the game chose
-// and the texts shown, "tap NAME N" clicks the N-th button of that name, or the immediate-mode GUI
+// the screen, the buttons a tap reaches, the other things a touch reaches, a spell's path, the images
+// the game chose and the texts shown, "tap NAME N" clicks the N-th button of that name, or the immediate-mode GUI
 // button of that label, "tap @X,Y" touches that screen point, "drag NAME DX DY" drags from that
 // object's place, or a shown text's, "drag @X,Y DX DY" from that point, "back" presses Android's
 // back button, "pause SECONDS" puts the game in the background for that long, "wait SECONDS" lets
@@ -50,7 +50,8 @@ public static class Program
         },
         // The case hub: once its case's sprites have loaded (their thumbnails are shown), the player
         // answers any prompt, then opens the task log and taps the task in hand; its clue on the evidence screen starts the analysis or minigame (the analysis
-        // is skipped for gems and then collected), until the hub is left for the task's scene.
+        // is skipped for gems and then collected), until the hub is left for the task's scene. A hub
+        // tutorial's shown element directs the tap instead (HubTutorialSteps).
         ["CaseHubScene"] = new (Func<bool>, float, Action, bool)[]
         {
             (() => UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.CaseHubScene>() != null, 2f, () => PlayHub(), true),
@@ -186,8 +187,13 @@ public static class Program
     // An object's place on the screen, as look prints it.
     static string Place(GameObject go)
     {
+        return Place(go.transform.position);
+    }
+
+    static string Place(Vector3 world)
+    {
         if (GUICamera.Instance == null) return "";
-        Vector2 p = ScreenPoint(go.transform.position);
+        Vector2 p = ScreenPoint(world);
         return " @" + Mathf.RoundToInt(p.x) + "," + Mathf.RoundToInt(p.y);
     }
 
@@ -228,6 +234,11 @@ public static class Program
                 Vector2 min = ScreenPoint(box.bounds.min), max = ScreenPoint(box.bounds.max);
                 Console.WriteLine("object: " + box.name + " " + n + Place(box.gameObject) + " area " + Mathf.RoundToInt(min.x) + "," + Mathf.RoundToInt(min.y) + "-" + Mathf.RoundToInt(max.x) + "," + Mathf.RoundToInt(max.y));
             }
+        // Then the path of a spell to trace: where it starts and ends (one stroke from start to end
+        // traces it).
+        foreach (SpellTemplate spell in UnityEngine.Object.FindObjectsOfType<SpellTemplate>())
+            if (spell.isActiveAndEnabled && spell.GetSplinePositions() is Vector3[] path && path.Length > 0)
+                Console.WriteLine("spell: " + spell.name + " from" + Place(path[0]) + " to" + Place(path[path.Length - 1]));
         // Then each image shown that the game chose (a sprite set by name, not the blank one its
         // object was made with): its object's name, the image's name and its place.
         foreach (tk2dBaseSprite sprite in UnityEngine.Object.FindObjectsOfType<tk2dBaseSprite>())
@@ -351,51 +362,91 @@ public static class Program
         EngineHost.Click(item.GetComponent<tk2dUIItem>());
     }
 
+    // What each hub tutorial's elements point at, in the order its controller shows them
+    // (Tutorial.CaseHubSceneTutorialController01 to 06): a button of the hub by name, the task in
+    // hand's row in the log, its clue's button on the evidence screen, the tutorial popup's
+    // continue, a scene to search, or the scene popup's Play.
+    static readonly Dictionary<string, string[]> HubTutorialSteps = new Dictionary<string, string[]>
+    {
+        ["case_hub_01"] = new[] { "MenuLogButton", "task", "clue", "popup", "clue", "clue" },
+        ["case_hub_02"] = new[] { "task" },
+        ["case_hub_03"] = new[] { "MenuSceneButton", "scene", "PlayButton" },
+        ["case_hub_04"] = new[] { "MenuEvidenceButton", "clue" },
+        ["case_hub_05"] = new[] { "task" },
+        ["case_hub_06"] = new[] { "task" },
+    };
+
     // One move of the player in the case hub.
     static void PlayHub()
     {
         // What a tap starts plays out (a gem trail, a chapter's transition, a scene load) before the next.
         if (Time.time - _tappedAt < 3f || LoadingScreen.IsLoadingStarted() || !Shown("Thumbnails(Clone)")()) return;
-        _tappedAt = Time.time;
+        CMS.CaseElement task = Task();
+        // The level-up popup and a prompt stand in front of all else, a hub tutorial's mask too.
+        if (Shown("LevelUpPopup")())
+        {
+            _tappedAt = Time.time;
+            TapChild(UnityEngine.Object.FindObjectOfType<LevelUpPopupUi>(), "ContinueButton");
+            return;
+        }
         if (EngineHost.Click("SingleConfirm") || EngineHost.Click("Confirm"))
         {
+            _tappedAt = Time.time;
             Console.WriteLine("host: tap confirm");
             return;
         }
-        CMS.CaseElement task = Task();
-        var rows = UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.CaseHubSceneLogTaskUI>().Where(r => r.gameObject.activeInHierarchy).ToArray();
-        var clues = UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.CaseHubSceneCluePanelUI>().Where(p => p.gameObject.activeInHierarchy).ToArray();
-        if (rows.Length > 0)
+        // A hub tutorial's mask over the screen lets through only what its shown element points at;
+        // with none shown, the player waits.
+        if (UnityEngine.Object.FindObjectsOfType<CollisionMask>().Length > 0)
         {
-            // Once begun, the task opens its scene (after the chapter's transition, for some).
-            if (MainController.Instance.CaseManager.ActiveCaseElement == task) return;
-            // The row that reads as the task in hand (an analysis's row names its clue).
-            string clue = task.CaseAction.AnalysisDefinition?.ClueToAnalyse?.Name;
-            foreach (var row in rows)
+            var tutorial = UnityEngine.Object.FindObjectOfType<Tutorial.TutorialController>();
+            if (tutorial == null || !Tutorial.TutorialView.Instance.IsShowingMessageOrPopup() || !HubTutorialSteps.TryGetValue(tutorial.GetTutorial().Id, out string[] steps)) return;
+            _tappedAt = Time.time;
+            string step = steps[Array.IndexOf(tutorial.GetTutorial().TutorialElements, tutorial.GetCurrentTutorialElement())];
+            if (step == "task") TapTaskRow(task);
+            else if (step == "clue") TapClueButton(task);
+            else if (step == "popup") TapChild(UnityEngine.Object.FindObjectOfType<TutorialPopupUI>(), "ContinueButton");
+            else if (step == "scene") TapChild(UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.HiddenObjectSelectionPanelUI>().First(p => EngineHost.Items().Contains(p.transform.Find("HitArea").GetComponent<tk2dUIItem>())), "HitArea");
+            else if (step == "PlayButton") TapChild(UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.HiddenObjectScenePopup>(), "PlayButton");
+            else Tap(step);
+            return;
+        }
+        _tappedAt = Time.time;
+        // Once begun, the task opens its scene (after the chapter's transition, for some).
+        if (MainController.Instance.CaseManager.ActiveCaseElement == task) return;
+        if (UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.CaseHubSceneLogTaskUI>().Length > 0) TapTaskRow(task);
+        else if (UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.CaseHubSceneCluePanelUI>().Length > 0) TapClueButton(task);
+        else Tap("MenuLogButton");
+    }
+
+    // The row in the log that reads as the task in hand (an analysis's row names its clue).
+    static void TapTaskRow(CMS.CaseElement task)
+    {
+        string clue = task.CaseAction.AnalysisDefinition?.ClueToAnalyse?.Name;
+        foreach (var row in UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.CaseHubSceneLogTaskUI>())
+        {
+            string text = row.transform.Find("TaskDescription").GetComponent<TMPro.TextMeshPro>().text;
+            if (text == task.Description || clue != null && text.Contains(clue))
             {
-                string text = row.transform.Find("TaskDescription").GetComponent<TMPro.TextMeshPro>().text;
-                if (text == task.Description || clue != null && text.Contains(clue))
+                TapChild(row, "ActivateTaskButton");
+                return;
+            }
+        }
+        Console.WriteLine("host: no task row to tap");
+    }
+
+    // The button its clue's panel shows for the task in hand on the evidence screen (finish, skip
+    // or start).
+    static void TapClueButton(CMS.CaseElement task)
+    {
+        foreach (string button in new[] { "finish", "skip", "start" })
+            foreach (var panel in UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.CaseHubSceneCluePanelUI>())
+                if (panel.IsForThisCaseElement(task) && panel.transform.Find(button + "AnalysisButtonHolder").gameObject.activeInHierarchy)
                 {
-                    TapChild(row, "ActivateTaskButton");
+                    TapChild(panel, button + "AnalysisButtonHolder/" + button + "AnalysisButton");
                     return;
                 }
-            }
-            Console.WriteLine("host: no task row to tap");
-        }
-        else if (clues.Length > 0)
-        {
-            foreach (string button in new[] { "finish", "skip", "start" })
-                foreach (var panel in clues)
-                    if (panel.IsForThisCaseElement(task) && panel.transform.Find(button + "AnalysisButtonHolder").gameObject.activeInHierarchy)
-                    {
-                        TapChild(panel, button + "AnalysisButtonHolder/" + button + "AnalysisButton");
-                        return;
-                    }
-        }
-        else
-        {
-            Tap("MenuLogButton");
-        }
+        Console.WriteLine("host: no clue button to tap");
     }
 
     // The right beast's button in the book, tapped, and the animator entering its selected state.

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Facebook.Unity;
 using GooglePlayGames;
 using Popups;
@@ -252,9 +253,13 @@ public class AccountTests : IDisposable
 		Assert.Equal(1, PlayerPrefs.GetInt("BMG", -1));
 		Assert.Equal(1, PlayerPrefs.GetInt("SFX", -1));
 
-		// The cog opens the menu with the player's id; Music and SFX flip their preference and
-		// mute their players.
-		Press("MusicButton");
+		// The cog opens the menu with the player's id; Music (tapped at its place on the screen, the
+		// menu standing before the camera's plane) and SFX flip their preference and mute their players.
+		main.GetUserStatUI().SetActive(true);
+		Tap("SettingsButton");
+		EngineHost.RunFrames(10);
+		string music = Regex.Match(TestGame.Send("look"), @"button: MusicButton 0 .*?@(\d+,\d+)").Groups[1].Value;
+		TestGame.Send("tap @" + music);
 		Assert.Equal(main.UnicornClient.UserId, Text("UserIDNumberText"));
 		Assert.Equal(0, PlayerPrefs.GetInt("BMG"));
 		Assert.False(main.GetMusicStatus());

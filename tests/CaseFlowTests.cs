@@ -372,9 +372,14 @@ public class CaseFlowTests : IDisposable
 		Assert.Equal(gems - cost, user.GetHardCurrency());
 		Assert.True(user.GetAnalysisTimeRemaining(tutorialCase, consult) <= 0);
 
-		// Collecting the finished analysis completes the task, then plays its outro dialogue, whose
-		// end returns to the hub.
+		// The skipped analysis is kept: after leaving the hub and coming back, its task's clue offers
+		// Finish. Collecting it completes the task, then plays its outro dialogue, whose end returns
+		// to the hub.
+		hub = OpenHub();
+		TapTask(consult);
+		WaitForScreen(hub, "EvidenceScreen");
 		TestGame.RunUntil(() => Settled(hub) && EngineHost.Items().Any(item => item.name == "finishAnalysisButton"));
+		Assert.DoesNotContain(EngineHost.Items(), item => item.name == "startAnalysisButton");
 		TapClue(consult, "finishAnalysisButton");
 		Assert.True(user.HasCompletedCaseElement(tutorialCase, consult));
 		Assert.Same(consult.OutroDialogue, SessionState.Instance.DialogueDefinition);

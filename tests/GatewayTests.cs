@@ -217,9 +217,10 @@ public class GatewayTests : IDisposable
 
 		user.SkipCaseElement(tutorialCase, analysis, cost);
 		Assert.Equal(start.HardCurrency - cost, user.GetHardCurrency());
-		Assert.False(user.IsAnalysisInProgress(tutorialCase, analysis));
-		Assert.True(user.IsCaseElementAvailable(tutorialCase, analysis));
-		Assert.Equal(-1, user.CalculateSkipCost(tutorialCase, analysis));
+		// A skipped analysis stays in progress with its time up, to be collected.
+		Assert.True(user.IsAnalysisInProgress(tutorialCase, analysis));
+		Assert.True(user.GetAnalysisTimeRemaining(tutorialCase, analysis) <= 0);
+		Assert.Equal(0, user.CalculateSkipCost(tutorialCase, analysis));
 
 		user.CompleteCaseElement(tutorialCase, analysis);
 		Assert.True(user.HasCompletedCaseElement(tutorialCase, analysis));

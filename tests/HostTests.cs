@@ -70,28 +70,36 @@ public class HostTests : IDisposable
 		Send("wait 1");
 	}
 
+	// The first and last names of the identity's question ("You are FIRST LAST, a witch. ...").
+	private static string[] Chosen()
+	{
+		Match question = Regex.Match(Send("look"), @"text: ConfirmationText ""You are (\S+) (\S+), a witch");
+		Assert.True(question.Success);
+		return new[] { question.Groups[1].Value, question.Groups[2].Value };
+	}
+
 	[Fact]
-	public void DragFromANameShown_ScrollsTheIdentityNames_TheNameAcceptedIsAnother()
+	public void DragFromAFirstNameShown_ScrollsOnlyTheFirstNames_TheQuestionNamesTheNewFirstName()
 	{
 		OpenNames();
 		Send("tap AcceptButton");
 		Send("wait 1");
-		string before = Regex.Match(Send("look"), @"text: ConfirmationText ""(.*)""").Groups[1].Value;
+		string[] before = Chosen();
 		Send("tap BackButton");
 		Send("wait 1");
 
-		// A finger on a name shown in the list flicks it up; once the lists have come to rest, they stop at other names.
+		// The two lists stand side by side, the first names on the left: a finger on a first name
+		// flicks that list up; once it has come to rest, it stops at another name, and the last name stays.
 		string seen = Send("look");
-		Match name = Regex.Match(seen, @"text: EntryText\(Clone\) ""(.*)""");
+		Match name = Regex.Match(seen, @"text: EntryText\(Clone\) ""(.*)"" @([0-8]?\d?\d),");
 		Assert.True(name.Success, seen);
 		Assert.Contains("host: drag", Send("drag " + name.Groups[1].Value + " 0 60"));
 		Send("wait 10");
 		Send("tap AcceptButton");
 		Send("wait 1");
-		string after = Regex.Match(Send("look"), @"text: ConfirmationText ""(.*)""").Groups[1].Value;
-		Assert.NotEqual("", before);
-		Assert.NotEqual("", after);
-		Assert.NotEqual(before, after);
+		string[] after = Chosen();
+		Assert.NotEqual(before[0], after[0]);
+		Assert.Equal(before[1], after[1]);
 	}
 
 	// The Back button while the names still scroll empties the lists under them: the scroll goes

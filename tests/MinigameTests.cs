@@ -58,11 +58,15 @@ public class MinigameTests : IDisposable
 		return UnityEngine.Object.FindObjectOfType<SpellTemplate>().GetSplinePositions();
 	}
 
-	// The spell as the player traces it: one stroke from the start of its path to the end.
+	// The spell as the player traces it: one stroke from the start of its path to the end, as look
+	// prints them.
 	private static void TraceSpell()
 	{
-		Vector3[] path = SpellPath();
-		EngineHost.Drag(Screen(path[0]), Screen(path[path.Length - 1]));
+		SpellPath();
+		Match spell = Regex.Match(TestGame.Send("look"), @"spell: .* from @(-?\d+),(-?\d+) to @(-?\d+),(-?\d+)");
+		int[] at = spell.Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+		Assert.Equal(4, at.Length);
+		TestGame.Send("drag @" + at[0] + "," + at[1] + " " + (at[2] - at[0]) + " " + (at[3] - at[1]));
 		TestGame.RunUntil(() => UnityEngine.Object.FindObjectOfType<SpellTemplate>() == null);
 	}
 

@@ -9,9 +9,10 @@ using Xunit;
 // The start (host/Program.cs) in-process, with the game server stand-in on loopback: a new player
 // goes from the Bootstrap scene through Logo, Startup (config, content, login, profile load and
 // sync, age check) and Intro; Play takes them into the tutorial case, as the game's rules send a
-// new player (IntroScene.StartGame), which they play through to its close: its intro dialogue, the
-// first search, the keeper's analysis (skipped for gems) and its dialogue, the jigsaw, rub and codex
-// minigames, the beast identification and the case's close, which opens the case map.
+// new player (IntroScene.StartGame), which they play through to its close, each hub tutorial as it
+// directs: its intro dialogue, the first search, the keeper's analysis (skipped for gems) and its
+// dialogue, the jigsaw, a search again for stars, the rub and codex minigames, the beast
+// identification and the case's close, which opens the case map.
 [Collection("Engine")]
 public class StartTests : IDisposable
 {
@@ -56,11 +57,13 @@ public class StartTests : IDisposable
 
 		string[] scenes = output.ToString().Split('\n').Where(l => l.StartsWith("scene: ")).Select(l => l.Substring(7).Trim()).ToArray();
 		Assert.Equal(new[] { "BootstrapScene", "LogoScene", "StartupScene", "IntroScene", "LoadingScene", "DialogueScene", "LoadingScene", "HiddenObjectScene", "CaseHubScene",
-			"LoadingScene", "DialogueScene", "CaseHubScene", "LoadingScene", "JigsawScene", "CaseHubScene", "LoadingScene", "RubScene", "CaseHubScene",
+			"LoadingScene", "DialogueScene", "CaseHubScene", "LoadingScene", "JigsawScene", "CaseHubScene", "LoadingScene", "HiddenObjectScene", "CaseHubScene", "LoadingScene", "RubScene", "CaseHubScene",
 			"LoadingScene", "CodexScene", "CaseHubScene", "LoadingScene", "BeastIdentificationScene", "CaseHubScene", "LoadingScene", "CaseSelectScene" }, scenes);
 		Assert.NotNull(MainController.Instance.CMSData);
 		Assert.NotNull(MainController.Instance.UnicornClient.UserId);
 		Assert.True(MainController.Instance.User.IsTutorialCaseComplete());
+		// Each hub tutorial was played to its end, as its shown element directed.
+		Assert.All(new[] { "case_hub_01", "case_hub_02", "case_hub_03", "case_hub_04", "case_hub_05", "case_hub_06" }, id => Assert.True(MainController.Instance.User.IsTutorialSequenceViewed(id), id));
 		Assert.Empty(EngineHost.Exceptions);
 	}
 }

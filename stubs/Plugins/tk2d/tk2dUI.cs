@@ -167,6 +167,14 @@ public class tk2dCamera : MonoBehaviour
 	public float ZoomFactor { get; set; } = 1f;
 	public Settings CameraSettings { get { return _settings; } }
 
+	// The UI camera's view takes in all the UI in front of it as well (the front-most popups stand
+	// up to 20 units before the camera's plane), as the scene's camera is set up to.
+	void Awake()
+	{
+		Camera camera = GetComponent<Camera>();
+		if (camera != null) camera.nearClipPlane = -25f;
+	}
+
 	public static tk2dCamera Instance
 	{
 		get

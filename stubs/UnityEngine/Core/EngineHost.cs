@@ -369,6 +369,9 @@ namespace UnityEngine
                         object blank = Blank(f.FieldType, f.Name, c.transform, f.DeclaringType.Name + "." + f.Name);
                         if (blank != null) f.SetValue(c, blank);
                     }
+                    // Where the scene file places the object a field holds (manifest "positions": "Type.field" -> local [x, y, z]).
+                    if (Resources.Manifest["positions"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JArray place && place.Count == 3 && !(place[0] is Newtonsoft.Json.Linq.JArray))
+                        (f.GetValue(c) is GameObject placed ? placed.transform : ((Component)f.GetValue(c)).transform).localPosition = new Vector3((float)place[0], (float)place[1], (float)place[2]);
                     if (set is Newtonsoft.Json.Linq.JObject props && f.GetValue(c) is Component held)
                         foreach (Newtonsoft.Json.Linq.JProperty p in props.Properties())
                         {

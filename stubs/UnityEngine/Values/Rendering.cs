@@ -131,7 +131,9 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        private const float kNearClipPlane = 0.3f;
+        // Where the camera's view begins, in front of it (the engine's default; an orthographic
+        // camera's may lie behind it, as the UI camera's does).
+        public float nearClipPlane { get; set; } = 0.3f;
         public float orthographicSize { get; set; } = 5f;
         public RenderTexture targetTexture { get; set; }
         // Normalised viewport rectangle.
@@ -170,6 +172,6 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(transform.rotation) * (p - transform.position);
             return new Vector3(local.x / UnitsPerPixel + c.x, local.y / UnitsPerPixel + c.y, local.z);
         }
-        public Ray ScreenPointToRay(Vector3 p) { return new Ray(ScreenToWorldPoint(new Vector3(p.x, p.y, kNearClipPlane)), transform.rotation * Vector3.forward); }
+        public Ray ScreenPointToRay(Vector3 p) { return new Ray(ScreenToWorldPoint(new Vector3(p.x, p.y, nearClipPlane)), transform.rotation * Vector3.forward); }
     }
 }

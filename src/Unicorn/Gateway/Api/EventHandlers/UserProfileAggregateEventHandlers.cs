@@ -79,9 +79,9 @@ namespace Unicorn.Gateway.Api.EventHandlers
         {
             snapshot.HardCurrency -= evnt.HardCurrencySpent ?? 0;
             CaseElement element = GetElement(GetCase(snapshot, evnt.CaseId, evnt.Timestamp), evnt.ElementId, evnt.Timestamp);
-            element.State = CaseElementState.WompAnalysisComplete;
-            // A skipped analysis is finished now: its start moves back past any analysis length,
-            // so the time the clue panel reads is up.
+            element.State = CaseElementState.InProgress;
+            // A skipped analysis stays in progress with its wait over: its start moves back past
+            // any analysis length, so the clue panel offers Finish.
             element.TimeStarted = evnt.Timestamp.AddYears(-1);
         }
 
