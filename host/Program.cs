@@ -62,11 +62,12 @@ public static class Program
         ["RubScene"] = Minigame(() => GameObject.Find("rankLabel") == null, () => Rub()),
         ["CodexScene"] = Minigame(() => GameObject.Find("rankLabel") == null, () => TurnRing()),
         // The beast identification: the player taps the right beast in the book (its card opens as
-        // the book's animator enters its selected state), then its match button.
+        // the book's animator enters its selected state), answers the tutorial's popup if one
+        // shows, then taps its match button.
         ["BeastIdentificationScene"] = new (Func<bool>, float, Action, bool)[]
         {
             (() => UnityEngine.Object.FindObjectsOfType<BeastUI>().Any(b => b.gameObject.activeInHierarchy), 2f, () => TapBeast(), false),
-            (Shown("BeastInfoPanel"), 1f, () => Tap("MatchButton"), false),
+            (Shown("BeastInfoPanel"), 1f, () => Match(), true),
         },
     };
 
@@ -275,9 +276,10 @@ public static class Program
         tk2dUIItem item = Array.FindAll(EngineHost.Items(), i => i.name == name).ElementAtOrDefault(n);
         if (item == null)
         {
-            // The first of a name may also be a button under an object of that name, or an immediate-mode GUI button.
+            // The first of a name may also be a button under an object of that name, or an
+            // immediate-mode GUI button; one that takes no tap now (disabled, its collider off) is said so.
             if (n == 0 && EngineHost.Click(name)) Console.WriteLine("host: tap " + name);
-            else Console.WriteLine("host: no button to tap: " + name + " " + n);
+            else Console.WriteLine("host: no button took the tap: " + name + " " + n);
             return;
         }
         Console.WriteLine("host: tap " + name + " " + n);
@@ -327,7 +329,7 @@ public static class Program
 
     static void Tap(string name)
     {
-        Console.WriteLine(EngineHost.Click(name) ? "host: tap " + name : "host: no button to tap: " + name);
+        Console.WriteLine(EngineHost.Click(name) ? "host: tap " + name : "host: no button took the tap: " + name);
     }
 
     // The next hidden-object item in the scene not tapped yet.
@@ -460,6 +462,13 @@ public static class Program
                 Console.WriteLine("host: tap " + beast.name);
                 EngineHost.Click(beast.GetComponent<tk2dUIItem>());
             }
+    }
+
+    // The tutorial's popup answered first where it shows; then the match button, once.
+    static void Match()
+    {
+        if (Tutorial.TutorialView.Instance.IsShowingPopup()) TapChild(UnityEngine.Object.FindObjectOfType<TutorialPopupUI>(), "ContinueButton");
+        else if (_tapped.Add("MatchButton")) Tap("MatchButton");
     }
 
     static Vector2 ScreenPoint(Vector3 world)

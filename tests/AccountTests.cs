@@ -255,10 +255,20 @@ public class AccountTests : IDisposable
 
 		// The cog opens the menu with the player's id; Music (tapped at its place on the screen, the
 		// menu standing before the camera's plane) and SFX flip their preference and mute their players.
+		// Privacy policy, in the footer below them, opens the policy's page where look places it.
 		main.GetUserStatUI().SetActive(true);
 		Tap("SettingsButton");
 		EngineHost.RunFrames(10);
-		string music = Regex.Match(TestGame.Send("look"), @"button: MusicButton 0 .*?@(\d+,\d+)").Groups[1].Value;
+		string seen = TestGame.Send("look");
+		string music = Regex.Match(seen, @"button: MusicButton 0 .*?@(\d+,\d+)").Groups[1].Value;
+		string privacy = Regex.Match(seen, @"button: PrivacyPolicyButton 0 .*?@(\d+,\d+)").Groups[1].Value;
+		var opened = new System.Collections.Generic.List<string>();
+		Application.LogCallback log = (message, trace, type) => { if (message.StartsWith("Application.OpenURL: ")) opened.Add(message.Substring(21)); };
+		Application.logMessageReceived += log;
+		TestGame.Send("tap @" + privacy);
+		Application.logMessageReceived -= log;
+		Assert.Equal(new[] { Localisation.Localiser.Localise("privacy_policy_website") }, opened);
+		Assert.Equal(1, PlayerPrefs.GetInt("BMG"));
 		TestGame.Send("tap @" + music);
 		Assert.Equal(main.UnicornClient.UserId, Text("UserIDNumberText"));
 		Assert.Equal(0, PlayerPrefs.GetInt("BMG"));

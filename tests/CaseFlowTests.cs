@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using CMS;
 using Scenes.CaseSelect;
 using Unicorn;
@@ -180,6 +181,25 @@ public class CaseFlowTests : IDisposable
 		EngineHost.Click((tk2dUIItem)Get(button, "UiItem"));
 	}
 
+	// Where look places a button ("@X,Y"), checked against what look prints.
+	private static string Place(tk2dUIItem item)
+	{
+		Vector2 p = GUICamera.Instance.GetCamera().WorldToScreenPoint(item.transform.position);
+		string place = "@" + Mathf.RoundToInt(p.x) + "," + Mathf.RoundToInt(p.y);
+		TestGame.RunUntil(() => Regex.IsMatch(TestGame.Send("look"), "^button: " + Regex.Escape(item.name) + @" \d+ .*" + place + "\r?$", RegexOptions.Multiline));
+		return place;
+	}
+
+	// A beast in the book tapped by the name look shows on its button, then Match on its card.
+	private static void Guess(string beast)
+	{
+		Match button = null;
+		TestGame.RunUntil(() => (button = Regex.Match(TestGame.Send("look"), @"button: (\S+) (\d+) """ + beast + @"""")).Success);
+		TestGame.Send("tap " + button.Groups[1].Value + " " + button.Groups[2].Value);
+		TestGame.RunUntil(() => TestGame.Send("look").Contains("button: MatchButton"));
+		Assert.Contains("host: tap MatchButton", TestGame.Send("tap MatchButton"));
+	}
+
 	// The prompt on screen, confirmed (or answered with its other button).
 	private static void Confirm(MainController main, bool confirm = true)
 	{
@@ -254,8 +274,10 @@ public class CaseFlowTests : IDisposable
 		TestGame.RunUntil(() => popup.Showing && !popup.Fading);
 		Assert.Equal(new[] { ProgressPopupUi.Reward.Type.Xp, ProgressPopupUi.Reward.Type.SoftCurrency }, popup.Rewards.Select(r => r.Type));
 		Assert.Equal(main.CMSData.PlayerXpSettings.GainPerDialogue, user.GetXpForCaseElement(intro));
-		// Its rewards fly to the stat bar first, with the screen's input off; then Continue takes the tap.
-		TestGame.RunUntil(() => { Press(Get(popup, "ContinueButton")); return popup.Fading; });
+		// Its rewards fly to the stat bar first, with the screen's input off; then Continue takes a
+		// tap at the place look gives it (the stat bar's buttons stand apart, at the top).
+		string place = Place((tk2dUIItem)Get(Get(popup, "ContinueButton"), "UiItem"));
+		TestGame.RunUntil(() => { TestGame.Send("tap " + place); return popup.Fading; });
 		EngineHost.RunFrames(200);
 		Assert.False(popup.Showing);
 		Assert.Null(SessionState.Instance.FinishedTask);
@@ -581,6 +603,31 @@ public class CaseFlowTests : IDisposable
 		Assert.True(user.AllCaseElementsComplete(tutorialCase));
 		TestGame.RunUntil(() => InScene("CaseSelectScene") && UnityEngine.Object.FindObjectsOfType<CaseSelectButton>().Length == 4);
 		Assert.Same(main.CMSData.CasesData["case_002"], user.GetCurrentOpenCase());
+	}
+
+	// The book of beasts: a wrong beast and Match play that beast's dialogue, whose line says it is
+	// not the beast, and the book opens again; the right one and Match complete the task.
+	[Fact]
+	public void BeastIdentification_AWrongBeastsLineSaysItIsNotTheOne_ThenTheBookAgain_TheRightOneCompletesTheTask()
+	{
+		MainController main = Boot();
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CaseElement identify = tutorialCase.CaseFlow.First(e => e.CaseAction.ActionType == CaseAction.SceneType.BeastIdentification);
+		CompleteElementsBefore(main.User, tutorialCase, identify);
+		OpenHub();
+		TapTask(identify);
+
+		Guess("Graphorn");
+		WaitForDialogue();
+		Assert.Contains("text: DialogueText \"That is a graphorn. It is not the beast we are looking for.\"", TestGame.Send("look"));
+		Assert.True(EngineHost.Click("Background"));
+		Assert.True(EngineHost.Click("Background"));
+		TestGame.RunUntil(() => InScene("BeastIdentificationScene"));
+		Assert.False(main.User.HasCompletedCaseElement(tutorialCase, identify));
+
+		Guess("Hippogriff");
+		TestGame.RunUntil(() => main.User.HasCompletedCaseElement(tutorialCase, identify));
+		Assert.Empty(EngineHost.Exceptions);
 	}
 
 	[Fact]

@@ -76,13 +76,17 @@ public class GameplayTests : IDisposable
 		StartSearch(Boot());
 		string[] listed = Event<HiddenObjectSceneStarted>().ItemsinScene;
 
-		// The hint button takes a tap once its activation time is up; the sparkle's flight ends on
-		// the item.
+		// The hint button takes a tap at the place look gives it (apart from the pause button's) once
+		// its activation time is up; the sparkle's flight ends on the item.
+		string seen = null;
+		Match hint = null;
+		TestGame.RunUntil(() => (hint = Regex.Match(seen = TestGame.Send("look"), @"button: UseHintButton 0 (@\d+,\d+)")).Success);
+		Assert.DoesNotContain("button: PauseButton 0 " + hint.Groups[1].Value, seen);
 		FieldInfo looping = typeof(HiddenObjectItem).GetField("_isLooping", BindingFlags.Instance | BindingFlags.NonPublic);
 		HiddenObjectItem pulsing = null;
 		TestGame.RunUntil(() =>
 		{
-			EngineHost.Click("UseHintButton");
+			TestGame.Send("tap " + hint.Groups[1].Value);
 			EngineHost.RunFrames(10);
 			return (pulsing = UnityEngine.Object.FindObjectsOfType<HiddenObjectItem>().FirstOrDefault(i => (bool)looping.GetValue(i))) != null;
 		});

@@ -25,7 +25,7 @@ public class HostTests : IDisposable
 	}
 
 	[Fact]
-	public void LookListsTheStoreOffersByIndex_TapPicksTheOneAtThatIndex()
+	public void LookListsTheStoreOffersByIndex_TapPicksTheOneAtThatIndex_ItsPromptTakesTapsOnceScaledIn()
 	{
 		// The game booted to where a scene shows the stats bar (as StoreTests), energy spent on searches.
 		MainController main = TestGame.Boot();
@@ -36,7 +36,8 @@ public class HostTests : IDisposable
 		while (main.User.CurrentEnergy > 10)
 			main.User.HosStarted(tutorialCase, tutorialCase.CaseFlow[1].CaseAction.HiddenObjectSceneDefinition);
 
-		Send("tap ReplenishEnergyButton");
+		// The stats bar's button, tapped where look places it.
+		Send("tap @" + Regex.Match(Send("look"), @"button: ReplenishEnergyButton 0 @(\d+,\d+)").Groups[1].Value);
 		Send("wait 1");
 		string seen = Send("look");
 		Assert.Contains("text: EnergyBarText \"10/30\"", seen);
@@ -44,6 +45,15 @@ public class HostTests : IDisposable
 		Match offer = Regex.Match(seen, @"button: BluePrintButton\(Clone\) (\d+) ""30 ENERGY""");
 		Assert.True(offer.Success, seen);
 		Assert.NotEqual("0", offer.Groups[1].Value);
+		// Its prompt takes no tap while it scales in, and says so; then Cancel, where look places
+		// it apart from Confirm, closes it, and the offer again is confirmed.
+		Send("tap BluePrintButton(Clone) " + offer.Groups[1].Value);
+		Assert.Contains("host: no button took the tap: Cancel 0", Send("tap Cancel"));
+		Send("wait 1");
+		Send("tap @" + Regex.Match(Send("look"), @"button: Cancel 0 @(\d+,\d+)").Groups[1].Value);
+		Send("wait 1");
+		Assert.DoesNotContain("button: Confirm", Send("look"));
+		Assert.Equal(10, main.User.CurrentEnergy);
 		Send("tap BluePrintButton(Clone) " + offer.Groups[1].Value);
 		Send("wait 1");
 		Send("tap Confirm");
@@ -82,15 +92,23 @@ public class HostTests : IDisposable
 	public void DragFromAFirstNameShown_ScrollsOnlyTheFirstNames_TheQuestionNamesTheNewFirstName()
 	{
 		OpenNames();
+		string shown = Regex.Match(Send("look"), @"text: EntryText\(Clone\) "".*"" @[0-8]?\d?\d,\d+").Value;
 		Send("tap AcceptButton");
 		Send("wait 1");
 		string[] before = Chosen();
+		// The lists stand on the name screen only: on the question's, a drag where a first name
+		// stood moves none.
+		Send("drag " + shown.Substring(shown.LastIndexOf('@')) + " 0 60");
+		Send("wait 3");
 		Send("tap BackButton");
 		Send("wait 1");
 
 		// The two lists stand side by side, the first names on the left: a finger on a first name
 		// flicks that list up; once it has come to rest, it stops at another name, and the last name stays.
+		// The question is not on this screen.
 		string seen = Send("look");
+		Assert.Contains(shown, seen);
+		Assert.DoesNotContain("ConfirmationText", seen);
 		Match name = Regex.Match(seen, @"text: EntryText\(Clone\) ""(.*)"" @([0-8]?\d?\d),");
 		Assert.True(name.Success, seen);
 		Assert.Contains("host: drag", Send("drag " + name.Groups[1].Value + " 0 60"));

@@ -144,7 +144,7 @@ public class MinigameTests : IDisposable
 	}
 
 	[Fact]
-	public void Spell_AfterThreeStrokesOffThePathTheSpellTracesItself()
+	public void Spell_AStrokeOffThePathSaysTryAgain_AfterThreeTheSpellTracesItself()
 	{
 		MainController main = TestGame.Boot(events: _events);
 		Begin(main, "hippogriff01_act1_reparo");
@@ -153,6 +153,8 @@ public class MinigameTests : IDisposable
 		{
 			EngineHost.Drag(Screen(start), Screen(start + new Vector3(0f, 4f)));
 			EngineHost.RunFrames(2);
+			// Each mistake fades its try-again text in.
+			if (i == 0) TestGame.RunUntil(() => TestGame.Send("look").Contains("text: TryAgainLabel \"Try again\""));
 		}
 		// Two seconds' pause, the trace at its auto speed, then the spell's two-second finish; an idle
 		// player would wait SpellTraceWait longer.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using CMS;
@@ -57,12 +58,13 @@ public class RewardsTests : IDisposable
 		return TestGame.ServerSnapshot(main);
 	}
 
-	// A button that takes a tap once its animator has reached its Active state.
+	// A button that takes a tap once its animator has reached its Active state (and no coin trail
+	// holds the screen's input).
 	private static void TapWhenActive(string button)
 	{
 		tk2dUIItem item = null;
-		TestGame.RunUntil(() => (item = GameObject.Find(button)?.GetComponentInChildren<tk2dUIItem>()) != null && item.enabled);
-		Assert.True(EngineHost.Click(button));
+		bool tapped = false;
+		TestGame.RunUntil(() => tapped || (tapped = (item = GameObject.Find(button)?.GetComponentInChildren<tk2dUIItem>()) != null && item.enabled && EngineHost.Click(button)));
 	}
 
 	[Fact]
@@ -109,8 +111,16 @@ public class RewardsTests : IDisposable
 		var board = UnityEngine.Object.FindObjectOfType<Unicorn.UI.MonthlyBonusUI>();
 		Assert.NotNull(board);
 
-		// The day's cell takes a tap once its button's animator is active.
-		TapWhenActive("CollectButton");
+		// The day's cell takes a tap at the place look gives its day once its button's animator is
+		// active; the day's reward shows, and its Continue, tapped where look places it, closes it.
+		string day = null;
+		TestGame.RunUntil(() =>
+		{
+			string seen = TestGame.Send("look");
+			day = Regex.Match(seen, @"text: DayText ""1"" (@\d+,\d+)").Groups[1].Value;
+			return day != "" && Regex.IsMatch(seen, @"button: UiItem \d+ " + day);
+		});
+		TestGame.Send("tap " + day);
 		TestGame.RunUntil(() => user.GetMessageCount(MailboxMessageType.MonthlyBonus) == 0 && user.GetCollectedRewards() == 1);
 
 		Assert.Equal(coins + 100, user.GetSoftCurrency());
@@ -122,6 +132,12 @@ public class RewardsTests : IDisposable
 		TestGame.RunUntil(() => prompt() != null);
 		Assert.Equal(1, user.GetCollectedRewards());
 		Assert.Equal(coins + 100, user.GetSoftCurrency());
+
+		// The prompt answered, the reward's Continue, where look places it, closes the reward.
+		Assert.True(EngineHost.Click("SingleConfirm"));
+		Match proceed = null;
+		TestGame.RunUntil(() => (proceed = Regex.Match(TestGame.Send("look"), @"button: ContinueButton 0 (@\d+,\d+)")).Success);
+		TestGame.RunUntil(() => { TestGame.Send("tap " + proceed.Groups[1].Value); TestGame.Send("wait 1"); return !TestGame.Send("look").Contains("button: ContinueButton"); });
 	}
 
 	[Fact]

@@ -62,8 +62,9 @@ public class StartTests : IDisposable
 		Assert.NotNull(MainController.Instance.CMSData);
 		Assert.NotNull(MainController.Instance.UnicornClient.UserId);
 		Assert.True(MainController.Instance.User.IsTutorialCaseComplete());
-		// Each hub tutorial was played to its end, as its shown element directed.
-		Assert.All(new[] { "case_hub_01", "case_hub_02", "case_hub_03", "case_hub_04", "case_hub_05", "case_hub_06" }, id => Assert.True(MainController.Instance.User.IsTutorialSequenceViewed(id), id));
+		// Each hub tutorial was played to its end, as its shown element directed, and the beast
+		// identification's, its popup answered before Match.
+		Assert.All(new[] { "case_hub_01", "case_hub_02", "case_hub_03", "case_hub_04", "case_hub_05", "case_hub_06", "beast_identification" }, id => Assert.True(MainController.Instance.User.IsTutorialSequenceViewed(id), id));
 		Assert.Empty(EngineHost.Exceptions);
 	}
 }

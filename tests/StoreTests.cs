@@ -45,12 +45,12 @@ public class StoreTests : IDisposable
 		return main;
 	}
 
-	// A button, once trails and prompt animations let it take taps.
-	private static void Tap(string button)
+	// A button, once trails and prompt animations let it take taps (or, where it is locked, takes none).
+	private static void Tap(string button, bool takes = true)
 	{
 		TestGame.RunUntil(() => tk2dUIManager.Instance.enabled && GameObject.Find(button) != null);
 		EngineHost.RunFrames(10);
-		Assert.True(EngineHost.Click(button), button);
+		Assert.True(EngineHost.Click(button) == takes, button);
 	}
 
 	// An offer button that a store page built from its template at run time.
@@ -245,10 +245,10 @@ public class StoreTests : IDisposable
 		Search(main, 20000);
 		main.User.TutorialSequenceViewed("upgrades");
 		Tap("StoreButton");
-		Tap("BundleButton");
+		Tap("BundleButton", false);
 		AssertPrompt(null);
 		PageAwayAndBack();
-		Tap("BundleButton");
+		Tap("BundleButton", false);
 		AssertPrompt(null);
 
 		Search(main, 130000);

@@ -163,13 +163,12 @@ namespace UnityEngine
             foreach (MonoBehaviour mb in behaviours.ToArray()) if (Runs(mb)) Send(mb, "OnApplicationPause", paused);
         }
 
-        /// <summary>Clicks the tk2dUIItem on the active object of that name (or, where it has none, the first under it: a tap on an object lands on its children's colliders), else taps the immediate-mode GUI button of that label; false if there is none.</summary>
+        /// <summary>Clicks the tk2dUIItem on the active object of that name (or, where it has none, the first under it: a tap on an object lands on its children's colliders), else taps the immediate-mode GUI button of that label; false if there is none, or its item takes no tap now.</summary>
         public static bool Click(string objectName)
         {
             tk2dUIItem item = objects.Where(go => go.name == objectName && go.activeInHierarchy).Select(go => go.GetComponent<tk2dUIItem>() ?? go.GetComponentInChildren<tk2dUIItem>()).FirstOrDefault(i => i != null);
             if (item == null) return GUI.Tap(objectName);
-            Click(item);
-            return true;
+            return Click(item);
         }
 
         /// <summary>
@@ -214,10 +213,12 @@ namespace UnityEngine
             return GUI.Texts();
         }
 
-        /// <summary>Clicks the given tk2dUIItem, as Click does the first of a name.</summary>
-        public static void Click(tk2dUIItem item)
+        /// <summary>Clicks the given tk2dUIItem, as Click does the first of a name; false if it takes no tap now (see tk2dUIItem.SimulateClick).</summary>
+        public static bool Click(tk2dUIItem item)
         {
+            if (!item.TakesTap) return false;
             Guard(item.SimulateClick);
+            return true;
         }
 
         // Input reaches the game from the engine's loop, where a handler's exception is logged, not thrown.
