@@ -277,7 +277,7 @@ public static class Program
         if (item == null)
         {
             // The first of a name may also be a button under an object of that name, or an
-            // immediate-mode GUI button; one that takes no tap now (disabled, its collider off) is said so.
+            // immediate-mode GUI button; one that takes no tap now (disabled, its collider or the input off) is said so.
             if (n == 0 && EngineHost.Click(name)) Console.WriteLine("host: tap " + name);
             else Console.WriteLine("host: no button took the tap: " + name + " " + n);
             return;
@@ -360,8 +360,7 @@ public static class Program
     static void TapChild(Component panel, string button)
     {
         Transform item = panel.transform.Find(button);
-        Console.WriteLine("host: tap " + item.name);
-        EngineHost.Click(item.GetComponent<tk2dUIItem>());
+        Console.WriteLine(EngineHost.Click(item.GetComponent<tk2dUIItem>()) ? "host: tap " + item.name : "host: no button took the tap: " + item.name);
     }
 
     // What each hub tutorial's elements point at, in the order its controller shows them
