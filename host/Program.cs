@@ -278,8 +278,7 @@ public static class Program
         {
             // The first of a name may also be a button under an object of that name, or an
             // immediate-mode GUI button; one that takes no tap now (disabled, its collider or the input off) is said so.
-            if (n == 0 && EngineHost.Click(name)) Console.WriteLine("host: tap " + name);
-            else Console.WriteLine("host: no button took the tap: " + name + " " + n);
+            Said(n == 0 && EngineHost.Click(name), name + " " + n);
             return;
         }
         Console.WriteLine("host: tap " + name + " " + n);
@@ -329,7 +328,13 @@ public static class Program
 
     static void Tap(string name)
     {
-        Console.WriteLine(EngineHost.Click(name) ? "host: tap " + name : "host: no button took the tap: " + name);
+        Said(EngineHost.Click(name), name);
+    }
+
+    // What became of a tap on a button: taken, or taken by none.
+    static void Said(bool taken, string button)
+    {
+        Console.WriteLine(taken ? "host: tap " + button : "host: no button took the tap: " + button);
     }
 
     // The next hidden-object item in the scene not tapped yet.
@@ -360,7 +365,7 @@ public static class Program
     static void TapChild(Component panel, string button)
     {
         Transform item = panel.transform.Find(button);
-        Console.WriteLine(EngineHost.Click(item.GetComponent<tk2dUIItem>()) ? "host: tap " + item.name : "host: no button took the tap: " + item.name);
+        Said(EngineHost.Click(item.GetComponent<tk2dUIItem>()), item.name);
     }
 
     // What each hub tutorial's elements point at, in the order its controller shows them
@@ -406,7 +411,7 @@ public static class Program
             string step = steps[Array.IndexOf(tutorial.GetTutorial().TutorialElements, tutorial.GetCurrentTutorialElement())];
             if (step == "task") TapTaskRow(task);
             else if (step == "clue") TapClueButton(task);
-            else if (step == "popup") TapChild(UnityEngine.Object.FindObjectOfType<TutorialPopupUI>(), "ContinueButton");
+            else if (step == "popup") TapTutorialPopup();
             else if (step == "scene") TapChild(UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.CaseHub.HiddenObjectSelectionPanelUI>().First(p => EngineHost.Items().Contains(p.transform.Find("HitArea").GetComponent<tk2dUIItem>())), "HitArea");
             else if (step == "PlayButton") TapChild(UnityEngine.Object.FindObjectOfType<Unicorn.Scenes.CaseHub.HiddenObjectScenePopup>(), "PlayButton");
             else Tap(step);
@@ -466,8 +471,13 @@ public static class Program
     // The tutorial's popup answered first where it shows; then the match button, once.
     static void Match()
     {
-        if (Tutorial.TutorialView.Instance.IsShowingPopup()) TapChild(UnityEngine.Object.FindObjectOfType<TutorialPopupUI>(), "ContinueButton");
+        if (Tutorial.TutorialView.Instance.IsShowingPopup()) TapTutorialPopup();
         else if (_tapped.Add("MatchButton")) Tap("MatchButton");
+    }
+
+    static void TapTutorialPopup()
+    {
+        TapChild(UnityEngine.Object.FindObjectOfType<TutorialPopupUI>(), "ContinueButton");
     }
 
     static Vector2 ScreenPoint(Vector3 world)

@@ -262,12 +262,7 @@ public class AccountTests : IDisposable
 		string seen = TestGame.Send("look");
 		string music = Regex.Match(seen, @"button: MusicButton 0 .*?@(\d+,\d+)").Groups[1].Value;
 		string privacy = Regex.Match(seen, @"button: PrivacyPolicyButton 0 .*?@(\d+,\d+)").Groups[1].Value;
-		var opened = new System.Collections.Generic.List<string>();
-		Application.LogCallback log = (message, trace, type) => { if (message.StartsWith("Application.OpenURL: ")) opened.Add(message.Substring(21)); };
-		Application.logMessageReceived += log;
-		TestGame.Send("tap @" + privacy);
-		Application.logMessageReceived -= log;
-		Assert.Equal(new[] { Localisation.Localiser.Localise("privacy_policy_website") }, opened);
+		Assert.Equal(new[] { Localisation.Localiser.Localise("privacy_policy_website") }, UrlsOpened(() => TestGame.Send("tap @" + privacy)));
 		Assert.Equal(1, PlayerPrefs.GetInt("BMG"));
 		TestGame.Send("tap @" + music);
 		Assert.Equal(main.UnicornClient.UserId, Text("UserIDNumberText"));
@@ -397,22 +392,31 @@ public class AccountTests : IDisposable
 	public void SettingsSupport_OpensTheSupportSite_AndCustomerServiceAfterItsPrompt()
 	{
 		MainController main = TestGame.Boot();
-		var opened = new System.Collections.Generic.List<string>();
-		Application.LogCallback log = (message, trace, type) => { if (message.StartsWith("Application.OpenURL: ")) opened.Add(message.Substring(21)); };
-		Application.logMessageReceived += log;
-		try
+		Assert.Equal(new[] { "https://support.example.com", "https://support.example.com/contact" }, UrlsOpened(() =>
 		{
 			Press("SupportCentreButton");
 			Press("ContactCustomerServiceButton");
 			WaitForPrompt("customer_support_title");
 			Tap("Confirm");
 			EngineHost.RunFrames(10);
+		}));
+	}
+
+	// The pages the game opened (Application.OpenURL) while `act` ran, in order.
+	private static System.Collections.Generic.List<string> UrlsOpened(Action act)
+	{
+		var opened = new System.Collections.Generic.List<string>();
+		Application.LogCallback log = (message, trace, type) => { if (message.StartsWith("Application.OpenURL: ")) opened.Add(message.Substring(21)); };
+		Application.logMessageReceived += log;
+		try
+		{
+			act();
 		}
 		finally
 		{
 			Application.logMessageReceived -= log;
 		}
-		Assert.Equal(new[] { "https://support.example.com", "https://support.example.com/contact" }, opened);
+		return opened;
 	}
 
 	// Startup's analytics: each domain event the profile processes is reported, e.g. an upgrade
