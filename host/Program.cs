@@ -240,6 +240,10 @@ public static class Program
         foreach (SpellTemplate spell in UnityEngine.Object.FindObjectsOfType<SpellTemplate>())
             if (spell.isActiveAndEnabled && spell.GetSplinePositions() is Vector3[] path && path.Length > 0)
                 Console.WriteLine("spell: " + spell.name + " from" + Place(path[0]) + " to" + Place(path[path.Length - 1]));
+        // Then the search item the hint marks: it pulses (its hint animator runs) until it is found.
+        foreach (Unicorn.Scenes.HiddenObject.HiddenObjectItem item in UnityEngine.Object.FindObjectsOfType<Unicorn.Scenes.HiddenObject.HiddenObjectItem>())
+            if (item.isActiveAndEnabled && !item.GetIsFound() && item.GetComponent<Animator>() is Animator pulse && pulse.enabled && OnScreen(item.gameObject))
+                Console.WriteLine("hint: " + item.name + Place(item.gameObject));
         // Then each image shown that the game chose (a sprite set by name, not the blank one its
         // object was made with): its object's name, the image's name and its place.
         foreach (tk2dBaseSprite sprite in UnityEngine.Object.FindObjectsOfType<tk2dBaseSprite>())

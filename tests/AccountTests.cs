@@ -247,7 +247,7 @@ public class AccountTests : IDisposable
 	}
 
 	[Fact]
-	public void SettingsMenu_FlipsMusicAndSfx_ShowsCreditsAndThePlayerId_Closes_AndSwitchesTheLanguage()
+	public void SettingsMenu_FlipsMusicAndSfx_ShowsCreditsLicencesAndThePlayerId_Closes_AndSwitchesTheLanguage()
 	{
 		MainController main = BootOnline();
 		Assert.Equal(1, PlayerPrefs.GetInt("BMG", -1));
@@ -262,6 +262,7 @@ public class AccountTests : IDisposable
 		string seen = TestGame.Send("look");
 		string music = Regex.Match(seen, @"button: MusicButton 0 .*?@(\d+,\d+)").Groups[1].Value;
 		string privacy = Regex.Match(seen, @"button: PrivacyPolicyButton 0 .*?@(\d+,\d+)").Groups[1].Value;
+		Assert.DoesNotContain("CreditsText", seen);
 		Assert.Equal(new[] { Localisation.Localiser.Localise("privacy_policy_website") }, UrlsOpened(() => TestGame.Send("tap @" + privacy)));
 		Assert.Equal(1, PlayerPrefs.GetInt("BMG"));
 		TestGame.Send("tap @" + music);
@@ -277,10 +278,19 @@ public class AccountTests : IDisposable
 		Assert.All(MusicPlayer.Instance.GetComponents<AudioSource>(), s => Assert.False(s.mute));
 		Assert.False(main.GetSFXStatus());
 
-		// Credits replace the buttons until Back; Back again closes the menu.
+		// Credits replace the buttons until Back, as do the licences, under no header; Back again
+		// closes the menu.
 		Press("CreditsButton");
 		Assert.Null(GameObject.Find("MusicButton"));
+		Assert.Contains("text: CreditsText1 \"" + Localisation.Localiser.Localise("credits_1"), TestGame.Send("look"));
 		Tap("BackButton");
+		Press("LicencesButton");
+		seen = TestGame.Send("look");
+		Assert.Contains("text: LicencesText \"This game is built with", seen);
+		Assert.DoesNotContain("HeaderText", seen);
+		Assert.DoesNotContain("MusicButton", seen);
+		Tap("BackButton");
+		Assert.Contains("text: HeaderText \"Settings\"", TestGame.Send("look"));
 		Assert.NotNull(GameObject.Find("MusicButton"));
 		Tap("BackButton");
 		TestGame.RunUntil(() => GameObject.Find("SettingsMenu") == null);
@@ -417,6 +427,31 @@ public class AccountTests : IDisposable
 			Application.logMessageReceived -= log;
 		}
 		return opened;
+	}
+
+	// The install date the analytics report is stamped at the first start only: the same device
+	// started anew reports the same one.
+	[Fact]
+	public void Analytics_TheInstallDateStampedAtTheFirstStart_IsReportedAgainAtTheNext()
+	{
+		var reported = new System.Collections.Generic.List<string>();
+		Application.LogCallback log = (message, trace, type) => { if (message.StartsWith("Swrve event login.app_launch")) reported.Add(Regex.Match(message, "install_date=([^,]+)").Groups[1].Value); };
+		Application.logMessageReceived += log;
+		try
+		{
+			BootOnline();
+			UnityEngine.SceneManagement.SceneManager.LoadScene("StartupScene");
+			TestGame.RunUntil(() => reported.Count == 1);
+			Restart();
+			UnityEngine.SceneManagement.SceneManager.LoadScene("StartupScene");
+			TestGame.RunUntil(() => reported.Count == 2);
+		}
+		finally
+		{
+			Application.logMessageReceived -= log;
+		}
+		Assert.NotEqual("", reported[0]);
+		Assert.Equal(reported[0], reported[1]);
 	}
 
 	// Startup's analytics: each domain event the profile processes is reported, e.g. an upgrade

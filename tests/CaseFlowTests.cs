@@ -274,6 +274,11 @@ public class CaseFlowTests : IDisposable
 		TestGame.RunUntil(() => popup.Showing && !popup.Fading);
 		Assert.Equal(new[] { ProgressPopupUi.Reward.Type.Xp, ProgressPopupUi.Reward.Type.SoftCurrency }, popup.Rewards.Select(r => r.Type));
 		Assert.Equal(main.CMSData.PlayerXpSettings.GainPerDialogue, user.GetXpForCaseElement(intro));
+		// Its heading names the act (not as complete: it heads each milestone's percentage too),
+		// over the act's progress, whole with its one task done.
+		string shown = TestGame.Send("look");
+		Assert.Contains("text: ChapterNumberText \"Act 1 completion\"", shown);
+		Assert.Contains("text: ChapterProgressText \"Complete\"", shown);
 		// Its rewards fly to the stat bar first, with the screen's input off; then Continue takes a
 		// tap at the place look gives it (the stat bar's buttons stand apart, at the top).
 		string place = Place((tk2dUIItem)Get(Get(popup, "ContinueButton"), "UiItem"));

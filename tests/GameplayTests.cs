@@ -69,9 +69,9 @@ public class GameplayTests : IDisposable
 	}
 
 	// A search's hint as the player uses it: the hint button's sparkle flies to an item still to be
-	// found, which then pulses until it is found.
+	// found, which then pulses (look names it and its place) until a tap there finds it.
 	[Fact]
-	public void HintButton_PulsesAnItemStillToBeFound()
+	public void HintButton_PulsesAnItemStillToBeFound_ATapAtItsPlaceFindsIt()
 	{
 		StartSearch(Boot());
 		string[] listed = Event<HiddenObjectSceneStarted>().ItemsinScene;
@@ -82,15 +82,18 @@ public class GameplayTests : IDisposable
 		Match hint = null;
 		TestGame.RunUntil(() => (hint = Regex.Match(seen = TestGame.Send("look"), @"button: UseHintButton 0 (@\d+,\d+)")).Success);
 		Assert.DoesNotContain("button: PauseButton 0 " + hint.Groups[1].Value, seen);
-		FieldInfo looping = typeof(HiddenObjectItem).GetField("_isLooping", BindingFlags.Instance | BindingFlags.NonPublic);
-		HiddenObjectItem pulsing = null;
+		Match pulsing = null;
 		TestGame.RunUntil(() =>
 		{
 			TestGame.Send("tap " + hint.Groups[1].Value);
 			EngineHost.RunFrames(10);
-			return (pulsing = UnityEngine.Object.FindObjectsOfType<HiddenObjectItem>().FirstOrDefault(i => (bool)looping.GetValue(i))) != null;
+			return (pulsing = Regex.Match(TestGame.Send("look"), @"hint: (\S+) (@\d+,\d+)")).Success;
 		});
-		Assert.Contains(pulsing.name, listed);
+		Assert.Contains(pulsing.Groups[1].Value, listed);
+		TestGame.Send("tap " + pulsing.Groups[2].Value);
+		seen = TestGame.Send("look");
+		Assert.DoesNotContain("button: " + pulsing.Groups[1].Value + " ", seen);
+		Assert.DoesNotContain("hint: ", seen);
 		Assert.Empty(EngineHost.Exceptions);
 	}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using CMS;
@@ -64,20 +65,29 @@ public class HostTests : IDisposable
 		Assert.Equal(25, main.User.GetHardCurrency());
 	}
 
-	// The map's profile button opens the identity screens of a new player; the witch, then the names.
-	private static void OpenNames()
+	// The map's profile button opens the identity screens of a new player; given buttons tapped
+	// (the witch, then the names).
+	private static void OpenNames(params string[] buttons)
 	{
 		TestGame.Boot();
 		Cheats.Instance.DisableTutorial = true;
 		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
 		TestGame.RunUntil(() => GameObject.Find("profileButton") != null);
-		foreach (string button in new[] { "profileButton", "WitchButton", "ContinueButton" })
+		foreach (string button in new[] { "profileButton" }.Concat(buttons.Length > 0 ? buttons : new[] { "WitchButton", "ContinueButton" }))
 		{
 			TestGame.RunUntil(() => GameObject.Find(button) != null);
 			Send("wait 1");
 			Send("tap " + button);
 		}
 		Send("wait 1");
+	}
+
+	// Where look places a button, given its name and what follows it ("AcceptButton 0 \"Yes\"").
+	private static string PlaceOf(string seen, string button)
+	{
+		Match place = Regex.Match(seen, "button: " + Regex.Escape(button) + @" [^@\n]*@(\d+,\d+)");
+		Assert.True(place.Success, button + " in " + seen);
+		return "@" + place.Groups[1].Value;
 	}
 
 	// The first and last names of the identity's question ("You are FIRST LAST, a witch. ...").
@@ -133,6 +143,36 @@ public class HostTests : IDisposable
 		Send("wait 1");
 		Assert.Contains("button: ContinueButton", Send("look"));
 		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	// The identity's screens by the places look gives: Witch and Wizard stand apart (a player may
+	// change their mind) on the first screen only; on the question No and Yes stand apart, No goes
+	// back to the names and Yes sets the identity.
+	[Fact]
+	public void Identity_TapsAtThePlacesLookGives_ChangeTheChoice_NoGoesBack_YesSetsIt()
+	{
+		OpenNames("WitchButton");
+		Send("tap " + PlaceOf(Send("look"), "WizardButton"));
+		Send("wait 1");
+		Send("tap " + PlaceOf(Send("look"), "ContinueButton 0 \"Continue\""));
+		Send("wait 1");
+		string names = Send("look");
+		Assert.DoesNotContain("WitchButton", names);
+		Assert.DoesNotContain("WizardButton", names);
+		Send("tap " + PlaceOf(names, "AcceptButton 0 \"Accept\""));
+		Send("wait 1");
+		string question = Send("look");
+		Assert.Contains("a wizard. Is that right?", question);
+		Assert.DoesNotContain("WitchButton", question);
+		Send("tap " + PlaceOf(question, "BackButton 0 \"No\""));
+		Send("wait 1");
+		names = Send("look");
+		Assert.DoesNotContain("ConfirmationText", names);
+		Send("tap " + PlaceOf(names, "AcceptButton 0 \"Accept\""));
+		Send("wait 1");
+		Send("tap " + PlaceOf(Send("look"), "AcceptButton 0 \"Yes\""));
+		TestGame.RunUntil(() => MainController.Instance.User.IsIdentitySet());
+		Assert.Equal(Unicorn.Gateway.Api.Dto.IdentityType.Wizard, MainController.Instance.User.GetIdentity().IdentityType);
 	}
 
 	// Time spent before a typed line passes on the device's clock too: a wait typed after it still

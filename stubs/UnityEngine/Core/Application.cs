@@ -100,7 +100,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Kept in PlayerPrefs.json under persistentDataPath; read on first use, written by Save and at the program's end (EngineHost.Quit).</summary>
+    /// <summary>Kept in PlayerPrefs.json under persistentDataPath; read on first use (a string as it was saved, a date's too), written by Save and at the program's end (EngineHost.Quit).</summary>
     public static class PlayerPrefs
     {
         static Dictionary<string, object> prefs;
@@ -112,7 +112,7 @@ namespace UnityEngine
             get
             {
                 if (prefs == null)
-                    prefs = File.Exists(FilePath) ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(FilePath)) : new Dictionary<string, object>();
+                    prefs = File.Exists(FilePath) ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(FilePath), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }) : new Dictionary<string, object>();
                 return prefs;
             }
         }

@@ -515,7 +515,7 @@ namespace UnityEngine
             return go;
         }
 
-        // A manifest object { "name", "components", "position": [x, y, z] (local), "children": [objects] }; in a
+        // A manifest object { "name", "components", "position": [x, y, z] (local), "values": {property: value}, "children": [objects] }; in a
         // bundle, { "name", "texture": [] } is a blank texture, or with [x, y, w, h] one clear outside that pixel rectangle.
         internal static Object Build(Newtonsoft.Json.Linq.JToken item, string name = null)
         {
@@ -533,6 +533,13 @@ namespace UnityEngine
             }
             GameObject go = Build(name, item["components"]?.Select(c => (string)c) ?? new string[0]);
             if (item["position"] is Newtonsoft.Json.Linq.JArray p) go.transform.localPosition = new Vector3((float)p[0], (float)p[1], (float)p[2]);
+            // Values the prefab file sets on its components ("values": property -> value, e.g. a text's "text").
+            foreach (Newtonsoft.Json.Linq.JProperty v in (item["values"] as Newtonsoft.Json.Linq.JObject)?.Properties() ?? Enumerable.Empty<Newtonsoft.Json.Linq.JProperty>())
+            {
+                Component held = go.GetComponents<Component>().First(c => c.GetType().GetProperty(v.Name) != null);
+                PropertyInfo pi = held.GetType().GetProperty(v.Name);
+                pi.SetValue(held, v.Value.ToObject(pi.PropertyType));
+            }
             foreach (var child in item["children"] ?? new Newtonsoft.Json.Linq.JArray())
             {
                 var c = (GameObject)Build(child);
