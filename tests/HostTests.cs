@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using CMS;
@@ -65,15 +64,24 @@ public class HostTests : IDisposable
 		Assert.Equal(25, main.User.GetHardCurrency());
 	}
 
-	// The map's profile button opens the identity screens of a new player; given buttons tapped
-	// (the witch, then the names).
-	private static void OpenNames(params string[] buttons)
+	// The map's profile button opens the identity screens of a new player.
+	private static void OpenIdentity()
 	{
 		TestGame.Boot();
 		Cheats.Instance.DisableTutorial = true;
 		Unicorn.SceneManager.LoadScene(Unicorn.SceneManager.SceneName.CaseSelect);
 		TestGame.RunUntil(() => GameObject.Find("profileButton") != null);
-		foreach (string button in new[] { "profileButton" }.Concat(buttons.Length > 0 ? buttons : new[] { "WitchButton", "ContinueButton" }))
+		Send("wait 1");
+		Send("tap profileButton");
+		TestGame.RunUntil(() => GameObject.Find("WitchButton") != null);
+		Send("wait 1");
+	}
+
+	// The identity's first screen, then the witch and the names.
+	private static void OpenNames()
+	{
+		OpenIdentity();
+		foreach (string button in new[] { "WitchButton", "ContinueButton" })
 		{
 			TestGame.RunUntil(() => GameObject.Find(button) != null);
 			Send("wait 1");
@@ -151,7 +159,9 @@ public class HostTests : IDisposable
 	[Fact]
 	public void Identity_TapsAtThePlacesLookGives_ChangeTheChoice_NoGoesBack_YesSetsIt()
 	{
-		OpenNames("WitchButton");
+		OpenIdentity();
+		Send("tap " + PlaceOf(Send("look"), "WitchButton"));
+		Send("wait 1");
 		Send("tap " + PlaceOf(Send("look"), "WizardButton"));
 		Send("wait 1");
 		Send("tap " + PlaceOf(Send("look"), "ContinueButton 0 \"Continue\""));

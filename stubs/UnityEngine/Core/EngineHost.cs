@@ -374,17 +374,20 @@ namespace UnityEngine
                     if (Resources.Manifest["positions"]?[f.DeclaringType.Name + "." + f.Name] is Newtonsoft.Json.Linq.JArray place && place.Count == 3 && !(place[0] is Newtonsoft.Json.Linq.JArray))
                         (f.GetValue(c) is GameObject placed ? placed.transform : ((Component)f.GetValue(c)).transform).localPosition = new Vector3((float)place[0], (float)place[1], (float)place[2]);
                     if (set is Newtonsoft.Json.Linq.JObject props && f.GetValue(c) is Component held)
-                        foreach (Newtonsoft.Json.Linq.JProperty p in props.Properties())
-                        {
-                            PropertyInfo pi = held.GetType().GetProperty(p.Name);
-                            pi.SetValue(held, p.Value.ToObject(pi.PropertyType));
-                        }
+                        foreach (Newtonsoft.Json.Linq.JProperty p in props.Properties()) SetProperty(held, p);
                 }
             }
             finally
             {
                 wireDepth--;
             }
+        }
+
+        // A property a scene or prefab file sets on a component ("property": value).
+        static void SetProperty(Component held, Newtonsoft.Json.Linq.JProperty p)
+        {
+            PropertyInfo pi = held.GetType().GetProperty(p.Name);
+            pi.SetValue(held, p.Value.ToObject(pi.PropertyType));
         }
 
         static object Refer(Transform from, Newtonsoft.Json.Linq.JToken path, Type t, string field)
@@ -535,11 +538,7 @@ namespace UnityEngine
             if (item["position"] is Newtonsoft.Json.Linq.JArray p) go.transform.localPosition = new Vector3((float)p[0], (float)p[1], (float)p[2]);
             // Values the prefab file sets on its components ("values": property -> value, e.g. a text's "text").
             foreach (Newtonsoft.Json.Linq.JProperty v in (item["values"] as Newtonsoft.Json.Linq.JObject)?.Properties() ?? Enumerable.Empty<Newtonsoft.Json.Linq.JProperty>())
-            {
-                Component held = go.GetComponents<Component>().First(c => c.GetType().GetProperty(v.Name) != null);
-                PropertyInfo pi = held.GetType().GetProperty(v.Name);
-                pi.SetValue(held, v.Value.ToObject(pi.PropertyType));
-            }
+                SetProperty(go.GetComponents<Component>().First(c => c.GetType().GetProperty(v.Name) != null), v);
             foreach (var child in item["children"] ?? new Newtonsoft.Json.Linq.JArray())
             {
                 var c = (GameObject)Build(child);
