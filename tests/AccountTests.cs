@@ -247,7 +247,7 @@ public class AccountTests : IDisposable
 	}
 
 	[Fact]
-	public void SettingsMenu_FlipsMusicAndSfx_ShowsCreditsLicencesAndThePlayerId_Closes_AndSwitchesTheLanguage()
+	public void SettingsMenu_FlipsMusicAndSfx_ShowsCreditsScrollingUpLicencesAndThePlayerId_Closes_AndSwitchesTheLanguage()
 	{
 		MainController main = BootOnline();
 		Assert.Equal(1, PlayerPrefs.GetInt("BMG", -1));
@@ -278,21 +278,38 @@ public class AccountTests : IDisposable
 		Assert.All(MusicPlayer.Instance.GetComponents<AudioSource>(), s => Assert.False(s.mute));
 		Assert.False(main.GetSFXStatus());
 
-		// Credits replace the buttons until Back, as do the licences, under no header; Back again
-		// closes the menu.
+		// Credits replace the buttons until Back (tapped at its place), and scroll up by themselves:
+		// the later texts come on screen in turn; opened again, they start from the top. The
+		// licences replace them too, under no header; Back again closes the menu.
+		string back = Regex.Match(seen, @"button: BackButton 0 .*?@(\d+,\d+)").Groups[1].Value;
 		Press("CreditsButton");
+		seen = TestGame.Send("look");
 		Assert.Null(GameObject.Find("MusicButton"));
-		Assert.Contains("text: CreditsText1 \"" + Localisation.Localiser.Localise("credits_1"), TestGame.Send("look"));
-		Tap("BackButton");
+		Assert.Contains("text: HeaderText \"Credits\"", seen);
+		string first = Regex.Match(seen, "text: CreditsText1 \"" + Regex.Escape(Localisation.Localiser.Localise("credits_1")) + "\" @.*").Value;
+		Assert.NotEmpty(first);
+		Assert.DoesNotContain("CreditsText2", seen);
+		TestGame.Send("wait 20");
+		Assert.Contains("text: CreditsText2", seen = TestGame.Send("look"));
+		Assert.DoesNotContain("CreditsText3", seen);
+		TestGame.Send("wait 35");
+		seen = TestGame.Send("look");
+		Assert.Contains("text: CreditsText3", seen);
+		Assert.Contains("text: CreditsText4", seen);
+		TestGame.Send("tap @" + back);
+		Assert.Contains("text: HeaderText \"Settings\"", TestGame.Send("look"));
+		Press("CreditsButton");
+		Assert.Contains(first, TestGame.Send("look"));
+		TestGame.Send("tap @" + back);
 		Press("LicencesButton");
 		seen = TestGame.Send("look");
 		Assert.Contains("text: LicencesText \"This game is built with", seen);
 		Assert.DoesNotContain("HeaderText", seen);
 		Assert.DoesNotContain("MusicButton", seen);
-		Tap("BackButton");
+		TestGame.Send("tap @" + back);
 		Assert.Contains("text: HeaderText \"Settings\"", TestGame.Send("look"));
 		Assert.NotNull(GameObject.Find("MusicButton"));
-		Tap("BackButton");
+		TestGame.Send("tap @" + back);
 		TestGame.RunUntil(() => GameObject.Find("SettingsMenu") == null);
 
 		// Language lists a button per language the content offers; the second switches to it.
