@@ -242,6 +242,11 @@ public class Achievements
 
                     foreach( CMS.AchievementsDefinitions def in MainController.Instance.CMSData.AchievementData.Values )
                     {
+                        if( def == null )
+                        {
+                            continue;
+                        }
+
                         // Every known ID starts at 0%, so IDs that Play Games does not return are
                         // still compared and reported.
                         progressDefs[def.GetCurrentID()] = new IDToProgress( def.GetCurrentID(), 0 );
@@ -291,7 +296,7 @@ public class Achievements
     private bool _reportingProgress = false;
     private List<IDToProgress> _achievementsToUpdate = new List<IDToProgress>();    
     /// <summary>
-    /// Sends one report at a time and must be called every frame. The head entry is removed only
+    /// Sends one report at a time and must be called every frame. The entry sent is removed only
     /// when its callback fires, whatever the result, so failed reports are not retried.
     /// </summary>
     public void Update()
@@ -315,7 +320,7 @@ public class Achievements
                     (bool result)=>
                     {
                         _reportingProgress = false;
-                        _achievementsToUpdate.RemoveAt(0);                    
+                        _achievementsToUpdate.Remove(achProgress);                    
                     });
             }
         }
