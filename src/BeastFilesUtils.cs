@@ -28,8 +28,8 @@ public class BeastFilesUtils
 
     /// <summary>
     /// Bundle definitions are keyed by Path, so a path that turns up twice makes Dictionary.Add
-    /// throw; that happens if two selected cases name the same correct beast, or a thumbnail bundle
-    /// shares a path with a beast. Results are appended to output, which is never cleared first.
+    /// throw; that happens if a thumbnail bundle shares a path with a beast.
+    /// Results are appended to output, which is never cleared first.
     /// </summary>
     public static void DetermineDependencies(List<CMS.AssetBundleDefinition> output, bool anyCase)
     {
@@ -59,8 +59,8 @@ public class BeastFilesUtils
                     {
                         CMS.Beast beast = caseElement.CaseAction.BeastIdentificationDefinition.CorrectBeast;
                         requiredBeasts.Add(beast);
-                        // Throws if CorrectBeast is null, and throws on a repeated beast path.
-                        reqDependencies.Add(beast.Path, beast);
+                        // Throws if CorrectBeast is null.
+                        reqDependencies[beast.Path] = beast;
 
                         foreach (CMS.Identifier identifier in caseElement.CaseAction.BeastIdentificationDefinition.Identifiers)
                         {
@@ -103,7 +103,7 @@ public class BeastFilesUtils
             {
                 // If several defs are flagged Default, the last one enumerated is used. With no
                 // default, unserved beasts get no thumbnail bundle.
-                reqDependencies.Add(defaultThumbnail.Path, defaultThumbnail);
+                reqDependencies[defaultThumbnail.Path] = defaultThumbnail;
             }
 
             //figure out which thumbnails and identifier bundles are appropriate for this set of cases/beasts
@@ -135,7 +135,7 @@ public class BeastFilesUtils
                 if (defaultIdentifierBundle != null && requiredCases.Count > 0)
                 {
                     // Adds the default bundle only when some required case was left unserved.
-                    reqDependencies.Add(defaultIdentifierBundle.Path, defaultIdentifierBundle);
+                    reqDependencies[defaultIdentifierBundle.Path] = defaultIdentifierBundle;
                 }
             }
 
