@@ -31,6 +31,8 @@ public class BeastInfoGenericPanel : MonoBehaviour
     
     protected tk2dSpriteCollectionData _identifierSpriteCollectionData;
     protected IdentifierUI[] _identifierUIArray;
+    private Action _matchClickHandler;
+    private Action _goBackClickHandler;
 
 	       
     public void InitBase(CaseDefinition caseDef, tk2dSpriteCollectionData identifierSpriteCollectionData,
@@ -40,25 +42,29 @@ public class BeastInfoGenericPanel : MonoBehaviour
 	    {
 		    // Hiding the arrows before the callback stops further swipes between cards once a
 		    // match is chosen.
-		    MatchButton.OnClick += () =>
+		    MatchButton.OnClick -= _matchClickHandler;
+		    _matchClickHandler = () =>
 		    {
-		        ArrowsHolder.gameObject.SetActive(false);
+		        if (ArrowsHolder != null)
+		            ArrowsHolder.gameObject.SetActive(false);
                 GlobalAudio.Instance.PlayGlobalSound(GlobalAudio.SoundType.Click);
 		        matchCallback();
             };
+		    MatchButton.OnClick += _matchClickHandler;
         }
-        GoBackButton.OnClick += () =>
+        GoBackButton.OnClick -= _goBackClickHandler;
+        _goBackClickHandler = () =>
         {
             GlobalAudio.Instance.PlayGlobalSound(GlobalAudio.SoundType.Cancel);
             goBackCallback();
         };
+        GoBackButton.OnClick += _goBackClickHandler;
 	    _identifierSpriteCollectionData = identifierSpriteCollectionData;
 		CreateIdentifierPanels();
         if (ArrowsHolder != null)
         {
-            // The x and y are read from the world position but written into the local position;
-            // only the z is meant to change here.
-            ArrowsHolder.localPosition = new Vector3(ArrowsHolder.position.x, ArrowsHolder.position.y, ArrowsZAdjust);   
+            // The local x and y are kept; only the z is meant to change here.
+            ArrowsHolder.localPosition = new Vector3(ArrowsHolder.localPosition.x, ArrowsHolder.localPosition.y, ArrowsZAdjust);   
         }
         
 	}
