@@ -93,6 +93,11 @@ public class BookOfBeasts : MonoBehaviour
 		tk2dUIManager.Instance.enabled = true;
 	}
 
+	private void OnDestroy()
+	{
+		IT_Gesture.onSwipeEndE -= OnSwipe;
+	}
+
     public void Init(CaseDefinition caseDef, Identifier[] identifiers, BeastEntry[] beastEntries, tk2dSpriteCollectionData identifierSpriteCollectionData,  Dictionary<string, tk2dSpriteCollectionData> beastCollections, Action<BeastEntry> callback, Action onBeastClicked = null)
     {
         _identifiers = identifiers;
