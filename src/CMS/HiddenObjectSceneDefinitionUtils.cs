@@ -245,7 +245,7 @@ namespace CMS
                 if (clue.SpriteId == spriteId)
                 {
                     var clueDefinition = clue.Clue;
-                    return clueDefinition.Name;
+                    return clueDefinition != null ? clueDefinition.Name : string.Empty;
                 }
             }
 
