@@ -7,7 +7,7 @@ using Rennelor.Tools;
 
 namespace CMS
 {
-    public class HiddenObjectSceneMarkupData : Dictionary<string, HiddenObjectSceneMarkupData>
+    public class HiddenObjectSceneMarkupData : Dictionary<string, HiddenObjectSceneMarkup>
     {
 
     }
