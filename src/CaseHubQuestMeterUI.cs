@@ -37,6 +37,7 @@ public class CaseHubQuestMeterUI : MonoBehaviour
 	public void Init(Case caseDef, CMS.Quest.QuestTier tier)
 	{
 		_tier = tier;
+		_progressBarActive = ProgressBar;
 		int questCompletionPercentageByTier = MonoBehaviourSingleton<MainController>.Instance.User.GetQuestCompletionPercentageByTier(caseDef, _tier);
 		// Assumes Bronze, Silver and Gold are consecutive enum values starting at 1, giving
 		// indices 0 to 2.
