@@ -21,6 +21,7 @@ internal class CluePopupUI : MonoBehaviour
     private int _initialSpriteId;
     private System.Action _onComplete;
     private bool _continueButtonActive = false;
+    private bool _continueHandlerAdded = false;
 
     /// <summary>
     /// The prefab's own sprite is stored so every Init can reset to it before fitting the new clue.
@@ -70,19 +71,22 @@ internal class CluePopupUI : MonoBehaviour
             Header.text = header;
         }
 
-        // A new handler is added on every Init and never removed, so repeated popups stack
-        // handlers on the same button.
-        ContinueButton.OnClick +=
-            () =>
+        // The handler is added on the first Init only and reused by later popups.
+        if (!_continueHandlerAdded)
         {
-            if (_continueButtonActive)
+            _continueHandlerAdded = true;
+            ContinueButton.OnClick +=
+                () =>
             {
-                MonoBehaviourSingleton<GlobalAudio>.Instance.PlayGlobalSound(GlobalAudio.SoundType.Click);
-                _abstractBackground.gameObject.SetActive(false);
-                gameObject.SetActive(false);
-                OnComplete();
-            }
-        };
+                if (_continueButtonActive)
+                {
+                    MonoBehaviourSingleton<GlobalAudio>.Instance.PlayGlobalSound(GlobalAudio.SoundType.Click);
+                    _abstractBackground.gameObject.SetActive(false);
+                    gameObject.SetActive(false);
+                    OnComplete();
+                }
+            };
+        }
 
         // Taps during the first 0.2 seconds are ignored, which guards against the tap that opened
         // the popup.
