@@ -279,12 +279,12 @@ public class ContainerScroll : MonoBehaviour
 
     private bool NeedsToBeMovedDown(Transform entry)
     {
-        return entry.position.y > _upperBound;
+        return entry.localPosition.y > _upperBound;
     }
 
     private bool NeedsToBeMovedUp(Transform entry)
     {
-        return entry.position.y < _bottomBound;
+        return entry.localPosition.y < _bottomBound;
     }
 
     private void MoveFirstEntryDown()
