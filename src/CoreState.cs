@@ -198,11 +198,13 @@ public class CoreState
                 {
                     // mark a flag in playerprefs to record a 'concurrent download attempt', in case we crash/OOM
                     PlayerPrefs.SetInt(CONCURRENT_DOWNLOAD_ATTEMPTED, 1);
+                    PlayerPrefs.Save();
 
                     // default - download in parallel
                     AssetBundleManager.PreloadGroupAndCache(bundlesToCache, delegate()
                     {
                         PlayerPrefs.DeleteKey(CONCURRENT_DOWNLOAD_ATTEMPTED);
+                        PlayerPrefs.Save();
                         StartupNextAfterDelay();
                     }, true);
                 }
@@ -506,9 +508,9 @@ public class CoreState
                                 // candidate and stops the loop.
                                 foreach (CaseElement caseElement in elements)
                                 {
-                                    analysisElement = caseElement;
                                     if (caseElement != null && user.IsAnalysisAvailable(currentCase, caseElement))
                                     {
+                                        analysisElement = caseElement;
                                         if (++count > 1)
                                         {
                                             analysisElement = null;
