@@ -41,6 +41,8 @@ public class DialoguePlayer : MonoBehaviour
     private DialogueCharacter _leftCharacter;
     private DialogueCharacter _rightCharacter;
     private bool _mostRecentSpeakerIsOffscreen;
+    private bool _leftCharacterExited;
+    private bool _rightCharacterExited;
     private bool _textDisplayInProgress;
     private string _textToBeDisplayed;
     private DialogueCharacter _prevCharacter;
@@ -124,8 +126,10 @@ public class DialoguePlayer : MonoBehaviour
         if (dialogueEntry.ActionType == DialogueEntry.ActionTypes.Exit) {
             if (_leftCharacter != null && _leftCharacter.Id == dialogueEntry.Character.Id) {
                 TweenCharacter(CharacterPositionDefinition.Position.Left, false);
+                _leftCharacterExited = true;
             } else if (_rightCharacter != null && _rightCharacter.Id == dialogueEntry.Character.Id) {
                 TweenCharacter(CharacterPositionDefinition.Position.Right, false);
+                _rightCharacterExited = true;
             } else {
                 Debug.LogError("Dialogue entry " + dialogueEntry.Id + " asked for " + dialogueEntry.Character.Id + 
                                " to leave but it was not on stage");
@@ -201,15 +205,16 @@ public class DialoguePlayer : MonoBehaviour
     }
 
     /// <summary>
-    /// A portrait fades in only when a different character takes an occupied side, or when the side
-    /// was last used by an offscreen speaker and this one is on screen. A first arrival on an empty
-    /// side does not fade.
+    /// A portrait fades in only when a different character takes an occupied side, when the side's
+    /// character has exited and an on-screen speaker returns there, or when the side was last used
+    /// by an offscreen speaker and this one is on screen. A first arrival on an empty side does not fade.
     /// </summary>
     private void SetCharacterInPosition(DialogueCharacter character, bool offscreenSpeaker, int portraitIndex, CharacterPositionDefinition.Position characterPosition) {       
         _characterPositionMode = characterPosition;
         if (_characterPositionMode == CharacterPositionDefinition.Position.Left)
         {
-            if (_leftCharacter != null && _leftCharacter.Id != character.Id) {
+            if (_leftCharacter != null && (_leftCharacter.Id != character.Id || _leftCharacterExited)) {
+                _leftCharacterExited = _leftCharacterExited && offscreenSpeaker;
                 if (!offscreenSpeaker) {
                     TweenCharacter(characterPosition);                   
                 }
@@ -223,8 +228,9 @@ public class DialoguePlayer : MonoBehaviour
         }
         else
         {
-            if(_rightCharacter != null && _rightCharacter.Id != character.Id)
+            if(_rightCharacter != null && (_rightCharacter.Id != character.Id || _rightCharacterExited))
             {
+                _rightCharacterExited = _rightCharacterExited && offscreenSpeaker;
                 _rightCharacter = character;
                 if (!offscreenSpeaker) {                 
                     TweenCharacter(characterPosition);
