@@ -253,7 +253,7 @@ public class FontAssetDownload : MonoBehaviour
         else
         {
             // On a granted permission the download restarts. On denial the popup stays in its
-            // current state.
+            // current state, or switches to its retry state when it has no cancel button.
             System.Action doneCB = () =>
             {
                 MonoBehaviourSingleton<MainController>.Instance.HasExternalStoragePermission = true;
@@ -263,6 +263,10 @@ public class FontAssetDownload : MonoBehaviour
             System.Action failedCB = () =>
             {
                 MonoBehaviourSingleton<MainController>.Instance.HasExternalStoragePermission = false;
+                if (!_showCancelButton)
+                {
+                    OnServerQueryError();
+                }
             };
 
             RequestExternalStoragePermissionsFlow.RequestPermission("permissions_external_language_msg", doneCB, failedCB, true);
