@@ -168,7 +168,7 @@ public partial class JigsawGenerator : MonoBehaviour
                 // over the texture size. Adding 0.5 gives UV fractions, so the centre of the
                 // picture maps to (0.5, 0.5).
                 Vector2 normHit = raycastHit.point - pieceHit.transform.gameObject.transform.position;
-                normHit = (Vector2)(pieceHit.transform.gameObject.transform.rotation * normHit);
+                normHit = (Vector2)(Quaternion.Inverse(pieceHit.transform.gameObject.transform.rotation) * normHit);
 
                 var xFraction = (normHit.x * 100f / _jigsawTexture.width) + 0.5f;
                 var yFraction = (normHit.y * 100f / _jigsawTexture.height) + 0.5f;
