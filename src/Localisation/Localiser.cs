@@ -363,7 +363,7 @@ namespace Localisation
 			}
 
 			string materialName = text.fontMaterial.name;
-			if(!_materialMappingSources.ContainsKey(materialName))
+			if(!_materialMappingSources.ContainsKey(materialName) && materialName.EndsWith(" (Instance)"))
 			{
 				// Instanced materials carry the 11-character suffix " (Instance)", which is cut
 				// off before the lookup.
