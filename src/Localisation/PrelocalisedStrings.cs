@@ -81,7 +81,7 @@ namespace Localisation
 
         public string GetString(string id)
         {
-            // Ids are stored as sent by the server; the lookup lower-cases the requested id.
+            // Ids are stored lower-cased; the lookup lower-cases the requested id.
             string lowerId = id.ToLower();
             string string_value = null;
             if (Segments != null)
@@ -145,9 +145,16 @@ namespace Localisation
 				}
 
 				// The default segment has no Id, so it fetches strings without a segment filter.
-				// Any failure here is not caught.
+				// Any failure here returns null, as the other fetches do.
 				result.DefaultSegment = new Segment();
-				FetchStrings(contentEndpoint, result.DefaultSegment);
+				try
+				{
+					FetchStrings(contentEndpoint, result.DefaultSegment);
+				}
+				catch(Exception)
+				{
+					return null;
+				}
 
 				return result;
 			}
@@ -319,7 +326,7 @@ namespace Localisation
 					if(strObj.ContainsKey("prelocalised") && strObj["prelocalised"] != null && (bool)strObj["prelocalised"])
 					{
 						string strId = strObj["id"] as string;
-						segment.Strings[strId] = (string)strObj["text"];
+						segment.Strings[strId.ToLower()] = (string)strObj["text"];
 					}
 				}
 			}
