@@ -55,11 +55,11 @@ public class MapCloud : MonoBehaviour
     }
 
     /// <summary>
-    /// The argument is a duration, not a speed. Speed is 1 over that duration, in units per second.
+    /// The argument is a duration, not a speed. Speed is the remaining distance over that duration, in units per second.
     /// </summary>
     private IEnumerator MoveToPositionRoutine(Vector3 resetPos, float distPerSecond)
     {
-        float dps = 1.0f / distPerSecond;
+        float dps = (transform.localPosition.x - resetPos.x) / distPerSecond;
 
         while (transform.localPosition.x > resetPos.x)
         {
