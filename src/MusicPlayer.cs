@@ -281,6 +281,10 @@ public class MusicPlayer : MonoBehaviourSingleton<MusicPlayer> {
 				// Both channels fade in from zero to their stored targets, so the silent channel
 				// stays at zero.
 				StartCoroutine(BlendMusic(i, 0, _channelTargetVolume[i], kDefaultFadeTime));
+				if (_channelTargetVolume[i] > 0 && !this._musicPlayer[i].isPlaying)
+				{
+					this._musicPlayer[i].Play();
+				}
 		}
 	}
 
