@@ -25,6 +25,7 @@ public class PageMarker : MonoBehaviour {
         }
         else
         {
+            LeanTween.cancel(this.gameObject);
             SetAlpha(targetPageAlpha);
         }
     }
