@@ -22,7 +22,6 @@ public class ParatureConnector {
 
     private readonly static string FirstName = "Wizard";
     private readonly static string LastName = "None";
-    private readonly static string Password = "CUSTOMER_PASSWORD_PLACEHOLDER"; 
 
     private const string FreetoplaySLA = "1";
     private const string MonetisedSLA = "14";
@@ -432,18 +431,20 @@ public class ParatureConnector {
     }
 
     /// <summary>
-    /// Every created customer gets the same fixed name and password; only email and service level
-    /// vary.
+    /// Every created customer gets the same fixed name; email, service level and a freshly
+    /// generated password vary.
     /// </summary>
     private static XNode CreateCustomerXml(string email) {
+
+        string password = Guid.NewGuid().ToString("N");
 
         return
             new XElement("Customer",
                 new XElement("Email", email),
                 new XElement("First_Name", FirstName),
                 new XElement("Last_Name", LastName),
-                new XElement("Password", Password),
-                new XElement("Password_Confirm", Password),
+                new XElement("Password", password),
+                new XElement("Password_Confirm", password),
                 new XElement("Sla",
                     new XElement("Sla", new XAttribute("id", ServiceLevelAgreement))));
         
