@@ -120,6 +120,7 @@ public class PopupUI : MonoBehaviour
 
         Title.text = title;
         Message.text = message;
+        Message.gameObject.SetActive(true);
 
         ConfirmLabel.text = confirmLabel;
 
@@ -128,6 +129,7 @@ public class PopupUI : MonoBehaviour
             CancelLabel.text = cancelLabel;
         }
 
+        Confirm.gameObject.SetActive(true);
         ConfirmLabel.gameObject.SetActive(true);
         if (BuyLabelsGO != null)
         {
@@ -169,6 +171,7 @@ public class PopupUI : MonoBehaviour
 
         Title.text = title;
         Message.text = message;
+        Message.gameObject.SetActive(true);
 
         BuyLabel.text = buyLabel;
         // "N0" uses the locale's group separators with no decimals, e.g. 1500 shows as "1,500" in
@@ -177,6 +180,7 @@ public class PopupUI : MonoBehaviour
         CancelLabel.text = cancelLabel;
 
         Background.gameObject.SetActive(showBackground);
+        Confirm.gameObject.SetActive(true);
         ConfirmLabel.gameObject.SetActive(false);
         if (BuyLabelsGO != null)
         {
@@ -229,6 +233,7 @@ public class PopupUI : MonoBehaviour
 
         Title.text = title;
         Message.text = message;
+        Message.gameObject.SetActive(true);
         SingleConfirmLabel.text = confirmLabel;
 
         Confirm.gameObject.SetActive(false);
@@ -293,8 +298,7 @@ public class PopupUI : MonoBehaviour
         }
 
         ContextualImage.gameObject.SetActive(true);
-        // Message is hidden here and no other Init shows it again, so reusing this instance for a
-        // text layout leaves the message hidden.
+        // Message is hidden here; the text layouts show it again.
         Message.gameObject.SetActive(false);
 
         Confirm.gameObject.SetActive(false);
