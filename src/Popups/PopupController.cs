@@ -612,7 +612,7 @@ namespace Popups
                 }
                 else
                 {
-                    ShowPrompt(data.Title, data.Text, data.ConfirmLabel, data.OnConfirm, data.CancelLabel, data.OnCancel, data.OnBackButton, data.Modal, data.SpriteCollection, data.SpriteId, data.ImageTitle, data.TargetAlpha);
+                    ShowPrompt(data.Title, data.Text, data.ConfirmLabel, data.OnConfirm, data.CancelLabel, data.OnCancel, data.OnBackButton, data.Modal, data.SpriteCollection, data.SpriteId, data.ImageTitle, data.TargetAlpha, data.PopupAddress);
                 }
             }
 			
