@@ -620,6 +620,12 @@ public class ProfileUI : MonoBehaviour
     /// </summary>
     private void TakeStepBack()
     {
+	    if (ClickMask.activeSelf)
+	    {
+		    MainController.Instance.AndroidBackButton.SetBackButton(TakeStepBack);
+		    return;
+	    }
+
 	    if (ScreenChooseIdentity.activeInHierarchy)
 	    {
 		    SceneManager.LoadScene(SceneManager.SceneName.CaseSelect);
