@@ -188,11 +188,8 @@ public class RateAppPopup : MonoBehaviour
 	
 	void RemovePopup()
 	{
-		if (_onBackButtonOnOpen != null)
-		{
-			// Puts back the back handler captured in Init.
-			MainController.Instance.AndroidBackButton.SetBackButton(_onBackButtonOnOpen);
-		}
+		// Puts back the back handler captured in Init.
+		MainController.Instance.AndroidBackButton.SetBackButton(_onBackButtonOnOpen);
 
 		// The popup is hidden at once, and the object is destroyed only after the 0.5 s background
 		// fade.
