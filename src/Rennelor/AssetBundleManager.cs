@@ -236,6 +236,10 @@ namespace Rennelor
 						bundle.Unload(false);
 						bundle = null;
 					}
+
+					if(bundlesCurrentlyDownloading.ContainsKey(url)) {
+						bundlesCurrentlyDownloading.Remove(url);
+					}
 				}
 			}
 			
