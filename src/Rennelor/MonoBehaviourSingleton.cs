@@ -58,9 +58,10 @@ namespace Rennelor
 
         protected virtual void OnDestroy()
         {
-            // Clears the instance even when a rejected duplicate is destroyed, so the next access
+            // Clears the instance only when this is the registered one, so the next access
             // searches the scene again.
-            instance = null;
+            if (instance == this)
+                instance = null;
         }
 	
         protected static T instance;
