@@ -174,7 +174,7 @@ namespace Rennelor.Tools
 		
 		public void Cancel()
 		{
-			if (_status != Status.Loading)
+			if (_status == Status.Loading)
 			{
 				_status = Status.Cancelled;
 				Dispose();
