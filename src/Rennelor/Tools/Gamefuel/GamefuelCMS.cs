@@ -270,7 +270,14 @@ namespace Rennelor.Tools.Gamefuel
             // stored headers only ever describe a complete file.
             FileManagerUtils.RenameFileInCache(kTempCacheFilename, ms_gamefuelCacheFileName);
             PlayerPrefs.SetString(kPrefsBuildVersionOfLastUpdate, ms_buildVersion);
-            content.Version.SaveToPrefs();
+            if (content.Version != null)
+            {
+                content.Version.SaveToPrefs();
+            }
+            else
+            {
+                VersionInfo.ClearPlayerPrefs();
+            }
         }
 
         private static void HandleLoadDataSucceeded(string content, VersionInfo version)
@@ -381,8 +388,8 @@ namespace Rennelor.Tools.Gamefuel
         
         private static void PostProcessResponse(HttpWebResponse response)
         {
-            // Null when any of the three version headers is missing; CacheContent then calls
-            // SaveToPrefs on null.
+            // Null when any of the three version headers is missing; CacheContent then clears
+            // the stored version prefs.
             ms_httpCms.Version = VersionInfo.FromResponse(response);
         }
 
