@@ -321,7 +321,10 @@ namespace Rennelor.Tools.Net
 						}
 					}
 				};
-				timer.Start();
+				if(request.Timeout != Timeout.Infinite)
+				{
+					timer.Start();
+				}
 
 				using(WebResponse response = request.GetResponse())
 				{
@@ -386,11 +389,18 @@ namespace Rennelor.Tools.Net
 					errorResult.Type = ErrorResult.ErrorType.HttpError;
 					errorResult.HttpStatusCode = errorResponse.StatusCode;
 
-					using(StreamReader reader = new StreamReader(errorResponse.GetResponseStream()))
+					try
 					{
-						// Error bodies are kept as raw text, not deserialized with responseType.
-						responseContent = reader.ReadToEnd();
-						errorResult.HttpResponse = responseContent;
+						using(StreamReader reader = new StreamReader(errorResponse.GetResponseStream()))
+						{
+							// Error bodies are kept as raw text, not deserialized with responseType.
+							responseContent = reader.ReadToEnd();
+							errorResult.HttpResponse = responseContent;
+						}
+					}
+					catch(Exception readEx)
+					{
+						ReportHttpThreadError(readEx, uri, "Unable to read error response body.");
 					}
 				}
 
