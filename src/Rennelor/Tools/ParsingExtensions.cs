@@ -9,7 +9,8 @@ namespace Rennelor.Tools
 	{
 		static public string GetCmsReferenceGroup(this string s)
 		{
-			return s.Substring(0, s.IndexOf("."));
+			int dot = s.IndexOf(".");
+			return dot < 0 ? string.Empty : s.Substring(0, dot);
 		}
 
 		/// <summary>
