@@ -15,8 +15,18 @@ namespace Rennelor.Tools.Utils
 		public ThreadedAction(System.Action action)
 		{
 			Thread thread = new Thread(() => {
-				if (action != null) action();
-				_isDone = true;
+				try
+				{
+					if (action != null) action();
+				}
+				catch (System.Exception e)
+				{
+					Debug.LogException(e);
+				}
+				finally
+				{
+					_isDone = true;
+				}
 			});
 			
 			thread.Start();
