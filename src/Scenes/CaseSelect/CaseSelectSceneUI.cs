@@ -135,6 +135,7 @@ namespace Scenes.CaseSelect
         #region Unity Callbacks
 
         private bool _facebookInitialized;
+        private bool _sectionsLoaded;
 
         private void Awake()
         {
@@ -259,8 +260,8 @@ namespace Scenes.CaseSelect
                 }
             }
 
-            // FinaliseSetup assumes at least two sections exist and are loaded, since it enables
-            // indices 0 and 1 without a null check.
+            // FinaliseSetup enables up to the first two sections, skipping any that did not load.
+            _sectionsLoaded = true;
             FinaliseSetup();
         }
 
@@ -273,9 +274,12 @@ namespace Scenes.CaseSelect
             float movementTimeForFullDistance = !willAutoScroll ? 0 : kScrollTime;
 
             ScrollArea.ContentLength = _mapSectionButtonCount.Length * _mapSectionWidth;
-            for (int i = 0; i < 2; ++i)
+            for (int i = 0; i < 2 && i < _instantiatedSections.Length; ++i)
             {
-                EnableMapSection(i, movementTimeForFullDistance);
+                if (_instantiatedSections[i] != null)
+                {
+                    EnableMapSection(i, movementTimeForFullDistance);
+                }
             }
             // Section index is reset to 0 after the first two sections are enabled, matching the
             // scroll value before any auto-scroll starts.
@@ -616,9 +620,8 @@ namespace Scenes.CaseSelect
                     bool useHeightOffset = lastCompletedCaseIndex + 1 >= caseIndex;
                     bool showPercentageCompleted = !(_disablePercentageOnFirstCase && caseIndex == 0);
                     bool isActive = lastCompletedCaseIndex + 1 >= caseIndex;
-                    // Only the last button's result survives the loop, so an unlock reported by an
-                    // earlier button in the section does not mark prefs dirty.
-                    hasJustBeenUnlocked = selectButtons[buttonIndex].Init(caseDef, caseIndex, _validateCasePredicate, _buttonCallback, showPercentageCompleted, isActive, PrefabMarker, autoScrollDelay, hasAlreadyBeenInitialised, displayRuby, useHeightOffset, CaseTextOutlinedMaterial, CaseTextDownloadOutlinedMaterial);
+                    // An unlock reported by any button in the section marks prefs dirty.
+                    hasJustBeenUnlocked |= selectButtons[buttonIndex].Init(caseDef, caseIndex, _validateCasePredicate, _buttonCallback, showPercentageCompleted, isActive, PrefabMarker, autoScrollDelay, hasAlreadyBeenInitialised, displayRuby, useHeightOffset, CaseTextOutlinedMaterial, CaseTextDownloadOutlinedMaterial);
 
                     if (!_alreadyInstantiatedCaseSelectButtons.Contains(caseDef.Id))
                     {
@@ -668,6 +671,11 @@ namespace Scenes.CaseSelect
                 _currentMapSectionIndex = scrollSectionIndex;
                 for (int i = 0, l = _mapSectionButtonCount.Length; i < l; ++i)
                 {
+                    if (_instantiatedSections[i] == null)
+                    {
+                        continue;
+                    }
+
                     // Keeps the current section and its neighbours active. At the value-1 end it
                     // also keeps the section two back, so the last two sections stay visible.
                     bool shouldEnableMapSection =
@@ -746,12 +754,12 @@ namespace Scenes.CaseSelect
         }
 
         /// <summary>
-        /// Friend markers are built once, on the first frame the friend list is non-empty. A list
-        /// that stays empty never triggers them.
+        /// Friend markers are built once, on the first frame after the sections have loaded and the
+        /// friend list is non-empty. A list that stays empty never triggers them.
         /// </summary>
         private void Update()
         {
-            if ((!_facebookInitialized) && MonoBehaviourSingleton<FacebookManager>.Instance.ListFriends != null && MonoBehaviourSingleton<FacebookManager>.Instance.ListFriends.Count > 0)
+            if ((!_facebookInitialized) && _sectionsLoaded && MonoBehaviourSingleton<FacebookManager>.Instance.ListFriends != null && MonoBehaviourSingleton<FacebookManager>.Instance.ListFriends.Count > 0)
             {
                 _facebookInitialized = true;
                 InitFriendMarkers();
