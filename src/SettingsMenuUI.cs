@@ -339,6 +339,7 @@ public class SettingsMenuUI : MonoBehaviour
     /// </summary>
     public void ResetFacebookButtonStatus(Vector3? pos = null)
     {
+        _facebookButton.GetComponent<tk2dUIItem>().OnClick -= _onFacebookButtonPressed;
         InitButton(_facebookButton, pos, 
             "FacebookButton",
             Unicorn.FacebookManager.Instance.IsFacebookLinked() ? Localiser.Localise("game_settings_logout") : Localiser.Localise("game_settings_login"),
