@@ -173,9 +173,9 @@ public class SkillTreeUI : MonoBehaviour
 		// moved below the first and given the previous tier.
 		if(ScrollArea.Value > _previousScrollValue)
 		{
-			// With 6 nodes this is _centeredUpgradeIndex - 2; a negative result means no lower
+			// With 6 nodes this is _centeredUpgradeIndex - 3; a negative result means no lower
 			// tier exists and nothing is recycled.
-			int upgradeIndexToPullIn = _centeredUpgradeIndex - (_centerNodeIndex - 1);
+			int upgradeIndexToPullIn = _centeredUpgradeIndex - _skillNodeSpawnCount/2;
 			if((centerOffset > ScrollCenterTransform.position.y) && upgradeIndexToPullIn >= 0)
 			{
 				Vector3 newNodePosition = _skillNodes[_skillNodes.Count-1].transform.position.WithY(_skillNodes[0].transform.position.y - _distanceBetweenNodes);
