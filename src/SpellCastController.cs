@@ -350,6 +350,9 @@ public class SpellCastController : MonoBehaviour
                 MadeAMistake();
                 MonoBehaviourSingleton<AudioLib>.Instance.PlayOneShotSFX(_spellTracingOffPathSound);
                 MuteTracingSound();
+                _spellProgressFraction = 0f;
+                _smoothedSpellProgress = 0f;
+                _spellProgressInt = 0;
             
             }
         }

@@ -165,6 +165,24 @@ public class MinigameTests : IDisposable
 		Assert.NotNull(GameObject.Find("ContinueButton"));
 	}
 
+	// A stroke that leaves the path part way along it is one mistake: after two such strokes the
+	// spell still waits for the player, past the time the mistakes' auto-trace would take.
+	[Fact]
+	public void Spell_AStrokeLeavingThePathPartWay_CountsOneMistake()
+	{
+		MainController main = TestGame.Boot(events: _events);
+		Begin(main, "hippogriff01_act1_reparo");
+		Vector3 start = SpellPath()[0];
+		for (int i = 1; i < main.CMSData.MiscSettings.SpellTraceMistakes; i++)
+		{
+			EngineHost.Drag(Screen(start), Screen(start + new Vector3(2f, 5f)));
+			EngineHost.RunFrames(2);
+		}
+		float limit = Time.time + 4f + main.CMSData.MiscSettings.SpellTraceAutoSpeed + 0.5f;
+		TestGame.RunUntil(() => Time.time >= limit);
+		Assert.NotNull(UnityEngine.Object.FindObjectOfType<SpellTemplate>());
+	}
+
 	private void Rub()
 	{
 		Vector2 centre = Screen(Vector3.zero);
