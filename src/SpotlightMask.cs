@@ -46,8 +46,8 @@ public class SpotlightMask : MonoBehaviour
     {
         _nativeWidth = nativeWidth;
         _nativeHeight = nativeHeight;
-        _renderer.material.SetFloat("NativeWidth", _nativeWidth);
-        _renderer.material.SetFloat("NativeHeight", _nativeHeight);
+        _renderer.material.SetFloat("_NativeWidth", _nativeWidth);
+        _renderer.material.SetFloat("_NativeHeight", _nativeHeight);
         CollisionMask.Init(_nativeWidth * pixelsToWorldScale, _nativeHeight * pixelsToWorldScale);
         transform.localScale = new Vector3(_nativeWidth * pixelsToWorldScale, _nativeHeight * pixelsToWorldScale, 1.0f);
 	    // Left transparent and inactive so nothing dims or blocks until the first FadeIn.
