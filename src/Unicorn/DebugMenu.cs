@@ -100,8 +100,21 @@ public class ValueEditor<T> : IHasOnGUI
         {
             // ChangeType throws for text it cannot parse, such as empty input or a second '.', and
             // for values outside T's range.
-            T converted = (T)Convert.ChangeType(_current, typeof(T));
-            if (_onFinish != null)
+            bool parsed = true;
+            T converted = default(T);
+            try
+            {
+                converted = (T)Convert.ChangeType(_current, typeof(T));
+            }
+            catch (FormatException)
+            {
+                parsed = false;
+            }
+            catch (OverflowException)
+            {
+                parsed = false;
+            }
+            if (parsed && _onFinish != null)
             {
                 _onFinish(converted);
             }
