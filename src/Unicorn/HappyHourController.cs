@@ -205,8 +205,8 @@ public class HappyHourController
         }
 
         // Notifications are rebuilt when the stored eTag differs from the current CMS version.
-        // When no database is stored, only ActiveHappyHour can trigger a rebuild.
-        if (ActiveHappyHour != null || (notifications != null && notifications.GamefuelEtag != Rennelor.Tools.Gamefuel.GamefuelCMS.VersionInfo.eTag))
+        // When no database is stored, they are rebuilt as well.
+        if (notifications == null || notifications.GamefuelEtag != Rennelor.Tools.Gamefuel.GamefuelCMS.VersionInfo.eTag)
         {
             CancelExistingNotification(notifications);
             ScheduleNewNotifications(happyHours, serverTimeUtc);
@@ -231,25 +231,25 @@ public class HappyHourController
 
         foreach (HappyHour happyHour in happyHours)
         {
-            // Only happy hours that have not started get reminders. One already running gets
-            // neither a start nor a finishing reminder.
+            // Only happy hours that have not started get a start reminder. One already running
+            // still gets a finishing reminder if its time has not passed.
             if (serverTimeUtc < happyHour.StartTime)
             {
                 // Schedule notification for happy hour starting
                 string startingNotificationId = ScheduleNotification(happyHour, NotificationType.Starting, happyHour.StartTime);
                 notificationIds.Add(startingNotificationId);
+            }
 
-                // Schedule notification for happy hour finishing
-                TimeSpan happyHourDuration = happyHour.EndTime - happyHour.StartTime;
-                // The finishing reminder fires 60% of the way through. For example, 10:00–15:00
-                // gives 13:00.
-                DateTime further = happyHour.StartTime + happyHourDuration.Multiply(0.6f);
+            // Schedule notification for happy hour finishing
+            TimeSpan happyHourDuration = happyHour.EndTime - happyHour.StartTime;
+            // The finishing reminder fires 60% of the way through. For example, 10:00–15:00
+            // gives 13:00.
+            DateTime further = happyHour.StartTime + happyHourDuration.Multiply(0.6f);
 
-                if (serverTimeUtc < further)
-                {
-                    string finishingNotificationId = ScheduleNotification(happyHour, NotificationType.Finishing, further); 
-                    notificationIds.Add(finishingNotificationId);
-                }
+            if (serverTimeUtc < further)
+            {
+                string finishingNotificationId = ScheduleNotification(happyHour, NotificationType.Finishing, further); 
+                notificationIds.Add(finishingNotificationId);
             }
         }
 
