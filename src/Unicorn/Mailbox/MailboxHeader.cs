@@ -19,6 +19,7 @@ namespace Unicorn.Mailbox
 		public void Init(Gateway.Api.Dto.MailboxMessage message, CMS.MailboxTemplate template)
 		{
 			MailboxUtils.MessageVisuals messageVisuals = MailboxUtils.GetMessageVisuals(message);
+			_www = null;
 
 			// A pending download hides both portraits; Update shows the texture once the request
 			// completes.
