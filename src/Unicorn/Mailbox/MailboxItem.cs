@@ -39,6 +39,8 @@ namespace Unicorn.Mailbox
 		private float _subjectTextOriginalLocalY;
 
 		private WWW _www;
+		private tk2dBaseSprite _icon;
+		private Action _onRelease;
 
 
 		public MailboxMessage Message { get; private set; }
@@ -55,6 +57,11 @@ namespace Unicorn.Mailbox
 			_callbacks = callbacks;
 
 			FacebookIcon.gameObject.SetActive(false);
+			if (_icon != null)
+			{
+				Destroy(_icon.gameObject);
+				_icon = null;
+			}
 			// Gift layout may shift the label, so each Init restores its X before the button is
 			// rebuilt.
 			ButtonLabel.transform.localPosition = ButtonLabel.transform.localPosition.WithX(0f);
@@ -69,6 +76,7 @@ namespace Unicorn.Mailbox
 			// fixed position.
 			Subject.transform.localPosition = Subject.transform.localPosition.WithY(_subjectTextOriginalLocalY);
 
+			_www = null;
 			if (messageVisuals.www != null)
 			{
 				_www = messageVisuals.www;
@@ -211,15 +219,16 @@ namespace Unicorn.Mailbox
 				_textBounds = textBounds;
 			}
 
-			// Handlers are added with +=, never removed, so calling Init again on the same row
-			// adds another handler per call.
-			Button.OnRelease += () => 
+			// The previous handler is removed before the new one is added, so each row keeps one.
+			Button.OnRelease -= _onRelease;
+			_onRelease = () => 
 			{
 				if (_callbacks._onAccept != null)
 				{
 					_callbacks._onAccept(Message);
 				}
 			};
+			Button.OnRelease += _onRelease;
 			SetButtonEnabled(true);
 		}
 
@@ -304,6 +313,7 @@ namespace Unicorn.Mailbox
 				tk2dSprite s = go.AddComponent<tk2dSprite>();
 				s.SetSpriteAndScaleToFit(PotionSprites, id, Extensions.SpriteFitType.Fit, iconBounds);
 				icon = s;
+				_icon = s;
 			}
 
 			return icon;
@@ -313,26 +323,30 @@ namespace Unicorn.Mailbox
 		{
 			ButtonLabel.text = text;
 			Localisation.Localiser.ReassignMeshMaterial(ButtonLabel);
-			Button.OnRelease += () =>
+			Button.OnRelease -= _onRelease;
+			_onRelease = () =>
 			{
 				if (_callbacks._onAccept != null)
 				{
 					_callbacks._onAccept(Message);
 				}
 			};
+			Button.OnRelease += _onRelease;
 			SetButtonEnabled(true);
 		}
 
 		private void InitViewButton()
 		{
 			Localisation.Localiser.LocaliseMesh(ButtonLabel, "view");
-			Button.OnRelease += () =>
+			Button.OnRelease -= _onRelease;
+			_onRelease = () =>
 			{
 				if (_callbacks._onView != null)
 				{
 					_callbacks._onView(Message);
 				}
 			};
+			Button.OnRelease += _onRelease;
 			SetButtonEnabled(true);
 		}
 
