@@ -47,8 +47,8 @@ namespace Unicorn.Maths
 			get { return mValTo; }
 			set
 			{
-				// The motion is measured from Current at the moment Target is set, so set Current
-				// before Target when placing the value directly.
+				// The motion is measured from the latest Current on each Update, so Current may
+				// be placed directly before or after setting Target.
 				mValFrom = Current; //When new target is set set initial state
                 mValTo = value;
 			}
@@ -74,8 +74,8 @@ namespace Unicorn.Maths
 			// omega is 0.02, t is 0.02 and exp is about 0.9802.
 			exp = 1 / (1 + t + kQuadraticCoef * t * t + kCubicCoef * t * t * t);
 
-			// This is the offset from the target at the last Target set, not the latest Current.
-			tmp = mValFrom - mValTo;
+			// This is the offset of the latest Current from the target.
+			tmp = Current - mValTo;
 			t = (SpringVelocity + tmp * omega) * frameTime;
 			SpringVelocity = (SpringVelocity - t * omega) * exp;
 			// Current equals mValTo plus a decaying offset, so it approaches the target without
