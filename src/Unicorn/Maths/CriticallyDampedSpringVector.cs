@@ -14,7 +14,7 @@ namespace Unicorn.Maths
 
         #region Properties
         /// <summary>
-        /// Both start at zero, so the first Update before any Target set leaves Current at zero.
+        /// Both start at zero, so Updates before any Target set pull Current toward zero.
         /// </summary>
         private Vector3 mValFrom = Vector3.zero;
 		private Vector3 mValTo = Vector3.zero;
@@ -51,8 +51,8 @@ namespace Unicorn.Maths
 			get { return mValTo; }
 			set
 			{
-				// The motion is measured from Current at the moment Target is set, so assign
-				// Current first when teleporting.
+				// The motion is measured from the latest Current on each Update, so Current may
+				// be placed directly before or after setting Target.
 				mValFrom = Current; //When new target is set set initial state
                 mValTo = value;
 			}
@@ -79,9 +79,9 @@ namespace Unicorn.Maths
 			// 100 and frameTime 1, exp is about 0.9802.
 			exp = 1 / (1 + t + kQuadraticCoef * t * t + kCubicCoef * t * t * t);
 
-			// This is the offset from the target at the last Target set, so each axis is damped
+			// This is the offset of Current from the target, so each axis is damped
 			// independently with the same scalar factors.
-			tmp = mValFrom - mValTo;
+			tmp = Current - mValTo;
 			change = (SpringVelocity + tmp * omega ) * frameTime;
 			SpringVelocity = (SpringVelocity - change * omega) * exp;
 			// The result is the target plus a shrinking offset, so each axis approaches the target
