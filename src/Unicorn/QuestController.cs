@@ -290,6 +290,10 @@ public class QuestController
                     {
                         // Grind potions return a count rather than 1, so one scene can add several
                         // steps; zero uses means the quest is not touched.
+                        if (sceneCompleted.PotionsUsed == null)
+                        {
+                            return 0;
+                        }
                         if (condition.Potion == null)
                         {
                             return sceneCompleted.PotionsUsed.Length;
