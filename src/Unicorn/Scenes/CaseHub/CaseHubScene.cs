@@ -155,6 +155,7 @@ namespace Unicorn.Scenes.CaseHub
         private bool _spriteCollectionsLoaded;
 
         private bool _inHiddenObjectSetupConfirm;
+        private HiddenObjectSceneBonusDefinition.BonusSceneMode? _hosSetupSceneMode;
 
         protected override void Awake()
         {
@@ -635,8 +636,8 @@ namespace Unicorn.Scenes.CaseHub
                     });
                 }
 
-                // When there is no reward to show, onComplete is never called. Nothing after the
-                // progress popup runs for this return.
+                // When there is no reward to show, the progress popup is skipped and onComplete
+                // is called directly.
                 if (rewards.Count > 0)
                 {
                     var parameters = new ProgressPopupUi.Params
@@ -652,6 +653,10 @@ namespace Unicorn.Scenes.CaseHub
                     _progressPopup.Init(parameters);
                     _progressPopup.FadeInProgressPopup(PlayCaseProgressTrailEffects);
                     return;
+                }
+                if (onComplete != null)
+                {
+                    onComplete();
                 }
                 return;
             }
@@ -1373,7 +1378,7 @@ namespace Unicorn.Scenes.CaseHub
         private void HideSkillTree()
         {
             if (_inHiddenObjectSetupConfirm) {
-                RefreshKnownPotions(GetCurrentBonusSceneMode());
+                RefreshKnownPotions(_hosSetupSceneMode);
             }
 
             //Handle deferred transition to the skill tree from Hidden Object Setup
@@ -1997,6 +2002,7 @@ namespace Unicorn.Scenes.CaseHub
             var ownedPotions = PotionDataUtils.GetUserPotions(user, potionData);
       
             _inHiddenObjectSetupConfirm = true;
+            _hosSetupSceneMode = sceneMode;
             _hosSetupPopup.Init(
                 onContinue,
                 ownedPotions,
@@ -2090,7 +2096,7 @@ namespace Unicorn.Scenes.CaseHub
             _potionBrewingPopup.gameObject.SetActive(false);
 
             //Refresh the Hidden Object Setup Popup once the Potion Brewing screen data has been saved.
-            RefreshKnownPotions(GetCurrentBonusSceneMode());
+            RefreshKnownPotions(sceneMode);
         }
 
         private void RefreshKnownPotions(HiddenObjectSceneBonusDefinition.BonusSceneMode? sceneMode)
