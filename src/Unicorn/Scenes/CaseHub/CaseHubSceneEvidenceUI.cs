@@ -139,7 +139,7 @@ namespace Unicorn.Scenes.CaseHub
                 }
 
                 for(int t = 0; t < completedTasks.Length; t++) {
-                    if(completedTasks[t].CaseAction.AnalysisDefinition != null) {
+                    if(completedTasks[t].CaseAction.AnalysisDefinition != null && completedTasks[t].CaseAction.AnalysisDefinition.ClueToAnalyse != null) {
                         CMS.Clue clueToAnalyse = completedTasks[t].CaseAction.AnalysisDefinition.ClueToAnalyse;
                         if(_obtainedClues.ContainsKey(clueToAnalyse)) {
                             _obtainedClues.Remove(clueToAnalyse);
