@@ -466,9 +466,9 @@ namespace Unicorn.Scenes.CaseHub
 				_taskPanels[i].transform.parent = ScrollArea.contentContainer.transform;
 				posVec3.y -= kPanelOffset;
 			}
-			// Content length counts only available tasks, not the finished panel, which is
-			// animated out and then hidden; with 5 tasks the length is 5 * 1.47 = 7.35.
-			ScrollArea.ContentLength = _availableTasks.Length * kPanelOffset;
+			// Content length counts every panel, including the finished one, whose height is
+			// removed once it is animated out; with 5 panels the length is 5 * 1.47 = 7.35.
+			ScrollArea.ContentLength = numPanels * kPanelOffset;
 			if (ScrollArea.VisibleAreaLength >= ScrollArea.ContentLength)
 			{
 				ScrollUpButton.gameObject.SetActive(false);
