@@ -328,6 +328,35 @@ public class CaseFlowTests : IDisposable
 		Assert.Same(search.CaseAction.HiddenObjectSceneDefinition, SessionState.Instance.HiddenObjectSceneDefinition);
 	}
 
+	// The setup left by back (its prompt confirmed) and opened again: Play starts the search once,
+	// spending one of the two potions held.
+	[Fact]
+	public void SceneSetup_LeftByBackAndOpenedAgain_PlaySpendsTheChosenPotionOnce()
+	{
+		MainController main = Boot();
+		User user = main.User;
+		Case tutorialCase = main.CMSData.CasesData["hippogriff_01"];
+		CaseElement search = tutorialCase.CaseFlow[1];
+		CompleteElementsBefore(user, tutorialCase, search);
+		Potion wit = main.CMSData.PotionData["wit_sharpening"];
+		user.BuyUpgrade(main.CMSData.UpgradeDefinitionsData["potion_recipe_01"]);
+		user.BrewPotion(wit);
+		user.BrewPotion(wit);
+		CaseHubScene hub = OpenHub();
+
+		OpenSetup(hub, search);
+		main.AndroidBackButton.DoBackButtonAction();
+		Confirm(main);
+		HiddenObjectSceneSetup setup = OpenSetup(hub, search);
+		object slot = ((Array)Get(setup, "_potions")).Cast<object>().Single(p => Get(p, "PotionDef") == wit);
+		((tk2dUIItem)Get(slot, "Button")).SimulateClick();
+		((tk2dUIItem)Get(setup, "PlayButton")).SimulateClick();
+
+		Assert.Equal(1, user.GetNumPotions(wit));
+		Assert.Single(_events.OfType<CaseElementStarted>(), e => e.ElementId == search.Id);
+		TestGame.RunUntil(() => InScene("HiddenObjectScene"));
+	}
+
 	// The search task tapped, its location's panel, then its popup's Play: the setup popup shown.
 	private static HiddenObjectSceneSetup OpenSetup(CaseHubScene hub, CaseElement search)
 	{

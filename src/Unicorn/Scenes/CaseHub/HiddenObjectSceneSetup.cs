@@ -132,6 +132,7 @@ namespace Unicorn.Scenes.CaseHub
             _onContinue = onContinue;
             // The handler unsubscribes itself on click, so each Init re-arms Play for exactly one
             // press.
+            PlayButton.OnClick -= HandlePlayButtonClicked;
             PlayButton.OnClick += HandlePlayButtonClicked;
             _onExit = onExit;
             _onShopClosed = onShopClosed;
