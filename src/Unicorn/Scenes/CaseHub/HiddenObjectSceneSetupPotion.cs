@@ -204,6 +204,7 @@ namespace Unicorn.Scenes.CaseHub
 			if (Button != null)
 			{
 				Button.enabled = true;
+				Button.gameObject.SetActive(true);
 			}
 		}
 
