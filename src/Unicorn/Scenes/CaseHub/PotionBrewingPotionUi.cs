@@ -196,7 +196,7 @@ namespace Unicorn.Scenes.CaseHub
 
 			// The fill and glow overlay exists only when the FX collection has
 			// "<SpriteID>_effects". Without it, _animationSpriteMaterial stays null and the
-			// brewing animation would fail when it sets material properties.
+			// brewing animation skips setting material properties.
 			if (_animationSprite == null)
 			{
 				string potionFxSpriteName = _potionInfo.Potion.SpriteID + "_effects";
@@ -508,7 +508,10 @@ namespace Unicorn.Scenes.CaseHub
 			// The tween always lasts 0.8s; the time argument is not used.
 			LeanTween.value(gameObject, from, to, 0.8f).setOnUpdate((value) =>
 			{
-				_animationSpriteMaterial.SetColor("_GlowColor", kGlowColor * value);
+				if (_animationSpriteMaterial != null)
+				{
+					_animationSpriteMaterial.SetColor("_GlowColor", kGlowColor * value);
+				}
 				PotionSprite.color = PotionSprite.color.WithA(1 - value);
 			}).setOnComplete(() =>
 			{
@@ -536,7 +539,10 @@ namespace Unicorn.Scenes.CaseHub
 			{
 				spring.Target = _brewingAnimationFillTarget;
 				spring.Update(Time.deltaTime);
-				_animationSpriteMaterial.SetFloat("_FillAmount", spring.Current);
+				if (_animationSpriteMaterial != null)
+				{
+					_animationSpriteMaterial.SetFloat("_FillAmount", spring.Current);
+				}
 				yield return null;
 			}
 
@@ -567,7 +573,7 @@ namespace Unicorn.Scenes.CaseHub
 		{
 			_potionInfo = newPotionInfo;
 			// RefreshPotionAppearance can be called before Init. In that case the ingredient
-			// rebinding is skipped, but UpdateUi still reads _ingredientUis.
+			// rebinding and the UI refresh are skipped.
 			if (_ingredientUis != null) // we need to be init'd first
 			{
 
@@ -575,8 +581,8 @@ namespace Unicorn.Scenes.CaseHub
 				{
 					_ingredientUis[i].Init(_potionInfo.Ingredients[i], _potionInfo.HasReceipe, PotionSprites);
 				}
+				UpdateUi();
 			}
-			UpdateUi();
 		}
 
 		void PlaySoundIfLoaded(AudioClip clip)
