@@ -859,7 +859,10 @@ namespace Unicorn.Scenes.HiddenObject
         {
             if (OnEnableButtons != null) { OnEnableButtons(); }
 
-            Leaderboard.TopMask.gameObject.SetActive(true);
+            if (Leaderboard != null)
+            {
+                Leaderboard.TopMask.gameObject.SetActive(true);
+            }
             _continueButton.SetActive(true);
             if (_playAgainButton != null)
             {
