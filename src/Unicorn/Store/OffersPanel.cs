@@ -40,10 +40,9 @@ namespace Unicorn.Store {
             _cmsInGameOffers        = MainController.Instance.CMSData.ShopSectionData["offers"].InGameOffers;
             _cmsExternalOffers      = MainController.Instance.CMSData.ShopSectionData["offers"].ExternalOffers;
             _gemButtons             = new Dictionary<string, GemButton>(ExternalOfferButtons.Length);
-            // Fixed at four slots: the gem buttons take indices from 0, then the bundle takes 2
-            // and the energy button takes 3. With more than two gem buttons, those two slots are
-            // overwritten; with fewer, a slot stays null and BlockClicks fails on it.
-            _buttonColliders        = new Collider[4];
+            // One slot per gem button from index 0, then the bundle and the energy button take
+            // the two slots after them.
+            _buttonColliders        = new Collider[ExternalOfferButtons.Length + 2];
 
             string offerName = string.Empty;
             string offerDesc = string.Empty;
@@ -117,7 +116,7 @@ namespace Unicorn.Store {
             // The price shows as a hard-currency amount with group separators for the current
             // locale, e.g. 1500 as "1,500" in English.
             BundleButton.Init(potionOffer.Id, -1, null, offerName.ToUpper(), offerDesc.ToUpper(), potionOffer.ShortDescription, string.Empty, potionOffer.HardCurrencyPrice.ToString("N0", Localisation.Locale.Culture), BundleButtonClicked);
-            _buttonColliders[2] = BundleButton.GetComponent<Collider>();
+            _buttonColliders[ExternalOfferButtons.Length] = BundleButton.GetComponent<Collider>();
 
             ShopInGameOffer energyOffer = _cmsInGameOffers[1];
 
@@ -139,7 +138,7 @@ namespace Unicorn.Store {
                 }
             }
             EnergyForHCButton.Init(energyOffer.Id, -1, null, offerName.ToUpper(), offerDesc.ToUpper(), energyOffer.ShortDescription, string.Empty, energyOffer.HardCurrencyPrice.ToString("N0", Localisation.Locale.Culture), ItemButtonClicked);
-            _buttonColliders[3] = EnergyForHCButton.GetComponent<Collider>();
+            _buttonColliders[ExternalOfferButtons.Length + 1] = EnergyForHCButton.GetComponent<Collider>();
         }
 
         // The bundle's state is first set here, not in Init: the bundle button, a child of this
@@ -184,21 +183,21 @@ namespace Unicorn.Store {
 
                 if(unlockLevelIndex > levelRequirement)
                 {
-                    // Keeps the highest required level seen so far, so the tier checked below is
-                    // the running maximum, not necessarily this potion's own tier.
+                    // Keeps the highest required level seen so far for the locked state; the tier
+                    // checked below is this potion's own tier.
                     levelRequirement = unlockLevelIndex;
                 }
 
                 if (MainController.Instance.User.AtLevelRequiredForPotionUnlock(offer.Id))
                 {
                     UpgradeTier[] skillTree = MainController.Instance.CMSData.SkillTreeData["skill_tree"].SkillTreeArray;
-                    // Assumes levelRequirement is 1-based and at least 1; a value of 0 indexes -1
+                    // Assumes unlockLevelIndex is 1-based and at least 1; a value of 0 indexes -1
                     // and throws.
-                    UpgradeDefinition[] upgrades = skillTree[(levelRequirement-1)].UpgradesForTier;
+                    UpgradeDefinition[] upgrades = skillTree[(unlockLevelIndex-1)].UpgradesForTier;
                     bool hasAllUpgrade = false;
                     for(int j = 0, countj = upgrades.Length; j < countj; j++)
                     {
-                        var upgrade = skillTree[(levelRequirement - 1)].UpgradesForTier[j];
+                        var upgrade = skillTree[(unlockLevelIndex - 1)].UpgradesForTier[j];
                         // Overwritten on each pass and checked right after, so the loop ends true
                         // only when every upgrade of the tier is purchased. An empty tier leaves
                         // it false.
