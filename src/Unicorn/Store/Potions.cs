@@ -204,15 +204,15 @@ namespace Unicorn.Store
                 if (MonoBehaviourSingleton<MainController>.Instance.User.AtLevelRequiredForPotionUnlock(potion.Id))
                 {
                     var tiers = MonoBehaviourSingleton<MainController>.Instance.CMSData.SkillTreeData["skill_tree"].SkillTreeArray;
-                    // Tiers are 1-based levels, so levelRequired - 1 indexes the array. It uses
-                    // the highest level seen so far, not the current potion's own level.
-                    var upgrades = tiers[levelRequired - 1].UpgradesForTier;
+                    // Tiers are 1-based levels, so level - 1 indexes the array. It uses
+                    // the current potion's own level.
+                    var upgrades = tiers[level - 1].UpgradesForTier;
 
                     // Starts false, so a tier with no upgrades never counts as purchased.
                     var allUpgradesPurchased = false;
                     for (int k = 0, totalUpgrades = upgrades.Length; k < totalUpgrades; k++)
                     {
-                        var upgrade = tiers[levelRequired - 1].UpgradesForTier[k];
+                        var upgrade = tiers[level - 1].UpgradesForTier[k];
                         allUpgradesPurchased = MonoBehaviourSingleton<MainController>.Instance.User.IsUpgradePurchased(upgrade);
 
                         if (!allUpgradesPurchased)
