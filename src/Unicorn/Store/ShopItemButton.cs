@@ -112,6 +112,7 @@ namespace Unicorn.Store {
 			}
 			_button = GetComponent<tk2dUIItem>();
 			
+			_button.OnClick -= OnClickHandler;
 			_button.OnClick += OnClickHandler;
 		}
 
