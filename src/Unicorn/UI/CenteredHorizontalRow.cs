@@ -106,6 +106,7 @@ namespace Unicorn.UI
 		public void Layout()
 		{
 			float totalWidth = 0.0f;
+			float minY = 0.0f;
 			for (int i = 0; i < Length; ++i)
 			{
 				_nodes[i]._parent.Measure();
@@ -114,15 +115,17 @@ namespace Unicorn.UI
 
 				totalWidth += bounds.size.x;
 
+				Vector3 localMin = transform.InverseTransformPoint(bounds.min);
+				if (i == 0) {minY = transform.localPosition.y + localMin.y;}
+
 				// Moves each parent so its bounds' minimum corner lines up with the row origin.
-				_nodes[i]._parent.transform.localPosition = -bounds.min;
+				_nodes[i]._parent.transform.localPosition -= localMin;
 			}
 
 			totalWidth += _padding * (Length - 1);
 
-			// Shifts the row left by half its width to centre it; a zero count makes this index
-			// fail.
-			transform.localPosition = new Vector3(-totalWidth * 0.5f, _nodes[0]._parent.Bounds.min.y, 0.0f);
+			// Shifts the row left by half its width to centre it.
+			transform.localPosition = new Vector3(-totalWidth * 0.5f, minY, 0.0f);
 
 			float c = 0.0f;
 			for(int i = 0; i < Length; ++i)
