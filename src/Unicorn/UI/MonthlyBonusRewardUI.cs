@@ -675,8 +675,8 @@ namespace Unicorn.UI
 		private void ShowRewardPopup()
 		{
 			// _gift is set only when the collected message carried a gift; the quantity is read
-			// from it here.
-			int quantity = (int)_gift.Quantity;
+			// from it here when present.
+			int quantity = _gift != null ? (int)_gift.Quantity : 0;
 			
 			// don't model the xp in the gift decoder since you dont get it when you complete the bonus
 			if (_rewardType == MonthlyBonusItemAction.Type.Experience)
