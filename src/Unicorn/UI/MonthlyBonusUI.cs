@@ -84,7 +84,14 @@ namespace Unicorn.UI
             _userStatUIHelper = new UserStatUIHelper();
 
             MonthlyBonusStamp.Init();
-            CloseButton.SetAction(Close);
+            Action prevBackButton = Rennelor.MonoBehaviourSingleton<MainController>.Instance.AndroidBackButton.GetCurrentAndroidBackButton();
+            CloseButton.SetAction(() =>
+            {
+                Close();
+
+                // restore back button
+                Rennelor.MonoBehaviourSingleton<MainController>.Instance.AndroidBackButton.SetBackButton(prevBackButton);
+            });
             _parentController = parentController;
 
             // The server delta is in seconds and is cast to int, so fractions are dropped; a delta
