@@ -120,6 +120,7 @@ namespace Unicorn.UI
 
 					_effectSprites[i].SetSprite( potionFXSprites, effectSpriteName );
 					_effectSpriteRenderers[i] = _effectSprites[i].GetComponent<Renderer>();
+					_effectSpriteRenderers[i].sharedMaterial = _sEffectMaterials[i];
 				}
 			}
 			
