@@ -121,7 +121,7 @@ namespace Unicorn.UI
 			}
 
 			// Create an intermediate plane directly infront of the fill sprite for the alt text.
-			_altTextPlaneZ = _fillSprite.transform.position.z + kDepthEpsilon;
+			_altTextPlaneZ = _fillSprite.transform.position.z - kDepthEpsilon;
 
 			_altTexts = new TextMeshPro[Texts.Length];
 			for( int i = 0; i < Texts.Length; ++i )
