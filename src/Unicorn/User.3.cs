@@ -231,8 +231,8 @@ namespace Unicorn
         
         /// <summary>
         /// Energy is tracked as two pools: seeded (granted) and unseeded (bought). Only the
-        /// unseeded total is stored. The seeded pool is derived as CurrentEnergy minus unseeded, so
-        /// CurrentEnergy must already hold the new value when this runs.
+        /// unseeded total is stored. The seeded pool before the change is derived as oldValue minus
+        /// unseeded, so it does not matter whether CurrentEnergy already holds the new value.
         /// </summary>
         public void SendSwrveEnergyEvent(int oldValue, int newValue, string swrveDescription, bool isPurchaseWithGems, bool isRealMoneyPurchase, string productId)
         {
@@ -271,7 +271,7 @@ namespace Unicorn
                         unseededEnergy = 0;
                     }
 
-                    int seededEnergy = CurrentEnergy - unseededEnergy;
+                    int seededEnergy = oldValue - unseededEnergy;
                     double lastpercent = 0.0;
                     int seededEnergySpent = 0;
                     int unseededEnergySpent = 0;
@@ -883,7 +883,11 @@ namespace Unicorn
                 user.SetAnalyticsString(keyName, attemptCount.ToString());
 
                 user.SetDefaultSwrveData(ref swrveData);
-                SwrveComponent.Instance.SDK.NamedEvent("progression.scene_attempt", swrveData);
+                if ( SwrveComponent.Instance != null &&
+                     SwrveComponent.Instance.SDK != null )
+                {
+                    SwrveComponent.Instance.SDK.NamedEvent("progression.scene_attempt", swrveData);
+                }
             }
         }
 
