@@ -406,9 +406,11 @@ namespace Unicorn
                             if (null != eventPayload)
                             {
                                 eventPayload.Add("value_bonus_received", reward.ToString());
-                                // message.Gift is dereferenced here without the null check used
-                                // above, so a bonus message without a gift throws at this point.
-                                eventPayload.Add("bonus_type_received", message.Gift.Type.ToString());
+                                // The bonus type is sent only when the message carries a gift.
+                                if (null != message.Gift)
+                                {
+                                    eventPayload.Add("bonus_type_received", message.Gift.Type.ToString());
+                                }
                                 {
                                     User user = MainController.Instance.User;
                                     if (null != user)
