@@ -315,6 +315,7 @@ namespace Unicorn
 		        string profileFilePath = User.GetProfileFilePath();
 		        if (File.Exists(profileFilePath))
 		        {
+		            bool loaded = false;
 		            try
 		            {
 		                GatewayProtocolSerializer serializer = new GatewayProtocolSerializer();
@@ -335,7 +336,7 @@ namespace Unicorn
 		                    this._uncommitedEvents        = localAggregate.UnsyncedEvents;
 		                    this._lastSyncStreamVersion   = localAggregate.LastSyncStreamVersion;
 
-		                    onComplete(true);
+		                    loaded = true;
 		                }
 		            }
 		            catch (Exception)
@@ -345,6 +346,11 @@ namespace Unicorn
 		                // new user.
 		                File.Delete(profileFilePath);
 		                onComplete(false);
+		            }
+
+		            if (loaded)
+		            {
+		                onComplete(true);
 		            }
 		        }
 		        else
@@ -360,6 +366,7 @@ namespace Unicorn
 			{
 				MainController.Instance.UnicornClient.GetUserProfile(delegate(UserProfileAggregateDto profileAggregate)
 				{
+                    bool loaded = false;
                     try
                     {
 					    // A version-0 or missing server snapshot means the user has no stored
@@ -373,25 +380,16 @@ namespace Unicorn
 					    	// Writes the server profile to disk right away so the next launch
 					    	// loads it from the file.
 					    	this.SaveUser();
-					    	if (onComplete != null)
-					    	{
-					    		onComplete(true);
-					    	}
-					    }
-					    else
-					    {
-					    	if (onComplete != null)
-					    	{
-					    		onComplete(false);
-					    	}
+					    	loaded = true;
 					    }
                     }
                     catch(Exception)
                     {
-					    if (onComplete != null)
-					    {
-					    	onComplete(false);
-					    }
+                    }
+
+                    if (onComplete != null)
+                    {
+                        onComplete(loaded);
                     }
 				}, delegate(Rennelor.Tools.Net.ErrorResult result)
 				{
