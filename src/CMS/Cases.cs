@@ -323,7 +323,7 @@ namespace CMS
 							var hos_clues = element.CaseAction.HiddenObjectSceneDefinition.Clues;							
 							foreach(var hos_clue in hos_clues)
 							{
-								if(hos_clue.Clue.Id == clue_id)
+								if(hos_clue.Clue != null && hos_clue.Clue.Id == clue_id)
 								{
 									clue_obtained = true;
 									break;

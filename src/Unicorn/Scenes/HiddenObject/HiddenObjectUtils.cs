@@ -80,7 +80,7 @@ namespace Unicorn.Scenes.HiddenObject
                 // several match, the last match wins in clueMap.
                 foreach( CMS.Clue clue in caseClues )
                 {
-                    if( sceneClue.Clue.Id == clue.Id )
+                    if( sceneClue.Clue != null && sceneClue.Clue.Id == clue.Id )
                     {
                         clueMap[ sceneClue.SpriteId ] = sceneClue.Clue;
 
