@@ -100,6 +100,7 @@ public class CaseAssetDownload : MonoBehaviour {
             // we fudge in a retry that explicitly uses cache only and ignores any potential "failed" 
             // callbacks if we detect something goes wrong after that
             PlayerPrefs.SetInt(CONCURRENT_CASE_ASSET_DOWNLOAD_ATTEMPTED_KEY, 1);
+            PlayerPrefs.Save();
             AssetBundleManager.PreloadGroupAndCache(_requestedBundles, OnConcurrentDownloadComplete, true);
         }
 
@@ -137,6 +138,7 @@ public class CaseAssetDownload : MonoBehaviour {
 
 	void OnConcurrentDownloadComplete() {
         PlayerPrefs.DeleteKey(CONCURRENT_CASE_ASSET_DOWNLOAD_ATTEMPTED_KEY);
+        PlayerPrefs.Save();
 	    OnDownloadComplete ();
 	}
 
