@@ -41,6 +41,7 @@ namespace Galsatix.UI
         private DailyRewardUI         _previouslyClaimedReward;
         private DailyRewardUI         _toBeClaimedReward;
         private Action                     _onComplete;
+        private Action                     _backButtonToRestore;
         private MailboxMessage             _message;
         private UserStatUIHelper           _userStatUIHelper;
 
@@ -151,6 +152,7 @@ namespace Galsatix.UI
 				// The back action in place before the popup opened is captured so the override can
 				// hand it back after the popup is dismissed.
 				Action curBackButton = MainController.Instance.AndroidBackButton.GetCurrentAndroidBackButton();
+				_backButtonToRestore = curBackButton;
                 Action backButton = () => 
                 {
                     HideWithoutCollecting();
@@ -215,6 +217,8 @@ namespace Galsatix.UI
         private void OnFadeOutComplete()
         {
             _userStatUIHelper.RestoreTopUi();
+            // restore back button
+            MainController.Instance.AndroidBackButton.SetBackButton(_backButtonToRestore);
             if ( _onComplete != null )
             {
                 _onComplete();
