@@ -58,17 +58,16 @@ public class LoadingContent : MonoBehaviour, ILoadingContent
 		tk2dSprite[] landscapeLoadingImages = LandscapeLoadingImages;
 		Vector3 position;
 		// Each picture is shifted 1 unit toward negative z, only once, when Awake runs.
-		foreach (tk2dSprite tk2dSprite in landscapeLoadingImages)
+		foreach (tk2dSprite landscapeImage in landscapeLoadingImages)
 		{
-			position = tk2dSprite.transform.position;
-			tk2dSprite.transform.position = new Vector3(position.x, position.y, position.z - 1f);
+			position = landscapeImage.transform.position;
+			landscapeImage.transform.position = new Vector3(position.x, position.y, position.z - 1f);
 		}
 		tk2dSprite[] portraitLoadingImages = PortraitLoadingImages;
-		Vector3 position2;
-		foreach (tk2dSprite tk2dSprite2 in portraitLoadingImages)
+		foreach (tk2dSprite portraitImage in portraitLoadingImages)
 		{
-			position2 = tk2dSprite2.transform.position;
-			tk2dSprite2.transform.position = new Vector3(position2.x, position2.y, position2.z - 1f);
+			position = portraitImage.transform.position;
+			portraitImage.transform.position = new Vector3(position.x, position.y, position.z - 1f);
 		}
 		// The serialized caption stays hidden and acts as a template. The copy is what shows, and
 		// FadeIn replaces it each time.
@@ -123,62 +122,62 @@ public class LoadingContent : MonoBehaviour, ILoadingContent
 
 	/// <summary>
 	/// Images are indexed as one list: landscape first, then portrait. With 4 landscape and 3
-	/// portrait images, portrait[1] is index 5. num stays -1 if HippogriffImage is in neither
+	/// portrait images, portrait[1] is index 5. hippogriffIndex stays -1 if HippogriffImage is in neither
 	/// array.
 	/// </summary>
 	private tk2dSprite PickImageToDisplay()
 	{
-		int num = -1;
+		int hippogriffIndex = -1;
 		for (int i = 0; i < LandscapeLoadingImages.Length; i++)
 		{
 			if (LandscapeLoadingImages[i] == HippogriffImage)
 			{
-				num = i;
+				hippogriffIndex = i;
 				break;
 			}
 		}
-		if (num == -1)
+		if (hippogriffIndex == -1)
 		{
 			for (int j = 0; j < PortraitLoadingImages.Length; j++)
 			{
 				if (PortraitLoadingImages[j] == HippogriffImage)
 				{
-					num = j + LandscapeLoadingImages.Length;
+					hippogriffIndex = j + LandscapeLoadingImages.Length;
 					break;
 				}
 			}
 		}
 		// Portrait pictures join the pool only on screens wider than 7 inches on the diagonal. On
 		// smaller screens the pool is landscape only.
-		bool flag = MainController.ScreenDiagonalInInches() > 7f;
-		int num2 = LandscapeLoadingImages.Length;
-		if (flag)
+		bool includePortrait = MainController.ScreenDiagonalInInches() > 7f;
+		int poolSize = LandscapeLoadingImages.Length;
+		if (includePortrait)
 		{
-			num2 += PortraitLoadingImages.Length;
+			poolSize += PortraitLoadingImages.Length;
 		}
 		// The upper bound is exclusive. LandscapeLoadingImages must not be empty, because
-		// array[num3] is read unconditionally.
-		int num3 = UnityEngine.Random.Range(0, num2);
+		// pickedFrom[pickedIndex] is read unconditionally.
+		int pickedIndex = UnityEngine.Random.Range(0, poolSize);
 		// Until the tutorial is complete, the HippogriffImage index is bumped to the next one,
-		// wrapping around. With a pool of 7 and num = 6, the result is 0. With a single-image pool
+		// wrapping around. With a pool of 7 and hippogriffIndex = 6, the result is 0. With a single-image pool
 		// it wraps back to itself.
-		if (!MainController.Instance.User.IsTutorialCaseComplete() && num3 == num)
+		if (!MainController.Instance.User.IsTutorialCaseComplete() && pickedIndex == hippogriffIndex)
 		{
-			num3 = (num3 + 1) % num2;
+			pickedIndex = (pickedIndex + 1) % poolSize;
 		}
-		tk2dSprite[] array;
+		tk2dSprite[] pickedFrom;
 		// Portrait indices are shifted back into range, so 5 becomes portrait[1] when there are 4
 		// landscape images.
-		if (num3 >= LandscapeLoadingImages.Length)
+		if (pickedIndex >= LandscapeLoadingImages.Length)
 		{
-			num3 -= LandscapeLoadingImages.Length;
-			array = PortraitLoadingImages;
+			pickedIndex -= LandscapeLoadingImages.Length;
+			pickedFrom = PortraitLoadingImages;
 		}
 		else
 		{
-			array = LandscapeLoadingImages;
+			pickedFrom = LandscapeLoadingImages;
 		}
-		return array[num3];
+		return pickedFrom[pickedIndex];
 	}
 
 	public void ProgressLoadingBar(float loadingFraction)
