@@ -637,63 +637,63 @@ namespace Unicorn
 			int stars = 0;
 			List<HiddenObjectSceneDefinition> flow = CaseUtils.GetAllHiddenObjectSceneDefinitionsFromCaseFlow(caseId, false);
 			List<HiddenObjectSceneBonusDefinition> bonusFlow = CaseUtils.GetAllBonusSceneDefinitions(caseId);
-			foreach (HiddenObjectSceneDefinition current in flow)
+			foreach (HiddenObjectSceneDefinition sceneDef in flow)
 			{
-				stars += this.GetStarsEarned(caseId, current);
+				stars += this.GetStarsEarned(caseId, sceneDef);
 			}
-			foreach (HiddenObjectSceneBonusDefinition current2 in bonusFlow)
+			foreach (HiddenObjectSceneBonusDefinition bonusDef in bonusFlow)
 			{
-				stars += this.GetStarsEarned(caseId, current2);
+				stars += this.GetStarsEarned(caseId, bonusDef);
 			}
 			return stars;
 		}
 
 		public int GetHiddenObjectHighScore(out string maxScoreSceneId)
 		{
-			int num = 0;
+			int highScore = 0;
 			maxScoreSceneId = string.Empty;
 			if (this._persistentSnapshot.Cases != null)
 			{
 				// The keys are copied before iterating, and ties keep the first scene found. With
 				// no scenes the result is 0 and an empty id.
 				List<string> cases = new List<string>(this._persistentSnapshot.Cases.Keys);
-				foreach (string current in cases)
+				foreach (string caseId in cases)
 				{
-					if (this._persistentSnapshot.Cases[current].Scenes != null)
+					if (this._persistentSnapshot.Cases[caseId].Scenes != null)
 					{
-						List<string> scenes = new List<string>(this._persistentSnapshot.Cases[current].Scenes.Keys);
-						foreach (string current2 in scenes)
+						List<string> scenes = new List<string>(this._persistentSnapshot.Cases[caseId].Scenes.Keys);
+						foreach (string sceneId in scenes)
 						{
-							int hiddenObjectHighScore = this.GetHiddenObjectHighScore(current, current2);
-							if (hiddenObjectHighScore > num)
+							int hiddenObjectHighScore = this.GetHiddenObjectHighScore(caseId, sceneId);
+							if (hiddenObjectHighScore > highScore)
 							{
-								num = hiddenObjectHighScore;
-								maxScoreSceneId = current2;
+								highScore = hiddenObjectHighScore;
+								maxScoreSceneId = sceneId;
 							}
 						}
 					}
 				}
 			}
-			return num;
+			return highScore;
 		}
 
 		public int GetBeastsEncounteredNumber(Dictionary<string, Case> caseData)
 		{
-			int num = 0;
+			int encounteredCount = 0;
 			if (this._persistentSnapshot.Cases != null)
 			{
 				List<string> cases = new List<string>(this._persistentSnapshot.Cases.Keys);
-				foreach (string current in cases)
+				foreach (string caseId in cases)
 				{
 					// Throws KeyNotFoundException if the profile holds a case id missing from
 					// caseData.
-					if (this._persistentSnapshot.Cases[current].CaseElementsIds.Count >= caseData[current].CaseFlow.Length || CaseManagerUtils.CalculateIsBeastIdentified(caseData[current]))
+					if (this._persistentSnapshot.Cases[caseId].CaseElementsIds.Count >= caseData[caseId].CaseFlow.Length || CaseManagerUtils.CalculateIsBeastIdentified(caseData[caseId]))
 					{
-						num++;
+						encounteredCount++;
 					}
 				}
 			}
-			return num;
+			return encounteredCount;
 		}
 
 		public int GetHiddenObjectHighScore(string caseId, HiddenObjectSceneDefinition sceneDef)
