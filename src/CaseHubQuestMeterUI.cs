@@ -41,12 +41,12 @@ public class CaseHubQuestMeterUI : MonoBehaviour
 		int questCompletionPercentageByTier = MonoBehaviourSingleton<MainController>.Instance.User.GetQuestCompletionPercentageByTier(caseDef, _tier);
 		// Assumes Bronze, Silver and Gold are consecutive enum values starting at 1, giving
 		// indices 0 to 2.
-		int num = (int)(_tier - 1);
-		ProgressBarHolders[0].gameObject.SetActive(num == 0);
-		ProgressBarHolders[1].gameObject.SetActive(num == 1);
-		ProgressBarHolders[2].gameObject.SetActive(num == 2);
+		int tierIndex = (int)(_tier - 1);
+		ProgressBarHolders[0].gameObject.SetActive(tierIndex == 0);
+		ProgressBarHolders[1].gameObject.SetActive(tierIndex == 1);
+		ProgressBarHolders[2].gameObject.SetActive(tierIndex == 2);
 		// Example: Silver (index 1) at 40% fills (1 + 0.4) / 3 ≈ 0.467.
-		ProgressBar.Value = ((float)num + (float)questCompletionPercentageByTier * 0.01f) / 3f;
+		ProgressBar.Value = ((float)tierIndex + (float)questCompletionPercentageByTier * 0.01f) / 3f;
 		// Complete always shows a full bar whatever the index arithmetic gives.
 		if (_tier == CMS.Quest.QuestTier.Complete)
 		{
@@ -97,9 +97,9 @@ public class CaseHubQuestMeterUI : MonoBehaviour
 		}
 		LeanTween.value(_progressBarActive.gameObject, 1f, 0f, fillingOutTime).setOnUpdate(delegate(float val)
 		{
-			int num = (int)(_tier - 1);
+			int tierIndex = (int)(_tier - 1);
 			// Example: Gold (index 2) at val 0.5 shows (2 + 0.5) / 3 ≈ 0.833.
-			ProgressBar.Value = ((float)num + val) / 3f;
+			ProgressBar.Value = ((float)tierIndex + val) / 3f;
 			string text = $"{Mathf.Floor(val * 100f)}%";
 			BronzeTextProgressBarValue.text = text;
 			SilverTextProgressBarValue.text = text;
