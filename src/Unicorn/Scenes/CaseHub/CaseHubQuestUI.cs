@@ -121,11 +121,11 @@ namespace Unicorn.Scenes.CaseHub
 				return;
 			}
 			lastUpdateTime = Time.realtimeSinceStartup;
-			bool flag = MonoBehaviourSingleton<MainController>.Instance.QuestController.IsQuestFulfillable(_quest);
+			bool isFulfillable = MonoBehaviourSingleton<MainController>.Instance.QuestController.IsQuestFulfillable(_quest);
 			// An unfulfillable Go button is shown at half alpha and its collider is switched off
 			// so taps don't register.
-			ButtonSprite.color = new Color(1f, 1f, 1f, flag ? 1f : 0.5f);
-			ButtonGo.GetComponent<BoxCollider>().enabled = flag;
+			ButtonSprite.color = new Color(1f, 1f, 1f, isFulfillable ? 1f : 0.5f);
+			ButtonGo.GetComponent<BoxCollider>().enabled = isFulfillable;
 		}
 
 		public void OnClickGo()
