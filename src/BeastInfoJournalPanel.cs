@@ -159,12 +159,11 @@ public class BeastInfoJournalPanel : BeastInfoGenericPanel
 		if (!_swipeTweenInProgress)
 		{
 			DirectionalSwipeHelper.SwipeDirection swipeDirection = _directionalSwipeHelper.IsValidSwipe(swipeInfo);
-			DirectionalSwipeHelper.SwipeDirection swipeDirection2 = swipeDirection;
-			if (swipeDirection2 == DirectionalSwipeHelper.SwipeDirection.Left)
+			if (swipeDirection == DirectionalSwipeHelper.SwipeDirection.Left)
 			{
 				SwipeLeft();
 			}
-			else if (swipeDirection2 == DirectionalSwipeHelper.SwipeDirection.Right)
+			else if (swipeDirection == DirectionalSwipeHelper.SwipeDirection.Right)
 			{
 				SwipeRight();
 			}
@@ -239,10 +238,10 @@ public class BeastInfoJournalPanel : BeastInfoGenericPanel
 			{
 				continue;
 			}
-			MeshFilter component = mask.GetComponent<MeshFilter>();
-			if (component != null)
+			MeshFilter meshFilter = mask.GetComponent<MeshFilter>();
+			if (meshFilter != null)
 			{
-				component.sharedMesh = null;
+				meshFilter.sharedMesh = null;
 			}
 			mask.Build();
 		}
