@@ -55,16 +55,16 @@ namespace Rennelor
 			
 			Dictionary <string, AssetBundle> loadedAssetBundles = new Dictionary <string, AssetBundle> ();
 			
-			foreach(KeyValuePair <string, int> assetBundle in assetBundleURLs) {
+			foreach(KeyValuePair <string, int> urlAndVersion in assetBundleURLs) {
 				
-				string url = assetBundle.Key;
-				int version = assetBundle.Value;
+				string url = urlAndVersion.Key;
+				int version = urlAndVersion.Value;
 				
-				LoadFromCacheOrDownload(url, version, (string callbackUrl, AssetBundle assetBundle2) => {
+				LoadFromCacheOrDownload(url, version, (string callbackUrl, AssetBundle loadedBundle) => {
 					
 					// A non-required failure adds a null bundle here and still counts toward
 					// completion.
-					loadedAssetBundles.Add(url, assetBundle2);
+					loadedAssetBundles.Add(url, loadedBundle);
 					
 					if(loadedAssetBundles.Count == assetBundleURLs.Count) {
 						
@@ -116,10 +116,10 @@ namespace Rennelor
 		{
 			int loadedAssetBundles = 0;
 
-			foreach(KeyValuePair<string, int> assetBundle in assetBundleURLs) {
+			foreach(KeyValuePair<string, int> urlAndVersion in assetBundleURLs) {
 
-				string url = assetBundle.Key;
-				int version = assetBundle.Value;
+				string url = urlAndVersion.Key;
+				int version = urlAndVersion.Value;
 
 				PreloadAndCache(url, version, (string callbackUrl) => {
 					
