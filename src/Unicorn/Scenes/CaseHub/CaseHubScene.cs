@@ -1615,11 +1615,11 @@ namespace Unicorn.Scenes.CaseHub
             {
                 HiddenObjectBonusScene bonusScene = null;
                 // If the bonus scene belongs to another case, the quest click does nothing.
-                foreach (HiddenObjectBonusScene wfbs in _currentCase.BonusScenes)
+                foreach (HiddenObjectBonusScene caseBonusScene in _currentCase.BonusScenes)
                 {
-                    if (wfbs.BonusSceneDefinition == quest.BonusScene)
+                    if (caseBonusScene.BonusSceneDefinition == quest.BonusScene)
                     {
-                        bonusScene = wfbs;
+                        bonusScene = caseBonusScene;
                     }
                 }
                 if (bonusScene == null)
