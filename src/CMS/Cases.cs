@@ -568,9 +568,9 @@ namespace CMS
 			
 			for(int i = 0, c = caseSequence.Length; i < c; i++) 
 			{
-				var teller = caseSequence[i];
+				var caseDef = caseSequence[i];
 				
-				if(teller.Id == caseId) 
+				if(caseDef.Id == caseId) 
 				{
 					Result = i;
 				}
