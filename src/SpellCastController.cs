@@ -37,7 +37,7 @@ public class SpellCastController : MonoBehaviour
     bool _castingInProgress;
     Vector2[] _curve;
     float[] _cumulativeCurveFraction;
-    bool _yerAWizardHarry;
+    bool _spellCompleting;
     Action _spellCompleted;
     string _spellDisplayName;
     
@@ -97,7 +97,7 @@ public class SpellCastController : MonoBehaviour
 
     void Update()
     {
-        if (_castingInProgress && !_yerAWizardHarry)
+        if (_castingInProgress && !_spellCompleting)
         {
             // Eases the drawn line towards the real progress; at 0.3 per frame it covers about 30%
             // of the remaining gap each frame, so the rate depends on frame rate.
@@ -107,7 +107,7 @@ public class SpellCastController : MonoBehaviour
 
         // The give-up timer only runs while the player is not touching; it stays at 0 until the
         // first press or release sets it.
-        if (!_castingInProgress && !_yerAWizardHarry && _timeToGiveUp > 0f)
+        if (!_castingInProgress && !_spellCompleting && _timeToGiveUp > 0f)
         {
             _timeToGiveUp -= Time.deltaTime;
             if (_timeToGiveUp < 0f)
@@ -115,7 +115,7 @@ public class SpellCastController : MonoBehaviour
                 // Pushing mistakes past any configured limit makes every input handler return
                 // early, so the player cannot interfere with the auto-trace.
                 _mistakes = 999;
-                StartCoroutine(IHaveToDoEverythingMyself());
+                StartCoroutine(AutoCompleteSpell());
             }
         }
     }
@@ -229,7 +229,7 @@ public class SpellCastController : MonoBehaviour
         }
 
         // After completion a release must not reset progress or count a mistake.
-        if (!_yerAWizardHarry)
+        if (!_spellCompleting)
         {
             _timeToGiveUp = MonoBehaviourSingleton<MainController>.Instance.CMSData.MiscSettings.SpellTraceWait;
             _castingInProgress = false;
@@ -282,7 +282,7 @@ public class SpellCastController : MonoBehaviour
     
     private void OnDrag(DragInfo dragInfo)  
     {
-        if (_yerAWizardHarry)
+        if (_spellCompleting)
             return;
         
         if (_mistakes >= MonoBehaviourSingleton<MainController>.Instance.CMSData.MiscSettings.SpellTraceMistakes)
@@ -363,7 +363,7 @@ public class SpellCastController : MonoBehaviour
         _mistakes++;
         
         if (_mistakes >= MonoBehaviourSingleton<MainController>.Instance.CMSData.MiscSettings.SpellTraceMistakes)
-            StartCoroutine(IHaveToDoEverythingMyself());
+            StartCoroutine(AutoCompleteSpell());
         else
             ShowAndHideTryAgain();
     }
@@ -372,7 +372,7 @@ public class SpellCastController : MonoBehaviour
     /// Auto-completes the spell: after a two-second pause it fills progress at one full curve per
     /// SpellTraceAutoSpeed seconds.
     /// </summary>
-    IEnumerator IHaveToDoEverythingMyself()
+    IEnumerator AutoCompleteSpell()
     {
         yield return new WaitForSeconds(2f);
         _castingInProgress = true;
@@ -397,7 +397,7 @@ public class SpellCastController : MonoBehaviour
         
         // Set first so Update, OnDrag and OnMouseUp stop altering progress once completion has
         // begun.
-        _yerAWizardHarry = true;
+        _spellCompleting = true;
         SpellLine.PlayCompleteSequence();
         MuteTracingSound();
 
