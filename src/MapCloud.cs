@@ -41,11 +41,11 @@ public class MapCloud : MonoBehaviour
             float fullDistance = maxX - minX + _boundsSize.x;
 
             //As clouds start in random places we need to check the start position to get the actual distance and then re-calculate the movement time for the remaining distance
-            float startPos = pos.x - minX + _boundsSize.x;
+            float remainingDistance = pos.x - minX + _boundsSize.x;
 
             // The first pass is scaled by how much of the route is left. A cloud starting halfway
             // along takes about half the full time.
-            StartCoroutine(MoveToPositionRoutine(_resetPos, (startPos / fullDistance) * GetSlightlyRandomisedMovementTime()));
+            StartCoroutine(MoveToPositionRoutine(_resetPos, (remainingDistance / fullDistance) * GetSlightlyRandomisedMovementTime()));
         }
     }
 
@@ -55,17 +55,17 @@ public class MapCloud : MonoBehaviour
     }
 
     /// <summary>
-    /// The argument is a duration, not a speed. Speed is the remaining distance over that duration, in units per second.
+    /// Speed is the remaining distance over the duration, in units per second.
     /// </summary>
-    private IEnumerator MoveToPositionRoutine(Vector3 resetPos, float distPerSecond)
+    private IEnumerator MoveToPositionRoutine(Vector3 resetPos, float duration)
     {
-        float dps = (transform.localPosition.x - resetPos.x) / distPerSecond;
+        float speed = (transform.localPosition.x - resetPos.x) / duration;
 
         while (transform.localPosition.x > resetPos.x)
         {
             // The step uses fixedDeltaTime while the loop runs once per rendered frame, so the
             // cloud's speed changes with frame rate.
-            float dist = Time.fixedDeltaTime * dps;
+            float dist = Time.fixedDeltaTime * speed;
 
             transform.localPosition -= new Vector3(dist, 0);
 
@@ -82,8 +82,8 @@ public class MapCloud : MonoBehaviour
         transform.localPosition = restartPos;
             
         float fullDistance = _maxX - _minX + _boundsSize.x; //We need to add the size of the sprite to the total to correctly calculate the distance that the cloud will actually have to travel
-        float startPos = restartPos.x - _minX + _boundsSize.x; //As clouds start in random places we need to check the start position to get the actual distance and then re-calculate the movement time for the remaining distance
+        float remainingDistance = restartPos.x - _minX + _boundsSize.x; //As clouds start in random places we need to check the start position to get the actual distance and then re-calculate the movement time for the remaining distance
 
-        StartCoroutine(MoveToPositionRoutine(_resetPos, (startPos / fullDistance) * GetSlightlyRandomisedMovementTime()));
+        StartCoroutine(MoveToPositionRoutine(_resetPos, (remainingDistance / fullDistance) * GetSlightlyRandomisedMovementTime()));
     }
 }
