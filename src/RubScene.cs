@@ -802,8 +802,8 @@ public class RubScene : SceneController
             CaseManager caseManager = MainController.Instance.CaseManager;
             Case progressingCase = caseManager.GetCurrentCase();
             CaseElement progressingCaseElement = caseManager.ActiveCaseElement;
-            // Despite the name, this holds milliseconds. For example, 12.5 seconds becomes 12500.
-            int completeTimeInSeconds = (int)(_elapsedTimeSeconds * 1000);
+            // For example, 12.5 seconds becomes 12500.
+            int completeTimeMs = (int)(_elapsedTimeSeconds * 1000);
             MinigamesRank finalRank = progressingCaseElement.CaseAction.MinigameDefinition.GetRank(_elapsedTimeSeconds);
 
             if (finalRank != null)
@@ -812,7 +812,7 @@ public class RubScene : SceneController
                 rankString = finalRank.RankName;
             }
             
-            MainController.Instance.User.CompleteMinigame(progressingCase, progressingCaseElement, completeTimeInSeconds, energyReward);
+            MainController.Instance.User.CompleteMinigame(progressingCase, progressingCaseElement, completeTimeMs, energyReward);
         }
 
         if (!string.IsNullOrEmpty(rankString))
