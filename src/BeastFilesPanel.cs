@@ -135,8 +135,8 @@ public class BeastFilesPanel :  MonoBehaviour {
 		var icon = (GameObject.Instantiate(Resources.Load("UI/Journal_BeastIcons/UI_1920x1080")) as GameObject).GetComponent<JournalBeastIcon>();
 
 		Case[] caseSequence = MainController.Instance.CMSData.CaseSettings.CaseSequence;
-		// Despite the name, this tracks the vertical offset; each row sits 1.25 below the last.
-		float curX = ListItem.transform.localPosition.y;
+		// Each row sits 1.25 below the last.
+		float rowY = ListItem.transform.localPosition.y;
 		// Starts true and turns false on the first identified case, so it is true only when the
 		// list is empty and drives the empty label.
 		bool anyIdentified = true;
@@ -150,7 +150,7 @@ public class BeastFilesPanel :  MonoBehaviour {
 			BeastFilesItem newItem = GameObject.Instantiate(ListItem);
 			newItem.gameObject.SetActive(true);
 			newItem.transform.SetParent(ScrollableArea.contentContainer.transform);
-			newItem.transform.localPosition = new Vector3(0f, curX, 0f);
+			newItem.transform.localPosition = new Vector3(0f, rowY, 0f);
 
 			Beast beast = Unicorn.CaseManagerUtils.FindBeast(caseSequence[i]);
 			BeastThumbnail beastThumbnail = BeastFilesUtils.FindBeastThumbnail(beast);
@@ -161,14 +161,14 @@ public class BeastFilesPanel :  MonoBehaviour {
 
 			_items.Add(newItem);
 
-			curX -= 1.25f;
+			rowY -= 1.25f;
 		}
 
 		ListItem.gameObject.SetActive(false);
 
 		// Content length grows with the row count: three rows start at y and end at y minus 3.75,
 		// giving 3.75 plus 2 when y is zero.
-		ScrollableArea.ContentLength = -curX + 2.0f;
+		ScrollableArea.ContentLength = -rowY + 2.0f;
 
         LabelEmpty.SetActive(anyIdentified);
 
