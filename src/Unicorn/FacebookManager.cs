@@ -525,12 +525,11 @@ namespace Unicorn
 				// With MaxHintsAvailable 3, a friend on a 5-day streak who played an hour ago gets
 				// 3, and one who logged in two days ago gets 1.
 				var elapsedTime = (DateTime.UtcNow - friendResult.LastLoginTimeUtc);
-				// The TimeSpan is one day (1 day, 0 hours), so the cutoff above is 24 hours even
-				// though the name says half a day.
-				var halfDay = new TimeSpan(1, 0, 0, 0);
+				// The TimeSpan is one day (1 day, 0 hours), so the cutoff above is 24 hours.
+				var oneDay = new TimeSpan(1, 0, 0, 0);
 
 				friend.StoredHints = 1;
-				if(elapsedTime < halfDay)
+				if(elapsedTime < oneDay)
 				{
 					friend.StoredHints = Mathf.Clamp(friendResult.LastConsecutivePlayingDays, 1, MainController.Instance.CMSData.HiddenObjectSceneSettings.MaxHintsAvailable);
 				}
