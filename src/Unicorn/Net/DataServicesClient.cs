@@ -473,7 +473,7 @@ namespace Unicorn.Net
             Rennelor.MonoBehaviourSingleton<MainController>.Instance.PopupController.ShowSpinner();
         }
 
-        private void AnalyticsError(string v1, string v2, string name)
+        private void AnalyticsError(string errorType, string statusCode, string name)
         {
         }
 
