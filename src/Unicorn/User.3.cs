@@ -761,12 +761,12 @@ namespace Unicorn
             bool sendCaseSwrveEvent = false;
             // Case progress uses the same last-value deduplication, keyed by case id and
             // percentage.
-            var flag = caseDef.Id + "_" + caseProgressPercentage;
-            var waypoints = user.GetAnalyticsString("SwrveUpdateCaseProgress");
-            if (string.IsNullOrEmpty(waypoints) || !waypoints.Equals(flag, StringComparison.Ordinal))
+            var caseWaypoint = caseDef.Id + "_" + caseProgressPercentage;
+            var caseWaypointInPlayerPrefs = user.GetAnalyticsString("SwrveUpdateCaseProgress");
+            if (string.IsNullOrEmpty(caseWaypointInPlayerPrefs) || !caseWaypointInPlayerPrefs.Equals(caseWaypoint, StringComparison.Ordinal))
             {
                 sendCaseSwrveEvent = true;
-                user.SetAnalyticsString("SwrveUpdateCaseProgress", flag);
+                user.SetAnalyticsString("SwrveUpdateCaseProgress", caseWaypoint);
             }
 
             if ( sendCaseSwrveEvent == true )
