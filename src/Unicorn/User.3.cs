@@ -260,11 +260,11 @@ namespace Unicorn
                     swrveData.Add("method", swrveDescription);
 
                     int unseededEnergy = 0;
-                    string unseededName = GetAnalyticsString("UnseededEnergy");
-                    if ( !string.IsNullOrEmpty( unseededName ) )
+                    string storedUnseeded = GetAnalyticsString("UnseededEnergy");
+                    if ( !string.IsNullOrEmpty( storedUnseeded ) )
                     {
                         // Convert.ToInt32 throws if the stored text is not an integer.
-                        unseededEnergy = Convert.ToInt32( unseededName );
+                        unseededEnergy = Convert.ToInt32( storedUnseeded );
                     }
                     else
                     {
@@ -282,10 +282,10 @@ namespace Unicorn
                     // stored share, all of it counts as seeded.
                     if (isPurchaseWithGems)
                     {
-                        string percentName = GetAnalyticsString("HardCurrencyLastPercentUnseeded");
-                        if (!string.IsNullOrEmpty(percentName))
+                        string storedPercent = GetAnalyticsString("HardCurrencyLastPercentUnseeded");
+                        if (!string.IsNullOrEmpty(storedPercent))
                         {
-                            lastpercent = Convert.ToDouble(percentName);
+                            lastpercent = Convert.ToDouble(storedPercent);
                             unseededEnergySpent = (int)Math.Round(delta * lastpercent);
                             unseededEnergy = unseededEnergy + unseededEnergySpent;
                             seededEnergySpent = delta - unseededEnergySpent;
@@ -392,10 +392,10 @@ namespace Unicorn
                     // When nothing is stored yet, the whole current wallet counts as seeded
                     // (granted) and the unseeded pool starts at 0.
                     int seededSoftCurrency = 0;
-                    string seededName = GetAnalyticsString("SeededSoftCurrency");
-                    if ( !string.IsNullOrEmpty( seededName ) )
+                    string storedSeeded = GetAnalyticsString("SeededSoftCurrency");
+                    if ( !string.IsNullOrEmpty( storedSeeded ) )
                     {
-                        seededSoftCurrency = Convert.ToInt32( seededName );
+                        seededSoftCurrency = Convert.ToInt32( storedSeeded );
                     }
                     else
                     {
@@ -403,10 +403,10 @@ namespace Unicorn
                     }
 
                     int unseededSoftCurrency = 0;
-                    string unseededName = GetAnalyticsString("UnseededSoftCurrency");
-                    if ( !string.IsNullOrEmpty( unseededName ) )
+                    string storedUnseeded = GetAnalyticsString("UnseededSoftCurrency");
+                    if ( !string.IsNullOrEmpty( storedUnseeded ) )
                     {
-                        unseededSoftCurrency = Convert.ToInt32( unseededName );
+                        unseededSoftCurrency = Convert.ToInt32( storedUnseeded );
                     }
                     else
                     {
@@ -504,10 +504,10 @@ namespace Unicorn
                     swrveData.Add("method", swrveDescription);
 
                     int seededHardCurrency = 0;
-                    string seededName = GetAnalyticsString("SeededHardCurrency");
-                    if ( !string.IsNullOrEmpty( seededName ) )
+                    string storedSeeded = GetAnalyticsString("SeededHardCurrency");
+                    if ( !string.IsNullOrEmpty( storedSeeded ) )
                     {
-                        seededHardCurrency = Convert.ToInt32( seededName );
+                        seededHardCurrency = Convert.ToInt32( storedSeeded );
                     }
                     else
                     {
@@ -515,10 +515,10 @@ namespace Unicorn
                     }
 
                     int unseededHardCurrency = 0;
-                    string unseededName = GetAnalyticsString("UnseededHardCurrency");
-                    if ( !string.IsNullOrEmpty( unseededName ) )
+                    string storedUnseeded = GetAnalyticsString("UnseededHardCurrency");
+                    if ( !string.IsNullOrEmpty( storedUnseeded ) )
                     {
-                        unseededHardCurrency = Convert.ToInt32( unseededName );
+                        unseededHardCurrency = Convert.ToInt32( storedUnseeded );
                     }
                     else
                     {
