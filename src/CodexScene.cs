@@ -286,7 +286,7 @@ public class CodexScene : SceneController
 
             // Rank is looked up from the unrounded elapsed seconds. The stored time is converted
             // to whole milliseconds, truncated: for example, 12.3456 s gives 12345 ms.
-            var minigameRank = caseElement.CaseAction.MinigameDefinition.GetRank((float)_elapsedTime);
+            var minigameRank = caseElement.CaseAction.MinigameDefinition.GetRank(_elapsedTime);
             if (minigameRank != null)
             {
                 rankScoreReward = minigameRank.ScoreReward;
@@ -295,7 +295,7 @@ public class CodexScene : SceneController
 
             var activeCase = MonoBehaviourSingleton<MainController>.Instance.CaseManager.GetCurrentCase();
 
-            int timeTakenMs = (int)((float)_elapsedTime * 1000);
+            int timeTakenMs = (int)(_elapsedTime * 1000);
             MonoBehaviourSingleton<MainController>.Instance.User.CompleteMinigame(activeCase, caseElement, timeTakenMs, rankScoreReward);
         }
 

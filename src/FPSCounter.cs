@@ -26,7 +26,7 @@ public class FPSCounter : MonoBehaviour
         // about 59.6 fps. _fps stays 0 until the first interval ends.
         if (timeNow > _lastInterval + UpdateInterval)
         {
-            _fps = (float)(_frames / (timeNow - _lastInterval));
+            _fps = _frames / (timeNow - _lastInterval);
             _frames = 0;
             _lastInterval = timeNow;
         }

@@ -52,7 +52,7 @@ public class MusicPlayer : MonoBehaviourSingleton<MusicPlayer> {
 		base.Awake();
 
 		// Cross-fading needs two AudioSources on this object; channels are picked only as 0 and 1.
-		this._musicPlayer = GetComponents<AudioSource>() as AudioSource[];
+		this._musicPlayer = GetComponents<AudioSource>();
 		// Remembers each channel's last target so FadeInMusic can restore it after a fade-out.
 		this._channelTargetVolume = new float[_musicPlayer.Length];
 		DontDestroyOnLoad(this.gameObject);

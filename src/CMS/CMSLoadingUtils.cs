@@ -30,7 +30,7 @@ namespace CMS
 			var webRequest = WebRequest.Create(url);
 			WebResponse webResponse = webRequest.GetResponse();
 			
-			Stream responseStream = webResponse.GetResponseStream() as Stream;
+			Stream responseStream = webResponse.GetResponseStream();
 			string cmsContentOutputFilePath = Path.Combine(Application.streamingAssetsPath, "LocalCMSData.json");
 			using (StreamReader reader = new StreamReader(responseStream))
 			{

@@ -168,7 +168,7 @@ namespace Unicorn
                 // Each distinct hidden-object scene is worth 5 stars, so with 3 scenes and 2 bonus
                 // scenes TotalStars is 25.
                 stats.TotalStars += 5;
-                stats.EarnedStars += (int)user.GetStarsEarned(cmsCase.Id, scene);
+                stats.EarnedStars += user.GetStarsEarned(cmsCase.Id, scene);
             }
 
             foreach (var bonusScene in cmsCase.BonusScenes)

@@ -277,7 +277,7 @@ public class QuestController
                     }
                 case CMS.QuestCondition.ConditionType.GrindObjects:
                     {
-                        foreach (Unicorn.Gateway.Api.Events.ItemFound item in ((Unicorn.Gateway.Api.Events.SceneCompleted)sceneCompleted).ItemsFound)
+                        foreach (Unicorn.Gateway.Api.Events.ItemFound item in sceneCompleted.ItemsFound)
                         {
                             if (item.Id == condition.HiddenObject.SpriteId)
                             {

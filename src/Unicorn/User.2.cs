@@ -130,7 +130,7 @@ namespace Unicorn
 				System.TimeSpan currentSpan = System.DateTime.UtcNow - (DateTime)caseElement.TimeStarted;
 
 				return SettingsProvider.AnalysisSettings.GetSkipCost(
-					(float)caseElementDef.CaseAction.AnalysisDefinition.TimeToAnalyseMins / 60f - (float)currentSpan.TotalHours);
+					caseElementDef.CaseAction.AnalysisDefinition.TimeToAnalyseMins / 60f - (float)currentSpan.TotalHours);
 			}
 
 			return -1;
