@@ -38,8 +38,7 @@ namespace CMS
 		{
 			get
 			{
-				var bundleDef = this.GetPlatformSpecificBundleDefinition() as GamefuelAssetDefinition;
-				return bundleDef.URL;
+				return this.GetPlatformSpecificBundleDefinition().URL;
 			}
 		}
 
@@ -47,8 +46,7 @@ namespace CMS
 		{
 			get
 			{
-				var bundleDef = this.GetPlatformSpecificBundleDefinition() as GamefuelAssetDefinition;
-				return bundleDef.Version;
+				return this.GetPlatformSpecificBundleDefinition().Version;
 			}
 		}
 
@@ -56,8 +54,7 @@ namespace CMS
 		{
 			get
 			{
-				var bundleDef = this.GetPlatformSpecificBundleDefinition() as GamefuelAssetDefinition;
-				return bundleDef.Base;
+				return this.GetPlatformSpecificBundleDefinition().Base;
 			}
 		}
 
@@ -65,8 +62,7 @@ namespace CMS
 		{
 			get
 			{
-				var bundleDef = this.GetPlatformSpecificBundleDefinition() as GamefuelAssetDefinition;
-				return bundleDef.Path;
+				return this.GetPlatformSpecificBundleDefinition().Path;
 			}
 		}
 
