@@ -100,8 +100,7 @@ namespace Localisation
 				{
 					AndroidJavaClass javaLocaleClass = new AndroidJavaClass("java.util.Locale");
 					AndroidJavaObject localeObject = javaLocaleClass.CallStatic<AndroidJavaObject>("getDefault");
-					string language_string = localeObject.Call<string>("getLanguage");
-					return language_string;
+					return localeObject.Call<string>("getLanguage");
 				}
 				catch (Exception e)
 				{

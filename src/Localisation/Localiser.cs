@@ -411,9 +411,7 @@ namespace Localisation
 			if(Locale.LanguageCode == Locale.kDebugLanguage)
 				return result;
 
-			string stringResult = string.Format(result, args);
-			
-			return stringResult;
+			return string.Format(result, args);
 		}
 
 		// Assumes that any quantity other than 1 should use plural

@@ -619,8 +619,7 @@ namespace Unicorn
 				return null;
 			}
 
-			string imagePath = FileIO.GetCachePath(true) + "/User/FacebookPicture.jpg";
-			return imagePath;
+			return FileIO.GetCachePath(true) + "/User/FacebookPicture.jpg";
 		}
 
 
@@ -852,8 +851,7 @@ namespace Unicorn
 		public FacebookFriend FindFriend(string userId)
 		{
 			// Returns null when no friend has this user id.
-			FacebookFriend friend = ListFriends.Find((FacebookFriend entry) => { return entry.GetId() == userId; });
-			return friend;
+			return ListFriends.Find((FacebookFriend entry) => { return entry.GetId() == userId; });
 		}
 
 		private void Error(string text)

@@ -70,8 +70,7 @@ namespace Unicorn
         {
             
             // Messages are allowed only once identity is set and the tutorial case is complete.
-            var ret = MainController.Instance.User.IsIdentitySet()  && MainController.Instance.User.IsTutorialCaseComplete();
-            return ret;
+            return MainController.Instance.User.IsIdentitySet()  && MainController.Instance.User.IsTutorialCaseComplete();
         }
     }
 }

@@ -86,8 +86,7 @@ namespace Unicorn
         public string GetAnalyticsString(string key)
         {
             // A missing key reads back as an empty string, never null.
-            string value = PlayerPrefs.GetString(key, string.Empty);
-            return value;
+            return PlayerPrefs.GetString(key, string.Empty);
         }
 
         public void SetAnalyticsDictionary(string key, IDictionary<string, string> value)

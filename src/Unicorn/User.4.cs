@@ -598,9 +598,7 @@ namespace Unicorn
 
         public string GetProfileDump()
         {
-            string output = JsonConvert.SerializeObject(_persistentSnapshot, Formatting.Indented);
-
-            return output;
+            return JsonConvert.SerializeObject(_persistentSnapshot, Formatting.Indented);
         }
 
         #endregion

@@ -30,8 +30,7 @@ namespace tk2dDDLNS
 		{
 			try
 			{
-				T value = (T)Enum.Parse(typeof(T), str, true);
-				return value;
+				return (T)Enum.Parse(typeof(T), str, true);
 			}
 			catch (Exception)
 			{

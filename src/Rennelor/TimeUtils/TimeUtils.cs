@@ -20,8 +20,7 @@ namespace Rennelor.TimeUtils
 		{
 			// Whole seconds since the Unix epoch, with the fraction truncated. Subtract ignores
 			// DateTime Kind, so the unspecified epoch works against UtcNow.
-			Int64 retval = (Int64)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
-			return retval;
+			return (Int64)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
 		}
 	}
 }

@@ -94,16 +94,12 @@ namespace Rennelor.Tools
 
 		public static string GetStreamingAssetsRelativePath(string pathRelativeToStreamingAssets)
 		{
-			string fileBase = StreamingAssetsRelativePathPrefix;
-
-			string filePath = string.Format("{0}{1}/{2}", fileBase, Application.streamingAssetsPath, pathRelativeToStreamingAssets);
-			return filePath;
+			return string.Format("{0}{1}/{2}", StreamingAssetsRelativePathPrefix, Application.streamingAssetsPath, pathRelativeToStreamingAssets);
 		}
 
 		public static string GetCacheRelativePath(string pathRelativeToCache)
 		{
-			string filePath = string.Format("{0}{1}/{2}", cacheFilePrefix, FileIO.GetCachePath(false), pathRelativeToCache);
-			return filePath;
+			return string.Format("{0}{1}/{2}", cacheFilePrefix, FileIO.GetCachePath(false), pathRelativeToCache);
 		}
 
 		public void AddPostLoadCallback(PostLoadCallback callback)
@@ -114,8 +110,7 @@ namespace Rennelor.Tools
 		public Coroutine TryLoad()
 		{
 			_status = Status.Loading;
-			Coroutine coroutine = _root.StartCoroutine(TryLoadCoroutine());
-			return coroutine;
+			return _root.StartCoroutine(TryLoadCoroutine());
 		}
 
 		/// <summary>

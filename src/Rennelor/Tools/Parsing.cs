@@ -517,8 +517,7 @@ namespace Rennelor.Tools
 		/// </summary>
 		static object ParseDateTime(object obj)
 		{
-			DateTime ret = DateTime.Parse((string)obj);
-			return ret;
+			return DateTime.Parse((string)obj);
 		}
 		
 		static string[] ParseStringArray(object objArray)

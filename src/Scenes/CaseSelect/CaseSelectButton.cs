@@ -458,8 +458,7 @@ namespace Scenes.CaseSelect
 			if (_caseData != null)
 			{
 				var key = kDiscPrefix + _caseData.Id;
-				var result = PlayerPrefs.GetInt(key, 0) == 1;
-				return result;
+				return PlayerPrefs.GetInt(key, 0) == 1;
 			}
 			return true;
 		}

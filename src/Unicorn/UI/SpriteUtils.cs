@@ -34,8 +34,7 @@ namespace Unicorn.UI
 				maxT = Math.Max( t, maxT );
 			}
 			
-			var spriteRect = new Vector4( minS, minT, maxS - minS, maxT - minT );
-			return spriteRect;
+			return new Vector4( minS, minT, maxS - minS, maxT - minT );
 		}
 	}
 }

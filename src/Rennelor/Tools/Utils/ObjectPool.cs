@@ -66,8 +66,7 @@ namespace Rennelor.Tools.Utils
         public T Get<T>()
         {
             GameObject gameObject = Get();
-            T result = gameObject.GetComponent<T>();
-            return result;
+            return gameObject.GetComponent<T>();
         }
 
         /// <summary>
