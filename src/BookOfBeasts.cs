@@ -318,8 +318,7 @@ public class BookOfBeasts : MonoBehaviour
 		}
 
 		_currentBeastIndex = beastUI.GetComponent<BeastUI>().GetButtonIndex();
-		var beastEntry = _beastEntries[_currentBeastIndex];
-        _selectedBeast = beastEntry;
+        _selectedBeast = _beastEntries[_currentBeastIndex];
         BeastInfoPanel.SetBeast(_selectedBeast.Beast, _identifiers);
 		TransitionAnimator.SetBool("BeastSelected", true);
 
@@ -427,8 +426,7 @@ public class BookOfBeasts : MonoBehaviour
 		}
 
         
-		var beastEntry = _beastEntries[_currentBeastIndex];
-		_selectedBeast = beastEntry;
+		_selectedBeast = _beastEntries[_currentBeastIndex];
 		BeastInfoPanel.SetBeast(_selectedBeast.Beast, _identifiers);
 		
 		LeanTween.moveLocalX(_beastInfoPanelDummy.gameObject, _kPanelTweenOffscreenXPosition, _kTweenDuration)
@@ -463,8 +461,7 @@ public class BookOfBeasts : MonoBehaviour
 			--_currentBeastIndex;
 		}
 
-		var beastEntry = _beastEntries[_currentBeastIndex];
-		_selectedBeast = beastEntry;
+		_selectedBeast = _beastEntries[_currentBeastIndex];
         _beastInfoPanelDummy.SetBeast(_selectedBeast.Beast, _identifiers, false);
         
 		LeanTween.moveLocalX(_beastInfoPanelDummy.gameObject, BeastInfoPanel.transform.position.x, _kTweenDuration)

@@ -331,22 +331,19 @@ namespace Unicorn.Scenes.CaseHub
         private void SetAlphaToZero(tk2dSprite sprite)
         {
             Color sColor = sprite.color;
-            Color targetColour = new Color(sColor.r, sColor.g, sColor.b, 0);
-            sprite.color = targetColour;
+            sprite.color = new Color(sColor.r, sColor.g, sColor.b, 0);
         }
 
         private void SetAlphaToZero(TextMeshPro text)
         {
             Color tColor = text.color;
-            Color targetColour = new Color(tColor.r, tColor.g, tColor.b, 0);
-            text.color = targetColour;
+            text.color = new Color(tColor.r, tColor.g, tColor.b, 0);
         }
 
         private void SetAlphaToZero(SpriteRenderer renderer)
         {
             Color rColor = renderer.color;
-            Color targetColour = new Color(rColor.r, rColor.g, rColor.b, 0);
-            renderer.color = targetColour;
+            renderer.color = new Color(rColor.r, rColor.g, rColor.b, 0);
         }
 
         
