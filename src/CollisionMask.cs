@@ -48,19 +48,19 @@ public class CollisionMask : MonoBehaviour
         base.gameObject.SetActive(value: true);
         float leftWidth = activeAreaCenter.x - size + _width * 0.5f;
         float leftX = -_width * 0.5f + leftWidth * 0.5f;
-        LeftCollider.size = new Vector3(leftWidth, _height, 0.01f);
+        LeftCollider.size = new Vector3(leftWidth, _height, kColliderDepth);
         LeftCollider.transform.localPosition = new Vector3(leftX, 0f, 0f);
         float rightWidth = _width * 0.5f - (activeAreaCenter.x + size);
         float rightX = _width * 0.5f - rightWidth * 0.5f;
-        RightCollider.size = new Vector3(rightWidth, _height, 0.01f);
+        RightCollider.size = new Vector3(rightWidth, _height, kColliderDepth);
         RightCollider.transform.localPosition = new Vector3(rightX, 0f, 0f);
         float topHeight = _height * 0.5f - (activeAreaCenter.y + size);
         float topY = _height * 0.5f - topHeight * 0.5f;
-        TopCollider.size = new Vector3(2f * size, topHeight, 0.01f);
+        TopCollider.size = new Vector3(2f * size, topHeight, kColliderDepth);
         TopCollider.transform.localPosition = new Vector3(activeAreaCenter.x, topY, 0f);
         float bottomHeight = _height - size * 2f - topHeight;
         float bottomY = (-0.5f * _height) + bottomHeight * 0.5f;
-        BottomCollider.size = new Vector3(2f * size, bottomHeight, 0.01f);
+        BottomCollider.size = new Vector3(2f * size, bottomHeight, kColliderDepth);
         BottomCollider.transform.localPosition = new Vector3(activeAreaCenter.x, bottomY, 0f);
     }
 

@@ -295,7 +295,7 @@ namespace Unicorn
             }
             PagedList<DomainEvent> eventStream = new PagedList<DomainEvent>(events);
             // Events are sent in pages of at most 90.
-            eventStream.NextPage(90u);
+            eventStream.NextPage(kMaxCommitedEvents);
             CommitPage(eventStream, delegate (SynchronisationResult result)
             {
                 if (_syncQueue.Count > 0)
@@ -427,7 +427,7 @@ namespace Unicorn
         {
             if (!eventStream.IsEmpty)
             {
-                eventStream.NextPage(90u);
+                eventStream.NextPage(kMaxCommitedEvents);
                 CommitPage(eventStream, onComplete, onError, false);
             }
             else if (onComplete != null)

@@ -1172,7 +1172,7 @@ namespace Unicorn.Net
 
                 // 429 and 461 are treated as throttling. The request is not retried, and the
                 // client switches to offline mode.
-                case (HttpStatusCode) 429:
+                case (HttpStatusCode) kTooManyRequests:
                 case (HttpStatusCode) 461:
                     handled = true;
                     // Throttled, so switch to offline mode

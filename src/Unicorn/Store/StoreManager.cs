@@ -50,7 +50,7 @@ namespace Unicorn.Store
         /// cached only on the first open, so a repeat open does not overwrite the cache with the
         /// already moved position.
         /// </summary>
-        public void Open(Sections section = Sections.Gems, Action onClose = null, float depth = -10f, Action onEnergyPurchaseClicked = null, Action onEnergyPurchaseConfirmed = null, Action onBackButtonActionToRevertTo = null, bool isTutorial = false)
+        public void Open(Sections section = Sections.Gems, Action onClose = null, float depth = DEFAULT_DEPTH, Action onEnergyPurchaseClicked = null, Action onEnergyPurchaseConfirmed = null, Action onBackButtonActionToRevertTo = null, bool isTutorial = false)
         {
             _onClose = onClose;
             _userStatsTransform = MonoBehaviourSingleton<MainController>.Instance.GetUserStatUI().transform;
@@ -100,7 +100,7 @@ namespace Unicorn.Store
             }
         }
 
-        private void Instantiate(float depth = -10f)
+        private void Instantiate(float depth = DEFAULT_DEPTH)
         {
             GameObject original = Resources.Load("UI/Store/UI_Store_1920x1080") as GameObject;
             GameObject storeObj = UnityEngine.Object.Instantiate(original);
