@@ -159,7 +159,7 @@ public class ContentTests : IDisposable
 
 		// Each string the code fills with values (Localise(id, values), string.Format over a looked-up
 		// string, directly or through a variable, Replace("{n}", ...)) holds a placeholder for each
-		// value, and no other. The request popup's text is also a title shown as it is (User.5.cs).
+		// value, and no other. The request popup's text is also a title shown as it is (User.RewardsAndMessages.cs).
 		Assert.Contains("shop_free_energy", filled.Keys);
 		Assert.Empty(filled.Where(f => f.Key != "energy_requesting_in_progress" && cms.GameStringData.ContainsKey(f.Key)
 			&& !Regex.Matches(cms.GameStringData[f.Key].Text, @"\{(\d+)[^}]*\}").Select(p => int.Parse(p.Groups[1].Value)).Distinct().OrderBy(i => i).SequenceEqual(Enumerable.Range(0, f.Value)))

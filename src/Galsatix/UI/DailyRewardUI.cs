@@ -118,8 +118,8 @@ namespace Galsatix.UI
 
         private void RegisterStateHandlers()
         {
-            // Handlers are added again on every Init call, so a slot that is initialised more than
-            // once gets repeated callbacks.
+            // RegisterHandler replaces any earlier callback, so a slot that is initialised more than
+            // once still gets one callback per state.
             StateTransitionHandler[] handlers = Animator.GetBehaviours<StateTransitionHandler>();
             foreach (StateTransitionHandler handler in handlers) 
             {
