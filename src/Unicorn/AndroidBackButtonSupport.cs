@@ -104,7 +104,6 @@ namespace Unicorn
                 Log("In tutorial check");
                 //we are allowing back button to work when its loading / during transitions. 
                 //So we dont want to allow it to load to the desktop when the app loads user stats, first minigame, scene etc
-                //This was issue #6185
                 if ( LoadingScreen.IsLoadingStarted() == false 
 					&& MainController.Instance.PopupController.Game.IsPromptVisible() == false 
 					&& MainController.Instance.PopupController.Error.IsPromptVisible() == false

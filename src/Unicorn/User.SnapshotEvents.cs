@@ -393,7 +393,6 @@ namespace Unicorn
                         var progressDelta = CMS.HiddenObjectSceneBonusDefinitionUtils.CalculateStarDeltaForScore(sceneBonusProgressionDeinition, this.GetStarProgress(caseDef.Id, sceneBonusProgressionDeinition), statistics.Score);
                         sceneCompletedEvent.StarProgressReward = progressDelta;
 
-                        //PLAY-1209
                         ProgressionDefinition progressionDefinition = HiddenObjectSceneDefinitionUtils.GetProgressionDefinitionFromStarsEarned(sceneBonusProgressionDeinition.SceneDefinition, initialStars);
                         // Time used is the time limit for the player's star tier minus the time
                         // left. With a 180 s limit and 45 s left this gives 135.
@@ -406,7 +405,6 @@ namespace Unicorn
                         var progressDelta = CMS.HiddenObjectSceneDefinitionUtils.CalculateStarDeltaForScore(sceneProgressionDeinition, this.GetStarProgress(caseDef.Id, sceneProgressionDeinition), statistics.Score);
                         sceneCompletedEvent.StarProgressReward = progressDelta;
 
-                        //PLAY-1209
                         ProgressionDefinition progressionDefinition = HiddenObjectSceneDefinitionUtils.GetProgressionDefinitionFromStarsEarned(sceneProgressionDeinition, initialStars);
                         // Same as the bonus case. A limit of 120 s with 30 s left gives 90 seconds
                         // taken.
