@@ -12,7 +12,6 @@ namespace Unicorn.Maths
 	{
 
         #region Properties
-        private float mValFrom;
         private float mValTo;
 
         private const float kQuadraticCoef = 0.48f;
@@ -49,7 +48,6 @@ namespace Unicorn.Maths
 			{
 				// The motion is measured from the latest Current on each Update, so Current may
 				// be placed directly before or after setting Target.
-				mValFrom = Current; //When new target is set set initial state
                 mValTo = value;
 			}
 		}

@@ -14,9 +14,8 @@ namespace Unicorn.Maths
 
         #region Properties
         /// <summary>
-        /// Both start at zero, so Updates before any Target set pull Current toward zero.
+        /// Starts at zero, so Updates before any Target set pull Current toward zero.
         /// </summary>
-        private Vector3 mValFrom = Vector3.zero;
 		private Vector3 mValTo = Vector3.zero;
 
         private const float kQuadraticCoef = 0.48f;
@@ -53,7 +52,6 @@ namespace Unicorn.Maths
 			{
 				// The motion is measured from the latest Current on each Update, so Current may
 				// be placed directly before or after setting Target.
-				mValFrom = Current; //When new target is set set initial state
                 mValTo = value;
 			}
 		}
