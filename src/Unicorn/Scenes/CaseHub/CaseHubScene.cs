@@ -2109,17 +2109,6 @@ namespace Unicorn.Scenes.CaseHub
             _hosSetupPopup.Show();
         }
 
-        private HiddenObjectSceneBonusDefinition.BonusSceneMode? GetCurrentBonusSceneMode()
-        {
-            var type = default(HiddenObjectSceneBonusDefinition.BonusSceneMode?);
-            if (SessionState.Instance.HiddenObjectSceneBonusDefinition != null)
-            {
-                type = SessionState.Instance.HiddenObjectSceneBonusDefinition.BonusType;
-            }
-
-            return type;
-        }
-
         protected override bool AllowMessageDisplay()
         {
             return base.AllowMessageDisplay() && _currentScreen == PrimaryScreen.SceneScreen;
