@@ -30,11 +30,11 @@ public class AbstractButtonGlowFX : MonoBehaviour
 		_attachedButtonRenderer = GetComponent<MeshRenderer>();
 		_attachedAnimator = _buttonFXGO.GetComponent<Animator>();
 
-		// Places the glow slightly nearer the camera than the button centre so it draws on top.
-		_buttonFXGO.transform.position = _attachedButtonRenderer.bounds.center + Vector3.back * _buttonFXSpawnDistance + FXOffset;
-
 		if(_attachedButtonRenderer != null)
 		{
+			// Places the glow slightly nearer the camera than the button centre so it draws on top.
+			_buttonFXGO.transform.position = _attachedButtonRenderer.bounds.center + Vector3.back * _buttonFXSpawnDistance + FXOffset;
+
 			for(int i = 0; i < _buttonFXSprites.Length; i++)
 			{
 				// Scales each glow sprite to the button size minus the bounds offsets, so e.g. a
