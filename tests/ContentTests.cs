@@ -222,6 +222,19 @@ public class ContentTests : IDisposable
 		}
 	}
 
+	// A thumbnail bundle names the beasts it covers, an identifier bundle the cases, by id.
+	[Fact]
+	public void Content_BundlesNamingTheirBeastsAndCases_LinkToThoseRows()
+	{
+		var data = LoadBundledData();
+		((Dictionary<string, object>)((List<object>)data["beast_thumbnails"])[0])["beasts"] = new List<object> { "graphorn" };
+		((Dictionary<string, object>)((List<object>)data["identifier_bundles"])[0])["cases"] = new List<object> { "case_002" };
+		var cms = new CMSData(data, true);
+
+		Assert.Same(cms.BeastData["graphorn"], cms.BeastThumbnailData["beast_thumbnails_default"].Beasts.Single());
+		Assert.Same(cms.CasesData["case_002"], cms.IdentifierBundleData["identifiers_default"].Cases.Single());
+	}
+
 	[Fact]
 	public void Content_MissingATableOrASettingsRow_FailsToParse()
 	{

@@ -21,6 +21,7 @@ namespace CMS
 		public bool Default { get; private set; }
 
 		[CMSField("beasts")]
+		[CMSReference]
 		public Beast[] Beasts { get; private set; }
 	}
 }

@@ -31,6 +31,7 @@ namespace CMS
         // the names of cases must matter to the client, and requires a client update to come in.
 
         [CMSField("cases")]
+        [CMSReference]
         public Case[] Cases { get; private set; }
 
     }
