@@ -69,11 +69,7 @@ public class CaseAssetDownload : MonoBehaviour {
 			return;
 		}
 
-        // Without external storage permission the download is not started after a version check
-        // that needs no reload.
-        if (MainController.Instance.HasExternalStoragePermission) {
-        	StartDownload();
-        }
+        StartDownload();
     }
 
     public void OnServerQueryError(ErrorResult result) {
