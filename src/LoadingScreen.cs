@@ -87,11 +87,6 @@ public class LoadingScreen : MonoBehaviourSingleton<LoadingScreen>
 		_loadingContent.FadeOut(delegate
 		{
 			isScreenFadingOut = false;
-			if (onComplete != null)
-			{
-				// This runs before the object is deactivated and the flags are reset.
-				onComplete();
-			}
 		});
 		while (isScreenFadingOut)
 		{
@@ -101,6 +96,12 @@ public class LoadingScreen : MonoBehaviourSingleton<LoadingScreen>
 		_loadingScreenActive = false;
 		_loadingStarted = false;
 		MonoBehaviourSingleton<MainController>.Instance.AndroidBackButton.ClearBackbutton(BlockerFunction);
+		// Runs after the object is deactivated and the flags are reset, so it may show the screen
+		// again for the next load.
+		if (onComplete != null)
+		{
+			onComplete();
+		}
 	}
 
 	public void ShowLoadingScreen(System.Action callback)
