@@ -23,8 +23,8 @@ public class PromotionalBanner : MonoBehaviour
 
     public void SetLabel(string label)
     {
-        this.gameObject.SetActive(true);
         _active = true;
+        this.gameObject.SetActive(true);
         Label1.text = label;
     }
 }
