@@ -70,9 +70,11 @@ namespace Rennelor
 
         void Start()
         {
-            // The component removes itself on its first frame, which also unhooks HandleLog
-            // through OnDisable.
+            // Without CONSOLE_DISPLAY the component removes itself on its first frame, which also
+            // unhooks HandleLog through OnDisable.
+#if !CONSOLE_DISPLAY
             Destroy(this);
+#endif
         }
 
         void OnDisable()
