@@ -118,10 +118,9 @@ namespace Rennelor.Tools.Net
 				Application.internetReachability != NetworkReachability.NotReachable &&
 				HasPendingEvents())
 			{
-				SubmitData();
-				// Set after SubmitData returns; if the result callback runs synchronously inside
-				// SubmitData, this line leaves the flag stuck at true.
+				// Set before SubmitData, so a result callback that runs inside it clears the flag.
 				m_isSubmitting = true;
+				SubmitData();
 			}
 		}
 
