@@ -339,6 +339,27 @@ public class StoreTests : IDisposable
 		Assert.Empty(EngineHost.Exceptions);
 	}
 
+	// Redeemed elsewhere while its screen is open: Buy tells it is bought, OK closes the screen
+	// and hands back the back action that was in place.
+	[Fact]
+	public void StarterPack_RedeemedWhileOpen_OkOnTheAlreadyBoughtPopupRestoresTheBackAction()
+	{
+		MainController main = TestGame.Boot(null, _events);
+		SpendEnergy(main.User, 29);
+		main.StoreManager.Init();
+		main.GetUserStatUI().SetActive(true);
+		System.Action back = main.AndroidBackButton.GetCurrentAndroidBackButton();
+
+		Tap("StarterPackStoreButton");
+		main.User.GetStarterPacks().Add("starter_pack_01");
+		Tap("StarterPackButton");
+		AssertPrompt("purchase_failed");
+		Tap("SingleConfirm");
+		TestGame.RunUntil(() => GameObject.Find("StarterPackUI") == null);
+		Assert.Equal(back, main.AndroidBackButton.GetCurrentAndroidBackButton());
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
 	// The case start time is kept in UTC: west of Greenwich the pack is on offer from the start
 	// and runs its full three days.
 	[Fact]

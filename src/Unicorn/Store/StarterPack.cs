@@ -380,8 +380,9 @@ namespace Unicorn.Store
         prompt.OnConfirm += closeAction;
         MainController.Instance.PopupController.Game.ShowPrompt(prompt, modal: true);
 
-        // Back closes the popup and screen, then restores the previous back handler.
+        // Back, like OK, closes the popup and screen, then restores the previous back handler.
         var curBack = MainController.Instance.AndroidBackButton.GetCurrentAndroidBackButton();
+        prompt.OnConfirm += () => MainController.Instance.AndroidBackButton.SetBackButton(curBack);
         MainController.Instance.AndroidBackButton.SetBackButton(() => 
         {
           closeAction();
